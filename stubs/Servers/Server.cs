@@ -146,8 +146,8 @@ namespace Servers
             }
             var prefix = "http://127.0.0.1:" + port + "/";
             Start(prefix);
-            Console.WriteLine("Servers: listening on " + prefix + " (routes: " + Routes.Count + "); Ctrl+C or end of input stops.");
-            while (Console.ReadLine() != null) { }
+            Console.WriteLine("Servers: listening on " + prefix + " (routes: " + Routes.Count + "); Ctrl+C stops it.");
+            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             return 0;
         }
     }
