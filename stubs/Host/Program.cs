@@ -1,8 +1,265 @@
 // The start: stands in for the game's executable with BepInEx installed; not the real game.
+// dotnet run --project stubs/Host -- [--game DIR] [--frames N] [game start options]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using Mono.Cecil;
+using UnityEngine;
+
 namespace Host
 {
+    /// <summary>
+    /// The steps of the start, public so that a test starts the program the same way in-process: LayOut, RunPreloader,
+    /// Boot, LoadPlugins, Run.
+    /// </summary>
     public static class Program
     {
-        public static int Main(string[] args) => 0;
+        /// <summary>The assemblies the host loaded (the game's, the patchers, the plugins), by name.</summary>
+        static readonly Dictionary<string, Assembly> Loaded = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
+
+        static ManualLogSource _log;
+        static ConsoleLogListener _console;
+        static DiskLogListener _disk;
+        static bool _resolving;
+
+        /// <summary>The game's Assembly-CSharp, as the preloader left it.</summary>
+        public static Assembly Game { get; private set; }
+
+        public static int Main(string[] args)
+        {
+            var game = "game";
+            var frames = -1;
+            for (var i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "--game")
+                    game = args[++i];
+                else if (args[i] == "--frames")
+                    frames = int.Parse(args[++i]);
+            }
+            // The other arguments are the game's start options: they stay on the command line, where the game and the
+            // preloader read them.
+            try
+            {
+                LayOut(game);
+                RunPreloader();
+                Boot();
+                LoadPlugins();
+                // With N frames and no input piped in, the frames run without waiting for a terminal.
+                Run(frames, frames >= 0 && !Console.IsInputRedirected ? null : Console.In, Console.Out);
+                return 0;
+            }
+            catch (Exception e)
+            {
+                Log.LogFatal("The start failed: " + e);
+                return 1;
+            }
+        }
+
+        static ManualLogSource Log => _log ?? (_log = BepInEx.Logging.Logger.CreateLogSource("Host"));
+
+        /// <summary>
+        /// Step 1: the game folder (BepInEx/config, plugins, patchers, Game_Data/Managed), Paths set to it, the log to the
+        /// console and BepInEx/LogOutput.log, and the built game, preloader and plugin copied in.
+        /// </summary>
+        public static void LayOut(string gameDir)
+        {
+            Paths.SetGameRoot(gameDir);
+            foreach (var dir in new[] { Paths.ConfigPath, Paths.PluginPath, Paths.PatcherPluginPath, Paths.ManagedPath })
+                Directory.CreateDirectory(dir);
+
+            if (_console == null)
+                BepInEx.Logging.Logger.Listeners.Add(_console = new ConsoleLogListener());
+            if (_disk != null)
+            {
+                BepInEx.Logging.Logger.Listeners.Remove(_disk);
+                _disk.Dispose();
+            }
+            BepInEx.Logging.Logger.Listeners.Add(_disk = new DiskLogListener(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")));
+
+            CopyBuilt("Managed", "Assembly-CSharp.dll", Paths.ManagedPath);
+            CopyBuilt("patchers", "DamageInsightPreloader.dll", Paths.PatcherPluginPath);
+            CopyBuilt("plugins", "DamageInsight.dll", Paths.PluginPath);
+
+            if (!_resolving)
+            {
+                AssemblyLoadContext.Default.Resolving += Resolve;
+                _resolving = true;
+            }
+            Log.LogInfo("Game folder: " + Paths.GameRootPath);
+        }
+
+        /// <summary>
+        /// Step 2, as BepInEx's preloader: each patcher in BepInEx/patchers names its TargetDLLs; each is read with Cecil
+        /// from the data folder and handed to Patch(AssemblyDefinition); the result is what the game then loads.
+        /// </summary>
+        public static void RunPreloader()
+        {
+            var targets = new Dictionary<string, AssemblyDefinition>(StringComparer.OrdinalIgnoreCase);
+            var resolver = new DefaultAssemblyResolver();
+            resolver.AddSearchDirectory(Paths.ManagedPath);
+            resolver.AddSearchDirectory(AppContext.BaseDirectory);
+            foreach (var file in Directory.GetFiles(Paths.PatcherPluginPath, "*.dll"))
+            {
+                foreach (var type in LoadFile(file).GetTypes())
+                {
+                    var names = type.GetProperty("TargetDLLs", BindingFlags.Public | BindingFlags.Static);
+                    var patch = type.GetMethod("Patch", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(AssemblyDefinition) }, null);
+                    if (names == null || patch == null)
+                        continue;
+                    foreach (var dll in (IEnumerable<string>)names.GetValue(null))
+                    {
+                        var path = Path.Combine(Paths.ManagedPath, dll);
+                        if (!targets.ContainsKey(dll))
+                        {
+                            if (!File.Exists(path))
+                            {
+                                Log.LogWarning(type.FullName + " targets " + dll + ", which is not in " + Paths.ManagedPath);
+                                continue;
+                            }
+                            targets[dll] = AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(path)), new ReaderParameters { AssemblyResolver = resolver });
+                        }
+                        Log.LogInfo("Patching [" + targets[dll].Name.Name + "] with [" + type.FullName + "]");
+                        patch.Invoke(null, new object[] { targets[dll] });
+                    }
+                }
+            }
+
+            foreach (var target in targets.Values)
+            {
+                var bytes = new MemoryStream();
+                target.Write(bytes);
+                target.Dispose();
+                bytes.Position = 0;
+                var name = target.Name.Name;
+                if (InProcess(name))
+                {
+                    // A test process lists the game in its .deps.json: the unchanged game runs (co-op off).
+                    Log.LogInfo(name + " is already part of this process: it runs unchanged.");
+                    Loaded[name] = Assembly.Load(new AssemblyName(name));
+                }
+                else
+                {
+                    Loaded[name] = AssemblyLoadContext.Default.LoadFromStream(bytes);
+                }
+            }
+            Game = Load("Assembly-CSharp");
+        }
+
+        /// <summary>Step 3a: the stand-in game boots plainly (its services and a player in the castle).</summary>
+        public static void Boot()
+        {
+            Game.GetType("StandIn.GameBoot", true).GetMethod("Boot", BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
+        }
+
+        /// <summary>Step 3b: every assembly in BepInEx/plugins, handed to the chainloader.</summary>
+        public static void LoadPlugins()
+        {
+            var plugins = Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).Select(LoadFile).ToList();
+            Chainloader.LoadPlugins(plugins);
+        }
+
+        /// <summary>
+        /// Step 4: runs frames. Each input line is a key name pressed on the next frame, or "screen", which prints the
+        /// texts of the active canvases. Ends after N frames (a negative N: no limit) or, without N, at the end of the
+        /// input; with N, the frames left after the end of the input run without keys. Gives the frames run.
+        /// </summary>
+        public static int Run(int frames, TextReader input, TextWriter output)
+        {
+            var ran = 0;
+            while (frames < 0 ? input != null : ran < frames)
+            {
+                var line = input?.ReadLine()?.Trim();
+                if (line == null)
+                {
+                    input = null;
+                    if (frames < 0)
+                        break;
+                }
+                else if (line.Equals("screen", StringComparison.OrdinalIgnoreCase))
+                {
+                    Screen(output);
+                    continue;
+                }
+                else if (line.Length > 0)
+                {
+                    if (Enum.TryParse<KeyCode>(line, true, out var key))
+                        UnityEngine.Input.Press(key);
+                    else
+                        Log.LogWarning("Not a key: " + line);
+                }
+                Engine.RunFrame();
+                ran++;
+            }
+            return ran;
+        }
+
+        /// <summary>Prints the text of each active TMP_Text and UI.Text under each active canvas.</summary>
+        public static void Screen(TextWriter output)
+        {
+            foreach (var canvas in UnityEngine.Object.FindObjectsOfType<Canvas>())
+            {
+                if (!canvas.gameObject.activeInHierarchy)
+                    continue;
+                output.WriteLine("--- " + canvas.name);
+                foreach (var text in canvas.GetComponentsInChildren<TMPro.TMP_Text>())
+                    output.WriteLine(text.text);
+                foreach (var text in canvas.GetComponentsInChildren<UnityEngine.UI.Text>())
+                    output.WriteLine(text.text);
+            }
+            output.Flush();
+        }
+
+        static void CopyBuilt(string role, string file, string toDir)
+        {
+            // Under the host, the build put the file in StandIn/<role>; a test process has it beside its own files.
+            var from = Path.Combine(AppContext.BaseDirectory, "StandIn", role, file);
+            if (!File.Exists(from))
+                from = Path.Combine(AppContext.BaseDirectory, file);
+            if (File.Exists(from))
+                File.Copy(from, Path.Combine(toDir, file), true);
+            else
+                Log.LogWarning(file + " is not built: it is not copied into " + toDir);
+        }
+
+        /// <summary>Whether this process's .deps.json lists the assembly, so that the runtime binds it from disk.</summary>
+        static bool InProcess(string name)
+        {
+            var listed = (string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES") ?? "";
+            return listed.Split(Path.PathSeparator).Any(p => string.Equals(Path.GetFileNameWithoutExtension(p), name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        static Assembly LoadFile(string path)
+        {
+            var name = AssemblyName.GetAssemblyName(path).Name;
+            if (!Loaded.TryGetValue(name, out var assembly))
+                Loaded[name] = assembly = InProcess(name) ? Assembly.Load(new AssemblyName(name)) : AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.GetFullPath(path));
+            return assembly;
+        }
+
+        static Assembly Load(string name)
+        {
+            return Resolve(AssemblyLoadContext.Default, new AssemblyName(name)) ?? Assembly.Load(new AssemblyName(name));
+        }
+
+        // The runtime asks here for what its .deps.json does not list: the rewritten game, the plugins, and the other
+        // files of the data folder and of BepInEx/plugins.
+        static Assembly Resolve(AssemblyLoadContext context, AssemblyName name)
+        {
+            if (Loaded.TryGetValue(name.Name, out var assembly))
+                return assembly;
+            foreach (var dir in new[] { Paths.ManagedPath, Paths.PluginPath })
+            {
+                var path = Path.Combine(dir, name.Name + ".dll");
+                if (File.Exists(path))
+                    return LoadFile(path);
+            }
+            return null;
+        }
     }
 }
