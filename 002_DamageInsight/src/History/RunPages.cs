@@ -479,7 +479,7 @@ namespace DamageInsight.History
                     target = new RunDamage
                     {
                         Group = o.Item1.ToString(),
-                        Name = o.Item1 == GearGroup.Skels ? Loc.F("{0}: {1}", o.Item2, Loc.T("Skills")) : o.Item2,
+                        Name = o.Item1 == GearGroup.Skulls ? Loc.F("{0}: {1}", o.Item2, Loc.T("Skills")) : o.Item2,
                         Amount = r0.Amount, Hits = r0.Hits, Biggest = r0.Biggest,
                     };
                 var ex = merged.FirstOrDefault(m => m.Group == target.Group && m.Name == target.Name);
