@@ -1,0 +1,252 @@
+// Stand-in for the game's code (Assembly-CSharp), namespace Data: not the real game, only the members this project calls.
+// The save data lives in memory; nothing is written to disk.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace Data
+{
+    /// <summary>One value of the save data.</summary>
+    public abstract partial class Data<T>
+    {
+        public T value;
+
+        public virtual void Save()
+        {
+        }
+
+        public virtual void Reset()
+        {
+            value = default;
+        }
+    }
+
+    public partial class BoolData : Data<bool>
+    {
+    }
+
+    public partial class IntData : Data<int>
+    {
+    }
+
+    /// <summary>A flag per member of an enum.</summary>
+    public partial class BoolDataEnumArray<T> : IEnumerable<KeyValuePair<T, BoolData>> where T : struct, Enum
+    {
+        public readonly Dictionary<T, BoolData> _data = new Dictionary<T, BoolData>();
+
+        public BoolDataEnumArray()
+        {
+            foreach (T key in Enum.GetValues(typeof(T))) _data[key] = new BoolData();
+        }
+
+        public bool GetData(T key) => _data[key].value;
+
+        public void SetData(T key, bool value) => _data[key].value = value;
+
+        public IEnumerator<KeyValuePair<T, BoolData>> GetEnumerator() => _data.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A sum of values held by keys (for multipliers).</summary>
+    public partial class SumDouble
+    {
+        public readonly Dictionary<object, double> _values = new Dictionary<object, double>();
+
+        public double total
+        {
+            get
+            {
+                double sum = 0;
+                foreach (double v in _values.Values) sum += v;
+                return sum;
+            }
+        }
+
+        public void AddOrUpdate(object key, double value) => _values[key] = value;
+
+        public bool Remove(object key) => _values.Remove(key);
+    }
+
+    /// <summary>The game's save data.</summary>
+    public static partial class GameData
+    {
+        public static void Initialize()
+        {
+            Save.instance = new Save();
+            Progress.instance = new Progress();
+            HardmodeProgress.instance = new HardmodeProgress();
+            Currency.Initialize();
+        }
+
+        public partial class Save
+        {
+            public static Save instance = new Save();
+
+            public IntData _randomSeed = new IntData();
+            public bool hasSave;
+
+            public int randomSeed
+            {
+                get => _randomSeed.value;
+                set => _randomSeed.value = value;
+            }
+
+            public void SaveAll()
+            {
+                _randomSeed.Save();
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void ResetAll()
+            {
+                hasSave = false;
+                _randomSeed.Reset();
+            }
+        }
+
+        public partial class Progress
+        {
+            public static Progress instance = new Progress();
+
+            public static int playTime;
+            public static int revive;
+            public static int deaths;
+            public static int kills;
+            public static int eliteKills;
+            public static int bossKills;
+            public static int totalAdventurerKills;
+            public static int totalDamage;
+            public static int totalTakingDamage;
+            public static int bestDamage;
+            public static int totalHeal;
+            public static int lostHealth;
+            public static int encounterWeaponCount;
+            public static int encounterItemCount;
+            public static int encounterEssenceCount;
+
+            public static BoolDataEnumArray<CutScenes.Key> cutscene = new BoolDataEnumArray<CutScenes.Key>();
+            public static BoolDataEnumArray<Level.SpecialMap.Type> specialMapEncountered = new BoolDataEnumArray<Level.SpecialMap.Type>();
+            public static BoolDataEnumArray<Level.Npc.FieldNpcs.NpcType> fieldNpcEncountered = new BoolDataEnumArray<Level.Npc.FieldNpcs.NpcType>();
+
+            public BoolData _foxRescued = new BoolData();
+            public BoolData _ogreRescued = new BoolData();
+            public BoolData _druidRescued = new BoolData();
+            public BoolData _deathknightRescued = new BoolData();
+            public BoolData _arachneTutorial = new BoolData();
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static void SaveAll()
+            {
+            }
+        }
+
+        public partial class HardmodeProgress
+        {
+            public static HardmodeProgress instance = new HardmodeProgress();
+
+            public static int hardmodeLevel;
+            public static int maxLevel;
+            public static int clearedLevel = -1;
+
+            public static BoolDataEnumArray<Hardmode.Darktech.DarktechData.Type> unlocked = new BoolDataEnumArray<Hardmode.Darktech.DarktechData.Type>();
+            public static BoolDataEnumArray<Hardmode.Darktech.DarktechData.Type> activated = new BoolDataEnumArray<Hardmode.Darktech.DarktechData.Type>();
+
+            public DemonCastleDefense demonCastleDefense = new DemonCastleDefense();
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public static void SaveAll()
+            {
+            }
+
+            /// <summary>The defence of the demon castle (the Dark Mirror's last part).</summary>
+            public partial class DemonCastleDefense
+            {
+                public bool emperorCleared;
+                public int hiddenBossClearedLevel = -1;
+                public int fragmentGainCount;
+                public int _superInscriptionsGained;
+
+                public int CountOfGainedSuperInscription() => _superInscriptionsGained;
+            }
+        }
+
+        public partial class Currency
+        {
+            public enum Type
+            {
+                Gold,
+                DarkQuartz,
+                Bone,
+                HeartQuartz,
+            }
+
+            public static Currency gold;
+            public static Currency darkQuartz;
+            public static Currency bone;
+            public static Currency heartQuartz;
+            public static Dictionary<Type, Currency> currencies;
+
+            public readonly Type type;
+            public int balance;
+            public int income;
+            public int totalIncome;
+            public SumDouble multiplier = new SumDouble();
+
+            public Currency(Type type)
+            {
+                this.type = type;
+            }
+
+            static Currency()
+            {
+                Initialize();
+            }
+
+            public static void Initialize()
+            {
+                gold = new Currency(Type.Gold);
+                darkQuartz = new Currency(Type.DarkQuartz);
+                bone = new Currency(Type.Bone);
+                heartQuartz = new Currency(Type.HeartQuartz);
+                currencies = new Dictionary<Type, Currency>
+                {
+                    { Type.Gold, gold },
+                    { Type.DarkQuartz, darkQuartz },
+                    { Type.Bone, bone },
+                    { Type.HeartQuartz, heartQuartz },
+                };
+            }
+
+            public void Earn(int amount)
+            {
+                balance += amount;
+                income += amount;
+                totalIncome += amount;
+            }
+        }
+
+        public static partial class Settings
+        {
+            public static bool easyMode;
+            public static string language = "English";
+        }
+
+        public static partial class Generic
+        {
+            public static Tutorial tutorial = new Tutorial();
+        }
+
+        /// <summary>The tutorial in progress.</summary>
+        public partial class Tutorial
+        {
+            public bool running;
+
+            public void Stop()
+            {
+                running = false;
+            }
+        }
+    }
+}

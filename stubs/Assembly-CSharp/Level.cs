@@ -1,0 +1,283 @@
+// Stand-in for the game's code (Assembly-CSharp), namespace Level: not the real game, only the members this project calls.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Characters;
+using UnityEngine;
+
+namespace Level
+{
+    /// <summary>A chapter of the game: the castle, a stage of a run, the Dark Mirror's chapters.</summary>
+    public partial class Chapter : ScriptableObject
+    {
+        /// <summary>Chapter1–5 and HardmodeChapter1–5, HardmodeTrueEnding are contiguous.</summary>
+        public enum Type
+        {
+            Test,
+            Tutorial,
+            Castle,
+            Chapter1,
+            Chapter2,
+            Chapter3,
+            Chapter4,
+            Chapter5,
+            HardmodeCastle,
+            HardmodeChapter1,
+            HardmodeChapter2,
+            HardmodeChapter3,
+            HardmodeChapter4,
+            HardmodeChapter5,
+            HardmodeTrueEnding,
+        }
+
+        public Type type;
+        public int stageIndex;
+        public IStageInfo currentStage;
+
+        public string stageName => currentStage != null ? currentStage.name : string.Empty;
+
+        public void Enter(int stageIndex, int pathIndex, int nodeIndex)
+        {
+            this.stageIndex = stageIndex;
+            if (currentStage != null)
+            {
+                currentStage.pathIndex = pathIndex;
+                currentStage.nodeIndex = nodeIndex;
+            }
+        }
+
+        public void Enter(int stageIndex, int pathIndex)
+        {
+            Enter(stageIndex, pathIndex, 0);
+        }
+    }
+
+    /// <summary>A stage of a chapter and where the player is on its path.</summary>
+    public partial class IStageInfo : ScriptableObject
+    {
+        public int pathIndex;
+        public int nodeIndex;
+    }
+
+    public partial class StageInfo : IStageInfo
+    {
+        public (PathNode, PathNode)[] _path;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void GeneratePath()
+        {
+        }
+    }
+
+    public partial class HardmodeStageInfo : StageInfo
+    {
+    }
+
+    public partial class CustomStageInfo : IStageInfo
+    {
+    }
+
+    public partial class SequentialStageInfo : IStageInfo
+    {
+    }
+
+    public enum NodeIndex
+    {
+        Node1,
+        Node2,
+    }
+
+    /// <summary>One room of the stage's path: the map, its reward, its gate.</summary>
+    public partial class PathNode
+    {
+        public GameResources.MapReference reference;
+        public MapReward.Type reward;
+        public Gate.Type gate;
+
+        public PathNode(GameResources.MapReference reference, MapReward.Type reward, Gate.Type gate)
+        {
+            this.reference = reference;
+            this.reward = reward;
+            this.gate = gate;
+        }
+    }
+
+    /// <summary>The map (room) being played.</summary>
+    public partial class Map : MonoBehaviour
+    {
+        public enum Type
+        {
+            Normal,
+            Special,
+            Npc,
+            Manual,
+        }
+
+        public static Map Instance;
+
+        public Type type;
+        public EnemyWaveContainer waveContainer;
+        public MapReward mapReward;
+        public Gate _gate1;
+        public Gate _gate2;
+        public Collider2D _mapRewardActivatingRange;
+
+        public virtual void Awake()
+        {
+            Instance = this;
+        }
+
+        public virtual void OnDestroy()
+        {
+            if (Instance == this) Instance = null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetExits(PathNode node1, PathNode node2)
+        {
+            if (_gate1 != null) _gate1.Set(node1.gate, NodeIndex.Node1);
+            if (_gate2 != null) _gate2.Set(node2.gate, NodeIndex.Node2);
+        }
+
+        public void ChangeLight(Color color, float intensity, float seconds)
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IEnumerator CCheckRewardActivating()
+        {
+            yield break;
+        }
+    }
+
+    /// <summary>The reward a map gives once its waves are cleared.</summary>
+    public partial class MapReward : MonoBehaviour
+    {
+        public enum Type
+        {
+            None,
+            Gold,
+            Head,
+            Item,
+            Adventurer,
+        }
+
+        public Type type;
+    }
+
+    public partial class SpecialMap : MonoBehaviour
+    {
+        public enum Type
+        {
+            None,
+        }
+    }
+
+    /// <summary>A door out of the map.</summary>
+    public partial class Gate : MonoBehaviour
+    {
+        public enum Type
+        {
+            None,
+            Boss,
+            Terminal,
+        }
+
+        public partial class Property
+        {
+            public Type type;
+        }
+
+        public Property _gateProperty;
+        public NodeIndex _nodeIndex;
+        public bool activated;
+
+        public void Set(Type type, NodeIndex nodeIndex)
+        {
+            if (_gateProperty == null) _gateProperty = new Property();
+            _gateProperty.type = type;
+            _nodeIndex = nodeIndex;
+            activated = true;
+        }
+
+        public void ShowDestroyed(bool terminal)
+        {
+            activated = false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InteractWith(Character character)
+        {
+        }
+    }
+
+    /// <summary>The waves of enemies of a map.</summary>
+    public partial class EnemyWaveContainer : MonoBehaviour
+    {
+        public enum State
+        {
+            NotStarted,
+            Waiting,
+            Cleared,
+        }
+
+        public State state;
+        public EnemyWave[] enemyWaves = new EnemyWave[0];
+        public SummonWave summonWave;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Attach(Character character)
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Stop()
+        {
+        }
+    }
+
+    public partial class Wave : MonoBehaviour
+    {
+        public enum State
+        {
+            Ready,
+            Waiting,
+            Spawned,
+            Cleared,
+        }
+
+        public State state;
+    }
+
+    public partial class EnemyWave : Wave
+    {
+        public List<Character> characters = new List<Character>();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Spawn(bool effect)
+        {
+            state = State.Spawned;
+        }
+    }
+
+    public partial class SummonWave : Wave
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Attach(Character character)
+        {
+        }
+    }
+
+    /// <summary>A healing orb.</summary>
+    public partial class Potion : MonoBehaviour
+    {
+        public int _healAmount;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void InteractWith(Character character)
+        {
+            Destroy(gameObject);
+        }
+    }
+}

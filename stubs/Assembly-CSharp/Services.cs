@@ -1,0 +1,68 @@
+// Stand-in for the game's code (Assembly-CSharp), namespace Services: not the real game, only the members this project calls.
+using System.Collections;
+using Level;
+using Singletons;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Services
+{
+    /// <summary>The game's service object: holds the level manager and the other run-wide managers.</summary>
+    public partial class Service : Singleton<Service>
+    {
+        /// <summary>Set while the application quits.</summary>
+        public static bool quitting;
+
+        public LevelManager levelManager;
+        public GearManager gearManager;
+        public FadeInOut fadeInOut;
+        public FloatingTextSpawner floatingTextSpawner;
+
+        public void OnApplicationQuit()
+        {
+            quitting = true;
+        }
+    }
+
+    /// <summary>Keeps the gear instances of the run.</summary>
+    public partial class GearManager : MonoBehaviour
+    {
+    }
+
+    /// <summary>The black screen between maps.</summary>
+    public partial class FadeInOut : MonoBehaviour
+    {
+        public Image _fadeBackground;
+        public LoadingScreen _loadingScreen;
+
+        public IEnumerator CFadeOut()
+        {
+            FadeOutImmediately();
+            yield break;
+        }
+
+        public IEnumerator CFadeIn()
+        {
+            if (_fadeBackground != null) _fadeBackground.color = new Color(0f, 0f, 0f, 0f);
+            yield break;
+        }
+
+        public void FadeOutImmediately()
+        {
+            if (_fadeBackground != null) _fadeBackground.color = new Color(0f, 0f, 0f, 1f);
+        }
+    }
+
+    /// <summary>The loading screen shown over the fade.</summary>
+    public partial class LoadingScreen : MonoBehaviour
+    {
+    }
+
+    /// <summary>Spawns the floating texts over characters.</summary>
+    public partial class FloatingTextSpawner : MonoBehaviour
+    {
+        public void SpawnBuff(string text, Vector3 position, string colorValue)
+        {
+        }
+    }
+}
