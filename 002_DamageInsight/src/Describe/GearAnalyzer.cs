@@ -11,8 +11,8 @@ namespace DamageInsight.Describe
     /// in the prefab each damaging hit sits decides its section, and each object holding hits is
     /// one step of it.
     ///
-    /// The section of an object comes from its name and its components (their type names and
-    /// any "type" field, such as an action's type), by the document's category:
+    /// The section of an object comes from its name and its components' "type" fields (such as an
+    /// action's type), by the document's category; the root (the gear itself) keeps the default:
     /// - weapons, characters, darks: a component with a skill key makes a "Skill" section of that
     ///   key; else "swap", "jump", "dash", "skill", "passive" and "attack"/"basic"/"combo" in
     ///   that order of precedence; a weapon's objects with none of them are "Passive";
@@ -84,7 +84,8 @@ namespace DamageInsight.Describe
                 string name = obj.TryGetValue("name", out object n) ? n as string ?? "" : "";
                 List<Dictionary<string, object>> components = (obj.TryGetValue("components", out object c) ? c as List<object> : null)?
                     .OfType<Dictionary<string, object>>().ToList() ?? new List<Dictionary<string, object>>();
-                Context ctx = inherit ? outer : Decide(name, components, outer);
+                // The root is the gear itself: its name says nothing about a section.
+                Context ctx = inherit || outer.Path.Length == 0 ? outer : Decide(name, components, outer);
                 ctx.Path = ctx.Path.Length > 0 ? ctx.Path + "/" + name : name;
 
                 var step = new Step();
@@ -115,8 +116,8 @@ namespace DamageInsight.Describe
             {
                 Context ctx = outer;
                 string norm = Norm(name);
-                // What the object says it is: its name, its components' types and their "type" fields.
-                string tokens = norm + " " + string.Join(" ", components.Select(x => Norm(Str(x, "$type")) + " " + Norm(Str(x, "type"))));
+                // What the object says it is: its name and its components' "type" fields (an action's type).
+                string tokens = norm + " " + string.Join(" ", components.Select(x => Norm(Str(x, "type"))));
                 string number = Digits.Match(name).Value;
                 switch (_category)
                 {
