@@ -74,7 +74,7 @@ namespace DamageInsight.UI
             float x = 28f;
             foreach ((View view, string label) in new[] { (View.Hits, Loc.T("Hits")), (View.Table, Loc.T("Damage table")), (View.Shares, Loc.T("Shares")) })
             {
-                float w = 40f + label.Length * 11f;
+                float w = UiKit.ChipWidth(label) + 40f;
                 View v = view;
                 _tabs[view] = new UiKit.Chip(rt, label, x, 66f, w, () => { _view = v; Redraw(); }, Blue);
                 x += w + 10f;
