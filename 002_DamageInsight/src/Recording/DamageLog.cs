@@ -80,7 +80,7 @@ namespace DamageInsight.Recording
                 AttackerKind = KindOf(attacker, damage.attacker.trap != null),
                 Attacker = attacker != null ? NameOf(attacker) : damage.attacker.trap != null ? Loc.T("Trap") : "",
                 Target = NameOf(target),
-                Trace = byPlayer ? TraceOf(attacker, source) : null,
+                Trace = byPlayer ? TraceOf(attacker, in damage, source) : null,
             };
             if (_records.Count >= Keep) _records.RemoveRange(0, Keep / 2);
             _records.Add(record);
@@ -123,14 +123,16 @@ namespace DamageInsight.Recording
 
         /// <summary>
         /// The gear a player's hit is credited to when the source tells it: the skull in hand for
-        /// its own attacks, the quintessence for a quintessence hit. Statuses and minions are
-        /// named by the source and the attacker already, and an item's hit does not say which.
+        /// its own attacks, the quintessence for a quintessence hit. Other hits keep the damage's
+        /// own key, which GearTable has resolved to the gear it names (an item's hit). Statuses
+        /// and minions are named by the source and the attacker already.
         /// </summary>
-        private static DamageTrace TraceOf(Character attacker, DamageSource source)
+        private static DamageTrace TraceOf(Character attacker, in Damage damage, DamageSource source)
         {
-            if (attacker.type != Character.Type.Player) return null;
+            if (attacker.type != Character.Type.Player || DamageSources.CurrentStatus.HasValue) return null;
             var inventory = attacker.playerComponents?.inventory;
             if (inventory == null) return null;
+            string key = damage.key;
             switch (source)
             {
                 case DamageSource.Basic:
@@ -143,7 +145,7 @@ namespace DamageInsight.Recording
                     Gear essence = inventory.quintessence?.items?.FirstOrDefault(e => e != null);
                     return essence != null ? new DamageTrace { Origin = CleanName(essence.name), OriginKind = "Quintessence" } : null;
                 default:
-                    return null;
+                    return string.IsNullOrEmpty(key) ? null : new DamageTrace { Origin = key, OriginKind = "" };
             }
         }
     }

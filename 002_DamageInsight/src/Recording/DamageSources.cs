@@ -20,7 +20,8 @@ namespace DamageInsight
             switch (damage.motionType.ToString())
             {
                 case "Basic": return DamageSource.Basic;
-                case "Skill": return DamageSource.Skill;
+                case "Skill":
+                case "Skill2": return DamageSource.Skill;
                 case "Item": return DamageSource.Item;
                 case "Quintessence": return DamageSource.Quintessence;
                 case "Status": return DamageSource.Status;
