@@ -1,0 +1,274 @@
+// Stand-in for the game's code (Assembly-CSharp, namespace Characters.Player: the player's inventories and components): not the real game, only the members this project calls.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Characters.Gear.Items;
+using Characters.Gear.Quintessences;
+using Characters.Gear.Synergy;
+using Characters.Gear.Upgrades;
+using Characters.Gear.Weapons;
+using Characters.Movements;
+using UnityEngine;
+
+namespace Characters.Player
+{
+    public partial class Inventory : MonoBehaviour
+    {
+        public WeaponInventory weapon;
+        public ItemInventory item;
+        public QuintessenceInventory quintessence;
+        public UpgradeInventory upgrade;
+        public Synergy synergy;
+
+        public void UpdateSynergy()
+        {
+            if (synergy == null || item == null)
+            {
+                return;
+            }
+            foreach (var inscription in synergy.inscriptions)
+            {
+                if (inscription != null)
+                {
+                    inscription.count = 0;
+                }
+            }
+            foreach (var entry in item.items)
+            {
+                if (entry == null)
+                {
+                    continue;
+                }
+                foreach (var key in new[] { entry.keyword1, entry.keyword2 })
+                {
+                    var inscription = synergy.inscriptions[key];
+                    if (inscription != null)
+                    {
+                        inscription.count++;
+                    }
+                }
+            }
+        }
+    }
+
+    public partial class WeaponInventory : MonoBehaviour
+    {
+        public Character owner;
+        public Weapon[] weapons = new Weapon[2];
+        public int currentIndex;
+        public Weapon polymorphWeapon;
+        public float _remainCooldown;
+
+        public event Action onChanged;
+
+        public Weapon current => weapons[currentIndex];
+        public Weapon next => weapons[(currentIndex + 1) % weapons.Length];
+        public Weapon polymorphOrCurrent => polymorphWeapon != null ? polymorphWeapon : current;
+
+        public void ForceEquipAt(Weapon weapon, int index)
+        {
+            weapons[index] = weapon;
+            if (weapon != null)
+            {
+                weapon.owner = owner;
+                weapon.state = Characters.Gear.Gear.State.Equipped;
+            }
+            onChanged?.Invoke();
+        }
+
+        public void ChangeWeapon(int index)
+        {
+            currentIndex = index;
+            onChanged?.Invoke();
+        }
+
+        public bool NextWeapon(bool force)
+        {
+            var index = (currentIndex + 1) % weapons.Length;
+            if (weapons[index] == null)
+            {
+                return false;
+            }
+            ChangeWeapon(index);
+            return true;
+        }
+
+        public void Unpolymorph()
+        {
+            polymorphWeapon = null;
+        }
+    }
+
+    public partial class ItemInventory : MonoBehaviour
+    {
+        public Character owner;
+        public List<Item> items = new List<Item>();
+
+        public event Action onChanged;
+
+        /// <summary>Puts new in the place of old.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool Change(Item old, Item @new)
+        {
+            var index = items.IndexOf(old);
+            if (index < 0)
+            {
+                return false;
+            }
+            ChangeAt(index, @new);
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ChangeAt(int index, Item @new)
+        {
+            var old = items[index];
+            items[index] = @new;
+            if (@new != null)
+            {
+                @new.owner = owner;
+                @new.state = Characters.Gear.Gear.State.Equipped;
+            }
+            old?.Discard();
+            onChanged?.Invoke();
+        }
+
+        public void Discard(int index)
+        {
+            var old = items[index];
+            items[index] = null;
+            old?.Discard();
+            onChanged?.Invoke();
+        }
+
+        public bool Remove(int index)
+        {
+            var old = items[index];
+            items[index] = null;
+            onChanged?.Invoke();
+            return old != null;
+        }
+
+        /// <summary>Moves the held items to the front.</summary>
+        public void Trim()
+        {
+            var held = items.FindAll(entry => entry != null);
+            for (var i = 0; i < items.Count; i++)
+            {
+                items[i] = i < held.Count ? held[i] : null;
+            }
+            onChanged?.Invoke();
+        }
+    }
+
+    public partial class QuintessenceInventory : MonoBehaviour
+    {
+        public Character owner;
+        public List<Quintessence> items = new List<Quintessence>();
+
+        public event Action onChanged;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool Change(Quintessence old, Quintessence @new)
+        {
+            var index = items.IndexOf(old);
+            if (index < 0)
+            {
+                return false;
+            }
+            ChangeAt(index, @new);
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ChangeAt(int index, Quintessence @new)
+        {
+            var old = items[index];
+            EquipAt(@new, index);
+            old?.Discard();
+        }
+
+        public void EquipAt(Quintessence quintessence, int index)
+        {
+            items[index] = quintessence;
+            if (quintessence != null)
+            {
+                quintessence.owner = owner;
+                quintessence.state = Characters.Gear.Gear.State.Equipped;
+            }
+            onChanged?.Invoke();
+        }
+
+        public void UseAt(int index)
+        {
+            items[index]?.Use();
+        }
+
+        public bool Remove(int index)
+        {
+            var old = items[index];
+            items[index] = null;
+            onChanged?.Invoke();
+            return old != null;
+        }
+    }
+
+    public partial class UpgradeInventory : MonoBehaviour
+    {
+        public List<UpgradeObject> upgrades = new List<UpgradeObject>();
+    }
+
+    public partial class HandlePlayerDeath : MonoBehaviour
+    {
+        public Character _player;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnPlayerDied()
+        {
+        }
+    }
+
+    public partial class PlayerCriticalEffect : MonoBehaviour
+    {
+        public Character _character;
+        public Characters.Operations.Fx.Vignette _vignette;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnGaveDamage(ITarget target, in Damage tookDamage)
+        {
+            if (tookDamage.critical && _vignette != null)
+            {
+                _vignette.Run(_character);
+            }
+        }
+    }
+
+    public partial class PlayerDieHeadParts : MonoBehaviour
+    {
+        public DroppedParts parts;
+        public Sprite sprite;
+    }
+
+    /// <summary>A part thrown from a dead body.</summary>
+    public partial class DroppedParts : MonoBehaviour
+    {
+        public PoolObject poolObject;
+
+        public void Initialize(Push push, float multiplier, bool interpolate)
+        {
+        }
+    }
+
+    public partial class PlayerGameResultDataTracker : MonoBehaviour
+    {
+    }
+
+    public partial class PlayerKillCounter : MonoBehaviour
+    {
+    }
+
+    public partial class PlayerEasyModeBuff : MonoBehaviour
+    {
+    }
+}
