@@ -346,7 +346,8 @@ namespace DamageInsight.Describe
             if (category == "characters") return b;
 
             var summons = new List<(string, Breakdown)>();
-            foreach (Character summon in writer.ReferencedCharacters.Where(c => c != null).Distinct())
+            // Only the player's minions: a live gear also refers to its owner and, at times, to enemies.
+            foreach (Character summon in writer.ReferencedCharacters.Where(c => c != null && c.type == Character.Type.PlayerMinion).Distinct())
             {
                 string summonName = Clean(summon.gameObject.name);
                 Breakdown theirs = AnalyzeObject(summon.gameObject, "characters", summonName);

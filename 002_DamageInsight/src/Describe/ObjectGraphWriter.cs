@@ -32,6 +32,8 @@ namespace DamageInsight.Describe
         public const int MaxItems = 64;
         /// <summary>Outside prefabs written in place per document.</summary>
         public const int MaxPrefabs = 64;
+        /// <summary>Objects written in all: a reference into a whole scene stops here.</summary>
+        public const int MaxObjects = 2000;
 
         private readonly StringBuilder _sb = new StringBuilder();
         private readonly HashSet<GameObject> _inside = new HashSet<GameObject>();
@@ -40,6 +42,7 @@ namespace DamageInsight.Describe
         private readonly List<Character> _characters = new List<Character>();
         private readonly List<(GameObject, string)> _weapons = new List<(GameObject, string)>();
         private readonly List<string> _where = new List<string>();
+        private int _objects;
 
         public string Result => _sb.ToString();
 
@@ -89,6 +92,7 @@ namespace DamageInsight.Describe
         private void WriteGameObject(GameObject go, string parentPath)
         {
             string path = parentPath.Length > 0 ? parentPath + "/" + go.name : go.name;
+            _objects++;
             _where.Add(go.name);
             _sb.Append("{\"name\":").Append(LogJson.Quote(go.name)).Append(",\"path\":").Append(LogJson.Quote(path)).Append(",\"components\":[");
             bool first = true;
@@ -104,6 +108,7 @@ namespace DamageInsight.Describe
             first = true;
             foreach (Transform child in go.transform)
             {
+                if (_objects >= MaxObjects) break;
                 if (!first) _sb.Append(',');
                 first = false;
                 WriteGameObject(child.gameObject, path);
@@ -234,7 +239,7 @@ namespace DamageInsight.Describe
                 _sb.Append("{\"weapon\":").Append(LogJson.Quote(go.name)).Append('}');
                 return;
             }
-            if (_expanded.Count >= MaxPrefabs || depth > MaxDepth || !_expanded.Add(go))
+            if (_expanded.Count >= MaxPrefabs || _objects >= MaxObjects || depth > MaxDepth || !_expanded.Add(go))
             {
                 _sb.Append("{\"asset\":").Append(LogJson.Quote(go.name)).Append('}');
                 return;
