@@ -136,7 +136,7 @@ namespace DamageInsight.Describe
             if (b == null)
                 yield break;
 
-            // Sections that have only notes are kept. Line 136 sends them to the full formatter
+            // Sections that have only notes are kept. The yield below sends them to the full formatter
             // even in compact mode.
             foreach (Section section in b.Sections.Where(s => s.Kind == "Inscription" && s.Step == step && (s.HasHits || s.Notes.Count > 0)))
             {
