@@ -168,7 +168,11 @@ namespace Data
                 public int fragmentGainCount;
                 public int _superInscriptionsGained;
 
+                public readonly System.Collections.Generic.HashSet<Hardmode.DCDefense.HiddenBossClues.Type> _clues = new System.Collections.Generic.HashSet<Hardmode.DCDefense.HiddenBossClues.Type>();
+
                 public int CountOfGainedSuperInscription() => _superInscriptionsGained;
+
+                public bool GetHiddenBossClues(Hardmode.DCDefense.HiddenBossClues.Type type) => _clues.Contains(type);
             }
         }
 

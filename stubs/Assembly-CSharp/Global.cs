@@ -276,10 +276,10 @@ public partial class CastleCameraController : MonoBehaviour
 }
 
 /// <summary>The mirror that takes the player to the Dark Mirror's castle.</summary>
-public partial class HardmodeMagicMirror : MonoBehaviour
+public partial class HardmodeMagicMirror : Level.InteractiveObject
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void InteractWith(Characters.Character character)
+    public override void InteractWith(Characters.Character character)
     {
     }
 }
@@ -321,5 +321,33 @@ public partial class SoundManager : Singletons.PersistentSingleton<SoundManager>
 
     public void StopBackGroundMusic()
     {
+    }
+}
+
+/// <summary>The game's physics helpers.</summary>
+public static partial class PhysicsUtils
+{
+    /// <summary>Finds the colliders overlapping one, into a reused buffer.</summary>
+    public partial class NonAllocOverlapper
+    {
+        public ContactFilter2D contactFilter;
+        public readonly List<Collider2D> _results;
+
+        public NonAllocOverlapper(int capacity)
+        {
+            _results = new List<Collider2D>(capacity);
+            contactFilter = new ContactFilter2D();
+        }
+
+        public IReadOnlyList<Collider2D> results => _results;
+
+        public NonAllocOverlapper OverlapCollider(Collider2D collider)
+        {
+            _results.Clear();
+            Collider2D[] buffer = new Collider2D[_results.Capacity];
+            int count = collider.OverlapCollider(contactFilter, buffer);
+            for (int i = 0; i < count; i++) _results.Add(buffer[i]);
+            return this;
+        }
     }
 }

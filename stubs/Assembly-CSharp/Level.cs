@@ -174,8 +174,20 @@ namespace Level
         }
     }
 
+    /// <summary>Something the player can interact with (a door, an orb, a dropped gear).</summary>
+    public partial class InteractiveObject : MonoBehaviour
+    {
+        public bool activated = true;
+        public Collider2D _collider;
+        public FX.SoundInfo _interactSound;
+
+        public virtual void InteractWith(Character character)
+        {
+        }
+    }
+
     /// <summary>A door out of the map.</summary>
-    public partial class Gate : MonoBehaviour
+    public partial class Gate : InteractiveObject
     {
         public enum Type
         {
@@ -191,7 +203,6 @@ namespace Level
 
         public Property _gateProperty;
         public NodeIndex _nodeIndex;
-        public bool activated;
 
         public void Set(Type type, NodeIndex nodeIndex)
         {
@@ -206,9 +217,12 @@ namespace Level
             activated = false;
         }
 
+        /// <summary>Takes the player through the door.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void InteractWith(Character character)
+        public override void InteractWith(Character character)
         {
+            Services.Service service = Singletons.Singleton<Services.Service>.Instance;
+            if (activated && service.levelManager != null) service.levelManager.LoadNextMap(_nodeIndex);
         }
     }
 
@@ -270,12 +284,12 @@ namespace Level
     }
 
     /// <summary>A healing orb.</summary>
-    public partial class Potion : MonoBehaviour
+    public partial class Potion : InteractiveObject
     {
         public int _healAmount;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void InteractWith(Character character)
+        public override void InteractWith(Character character)
         {
             Destroy(gameObject);
         }
