@@ -2,6 +2,7 @@
 // (Singleton<Service>.Instance.levelManager.player), one of each kind that the preloader's PlayerReadRules sorts them
 // into, so that the preloader has reads to find, classify and rewrite. Plain bodies, no game logic.
 using Characters;
+using Scenes;
 using Services;
 using Singletons;
 using UnityEngine;
@@ -50,6 +51,12 @@ namespace Level
         public Vector3 PlayerPosition()
         {
             return Singleton<Service>.Instance.levelManager.player.transform.position;
+        }
+
+        /// <summary>The camera follows the player: Local by the camera pattern, whatever the namespace says.</summary>
+        public void TrackPlayer()
+        {
+            Scene<GameBase>.instance.cameraController.StartTrack(Singleton<Service>.Instance.levelManager.player.transform);
         }
     }
 }
