@@ -69,7 +69,24 @@ namespace UnityEngine
 
         public bool activeSelf => active;
 
-        public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => active && !destroyed && !isPrefab && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        // A prefab (an asset, made by Engine.NewPrefab) is in no scene; its objects are never active in the hierarchy.
+        [NonSerialized]
+        internal bool isPrefab;
+
+        public SceneManagement.Scene scene
+        {
+            get
+            {
+                var root = transform.root.gameObject;
+                if (root.isPrefab || destroyed)
+                {
+                    return default;
+                }
+                return root.dontDestroyOnLoad ? new SceneManagement.Scene(-1, "DontDestroyOnLoad") : SceneManagement.SceneManager.GetActiveScene();
+            }
+        }
 
         public bool isStatic { get; set; }
 

@@ -201,7 +201,7 @@ namespace UnityEngine
                 var engineType = type.Assembly == typeof(Object).Assembly;
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsNotSerialized || field.IsInitOnly)
+                    if ((field.Attributes & FieldAttributes.NotSerialized) != 0 || field.IsInitOnly)
                     {
                         continue;
                     }

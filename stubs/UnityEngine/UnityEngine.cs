@@ -74,6 +74,18 @@ namespace UnityEngine
             Time.EndFrame();
         }
 
+        // A prefab: a game object that lives as an asset, outside the scene (no messages, not found by
+        // FindObjectsOfType, found by Resources.FindObjectsOfTypeAll); Instantiate makes live copies of it.
+        public static GameObject NewPrefab(string name, params Type[] components)
+        {
+            var go = new GameObject(name) { isPrefab = true };
+            foreach (var type in components ?? Type.EmptyTypes)
+            {
+                go.AddComponent(type);
+            }
+            return go;
+        }
+
         // Quitting: OnApplicationQuit on every live behaviour and Application.quitting, as when the game closes.
         public static void Quit()
         {
@@ -89,7 +101,7 @@ namespace UnityEngine
         // A scene change: every root object not kept by DontDestroyOnLoad is destroyed at once.
         public static void UnloadSceneObjects()
         {
-            foreach (var root in RootGameObjects.Where(g => !g.dontDestroyOnLoad).ToList())
+            foreach (var root in RootGameObjects.Where(g => !g.dontDestroyOnLoad && !g.isPrefab).ToList())
             {
                 root.DestroyNow();
             }
@@ -187,12 +199,12 @@ namespace UnityEngine
         {
             if (type == typeof(GameObject))
             {
-                return gameObjects.Where(g => g && !g.pendingActivation && (includeInactive || g.activeInHierarchy)).ToList();
+                return gameObjects.Where(g => InScene(g) && (includeInactive || g.activeInHierarchy)).ToList();
             }
             var found = new List<Object>();
             if (typeof(Component).IsAssignableFrom(type) || type.IsInterface || type == typeof(Object))
             {
-                foreach (var go in gameObjects.Where(g => g && !g.pendingActivation && (includeInactive || g.activeInHierarchy)).ToList())
+                foreach (var go in gameObjects.Where(g => InScene(g) && (includeInactive || g.activeInHierarchy)).ToList())
                 {
                     found.AddRange(go.components.Where(c => c && type.IsInstanceOfType(c)));
                 }
@@ -210,14 +222,21 @@ namespace UnityEngine
             return found;
         }
 
+        private static bool InScene(GameObject g) => g && !g.pendingActivation && !g.transform.root.gameObject.isPrefab;
+
+        // Everything of the type, prefabs and other assets included.
         internal static IEnumerable<Object> FindAll(Type type)
         {
             var found = new List<Object>();
-            if (type.IsAssignableFrom(typeof(GameObject)))
+            foreach (var go in gameObjects.Where(g => g && !g.pendingActivation).ToList())
             {
-                found.AddRange(gameObjects.Where(g => g));
+                if (type.IsInstanceOfType(go))
+                {
+                    found.Add(go);
+                }
+                found.AddRange(go.components.Where(c => c && type.IsInstanceOfType(c)));
             }
-            return found.Concat(Find(type, true).Where(o => !(o is GameObject))).ToList();
+            return found.Concat(Find(type, true).Where(o => !(o is GameObject) && !(o is Component))).ToList();
         }
 
         // Activation: Awake (once) and OnEnable when an object becomes active in the hierarchy, OnDisable when it stops.
