@@ -199,7 +199,7 @@ namespace Host
             return ran;
         }
 
-        /// <summary>Prints the text of each active TMP_Text and UI.Text under each active canvas.</summary>
+        /// <summary>Prints the text of each active TMP_Text under each active canvas (the mod writes no UI.Text).</summary>
         public static void Screen(TextWriter output)
         {
             foreach (var canvas in UnityEngine.Object.FindObjectsOfType<Canvas>())
@@ -208,8 +208,6 @@ namespace Host
                     continue;
                 output.WriteLine("--- " + canvas.name);
                 foreach (var text in canvas.GetComponentsInChildren<TMPro.TMP_Text>())
-                    output.WriteLine(text.text);
-                foreach (var text in canvas.GetComponentsInChildren<UnityEngine.UI.Text>())
                     output.WriteLine(text.text);
             }
             output.Flush();
