@@ -31,7 +31,7 @@ namespace DamageInsight.Recording
         /// <summary>The index of the current room; -1 before the first map change.</summary>
         public static int Room => _rooms.Count - 1;
 
-        /// <summary>Counts the changes (a hit, a room, a clear), so the window redraws only after one.</summary>
+        /// <summary>Counts the changes (a hit, a room), so the window redraws only after one.</summary>
         public static int Version { get; private set; }
 
         /// <summary>Starts a new room at a map change; the room is named by its map.</summary>
@@ -43,13 +43,6 @@ namespace DamageInsight.Recording
             int index = _rooms.Count;
             string label = map.Length > 0 ? Loc.F("Room {0}: {1}", index + 1, map) : Loc.F("Room {0}", index + 1);
             _rooms.Add(new RoomInfo(index, label, Time.time));
-            Version++;
-        }
-
-        public static void Clear()
-        {
-            _records.Clear();
-            _rooms.Clear();
             Version++;
         }
 
