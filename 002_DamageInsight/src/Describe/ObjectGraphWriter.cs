@@ -34,6 +34,8 @@ namespace DamageInsight.Describe
         public const int MaxPrefabs = 64;
         /// <summary>Objects written in all: a reference into a whole scene stops here.</summary>
         public const int MaxObjects = 2000;
+        /// <summary>Values written in all: a field leading into the running game's own objects stops here.</summary>
+        public const int MaxValues = 100000;
 
         private readonly StringBuilder _sb = new StringBuilder();
         private readonly HashSet<GameObject> _inside = new HashSet<GameObject>();
@@ -42,7 +44,7 @@ namespace DamageInsight.Describe
         private readonly List<Character> _characters = new List<Character>();
         private readonly List<(GameObject, string)> _weapons = new List<(GameObject, string)>();
         private readonly List<string> _where = new List<string>();
-        private int _objects;
+        private int _objects, _values;
 
         public string Result => _sb.ToString();
 
@@ -165,6 +167,7 @@ namespace DamageInsight.Describe
 
         private void WriteValue(object value, int depth)
         {
+            if (++_values > MaxValues) value = null;
             switch (value)
             {
                 case null: _sb.Append("null"); return;
