@@ -201,7 +201,9 @@ namespace UnityEngine
                 var engineType = type.Assembly == typeof(Object).Assembly;
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+#pragma warning disable SYSLIB0050 // [NonSerialized] is how a field says Unity does not copy it
                     if ((field.Attributes & FieldAttributes.NotSerialized) != 0 || field.IsInitOnly)
+#pragma warning restore SYSLIB0050
                     {
                         continue;
                     }
