@@ -43,25 +43,26 @@ namespace FX
     public partial class EffectPool : MonoBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public EffectPoolInstance Play(RuntimeAnimatorController animation, float delay, float duration, bool loop, AnimationCurve fadeOutCurve, float fadeOutDuration)
+        public global::EffectPoolInstance Play(RuntimeAnimatorController animation, float delay, float duration, bool loop, AnimationCurve fadeOutCurve, float fadeOutDuration)
         {
-            EffectPoolInstance instance = new GameObject(animation != null ? animation.name : "Effect").AddComponent<EffectPoolInstance>();
+            global::EffectPoolInstance instance = new GameObject(animation != null ? animation.name : "Effect").AddComponent<global::EffectPoolInstance>();
             instance.renderer = instance.gameObject.AddComponent<SpriteRenderer>();
-            instance.state = EffectPoolInstance.State.Alive;
+            instance.state = global::EffectPoolInstance.State.Alive;
             return instance;
         }
     }
 
-    /// <summary>One effect played by the <see cref="EffectPool"/>.</summary>
-    public partial class EffectPoolInstance : MonoBehaviour
-    {
-        public enum State
-        {
-            Dead,
-            Alive,
-        }
+}
 
-        public State state;
-        public SpriteRenderer renderer;
+/// <summary>One effect played by the <see cref="FX.EffectPool"/> (the game keeps it outside FX).</summary>
+public partial class EffectPoolInstance : MonoBehaviour
+{
+    public enum State
+    {
+        Dead,
+        Alive,
     }
+
+    public State state;
+    public SpriteRenderer renderer;
 }

@@ -9,6 +9,7 @@ using Characters.Gear.Synergy.Inscriptions;
 using Characters.Gear.Weapons;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace GameResources
 {
@@ -70,10 +71,13 @@ namespace GameResources
     public partial class GearRequest
     {
         public readonly Characters.Gear.Gear asset;
+        /// <summary>The addressable load of the gear's prefab.</summary>
+        public AsyncOperationHandle<GameObject> handle;
 
         public GearRequest(Characters.Gear.Gear asset)
         {
             this.asset = asset;
+            handle = Addressables.LoadAssetAsync<GameObject>(asset != null ? asset.name : string.Empty);
         }
 
         public bool isDone => true;
@@ -120,6 +124,15 @@ namespace GameResources
         public Level.Potion largePotion;
         public RenderTexture deathCamRenderTexture;
         public Character player;
+        public Characters.Player.PlayerDieHeadParts playerDieHeadParts;
+        public readonly Dictionary<string, Sprite> _keyIcons = new Dictionary<string, Sprite>();
+
+        /// <summary>The icon of a key or button, if the game has one.</summary>
+        public bool TryGetKeyIcon(InControl.BindingSource binding, out Sprite sprite, bool outline)
+        {
+            sprite = null;
+            return binding != null && _keyIcons.TryGetValue(binding.ToString(), out sprite) && sprite != null;
+        }
     }
 
     /// <summary>The game's texts per language.</summary>

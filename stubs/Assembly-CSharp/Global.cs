@@ -210,6 +210,9 @@ public partial class CameraController : MonoBehaviour
 {
     public Transform _targetToTrack;
     public Vector3 _position;
+    public Vector3 _offset;
+    public Vector3 _delta;
+    public Camera _camera;
     public bool pause;
     public CameraZone zone;
 
@@ -229,7 +232,11 @@ public partial class CameraController : MonoBehaviour
     public void Update()
     {
         if (pause || _targetToTrack == null) return;
-        _position = _targetToTrack.position;
+        Vector3 desired = _targetToTrack.position + _offset;
+        desired.z = _position.z;
+        Vector3 next = zone != null ? zone.GetClampedPosition(_camera, desired) : desired;
+        _delta = next - _position;
+        _position = next;
         transform.position = _position;
     }
 }
@@ -237,6 +244,16 @@ public partial class CameraController : MonoBehaviour
 /// <summary>The bounds the camera stays within.</summary>
 public partial class CameraZone : MonoBehaviour
 {
+    public Bounds bounds;
+
+    /// <summary>The position, moved so the camera's centre stays within the zone.</summary>
+    public Vector3 GetClampedPosition(Camera camera, Vector3 position)
+    {
+        if (bounds.size == Vector3.zero) return position;
+        position.x = Mathf.Clamp(position.x, bounds.min.x, bounds.max.x);
+        position.y = Mathf.Clamp(position.y, bounds.min.y, bounds.max.y);
+        return position;
+    }
 }
 
 /// <summary>Switches the map's camera zone when the player walks in.</summary>
@@ -341,6 +358,19 @@ public static partial class PhysicsUtils
 
         public IReadOnlyList<Collider2D> results => _results;
 
+        /// <summary>The components of type T on (or, with <paramref name="includeParents"/>, above) the colliders found.</summary>
+        public List<T> GetComponents<T>(bool includeParents)
+        {
+            List<T> found = new List<T>();
+            foreach (Collider2D collider in _results)
+            {
+                if (collider == null) continue;
+                T component = includeParents ? collider.GetComponentInParent<T>() : collider.GetComponent<T>();
+                if (component != null) found.Add(component);
+            }
+            return found;
+        }
+
         public NonAllocOverlapper OverlapCollider(Collider2D collider)
         {
             _results.Clear();
@@ -349,5 +379,44 @@ public static partial class PhysicsUtils
             for (int i = 0; i < count; i++) _results.Add(buffer[i]);
             return this;
         }
+    }
+}
+
+/// <summary>Runs a character's operations where it is placed (an effect, a shot of a trap).</summary>
+public partial class OperationRunner : MonoBehaviour
+{
+}
+
+/// <summary>Runs coroutines for objects that are not behaviours.</summary>
+public partial class CoroutineProxy : MonoBehaviour
+{
+    public static CoroutineProxy _instance;
+
+    public static CoroutineProxy instance
+    {
+        get
+        {
+            if (_instance == null)
+            {
+                _instance = new GameObject("CoroutineProxy").AddComponent<CoroutineProxy>();
+                DontDestroyOnLoad(_instance.gameObject);
+            }
+            return _instance;
+        }
+    }
+}
+
+/// <summary>Loads the game's resources; preloads the gear of the saved run.</summary>
+public partial class GameResourceLoader : MonoBehaviour
+{
+    public static GameResourceLoader instance;
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public void PreloadSavedGear()
+    {
     }
 }

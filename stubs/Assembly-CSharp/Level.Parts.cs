@@ -260,3 +260,41 @@ namespace Level.Traps
         }
     }
 }
+
+namespace Level
+{
+    /// <summary>A chest of the map's reward.</summary>
+    public partial class Chest : InteractiveObject
+    {
+    }
+
+    public partial class HardmodeChest : InteractiveObject
+    {
+    }
+
+    public partial class BossChest : InteractiveObject
+    {
+    }
+
+    /// <summary>A grave that gives a gear.</summary>
+    public partial class Grave : InteractiveObject
+    {
+    }
+
+    public partial class GoldReward : InteractiveObject
+    {
+    }
+
+    public partial class AdventurerGearReward : InteractiveObject
+    {
+    }
+
+    /// <summary>A reward of a shop, paid for when taken.</summary>
+    public partial class DroppedPurchasableReward : InteractiveObject
+    {
+    }
+
+    public partial class CurrencyBag : InteractiveObject
+    {
+    }
+}

@@ -33,7 +33,10 @@ namespace Level
 
         public Type type;
         public int stageIndex;
+        public IStageInfo[] stages = new IStageInfo[0];
         public IStageInfo currentStage;
+        /// <summary>The map being played in this chapter.</summary>
+        public Map map;
 
         public string stageName => currentStage != null ? currentStage.name : string.Empty;
 
@@ -43,7 +46,7 @@ namespace Level
             if (currentStage != null)
             {
                 currentStage.pathIndex = pathIndex;
-                currentStage.nodeIndex = nodeIndex;
+                currentStage.nodeIndex = (NodeIndex)nodeIndex;
             }
         }
 
@@ -57,7 +60,8 @@ namespace Level
     public partial class IStageInfo : ScriptableObject
     {
         public int pathIndex;
-        public int nodeIndex;
+        public NodeIndex nodeIndex;
+        public GameResources.MapReference[] maps;
     }
 
     public partial class StageInfo : IStageInfo
@@ -76,6 +80,13 @@ namespace Level
 
     public partial class CustomStageInfo : IStageInfo
     {
+        public PathNodes _maps;
+
+        /// <summary>The fixed rooms of the stage.</summary>
+        public partial class PathNodes
+        {
+            public PathNode[] values;
+        }
     }
 
     public partial class SequentialStageInfo : IStageInfo
@@ -117,11 +128,25 @@ namespace Level
         public static Map Instance;
 
         public Type type;
+        public bool darkEnemy;
         public EnemyWaveContainer waveContainer;
         public MapReward mapReward;
         public Gate _gate1;
         public Gate _gate2;
         public Collider2D _mapRewardActivatingRange;
+        public CameraZone cameraZone;
+        public CameraZone _defaultCameraZone;
+        public Bounds bounds;
+
+        public bool IsInMap(Vector3 position) => bounds.Contains(position);
+
+        /// <summary>Uses the zone set on the map, or else its default zone.</summary>
+        public void SetCameraZoneOrDefault()
+        {
+            if (cameraZone == null) cameraZone = _defaultCameraZone;
+            Scenes.GameBase scene = Scenes.Scene<Scenes.GameBase>.instance;
+            if (scene != null && scene.cameraController != null) scene.cameraController.zone = cameraZone;
+        }
 
         public virtual void Awake()
         {
@@ -164,6 +189,7 @@ namespace Level
         }
 
         public Type type;
+        public bool activated;
     }
 
     public partial class SpecialMap : MonoBehaviour
@@ -238,7 +264,7 @@ namespace Level
 
         public State state;
         public EnemyWave[] enemyWaves = new EnemyWave[0];
-        public SummonWave summonWave;
+        public Traps.SummonWave summonWave;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Attach(Character character)
@@ -275,14 +301,6 @@ namespace Level
         }
     }
 
-    public partial class SummonWave : Wave
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Attach(Character character)
-        {
-        }
-    }
-
     /// <summary>A healing orb.</summary>
     public partial class Potion : InteractiveObject
     {
@@ -292,6 +310,18 @@ namespace Level
         public override void InteractWith(Character character)
         {
             Destroy(gameObject);
+        }
+    }
+}
+
+namespace Level.Traps
+{
+    /// <summary>The wave of the characters summoned during a map's fight.</summary>
+    public partial class SummonWave : Wave
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Attach(Character character)
+        {
         }
     }
 }

@@ -22,6 +22,26 @@ namespace Level
         public event Action<Map, Map> onMapChangedAndFadedIn;
 
         public Map _previousMap;
+        public int _currentChapterIndex = -1;
+
+        /// <summary>Ends the run's state (events, map) for a new start.</summary>
+        public void Reset()
+        {
+            _previousMap = null;
+        }
+
+        public void DestroyPlayer()
+        {
+            if (player != null) Destroy(player.gameObject);
+            player = null;
+        }
+
+        /// <summary>Goes on to the chapter's next stage.</summary>
+        public void LoadNextStage()
+        {
+            if (currentChapter != null) currentChapter.Enter(currentChapter.stageIndex + 1, 0, 0);
+            InvokeOnMapChanged();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void InvokeOnMapChanged()
@@ -42,7 +62,7 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load(Chapter.Type chapter)
         {
-            if (currentChapter == null) currentChapter = new GameObject("Chapter").AddComponent<Chapter>();
+            if (currentChapter == null) currentChapter = ScriptableObject.CreateInstance<Chapter>();
             currentChapter.type = chapter;
             currentChapter.stageIndex = 0;
             InvokeOnMapChanged();
@@ -105,6 +125,11 @@ namespace Level
         public Weapon DropWeapon(WeaponRequest gearRequest, Vector3 position)
         {
             return Drop(gearRequest?.asset as Weapon, position);
+        }
+
+        public Characters.Gear.Items.Item DropItem(ItemRequest gearRequest, Vector3 position)
+        {
+            return Drop(gearRequest?.asset as Characters.Gear.Items.Item, position);
         }
 
         public Quintessence DropQuintessence(EssenceRequest gearRequest, Vector3 position)

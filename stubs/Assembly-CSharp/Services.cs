@@ -1,5 +1,6 @@
 // Stand-in for the game's code (Assembly-CSharp), namespace Services: not the real game, only the members this project calls.
 using System.Collections;
+using System.Collections.Generic;
 using Level;
 using Singletons;
 using UnityEngine;
@@ -27,6 +28,15 @@ namespace Services
     /// <summary>Keeps the gear instances of the run.</summary>
     public partial class GearManager : MonoBehaviour
     {
+        public readonly List<Characters.Gear.Weapons.Weapon> _weapons = new List<Characters.Gear.Weapons.Weapon>();
+        public readonly List<Characters.Gear.Items.Item> _items = new List<Characters.Gear.Items.Item>();
+        public readonly List<Characters.Gear.Quintessences.Quintessence> _essences = new List<Characters.Gear.Quintessences.Quintessence>();
+
+        public void UnregisterWeaponInstance(Characters.Gear.Weapons.Weapon weapon) => _weapons.Remove(weapon);
+
+        public void UnregisterItemInstance(Characters.Gear.Items.Item item) => _items.Remove(item);
+
+        public void UnregisterEssenceInstance(Characters.Gear.Quintessences.Quintessence essence) => _essences.Remove(essence);
     }
 
     /// <summary>The black screen between maps.</summary>

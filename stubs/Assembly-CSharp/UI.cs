@@ -182,3 +182,41 @@ namespace UI
     {
     }
 }
+
+namespace UI
+{
+    /// <summary>One boss health bar of the HUD.</summary>
+    public partial class BossHealthbar : MonoBehaviour
+    {
+        public Characters.Character character;
+    }
+
+    /// <summary>The boss health bars of the HUD, one per kind of boss.</summary>
+    public partial class BossHealthbarController : MonoBehaviour
+    {
+        public enum Type
+        {
+            Chapter1,
+            Chapter2,
+            SpinEnemy,
+            Chapter3,
+            Chapter4,
+            Chapter5,
+        }
+
+        public Characters.Gear.Synergy.EnumArray<Type, BossHealthbar> _healthbars = new Characters.Gear.Synergy.EnumArray<Type, BossHealthbar>();
+
+        public void Open(Type type, Characters.Character character)
+        {
+            BossHealthbar bar = _healthbars[type];
+            if (bar == null) return;
+            bar.character = character;
+            bar.gameObject.SetActive(true);
+        }
+
+        public void CloseAll()
+        {
+            foreach (BossHealthbar bar in _healthbars.Array) if (bar != null) bar.gameObject.SetActive(false);
+        }
+    }
+}

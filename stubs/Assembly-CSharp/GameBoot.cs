@@ -1,0 +1,226 @@
+// Stand-in for the game's start (Assembly-CSharp): not the real game. The host calls GameBoot.Boot to bring the
+// stand-in game up plainly, as the game is once its title is passed: the services, the save data, the platform,
+// the play scene with its UI (pause menu, inventory, HUD, gear popups, result screen) and a player in the castle.
+using System;
+using System.Reflection;
+using Characters;
+using Characters.Player;
+using Data;
+using FX;
+using GameResources;
+using Level;
+using Platforms;
+using Platforms.Steam;
+using Scenes;
+using Services;
+using Singletons;
+using TMPro;
+using UI;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace StandIn
+{
+    /// <summary>Boots the stand-in game.</summary>
+    public static class GameBoot
+    {
+        /// <summary>True once <see cref="Boot"/> has run; a second call does nothing.</summary>
+        public static bool Booted { get; private set; }
+
+        public static void Boot()
+        {
+            if (Booted) return;
+            Booted = true;
+
+            GameData.Initialize();
+            BootPlatform();
+            BootResources();
+            Service service = BootServices();
+            GameBase scene = BootScene();
+            Map castle = new GameObject("Castle").AddComponent<Map>();
+            Character player = BuildPlayer();
+
+            LevelManager levels = service.levelManager;
+            levels.player = player;
+            levels.Load(Chapter.Type.Castle);
+            levels.currentChapter.map = castle;
+            scene.cameraController.StartTrack(player.transform);
+            BuildHud(scene.uiManager, player);
+        }
+
+        private static void BootPlatform()
+        {
+            PlatformManager platforms = PersistentSingleton<PlatformManager>.Instance;
+            platforms.platform.saveSystem = new SteamSaveSystem();
+            platforms.platform.data = platforms.platform.saveSystem.Load();
+        }
+
+        private static void BootResources()
+        {
+            if (GearResource.instance == null) GearResource.instance = ScriptableObject.CreateInstance<GearResource>();
+            if (LocalizationStringResource.instance == null) LocalizationStringResource.instance = ScriptableObject.CreateInstance<LocalizationStringResource>();
+            if (CommonResource.instance == null)
+            {
+                CommonResource common = ScriptableObject.CreateInstance<CommonResource>();
+                common.smallPotion = PotionPrefab("SmallPotion", 15);
+                common.mediumPotion = PotionPrefab("MediumPotion", 30);
+                common.largePotion = PotionPrefab("LargePotion", 50);
+                common.deathCamRenderTexture = new RenderTexture(320, 180, 0);
+                CommonResource.instance = common;
+            }
+        }
+
+        /// <summary>A prefab stays inactive, as prefabs do; dropping one makes an active copy.</summary>
+        private static Potion PotionPrefab(string name, int healAmount)
+        {
+            GameObject prefab = new GameObject(name);
+            prefab.SetActive(false);
+            Object.DontDestroyOnLoad(prefab);
+            Potion potion = prefab.AddComponent<Potion>();
+            potion._healAmount = healAmount;
+            return potion;
+        }
+
+        private static Service BootServices()
+        {
+            Service service = Singleton<Service>.Instance;
+            Object.DontDestroyOnLoad(service.gameObject);
+            GameObject root = service.gameObject;
+            service.levelManager = root.AddComponent<LevelManager>();
+            service.gearManager = root.AddComponent<GearManager>();
+            service.floatingTextSpawner = root.AddComponent<FloatingTextSpawner>();
+            FadeInOut fade = root.AddComponent<FadeInOut>();
+            fade._fadeBackground = Child<UnityEngine.UI.Image>(root.transform, "FadeBackground");
+            fade._fadeBackground.color = new Color(0f, 0f, 0f, 0f);
+            fade._loadingScreen = Child<LoadingScreen>(root.transform, "LoadingScreen");
+            fade._loadingScreen.gameObject.SetActive(false);
+            service.fadeInOut = fade;
+            return service;
+        }
+
+        private static GameBase BootScene()
+        {
+            GameBase scene = new GameObject("GameBase").AddComponent<GameBase>();
+
+            GameObject cameraObject = new GameObject("Main Camera");
+            cameraObject.transform.SetParent(scene.transform, false);
+            scene.camera = cameraObject.AddComponent<Camera>();
+            scene.cameraController = cameraObject.AddComponent<CameraController>();
+            scene.cameraController._camera = scene.camera;
+            cameraObject.AddComponent<PlayerCameraController>();
+            scene.minimapCameraController = Child<CameraController>(scene.transform, "Minimap Camera");
+
+            GameObject canvasObject = new GameObject("UI");
+            canvasObject.transform.SetParent(scene.transform, false);
+            canvasObject.AddComponent<RectTransform>();
+            canvasObject.AddComponent<Canvas>();
+            canvasObject.AddComponent<global::UI.Pause.PauseEventSystem>();
+            canvasObject.AddComponent<CursorManager>();
+            Transform ui = canvasObject.transform;
+
+            UIManager manager = canvasObject.AddComponent<UIManager>();
+            scene.uiManager = manager;
+            manager._pause = Window<global::UI.Pause.Panel>(ui, "Pause");
+            manager._pause._closeSound = new SoundInfo(AudioClip.Create("Close", 1, 1, 44100, false));
+            manager._pause._selectSound = new SoundInfo(AudioClip.Create("Select", 1, 1, 44100, false));
+            Child<global::UI.Pause.Menu>(manager._pause.transform, "Menu");
+            Child<global::UI.Pause.Controls>(manager._pause.transform, "Controls").gameObject.SetActive(false);
+            manager.inventory = Window<global::UI.Inventory.Panel>(ui, "Inventory");
+            manager.gearPopupCanvas = Child<global::UI.GearPopup.GearPopupCanvas>(ui, "GearPopupCanvas");
+            manager.gearPopupCanvas._canvas = manager.gearPopupCanvas.GetComponent<RectTransform>();
+            manager.gearPopupCanvas.gearPopup = Parts(Child<global::UI.GearPopup.GearPopup>(manager.gearPopupCanvas.transform, "GearPopup"));
+            manager.gearPopupCanvas.gearPopup.gameObject.SetActive(false);
+            manager.itemSelect = Window<global::UI.GearPopup.ItemSelect>(ui, "ItemSelect");
+            manager.itemSelect._fieldGearPopup = Parts(Child<global::UI.GearPopup.GearPopup>(manager.itemSelect.transform, "FieldGearPopup"));
+            manager.gameResult = Parts(Window<GameResult>(ui, "GameResult"));
+            manager.letterBox = Child<LetterBox>(ui, "LetterBox");
+            manager.headupDisplay = Child<global::UI.Hud.HeadupDisplay>(ui, "HeadupDisplay");
+            manager.npcConversation = Window<NpcConversation>(ui, "NpcConversation");
+            manager.narration = Child<Narration>(ui, "Narration");
+            manager.endingCredit = Child<EndingCredit>(ui, "EndingCredit");
+            manager.endingCredit.gameObject.SetActive(false);
+            manager.upgradeShop = Window<UpgradeShop>(ui, "UpgradeShop");
+            manager.unlockNotice = Window<UnlockNotice>(ui, "UnlockNotice");
+            manager.systemDialogue = Window<SystemDialogue>(ui, "SystemDialogue");
+            manager.confirm = Window<Confirm>(ui, "Confirm");
+            return scene;
+        }
+
+        private static Character BuildPlayer()
+        {
+            GameObject body = new GameObject("Player");
+            Character player = body.AddComponent<Character>();
+            player.type = Character.Type.Player;
+            player.stat = new Stat();
+            player.health = body.AddComponent<Health>();
+            player.health.owner = player;
+            player.health.maximumHealth = 100;
+            player.health.currentHealth = 100;
+            player.collider = body.AddComponent<BoxCollider2D>();
+
+            Inventory inventory = Child<Inventory>(body.transform, "Inventory");
+            inventory.weapon = inventory.gameObject.AddComponent<WeaponInventory>();
+            inventory.weapon.owner = player;
+            inventory.item = inventory.gameObject.AddComponent<ItemInventory>();
+            inventory.quintessence = inventory.gameObject.AddComponent<QuintessenceInventory>();
+            inventory.upgrade = inventory.gameObject.AddComponent<UpgradeInventory>();
+            inventory.synergy = inventory.gameObject.AddComponent<Characters.Gear.Synergy.Synergy>();
+            player.playerComponents = new PlayerComponents { inventory = inventory, visibility = new Visibility() };
+            return player;
+        }
+
+        private static void BuildHud(UIManager manager, Character player)
+        {
+            global::UI.Hud.HeadupDisplay hud = manager.headupDisplay;
+            hud._character = player;
+            hud._weaponInventory = player.playerComponents.inventory.weapon;
+            hud._changeWeaponCooldown = Child<UnityEngine.UI.Image>(hud.transform, "ChangeWeaponCooldown");
+            hud._skills = new[] { SkillIcon(hud.transform, "Skill1"), SkillIcon(hud.transform, "Skill2") };
+            hud.bossHealthBar = Child<BossHealthbarController>(hud.transform, "BossHealthBar");
+            hud.darkEnemyHealthBar = Child<global::UI.Hud.DarkEnemyHealthbarController>(hud.transform, "DarkEnemyHealthBar");
+            manager.itemSelect._itemInventory = player.playerComponents.inventory.item;
+        }
+
+        private static ActionIcon SkillIcon(Transform parent, string name)
+        {
+            ActionIcon icon = Child<ActionIcon>(parent, name);
+            icon._cooldownMask = Child<UnityEngine.UI.Image>(icon.transform, "CooldownMask");
+            icon._remainStreaks = Child<TextMeshProUGUI>(icon.transform, "RemainStreaks");
+            return icon;
+        }
+
+        /// <summary>A closed window: its object is inactive until the game (or a test) opens it.</summary>
+        private static T Window<T>(Transform parent, string name) where T : Component
+        {
+            T window = Child<T>(parent, name);
+            window.gameObject.SetActive(false);
+            return window;
+        }
+
+        private static T Child<T>(Transform parent, string name) where T : Component
+        {
+            GameObject child = new GameObject(name);
+            child.AddComponent<RectTransform>();
+            child.transform.SetParent(parent, false);
+            return child.AddComponent<T>();
+        }
+
+        /// <summary>Gives each unset text, image, object or transform field of a UI part a child of its own.</summary>
+        private static T Parts<T>(T part) where T : Component
+        {
+            foreach (FieldInfo field in part.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+            {
+                if (field.GetValue(part) is Object set && set != null) continue;
+                Type type = field.FieldType;
+                if (type == typeof(TMP_Text)) type = typeof(TextMeshProUGUI);
+                object value = null;
+                if (type == typeof(GameObject)) value = Child<RectTransform>(part.transform, field.Name).gameObject;
+                else if (type == typeof(Transform) || type == typeof(RectTransform)) value = Child<RectTransform>(part.transform, field.Name);
+                else if (typeof(TMP_Text).IsAssignableFrom(type) || typeof(UnityEngine.UI.Graphic).IsAssignableFrom(type)) value = new GameObject(field.Name).AddComponent(type);
+                if (value is Component component && component.transform.parent == null) component.transform.SetParent(part.transform, false);
+                if (value != null) field.SetValue(part, value);
+            }
+            return part;
+        }
+    }
+}
