@@ -64,8 +64,9 @@ namespace Host
         static ManualLogSource Log => _log ?? (_log = BepInEx.Logging.Logger.CreateLogSource("Host"));
 
         /// <summary>
-        /// Step 1: the game folder (BepInEx/config, plugins, patchers, Game_Data/Managed), Paths set to it, the log to the
-        /// console and BepInEx/LogOutput.log, and the built game, preloader and plugin copied in.
+        /// Step 1: the game folder (BepInEx/config, plugins, patchers, Game_Data/Managed), Paths and the engine's game
+        /// folder set to it, the log to the console and BepInEx/LogOutput.log, and the built game, preloader and plugin
+        /// copied in.
         /// </summary>
         public static void LayOut(string gameDir)
         {
@@ -86,9 +87,16 @@ namespace Host
             CopyBuilt("patchers", "DamageInsightPreloader.dll", Paths.PatcherPluginPath);
             CopyBuilt("plugins", "DamageInsight.dll", Paths.PluginPath);
 
+            Engine.GameFolder = Paths.GameRootPath;
+            Engine.DataFolderName = "Game_Data";
+
             if (!_resolving)
             {
                 AssemblyLoadContext.Default.Resolving += Resolve;
+                // As BepInEx does, the game's own log joins the BepInEx log under "Unity Log".
+                var unity = BepInEx.Logging.Logger.CreateLogSource("Unity Log");
+                Application.logMessageReceived += (condition, stackTrace, type) => unity.Log(
+                    type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, condition);
                 _resolving = true;
             }
             Log.LogInfo("Game folder: " + Paths.GameRootPath);
