@@ -17,8 +17,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     {
         internal AsyncOperationStatus status;
 
-        internal object result;
-
         internal int references = 1;
     }
 
@@ -51,7 +49,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public AsyncOperationStatus Status => operation?.status ?? AsyncOperationStatus.None;
 
-        public TObject Result => operation?.result is TObject result ? result : default;
+        // No load succeeds here, so there is never a result.
+        public TObject Result => default;
 
         public TObject WaitForCompletion() => Result;
 

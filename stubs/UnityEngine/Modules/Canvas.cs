@@ -11,6 +11,7 @@ namespace UnityEngine
         WorldSpace = 2
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
@@ -27,6 +28,11 @@ namespace UnityEngine
         public float referencePixelsPerUnit { get; set; } = 100f;
 
         internal static void SendWillRenderCanvases() => willRenderCanvases?.Invoke();
+
+        private void Awake()
+        {
+            EventSystems.UIBehaviour.RectTransformOf(this);
+        }
     }
 
     public sealed class CanvasGroup : Behaviour

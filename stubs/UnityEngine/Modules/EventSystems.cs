@@ -5,8 +5,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
 {
+    [RequireComponent(typeof(RectTransform))]
     public abstract class UIBehaviour : MonoBehaviour
     {
+        protected virtual void Awake()
+        {
+            RectTransformOf(this);
+        }
+
         // UI components live on a RectTransform; a plain Transform is swapped for one, as Unity's
         // RequireComponent(typeof(RectTransform)) does.
         internal static RectTransform RectTransformOf(Component component)
@@ -57,6 +63,11 @@ namespace UnityEngine.EventSystems
     public interface IPointerUpHandler : IEventSystemHandler
     {
         void OnPointerUp(PointerEventData eventData);
+    }
+
+    public interface IPointerEnterHandler : IEventSystemHandler
+    {
+        void OnPointerEnter(PointerEventData eventData);
     }
 
     public interface IPointerExitHandler : IEventSystemHandler

@@ -3,7 +3,6 @@
 // next frame, makes the named scene active and raises activeSceneChanged and sceneLoaded, which is where the game's
 // stand-in builds what the scene holds.
 using System.Collections;
-using System.Linq;
 using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
@@ -55,13 +54,8 @@ namespace UnityEngine.SceneManagement
             internal IEnumerator Load(string sceneName)
             {
                 yield return null;
-                foreach (var root in Object.FindObjectsOfType<Transform>(true).Where(t => t.parent == null).ToList())
-                {
-                    if (root && !root.gameObject.dontDestroyOnLoad)
-                    {
-                        Object.DestroyImmediate(root.gameObject);
-                    }
-                }
+                Engine.UnloadSceneObjects();
+                Time.LevelLoaded();
                 var previous = active;
                 active = new Scene(++lastHandle, sceneName);
                 activeSceneChanged?.Invoke(previous, active);
