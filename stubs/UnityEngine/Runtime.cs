@@ -1,7 +1,9 @@
 // Stand-in for Unity's Time, Application, Debug, Screen, Cursor and SystemInfo: not the real engine.
-// Time moves by a fixed step a frame (Engine.RunFrame); Application's paths are in the game folder; Debug raises
+// Time moves by a fixed step a frame (Engine.RunFrame), except realtimeSinceStartup, which is the wall clock as in
+// Unity (network and server timeouts rest on it); Application's paths are in the game folder; Debug raises
 // Application.logMessageReceived and appends to the player log (Application.consoleLogPath).
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 
@@ -20,9 +22,10 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float smoothDeltaTime => deltaTime;
 
-        // Real time is the frame loop's unscaled clock, so that a run is the same each time.
-        public static float realtimeSinceStartup => (float)unscaledTimeValue;
-        public static double realtimeSinceStartupAsDouble => unscaledTimeValue;
+        private static readonly Stopwatch clock = Stopwatch.StartNew();
+
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
         public static float timeSinceLevelLoad => (float)(scaledTime - levelLoadTime);
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
@@ -172,7 +175,10 @@ namespace UnityEngine
         internal static void RaiseQuitting() => quitting?.Invoke();
 
         private static readonly object logLock = new object();
+        private static readonly Queue<(string, string, LogType)> queuedLogs = new Queue<(string, string, LogType)>();
 
+        // A message logged on another thread reaches logMessageReceivedThreaded at once and logMessageReceived on the
+        // main thread at the start of the next frame, as in Unity.
         internal static void CallLogCallback(string condition, string stackTrace, LogType type)
         {
             lock (logLock)
@@ -188,9 +194,33 @@ namespace UnityEngine
                 catch (UnauthorizedAccessException)
                 {
                 }
+                if (!Engine.OnMainThread)
+                {
+                    queuedLogs.Enqueue((condition, stackTrace, type));
+                }
             }
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
-            logMessageReceived?.Invoke(condition, stackTrace, type);
+            if (Engine.OnMainThread)
+            {
+                logMessageReceived?.Invoke(condition, stackTrace, type);
+            }
+        }
+
+        internal static void DeliverQueuedLogs()
+        {
+            while (true)
+            {
+                (string condition, string stackTrace, LogType type) log;
+                lock (logLock)
+                {
+                    if (queuedLogs.Count == 0)
+                    {
+                        return;
+                    }
+                    log = queuedLogs.Dequeue();
+                }
+                logMessageReceived?.Invoke(log.condition, log.stackTrace, log.type);
+            }
         }
     }
 

@@ -30,8 +30,9 @@ namespace UnityEngine
             public float Repeat;
         }
 
-        // The game folder: Application.dataPath is <GameFolder>/<DataFolderName>; the host sets both before it boots.
-        public static string GameFolder { get; set; } = Directory.GetCurrentDirectory();
+        // The game folder: Application.dataPath is <GameFolder>/<DataFolderName>; the host sets it before it boots
+        // (until then game/ under the current directory, as BepInEx's Paths).
+        public static string GameFolder { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "game");
 
         public static string DataFolderName { get; set; } = "Game_Data";
 
@@ -44,8 +45,14 @@ namespace UnityEngine
 
         public static bool InFrame { get; private set; }
 
+        private static int mainThread = Environment.CurrentManagedThreadId;
+
+        internal static bool OnMainThread => Environment.CurrentManagedThreadId == mainThread;
+
         public static void RunFrame()
         {
+            mainThread = Environment.CurrentManagedThreadId;
+            Application.DeliverQueuedLogs();
             InFrame = true;
             Time.BeginFrame();
             Input.BeginFrame();
@@ -69,7 +76,10 @@ namespace UnityEngine
             CallAll(LiveBehaviours().ToList(), "LateUpdate");
             Coroutine.Resume(true);
             RunDestroys();
-            assets.RemoveAll(w => !w.TryGetTarget(out var o) || o.destroyed);
+            lock (assets)
+            {
+                assets.RemoveAll(w => !w.TryGetTarget(out var o) || o.destroyed);
+            }
             InFrame = false;
             Time.EndFrame();
         }
@@ -179,7 +189,10 @@ namespace UnityEngine
         {
             if (!(o is GameObject) && !(o is Component))
             {
-                assets.Add(new WeakReference<Object>(o));
+                lock (assets)
+                {
+                    assets.Add(new WeakReference<Object>(o));
+                }
             }
         }
 
@@ -211,7 +224,12 @@ namespace UnityEngine
             }
             if (!typeof(Component).IsAssignableFrom(type))
             {
-                foreach (var w in assets.ToList())
+                List<WeakReference<Object>> all;
+                lock (assets)
+                {
+                    all = assets.ToList();
+                }
+                foreach (var w in all)
                 {
                     if (w.TryGetTarget(out var o) && o && type.IsInstanceOfType(o))
                     {
