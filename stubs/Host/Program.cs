@@ -215,7 +215,7 @@ namespace Host
                 if (!canvas.gameObject.activeInHierarchy)
                     continue;
                 output.WriteLine("--- " + canvas.name);
-                foreach (var text in canvas.GetComponentsInChildren<TMPro.TMP_Text>())
+                foreach (var text in canvas.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => !string.IsNullOrEmpty(t.text)))
                     output.WriteLine(text.text);
             }
             output.Flush();
