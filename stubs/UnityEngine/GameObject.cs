@@ -124,6 +124,13 @@ namespace UnityEngine
                 }
                 return transform;
             }
+            foreach (RequireComponent required in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                if (required.m_Type0 != null && GetComponent(required.m_Type0) == null)
+                {
+                    AddComponent(required.m_Type0);
+                }
+            }
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.owner = this;
             components.Add(component);
