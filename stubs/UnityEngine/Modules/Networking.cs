@@ -3,7 +3,6 @@
 // UNITY_STANDIN_URLS ("from=to;from=to") maps URL prefixes, so that a run reaches local servers.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -12,34 +11,24 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public abstract class DownloadHandler : IDisposable
+    public abstract class DownloadHandler
     {
         internal byte[] received;
 
         public byte[] data => received;
 
         public string text => received == null ? string.Empty : Encoding.UTF8.GetString(received);
-
-        public void Dispose()
-        {
-        }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler
     {
     }
 
-    public abstract class UploadHandler : IDisposable
+    public abstract class UploadHandler
     {
         internal byte[] payload;
 
         public byte[] data => payload;
-
-        public string contentType { get; set; }
-
-        public void Dispose()
-        {
-        }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler
@@ -53,8 +42,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal UnityWebRequest request;
-
-        public UnityWebRequest webRequest => request;
 
         // The answer arrives on another thread; the operation finishes (and raises completed) where it is next looked at.
         public override bool isDone
@@ -91,15 +78,15 @@ namespace UnityEngine.Networking
 
         private UnityWebRequestAsyncOperation operation;
 
+        private readonly string url;
+
+        private readonly string method;
+
         public UnityWebRequest(string url, string method)
         {
             this.url = url;
             this.method = method;
         }
-
-        public string url { get; set; }
-
-        public string method { get; set; }
 
         public UploadHandler uploadHandler { get; set; }
 
@@ -143,7 +130,7 @@ namespace UnityEngine.Networking
                 if (uploadHandler?.data != null)
                 {
                     message.Content = new ByteArrayContent(uploadHandler.data);
-                    message.Content.Headers.ContentType = MediaTypeHeaderValue.Parse(uploadHandler.contentType ?? "application/octet-stream");
+                    message.Content.Headers.ContentType = MediaTypeHeaderValue.Parse("application/octet-stream");
                 }
                 foreach (var header in headers)
                 {
@@ -213,8 +200,6 @@ namespace UnityEngine.Networking
 
         public void Dispose()
         {
-            uploadHandler?.Dispose();
-            downloadHandler?.Dispose();
         }
     }
 }
