@@ -49,3 +49,140 @@ namespace Characters.Abilities.Statuses
         public Character attacker;
     }
 }
+
+namespace Characters.Abilities
+{
+    /// <summary>The ability that slows or speeds up time; its instance is a time-scale key.</summary>
+    public partial class ModifyTimeScale : IAbility
+    {
+        public partial class Instance
+        {
+        }
+    }
+}
+
+namespace Characters.Abilities.Statuses
+{
+    public partial class Poison : CharacterStatusAbility
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void GiveDamage()
+        {
+        }
+    }
+
+    public partial class Burn : CharacterStatusAbility
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void GiveDamage()
+        {
+        }
+    }
+
+    public partial class Wound : CharacterStatusAbility
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void GiveDamage()
+        {
+        }
+    }
+
+    public partial class Discharge : CharacterStatusAbility
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void GiveDamage()
+        {
+        }
+    }
+
+    public partial class Ember : CharacterStatusAbility
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void GiveDamage()
+        {
+        }
+    }
+}
+
+namespace Characters.Abilities.Customs
+{
+    public partial class FighterPassive : IAbility
+    {
+    }
+
+    public partial class GraveDiggerPassive : MonoBehaviour
+    {
+        public Character _owner;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IAbilityInstance CreateInstance(Character owner)
+        {
+            _owner = owner;
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnCorpse(Vector3 position)
+        {
+        }
+
+        public void SpawnGrave(Vector3 position)
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void HandleCorpseDie(Vector3 position)
+        {
+            SpawnGrave(position);
+        }
+    }
+}
+
+namespace Characters.Abilities.Savable
+{
+    public partial class LifeChange : IAbility
+    {
+    }
+}
+
+namespace Characters.Abilities.Upgrades
+{
+    public partial class Glutton : IAbility
+    {
+    }
+}
+
+namespace Characters.Abilities.Revive
+{
+    public partial class ReviveOnce : IAbility
+    {
+    }
+}
+
+namespace Characters.Abilities.Weapons.DavyJones
+{
+    public partial class DavyJonesPassive : MonoBehaviour
+    {
+        public partial class Instance
+        {
+            public Character owner { get; set; }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void OnAttach()
+            {
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public void OnDetach()
+            {
+            }
+        }
+
+        public Character _owner;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateHUD()
+        {
+        }
+    }
+}

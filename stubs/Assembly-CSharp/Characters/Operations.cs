@@ -11,6 +11,14 @@ namespace Characters.Operations
     {
     }
 
+    /// <summary>An operation without an owner.</summary>
+    public abstract partial class Operation : MonoBehaviour
+    {
+        public virtual void Run()
+        {
+        }
+    }
+
     public abstract partial class CharacterOperation : MonoBehaviour
     {
         public virtual void Run(Character owner)
@@ -23,9 +31,383 @@ namespace Characters.Operations
     }
 }
 
+namespace Characters.Operations
+{
+    /// <summary>A list of operations run together on an owner, as the game's.</summary>
+    public partial class OperationInfos : MonoBehaviour
+    {
+        public CharacterOperation[] _operations = new CharacterOperation[0];
+        public Character _owner;
+        public bool _running;
+
+        public void Initialize()
+        {
+        }
+
+        public void Run(Character owner)
+        {
+            Run(owner, 1f);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Run(Character owner, float speed)
+        {
+            _owner = owner;
+            StartCoroutine(CRun(owner));
+        }
+
+        public IEnumerator CRun(Character owner)
+        {
+            _running = true;
+            foreach (var operation in _operations)
+            {
+                operation?.Run(owner);
+                yield return null;
+            }
+            _running = false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Stop()
+        {
+            foreach (var operation in _operations)
+            {
+                operation?.Stop();
+            }
+            _running = false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnDisable()
+        {
+            Stop();
+        }
+    }
+}
+
 namespace Characters.Operations.Fx
 {
-    public partial class Vignette : Characters.Operations.CharacterOperation
+    public partial class CameraShake : CharacterOperation
     {
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class CameraShakeCurve : CharacterOperation
+    {
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class CameraZoom : CharacterOperation
+    {
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class ScreenFlash : CharacterOperation
+    {
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class Vignette : CharacterOperation
+    {
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class Vibration : CharacterOperation
+    {
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class PlayMusic : CharacterOperation
+    {
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class PlayMusicAtPoint : CharacterOperation
+    {
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class StopMusic : CharacterOperation
+    {
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class SpawnEffectOnScreen : Operation
+    {
+        public override void Run()
+        {
+        }
+    }
+
+    public partial class PauseBackgroundMusic : Operation
+    {
+        public override void Run()
+        {
+        }
+    }
+
+    public partial class SetInternalMusicVolume : Operation
+    {
+        public override void Run()
+        {
+        }
+    }
+
+    public partial class PlayChapterMusic : Operation
+    {
+        public override void Run()
+        {
+        }
+    }
+}
+
+namespace Characters.Operations
+{
+    /// <summary>A time effect's settings; used as a time-scale key.</summary>
+    public partial class ChronoInfo
+    {
+    }
+
+    public partial class ModifyTimeScale : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character target)
+        {
+        }
+    }
+
+    public partial class SequentialActivateObject : CharacterOperation
+    {
+        public enum Order
+        {
+            Sequential,
+            Random,
+        }
+
+        public Order _order;
+        public int[] _indics = new int[0];
+        public int _currentIndex;
+        public GameObject[] _objects = new GameObject[0];
+
+        public void SetParent()
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetOrder()
+        {
+            for (var i = 0; i < _indics.Length; i++)
+            {
+                _indics[i] = i;
+            }
+        }
+    }
+}
+
+namespace Characters.Operations.Health
+{
+    public partial class Suicide : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+            owner?.health?.Kill();
+        }
+    }
+}
+
+namespace Characters.Operations.Attack
+{
+    public partial class BoundsAttackInfo
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplyChrono(Character owner)
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplyChrono(Character owner, Character target)
+        {
+        }
+    }
+
+    public partial class CastAttackInfo
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplyChrono(Character owner)
+        {
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplyChrono(Character owner, Character target)
+        {
+        }
+    }
+
+    public partial class GlobalAttack : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Attack(Character owner, List<Character> targets)
+        {
+        }
+    }
+
+    public partial class InstantAttack : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class PlayerAttack : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Attack(Character owner)
+        {
+        }
+    }
+
+    public partial class RingAttack : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Detect(Character owner)
+        {
+        }
+    }
+}
+
+namespace Characters.Operations.Decorator
+{
+    public partial class ByPositionX : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+}
+
+namespace Characters.Operations.Customs
+{
+    public partial class TeleportToSkulHead : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+            var head = Characters.Projectiles.SkulHeadToTeleport.instance;
+            if (owner != null && head != null)
+            {
+                owner.transform.position = head.transform.position;
+            }
+        }
+    }
+}
+
+namespace Characters.Operations.Customs.DavyJones
+{
+    public partial class FireCannonBall : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+}
+
+namespace Characters.Operations.SetPosition
+{
+    public partial class ToPlayerBased : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Vector2 Clamp(Vector2 position)
+        {
+            return position;
+        }
+    }
+}
+
+namespace Characters.Operations.Summon
+{
+    public partial class SpawnCharacter : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class SpawnRandomCharacter : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class SummonCharacter : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class SummonCharacterInPool : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class SummonCharactersInRange : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class SummonBDCharacter : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class SummonBDRandomCharacter : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
+    }
+
+    public partial class SummonMonster : CharacterOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+        }
     }
 }

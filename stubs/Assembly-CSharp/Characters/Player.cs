@@ -19,6 +19,7 @@ namespace Characters.Player
         public ItemInventory item;
         public QuintessenceInventory quintessence;
         public UpgradeInventory upgrade;
+        public FragmentInventory fragment;
         public Synergy synergy;
 
         public void UpdateSynergy()
@@ -212,6 +213,11 @@ namespace Characters.Player
             onChanged?.Invoke();
             return old != null;
         }
+    }
+
+    public partial class FragmentInventory : MonoBehaviour
+    {
+        public List<Characters.Gear.Gear> fragments = new List<Characters.Gear.Gear>();
     }
 
     public partial class UpgradeInventory : MonoBehaviour
