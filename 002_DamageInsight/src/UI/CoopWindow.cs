@@ -545,7 +545,7 @@ namespace DamageInsight.UI
             if (!me && social != null && social.Session == session)
             {
                 CoopSocial.FriendChip chip = social.FriendChipOf(player);
-                showFriend = chip != CoopSocial.FriendChip.None;
+                showFriend = chip != CoopSocial.FriendChip.Hidden;
                 // The launcher test shows the heart too, as long as the config allows hearts.
                 showHeart = social.CanHeart(player) || (launcher && (Plugin.CoopHearts?.Value ?? true));
                 showMute = true;

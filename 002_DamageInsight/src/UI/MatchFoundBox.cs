@@ -169,7 +169,7 @@ namespace DamageInsight.UI
                 if (matchmaking == null || Plugin.CoopHearts?.Value == false || !ulong.TryParse(p.SteamId, out ulong id))
                     return SocialRules.NoTags(p.Name);
 
-                matchmaking.WantHearts(id);
+                matchmaking.WantHearts(new[] { id });
                 int hearts = matchmaking.HeartsOf(id);
                 string name = SocialRules.NoTags(p.Name);
                 // A heart count appears only when above zero.

@@ -78,7 +78,7 @@ public sealed class QueueStrip : MonoBehaviour
 
         var match = CoopRuntime.Instance?.Matchmaking;
         var client = match?.Client;
-        var searching = client?.State is MatchState.Searching or MatchState.Sharing;
+        var searching = client?.Searching == true;
         var settling = match?.RequeueReason != null;
         // A missing setting counts as on. The strip also hides while the co-op window is open, or
         // when there is no search, requeue or test.

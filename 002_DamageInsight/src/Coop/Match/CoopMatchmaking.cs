@@ -302,7 +302,7 @@ namespace DamageInsight.Coop.Match
             }
             // A test copy whose match is over queues again once no session
             // is left.
-            if (Test && _testQueued && _runtime.Session == null && Client.State is MatchState.Confirmed or MatchState.Finished or MatchState.Failed)
+            if (Test && _testQueued && _runtime.Session == null && Client.State is MatchState.Confirmed or MatchState.Done or MatchState.Failed)
             { _testQueued = false; Client.Clear(); }
         }
 
@@ -360,7 +360,7 @@ namespace DamageInsight.Coop.Match
                 SteamId = steamId,
                 Name = name ?? "",
                 Mod = "0.18.1",
-                ProtocolVersion = Protocol.Version,
+                ProtocolVersion = Protocol.WireVersion,
                 ModListHash = Protocol.HashModList(CoopRuntime.ModList()),
                 Mode = Test ? "normal" : mode,
                 DmMin = 0,

@@ -50,7 +50,7 @@ namespace DamageInsight.Coop.Match
                 // The body is read for error codes too, because refusal details are carried in it.
                 string text = request.downloadHandler?.text ?? "";
                 // Inside a coroutine: a throw here surfaces from Unity's message loop rather than at our caller, so it is guarded at the answer itself.
-                Patches.Guard.Run("Co-op matchmaking (answer)", () => done(code, text));
+                Guard.Run("Co-op matchmaking (answer)", () => done(code, text));
             }
         }
     }

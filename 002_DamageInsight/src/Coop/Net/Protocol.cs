@@ -10,11 +10,11 @@ namespace DamageInsight.Coop.Net
     {
         public static bool IsDrop(LeaveReason reason)
         {
-            // Only AssumedDead and Quit count as drops; every other reason returns false.
+            // A lost connection and a timeout count as drops; every other reason returns false.
             switch (reason)
             {
-                case LeaveReason.AssumedDead:
-                case LeaveReason.Quit:
+                case LeaveReason.ConnectionLost:
+                case LeaveReason.Timeout:
                     return true;
                 default:
                     return false;
@@ -29,7 +29,7 @@ namespace DamageInsight.Coop.Net
     {
         /// <summary>Bumped the moment the wire layout shifts: a mixed pair of mods
         /// would mis-read once and take that straight into the scene's synced state.</summary>
-        public const ushort Version = 1;
+        public const ushort WireVersion = 1;
 
         /// <summary>
         /// The level cap: the host plus three. Matchmade rooms stay at two.
@@ -38,13 +38,13 @@ namespace DamageInsight.Coop.Net
         public const int MatchmadePlayers = 2;
 
         /// <summary>Message types from this value up belong to the game.</summary>
-        public const byte FirstGameMessage = 32;
+        public const byte FirstGameType = 32;
         /// <summary>
         /// Counts bytes, not messages.
         /// </summary>
         public const int GameHeaderBytes = 2;
 
-        public static bool IsGameMessage(MessageType type) { return (byte)type >= (byte)FirstGameMessage; }
+        public static bool IsGameMessage(MessageType type) { return (byte)type >= FirstGameType; }
 
         /// <summary>
         /// Hash of a mod list: entries trimmed, lower-cased, empty ones dropped, sorted and joined.
@@ -82,8 +82,10 @@ namespace DamageInsight.Coop.Net
         /// </summary>
         public const int MaxNameChars = 32;
         /// <summary>UTF-8 bytes a name of <see cref="MaxNameChars"/> characters can take.</summary>
-        public const int MaxNameBytes = MaxNameChars * 3;
-        public const int MaxVersionBytes = 128;
+        public const int MaxPlayerName = MaxNameChars * 3;
+        public const int MaxModVersion = 128;
+        /// <summary>Bytes of a mod-list hash: <see cref="HashModList"/> gives sixteen hex digits.</summary>
+        public const int MaxModListHash = 64;
 
         public static string CleanName(string name, int slot)
         {

@@ -57,35 +57,4 @@ namespace DamageInsight.Coop.Net
 
         Action<string> ConnectRequested { set; }
     }
-
-    public enum LobbyProblem
-    {
-        /// <summary>
-        /// None is zero, so a default LobbyProblem means no problem.
-        /// </summary>
-        None,
-        NoSteam,
-        NotInCastle,
-        CreateFailed,
-        LobbyGone,
-        LobbyFull,
-        JoinFailed,
-        VersionMismatch,
-        StartFailed,
-        SessionEnded,
-    }
-
-    public enum LobbyState
-    {
-        /// <summary>
-        /// Idle is zero, the state of a default LobbyState.
-        /// </summary>
-        Idle,
-        Creating,
-        Hosting,
-        WaitingForCastle,
-        Joining,
-        InLobby,
-        Failed,
-    }
 }

@@ -100,7 +100,7 @@ namespace DamageInsight.Coop.Net
                 var info = c.m_info;
                 StatusChanged?.Invoke(new SteamStatusChange(
                     c.m_hConn.m_HSteamNetConnection,
-                    info.m_eState,
+                    (SteamConnState)info.m_eState,
                     info.m_identityRemote.GetSteamID64(),
                     info.m_hListenSocket != Steamworks.HSteamListenSocket.Invalid,
                     info.m_eEndReason,
@@ -258,7 +258,7 @@ namespace DamageInsight.Coop.Net
             var status = default(Steamworks.SteamNetworkingQuickConnectionStatus);
             try
             {
-                if (!Steamworks.SteamNetworkingSockets.GetQuickConnectionStatus(new Steamworks.HSteamNetConnection(connection), ref status)) return false;
+                if (!Steamworks.SteamNetworkingSockets.GetQuickConnectionStatus(new Steamworks.HSteamNetConnection(connection), out status)) return false;
                 pingMs = status.m_nPing;
                 // Local quality is the fraction of packets delivered, so 0.97 gives 3% loss. A
                 // negative quality means there is no measurement yet.
@@ -295,7 +295,7 @@ namespace DamageInsight.Coop.Net
             {
                 if (!Steamworks.SteamAPI.IsSteamRunning()) return null;
                 var status = default(Steamworks.SteamRelayNetworkStatus_t);
-                var net = Steamworks.SteamNetworkingUtils.GetRelayNetworkStatus(ref status);
+                var net = Steamworks.SteamNetworkingUtils.GetRelayNetworkStatus(out status);
                 // The debug message may be null. When it is empty after trimming it is left out.
                 string msg = (status.m_debugMsg ?? "").Trim();
                 return "relay " + Name(net)

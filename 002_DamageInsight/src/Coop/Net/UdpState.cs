@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using DamageInsight.Coop.Identity;
 using DamageInsight.Coop.Rules;
 
 namespace DamageInsight.Coop.Net

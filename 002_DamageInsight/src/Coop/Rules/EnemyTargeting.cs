@@ -215,8 +215,8 @@ namespace DamageInsight.Coop.Rules
             {
                 // The same ranges are enforced on read. The request is clamped to -1..1 whatever
                 // arrived.
-                note.ClearedLevel = Math.Max(UnknownProgress, Math.Min(10, r.ReadSByte()));
-                note.Request = (HealthRequest)Math.Max(-1, Math.Min(1, r.ReadSByte()));
+                note.ClearedLevel = Math.Max(UnknownProgress, Math.Min(10, (int)r.ReadSByte()));
+                note.Request = (HealthRequest)Math.Max(-1, Math.Min(1, (int)r.ReadSByte()));
                 // Any nonzero byte reads as true.
                 note.Ok = r.ReadByte() != 0;
                 // The read order must match the write order: level, request, ok, value.

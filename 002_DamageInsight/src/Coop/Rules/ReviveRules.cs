@@ -210,13 +210,3 @@ public sealed class ReviveRules
         return true;
     }
 }
-
-/// <summary>The host's answer to a request to revive someone.</summary>
-public enum ReviveResponse
-{
-    Revived,
-    NotDown,
-    LimitReached,
-    ReviverCannot,
-    RunOver,
-}

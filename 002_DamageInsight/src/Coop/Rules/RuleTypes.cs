@@ -8,7 +8,8 @@ namespace DamageInsight.Coop.Rules
         Back,
         LostAlone,
         Lost,
-        HostLeftAlone,
+        HostLeft,
+        StillAlone,
     }
 
     public enum DropNoteKind : byte

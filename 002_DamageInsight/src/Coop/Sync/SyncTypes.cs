@@ -98,7 +98,7 @@ namespace DamageInsight.Coop.Sync
 
     public enum SampleKind : byte
     {
-        Empty,
+        None,
         Waiting,
         Interpolated,
         Extrapolated,
