@@ -5,12 +5,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
 {
-    [RequireComponent(typeof(RectTransform))]
     public abstract class UIBehaviour : MonoBehaviour
     {
         protected virtual void Awake()
         {
-            RectTransformOf(this);
+            foreach (RequireComponent required in GetType().GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                if (required.m_Type0 == typeof(RectTransform))
+                {
+                    RectTransformOf(this);
+                }
+            }
         }
 
         // UI components live on a RectTransform; a plain Transform is swapped for one, as Unity's

@@ -19,6 +19,7 @@ namespace UnityEngine.UI
         public Mode mode { get; set; }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour
     {
         public enum Transition
@@ -62,6 +63,7 @@ namespace UnityEngine.UI
         public Direction direction { get; set; } = Direction.LeftToRight;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType

@@ -4,6 +4,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
@@ -79,6 +80,7 @@ namespace UnityEngine.UI
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Outline : UIBehaviour
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
@@ -86,6 +88,7 @@ namespace UnityEngine.UI
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
     }

@@ -4,11 +4,13 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour
     {
         public float preferredHeight { get; set; } = -1f;
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public abstract class HorizontalOrVerticalLayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
@@ -26,6 +28,7 @@ namespace UnityEngine.UI
     {
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode
@@ -38,6 +41,7 @@ namespace UnityEngine.UI
         public FitMode verticalFit { get; set; }
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode
