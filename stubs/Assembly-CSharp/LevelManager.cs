@@ -98,6 +98,7 @@ namespace Level
             if (potion == null) return null;
             Potion dropped = UnityEngine.Object.Instantiate(potion);
             dropped.transform.position = position;
+            dropped.gameObject.SetActive(true);
             return dropped;
         }
 
@@ -152,6 +153,7 @@ namespace Level
             if (original == null) return null;
             T dropped = UnityEngine.Object.Instantiate(original);
             dropped.transform.position = position;
+            dropped.gameObject.SetActive(true);
             return dropped;
         }
     }

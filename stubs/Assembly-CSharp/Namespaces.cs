@@ -1,5 +1,5 @@
 // Stand-in for the game's code (Assembly-CSharp): not the real game. The plugin imports these namespaces
-// (`using Runs;`, `using AchievementTrackers;`, `using Plugins.Data;`) without naming a type of them, so each
+// (`using Runs;`, `using Plugins.Data;`) without naming a type of them, so each
 // only has to exist; the one type in each is there for that alone.
 
 namespace Runs
@@ -11,7 +11,8 @@ namespace Runs
 
 namespace AchievementTrackers
 {
-    public static partial class AchievementTrackersNamespace
+    /// <summary>Follows the player's deeds for the game's achievements (a component of the player).</summary>
+    public partial class PlayerAchievementTracker : UnityEngine.MonoBehaviour
     {
     }
 }

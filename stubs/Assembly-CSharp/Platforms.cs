@@ -144,6 +144,7 @@ namespace Platforms.Steam
             _backupFilePath = _saveFilePath + ".bak";
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public SaveFileModel Load()
         {
             if (!File.Exists(_saveFilePath)) return new SaveFileModel();
@@ -151,6 +152,7 @@ namespace Platforms.Steam
             return SaveFileModel.FromJson(ref json);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Save(SaveFileModel data)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_saveFilePath));

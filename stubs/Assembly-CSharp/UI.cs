@@ -1,4 +1,5 @@
 // Stand-in for the game's code (Assembly-CSharp), namespace UI: not the real game, only the members this project calls.
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -70,6 +71,13 @@ namespace UI
     public partial class NpcConversation : Dialogue
     {
         public bool visible;
+
+        /// <summary>Waits until the player presses the interaction key.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IEnumerator CWaitInput()
+        {
+            while (!UserInput.KeyMapper.Map.Interaction.WasPressed) yield return null;
+        }
     }
 
     public partial class Narration : MonoBehaviour
