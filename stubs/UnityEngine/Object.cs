@@ -173,6 +173,11 @@ namespace UnityEngine
                     CopyFields(from, to, map);
                 }
             }
+            if (sourceGo.transform.parent != null && (parent == null || worldPositionStays))
+            {
+                root.transform.position = sourceGo.transform.position;
+                root.transform.rotation = sourceGo.transform.rotation;
+            }
             if (parent != null)
             {
                 root.transform.SetParent(parent, worldPositionStays);
@@ -194,7 +199,12 @@ namespace UnityEngine
             return copy;
         }
 
-        internal static void CopyFields(object from, object to, Dictionary<Object, Object> map)
+        // Unity's rules: public fields and [SerializeField] ones (every field of the engine's own types), not
+        // [NonSerialized], readonly or delegate fields. A reference to an object of the copied hierarchy points at its
+        // copy; arrays, lists, [Serializable] classes and the engine's own classes (such as UnityEvent) are copied (to a
+        // depth of 10); dictionaries and sets are left
+        // as the copy's constructor made them; other references are shared.
+        internal static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth = 0)
         {
             for (var type = from.GetType(); type != null && type != typeof(Object) && type != typeof(object); type = type.BaseType)
             {
@@ -202,7 +212,7 @@ namespace UnityEngine
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
 #pragma warning disable SYSLIB0050 // [NonSerialized] is how a field says Unity does not copy it
-                    if ((field.Attributes & FieldAttributes.NotSerialized) != 0 || field.IsInitOnly)
+                    if ((field.Attributes & FieldAttributes.NotSerialized) != 0 || field.IsInitOnly || typeof(Delegate).IsAssignableFrom(field.FieldType))
 #pragma warning restore SYSLIB0050
                     {
                         continue;
@@ -211,35 +221,63 @@ namespace UnityEngine
                     {
                         continue;
                     }
-                    field.SetValue(to, Remap(field.GetValue(from), map));
+                    var value = Remap(field.GetValue(from), map, depth);
+                    if (value != NotCopied)
+                    {
+                        field.SetValue(to, value);
+                    }
                 }
             }
         }
 
-        private static object Remap(object value, Dictionary<Object, Object> map)
+        private static object Remap(object value, Dictionary<Object, Object> map, int depth)
         {
             switch (value)
             {
-                case Object o when map.TryGetValue(o, out var copy):
-                    return copy;
-                case Array array when typeof(Object).IsAssignableFrom(array.GetType().GetElementType()):
+                case null:
+                    return null;
+                case Object o:
+                    return map.TryGetValue(o, out var copy) ? copy : o;
+                case string _:
+                    return value;
+                case Delegate call when call.Target is Object target && map.TryGetValue(target, out var newTarget) && !call.Method.IsStatic:
+                    return Delegate.CreateDelegate(call.GetType(), newTarget, call.Method);
+                case Array array when array.Rank == 1 && depth < 10:
                     var newArray = (Array)array.Clone();
                     for (var i = 0; i < newArray.Length; i++)
                     {
-                        newArray.SetValue(Remap(array.GetValue(i), map), i);
+                        newArray.SetValue(Remap(array.GetValue(i), map, depth + 1), i);
                     }
                     return newArray;
-                case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>)
-                        && typeof(Object).IsAssignableFrom(value.GetType().GetGenericArguments()[0]):
+                case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>) && depth < 10:
                     var newList = (IList)Activator.CreateInstance(value.GetType());
                     foreach (var item in list)
                     {
-                        newList.Add(Remap(item, map));
+                        newList.Add(Remap(item, map, depth + 1));
                     }
                     return newList;
+                case IEnumerable _ when value.GetType().IsClass && value.GetType().Assembly == typeof(object).Assembly:
+                    return NotCopied; // dictionaries, sets, queues: Unity does not copy them; the copy keeps its own
                 default:
-                    return value;
+                    var type = value.GetType();
+#pragma warning disable SYSLIB0050 // a [Serializable] class is copied with its object, as Unity does
+                    var serialized = type.IsSerializable || type.Assembly == typeof(Object).Assembly;
+#pragma warning restore SYSLIB0050
+                    if (!type.IsClass || !serialized || type.Assembly == typeof(object).Assembly || depth >= 10 || value is Delegate)
+                    {
+                        return value;
+                    }
+                    // A new one from its constructor, so that the fields Unity does not copy are the constructor's.
+                    var clone = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                        ? Activator.CreateInstance(type, true)
+                        : MemberwiseCloneMethod.Invoke(value, null);
+                    CopyFields(value, clone, map, depth + 1);
+                    return clone;
             }
         }
+
+        private static readonly object NotCopied = new object();
+
+        private static readonly MethodInfo MemberwiseCloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
     }
 }
