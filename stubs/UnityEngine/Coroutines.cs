@@ -97,8 +97,13 @@ namespace UnityEngine
             }
         }
 
+        // Anything but WaitForEndOfFrame waits at least until the next frame.
         private bool Ready(bool endOfFrame)
         {
+            if (!(waitingOn is WaitForEndOfFrame) && Time.frameCount <= yieldFrame)
+            {
+                return false;
+            }
             switch (waitingOn)
             {
                 case WaitForEndOfFrame _:
@@ -112,7 +117,7 @@ namespace UnityEngine
                 case AsyncOperation operation:
                     return !endOfFrame && operation.isDone;
                 default:
-                    return !endOfFrame && Time.frameCount > yieldFrame;
+                    return !endOfFrame;
             }
         }
 
