@@ -165,3 +165,18 @@ namespace GameResources
         public bool empty => reference == null || string.IsNullOrEmpty(reference.AssetGUID);
     }
 }
+
+namespace GameResources
+{
+    /// <summary>The game's texts by key in the current language.</summary>
+    public static partial class Localization
+    {
+        public static readonly Dictionary<string, string> _strings = new Dictionary<string, string>();
+
+        public static bool TryGetLocalizedString(string key, out string text)
+        {
+            text = null;
+            return key != null && _strings.TryGetValue(key, out text);
+        }
+    }
+}
