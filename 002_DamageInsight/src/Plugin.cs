@@ -353,7 +353,7 @@ namespace DamageInsight
 
             DailyEnabled = Config.Bind("Daily run", "DailyEnabled", false,
                 "Daily run (online): the same run for everyone each day, one try, in its own save slot.");
-            DailyServer = Config.Bind("Daily run", "DailyServer", "http://127.0.0.1:5077",
+            DailyServer = Config.Bind("Daily run", "DailyServer", "",
                 "The mod's server: daily runs, co-op matchmaking, reports, run logs and balance votes.");
             DailyName = Config.Bind("Daily run", "DailyName", "",
                 "Your name on the daily boards.");
