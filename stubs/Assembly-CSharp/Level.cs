@@ -309,6 +309,8 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void InteractWith(Character character)
         {
+            if (character != null && character.health != null)
+                character.health.SetCurrentHealth(Math.Min(character.health.maximumHealth, character.health.currentHealth + _healAmount));
             Destroy(gameObject);
         }
     }
