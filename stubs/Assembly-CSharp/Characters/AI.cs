@@ -21,12 +21,12 @@ namespace Characters.AI
             StartCoroutine(CProcess());
         }
 
-        protected virtual IEnumerator CProcess()
+        public virtual IEnumerator CProcess()
         {
             yield break;
         }
 
-        private IEnumerator CCheckStun()
+        public IEnumerator CCheckStun()
         {
             while (character != null && character.status != null && (character.status.stuned || character.status.freezed))
             {
@@ -233,7 +233,7 @@ namespace Characters.AI.YggdrasillElderEnt
             _onPhase2?.Run();
         }
 
-        protected override IEnumerator CProcess()
+        public override IEnumerator CProcess()
         {
             yield return null;
         }
@@ -279,7 +279,7 @@ namespace Characters.AI.Chimera
         {
         }
 
-        protected override IEnumerator CProcess()
+        public override IEnumerator CProcess()
         {
             yield return null;
         }
@@ -332,7 +332,7 @@ namespace Characters.AI.TwinSister
         public ThunderAttack _thunderAttack;
         public RangeAttack _rangeAttack;
 
-        protected override IEnumerator CProcess()
+        public override IEnumerator CProcess()
         {
             yield return null;
         }
@@ -353,7 +353,7 @@ namespace Characters.AI.TwinSister
             gameObject.SetActive(false);
         }
 
-        protected override IEnumerator CProcess()
+        public override IEnumerator CProcess()
         {
             yield return null;
         }

@@ -50,7 +50,7 @@ namespace Characters
         public TrueOnlyLogicalSumList stealth = new TrueOnlyLogicalSumList();
         public HitReaction hit;
         public CharacterAnimationController animationController;
-        public CharacterChronometer chronometer;
+        public CharacterChronometer chronometer = new CharacterChronometer();
         public CharacterAbilityManager ability;
         public Motion runningMotion;
         public List<Characters.Actions.Action> actions = new List<Characters.Actions.Action>();
@@ -322,7 +322,7 @@ namespace Characters
 
     public partial class CharacterChronometer
     {
-        public ChronometerBase master;
-        public ChronometerBase animation;
+        public ChronometerBase master = new ChronometerBase();
+        public ChronometerBase animation = new ChronometerBase();
     }
 }

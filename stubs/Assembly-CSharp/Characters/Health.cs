@@ -22,7 +22,6 @@ namespace Characters
         public event TookDamageDelegate onTookDamage;
         public event BeforeTakeHealth OnBeforeTakeHealth;
         public event Action onChanged;
-        public event Action onDie;
         public event Action onDiedTryCatch;
 
         public bool TakeDamage(ref Damage damage)
@@ -112,7 +111,6 @@ namespace Characters
                 return;
             }
             dead = true;
-            onDie?.Invoke();
             onDiedTryCatch?.Invoke();
         }
     }

@@ -61,8 +61,6 @@ namespace Characters.Player
         public Weapon polymorphWeapon;
         public float _remainCooldown;
 
-        public event Action onChanged;
-
         public Weapon current => weapons[currentIndex];
         public Weapon next => weapons[(currentIndex + 1) % weapons.Length];
         public Weapon polymorphOrCurrent => polymorphWeapon != null ? polymorphWeapon : current;
@@ -75,13 +73,11 @@ namespace Characters.Player
                 weapon.owner = owner;
                 weapon.state = Characters.Gear.Gear.State.Equipped;
             }
-            onChanged?.Invoke();
         }
 
         public void ChangeWeapon(int index)
         {
             currentIndex = index;
-            onChanged?.Invoke();
         }
 
         public bool NextWeapon(bool force)
@@ -105,8 +101,6 @@ namespace Characters.Player
     {
         public Character owner;
         public List<Item> items = new List<Item>();
-
-        public event Action onChanged;
 
         /// <summary>Puts new in the place of old.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -132,7 +126,6 @@ namespace Characters.Player
                 @new.state = Characters.Gear.Gear.State.Equipped;
             }
             old?.Discard();
-            onChanged?.Invoke();
         }
 
         public void Discard(int index)
@@ -140,14 +133,12 @@ namespace Characters.Player
             var old = items[index];
             items[index] = null;
             old?.Discard();
-            onChanged?.Invoke();
         }
 
         public bool Remove(int index)
         {
             var old = items[index];
             items[index] = null;
-            onChanged?.Invoke();
             return old != null;
         }
 
@@ -159,7 +150,6 @@ namespace Characters.Player
             {
                 items[i] = i < held.Count ? held[i] : null;
             }
-            onChanged?.Invoke();
         }
     }
 
@@ -167,8 +157,6 @@ namespace Characters.Player
     {
         public Character owner;
         public List<Quintessence> items = new List<Quintessence>();
-
-        public event Action onChanged;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Change(Quintessence old, Quintessence @new)
@@ -198,7 +186,6 @@ namespace Characters.Player
                 quintessence.owner = owner;
                 quintessence.state = Characters.Gear.Gear.State.Equipped;
             }
-            onChanged?.Invoke();
         }
 
         public void UseAt(int index)
@@ -210,7 +197,6 @@ namespace Characters.Player
         {
             var old = items[index];
             items[index] = null;
-            onChanged?.Invoke();
             return old != null;
         }
     }
