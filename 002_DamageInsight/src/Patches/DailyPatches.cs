@@ -3,7 +3,7 @@ using Characters;
 using Characters.Abilities;
 using Characters.Gear;
 using CutScenes.Shots.Events.Customs;
-using Data.GameData;
+using static Data.GameData;
 using GameResources;
 using HarmonyLib;
 using Platforms;
