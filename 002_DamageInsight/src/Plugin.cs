@@ -224,6 +224,7 @@ namespace DamageInsight
                 gameObject.AddComponent<ModService>();
                 gameObject.AddComponent<DailyService>();
                 gameObject.AddComponent<ShotOutlines>();
+                gameObject.AddComponent<CombatLogWindow>();
             });
 
             ApplyPatches();
