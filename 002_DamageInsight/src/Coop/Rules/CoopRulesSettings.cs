@@ -95,12 +95,12 @@ namespace DamageInsight.Coop.Rules
 
         public void Clamp()
         {
-            HoldSeconds = CoopRulesSettings.Range(HoldSeconds, DefaultRoomClearHealth, 10f, DefaultHoldSeconds);
+            HoldSeconds = CoopRulesSettings.Range(HoldSeconds, 0.1f, 10f, DefaultHoldSeconds);
             ReviveHealth = CoopRulesSettings.Range(ReviveHealth, 0.01f, 1f, DefaultReviveHealth);
             // Zero revives per room is allowed and turns reviving off.
             RevivesPerRoom = CoopRulesSettings.Range(RevivesPerRoom, 0, 10);
             RoomClearHealth = CoopRulesSettings.Range(RoomClearHealth, 0.01f, 1f, DefaultRoomClearHealth);
-            Reach = CoopRulesSettings.Range(Reach, DefaultRoomClearHealth, 20f, DefaultReach);
+            Reach = CoopRulesSettings.Range(Reach, 0.1f, 20f, DefaultReach);
         }
     }
 
