@@ -1,4 +1,4 @@
-// Stand-in for Unity's assets (Texture, Texture2D, RenderTexture, Sprite, Font, Material, Shader,
+// Stand-in for Unity's assets (Texture, Texture2D, RenderTexture, Sprite, Material, Shader,
 // MaterialPropertyBlock, AudioClip, AnimationCurve, Resources): not the real engine. They are data; nothing is
 // drawn or played. Missing art is a blank placeholder.
 using System;
@@ -44,8 +44,6 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 
         public TextureWrapMode wrapMode { get; set; }
-
-        public int anisoLevel { get; set; } = 1;
     }
 
     public sealed partial class Texture2D : Texture
@@ -70,41 +68,17 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
 
-        public int mipmapCount { get; private set; } = 1;
+        internal void Reinitialize(int width, int height) => Reinitialize(width, height, format, false);
 
-        public bool isReadable => true;
-
-        public static Texture2D whiteTexture => Filled(Color.white);
-
-        public static Texture2D blackTexture => Filled(Color.black);
-
-        private static Texture2D Filled(Color color)
-        {
-            var t = new Texture2D(4, 4);
-            t.SetPixels(Enumerable.Repeat(color, 16).ToArray());
-            return t;
-        }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, mipmapCount > 1);
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
+        private void Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
             this.width = width;
             this.height = height;
             this.format = format;
-            mipmapCount = hasMipMap ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
             pixels = new Color32[Math.Max(0, width * height)];
-            return true;
         }
 
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-
-        public Color GetPixel(int x, int y)
-        {
-            return pixels.Length == 0 ? Color.clear : (Color)pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        }
-
-        public void SetPixel(int x, int y, Color color)
+        private void Put(int x, int y, Color color)
         {
             if (x >= 0 && y >= 0 && x < width && y < height)
             {
@@ -114,19 +88,6 @@ namespace UnityEngine
 
         public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
 
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var block = new Color[blockWidth * blockHeight];
-            for (var j = 0; j < blockHeight; j++)
-            {
-                for (var i = 0; i < blockWidth; i++)
-                {
-                    block[j * blockWidth + i] = pixels[(y + j) * width + x + i];
-                }
-            }
-            return block;
-        }
-
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
         public void SetPixels(Color[] colors)
@@ -135,17 +96,6 @@ namespace UnityEngine
             for (var i = 0; i < pixels.Length; i++)
             {
                 pixels[i] = colors[i];
-            }
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (var j = 0; j < blockHeight; j++)
-            {
-                for (var i = 0; i < blockWidth; i++)
-                {
-                    SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-                }
             }
         }
 
@@ -185,19 +135,12 @@ namespace UnityEngine
             {
                 for (var x = 0; x < (int)source.width; x++)
                 {
-                    SetPixel(destX + x, destY + y, from != null ? from.GetPixel((int)source.x + x, (int)source.y + y) : Color.black);
+                    Put(destX + x, destY + y, from != null ? from.GetPixel((int)source.x + x, (int)source.y + y) : Color.black);
                 }
             }
         }
 
         internal Color32[] RawPixels => pixels;
-
-        internal void SetRaw(int width, int height, Color32[] data)
-        {
-            this.width = width;
-            this.height = height;
-            pixels = data;
-        }
     }
 
     public partial class RenderTexture : Texture
@@ -209,27 +152,12 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
             pixels = new Color32[width * height];
         }
 
         public static RenderTexture active { get; set; }
 
-        public int depth { get; set; }
-
         internal Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? pixels[y * width + x] : Color.black;
-
-        public void Release()
-        {
-        }
-
-        public bool Create() => true;
-    }
-
-    public enum SpriteMeshType
-    {
-        FullRect,
-        Tight
     }
 
     public sealed partial class Sprite : Object
@@ -238,15 +166,7 @@ namespace UnityEngine
         {
         }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0u, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null)
             {
@@ -259,7 +179,6 @@ namespace UnityEngine
                 // The pivot is given as a share of the rect; the sprite keeps it in pixels.
                 pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 pixelsPerUnit = pixelsPerUnit,
-                border = border,
                 name = string.Empty
             };
         }
@@ -268,15 +187,9 @@ namespace UnityEngine
 
         public Rect rect { get; private set; }
 
-        public Rect textureRect => rect;
-
         public Vector2 pivot { get; private set; }
 
         public float pixelsPerUnit { get; private set; }
-
-        public Vector4 border { get; private set; }
-
-        public bool packed => false;
 
         public Bounds bounds
         {
@@ -298,47 +211,6 @@ namespace UnityEngine
             }
         }
 
-        public ushort[] triangles => new ushort[] { 0, 1, 2, 2, 3, 0 };
-
-        public Vector2[] uv
-        {
-            get
-            {
-                var w = texture != null && texture.width > 0 ? texture.width : 1f;
-                var h = texture != null && texture.height > 0 ? texture.height : 1f;
-                return new[] { new Vector2(rect.xMin / w, rect.yMin / h), new Vector2(rect.xMin / w, rect.yMax / h), new Vector2(rect.xMax / w, rect.yMax / h), new Vector2(rect.xMax / w, rect.yMin / h) };
-            }
-        }
-
-        // A blank placeholder for art that the stand-in does not have.
-        public static Sprite Blank(string name)
-        {
-            var sprite = Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f), 100f);
-            sprite.name = name ?? string.Empty;
-            return sprite;
-        }
-    }
-
-    public partial class Font : Object
-    {
-        public Font()
-        {
-        }
-
-        public Font(string name)
-        {
-            this.name = name;
-        }
-
-        public int fontSize { get; set; } = 16;
-
-        public bool dynamic => true;
-
-        public Material material { get; set; }
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
     }
 
     public sealed partial class Shader : Object
@@ -372,45 +244,24 @@ namespace UnityEngine
                 return id;
             }
         }
-
-        public bool isSupported => true;
     }
 
-    // Named shader properties held as values, as a material or a property block holds them.
+    // Named shader properties held as values, as a property block holds them.
     public partial class MaterialPropertyBlock
     {
         [NonSerialized]
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        public bool isEmpty => values.Count == 0;
-
         public void Clear() => values.Clear();
-
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
 
         public void SetFloat(int nameID, float value) => values[nameID] = value;
 
-        public void SetInt(string name, int value) => values[Shader.PropertyToID(name)] = (float)value;
-
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
-
-        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-
         public void SetColor(int nameID, Color value) => values[nameID] = value;
 
-        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-
         public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : Color.clear;
-
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
     }
 
+    // A material holds its shader and the properties set on it (the game's stand-in sets the ones its shader has).
     public partial class Material : Object
     {
         [NonSerialized]
@@ -422,32 +273,7 @@ namespace UnityEngine
             name = shader != null ? shader.name : string.Empty;
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            renderQueue = source.renderQueue;
-            foreach (var pair in source.values)
-            {
-                values[pair.Key] = pair.Value;
-            }
-        }
-
         public Shader shader { get; set; }
-
-        public int renderQueue { get; set; } = 2000;
-
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
-
-        public Texture mainTexture
-        {
-            get => GetTexture("_MainTex");
-            set => SetTexture("_MainTex", value);
-        }
 
         public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
 
@@ -456,36 +282,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
 
         public void SetFloat(int nameID, float value) => values[nameID] = value;
-
-        public void SetInt(string name, int value) => values[Shader.PropertyToID(name)] = (float)value;
-
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
-
-        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-
-        public void SetColor(int nameID, Color value) => values[nameID] = value;
-
-        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
-
-        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
-
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-
-        public int GetInt(string name) => (int)GetFloat(name);
-
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : Color.white;
-
-        public Texture GetTexture(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
-
-        public void EnableKeyword(string keyword) => values[Shader.PropertyToID("keyword:" + keyword)] = true;
-
-        public void DisableKeyword(string keyword) => values.Remove(Shader.PropertyToID("keyword:" + keyword));
-
-        public bool IsKeywordEnabled(string keyword) => values.ContainsKey(Shader.PropertyToID("keyword:" + keyword));
     }
 
     public sealed partial class AudioClip : Object
@@ -508,8 +304,6 @@ namespace UnityEngine
 
         public int frequency { get; private set; }
 
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
-
         public bool SetData(float[] data, int offsetSamples)
         {
             var start = offsetSamples * channels;
@@ -519,18 +313,6 @@ namespace UnityEngine
                 return false;
             }
             Array.Copy(data, 0, this.data, start, count);
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            var start = offsetSamples * channels;
-            var count = Math.Min(data.Length, this.data.Length - start);
-            if (count <= 0)
-            {
-                return false;
-            }
-            Array.Copy(this.data, start, data, 0, count);
             return true;
         }
     }
@@ -579,31 +361,6 @@ namespace UnityEngine
             set => m_Keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToArray();
         }
 
-        public int length => m_Keys.Length;
-
-        public Keyframe this[int index] => m_Keys[index];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        public int AddKey(Keyframe key)
-        {
-            m_Keys = m_Keys.Concat(new[] { key }).OrderBy(k => k.time).ToArray();
-            return Array.IndexOf(m_Keys, key);
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            var tangent = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-
         public float Evaluate(float time)
         {
             if (m_Keys.Length == 0)
@@ -646,13 +403,5 @@ namespace UnityEngine
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.FindAll(typeof(T)).Cast<T>().ToArray();
 
-        public static Object[] FindObjectsOfTypeAll(Type type) => Engine.FindAll(type).ToArray();
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var operation = new AsyncOperation();
-            operation.Finish();
-            return operation;
-        }
     }
 }

@@ -32,14 +32,6 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get => owner.tag;
-            set => owner.tag = value;
-        }
-
-        public bool CompareTag(string tag) => owner.CompareTag(tag);
-
         public T GetComponent<T>() => owner.GetComponent<T>();
 
         public Component GetComponent(Type type) => owner.GetComponent(type);
@@ -132,8 +124,6 @@ namespace UnityEngine
         [NonSerialized]
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null)
@@ -186,20 +176,6 @@ namespace UnityEngine
             }
         }
 
-        // Invoke: the named method runs after the delay (scaled time), again every repeatRate seconds if repeating.
-        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
-
-        public void CancelInvoke() => Engine.CancelInvoke(this, null);
-
-        public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
-
-        public bool IsInvoking() => Engine.IsInvoking(this, null);
-
-        public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class ScriptableObject : Object

@@ -157,10 +157,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed partial class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract partial class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -237,46 +233,17 @@ namespace UnityEngine
     public partial class AsyncOperation : YieldInstruction
     {
         private bool done;
-        private Action<AsyncOperation> completedHandlers;
 
         public virtual bool isDone => done;
 
-        public virtual float progress
-        {
-            get => isDone ? 1f : progressValue;
-        }
+        public virtual float progress => isDone ? 1f : progressValue;
 
         internal float progressValue;
 
-        public bool allowSceneActivation { get; set; } = true;
-
-        public int priority { get; set; }
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone)
-                {
-                    value?.Invoke(this);
-                    return;
-                }
-                completedHandlers += value;
-            }
-            remove => completedHandlers -= value;
-        }
-
         internal void Finish()
         {
-            if (done)
-            {
-                return;
-            }
             done = true;
             progressValue = 1f;
-            var handlers = completedHandlers;
-            completedHandlers = null;
-            handlers?.Invoke(this);
         }
     }
 }

@@ -63,10 +63,6 @@ namespace UnityEngine
 
         public int layer { get; set; }
 
-        public string tag { get; set; } = "Untagged";
-
-        public bool CompareTag(string tag) => this.tag == tag;
-
         public bool activeSelf => active;
 
         public bool activeInHierarchy => active && !destroyed && !isPrefab && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -87,8 +83,6 @@ namespace UnityEngine
                 return root.dontDestroyOnLoad ? new SceneManagement.Scene(-1, "DontDestroyOnLoad") : SceneManagement.SceneManager.GetActiveScene();
             }
         }
-
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -144,8 +138,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
-
-        public Component GetComponent(string type) => components.FirstOrDefault(c => c && c.GetType().Name == type);
 
         public bool TryGetComponent<T>(out T component)
         {
@@ -267,18 +259,12 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.GameObjects.Where(g => g && g.activeInHierarchy && g.tag == tag).ToArray();
-
-        public static GameObject CreatePrimitive(PrimitiveType type) => new GameObject(type.ToString());
-
         // Copying for Instantiate: the objects of the hierarchy are made inactive-free of messages; ActivateCopy runs them.
         internal GameObject CopyHierarchy(Dictionary<Object, Object> map)
         {
             var t = (Transform)Activator.CreateInstance(transform.GetType(), true);
             t.CopyPlacement(transform);
-            var copy = new GameObject(name, t) { active = active, layer = layer, tag = tag, hideFlags = hideFlags };
+            var copy = new GameObject(name, t) { active = active, layer = layer };
             copy.pendingActivation = true;
             map[this] = copy;
             map[transform] = t;
@@ -338,15 +324,5 @@ namespace UnityEngine
             base.DestroyNow();
             Engine.RemoveGameObject(this);
         }
-    }
-
-    public enum PrimitiveType
-    {
-        Sphere,
-        Capsule,
-        Cylinder,
-        Cube,
-        Plane,
-        Quad
     }
 }

@@ -1,9 +1,7 @@
 // Stand-in for Unity's Input and KeyCode: not the real engine. No device is read: the host presses keys
 // (Input.Press), and a pressed key is down for the next frame (GetKeyDown and GetKey true that frame, GetKeyUp the
 // frame after). Axes are 0 and the mouse stays where the host puts it.
-using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -201,20 +199,6 @@ namespace UnityEngine
                 down = new HashSet<KeyCode>(queued);
                 queued.Clear();
             }
-            inputString = new string(down.Select(Typed).Where(c => c != '\0').ToArray());
-        }
-
-        private static char Typed(KeyCode key)
-        {
-            if (key >= KeyCode.A && key <= KeyCode.Z)
-            {
-                return (char)key;
-            }
-            if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9)
-            {
-                return (char)('0' + (key - KeyCode.Alpha0));
-            }
-            return key == KeyCode.Space ? ' ' : key == KeyCode.Backspace ? '\b' : key == KeyCode.Return ? '\n' : '\0';
         }
 
         public static bool GetKey(KeyCode key) => down.Contains(key);
@@ -223,45 +207,16 @@ namespace UnityEngine
 
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
 
-        public static bool GetKey(string name) => GetKey(KeyFromName(name));
-
-        public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
-
-        public static bool GetKeyUp(string name) => GetKeyUp(KeyFromName(name));
-
-        private static KeyCode KeyFromName(string name)
-        {
-            return Enum.TryParse<KeyCode>(name.Replace(" ", string.Empty), true, out var key) ? key : throw new ArgumentException("Input Key named: " + name + " is unknown");
-        }
-
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
 
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
-        public static bool anyKey => down.Count > 0;
-
         public static bool anyKeyDown => down.Count > 0;
-
-        public static string inputString { get; private set; } = string.Empty;
 
         public static string compositionString => string.Empty;
 
         public static Vector3 mousePosition { get; set; }
 
-        public static Vector2 mouseScrollDelta => Vector2.zero;
-
-        public static bool mousePresent => true;
-
-        public static float GetAxis(string axisName) => 0f;
-
         public static float GetAxisRaw(string axisName) => 0f;
-
-        public static bool GetButton(string buttonName) => false;
-
-        public static bool GetButtonDown(string buttonName) => false;
-
-        public static bool GetButtonUp(string buttonName) => false;
     }
 }

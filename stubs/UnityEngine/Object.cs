@@ -8,20 +8,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
-    }
-
     public partial class Object
     {
         private static int nextInstanceId;
@@ -46,8 +32,6 @@ namespace UnityEngine
             get => objectName;
             set => objectName = value ?? string.Empty;
         }
-
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => instanceId;
 

@@ -1,5 +1,5 @@
-// Stand-in for Unity's 2D colliders and queries (Collider2D, BoxCollider2D, CircleCollider2D, Rigidbody2D, Physics2D,
-// RaycastHit2D, ColliderDistance2D, ContactFilter2D, LayerMask): not the real engine. No physics is simulated:
+// Stand-in for Unity's 2D colliders and queries (Collider2D, BoxCollider2D, Physics2D, RaycastHit2D, ColliderDistance2D,
+// ContactFilter2D, LayerMask): not the real engine. No physics is simulated:
 // a collider is an axis-aligned box around its object, and the queries test those boxes.
 using System;
 using System.Collections.Generic;
@@ -12,8 +12,6 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
 
         public Vector2 offset { get; set; }
-
-        public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
 
         // The box in world space; a plain collider is a point at its object.
         public virtual Bounds bounds => new Bounds(Center, Vector3.zero);
@@ -39,23 +37,12 @@ namespace UnityEngine
             return new Vector2(Mathf.Clamp(position.x, b.min.x, b.max.x), Mathf.Clamp(position.y, b.min.y, b.max.y));
         }
 
-        public bool IsTouching(Collider2D collider) => Physics2D.Overlaps(this, collider);
-
         public int OverlapCollider(ContactFilter2D contactFilter, Collider2D[] results)
         {
             var found = Physics2D.Colliders(contactFilter).Where(c => c != this && Physics2D.Overlaps(this, c)).Take(results.Length).ToArray();
             Array.Copy(found, results, found.Length);
             return found.Length;
         }
-
-        public int OverlapCollider(ContactFilter2D contactFilter, List<Collider2D> results)
-        {
-            results.Clear();
-            results.AddRange(Physics2D.Colliders(contactFilter).Where(c => c != this && Physics2D.Overlaps(this, c)));
-            return results.Count;
-        }
-
-        public ColliderDistance2D Distance(Collider2D collider) => Physics2D.Distance(this, collider);
     }
 
     public partial class BoxCollider2D : Collider2D
@@ -72,89 +59,9 @@ namespace UnityEngine
         }
     }
 
-    public partial class CircleCollider2D : Collider2D
-    {
-        public float radius { get; set; } = 0.5f;
-
-        public override Bounds bounds
-        {
-            get
-            {
-                var scale = transform.lossyScale;
-                var d = 2f * radius * Math.Max(Math.Abs(scale.x), Math.Abs(scale.y));
-                return new Bounds(Center, new Vector3(d, d, 0f));
-            }
-        }
-    }
-
-    public partial class PolygonCollider2D : Collider2D
-    {
-        public Vector2[] points { get; set; } = Array.Empty<Vector2>();
-
-        public override Bounds bounds
-        {
-            get
-            {
-                if (points.Length == 0)
-                {
-                    return base.bounds;
-                }
-                var b = new Bounds(transform.TransformPoint(points[0] + offset), Vector3.zero);
-                foreach (var p in points)
-                {
-                    b.Encapsulate(transform.TransformPoint(p + offset));
-                }
-                return b;
-            }
-        }
-    }
-
-    public enum RigidbodyType2D
-    {
-        Dynamic,
-        Kinematic,
-        Static
-    }
-
-    public partial class Rigidbody2D : Component
-    {
-        public Vector2 velocity { get; set; }
-
-        public float gravityScale { get; set; } = 1f;
-
-        public RigidbodyType2D bodyType { get; set; }
-
-        public bool simulated { get; set; } = true;
-
-        public bool isKinematic
-        {
-            get => bodyType == RigidbodyType2D.Kinematic;
-            set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic;
-        }
-
-        public Vector2 position
-        {
-            get => transform.position;
-            set => transform.position = new Vector3(value.x, value.y, transform.position.z);
-        }
-
-        public void MovePosition(Vector2 position) => this.position = position;
-    }
-
     [Serializable]
     public partial struct LayerMask
     {
-        private static readonly string[] names = new string[32];
-
-        static LayerMask()
-        {
-            names[0] = "Default";
-            names[1] = "TransparentFX";
-            names[2] = "Ignore Raycast";
-            names[4] = "Water";
-            names[5] = "UI";
-        }
-
         private int m_Mask;
 
         public int value
@@ -166,44 +73,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
 
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-        // A layer name not known yet takes the next free user layer (8 and up), so the game's layer names resolve.
-        public static int NameToLayer(string layerName)
-        {
-            lock (names)
-            {
-                var index = Array.IndexOf(names, layerName);
-                if (index >= 0)
-                {
-                    return index;
-                }
-                for (var i = 8; i < 32; i++)
-                {
-                    if (names[i] == null)
-                    {
-                        names[i] = layerName;
-                        return i;
-                    }
-                }
-                return -1;
-            }
-        }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? string.Empty : string.Empty;
-
-        public static int GetMask(params string[] layerNames)
-        {
-            var mask = 0;
-            foreach (var n in layerNames)
-            {
-                var layer = NameToLayer(n);
-                if (layer >= 0)
-                {
-                    mask |= 1 << layer;
-                }
-            }
-            return mask;
-        }
     }
 
     [Serializable]
@@ -213,21 +82,11 @@ namespace UnityEngine
         public bool useLayerMask;
         public LayerMask layerMask;
 
-        public ContactFilter2D NoFilter()
-        {
-            useTriggers = true;
-            useLayerMask = false;
-            layerMask = -1;
-            return this;
-        }
-
         public void SetLayerMask(LayerMask layerMask)
         {
             this.layerMask = layerMask;
             useLayerMask = true;
         }
-
-        public void ClearLayerMask() => useLayerMask = false;
 
         public bool IsFilteringLayerMask(GameObject obj) => useLayerMask && (layerMask & (1 << obj.layer)) == 0;
     }
@@ -242,8 +101,6 @@ namespace UnityEngine
 
         public float distance { get; set; }
 
-        public float fraction { get; set; }
-
         public Transform transform => collider != null ? collider.transform : null;
 
         public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
@@ -252,27 +109,10 @@ namespace UnityEngine
     public partial struct ColliderDistance2D
     {
         public float distance { get; set; }
-
-        public bool isOverlapped => distance < 0f;
-
-        public bool isValid { get; set; }
-
-        public Vector2 pointA { get; set; }
-
-        public Vector2 pointB { get; set; }
-
-        public Vector2 normal { get; set; }
     }
 
     public static partial class Physics2D
     {
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-
-        public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
-
-        public static bool queriesHitTriggers { get; set; } = true;
-
         public static void SyncTransforms()
         {
         }
@@ -284,7 +124,7 @@ namespace UnityEngine
 
         private static IEnumerable<Collider2D> Colliders(int layerMask)
         {
-            var filter = new ContactFilter2D { useTriggers = queriesHitTriggers };
+            var filter = new ContactFilter2D { useTriggers = true };
             filter.SetLayerMask(layerMask);
             return Colliders(filter);
         }
@@ -296,26 +136,10 @@ namespace UnityEngine
             return x.min.x <= y.max.x && x.max.x >= y.min.x && x.min.y <= y.max.y && x.max.y >= y.min.y;
         }
 
-        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius) => OverlapCircleAll(point, radius, DefaultRaycastLayers);
-
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask)
         {
             return Colliders(layerMask).Where(c => (c.ClosestPoint(point) - point).sqrMagnitude <= radius * radius).ToArray();
         }
-
-        public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask) => OverlapCircleAll(point, radius, layerMask).FirstOrDefault();
-
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask) => Colliders(layerMask).FirstOrDefault(c => c.OverlapPoint(point));
-
-        public static Collider2D OverlapBox(Vector2 point, Vector2 size, float angle, int layerMask)
-        {
-            var box = new Bounds(point, size);
-            return Colliders(layerMask).FirstOrDefault(c => c.bounds.min.x <= box.max.x && c.bounds.max.x >= box.min.x && c.bounds.min.y <= box.max.y && c.bounds.max.y >= box.min.y);
-        }
-
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => Raycast(origin, direction, float.PositiveInfinity, DefaultRaycastLayers);
-
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance) => Raycast(origin, direction, distance, DefaultRaycastLayers);
 
         // The nearest box the ray enters within distance (a slab test on each collider's bounds).
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask)
@@ -364,8 +188,7 @@ namespace UnityEngine
                         collider = c,
                         point = origin + dir * tMin,
                         normal = normal,
-                        distance = tMin,
-                        fraction = float.IsInfinity(distance) ? 0f : tMin / distance
+                        distance = tMin
                     };
                 }
             }
@@ -380,8 +203,7 @@ namespace UnityEngine
             var dx = Math.Max(a.min.x - b.max.x, b.min.x - a.max.x);
             var dy = Math.Max(a.min.y - b.max.y, b.min.y - a.max.y);
             var distance = dx > 0f && dy > 0f ? (float)Math.Sqrt(dx * dx + dy * dy) : Math.Max(dx, dy);
-            var pointB = colliderB.ClosestPoint(a.center);
-            return new ColliderDistance2D { distance = distance, isValid = true, pointA = colliderA.ClosestPoint(pointB), pointB = pointB };
+            return new ColliderDistance2D { distance = distance };
         }
     }
 }

@@ -15,26 +15,18 @@ namespace UnityEngine
         private static double unscaledTimeValue;
 
         public static float time => (float)scaledTime;
-        public static double timeAsDouble => scaledTime;
         public static float deltaTime { get; private set; }
         public static float unscaledTime => (float)unscaledTimeValue;
         public static double unscaledTimeAsDouble => unscaledTimeValue;
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
 
         private static readonly Stopwatch clock = Stopwatch.StartNew();
 
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => (float)(scaledTime - levelLoadTime);
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float fixedDeltaTime { get; set; } = Engine.FrameStep;
-        public static float fixedUnscaledDeltaTime => Engine.FrameStep;
-        public static float fixedTime => (float)scaledTime;
-        public static float fixedUnscaledTime => (float)unscaledTimeValue;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static bool inFixedTimeStep => false;
+        public static float timeSinceLevelLoad => (float)(scaledTime - levelLoadTime);
 
         private static double levelLoadTime;
 
@@ -73,29 +65,6 @@ namespace UnityEngine
         Exception
     }
 
-    public enum SystemLanguage
-    {
-        Chinese = 6,
-        English = 10,
-        French = 14,
-        German = 15,
-        Japanese = 22,
-        Korean = 23,
-        Portuguese = 28,
-        Russian = 30,
-        Spanish = 34,
-        ChineseSimplified = 40,
-        ChineseTraditional = 41,
-        Unknown = 42
-    }
-
-    public enum NetworkReachability
-    {
-        NotReachable,
-        ReachableViaCarrierDataNetwork,
-        ReachableViaLocalAreaNetwork
-    }
-
     public static partial class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -106,15 +75,11 @@ namespace UnityEngine
 
         public static event Action quitting;
 
-        public static event Action<bool> focusChanged;
-
         public static string dataPath => Path.Combine(Engine.GameFolder, Engine.DataFolderName).Replace('\\', '/');
 
         public static string streamingAssetsPath => dataPath + "/StreamingAssets";
 
         public static string persistentDataPath => Path.Combine(Engine.GameFolder, "PersistentData").Replace('\\', '/');
-
-        public static string temporaryCachePath => Path.Combine(Engine.GameFolder, "Temp").Replace('\\', '/');
 
         public static string consoleLogPath => persistentDataPath + "/Player.log";
 
@@ -124,29 +89,13 @@ namespace UnityEngine
 
         public static string companyName { get; internal set; } = "Company";
 
-        public static string identifier => "com." + companyName + "." + productName;
-
         public static string unityVersion => "2020.3.48f1";
 
         public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
 
-        public static SystemLanguage systemLanguage { get; internal set; } = SystemLanguage.English;
-
-        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
-
-        public static bool isPlaying => true;
-
-        public static bool isEditor => false;
-
-        public static bool isBatchMode => false;
-
-        public static bool isMobilePlatform => false;
-
-        public static bool isFocused { get; private set; } = true;
+        public static bool isFocused => true;
 
         public static bool runInBackground { get; set; }
-
-        public static int targetFrameRate { get; set; } = -1;
 
         // The host's settings of the game: its version and names.
         public static void SetGame(string version, string productName, string companyName)
@@ -154,12 +103,6 @@ namespace UnityEngine
             Application.version = version ?? Application.version;
             Application.productName = productName ?? Application.productName;
             Application.companyName = companyName ?? Application.companyName;
-        }
-
-        internal static void SetFocus(bool focused)
-        {
-            isFocused = focused;
-            focusChanged?.Invoke(focused);
         }
 
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
@@ -226,47 +169,23 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static bool isDebugBuild => false;
-
         public static void Log(object message) => Write(LogType.Log, message);
 
         public static void Log(object message, Object context) => Write(LogType.Log, message);
-
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
 
         public static void LogWarning(object message) => Write(LogType.Warning, message);
 
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
 
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-
         public static void LogError(object message) => Write(LogType.Error, message);
 
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
 
         public static void LogException(Exception exception) => LogException(exception, null);
 
         public static void LogException(Exception exception, Object context)
         {
             Application.CallLogCallback(exception.GetType().FullName + ": " + exception.Message, exception.StackTrace ?? string.Empty, LogType.Exception);
-        }
-
-        public static void Assert(bool condition)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, "Assertion failed");
-            }
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                Write(LogType.Assert, message);
-            }
         }
 
         private static void Write(LogType type, object message)
@@ -290,32 +209,14 @@ namespace UnityEngine
 
         public static int height { get; internal set; } = 1080;
 
-        public static float dpi => 96f;
-
         public static bool fullScreen { get; set; } = true;
 
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
-    }
-
-    public enum CursorLockMode
-    {
-        None,
-        Locked,
-        Confined
     }
 
     public static partial class Cursor
     {
         public static bool visible { get; set; } = true;
-
-        public static CursorLockMode lockState { get; set; }
     }
 
     public static partial class SystemInfo
@@ -324,8 +225,6 @@ namespace UnityEngine
 
         public static string processorType => Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? "Unknown processor";
 
-        public static int processorCount => Environment.ProcessorCount;
-
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
 
         public static string graphicsDeviceName => "Null Device";
@@ -333,10 +232,6 @@ namespace UnityEngine
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
 
         public static int graphicsMemorySize => 0;
-
-        public static string deviceUniqueIdentifier => Environment.MachineName;
-
-        public static string deviceName => Environment.MachineName;
     }
 }
 

@@ -60,8 +60,6 @@ namespace UnityEngine
 
         public int childCount => children.Count;
 
-        public bool hasChanged { get; set; }
-
         public Transform GetChild(int index) => children[index];
 
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
@@ -95,7 +93,6 @@ namespace UnityEngine
                 var parentScale = parent != null ? parent.lossyScale : Vector3.one;
                 localScale = new Vector3(Div(worldScale.x, parentScale.x), Div(worldScale.y, parentScale.y), Div(worldScale.z, parentScale.z));
             }
-            hasChanged = true;
             var isActive = gameObject.activeInHierarchy;
             if (wasActive != isActive && !gameObject.pendingActivation)
             {
@@ -104,14 +101,6 @@ namespace UnityEngine
         }
 
         private static float Div(float a, float b) => b == 0f ? a : a / b;
-
-        public void DetachChildren()
-        {
-            foreach (var child in children.ToList())
-            {
-                child.SetParent(null, true);
-            }
-        }
 
         public int GetSiblingIndex() => parentTransform != null ? parentTransform.children.IndexOf(this) : Engine.RootIndex(this);
 
@@ -168,7 +157,6 @@ namespace UnityEngine
             set
             {
                 localPositionValue = value;
-                hasChanged = true;
             }
         }
 
@@ -178,7 +166,6 @@ namespace UnityEngine
             set
             {
                 localRotationValue = value;
-                hasChanged = true;
             }
         }
 
@@ -188,7 +175,6 @@ namespace UnityEngine
             set
             {
                 localScaleValue = value;
-                hasChanged = true;
             }
         }
 
@@ -210,12 +196,6 @@ namespace UnityEngine
             set => rotation = Quaternion.Euler(value);
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 lossyScale
         {
             get
@@ -225,33 +205,11 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 right => rotation * Vector3.right;
-
-        public Vector3 up => rotation * Vector3.up;
-
-        public Vector3 forward => rotation * Vector3.forward;
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
-
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
-
         public Vector3 TransformPoint(Vector3 position)
         {
             var local = localRotation * Vector3.Scale(localScale, position) + localPosition;
             return parentTransform != null ? parentTransform.TransformPoint(local) : local;
         }
-
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
 
         public Vector3 InverseTransformPoint(Vector3 position)
         {
@@ -260,12 +218,6 @@ namespace UnityEngine
             var s = localScale;
             return new Vector3(Div(unrotated.x, s.x), Div(unrotated.y, s.y), Div(unrotated.z, s.z));
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
     }
 
     public partial class RectTransform : Transform
@@ -290,20 +242,6 @@ namespace UnityEngine
 
         internal RectTransform()
         {
-        }
-
-        public enum Edge
-        {
-            Left,
-            Right,
-            Top,
-            Bottom
-        }
-
-        public enum Axis
-        {
-            Horizontal,
-            Vertical
         }
 
         internal void CopyRect(RectTransform from)
@@ -362,16 +300,6 @@ namespace UnityEngine
             set => anchoredPositionValue = value;
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchoredPositionValue.x, anchoredPositionValue.y, z);
-            set
-            {
-                anchoredPositionValue = value;
-                z = value.z;
-            }
-        }
-
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -425,11 +353,10 @@ namespace UnityEngine
                 var current = localPosition;
                 anchoredPositionValue += new Vector2(value.x - current.x, value.y - current.y);
                 z = value.z;
-                hasChanged = true;
             }
         }
 
-        public void GetLocalCorners(Vector3[] fourCornersArray)
+        private void GetLocalCorners(Vector3[] fourCornersArray)
         {
             var r = rect;
             fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
@@ -445,38 +372,6 @@ namespace UnityEngine
             {
                 fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
             }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var parentSize = ParentRect.size;
-            var i = (int)axis;
-            var d = sizeDelta;
-            d[i] = size - parentSize[i] * (anchorMax[i] - anchorMin[i]);
-            sizeDelta = d;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            var axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            var end = edge == Edge.Top || edge == Edge.Right;
-            var anchor = end ? 1f : 0f;
-            var min = anchorMin;
-            var max = anchorMax;
-            min[axis] = anchor;
-            max[axis] = anchor;
-            anchorMin = min;
-            anchorMax = max;
-            var d = sizeDelta;
-            d[axis] = size;
-            sizeDelta = d;
-            var a = anchoredPosition;
-            a[axis] = end ? -inset - size * (1f - pivot[axis]) : inset + size * pivot[axis];
-            anchoredPosition = a;
-        }
-
-        public void ForceUpdateRectTransforms()
-        {
         }
     }
 }

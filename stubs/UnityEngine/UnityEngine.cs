@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine namespace): not the real engine, only the members this project calls.
 // Engine is the stand-in's own entry for the host (not a Unity type): it holds the live objects and runs one frame
-// at a time: pending Start calls, FixedUpdate, Update, Invoke, coroutines, LateUpdate, end-of-frame coroutines, the
+// at a time: pending Start calls, FixedUpdate, Update, coroutines, LateUpdate, end-of-frame coroutines, the
 // destroys of the frame, then time moves on by a fixed step.
 using System;
 using System.Collections;
@@ -20,15 +20,6 @@ namespace UnityEngine
         private static readonly List<(Object target, float time)> pendingDestroys = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string, int), MethodInfo> methods = new Dictionary<(Type, string, int), MethodInfo>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        private static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
-
-        private sealed class InvokeEntry
-        {
-            public MonoBehaviour Target;
-            public string Method;
-            public float Time;
-            public float Repeat;
-        }
 
         // The game folder: Application.dataPath is <GameFolder>/<DataFolderName>; the host sets it before it boots
         // (until then game/ under the current directory, as BepInEx's Paths).
@@ -71,7 +62,6 @@ namespace UnityEngine
             var live = LiveBehaviours().ToList();
             CallAll(live, "FixedUpdate");
             CallAll(live, "Update");
-            RunInvokes();
             Coroutine.Resume(false);
             CallAll(LiveBehaviours().ToList(), "LateUpdate");
             Coroutine.Resume(true);
@@ -325,7 +315,6 @@ namespace UnityEngine
             if (c is MonoBehaviour m)
             {
                 m.StopAllCoroutines();
-                CancelInvoke(m, null);
             }
             if (c.awoken)
             {
@@ -355,46 +344,6 @@ namespace UnityEngine
                         target.DestroyNow();
                     }
                 }
-            }
-        }
-
-        internal static void AddInvoke(MonoBehaviour target, string method, float time, float repeat)
-        {
-            invokes.Add(new InvokeEntry { Target = target, Method = method, Time = Time.time + time, Repeat = repeat });
-        }
-
-        internal static void CancelInvoke(MonoBehaviour target, string method)
-        {
-            invokes.RemoveAll(i => ReferenceEquals(i.Target, target) && (method == null || i.Method == method));
-        }
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-        {
-            return invokes.Any(i => ReferenceEquals(i.Target, target) && (method == null || i.Method == method));
-        }
-
-        private static void RunInvokes()
-        {
-            foreach (var entry in invokes.ToList())
-            {
-                if (!entry.Target)
-                {
-                    invokes.Remove(entry);
-                    continue;
-                }
-                if (entry.Time > Time.time || !entry.Target.isActiveAndEnabled)
-                {
-                    continue;
-                }
-                if (entry.Repeat > 0f)
-                {
-                    entry.Time += entry.Repeat;
-                }
-                else
-                {
-                    invokes.Remove(entry);
-                }
-                Send(entry.Target, entry.Method);
             }
         }
     }
