@@ -34,8 +34,6 @@ namespace UnityEngine
 
         public static IEnumerable<GameObject> RootGameObjects => gameObjects.Where(g => g && g.transform.parent == null);
 
-        public static bool InFrame { get; private set; }
-
         private static int mainThread = Environment.CurrentManagedThreadId;
 
         internal static bool OnMainThread => Environment.CurrentManagedThreadId == mainThread;
@@ -44,7 +42,6 @@ namespace UnityEngine
         {
             mainThread = Environment.CurrentManagedThreadId;
             Application.DeliverQueuedLogs();
-            InFrame = true;
             Time.BeginFrame();
             Input.BeginFrame();
             foreach (var b in LiveBehaviours().Where(b => !b.started).ToList())
@@ -70,12 +67,12 @@ namespace UnityEngine
             {
                 assets.RemoveAll(w => !w.TryGetTarget(out var o) || o.destroyed);
             }
-            InFrame = false;
             Time.EndFrame();
         }
 
         // A prefab: a game object that lives as an asset, outside the scene (no messages, not found by
-        // FindObjectsOfType, found by Resources.FindObjectsOfTypeAll); Instantiate makes live copies of it.
+        // FindObjectsOfType, found by Resources.FindObjectsOfTypeAll); Instantiate makes live copies of it. Its
+        // children are made the same way and then parented to it, so that none of them wakes.
         public static GameObject NewPrefab(string name, params Type[] components)
         {
             var go = new GameObject(name) { isPrefab = true };
@@ -137,7 +134,7 @@ namespace UnityEngine
         }
 
         // A message: the parameterless method of that name the object's class (or a base) declares, public or not.
-        public static object Send(Object target, string message)
+        internal static object Send(Object target, string message)
         {
             var method = FindMethod(target.GetType(), message, 0);
             if (method == null)
