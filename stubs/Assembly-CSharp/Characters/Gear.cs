@@ -69,14 +69,6 @@ namespace Characters.Gear
     }
 }
 
-namespace Level
-{
-    /// <summary>Named here for Gear.dropped; its base class and members belong to the Level stand-in.</summary>
-    public partial class DroppedGear
-    {
-    }
-}
-
 namespace Characters.Gear.Items
 {
     public partial class Item : Characters.Gear.Gear
