@@ -108,7 +108,7 @@ namespace DamageInsight.UI
         {
             Sprite sprite = _shown.Kind == AchievementKind.Daily
                 ? PixelIcons.Get(_shown.Pixel)
-                : AchievementSteam.Icon(_shown.OnSteam ? _shown.Id : _shown.BaseId, obscured: false);
+                : AchievementSteam.Icon(_shown.OnSteam ? _shown.Id : _shown.BaseId, grey: false);
             _icon.sprite = sprite;
             // An Image without a sprite draws a solid rectangle, so it is made transparent until
             // an icon is found.

@@ -25,7 +25,7 @@ namespace DamageInsight.UI
         {
             // Start runs before the first Update, so the scan has set Blocker before Update reads
             // it.
-            Patches.Guard.Run("Other co-op mods (scan)", CoopConflicts.Scan);
+            Guard.Run("Other co-op mods (scan)", CoopConflicts.Scan);
         }
 
         public static void ShowNow()
@@ -35,10 +35,10 @@ namespace DamageInsight.UI
             // automatic showing was closed.
             if (_instance == null || _instance._canvas != null || CoopConflicts.Blocker == null)
                 return;
-            Patches.Guard.Run("Co-op conflict notice", _instance.Show);
+            Guard.Run("Co-op conflict notice", _instance.Show);
         }
 
-        // Once the player has been in a level for five seconds with no dialogue or other
+        // Once the player has been in the castle for five seconds with no dialogue or other
         // window open: built lazily from Update so nothing runs before TMP/the game's UI are ready.
         void Update()
         {
@@ -47,7 +47,7 @@ namespace DamageInsight.UI
             var world = Services.Service.Instance;
             var chapter = world?.levelManager?.currentChapter;
             bool inLevel = world?.levelManager?.player != null && chapter != null
-                           && (chapter.type == Level.Chapter.Type.Casual || chapter.type == Level.Chapter.Type.Bonus);
+                           && (chapter.type == Level.Chapter.Type.Castle || chapter.type == Level.Chapter.Type.HardmodeCastle);
             if (!inLevel || global::UI.Dialogue.anyDialogueOpened || WhatsNew.IsOpen || UpdateNotice.IsOpen || SettingsPage.IsOpen)
             {
                 // Any dialogue, other window or leaving the level restarts the count, so the five
@@ -62,7 +62,7 @@ namespace DamageInsight.UI
             // Set before Show, so Update tries the automatic showing at most once per instance,
             // even if Show fails.
             _startShown = true;
-            Patches.Guard.Run("Co-op conflict notice", Show);
+            Guard.Run("Co-op conflict notice", Show);
         }
         float _castleSince = -1f;
 

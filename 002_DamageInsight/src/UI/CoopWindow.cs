@@ -898,7 +898,7 @@ namespace DamageInsight.UI
             SteamLobby lobby = runtime?.Lobby;
             // The launcher test case has no lobby: the rest of the window still draws.
             if (lobby == null && !LauncherTest) return;
-            CoopSession session = runtime.Session;
+            CoopSession session = runtime?.Session;
             bool inSession = session != null && session.State != SessionState.Ended;
             bool castle = CoopRuntime.InCastle;
 
@@ -1454,7 +1454,7 @@ namespace DamageInsight.UI
         {
             // An empty version from the host gives the wording without numbers.
             return theirs.Length > 0
-                ? Loc.F("The host plays SkulInsight {0}, you have {1}: both need the same version.", theirs, "0.18.1")
+                ? Loc.F("The host plays SkulInsight {0}, you have {1}: both need the same version.", theirs, MyPluginInfo.PLUGIN_VERSION)
                 : Loc.T("The host plays another SkulInsight version: both need the same version.");
         }
 

@@ -180,10 +180,10 @@ namespace DamageInsight.UI
             // The copied gear lists are emptied before being refilled from the run.
             Clear(result._gearListContainer);
             Clear(result._upgradeListListContainer);
-            (List<History.RunGear> gear, List<History.RunGear> dark) = History.RunPages.Gear(run);
-            // Order: skulls, essences, dark gear, then fragments.
+            (List<History.RunGear> gear, List<History.RunGear> items) = History.RunPages.Gear(run);
+            // Order: skulls, essences, items, then fragments.
             foreach (History.RunGear g in gear.Where(g => g.Kind == "skull")
-                .Concat(gear.Where(g => g.Kind == "essence")).Concat(dark).Concat(gear.Where(g => g.Kind == "fragment")))
+                .Concat(gear.Where(g => g.Kind == "essence")).Concat(items).Concat(gear.Where(g => g.Kind == "fragment")))
             {
                 AddIcon(result._gearContainerPrefab, result._gearListContainer, InventoryIcon(g));
             }

@@ -53,7 +53,7 @@ namespace DamageInsight.UI
             {
                 // Guard.Run keeps an error here from stopping the update; _kind only changes once
                 // Apply gets that far.
-                Patches.Guard.Run("Heal orb look", () => Apply(want));
+                Guard.Run("Heal orb look", () => Apply(want));
             }
             if (_kind == Kind.Game || _holder == null)
             {

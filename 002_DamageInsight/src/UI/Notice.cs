@@ -25,7 +25,7 @@ namespace DamageInsight.UI
 
         public static void Show(string id, string text, float seconds)
         {
-            Patches.Guard.Run("Notice", () =>
+            Guard.Run("Notice", () =>
             {
                 if (_instance == null)
                 {
@@ -61,7 +61,7 @@ namespace DamageInsight.UI
             // frame.
             if (!_dirty) return;
             _dirty = false;
-            Patches.Guard.Run("Notice", Draw);
+            Guard.Run("Notice", Draw);
         }
 
         private void Draw()

@@ -29,6 +29,9 @@ namespace DamageInsight.UI
             ['l'] = new Color32(184, 255, 200, 255), // heal shine
         };
 
+        /// <summary>An empty 11 by 11 pattern: the placeholder of icons asked for but not drawn yet.</summary>
+        private static readonly string[] Blank = Enumerable.Repeat("...........", 11).ToArray();
+
         /// <summary>
         /// Each pattern is 11 rows of 11 characters, and row 0 is the top of the icon. Pixels takes
         /// the width from the first row, so a shorter later row would index out of range.
@@ -106,6 +109,9 @@ namespace DamageInsight.UI
                 "...bbbbb...", "..bBBBBBb..", ".bBBBkBBBb.", "bBBBBkBBBBb", "bBBBBkBBBBb",
                 "bBBBBkBBYBb", "bBBBBkBBBBb", "bBBBBkBBBBb", "bBBBBkBBBBb", "bBBBBkBBBBb", "bbbbbbbbbbb"
             },
+            // Asked for by the co-op window, the door votes and the teammate tags; blank until drawn.
+            ["skull"] = Blank, ["friend"] = Blank, ["mute"] = Blank, ["block"] = Blank,
+            ["arrow"] = Blank, ["coins"] = Blank, ["sword"] = Blank,
         };
 
         /// <summary>

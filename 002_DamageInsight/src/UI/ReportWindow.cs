@@ -501,7 +501,7 @@ namespace DamageInsight.UI
         private IEnumerator CSend(ReportForm form)
         {
             string contact = "Thunderstore";
-            string json = ReportPayload.Json(form, "0.18.1",
+            string json = ReportPayload.Json(form, MyPluginInfo.PLUGIN_VERSION,
                 Application.version, contact, Loc.Current, CoopWorld.Current?.Active ?? false);
             byte[] body = Encoding.UTF8.GetBytes(json);
             string mime = "application/json";
@@ -541,7 +541,7 @@ namespace DamageInsight.UI
                 timeout = 120,
             };
             request.SetRequestHeader("Content-Type", mime);
-            request.SetRequestHeader("User-Agent", "SkulInsight/0.18.1");
+            request.SetRequestHeader("User-Agent", "SkulInsight/" + MyPluginInfo.PLUGIN_VERSION);
             yield return request.SendWebRequest();
             // A protocol error still has an HTTP status, which Answered needs for 429 and 400.
             // Connection errors give code 0.

@@ -65,7 +65,7 @@ namespace DamageInsight.UI
                 if (age > Stay) { shown.Image.gameObject.SetActive(false); continue; }
                 // An owner that is off screen or behind stays active at alpha 0. Its timer keeps
                 // running, and it reappears if it is spotted again before Stay.
-                if ((owner == null || !TeammateTags.Spot(owner, out var at, out var behind, out _)) || behind)
+                if ((owner == null || !TeammateTags.Spot(owner, out var at, out var off, out _)) || off)
                 {
                     var faded = shown.Image.color;
                     faded.a = 0;

@@ -98,7 +98,7 @@ public sealed class UpdateNotice : MonoBehaviour
         // The gate: the town, not mid-run, and no dialogue or other overlay open.
         var level = Singleton<Services.Service>.Instance?.levelManager;
         bool inTown = level?.player != null && level.currentChapter != null
-            && level.currentChapter.type is Level.Chapter.Type.Casual or Level.Chapter.Type.BossRush;
+            && level.currentChapter.type is Level.Chapter.Type.Castle or Level.Chapter.Type.HardmodeCastle;
         if (!inTown || global::UI.Dialogue.anyDialogueOpened || WhatsNew.IsOpen || SettingsPage.IsOpen || CoopWindow.IsOpen)
         {
             // Leaving town or opening any overlay restarts the 4-second dwell from zero.

@@ -57,7 +57,7 @@ namespace DamageInsight.UI
                 return;
             // The version is recorded on close, so after one close this stops the automatic panel
             // until the version changes.
-            if (Plugin.LastVersionSeen.Value == "0.18.1")
+            if (Plugin.LastVersionSeen?.Value == MyPluginInfo.PLUGIN_VERSION)
                 return;
             if (Coop.Testing.CoopLaunch.Current.FromLauncher)
                 return;
@@ -66,7 +66,7 @@ namespace DamageInsight.UI
             // belongs to the animation.
             Chapter ch = Service.Instance?.levelManager?.currentChapter;
             bool atMap = Service.Instance?.levelManager?.player != null && ch != null &&
-                         (ch.type == Chapter.Type.Base || ch.type == Chapter.Type.Castle);
+                         (ch.type == Chapter.Type.Castle || ch.type == Chapter.Type.HardmodeCastle);
             // Any break (leaving the map or a dialogue opening) resets the timer, so the three
             // seconds must be continuous.
             if (!atMap || Dialogue.anyDialogueOpened) { _castleSince = -1f; return; }
@@ -97,16 +97,16 @@ namespace DamageInsight.UI
             // The Welcome appears only when no version was ever recorded and the panel was not
             // opened from the settings.
             _welcome = !_fromSettings && string.IsNullOrEmpty(Plugin.LastVersionSeen?.Value);
-            UiKit.Place(UiKit.Text("Title", rt, _welcome ? Loc.F("Welcome to SkulInsight QoL {0}", "0.18.1") :
-                _fromSettings ? "SkulInsight QoL 0.18.1  ·  " + Loc.T("Changelog") :
-                Loc.F("SkulInsight QoL {0}: what's new", "0.18.1"),
+            UiKit.Place(UiKit.Text("Title", rt, _welcome ? Loc.F("Welcome to SkulInsight QoL {0}", MyPluginInfo.PLUGIN_VERSION) :
+                _fromSettings ? "SkulInsight QoL " + MyPluginInfo.PLUGIN_VERSION + "  ·  " + Loc.T("Changelog") :
+                Loc.F("SkulInsight QoL {0}: what's new", MyPluginInfo.PLUGIN_VERSION),
                 30f, TextAlignmentOptions.Center, new Color32(242, 215, 139, 255)).rectTransform, 30, 24, 800, 44);
             // The Welcome returns before navigation events are turned off. Close relies on that.
             if (_welcome) { ShowWelcome(rt); return; }
 
             // The first list goes in the highlighted card; the second goes under "Earlier
             // versions".
-            var split = Changelog.Split(_fromSettings ? "0.18.1" : Plugin.LastVersionSeen?.Value);
+            var split = Changelog.Split(_fromSettings ? MyPluginInfo.PLUGIN_VERSION : Plugin.LastVersionSeen?.Value);
             List<(string Name, string[] Items)> fresh = split.Item1, earlier = split.Item2;
 
             _viewport = UiKit.Rect("Changelog", rt);
@@ -269,7 +269,7 @@ namespace DamageInsight.UI
             MenuSounds.Play(MenuSounds.Kind.Close);
             // Only an automatic show records the version; opening from the settings leaves it
             // untouched.
-            if (!_fromSettings) Plugin.LastVersionSeen.Value = "0.18.1";
+            if (!_fromSettings && Plugin.LastVersionSeen != null) Plugin.LastVersionSeen.Value = MyPluginInfo.PLUGIN_VERSION;
             EventSystem es = EventSystem.current;
             // _content is set only when the changelog ran, the only case where navigation events
             // were turned off.
