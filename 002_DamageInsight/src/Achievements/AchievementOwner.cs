@@ -21,19 +21,4 @@ namespace DamageInsight.Achievements
         DarkMirror,
         Daily,
     }
-
-    /// <summary>
-    /// How an achievement came to be marked earned: <see cref="Run"/> by this
-    /// machine's own run, <see cref="Save"/> from a game save file,
-    /// <see cref="Steam"/> from Steam.
-    /// </summary>
-    public enum EarnedHow
-    {
-        /// <summary>
-        /// Run is zero, so an EarnedHow left unset reads as earned by this machine's own run.
-        /// </summary>
-        Run,
-        Save,
-        Steam,
-    }
 }

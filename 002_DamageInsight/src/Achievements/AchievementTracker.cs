@@ -96,14 +96,13 @@ namespace DamageInsight.Achievements
 
             Try("the counters", () =>
             {
-                var progress = GameData.Progress;
-                if (progress.deaths > 0)
+                if (GameData.Progress.deaths > 0)
                     Add("TheLegendBegins");
-                if (progress.totalAdventurerKills >= 100)
+                if (GameData.Progress.totalAdventurerKills >= 100)
                     Add("HeroSlayer");
                 if (GameData.Currency.heartQuartz.totalIncome >= 100)
                     Add("Darkheart");
-                if (progress.cutscene.GetData(CutScenes.Key.HomeComing))
+                if (GameData.Progress.cutscene.GetData(CutScenes.Key.HomeComing))
                     Add("GoHome");
             });
 

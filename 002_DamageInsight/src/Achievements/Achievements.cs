@@ -266,7 +266,7 @@ namespace DamageInsight.Achievements
                 // The checks run in this order, so an id in several lists takes the first kind: a
                 // no-hit repeat of a Boss one is NoHit, never Boss.
                 a.Kind = NoHits.Contains(a.Id) ? AchievementKind.NoHit : Bosses.Contains(a.Id) ? AchievementKind.Boss
-                       : DarkMirror.Contains(a.Id) || DarkMirrorLevels.Contains(a.Id) ? AchievementKind.DarkSkulRun : IsSkull(a) ? AchievementKind.Skull : AchievementKind.Normal;
+                       : DarkMirror.Contains(a.Id) || DarkMirrorLevels.Contains(a.Id) ? AchievementKind.DarkMirror : IsSkull(a) ? AchievementKind.Skull : AchievementKind.Other;
                 // IndexOf gives -1 for every id not in DarkMirrorLevels, which is the "not a
                 // per-level one" value.
                 a.DarkMirrorLevel = Array.IndexOf(DarkMirrorLevels, a.Id);

@@ -1,5 +1,7 @@
 namespace DamageInsight.History;
 
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using DamageInsight.Lang;
 using UnityEngine;

@@ -135,10 +135,9 @@ namespace DamageInsight.History
             // full.
             if (_reminded || Plugin.HealOrbReminder?.Value == false || _hp >= _max - 0.5) return;
             var wc = _map != null ? _map.waveContainer : null;
-            // Only a container whose state is the enum's default value passes. Any other state
-            // resets the 1.5s wait.
+            // Only a cleared container passes. Any other state resets the 1.5s wait.
             if (wc == null || wc.enemyWaves == null || wc.enemyWaves.Length == 0
-                    || wc.state != default(Level.EnemyWaveContainer.State))
+                    || wc.state != Level.EnemyWaveContainer.State.Cleared)
             {
                 _clearedAt = -1;
                 return;

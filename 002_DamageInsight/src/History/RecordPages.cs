@@ -168,7 +168,7 @@ namespace DamageInsight.History
             // empty-state messages distinguish an unfiltered history from a filter that matches
             // nothing.
             if (records.Runs == 0)
-                return "<color=" + Dim + ">" + (records.Filter == RecordFilter.None
+                return "<color=" + Dim + ">" + (records.Filter == RecordFilter.All
                     ? Loc.T("No runs yet. Every run you play from now on is kept here.")
                     : Loc.T("No run fits this filter.")) + "</color>";
 
@@ -330,7 +330,7 @@ namespace DamageInsight.History
             sb.Append(Loc.T("In the run history")).Append("<pos=70%><b>").Append(RunPages.N(records.Deaths)).Append("</b>\n");
             // The game's death counter spans the whole save regardless of mode, so it is shown
             // only when no filter is applied. A negative value means the counter is unavailable.
-            if (game.Deaths >= 0 && records.Filter == RecordFilter.None)
+            if (game.Deaths >= 0 && records.Filter == RecordFilter.All)
                 sb.Append(Loc.T("In this save (the game's counter)")).Append("<pos=70%><b>").Append(RunPages.N(game.Deaths)).Append("</b>\n");
             if (records.Killers.Count > 0)
             {

@@ -62,6 +62,21 @@ namespace DamageInsight.History
         /// <summary>Adds to the count of changes to the list of runs, so the page does not read it every time it draws</summary>
         public static int Version { get; private set; }
 
+        /// <summary>
+        /// A run is ending: its result, end time and end play are set and it is about to be
+        /// written for the last time, so what a handler adds to it is kept.
+        /// </summary>
+        public static event System.Action<RunRecord> Ending;
+
+        /// <summary>Something was added to the run being played (its co-op part), so its next save writes it</summary>
+        public static void Touch()
+        {
+            if (_run != null) _dirty = true;
+        }
+
+        /// <summary>The damage the player has dealt so far in this run, as the damage rows count it</summary>
+        public static double DealtSoFar => DamageCounter.Rows().Sum(d => d.Amount);
+
         /// <summary>Takes the record when the ending screen is kept</summary>
         public static void Attach()
         {
@@ -108,7 +123,7 @@ namespace DamageInsight.History
             // The list is a copy, so removing and inserting the live run never changes the cached
             // index.
             var runs = new List<RunRecord>(_index);
-            if (_run != null && _run.Result == RunResult.Unfinished)
+            if (_run != null && _run.Result == RunResult.InProgress)
             {
                 // A stale saved summary of the running run is replaced by a fresh one at the top
                 // of the list.
@@ -173,6 +188,59 @@ namespace DamageInsight.History
                 Save(force: true);
             }
             else Write(run);
+            UpdateIndex(run);
+        }
+
+        /// <summary>
+        /// A teammate's part of a co-op run, merged into the run (being played or kept) whose
+        /// co-op record has this id. False when no such run is kept yet, so the part can wait.
+        /// </summary>
+        public static bool MergeCoopPart(string runId, CoopPart part)
+        {
+            var run = CoopRunOf(runId);
+            if (run == null) return false;
+            if (run.Coop.MergePart(part)) KeepChanged(run);
+            return true;
+        }
+
+        /// <summary>The balance survey's answers, kept with the co-op run they were about</summary>
+        public static void SetCoopSurvey(string runKey, int rating, string favourite)
+        {
+            var run = CoopRunOf(runKey);
+            if (run == null) return;
+            run.Coop.Rating = rating;
+            run.Coop.Favourite = favourite ?? "";
+            KeepChanged(run);
+        }
+
+        /// <summary>The run, being played or kept, whose co-op record has this id; null when there is none</summary>
+        private static RunRecord CoopRunOf(string coopId)
+        {
+            if (string.IsNullOrEmpty(coopId)) return null;
+            if (_run?.Coop != null && _run.Coop.Id == coopId) return _run;
+            // The list holds each run's summary, which keeps the co-op record's id.
+            var kept = Runs().FirstOrDefault(r => r.Coop != null && r.Coop.Id == coopId);
+            var run = kept == null ? null : Load(kept.Id);
+            return run?.Coop != null && run.Coop.Id == coopId ? run : null;
+        }
+
+        /// <summary>
+        /// Writes a run that was changed: the one being played with its next save, an ended or
+        /// kept one at once, with its entry in the list.
+        /// </summary>
+        private static void KeepChanged(RunRecord run)
+        {
+            if (run == _run && run.Result == RunResult.InProgress)
+            {
+                _dirty = true;
+                return;
+            }
+            if (run == _run)
+            {
+                _dirty = true;
+                Save(force: true);
+            }
+            else if (!Write(run)) return;
             UpdateIndex(run);
         }
 
@@ -273,7 +341,7 @@ namespace DamageInsight.History
                 {
                     // A run that already ended with a win or a death is only reset here. It is not
                     // written again as abandoned.
-                    if (_run.Result == RunResult.Unfinished) Finish(RunResult.Abandoned, "");
+                    if (_run.Result == RunResult.InProgress) Finish(RunResult.Abandoned, "");
                     Reset();
                 }
                 return;
@@ -290,7 +358,7 @@ namespace DamageInsight.History
             }
             // From here on only an unfinished run past its settle time is updated. A finished run
             // waits for the castle to be reset.
-            if (_run.Result != RunResult.Unfinished || Time.unscaledTime < _settleUntil) return;
+            if (_run.Result != RunResult.InProgress || Time.unscaledTime < _settleUntil) return;
 
             // The starting gear arrives from the game as it loads, after run_start, so
             // the first look at the build is the start of the run rather than a change.
@@ -346,6 +414,8 @@ namespace DamageInsight.History
                     StageName = Safe(() => chapter.stageName),
                     Map = map.name.Replace("(Clone)", "").Trim(),
                     Type = map.type.ToString(),
+                    // Hits taken and kills are counted for the rooms entered from here on.
+                    Tracked = true,
                 };
                 _run.Maps.Add(_map);
                 _run.Numbers["maps"] = _run.Maps.Count;
@@ -472,7 +542,7 @@ namespace DamageInsight.History
                 DarkMirror = DamageInsight.Codex.CodexMode.DarkMirrorNow,
                 Level = DamageInsight.Codex.CodexMode.DarkMirrorNow
                     ? Safe(() => Data.GameData.HardmodeProgress.hardmodeLevel) : 0,
-                ModVersion = "0.15.0",
+                ModVersion = MyPluginInfo.PLUGIN_VERSION,
                 StartPlay = playTime,
                 EndPlay = playTime,
             };
@@ -519,7 +589,7 @@ namespace DamageInsight.History
         /// <summary>A hit that was taken and one that was dealt, counted by what it was done with</summary>
         private static void OnRecord(DamageInsight.Recording.DamageRecord record)
         {
-            if (_run == null || _run.Result != RunResult.Unfinished) return;
+            if (_run == null || _run.Result != RunResult.InProgress) return;
             try
             {
                 var key = DamageInsight.Recording.GearTable.KeyOf(record);
@@ -543,7 +613,7 @@ namespace DamageInsight.History
         {
             // A hit is only counted while a run is unfinished and history is on, so hits after the
             // end screen do not change the record.
-            if (!On || _run == null || _run.Result != RunResult.Unfinished || target == null) return;
+            if (!On || _run == null || _run.Result != RunResult.InProgress || target == null) return;
 
             var attacker = damage.attacker.character;
             if (target.type == Characters.Character.Type.Player)
@@ -565,6 +635,12 @@ namespace DamageInsight.History
                 // with no name known go under "?".
                 var got = _run.DamageTaken.TryGetValue(who, out var d) ? d : (0d, 0);
                 _run.DamageTaken[who] = (got.Item1 + dealt, got.Item2 + 1);
+                // The room's own totals count only hits that took health.
+                if (_map != null && dealt > 0)
+                {
+                    _map.Lost += dealt;
+                    _map.Hits++;
+                }
                 _dirty = true;
                 return;
             }
@@ -575,8 +651,27 @@ namespace DamageInsight.History
                 && (attacker.type == Characters.Character.Type.Player
                     || attacker.type == Characters.Character.Type.PlayerMinion);
             if (!killed) return;
+            Killed(target, true);
+        }
+
+        /// <summary>
+        /// A co-op kill, credited to a player of the party (team) or to nobody: the room counts
+        /// it, and a boss or an adventurer that a player was behind is recorded
+        /// </summary>
+        public static void OnTeamKill(Characters.Character enemy, bool team)
+        {
+            if (!On || _run == null || _run.Result != RunResult.InProgress || enemy == null) return;
+            Killed(enemy, team);
+        }
+
+        /// <summary>A kill, counted once per thing killed whichever way it is reported</summary>
+        private static void Killed(Characters.Character target, bool record)
+        {
             // Once per thing killed, however long the body takes to go
             if (!_killedThisRun.Add(target.GetInstanceID())) return;
+            if (_map != null) _map.Kills++;
+            _dirty = true;
+            if (!record) return;
 
             var boss = target.type == Characters.Character.Type.Boss;
             // Only bosses and adventurers are recorded. The instance id is still marked for other
@@ -631,7 +726,7 @@ namespace DamageInsight.History
         {
             // Only the first end screen of an unfinished run is used, so showing the screen again
             // does not finish the run twice.
-            if (!On || _run == null || _run.Result != RunResult.Unfinished) return;
+            if (!On || _run == null || _run.Result != RunResult.InProgress) return;
 
             var ending2 = "";
             var hm = Singletons.Singleton<Hardmode.HardmodeManager>.Instance;
@@ -670,21 +765,24 @@ namespace DamageInsight.History
                 }
             }
 
-            Finish(ending ? RunResult.Win : RunResult.Death, ending2);
+            Finish(ending ? RunResult.Ending : RunResult.Death, ending2);
         }
 
         /// <summary>Adds to a named total, kept until the run is written out</summary>
         public static void AddNumber(string key, double amount)
         {
-            if (!On || _run == null || _run.Result != RunResult.Unfinished || amount == 0) return;
+            if (!On || _run == null || _run.Result != RunResult.InProgress || amount == 0) return;
             _run.Numbers[key] = _run.Number(key) + amount;
             _dirty = true;
         }
 
+        /// <summary>The room was restarted (Restart room): counted with the run</summary>
+        public static void NoteRoomRestart() => AddNumber("roomRestarts", 1);
+
         /// <summary>Heal orbs that were not taken in time, and what they would have healed</summary>
         public static void AddHealsMissed(int orbs, double health)
         {
-            if (!On || _run == null || _run.Result != RunResult.Unfinished || orbs <= 0) return;
+            if (!On || _run == null || _run.Result != RunResult.InProgress || orbs <= 0) return;
             _run.Numbers["healsMissed"] = _run.Number("healsMissed") + orbs;
             _run.Numbers["healthMissed"] = _run.Number("healthMissed") + System.Math.Round(health);
             _dirty = true;
@@ -745,6 +843,17 @@ namespace DamageInsight.History
             if (result != RunResult.Abandoned)
                 run.Picture = SavePicture(run.Id, result == RunResult.Death);
 
+            // The damage rows and the build are brought up to date for whoever handles the end
+            // (the co-op record adds its end and sends its last part); the save below keeps it.
+            run.Damage.Clear();
+            run.Damage.AddRange(DamageCounter.Rows());
+            if (_last != null)
+            {
+                run.Build.Clear();
+                run.Build.AddRange(ToBuild(_last));
+            }
+            Guard.Run("Run history: run end", () => Ending?.Invoke(run));
+
             // The save is forced so the final result is written even when nothing was marked
             // dirty. The run is no longer unfinished at this point, so the open marker is not
             // written again and is removed just after.
@@ -771,7 +880,7 @@ namespace DamageInsight.History
         {
             // The running run is finished and also reset, because without the castle check in Tick
             // nothing else would clear it.
-            if (_run != null && _run.Result == RunResult.Unfinished)
+            if (_run != null && _run.Result == RunResult.InProgress)
             {
                 var done = _run;
                 Finish(RunResult.Abandoned, "");
@@ -782,7 +891,7 @@ namespace DamageInsight.History
             var open = ReadOpen();
             // A marker pointing to a run that already ended, or to a missing file, closes nothing.
             // The marker is left as it is in that case.
-            if (open == null || open.Result != RunResult.Unfinished) return null;
+            if (open == null || open.Result != RunResult.InProgress) return null;
 
             open.Result = RunResult.Abandoned;
             if (open.Ended == default)
@@ -843,6 +952,7 @@ namespace DamageInsight.History
             try { run.Numbers["goldLeft"] = Data.GameData.Currency.gold.balance; } catch (System.Exception) { }
             try { run.Numbers["darkQuartz"] = Data.GameData.Currency.darkQuartz.income; } catch (System.Exception) { }
             try { run.Numbers["bones"] = Data.GameData.Currency.bone.income; } catch (System.Exception) { }
+            try { run.Numbers["bonesLeft"] = Data.GameData.Currency.bone.balance; } catch (System.Exception) { }
             try { run.Numbers["heartQuartz"] = Data.GameData.Currency.heartQuartz.income; } catch (System.Exception) { }
             try { run.Numbers["skullsSeen"] = Data.GameData.Progress.encounterWeaponCount; } catch (System.Exception) { }
             try { run.Numbers["itemsSeen"] = Data.GameData.Progress.encounterItemCount; } catch (System.Exception) { }
@@ -854,7 +964,7 @@ namespace DamageInsight.History
         /// <summary>A still picture of whatever the player is being shown for its death, kept until its run is written</summary>
         public static void OnPhoto()
         {
-            if (!On || _run == null || _run.Result != RunResult.Unfinished) return;
+            if (!On || _run == null || _run.Result != RunResult.InProgress) return;
             _photo = CapturePhoto();
             // The picture is tied to this run's id, so it can never be saved beside a different
             // run.
@@ -938,12 +1048,12 @@ namespace DamageInsight.History
             }
             // While the run goes on the stats are taken with every save, since they
             // cannot be reached once the scene is gone
-            if (run.Result == RunResult.Unfinished) ReadStats(run);
+            if (run.Result == RunResult.InProgress) ReadStats(run);
 
             // The open marker is only written after the record itself is on disk, and only while
             // the run is unfinished. Its first line is the run's id and its second line is the
             // seed, which is how ReadOpen finds the file again after a restart.
-            if (Write(run) && run.Result == RunResult.Unfinished)
+            if (Write(run) && run.Result == RunResult.InProgress)
             {
                 // Marks the run as the one in progress, so a run restarted from the main
                 // menu is still recognised when the game goes on instead of being lost

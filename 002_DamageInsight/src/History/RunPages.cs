@@ -31,6 +31,18 @@ namespace DamageInsight.History
         public const string KeyEmperor10Ending = "label/gameResult/ending/emperor10/subTitle";
         public const string KeyEmperor10Stage = "label/gameResult/ending/emperor10/stageName";
 
+        // The link on a run's page that shows its end screen again: this prefix and the run's id.
+        public const string ScreenLink = "endscreen:";
+
+        // Opens the end screen of the run a link names; false when the link is not one, the run
+        // is gone or the screen cannot be shown now.
+        public static bool OpenScreen(string link)
+        {
+            if (link == null || !link.StartsWith(ScreenLink, StringComparison.Ordinal)) return false;
+            var run = RunJournal.Load(link.Substring(ScreenLink.Length));
+            return run != null && DamageInsight.UI.EndScreenView.Open(run);
+        }
+
         public static string ResultWord(RunRecord r) =>
             r.Result == RunResult.Ending ? Loc.T("Victory")
             : r.Result == RunResult.Death ? Loc.T("Defeat")
@@ -268,7 +280,7 @@ namespace DamageInsight.History
 
         // The run's build: skulls (held ones first), then quintessences, dark
         // abilities and fragments; and the items apart.
-        public static (List<RunGear> Main, List<RunGear> Rest) Gear(RunRecord r) =>
+        public static (List<RunGear> Main, List<RunGear> Items) Gear(RunRecord r) =>
             (r.Build.Where(g => g.Kind == "skull").OrderBy(g => g.Extra.StartsWith("held") ? 0 : 1).ToList()
                 .Concat(r.Build.Where(g => g.Kind == "essence" || g.Kind == "dark" || g.Kind == "fragment")).ToList(),
              r.Build.Where(g => g.Kind == "item").ToList());
@@ -279,6 +291,7 @@ namespace DamageInsight.History
             {
                 case Tab.Damage: return DamagePage(r, look);
                 case Tab.Timeline: return TimelinePage(r, look);
+                case Tab.Party: return CoopRunPages.Party(r, look);
                 default: return Overview(r, look);
             }
         }
@@ -312,6 +325,9 @@ namespace DamageInsight.History
                     break;
             }
             sb.Append(how).Append('\n');
+            // A run that ended on the game's result screen can show that screen again.
+            if (r.Result == RunResult.Ending || r.Result == RunResult.Death)
+                sb.Append(CodexPages.LinkTo(ScreenLink + r.Id, Loc.T("End screen"))).Append('\n');
             // A run with no maps kept falls back to the recorded "maps" count.
             sb.Append(Loc.F("{0} · {1} maps · {2}", Mode(r), r.Maps.Count > 0 ? r.Maps.Count : (int)r.Number("maps"), Time(r.PlaySeconds))).Append('\n');
 
@@ -347,30 +363,7 @@ namespace DamageInsight.History
             if (earned.Count > 0)
                 sb.Append(Loc.F("Achievements: {0}", string.Join(" · ", earned))).Append('\n');
 
-            var (main, rest) = Gear(r);
-            if (main.Count + rest.Count > 0)
-            {
-                sb.Append(PageBlocks.Section(Loc.T("Build"), "inscription:Mutation"));
-                if (main.Count > 0) sb.Append(PageBlocks.Icons(main.Select(g => ("codex:" + g.Id, look.HasPage(g.Id) ? g.Id : ""))));
-                if (rest.Count > 0) sb.Append(PageBlocks.Icons(rest.Select(g => ("codex:" + g.Id, look.HasPage(g.Id) ? g.Id : ""))));
-                foreach (var g in main.Where(g => g.Kind == "skull"))
-                {
-                    // Extra holds text after '|' that is shown as what the skull wore. Without
-                    // '|', nothing is added.
-                    int cut = g.Extra.IndexOf('|');
-                    string worn = cut >= 0 ? g.Extra.Substring(cut + 1) : "";
-                    string held = g.Extra.StartsWith("held") ? " <color=" + DimColor + ">(" + Loc.T("held") + ")</color>" : "";
-                    sb.Append("<b>" + Ref(g.Id, g.Name, look) + "</b>" + held + (worn.Length > 0 ? ": " + worn : "")).Append('\n');
-                }
-                foreach (var g in main.Where(g => g.Kind == "fragment"))
-                    sb.Append(Loc.F("Fragment: {0}", "<b>" + (look.Name(g.Id) ?? g.Name) + "</b>")).Append('\n');
-
-                // Only inscriptions that reached at least step 1 are listed.
-                var insc = r.Build.Where(g => g.Kind == "insc" && g.Step > 0).ToList();
-                if (insc.Count > 0)
-                    sb.Append(string.Join("  ·  ", insc.Select(g => Ref("inscription:" + g.Id, g.Name, look) + " " + g.Value +
-                        (g.Extra == "tuned" ? " <color=" + DeathColor + "><b>" + Loc.T("Tuned") + "</b></color>" : "")))).Append('\n');
-            }
+            BuildBlock(sb, r, look);
 
             sb.Append(PageBlocks.Section(Loc.T("Numbers"), "inscription:Arms"));
             var stats = new[]
@@ -413,7 +406,7 @@ namespace DamageInsight.History
             {
                 // An ongoing run shows its current stats; any other result shows them as they were
                 // at the end.
-                sb.Append(PageBlocks.Section(r.Result == RunResult.Ongoing ? Loc.T("Stats now") : Loc.T("Stats at the end"),
+                sb.Append(PageBlocks.Section(r.Result == RunResult.InProgress ? Loc.T("Stats now") : Loc.T("Stats at the end"),
                     "inscription:Fortress"));
                 sb.Append(myStats);
             }
@@ -422,6 +415,36 @@ namespace DamageInsight.History
             sb.Append("<color=" + DimColor + ">" + Loc.F("Started {0}", Date(r.Started)) +
                 (r.Ended != default ? "  ·  " + Loc.F("ended {0}", Date(r.Ended)) : "") + "</color>");
             return sb.ToString();
+        }
+
+        // The run's build: the icons, each skull with what it wore, the fragment and the
+        // inscriptions. Nothing is added for a run without a build.
+        public static void BuildBlock(StringBuilder sb, RunRecord r, RunLookup look)
+        {
+            var (main, rest) = Gear(r);
+            if (main.Count + rest.Count > 0)
+            {
+                sb.Append(PageBlocks.Section(Loc.T("Build"), "inscription:Mutation"));
+                if (main.Count > 0) sb.Append(PageBlocks.Icons(main.Select(g => ("codex:" + g.Id, look.HasPage(g.Id) ? g.Id : ""))));
+                if (rest.Count > 0) sb.Append(PageBlocks.Icons(rest.Select(g => ("codex:" + g.Id, look.HasPage(g.Id) ? g.Id : ""))));
+                foreach (var g in main.Where(g => g.Kind == "skull"))
+                {
+                    // Extra holds text after '|' that is shown as what the skull wore. Without
+                    // '|', nothing is added.
+                    int cut = g.Extra.IndexOf('|');
+                    string worn = cut >= 0 ? g.Extra.Substring(cut + 1) : "";
+                    string held = g.Extra.StartsWith("held") ? " <color=" + DimColor + ">(" + Loc.T("held") + ")</color>" : "";
+                    sb.Append("<b>" + Ref(g.Id, g.Name, look) + "</b>" + held + (worn.Length > 0 ? ": " + worn : "")).Append('\n');
+                }
+                foreach (var g in main.Where(g => g.Kind == "fragment"))
+                    sb.Append(Loc.F("Fragment: {0}", "<b>" + (look.Name(g.Id) ?? g.Name) + "</b>")).Append('\n');
+
+                // Only inscriptions that reached at least step 1 are listed.
+                var insc = r.Build.Where(g => g.Kind == "insc" && g.Step > 0).ToList();
+                if (insc.Count > 0)
+                    sb.Append(string.Join("  ·  ", insc.Select(g => Ref("inscription:" + g.Id, g.Name, look) + " " + g.Value +
+                        (g.Extra == "tuned" ? " <color=" + DeathColor + "><b>" + Loc.T("Tuned") + "</b></color>" : "")))).Append('\n');
+            }
         }
 
         // The run's recorded stats, each named by the game where it has a key,
@@ -752,6 +775,7 @@ namespace DamageInsight.History
             Damage,
             Timeline,
             Points,
+            Party,
         }
     }
 }

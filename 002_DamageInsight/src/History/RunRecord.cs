@@ -8,6 +8,18 @@ using DamageInsight.Recording;
 
 namespace DamageInsight.History {
     /// <summary>
+    /// How a run ended. Saved by name, so names must not change; the default (0) is a run still
+    /// being played.
+    /// </summary>
+    public enum RunResult {
+        InProgress,
+        Ending,                                 // won: an ending screen
+        Death,
+        Abandoned,                              // back in the castle without an end screen
+        Unknown,                                // a file whose result could not be read
+    }
+
+    /// <summary>
     /// Something that happened during a run: a relic taken, an upgrade, a blessing, a merge...
     /// </summary>
     public sealed class RunEvent {

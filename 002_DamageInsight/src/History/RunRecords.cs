@@ -5,6 +5,14 @@ using System.Linq;
 
 namespace DamageInsight.History
 {
+    // Which runs the records count: all of them (the default), only normal runs, or only Dark Mirror ones.
+    public enum RecordFilter
+    {
+        All,
+        Normal,
+        DarkMirror,
+    }
+
     // The body of your runs: every recorded run folded into one picture.
     public sealed class RunRecords
     {
@@ -88,7 +96,7 @@ namespace DamageInsight.History
             // Ordering by start, then by Id, makes ties deterministic. Every record comparison is
             // strict, so the earliest run keeps a tied record.
             var kept = all
-                .Where(r => r.Result != RunResult.Incomplete && Fits(r, filter))
+                .Where(r => r.Result != RunResult.InProgress && Fits(r, filter))
                 .OrderBy(r => r.Started).ThenBy(r => r.Id, StringComparer.Ordinal).ToList();
 
             var skulls = new Dictionary<string, SkullTally>();

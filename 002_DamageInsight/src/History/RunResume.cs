@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+
 namespace DamageInsight.History;
 
 public static class RunResume
