@@ -136,7 +136,7 @@ namespace DamageInsight.Crash
             var manager = Singleton<Service>.Instance?.levelManager;
             var chapter = manager?.currentChapter;
             var settled = chapter != null && manager.player != null
-                          && (chapter.type == Chapter.Type.Castle || chapter.type == Chapter.Type.Training);
+                          && (chapter.type == Chapter.Type.Castle || chapter.type == Chapter.Type.HardmodeCastle);
             // Any other window or dialogue resets the wait, so the survey never stacks on top of
             // one.
             if (!settled || RunLogs.AskOpen || global::UI.Dialogue.anyDialogueOpened

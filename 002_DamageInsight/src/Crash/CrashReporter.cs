@@ -61,6 +61,13 @@ namespace DamageInsight.Crash
 
         public static string Folder => Path.Combine(Paths.BepInExRootPath, "DamageInsight", "CrashReports");
 
+        /// <summary>The live report's file, or null without a report.</summary>
+        public static string CurrentReportPath => Report?.FilePath;
+
+        /// <summary>Whether the screen is faded fully black right now (no loading screen or story in front); false with reports off.</summary>
+        public static bool ScreenBlack => Report != null && _screenBlack;
+        static volatile bool _screenBlack;
+
         static SessionReport _report;
         static ErrorClassifier _classifier;
         static SessionReport.Previous _previous;
@@ -111,7 +118,7 @@ namespace DamageInsight.Crash
             catch (Exception) { /* the reporter never hurts the game */ }
         }
 
-        /// <summary>Records a caught exception of a patch body (see DamageInsight.Patches.Guard). Never throws.</summary>
+        /// <summary>Records a caught exception of a patch body (see DamageInsight.Guard). Never throws.</summary>
         public static void Caught(string where, Exception e)
         {
             if (Report == null || e == null) return;
@@ -339,7 +346,7 @@ namespace DamageInsight.Crash
             }
             if (black != _black)
             {
-                _black = black;
+                _black = _screenBlack = black;
                 if (black) { _blackSince = now; _blackSinceClock = _blackAt = DateTime.Now; Report.Event("screen faded to black"); }
                 else
                 {
@@ -506,11 +513,11 @@ namespace DamageInsight.Crash
 
         // ---------------- environment ----------------
 
-        static string Header()
+        internal static string Header()
         {
             var sb = new StringBuilder();
             string build = "release build";
-            sb.AppendLine($"Mod: {"SkulInsight QoL"} {"0.15.0"} ({build}), BepInEx {typeof(Paths).Assembly.GetName().Version}, HarmonyX {typeof(Harmony).Assembly.GetName().Version}");
+            sb.AppendLine($"Mod: {"SkulInsight QoL"} {MyPluginInfo.PLUGIN_VERSION} ({build}), BepInEx {typeof(Paths).Assembly.GetName().Version}, HarmonyX {typeof(Harmony).Assembly.GetName().Version}");
             sb.AppendLine("Game: Skul " + Application.version + ", Unity " + Application.unityVersion);
             string wine = WineVersion();
             sb.AppendLine($"System: {SystemInfo.operatingSystem}{(wine != null ? " (Wine/Proton " + wine + ")" : "")}; "

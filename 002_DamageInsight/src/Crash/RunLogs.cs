@@ -88,7 +88,9 @@ namespace DamageInsight.Crash
                 Report = CrashReporter.CurrentReportPath ?? "", Host = _run.Host, DarkMirror = _run.DarkMirror, Blind = _run.Blind,
                 TraceFrom = _run.TraceFrom, FirstRoom = _run.FirstRoom, LastRoom = _run.LastRoom, Multiplier = _run.Multiplier
             };
-            // Each write replaces the whole file; only the current run is ever kept.
+            // Each write replaces the whole file; only the current run is ever kept. The trace
+            // folder may not exist yet.
+            Directory.CreateDirectory(Path.GetDirectoryName(UnfinishedPath));
             File.WriteAllText(UnfinishedPath, JsonUtility.ToJson(u));
         }
 
@@ -156,7 +158,7 @@ namespace DamageInsight.Crash
         /// <summary>
         /// Only when no box is open, so a second one is never stacked.
         /// </summary>
-        internal static void TestAsk() { if (_instance != null && _instance._ask == null) DamageInsight.Patches.Guard.Run("Co-op run logs (test)", _instance.ShowAsk); }
+        internal static void TestAsk() { if (_instance != null && _instance._ask == null) Guard.Run("Co-op run logs (test)", _instance.ShowAsk); }
         internal static void TestCloseAsk()
         {
             if (_instance != null && _instance._ask != null)
@@ -242,7 +244,7 @@ namespace DamageInsight.Crash
                     {
                         _run.Balance = hostRules.Balance.Mode;
                         _run.Blind = hostRules.Balance.Blind;
-                        _run.Multiplier = hostRules.Balance.Get(2, EnemyCategory.Warriors);
+                        _run.Multiplier = hostRules.Balance.Get(2, EnemyCategory.Normal);
                         // the deepest chapter reached
                         if (Singleton<Service>.Instance?.levelManager?.currentChapter?.type is Chapter.Type chapterType) _run.MaxChapter = Math.Max(_run.MaxChapter, BalanceModes.ChapterOf((int)chapterType));
                     }

@@ -118,7 +118,7 @@ namespace DamageInsight.Mods
                 var ours = mod.Loose
                     ? mod.Dlls.Any(d => SamePath(d, location))
                     : location.StartsWith(mod.Folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
-                      || (mod.PatcherFolder.Length > 0 && location.StartsWith(mod.PatcherFolder, StringComparison.OrdinalIgnoreCase));
+                      || (mod.PatcherFolder.Length > 0 && location.StartsWith(mod.PatcherFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
                 if (ours) result.Add(info);
             }
             return result;
@@ -172,7 +172,7 @@ namespace DamageInsight.Mods
         public static bool UpdateAvailable(Package package)
         {
             if (package.FullName.Equals("MideTro-SkulInsight_QoL", StringComparison.OrdinalIgnoreCase))
-                return SelfUpdated == null && ThunderstoreCatalog.IsNewer(package.Latest.Version, "0.15.0");
+                return SelfUpdated == null && ThunderstoreCatalog.IsNewer(package.Latest.Version, MyPluginInfo.PLUGIN_VERSION);
             var have = InstalledVersion(package);
             // An installed mod of unknown version ("") is never offered an update.
             return have != null && have.Length > 0 && ThunderstoreCatalog.IsNewer(package.Latest.Version, have);
@@ -202,10 +202,10 @@ namespace DamageInsight.Mods
         {
             ListLoading = true;
             Changed();
-            using (var www = UnityWebRequest.Get("https://thunderstore.io/c/skul-the-hero-slayer/api/v1/package/"))
+            using (var www = UnityWebRequest.Get(ThunderstoreCatalog.ListUrl))
             {
                 www.timeout = 20;
-                www.SetRequestHeader("User-Agent", "SkulInsight/0.15.0");
+                www.SetRequestHeader("User-Agent", "SkulInsight/" + MyPluginInfo.PLUGIN_VERSION);
                 yield return www.SendWebRequest();
                 // Cleared before the answer is read, so a failed or unreadable answer still lets
                 // the next RefreshList start a new fetch.
@@ -215,6 +215,7 @@ namespace DamageInsight.Mods
                 if (www.result == UnityWebRequest.Result.Success && TakeList(www.downloadHandler.text))
                 {
                     ListFetched = DateTime.Now;
+                    Status = "";
                     try // kept: next time there is something to show before the fetch finishes
                     {
                         Directory.CreateDirectory(Folder);

@@ -23,7 +23,7 @@ namespace DamageInsight.UI
         private TextMeshProUGUI _text;
         private bool _dirty;
 
-        public static void Show(string id, string text, float seconds)
+        public static void Show(string id, string text, float seconds = 0f)
         {
             Guard.Run("Notice", () =>
             {

@@ -1,4 +1,5 @@
 using System.Collections;
+using DamageInsight.Coop;
 using DamageInsight.Coop.Testing;
 using DamageInsight.Describe;
 using DamageInsight.Lang;
