@@ -52,6 +52,8 @@ namespace Host
                 LoadPlugins();
                 // With N frames and no input piped in, the frames run without waiting for a terminal.
                 Run(frames, frames >= 0 && !Console.IsInputRedirected ? null : Console.In, Console.Out);
+                // The game quits: its quit handlers run.
+                Engine.Quit();
                 return 0;
             }
             catch (Exception e)
@@ -163,6 +165,8 @@ namespace Host
         public static void Boot()
         {
             Game.GetType("StandIn.GameBoot", true).GetMethod("Boot", BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
+            // The game signs in to Steam at its start and delivers Steam's callbacks every frame (Run).
+            Steamworks.SteamAPI.Init();
         }
 
         /// <summary>Step 3b: every assembly in BepInEx/plugins, handed to the chainloader.</summary>
@@ -201,6 +205,7 @@ namespace Host
                     else
                         Log.LogWarning("Not a key: " + line);
                 }
+                Steamworks.SteamAPI.RunCallbacks();
                 Engine.RunFrame();
                 ran++;
             }
