@@ -342,7 +342,7 @@ namespace DamageInsight.Crash
             // The run record is written before the upload, whether or not the upload succeeds.
             Guard.Run("Balance survey: run record", () =>
                 History.RunJournal.SetCoopSurvey(_vote.RunKey, _vote.Rating, _vote.Favourite));
-            var json = _vote.Json("0.18.1", Application.version, Loc.Current);
+            var json = _vote.Json(MyPluginInfo.PLUGIN_VERSION, Application.version, Loc.Current);
             StartCoroutine(CSend(json));
         }
 
@@ -357,7 +357,7 @@ namespace DamageInsight.Crash
                 request.downloadHandler = new DownloadHandlerBuffer();
                 request.timeout = 30;
                 request.SetRequestHeader("Content-Type", "application/json");
-                request.SetRequestHeader("User-Agent", "SkulInsight/0.18.1");
+                request.SetRequestHeader("User-Agent", "SkulInsight/" + MyPluginInfo.PLUGIN_VERSION);
                 yield return request.SendWebRequest();
                 // HTTP errors count as failures too; in that case the error text is logged instead
                 // of the status code.

@@ -103,7 +103,7 @@ namespace DamageInsight.Crash
                 ? "**Logs:** the game wrote `" + zipName + "` (its folder opened next to this page): please drag it here."
                 : "**Logs:** please attach `BepInEx/LogOutput.log` and the newest files of `BepInEx/DamageInsight/CrashReports`.");
             body.AppendLine().AppendLine("---");
-            body.AppendLine("- SkulInsight 0.18.1, Skul " + Application.version);
+            body.AppendLine("- SkulInsight " + MyPluginInfo.PLUGIN_VERSION + ", Skul " + Application.version);
             body.AppendLine("- System: " + SystemInfo.operatingSystem);
             if (coop.Length > 0) body.AppendLine("- Co-op: " + coop);
 

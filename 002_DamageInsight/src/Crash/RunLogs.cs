@@ -336,7 +336,7 @@ namespace DamageInsight.Crash
             // Flushed so the file on disk holds the run's last trace lines before it is read.
             CoopTrace.Flush();
             var key = KeyOf(run);
-            var reportJson = ReportPayload.RunJson(key, run.Host, run.Slot, "0.18.1", Application.version,
+            var reportJson = ReportPayload.RunJson(key, run.Host, run.Slot, MyPluginInfo.PLUGIN_VERSION, Application.version,
                 run.DarkMirror ? "darkmirror" : "normal", run.DarkMirror ? run.Level : 0, run.Rooms,
                 run.Seconds >= 0 ? run.Seconds : (int)(Time.realtimeSinceStartup - run.Started), run.Players, end, run.Balance,
                 run.Blind);
@@ -384,7 +384,7 @@ namespace DamageInsight.Crash
                     request.uploadHandler = new UploadHandlerRaw(pack.Result);
                     request.downloadHandler = new DownloadHandlerBuffer();
                     request.SetRequestHeader("Content-Type", "application/zip");
-                    request.SetRequestHeader("User-Agent", "SkulInsight/0.18.1");
+                    request.SetRequestHeader("User-Agent", "SkulInsight/" + MyPluginInfo.PLUGIN_VERSION);
                     request.timeout = 120;
                     yield return request.SendWebRequest();
                     // An HTTP error status still means the server answered, so its code is looked
