@@ -2,6 +2,9 @@ namespace DamageInsight.Daily {
 
 public static class DailyBoards {
     public static readonly string[] Bases = { "normal", "dm", "dm10" };
+    public const string Normal = "normal";
+    /// <summary>The mode a Dark Mirror board is played in (DailyInfo.Mode).</summary>
+    public const string ModeDarkMirror = "darkmirror";
 
     public static string Of(string baseName, bool dlc) => dlc ? baseName + "+dlc" : baseName;
     /// <summary>

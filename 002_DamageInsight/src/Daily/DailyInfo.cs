@@ -13,7 +13,7 @@ public sealed class DailyInfo {
     public int Seed;
     public int Formula;
     public int SecondsLeft;
-    public readonly List<(string, int)> Achievements = new List<(string, int)>();
+    public readonly List<(string Id, int Points)> Achievements = new List<(string Id, int Points)>();
 
     public bool DarkMirror => Mode == "darkmirror";
 

@@ -291,7 +291,7 @@ namespace DamageInsight.Daily
                 case "leastTaken": return Loc.T("Least damage taken in a win") + "  <color=#8A7058>" + N(value) + "</color>";
                 case "mostGold": return Loc.T("Most gold left") + "  <color=#8A7058>" + N(value) + "</color>";
                 case "mostKills": return Loc.T("Most kills") + "  <color=#8A7058>" + N(value) + "</color>";
-                case "streak": return Loc.P("{0} day in a row", "{0} days in a row", value);
+                case "streak": return Loc.P("{0} day in a row", "{0} days in a row", (int)value);
                 default: return key;
             }
         }

@@ -250,7 +250,7 @@ namespace DamageInsight.Daily
             var chapter = level?.currentChapter;
             if (chapter == null || level.player == null || !IsCastle(chapter.type)) return;
             var daily = t.Mode == DailyBoards.ModeDarkMirror;
-            var isDarkCastle = chapter.type == Level.Chapter.Type.Hardmode;
+            var isDarkCastle = chapter.type == Level.Chapter.Type.HardmodeCastle;
             // On the wrong castle type, reset to the right one and stop. The rest runs only in the
             // matching castle.
             if (daily != isDarkCastle)
@@ -259,7 +259,7 @@ namespace DamageInsight.Daily
                 {
                     _castleSwitching = true;
                     Plugin.Log.LogInfo("Daily run: to the " + (daily ? "Dark Mirror" : "normal") + " castle");
-                    level.ResetGame(daily ? Level.Chapter.Type.Hardmode : Level.Chapter.Type.Castle);
+                    level.ResetGame(daily ? Level.Chapter.Type.HardmodeCastle : Level.Chapter.Type.Castle);
                 }
                 return;
             }
@@ -432,7 +432,7 @@ namespace DamageInsight.Daily
             var lookup = new RunLookup { Name = id => CodexPages.Entry(id)?.Name };
             result.EndBosses.AddRange(RunPages.Bosses(run, lookup).Select(b => b.Item2));
             FillRooms(result, run);
-            var skull = run.Build.FirstOrDefault(g => g.Kind == "skull" && g.Extra.StartsWith("held"));
+            var skull = run.Build.FirstOrDefault(g => g.Kind == "skull" && g.Extra.StartsWith("held", StringComparison.Ordinal));
             result.Skull = skull == null ? "" : CodexPages.Entry(skull.Id)?.Name ?? skull.Name;
             result.Mods.AddRange(DailyMods.Others().Select(m => m.Item1));
             // This is true when any skull, item or essence in the build has no codex entry.
@@ -519,6 +519,6 @@ namespace DamageInsight.Daily
         }
 
         private static bool IsCastle(Level.Chapter.Type type) =>
-            type == Level.Chapter.Type.Castle || type == Level.Chapter.Type.Hardmode;
+            type == Level.Chapter.Type.Castle || type == Level.Chapter.Type.HardmodeCastle;
     }
 }

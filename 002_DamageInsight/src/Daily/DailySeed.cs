@@ -23,8 +23,8 @@ public sealed class BoardEntry {
     /// The tuple order is (key, points, value), unlike RunDetail.Breakdown, which is (key, value,
     /// points).
     /// </summary>
-    public readonly System.Collections.Generic.List<(string, int, int)>
-        Bonuses = new System.Collections.Generic.List<(string, int, int)>();
+    public readonly System.Collections.Generic.List<(string Key, int Points, int Value)>
+        Bonuses = new System.Collections.Generic.List<(string Key, int Points, int Value)>();
 
     public bool HasRun;
     public int Base;

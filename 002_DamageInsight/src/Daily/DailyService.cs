@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -24,6 +25,8 @@ namespace DamageInsight.Daily
         // The last problem talking to the server, "" when the last request went through.
         public static string Problem { get; private set; } = "";
         public static int Version { get; private set; }
+        // Yesterday's winners of each board, whose names the adventurers carry.
+        public static List<(string Board, string Name)> Champions { get; private set; } = new List<(string Board, string Name)>();
 
         // Run details, fetched only when asked for, and when each was last asked for.
         static readonly Dictionary<string, RunDetail> Details = new Dictionary<string, RunDetail>();
@@ -86,18 +89,18 @@ namespace DamageInsight.Daily
         {
             if (!Enabled) return;
             float now = Time.unscaledTime;
-            // The days are asked for when there are none yet, when the first of them is no longer today,
-            // or every ten minutes (every half minute while there are none).
+            // The days are asked for every ten minutes, or every half minute while there are none
+            // or the first of them is no longer today.
             DailyInfo first = Days.FirstOrDefault();
             // The date is compared as UTC in the same yyyy-MM-dd form, so the days are asked for
-            // again as soon as the UTC day turns, whatever the timer says.
-            bool stale = first != null && first.Date != DateTime.UtcNow.ToString("yyyy-MM-dd");
-            if (!_busyInfo && (first == null || stale || now >= _nextInfo))
+            // again as soon as the UTC day turns, without waiting out the ten minutes.
+            bool stale = first != null && first.Date != DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            if (!_busyInfo && (now >= _nextInfo || stale && _nextInfo - now > 30f))
             {
                 // The next time is set before the coroutine starts, so a failing server is asked
                 // again only after the wait, not every frame; _busyInfo keeps two loads from
                 // overlapping.
-                _nextInfo = now + (first == null ? 30f : 600f);
+                _nextInfo = now + (first == null || stale ? 30f : 600f);
                 StartCoroutine(LoadToday());
             }
             if (!_busyPending && now >= _nextPending)
@@ -165,6 +168,11 @@ namespace DamageInsight.Daily
                     Problem = "";
                     Changed();
                 }
+            });
+            // Yesterday's winners, for the adventurers' names.
+            yield return Get("/api/champions", delegate (string json)
+            {
+                Champions = DailyInfo.ChampionsFromJson(json);
             });
             // The player's state is asked for even when neither day request succeeded.
             yield return LoadMe();
@@ -256,7 +264,7 @@ namespace DamageInsight.Daily
             string body = "{\"date\":" + LogJson.Quote(t.Date)
                 + ",\"board\":" + LogJson.Quote(t.Board)
                 + ",\"player\":" + LogJson.Quote(State.PlayerId)
-                + ",\"mod\":" + LogJson.Quote("0.15.0")
+                + ",\"mod\":" + LogJson.Quote(MyPluginInfo.PLUGIN_VERSION)
                 + ",\"mods\":[" + string.Join(",", DailyMods.Others().Select(m => LogJson.Quote(m.Name))) + "]}";
             // Success only bumps Version; a refusal is logged and never retried, and a network
             // failure is not reported at all.
@@ -281,7 +289,7 @@ namespace DamageInsight.Daily
                 + ",\"level\":" + t.Level
                 + ",\"numbers\":" + (t.Numbers.Length > 0 ? t.Numbers : "{}");
             if (t.Run.Length > 0) body += ",\"run\":" + t.Run;
-            body += ",\"mod\":" + LogJson.Quote("0.15.0") + "}";
+            body += ",\"mod\":" + LogJson.Quote(MyPluginInfo.PLUGIN_VERSION) + "}";
             // The whole finish body is kept on the record and saved before anything is sent, so a
             // result survives a crash or a lost connection.
             t.Pending = body;
@@ -296,16 +304,16 @@ namespace DamageInsight.Daily
         IEnumerator SendPending()
         {
             _busyPending = true;
-            // Tries must not be added or removed while this loop waits on a request, or the
-            // enumeration fails.
-            foreach (DailyTry t in State.Tries.Values)
+            // A copy of the tries is walked, since Play, Trim and FollowServer may add or remove
+            // tries while this loop waits on a request.
+            foreach (DailyTry t in State.Tries.Values.ToList())
             {
                 if (string.IsNullOrEmpty(t.Pending)) continue;
                 DailyTry current = t;
                 string start = "{\"date\":" + LogJson.Quote(current.Date)
                     + ",\"board\":" + LogJson.Quote(current.Board)
                     + ",\"player\":" + LogJson.Quote(State.PlayerId)
-                    + ",\"mod\":" + LogJson.Quote("0.15.0") + "}";
+                    + ",\"mod\":" + LogJson.Quote(MyPluginInfo.PLUGIN_VERSION) + "}";
                 // The start is sent again before each finish, in case the first one never arrived;
                 // its answer and failure are both ignored.
                 yield return Post("/api/runs/start", start, delegate (string _) { }, delegate (long _, string _) { });
@@ -410,7 +418,7 @@ namespace DamageInsight.Daily
         static IEnumerator Send(UnityWebRequest request, Action<string> done, Action<long, string> refused)
         {
             request.timeout = Seconds;
-            request.SetRequestHeader("User-Agent", "SkulInsight/0.15.0");
+            request.SetRequestHeader("User-Agent", "SkulInsight/" + MyPluginInfo.PLUGIN_VERSION);
             yield return request.SendWebRequest();
             // The body is read for failures too, so the refusal callback gets the server's text.
             string text = request.downloadHandler?.text ?? "";

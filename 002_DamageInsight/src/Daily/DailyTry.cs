@@ -18,6 +18,8 @@ namespace DamageInsight.Daily
         public int Of;
         public string Result = "";
         public string Pending = "";           // "" nothing to send; otherwise the finished run, as JSON
+        // The achievement ids earned during this try's run, sent with its numbers.
+        public readonly System.Collections.Generic.List<string> Achievements = new System.Collections.Generic.List<string>();
 
         public bool Played
         {

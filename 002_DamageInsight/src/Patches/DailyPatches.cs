@@ -205,11 +205,13 @@ namespace DamageInsight.Patches
                     Plugin.Log.LogError($"Could not record damage: {e}");
                 }
                 // Each consumer has its own try, so a failure in the combat log does not keep the
-                // codex or the run history from seeing the hit.
+                // codex, the run history or the rewards from seeing the hit.
                 try { Codex.CodexTracker.OnHit(__instance.owner, in damage, dealtDamage); }
                 catch (Exception e) { Plugin.Log.LogWarning("Codex: could not record a hit: " + e.Message); }
                 try { History.RunJournal.OnHit(__instance.owner, in damage, dealtDamage); }
                 catch (Exception e) { Plugin.Log.LogWarning("Run history: could not record a hit: " + e.Message); }
+                try { Rewards.RewardService.OnHit(__instance.owner, in damage); }
+                catch (Exception e) { Plugin.Log.LogWarning("Rewards: could not count a kill: " + e.Message); }
             }
         }
 

@@ -136,14 +136,14 @@ namespace DamageInsight.Rewards {
             // Gear torn down while the game quits gives no coin.
             if (Services.Service.quitting) return;
             // Logged, never fatal
-            Patches.Guard.Run("Rewards: gear discarded", () => OnGearDestroyed(gear));
+            Guard.Run("Rewards: gear discarded", () => OnGearDestroyed(gear));
         }
 
         public static void OnGearDestroyed(Characters.Gear.Gear gear) {
             // Only equipped, destructible legendary weapons and equipment pay.
             if (!CoinsOn || gear == null || gear.state != Characters.Gear.Gear.State.Equipped
                 || gear.rarity != Rarity.Legendary || !gear.destructible) return;
-            if (gear.type != Characters.Gear.Gear.Type.Weapon && gear.type != Characters.Gear.Gear.Type.Equipment) return;
+            if (gear.type != Characters.Gear.Gear.Type.Weapon && gear.type != Characters.Gear.Gear.Type.Item) return;
             var player = Player;
             if (player == null || !player.liveAndActive || RunNow.Length == 0) return;
             // Gear with a price still belongs to a shop.
@@ -167,7 +167,7 @@ namespace DamageInsight.Rewards {
                 gearId = CodexCatalog.GearId(Characters.Gear.Gear.Type.Weapon,
                     RewardRules.BaseSkull(name, firstTier));
             }
-            else gearId = CodexCatalog.GearId(Characters.Gear.Gear.Type.Equipment, name);
+            else gearId = CodexCatalog.GearId(Characters.Gear.Gear.Type.Item, name);
             RewardStore.AddCoin(gearId);
             RunJournal.AddNumber("coinsEarned", 1);
             Plugin.Log.LogInfo($"Rewards: a coin for {gearId} (legendary {gear.type} {name} destroyed)");
@@ -175,6 +175,26 @@ namespace DamageInsight.Rewards {
         }
 
         // ---- coins for the Chosen items, and quests: kills ----
+
+        // What the player killed in this run, by instance, so a kill counts once however often it is hit.
+        static readonly HashSet<int> Killed = new HashSet<int>();
+        static string _killedRun = "";
+
+        /// <summary>A hit that landed (the damage patch): one that killed its target, dealt by the
+        /// player or one of its minions, is a kill, given to OnKilled with the target's codex entry.</summary>
+        public static void OnHit(Characters.Character target, in Characters.Damage damage) {
+            var attacker = damage.attacker.character;
+            if (!RewardApplier.On || target == null || target.health == null || !target.health.dead || attacker == null
+                || (attacker.type != Characters.Character.Type.Player
+                    && attacker.type != Characters.Character.Type.PlayerMinion)) return;
+            string run = RunNow;
+            if (run != _killedRun) { Killed.Clear(); _killedRun = run; }
+            if (!Killed.Add(target.GetInstanceID())) return;
+            var entry = CodexTracker.EntryOf(target);
+            // Without a codex entry only an adventurer counts (by its own name): nothing else has a quest.
+            if (entry != null || target.type == Characters.Character.Type.Adventurer)
+                OnKilled(target, entry?.Item1 ?? "", entry?.Item2 ?? default);
+        }
 
         /// <summary>A kill during a run: an adventurer or veteran counts toward a coin for its
         /// Chosen item; any other enemy but a boss or a named one counts toward its quest,
@@ -185,12 +205,12 @@ namespace DamageInsight.Rewards {
             if (target.type == Characters.Character.Type.Adventurer) {
                 // The name after the first colon. With no colon, IndexOf gives -1 and the whole id
                 // is used.
-                string who = RewardRules.AdventurerOf(entryId.Substring(entryId.IndexOf(':') + 1));
+                string who = RewardRules.AdventurerOf(entryId?.Substring(entryId.IndexOf(':') + 1));
                 if (who.Length == 0)
                     who = RewardRules.AdventurerOf(CodexCatalog.CleanName(target.name));
                 if (CoinsOn && who.Length > 0 && RewardStore.CountAdventurerKill(
                         who, Plugin.RewardsAdventurerKills.Value)) {
-                    string gearId = CodexCatalog.GearId(Characters.Gear.Gear.Type.Equipment,
+                    string gearId = CodexCatalog.GearId(Characters.Gear.Gear.Type.Item,
                         RewardRules.ChosenItem(who));
                     RewardStore.AddCoin(gearId);
                     RunJournal.AddNumber("coinsEarned", 1);
@@ -250,8 +270,8 @@ namespace DamageInsight.Rewards {
             if (items == null) return;
             // Omen items held at the end, none of them summoned in this run
             int count = items.Count(i => i != null
-                && (i.gearTag & (GameResources.Gear.Tag.Roguelike | GameResources.Gear.Tag.Omen)) != 0
-                && !RewardStore.SummonedThisRun(CodexCatalog.GearId(Characters.Gear.Gear.Type.Equipment,
+                && (i.gearTag & (Characters.Gear.Gear.Tag.Roguelike | Characters.Gear.Gear.Tag.Omen)) != 0
+                && !RewardStore.SummonedThisRun(CodexCatalog.GearId(Characters.Gear.Gear.Type.Item,
                     i.name.Replace("(Clone)", "").Trim())));
             if (count <= 0) return;
             RewardStore.AddOmenCoins(count);
@@ -300,8 +320,8 @@ namespace DamageInsight.Rewards {
         /// <summary>The Omen items seen or picked up so far, sorted by name.</summary>
         public static List<string> OmenChoices() =>
             GameResources.GearResource.instance.items
-                .Where(r => (r.gearTag & GameResources.Gear.Tag.Roguelike) != 0)
-                .Select(r => CodexCatalog.GearId(Characters.Gear.Gear.Type.Equipment, r.name))
+                .Where(r => (r.gearTag & Characters.Gear.Gear.Tag.Roguelike) != 0)
+                .Select(r => CodexCatalog.GearId(Characters.Gear.Gear.Type.Item, r.name))
                 .Where(id => Developer ? true : Codex.CodexTracker.Progress.Peek(id) is Codex.EntryProgress p
                     && (p.Seen > 0 || p.PickedUp > 0)) // seen or picked up
                 .OrderBy(GearName, StringComparer.CurrentCulture)
@@ -313,7 +333,7 @@ namespace DamageInsight.Rewards {
             if (why.Length > 0) return why;
             var reference = ReferenceOf(gearId);
             // A coin can't summon gear without the Roguelike tag, even through a crafted link.
-            if (reference == null || (reference.gearTag & GameResources.Gear.Tag.Roguelike) == 0)
+            if (reference == null || (reference.gearTag & Characters.Gear.Gear.Tag.Roguelike) == 0)
                 return Lang.Loc.T("This gear isn't in the game's data.");
             int need = CoinCost(CoinKind.Omen);
             if (!RewardStore.UseOmenCoin(gearId, need))
@@ -441,7 +461,7 @@ namespace DamageInsight.Rewards {
             while (!request.isDone) yield return null;
             // A coroutine runs outside the guarded Update loop: a missing player between
             // the first yield and the drop would null-ref the host.
-            Patches.Guard.Run("Rewards: summon", () => {
+            Guard.Run("Rewards: summon", () => {
                 var level = Services.Service.Instance.levelManager;
                 if (level?.player == null) return;
                 // The drop lands at the player's position when loading ends, not where the summon
