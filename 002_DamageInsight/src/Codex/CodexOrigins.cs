@@ -13,15 +13,15 @@ namespace DamageInsight.Codex
     /// </summary>
     public static class CodexOrigins
     {
-        /// <summary>The matcher over the catalog entries, built on first use.</summary>
+        /// <summary>The matcher over the catalog entries, built on first use and again after a language change.</summary>
         private static OriginMatch<CodexEntry> _match;
 
         public static void Attach()
         {
             // Later gear lookups route through Resolve once this is attached.
             GearTable.ResolveOrigin = Resolve;
-            // A language change renames entries, so cached resolutions are dropped.
-            DamageInsight.Lang.Loc.Changed += Cache.Clear;
+            // A language change renames entries, so cached resolutions and the matcher are dropped.
+            DamageInsight.Lang.Loc.Changed += () => { Cache.Clear(); _match = null; };
         }
 
         public static (GearGroup group, string entryName)? Resolve(string origin)
@@ -34,10 +34,13 @@ namespace DamageInsight.Codex
             try
             {
                 // The matcher is built lazily from gear-category entries only; bestiary and You
-                // pages can never match.
+                // pages can never match. Before the catalogue has any, nothing is built or cached.
                 if (_match == null)
-                    _match = new OriginMatch<CodexEntry>(
-                        CodexCatalog.Entries.Where(e => GroupOf(e.Category) != null).Select(e => (e.Key, e)));
+                {
+                    var gear = CodexCatalog.Entries.Where(e => GroupOf(e.Category) != null).Select(e => (e.Key, e)).ToList();
+                    if (gear.Count == 0) return null;
+                    _match = new OriginMatch<CodexEntry>(gear);
+                }
                 // A catalog failure returns null without caching, so the next call retries.
                 var codexHit = _match.Find(origin);
                 if (codexHit != null)
