@@ -2,6 +2,7 @@
 // package. Texts hold their values; nothing is drawn. Sizes (preferred values, line counts) are a plain estimate
 // from the length of the text: half the font size for each character, 1.2 times the font size for each line.
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Events;
@@ -40,6 +41,12 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject
     {
+    }
+
+    public class TMP_Settings : ScriptableObject
+    {
+        // The fonts every text falls back to for glyphs its own font lacks.
+        public static List<TMP_FontAsset> fallbackFontAssets { get; } = new List<TMP_FontAsset>();
     }
 
     public class TMP_TextInfo
