@@ -40,7 +40,7 @@ internal static class BlockList
     {
         if (string.IsNullOrEmpty(key) || Contains(key)) return;
         // A tab separates key from name in the file, so a tab in the name would corrupt the line.
-        Entries.Add((key, Protocol.CleanName(name).Replace('\t', ' ')));
+        Entries.Add((key, Protocol.CleanName(name, 0).Replace('\t', ' ')));
         while (Entries.Count > Max) Entries.RemoveAt(0);   // oldest first past the cap
         Save();
     }

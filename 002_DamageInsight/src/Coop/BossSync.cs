@@ -293,7 +293,7 @@ namespace DamageInsight.Coop
 
             // Only NoPuppetMainLoop is applied here, and _applied keeps this to a single call.
             PatchRegistry.Result result =
-                PatchRegistry.Apply(new Harmony("midetro.skulinsight_qol.coop"),
+                PatchRegistry.Apply(new Harmony(MyPluginInfo.PLUGIN_GUID + ".coop"),
                     typeof(NoPuppetMainLoop));
             if (result.Ok)
             {

@@ -77,7 +77,7 @@ namespace DamageInsight.Coop
                     DoorVoteMessage m = DoorVoteMessage.Withdraw(room);
                     DoorVoteMessages.Write(_writer, in m);
                     // Sent to slot 0, the host.
-                    _session.Send(0, MessageType.DoorVote, _writer, Delivery.ReliableOrdered);
+                    _session.Send(0, MessageType.DoorVote, _writer, Delivery.Reliable);
                 }
                 return;
             }
@@ -133,7 +133,7 @@ namespace DamageInsight.Coop
                 _writer.Reset();
                 DoorVoteMessage m = DoorVoteMessage.Press(room, door);
                 DoorVoteMessages.Write(_writer, in m);
-                _session.Send(0, MessageType.DoorVote, _writer, Delivery.ReliableOrdered);
+                _session.Send(0, MessageType.DoorVote, _writer, Delivery.Reliable);
             }
         }
 
@@ -257,7 +257,7 @@ namespace DamageInsight.Coop
                         DoorVoteMessage m = DoorVoteMessage.Done(room);
                         DoorVoteMessages.Write(_writer, in m);
                         _session.Send(0, MessageType.DoorVote, _writer,
-                            Delivery.ReliableOrdered);
+                            Delivery.Reliable);
                     }
                 }
             }
@@ -400,7 +400,7 @@ namespace DamageInsight.Coop
                 _gateOpen || _gate == null ? -1f : (float)_gate.SecondsLeft(now));
             _writer.Reset();
             DoorVoteMessages.Write(_writer, in state);
-            _session.Broadcast(MessageType.DoorVote, _writer, Delivery.ReliableOrdered);
+            _session.Broadcast(MessageType.DoorVote, _writer, Delivery.Reliable);
             // OnMessage drops state messages on the host, so the host applies its own broadcast
             // here.
             Shown(state, now);
@@ -654,7 +654,7 @@ namespace DamageInsight.Coop
                 _writer.Reset();
                 DoorVoteMessage m = DoorVoteMessage.Done(room);
                 DoorVoteMessages.Write(_writer, in m);
-                _session.Send(0, MessageType.DoorVote, _writer, Delivery.ReliableOrdered);
+                _session.Send(0, MessageType.DoorVote, _writer, Delivery.Reliable);
             }
         }
 
@@ -755,7 +755,7 @@ namespace DamageInsight.Coop
             _writer.Reset();
             DoorVoteMessage m = DoorVoteMessage.Held(room, -1, 0);
             DoorVoteMessages.Write(_writer, in m);
-            _session.Broadcast(MessageType.DoorVote, _writer, Delivery.ReliableOrdered);
+            _session.Broadcast(MessageType.DoorVote, _writer, Delivery.Reliable);
             EndHoldNotice();
         }
 

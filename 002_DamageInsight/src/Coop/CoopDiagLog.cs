@@ -130,7 +130,7 @@ namespace DamageInsight.Coop
             _joins = _leaves = _barrierWaits = 0;
 
             string line = FormattableString.Invariant(
-                $"session started as {role} over {transport} (mod {version}, protocol {1}): this game is P{localSlot + 1} {localName}");
+                $"session started as {role} over {transport} (mod {version}, protocol {Protocol.WireVersion}): this game is P{localSlot + 1} {localName}");
             List<string> names = players?.ToList();
             if (names != null && names.Count > 0) line += "; players: " + string.Join(", ", names);
             if (!string.IsNullOrEmpty(detailedLog)) line += "; detailed co-op log: " + detailedLog;

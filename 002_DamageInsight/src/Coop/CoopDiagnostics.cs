@@ -144,7 +144,7 @@ namespace DamageInsight.Coop
                     .Select(p => $"P{p.Slot + 1} {p.Name}");
                 string path = CoopTrace.On && CoopTrace.BasePath != null ? CoopTrace.BasePath + ".jsonl" : null;
                 _log.SessionStarted(Now, session.IsHost ? "host" : "client", _transportName,
-                    "0.18.1",
+                    MyPluginInfo.PLUGIN_VERSION,
                     session.LocalPlayer?.Name ?? session.Options?.PlayerName ?? "",
                     Math.Max(0, session.LocalSlot), roster, path);
             }
@@ -215,7 +215,7 @@ namespace DamageInsight.Coop
                 // flags.
                 if ((e.Level & (LogLevel.Fatal | LogLevel.Error | LogLevel.Warning)) == 0 || _inside) return;
                 CoopDiagnostics diag = Current;
-                if (diag == null || e.Source?.SourceName != "SkulInsight QoL") return;
+                if (diag == null || e.Source?.SourceName != MyPluginInfo.PLUGIN_NAME) return;
                 if (CrashReporter.Report == null) return;   // the listener outlives sessions
                 // Null data becomes an empty string, which then fails the tag check.
                 string text = Convert.ToString(e.Data, CultureInfo.InvariantCulture) ?? "";

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using DamageInsight.Coop.Net;
-using DamageInsight.Diagnostics;
 
-namespace DamageInsight.Coop
+namespace DamageInsight.Coop.Testing
 {
     /// <summary>
     /// How a co-op game window was started: the --skulinsight- flags on

@@ -1,5 +1,5 @@
 using Characters.Abilities.Revive;
-using Characters.WitchBonus;
+using static Characters.WitchBonus;
 using HarmonyLib;
 using Platforms;
 using UI;

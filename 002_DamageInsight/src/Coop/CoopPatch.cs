@@ -39,7 +39,7 @@ namespace DamageInsight.Coop
             {
                 return;
             }
-            Patches.Guard.Run("Revive heartbeat", () =>
+            Guard.Run("Revive heartbeat", () =>
             {
                 _beat ??= Make("SkulInsight_ReviveHeartbeat", BeatSamples(), 0.12f);
                 Play(_beat, volume);
@@ -54,7 +54,7 @@ namespace DamageInsight.Coop
             {
                 return;
             }
-            Patches.Guard.Run("Revive sound", () =>
+            Guard.Run("Revive sound", () =>
             {
                 _land ??= Make("SkulInsight_ReviveLanded", LandSamples(), 0.2f);
                 Play(_land, volume);
@@ -69,7 +69,7 @@ namespace DamageInsight.Coop
             {
                 return;
             }
-            Patches.Guard.Run("Sticker sound", () =>
+            Guard.Run("Sticker sound", () =>
             {
                 _pop ??= Make("SkulInsight_StickerPop", PopSamples(), 0.1f);
                 Play(_pop, volume);

@@ -752,7 +752,7 @@ namespace DamageInsight.Coop
             _writer.Reset();
             ReviveMessages.Write(_writer, message);
             // Slot 0 is the host, which decides everything these messages ask for.
-            _session.Send(0, MessageType.Revive, _writer);
+            _session.Send(0, MessageType.Revive, _writer, Delivery.Reliable);
         }
 
         private void Flush()
@@ -766,7 +766,7 @@ namespace DamageInsight.Coop
                 ReviveMessage m = ReviveMessage.Of(e);
                 _writer.Reset();
                 ReviveMessages.Write(_writer, m);
-                _session.Broadcast(MessageType.Revive, _writer);
+                _session.Broadcast(MessageType.Revive, _writer, Delivery.Reliable);
                 Apply(m);
             }
             _events.Clear();

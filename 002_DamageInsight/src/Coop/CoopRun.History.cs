@@ -7,7 +7,7 @@ using System.Text;
 using DamageInsight.Coop.Net;
 using DamageInsight.Coop.Rules;
 using DamageInsight.Coop.Social;
-using DamageInsight.Coop.Ui;
+using Data;
 using DamageInsight.Crash;
 using DamageInsight.History;
 
@@ -216,7 +216,7 @@ namespace DamageInsight.Coop
             RunJournal.Touch();
         }
 
-        /// <summary>Called from <see cref="CoopReviveDirector"/> on the Unity thread, for someone else's transition.</summary>
+        /// <summary>Called from <see cref="CoopRevive"/> on the Unity thread, for someone else's transition.</summary>
         public void Revive(in ReviveMessage m)
         {
             if (!Recording) return;
@@ -237,7 +237,7 @@ namespace DamageInsight.Coop
             RunJournal.Touch();
         }
 
-        /// <summary>Called from <see cref="CoopDoorSync"/> when a resolution arrives.</summary>
+        /// <summary>Called from <see cref="CoopDoors"/> when a resolution arrives.</summary>
         public void Door(DoorVoteMessage state)
         {
             if (!Recording || !state.Resolved) return;
