@@ -66,7 +66,7 @@ namespace DamageInsight.Coop
     {
         public static void Write(NetWriter w, in HostRules m)
         {
-            w.WriteString(m.Balance ?? "", maxChars: 4096);
+            w.WriteString(m.Balance ?? "", maxBytes: 4096);
             // Tenths of a second and of a metre, exact because they are one
             // decimal by construction, and a u8 keeps the packet small.
             w.WriteByte(Tenths(m.HoldSeconds));
@@ -76,7 +76,7 @@ namespace DamageInsight.Coop
             w.WriteByte(Percent(m.ReviveHealth));
             w.WriteByte((byte)Math.Max(0, Math.Min(255, m.RevivesPerRoom)));
             w.WriteByte(Percent(m.RoomClearHealth));
-            w.WriteString(m.Mode ?? "flat", maxChars: 24);
+            w.WriteString(m.Mode ?? "flat", maxBytes: 24);
             w.WriteBool(m.Blind);
         }
 
@@ -85,7 +85,7 @@ namespace DamageInsight.Coop
             m = default;
             try
             {
-                m.Balance = r.ReadString(maxChars: 4096);
+                m.Balance = r.ReadString(maxBytes: 4096);
                 // The five fixed one-byte fields must follow the balance text, or the whole
                 // message is refused.
                 if (r.Remaining < 5)
@@ -103,7 +103,7 @@ namespace DamageInsight.Coop
                 // reads as "flat" and not blind.
                 if (r.Remaining > 0)
                 {
-                    m.Mode = r.ReadString(maxChars: 4096);
+                    m.Mode = r.ReadString(maxBytes: 24);
                     m.Blind = r.Remaining > 0 && r.ReadBool();
                 }
 

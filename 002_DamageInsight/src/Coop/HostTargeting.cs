@@ -83,12 +83,12 @@ namespace DamageInsight.Coop
 
         /// <summary>
         /// Runs from the host's own frame, after the game's enemy updates.
-        /// <paramref name="again"/> is a second pass, which is not held to the interval.
+        /// <paramref name="includeSummons"/> is the second pass over the summons, which is not held to the interval.
         /// </summary>
         /// <returns>True when the switches were reported.</returns>
-        public bool Tick(IReadOnlyList<global::Characters.Character> enemies, double now, bool again = false)
+        public bool Tick(IReadOnlyList<global::Characters.Character> enemies, double now, bool includeSummons = false)
         {
-            if (!again)
+            if (!includeSummons)
             {
                 if (now < _next)
                 {

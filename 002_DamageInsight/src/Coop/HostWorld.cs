@@ -117,7 +117,7 @@ namespace DamageInsight.Coop
             _sentKey = string.Join("|", names);
             _writer.Reset();
             HostWorldMessages.Write(_writer, names);
-            _session.Send(slot, MessageType.HostWorld, _writer, Delivery.ReliableOrdered);
+            _session.Send(slot, MessageType.HostWorld, _writer, Delivery.Reliable);
             CoopTrace.Write("host-world-sent", 0, -1, null, names.Count + " set", double.NaN, double.NaN, double.NaN, slot);
         }
 

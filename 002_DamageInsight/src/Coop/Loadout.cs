@@ -46,13 +46,13 @@ namespace DamageInsight.Coop
             {
                 loadout.Weapons[slot] = r.ReadString(128);
                 // Read keeps the same caps as Write.
-                var skills = new string[Math.Min(r.ReadByte(), 8)];
+                var skills = new string[Math.Min((int)r.ReadByte(), 8)];
                 for (int i = 0; i < skills.Length; i++) skills[i] = r.ReadString(128);
                 loadout.Skills[slot] = skills;
             }
             loadout.Current = Math.Min(r.ReadByte(), (byte)(Slots - 1));
             loadout.Essence = r.ReadString(128);
-            var items = new string[Math.Min(r.ReadByte(), 32)];
+            var items = new string[Math.Min((int)r.ReadByte(), 32)];
             for (int i = 0; i < items.Length; i++) items[i] = r.ReadString(128);
             loadout.Items = items;
             return loadout;

@@ -113,6 +113,9 @@ namespace DamageInsight.Coop
             Active = true;
         }
 
+        /// <summary>Ends the bot: NPC conversations wait for a key again and revives need the key.</summary>
+        public void Stop() => Active = false;
+
         public void Tick()
         {
             Character player = Singleton<Service>.Instance?.levelManager?.player;

@@ -261,12 +261,12 @@ namespace DamageInsight.Coop
             // of the four except itself and `except`, the slot it came from.
             if (!_session.IsHost)
             {
-                _session.Send(0, (MessageType)CoopMessages.Loot, _writer, Delivery.ReliableSequenced);
+                _session.Send(0, MessageType.Loot, _writer, Delivery.Reliable);
                 return;
             }
             for (int slot = 0; slot < 4; slot++)
                 if (slot != _session.LocalSlot && slot != except && _session.PlayerAt(slot) != null)
-                    _session.Send(slot, (MessageType)CoopMessages.Loot, _writer, Delivery.ReliableSequenced);
+                    _session.Send(slot, MessageType.Loot, _writer, Delivery.Reliable);
         }
 
         private void OnMessage(GameMessage message, NetReader payload)

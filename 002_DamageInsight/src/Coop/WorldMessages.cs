@@ -54,13 +54,13 @@ namespace DamageInsight.Coop
             }
         }
 
-        public static ValueTuple<int, string, List<ValueTuple<PathNodeData, PathNodeData>>> ReadStagePath(NetReader r)
+        public static ValueTuple<int, string, List<(PathNodeData A, PathNodeData B)>> ReadStagePath(NetReader r)
         {
             int seed = r.ReadInt32();
             string stage = r.ReadString(128);
             // However large the count byte is, this never reads or allocates more than
             // MaxPathLength pairs.
-            int count = Math.Min(r.ReadByte(), MaxPathLength);
+            int count = Math.Min((int)r.ReadByte(), MaxPathLength);
             var path = new List<ValueTuple<PathNodeData, PathNodeData>>(count);
             for (int i = 0; i < count; i++)
                 path.Add(new ValueTuple<PathNodeData, PathNodeData>(PathNodeData.Read(r), PathNodeData.Read(r)));

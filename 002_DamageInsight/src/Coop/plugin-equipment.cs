@@ -66,11 +66,11 @@ namespace DamageInsight.Coop
             {
                 // Capped to the limits Write applies, so a count byte above the cap is not trusted
                 // as is.
-                var n = Math.Min(r.ReadByte(), MaxDark);
+                var n = Math.Min((int)r.ReadByte(), MaxDark);
                 for (var i = 0; i < n; i++) build.Dark.Add(r.ReadString(128));
             }
             {
-                var count = Math.Min(r.ReadByte(), MaxInscriptions);
+                var count = Math.Min((int)r.ReadByte(), MaxInscriptions);
                 for (var i = 0; i < count; i++)
                 {
                     var k = r.ReadUInt16();
@@ -79,7 +79,7 @@ namespace DamageInsight.Coop
                     build.Inscriptions.Add((k, a, r.ReadBool()));
                 }
             }
-            var m = Math.Min(r.ReadByte(), MaxStats);
+            var m = Math.Min((int)r.ReadByte(), MaxStats);
             for (var i = 0; i < m; i++)
             {
                 var k = r.ReadUInt16();
