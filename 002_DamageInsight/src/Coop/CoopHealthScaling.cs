@@ -236,6 +236,8 @@ namespace DamageInsight.Coop
             Balance.SetUniform(Plugin.CoopEnemyHealthAuto?.Value ?? true
                 ? BalanceSettings.AutoValue(_session.Roster.Count)
                 : Plugin.CoopEnemyHealth?.Value ?? 2f);
+            // A typed table that reads stands over the single value; an empty or bad one leaves it.
+            Balance.TryParse(Plugin.CoopBalanceText?.Value);
             Choice = BalanceModes.Choice(Plugin.CoopBalanceMode?.Value);
             Revive.HoldSeconds = Plugin.CoopReviveHoldSeconds?.Value ?? 3f;
             Revive.RevivesPerRoom = Plugin.CoopRevivesPerRoom?.Value ?? 1;
