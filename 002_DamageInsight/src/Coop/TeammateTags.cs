@@ -365,8 +365,10 @@ namespace DamageInsight.Coop
             // The keys are copied first because Remove changes the dictionary.
             foreach (int slot in new List<int>(_tags.Keys)) Remove(slot);
             if (_canvas != null) UnityEngine.Object.Destroy(_canvas.gameObject);
-            // Cleared so the next EnsureCanvas builds a fresh canvas.
+            // Cleared so the next EnsureCanvas builds a fresh canvas, and the texts and arrow on it anew.
             _canvas = null;
+            _banner = _notice = _connection = null;
+            _ownArrow = null;
         }
     }
 }
