@@ -88,7 +88,7 @@ namespace DamageInsight.Coop
                     !(Skills[slot] ?? Array.Empty<string>()).SequenceEqual(other.Skills[slot] ?? Array.Empty<string>()))
                     return false;
             }
-            return Items.SequenceEqual(other.Items);
+            return (Items ?? Array.Empty<string>()).Select(i => i ?? "").SequenceEqual((other.Items ?? Array.Empty<string>()).Select(i => i ?? ""));
         }
 
         public override bool Equals(object obj) => Equals(obj as Loadout);

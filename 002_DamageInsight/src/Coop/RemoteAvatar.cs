@@ -400,7 +400,7 @@ namespace DamageInsight.Coop
                         if (weapon == null || want == null || want.Length == 0)
                             continue;
                         // Skills are compared by key and in order.
-                        if (weapon.currentSkills.Select(k => k.key).SequenceEqual(want))
+                        if (weapon.currentSkills.Select(k => k?.key).SequenceEqual(want))
                             continue; // same set: SetSkills would reload them for no change
                         weapon.SetSkills(want, false);
                     }

@@ -102,7 +102,8 @@ namespace DamageInsight.Coop
             private static bool Prefix(SkulHeadConstraint __instance, ref bool __result)
             {
                 if (!InCoop) return true;
-                Character owner = __instance.GetComponentInParent<Character>() ?? LocalPlayer;
+                Character owner = __instance.GetComponentInParent<Character>();
+                if (owner == null) owner = LocalPlayer;
                 // Only this owner's active head counts; heads thrown by other players never affect
                 // the result.
                 __result = NewestOf(owner) != null;
