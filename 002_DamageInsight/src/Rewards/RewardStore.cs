@@ -412,7 +412,7 @@ namespace DamageInsight.Rewards
             Save();
         }
         /// <summary>The clock, in seconds; a test may replace it.</summary>
-        public static Func<double> Clock = () => Environment.TickCount / 1000.0;
+        public static Func<double> Clock = () => Environment.TickCount64 / 1000.0;
         const double SaveDelaySeconds = 3;
         /// <summary>
         /// -1 means nothing is waiting to be written.
