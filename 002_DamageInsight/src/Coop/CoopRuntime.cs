@@ -768,7 +768,7 @@ namespace DamageInsight.Coop
                 Plugin.Log.LogInfo(string.Format(
                     "[Coop] {0} left (slot {1}): {2}", p.Name, p.Slot, why));
                 if (why == LeaveReason.ConnectionLost ||
-                    why == LeaveReason.TimedOut)
+                    why == LeaveReason.Timeout)
                 {
                     LogRelay("lost slot " + p.Slot);
                 }
@@ -875,7 +875,7 @@ namespace DamageInsight.Coop
         {
             Plugin.Log.LogInfo("[Coop] session ended: " + why);
             bool lost = why == LeaveReason.ConnectionLost ||
-                        why == LeaveReason.TimedOut;
+                        why == LeaveReason.Timeout;
             if (lost)
             {
                 LogRelay("session lost");
@@ -945,7 +945,7 @@ namespace DamageInsight.Coop
             _closeEnded = true;
             Application.runInBackground = _runInBackgroundBefore;
             bool lost = why == LeaveReason.ConnectionLost ||
-                        why == LeaveReason.TimedOut;
+                        why == LeaveReason.Timeout;
             // Only a visitor's orderly end forgets the remembered run. A lost or timed out line
             // keeps it, so RejoinOffer can offer the run again.
             if (session != null && !session.IsHost && !lost)
@@ -1315,7 +1315,7 @@ namespace DamageInsight.Coop
             }
             _writer.Reset();
             PlayerStateMessage.Write(_writer, now, key, state);
-            _session.Broadcast(MessageType.PlayerState, _writer);
+            _session.Broadcast(MessageType.PlayerState, _writer, Delivery.Unreliable);
         }
 
         /// <summary>

@@ -151,7 +151,7 @@ internal sealed class CoopSocial
         // Slot byte, then bool. The reader in OnMessage takes them in this order.
         _writer.WriteByte((byte)otherSlot);
         _writer.WriteBool(on);
-        _session.Broadcast(MessageType.FriendOffer, _writer, Delivery.ReliableOrdered);
+        _session.Broadcast(MessageType.FriendOffer, _writer, Delivery.Reliable);
     }
 
     /// <summary>Hearts go to another player of a matchmade session, when hearts are switched on.</summary>
@@ -168,7 +168,7 @@ internal sealed class CoopSocial
         if (!CanHeart(player) || !_heartsGiven.Add(player.Slot)) return false;
         _writer.Reset();
         _writer.WriteByte((byte)player.Slot);
-        _session.Broadcast(MessageType.PlayerHeart, _writer, Delivery.ReliableOrdered);
+        _session.Broadcast(MessageType.PlayerHeart, _writer, Delivery.Reliable);
         HeartHeard?.Invoke(_session.LocalSlot, player.Slot);   // the sender sees their own heart
         CoopRuntime.Instance?.Matchmaking?.GiveHeart(MatchId, OwnId, player.PlayerId);
         Plugin.Log.LogInfo($"[Coop] hearts: gave slot {player.Slot} a heart");
@@ -189,7 +189,7 @@ internal sealed class CoopSocial
             || !_stickerGate.TryPass(Now)) return false;
         _writer.Reset();
         _writer.WriteByte((byte)sticker);
-        _session.Broadcast(MessageType.Sticker, _writer, Delivery.ReliableOrdered);
+        _session.Broadcast(MessageType.Sticker, _writer, Delivery.Reliable);
         StickerHeard?.Invoke(_session.LocalSlot, sticker);
         Plugin.Log.LogInfo($"[Coop] stickers: sent {SocialRules.Stickers[sticker]}");
         CoopTrace.Write("sticker", 0, -1, detail: SocialRules.Stickers[sticker], other: _session.LocalSlot);
@@ -207,7 +207,7 @@ internal sealed class CoopSocial
         _writer.Reset();
         // The receiver reads with the same 240 cap.
         _writer.WriteString(line, 240);
-        var peers = _session.Broadcast(MessageType.ChatLine, _writer, Delivery.ReliableOrdered);
+        var peers = _session.Broadcast(MessageType.ChatLine, _writer, Delivery.Reliable);
         // The sender echoes its own line here because OnMessage drops its relayed reflection.
         ChatHeard?.Invoke(_session.LocalSlot, NameOf(_session.LocalSlot), line);   // listen-echo to self
         Plugin.Log.LogInfo($"[Coop] chat: sent a line ({line.Length} chars, to {peers})");

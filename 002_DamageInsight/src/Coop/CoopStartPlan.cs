@@ -35,7 +35,7 @@ public sealed class CoopStartPlan
             default:   // the loopback transport only works in one process
                 return plan.Off("the loopback transport only works inside one game (tests)");
             case CoopTransportKind.Udp:
-                plan.Kind = launch.Role == CoopRole.Host ? CoopStartKind.HostUdp : CoopStartKind.ClientUdp;
+                plan.Kind = launch.Role == CoopRole.Host ? CoopStartKind.Host : CoopStartKind.Join;
                 // Lag stays null unless simulation is asked for; ToString relies on that null.
                 if (launch.SimulatesLag)
                     plan.Lag = new LagSettings
@@ -53,7 +53,7 @@ public sealed class CoopStartPlan
     public override string ToString()
     {
         if (!Starts) return "off (" + Reason + ")";
-        // For example: "hostudp over udp :7777, simulated lag 120 ms +-30 ms, 2.5% loss". Loss 3.0
+        // For example: "host over udp :7777, simulated lag 120 ms +-30 ms, 2.5% loss". Loss 3.0
         // prints as "3".
         return $"{Kind.ToString().ToLowerInvariant()} over {Transport.ToString().ToLowerInvariant()} :{Port}" +
                (Lag == null ? "" : $", simulated lag {Lag.DelayMs:0} ms +-{Lag.JitterMs:0} ms, {Lag.LossPercent:0.#}% loss") +

@@ -141,7 +141,7 @@ namespace DamageInsight.Coop
 
         /// <summary>Whether the character is of an enemy type.</summary>
         private static bool IsEnemy(Character c) =>
-            c.type == Character.Type.Boss || c.type == Character.Type.Default || c.type == Character.Type.Elite || c.type == Character.Type.NonPlayer || c.type == Character.Type.Trap;
+            c.type == Character.Type.Boss || c.type == Character.Type.TrashMob || c.type == Character.Type.Named || c.type == Character.Type.Adventurer || c.type == Character.Type.Summoned || c.type == Character.Type.Trap;
 
         private static Character LeaderOf(Character c)
         {

@@ -78,7 +78,9 @@ namespace DamageInsight.Coop
         }
 
         public static void Write(string kind, uint room = 0, int id = -1, string name = null, string what = null,
-            double amount = double.NaN, double before = double.NaN, double after = double.NaN, int slot = -1)
+            double amount = double.NaN, double before = double.NaN, double after = double.NaN, int slot = -1,
+            string detail = null, int other = -1, double value = double.NaN, int standing = -1, int count = -1,
+            int targetSlot = -1, double hp = double.NaN, string reason = null, int to = -1)
         {
             if (_file == null) return;
             try
@@ -96,6 +98,15 @@ namespace DamageInsight.Coop
                 Number("before", before);
                 Number("after", after);
                 if (slot >= 0) Line.Append(",\"slot\":").Append(slot);
+                if (detail != null) Text("detail", detail);
+                if (reason != null) Text("reason", reason);
+                Number("value", value);
+                Number("hp", hp);
+                Slot("other", other);
+                Slot("standing", standing);
+                Slot("targetSlot", targetSlot);
+                Slot("to", to);
+                Slot("count", count);
                 Line.Append('}');
                 string row = Line.ToString();
                 _file.WriteLine(row);
@@ -141,6 +152,12 @@ namespace DamageInsight.Coop
                 else if (c >= ' ') Line.Append(c);
             }
             Line.Append('"');
+        }
+
+        // A whole-number field; negative means absent and it is left out.
+        private static void Slot(string key, int value)
+        {
+            if (value >= 0) Line.Append(",\"").Append(key).Append("\":").Append(value);
         }
 
         private static void Number(string key, double value)

@@ -50,7 +50,7 @@ namespace DamageInsight.Coop
         public static DamageShare Read(NetReader r)
         {
             var s = new DamageShare { RunTotal = r.ReadDouble(), RoomTotal = r.ReadDouble(), Room = r.ReadUInt16(), Dps = r.ReadFloat() };
-            int n = Math.Min(r.ReadByte(), MaxSources);
+            int n = Math.Min((int)r.ReadByte(), MaxSources);
             for (int i = 0; i < n; i++) { byte src = r.ReadByte(); s.Sources.Add((src, r.ReadDouble())); }
             return s;
         }

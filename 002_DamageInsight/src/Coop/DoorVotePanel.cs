@@ -128,7 +128,7 @@ namespace DamageInsight.Coop
                 Fit(view, view.Source != null && view.Source.sprite != null
                     ? view.Source.sprite : PixelIcons.Get("door"));
 
-                Gate.Type type = gate._gateProperty != null ? gate._gateProperty.type : Gate.Type.NONE;
+                Gate.Type type = gate._gateProperty != null ? gate._gateProperty.type : Gate.Type.None;
                 Sprite badge = PixelIcons.Get(BadgeOf(type));
 
                 Plugin.Log.LogInfo(string.Format(

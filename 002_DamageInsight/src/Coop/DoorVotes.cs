@@ -5,19 +5,6 @@ using DamageInsight.Coop.Rules;
 namespace DamageInsight.Coop
 {
     /// <summary>
-    /// The byte values are the first byte on the wire. Renumbering them breaks peers running the
-    /// other numbering.
-    /// </summary>
-    public enum DoorVoteMessageKind : byte
-    {
-        Vote = 0,
-        State = 1,
-        Hold = 2,
-        Ready = 3,
-        Withdraw = 4
-    }
-
-    /// <summary>
     /// One door-vote wire message, the superset of the five kinds (payload depends on Kind):
     /// <see cref="DoorVoteMessageKind.Vote"/> client to host, the cast choice (cheat-proof door
     /// index);

@@ -130,7 +130,7 @@ namespace DamageInsight.Coop
                 p.ValueMultiplier = r.ReadFloat(); p.Duration = r.ReadFloat();
                 // The count byte is capped at MaxKeys before allocating, so a large count cannot
                 // size the array past 64 floats.
-                var keys = new float[Math.Min(r.ReadByte(), EnemyPush.MaxKeys) * 4];
+                var keys = new float[Math.Min((int)r.ReadByte(), EnemyPush.MaxKeys) * 4];
                 for (int i = 0; i < keys.Length; i++)
                 {
                     keys[i] = r.ReadFloat();
@@ -160,7 +160,7 @@ namespace DamageInsight.Coop
         {
             room = r.ReadUInt32();
             time = r.ReadDouble();
-            int n = Math.Min(r.ReadUInt16(), MaxEnemies);
+            int n = Math.Min((int)r.ReadUInt16(), MaxEnemies);
             // The caller's list is reused. It holds only this snapshot's states afterwards, and is
             // empty when the count is zero.
             into.Clear();

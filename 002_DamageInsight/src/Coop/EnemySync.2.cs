@@ -86,11 +86,11 @@ namespace DamageInsight.Coop
         readonly Dictionary<(ushort, CharacterStatus.Kind), double> _ownStatusAt = new Dictionary<(ushort, CharacterStatus.Kind), double>();
         readonly Dictionary<(ushort, CharacterStatus.Kind), double> _shownTriedAt = new Dictionary<(ushort, CharacterStatus.Kind), double>();
         readonly List<(Character enemy, int slot)> _unsyncedLater = new List<(Character, int)>();
-        readonly Dictionary<ushort, (int damage, byte blow)> _blows = new Dictionary<ushort, (int, byte)>();
+        readonly Dictionary<ushort, (int frame, byte slot)> _blows = new Dictionary<ushort, (int, byte)>();
         readonly Dictionary<Character, IronDoor> _doorOf = new Dictionary<Character, IronDoor>();
         /// <summary>The one door trace per boss, so a boss waiting out a long scene is seen but not repeated.</summary>
         readonly HashSet<ushort> _doorWaitTraced = new HashSet<ushort>();
-        readonly Dictionary<ushort, (Character source, Damage)> _ownHits = new Dictionary<ushort, (Character, Damage)>();
+        readonly Dictionary<ushort, (Character by, Damage hit)> _ownHits = new Dictionary<ushort, (Character, Damage)>();
 
         public EnemySync(CoopSession session,
             Func<int, Character> avatarOf, Func<Character, int> slotOf, Func<int, Character> playerOf)
@@ -511,10 +511,13 @@ namespace DamageInsight.Coop
         /// </summary>
         void WatchOnHost(Character enemy, ushort id, bool moves)
         {
-            // The delegate ignores the motion arguments; any started motion triggers the check.
-            Character.OnStartMotionDelegate onMotion = delegate { EarlySpawns(enemy); };
+            Character.OnStartMotionDelegate onMotion = (motion, speed) => OnHostMotion(enemy, id, motion, speed);
             Action onDied = () => SendDied(enemy, id);
-            Characters.TookDamageDelegate onHurt = (in Damage originalDamage, in Damage tookDamage, double damageDealt) => HitSent(tookDamage, enemy, id);
+            Characters.TookDamageDelegate onHurt = (in Damage originalDamage, in Damage tookDamage, double damageDealt) =>
+            {
+                SendHostHit(id, tookDamage.attacker.character, tookDamage);
+                _targeting.OnDamaged(enemy, tookDamage.attacker.character, Now);
+            };
             if (moves)
             {
                 enemy.onStartMotion += onMotion;

@@ -253,15 +253,16 @@ namespace DamageInsight.Coop
             {
                 _prefabsOf[root] = prefabs = new Dictionary<string, Character>();
                 _pooledPrefabsOf[root] = pooledIndex = new Dictionary<string, Character>();
+                var census = new EnemyCensus { byName = prefabs, pooledByName = pooledIndex };
                 // A FanaticFactory keeps its prefabs in a dictionary rather than a field.
                 foreach (MonoBehaviour component in root.GetComponentsInChildren<MonoBehaviour>(true))
                 {
                     if (component is FanaticFactory fanatics && fanatics._fanatics != null)
-                        foreach (Character boy in fanatics._fanatics.Values) AddPrefab(boy, prefabs, pooledIndex);
+                        foreach (Character boy in fanatics._fanatics.Values) AddRepresentative(boy, ref census);
                     if (component == null) continue;
                     foreach (FieldInfo field in PrefabFields(component.GetType()))
                         foreach (Character character in CharactersIn(field.GetValue(component)))
-                            AddPrefab(character, prefabs, pooledIndex);
+                            AddRepresentative(character, ref census);
                 }
                 // A pooled hit on a fresh index returns at once. Any other lookup falls through to
                 // the plain index.
@@ -384,7 +385,7 @@ namespace DamageInsight.Coop
         private void Unbind()
         {
             // A failing unsubscribe is swallowed so that the rest of the teardown still runs.
-            foreach (Action u in _unsubscribe) { try { u(); } catch (Exception) { } }
+            foreach (System.Action u in _unsubscribe) { try { u(); } catch (Exception) { } }
             _unsubscribe.Clear();
             _byId.Clear();
             _held.Clear();

@@ -445,7 +445,7 @@ namespace DamageInsight.Coop
 			_writer.Reset();
 			EnemyMessages.WriteSnapshot(_writer, _room, now, _states);
 			// Sent unreliably, so a dropped snapshot is never resent.
-			_session.Broadcast(MessageType.EnemyState, _writer, Delivery.Unreliable);
+			_session.Broadcast(MessageType.EnemySnapshot, _writer, Delivery.Unreliable);
 			SnapshotsSent++;
 		}
 
@@ -637,7 +637,7 @@ namespace DamageInsight.Coop
 			_writer.Reset();
 			EnemyMessages.WriteStatus(_writer, _room, id, (byte)kind);
 			// Sent only to slot 0 and reliably in order, unlike hits and snapshots.
-			_session.Send(0, MessageType.EnemyStatus, _writer, Delivery.ReliableOrdered);
+			_session.Send(0, MessageType.EnemyStatus, _writer, Delivery.Reliable);
 			CoopTrace.Write("status-sent", _room, id, CoopTrace.NameOf(target), kind.ToString());
 		}
 

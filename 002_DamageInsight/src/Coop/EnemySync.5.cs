@@ -272,7 +272,7 @@ namespace DamageInsight.Coop
             if (CoopTrace.On)
             {
                 // The trace hook is added only if tracing is on when the enemy is bound.
-                void OnOwn(Motion motion, float runSpeed) => TraceOwnMotion(id, enemy);
+                void OnOwn(Characters.Actions.Motion motion, float runSpeed) => TraceOwnMotion(id, enemy);
                 enemy.onStartMotion += OnOwn;
                 // Every handler added here has a matching removal in _unsubscribe.
                 _unsubscribe.Add(() => enemy.onStartMotion -= OnOwn);
@@ -303,6 +303,14 @@ namespace DamageInsight.Coop
             // The id is a ushort, so returning -1 as an int cannot clash with a real id.
             return Current != null && enemy != null
                 && Current._ids.TryGetValue(enemy, out var id) ? id : -1;
+        }
+
+        // A motion the puppet started by itself, outside any host event or replay being played:
+        // only the host's game should move it, so each such start is traced.
+        private void TraceOwnMotion(ushort id, Character enemy)
+        {
+            if (_replaying || _applying) return;
+            CoopTrace.Write("motion-self", _room, id, CoopTrace.NameOf(enemy), MotionName(enemy, enemy.runningMotion));
         }
 
         internal static int TraceSlotOf(Character character) =>
@@ -356,7 +364,7 @@ namespace DamageInsight.Coop
             _writer.Reset();
             EnemyMessages.WriteHit(_writer, _room, in pose);
             // The message is sent reliably, so a hit is not lost.
-            _session.Send(0, EnemyMessages.Hit, _writer, Delivery.Reliable);
+            _session.Send(0, MessageType.EnemyHit, _writer, Delivery.Reliable);
             HitsSent++;
             NoteOwnHit(id, attacker, in took);
 

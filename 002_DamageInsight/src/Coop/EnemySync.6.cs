@@ -815,7 +815,7 @@ namespace DamageInsight.Coop
             static void Postfix(EnemyWave __instance, bool __state)
             {
                 // A cleared wave under the current map marks that map as begun.
-                if (__instance.state == Wave.State.Clear && Level.Map.Instance != null &&
+                if (__instance.state == Wave.State.Cleared && Level.Map.Instance != null &&
                     __instance.transform.IsChildOf(Level.Map.Instance.transform))
                 {
                     _begunMap = Level.Map.Instance;
@@ -823,7 +823,7 @@ namespace DamageInsight.Coop
                 var sync = Current;
                 // only an actual ready-to-cleared spawn, not a no-op call on an
                 // already-cleared wave
-                if (__state && sync != null && sync.IsHost && __instance.state == Wave.State.Clear)
+                if (__state && sync != null && sync.IsHost && __instance.state == Wave.State.Cleared)
                 {
                     sync.OnHostWave(__instance);
                 }

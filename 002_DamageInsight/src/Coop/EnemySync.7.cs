@@ -81,9 +81,9 @@ namespace DamageInsight.Coop
                 var summoner = target;
                 foreach (var character in UnityEngine.Object.FindObjectsOfType<Character>())
                 {
-                    // Unity's null check drops destroyed objects. Types 6 and 8 are never
+                    // Unity's null check drops destroyed objects. Players and their minions are never
                     // announced, and neither is anything already in the snapshot.
-                    if ((UnityEngine.Object)character != (UnityEngine.Object)null && !__state.Contains(character) && character.type != (Character.Type)6 && character.type != (Character.Type)8) eSync.OnHostSummon(summoner, character);
+                    if ((UnityEngine.Object)character != (UnityEngine.Object)null && !__state.Contains(character) && character.type != Character.Type.Player && character.type != Character.Type.PlayerMinion) eSync.OnHostSummon(summoner, character);
                 }
             }
         }
@@ -94,7 +94,7 @@ namespace DamageInsight.Coop
             static void Postfix(Character character)
             {
                 var eSync = EnemySync.Current;
-                if (eSync != null && eSync.IsHost && eSync.Bound && (UnityEngine.Object)character != (UnityEngine.Object)null && character.type != (Character.Type)6 && character.type != (Character.Type)8) eSync.OnHostSummon(HostDarkSummoner, character);
+                if (eSync != null && eSync.IsHost && eSync.Bound && (UnityEngine.Object)character != (UnityEngine.Object)null && character.type != Character.Type.Player && character.type != Character.Type.PlayerMinion) eSync.OnHostSummon(HostDarkSummoner, character);
             }
         }
 
@@ -106,7 +106,7 @@ namespace DamageInsight.Coop
                 var eSync = Current;
                 // Player-side characters are excluded. The Sacrifice owner, when set, is named as
                 // the summoner instead of the default.
-                if (eSync != null && eSync.IsHost && eSync.Bound && (UnityEngine.Object)character != (UnityEngine.Object)null && character.type != (Character.Type)6 && character.type != (Character.Type)8 && !CoopCopies.IsPlayerSide(character)) eSync.OnHostSummon(SummonerHint ?? HostDarkSummoner, character);
+                if (eSync != null && eSync.IsHost && eSync.Bound && (UnityEngine.Object)character != (UnityEngine.Object)null && character.type != Character.Type.Player && character.type != Character.Type.PlayerMinion && !CoopCopies.IsPlayerSide(character)) eSync.OnHostSummon(SummonerHint ?? HostDarkSummoner, character);
             }
         }
 

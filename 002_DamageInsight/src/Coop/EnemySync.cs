@@ -425,7 +425,7 @@ namespace DamageInsight.Coop
             // The writer is shared, so it is reset before each message.
             _writer.Reset();
             EnemyMessages.WritePush(_writer, _room, message);
-            _session.Send(0, MessageType.EnemyCall, _writer, Delivery.ReliableOrdered);
+            _session.Send(0, MessageType.EnemyPush, _writer, Delivery.Reliable);
             CoopTrace.Write("push-sent", _room, id, CoopTrace.NameOf(enemy), push.smash ? "smash" : "knockback",
                 (push._force.Item1 + push._force.Item2).magnitude);
         }
