@@ -19,6 +19,7 @@ namespace Runnables
     {
         public Runnable[] _runnables = new Runnable[0];
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Run()
         {
             foreach (Runnable runnable in _runnables) if (runnable != null) runnable.Run();

@@ -61,6 +61,11 @@ namespace Characters
             public List<Bonus> list = new List<Bonus>();
         }
 
+        /// <summary>A witch bonus's running instance (a time-scale key of the global clock).</summary>
+        public partial class Instance
+        {
+        }
+
         public static WitchBonus instance = new WitchBonus();
 
         public Tree skull = new Tree();
