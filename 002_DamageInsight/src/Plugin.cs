@@ -225,6 +225,7 @@ namespace DamageInsight
                 gameObject.AddComponent<DailyService>();
                 gameObject.AddComponent<ShotOutlines>();
                 gameObject.AddComponent<CombatLogWindow>();
+                gameObject.AddComponent<CodexWindow>();
             });
 
             ApplyPatches();

@@ -120,6 +120,9 @@ namespace DamageInsight.Codex
 
         private static CodexProgress _progress;
         private static bool _dirty;
+
+        /// <summary>Counts up at every change, so a page on screen knows to be drawn again.</summary>
+        internal static int Version { get; private set; }
         private static float _nextSave;
         private static float _nextLook;
         private static bool _quitHooked;
@@ -180,6 +183,7 @@ namespace DamageInsight.Codex
         public static void ForgetSlot()
         {
             _progress = null;
+            Version++;
             _dirty = false;
             SeenIds.Clear();
             CountedKills.Clear();
@@ -337,6 +341,7 @@ namespace DamageInsight.Codex
             if (string.IsNullOrEmpty(id)) return;
             change(Progress.Get(id));
             _dirty = true;
+            Version++;
         }
     }
 }
