@@ -61,6 +61,8 @@ namespace UnityEngine
             CallAll(live, "Update");
             Coroutine.Resume(false);
             CallAll(LiveBehaviours().ToList(), "LateUpdate");
+            // The canvases would be drawn here: only their event is raised.
+            Canvas.SendWillRenderCanvases();
             Coroutine.Resume(true);
             RunDestroys();
             lock (assets)
