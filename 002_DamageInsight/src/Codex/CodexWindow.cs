@@ -53,6 +53,8 @@ namespace DamageInsight.Codex
         private static RunPages.Tab _runTab = RunPages.Tab.Overview;
         private static int _partySlot = -1;
         private static RecordFilter _recordFilter = RecordFilter.All;
+        private static RunRecords _records;
+        private static (int, RecordFilter) _recordsOf;
         private static string _message = "";
         private static string _shownId;
 
@@ -106,6 +108,7 @@ namespace DamageInsight.Codex
             _buildSlot = -1;
             _partySlot = -1;
             _shownId = null;
+            _records = null;
         }
 
         /// <summary>For the co-op test: the newest co-op run on a tab (-1: your own part, else that player's part).</summary>
@@ -203,6 +206,7 @@ namespace DamageInsight.Codex
             {
                 // Another page: its own tab and part start at the beginning.
                 _shownId = place.Id;
+                _message = "";
                 _runTab = RunPages.Tab.Overview;
                 if (_partySlot != -1 && !(place.Id ?? "").StartsWith(RecordPages.RunLink, StringComparison.Ordinal)) _partySlot = -1;
             }
@@ -359,7 +363,7 @@ namespace DamageInsight.Codex
                 case CodexCategory.Achievements:
                     foreach (AchievementInfo info in AchievementCatalog.All)
                     {
-                        AchievementView v = ViewOf(info);
+                        var v = new AchievementView { Info = info, Earned = AchievementTracker.EarnedOf(info), Unveiled = AchievementTracker.Unveiled(info) };
                         rows.Add((AchievementPages.IdOf(info), (v.Earned != null ? "+ " : "") + AchievementPages.Title(v), false));
                     }
                     break;
@@ -532,7 +536,8 @@ namespace DamageInsight.Codex
             Character owner = BuildOwner();
             var inventory = owner?.playerComponents?.inventory;
             string whose = _buildSlot < 0 ? Loc.T("Your build") : Loc.T("Their build");
-            if (inventory == null) return (whose, "", Loc.T("Your build shows in the castle and during a run."), actions);
+            if (inventory == null)
+                return (whose, "", _buildSlot < 0 ? Loc.T("Your build shows in the castle and during a run.") : Loc.T("Their build shows while their character is in the game."), actions);
 
             bool own = _buildSlot < 0;
             Characters.Gear.Gear gear = null;
@@ -657,7 +662,13 @@ namespace DamageInsight.Codex
         private static (string, string, string, List<(string, Action, bool)>) RecordsPage(string id)
         {
             RecordPages.Page page = RecordPages.PageOf(id);
-            RunRecords records = RunRecords.Of(RunJournal.LoadAll(), _recordFilter);
+            // Every kept run is read from its file, once for each change of the history or of the filter.
+            if (_records == null || _recordsOf != (RunJournal.Version, _recordFilter))
+            {
+                _records = RunRecords.Of(RunJournal.LoadAll(), _recordFilter);
+                _recordsOf = (RunJournal.Version, _recordFilter);
+            }
+            RunRecords records = _records;
             var actions = new List<(string, Action, bool)>();
             foreach (RecordFilter filter in (RecordFilter[])Enum.GetValues(typeof(RecordFilter)))
             {
