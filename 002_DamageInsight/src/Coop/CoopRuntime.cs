@@ -562,7 +562,7 @@ namespace DamageInsight.Coop
                     ? "Player" : _lobby.OwnName,
                 PlayerId = _lobby?.OwnId is { } ownId && ownId != 0
                     ? ownId : transport.Self.Value,
-                ModVersion = "0.18.1",
+                ModVersion = MyPluginInfo.PLUGIN_VERSION,
                 ModListHash = Protocol.HashModList(ModList()),
                 RunSeed = RunSeedNow,
                 MaxPlayers = Math.Max(2, Math.Min(4, maxPlayers)),
@@ -1035,6 +1035,8 @@ namespace DamageInsight.Coop
             }
             _tags.Banner("");
             _tags.Notice("");
+            // The overlay goes with the session; the next line or tag builds it anew.
+            _tags.Destroy();
         }
 
         /// <summary>The connection watch's timings from the settings.</summary>
@@ -1127,7 +1129,7 @@ namespace DamageInsight.Coop
                     ? "Copy " + launch.Instance : launch.Name,
                 PlayerId = (ulong)DateTime.UtcNow.Ticks * 8 +
                     (ulong)(launch.Instance & 7),
-                ModVersion = "0.18.1",
+                ModVersion = MyPluginInfo.PLUGIN_VERSION,
                 ModListHash = Protocol.HashModList(ModList()),
                 RunSeed = RunSeedNow,
             };
@@ -1198,7 +1200,7 @@ namespace DamageInsight.Coop
             // castle.
             ulong invite = SteamLobby.ParseConnectLobby(args);
             _lobby = new SteamLobby(
-                new LobbySessions(this), "0.18.1",
+                new LobbySessions(this), MyPluginInfo.PLUGIN_VERSION,
                 SteamworksLobby.TryCreate, () => Now, invite);
             _lobby.Log += text => Plugin.Log.LogInfo("[Coop] " + text);
             _matchmaking = new CoopMatchmaking(this, CoopLaunch.Current, false);
@@ -2542,6 +2544,7 @@ namespace DamageInsight.Coop
             }
             CoopTrace.Stop();
             CoopProbe.Stop();
+            _bot?.Stop();
             try
             {
                 _session?.Leave();

@@ -264,18 +264,20 @@ namespace DamageInsight.Coop
                 // Slots are read from the roster on every tick, so a player who has left is not
                 // waited for.
                 var slots = _session.Roster.Select(p => p.Slot).ToList();
+                // Named before Release, which clears the room and with it who is missing.
+                string missing = Names(_barrier.Missing(slots));
                 if (_barrier.Release(slots, now, out bool timedOut))
                 {
                     Unfreeze();
                     _tags.Banner("");
                     CoopDiagnostics.Current?.Barrier(_barrier.LastWaitSeconds, timedOut);
                     CoopTrace.Write(timedOut ? "barrier-timeout" : "barrier-released", CurrentRoom(), -1, null,
-                                    timedOut ? Names(_barrier.Missing(slots)) : null, double.NaN, double.NaN, double.NaN, -1);
-                    if (timedOut) Plugin.Log.LogWarning("[Coop] loading barrier: went on without " + Names(_barrier.Missing(slots)));
+                                    timedOut ? missing : null, double.NaN, double.NaN, double.NaN, -1);
+                    if (timedOut) Plugin.Log.LogWarning("[Coop] loading barrier: went on without " + missing);
                 }
                 else
                 {
-                    _tags.Banner(Loc.F("Waiting for {0}...", Names(_barrier.Missing(slots))));
+                    _tags.Banner(Loc.F("Waiting for {0}...", missing));
                 }
             }
 
