@@ -42,8 +42,9 @@ namespace DamageInsight.Codex
                         Lang.Loc.Changed += () => { _before = _entries ?? _before; _entries = null; Texts.Clear(); Actives.Clear(); };
                     }
                     List<CodexEntry> built = Build();
-                    // A list read before the game's catalogue exists is not kept, so the next read tries again.
-                    if (GearResource.instance == null) return built;
+                    // A list read before the game's catalogue exists is not kept, so the next read tries again
+                    // (its dark enemies' pages are taken over then).
+                    if (GearResource.instance == null) return _before = built;
                     _entries = built;
                 }
                 return _entries;
