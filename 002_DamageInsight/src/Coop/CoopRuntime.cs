@@ -506,6 +506,8 @@ namespace DamageInsight.Coop
         {
             if (!TestBuild.MayStart)
             {
+                // No session takes the caller's transport, so it is disposed here too.
+                try { transport?.Dispose(); } catch (Exception) { }
                 return TestBuild.Expired
                     ? "This test build has ended."
                     : "This test build starts co-op once it reached the internet (build-check.example).";
@@ -537,7 +539,7 @@ namespace DamageInsight.Coop
             // ownership of it.
             if (block != null)
             {
-                // Compared by reference against the same property read above, so only the
+                // Compared with the same property read above (its text), so only the
                 // mod-conflict block shows the notice.
                 if (block == CoopConflicts.Blocker)
                 {
@@ -2136,7 +2138,7 @@ namespace DamageInsight.Coop
                 {
                     // The report runs every 10 s. Its rates divide the counts by the 10 s
                     // ReportSeconds window.
-                    _nextReport = now + HandshakeSeconds;
+                    _nextReport = now + ReportSeconds;
                     Report();
                 }
             }
@@ -2469,7 +2471,7 @@ namespace DamageInsight.Coop
                     $"{remote.Rewinds} rewinds, {remote.Moves} moves played; " +
                     $"{(remote.Avatar?.Alive == true ? "shown" : "not shown")}");
                 _diag.Traffic(remote.Slot, remote.Received, remote.Snaps,
-                    remote.Rewinds, HandshakeSeconds);
+                    remote.Rewinds, ReportSeconds);
                 // The counters are reset after each report, so every line covers one window only.
                 remote.Received = remote.Interpolated = remote.Extrapolated =
                     remote.Held = remote.Waiting = remote.Snaps =

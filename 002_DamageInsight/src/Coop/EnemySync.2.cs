@@ -373,10 +373,10 @@ namespace DamageInsight.Coop
             Unbind();
             Ledger(map);
             _map = map;
-            // _map is set before this check, so a map without a wave container still counts as
-            // bound and is not rebound every tick.
-            if (map == null || map.waveContainer == null || map.waveContainer.enemyWaves == null) return;
             _room = CoopWorld.CurrentRoom();
+            // _map and _room are set before this check, so a map without a wave container still
+            // counts as bound and is not rebound every tick.
+            if (map == null || map.waveContainer == null || map.waveContainer.enemyWaves == null) return;
             // Assign one id at a time so a full table (32767 lives in a room is more
             // than any real one) cannot collide what came before it.
             {
