@@ -220,6 +220,13 @@ namespace Level
             None,
             Boss,
             Terminal,
+            COINS,
+            CURSED,
+            FIGHT,
+            ITEMS,
+            EXIT,
+            MILK,
+            DIARY,
         }
 
         public partial class Property

@@ -55,8 +55,12 @@ namespace Characters.Abilities
     /// <summary>The ability that slows or speeds up time; its instance is a time-scale key.</summary>
     public partial class ModifyTimeScale : IAbility
     {
-        public partial class Instance
+        public partial class Instance : IAbilityInstance
         {
+            public Character owner { get; set; }
+            public IAbility ability { get; set; }
+            public float remainTime { get; set; }
+            public float iconFillAmount { get; set; }
         }
     }
 }

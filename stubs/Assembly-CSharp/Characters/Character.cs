@@ -228,6 +228,10 @@ namespace Characters
         public void Stop()
         {
         }
+
+        public void Stop(float duration)
+        {
+        }
     }
 
     public partial class CharacterStatus : MonoBehaviour
