@@ -62,7 +62,7 @@ namespace DamageInsight.Coop.Testing
             if (_done || player == null) return;
             var levels = Service.Instance?.levelManager;
             var chapter = levels?.currentChapter;
-            if (chapter == null || chapter.type == Chapter.Type.Castle || chapter.type == Chapter.Type.Selection
+            if (chapter == null || chapter.type == Chapter.Type.Castle || chapter.type == Chapter.Type.HardmodeCastle
                 || Map.Instance == null || GearResource.instance?.essences == null) return;
 
             // Built once, on the first tick inside a run. Example: sorted names A, B, C, D give A,
@@ -211,8 +211,8 @@ namespace DamageInsight.Coop.Testing
             if (_done || player == null) return;
             var levels = Service.Instance?.levelManager;
             var chapter = levels?.currentChapter;
-            // Only in a run: not in the castle or on the selection screen
-            if (chapter == null || chapter.type == Chapter.Type.Castle || chapter.type == Chapter.Type.Selection
+            // Only in a run: not in the castle or the dark castle
+            if (chapter == null || chapter.type == Chapter.Type.Castle || chapter.type == Chapter.Type.HardmodeCastle
                 || Map.Instance == null || GearResource.instance?.items == null) return;
 
             if (_list == null)

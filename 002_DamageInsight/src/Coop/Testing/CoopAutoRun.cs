@@ -202,7 +202,7 @@ namespace DamageInsight.Coop.Testing
 
             Chapter.Type type = levels.currentChapter.type;
             // In the castle: wait for the players, then leave for the chosen chapter.
-            if (type == Chapter.Type.Castle || type == Chapter.Type.DarkCastle)
+            if (type == Chapter.Type.Castle || type == Chapter.Type.HardmodeCastle)
             {
                 if (_castleSince < 0f) _castleSince = now;
                 // The run waits up to two minutes for all players.
@@ -219,11 +219,11 @@ namespace DamageInsight.Coop.Testing
                 // The castle is left 6 s after arrival, and never once the run is done.
                 if (now - _castleSince > 6f && !_done)
                 {
-                    Chapter.Type into = (type == Chapter.Type.DarkCastle || _darkMirror)
-                        ? Chapter.Type.DarkMirror : Chapter.Type.StationOfTheDead;
+                    Chapter.Type into = (type == Chapter.Type.HardmodeCastle || _darkMirror)
+                        ? Chapter.Type.HardmodeChapter1 : Chapter.Type.Chapter1;
                     // Adds the chosen chapter's offset to the first chapter type, so the chapter
                     // types must follow each other in the enum. Example: chapter 3 gives
-                    // StationOfTheDead plus 2.
+                    // Chapter1 plus 2.
                     _host.StartCoroutine(CLeaveCastle(levels, (Chapter.Type)((int)into + (_startChapter - 1))));
                 }
                 return;
@@ -273,7 +273,7 @@ namespace DamageInsight.Coop.Testing
 
             EnemyWaveContainer container = Map.Instance.waveContainer;
             // Every wave killed, nothing lying around, and the room quiet for a while.
-            bool cleared = (container == null || container.state == EnemyWaveContainer.State.Conquered)
+            bool cleared = (container == null || container.state == EnemyWaveContainer.State.Cleared)
                            && RoomQuiet(now, 4f) && now - _lastLoot > 4f && now - _roomSince > 8f;
             // Wait after the last door, and for the room to clear (two minutes at most).
             if (now < _doorAfter || (!cleared && now - _roomSince < 120f)) return;
@@ -509,7 +509,7 @@ namespace DamageInsight.Coop.Testing
             }
             // Nothing is taken while waves or living enemies remain, or before EnemySync reports
             // that the room has begun.
-            if ((map.waveContainer != null && map.waveContainer.state != EnemyWaveContainer.State.Conquered)
+            if ((map.waveContainer != null && map.waveContainer.state != EnemyWaveContainer.State.Cleared)
                 || Enemies(map) || !EnemySync.RoomBegun(map)) return;
             if (_fightOverAt < 0f) _fightOverAt = now;
             // Once per room, outside manual play, the bot is moved to the reward's activating
@@ -1045,8 +1045,8 @@ namespace DamageInsight.Coop.Testing
                     "back in the castle, run " + _runs + " starts");
             yield return Singleton<Service>.Instance.fadeInOut.CFadeOut();
             // The dark mirror chapters start at the chosen level.
-            if (_dmLevel >= 0 && (int)chapter >= (int)Chapter.Type.Dark1
-                && (int)chapter <= (int)Chapter.Type.Dark6)
+            if (_dmLevel >= 0 && (int)chapter >= (int)Chapter.Type.HardmodeChapter1
+                && (int)chapter <= (int)Chapter.Type.HardmodeTrueEnding)
             {
                 // Set before the load, only for the dark chapters and only when a level of 0 or
                 // more was chosen.

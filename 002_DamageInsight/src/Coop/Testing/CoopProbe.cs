@@ -176,7 +176,7 @@ namespace DamageInsight.Coop.Testing
                     // && binds before ||, so bound enemies are skipped only when there is an
                     // EnemySync. Those enemies already appear under "en".
                     if (character == null || character.health == null || character.health.dead || enemies != null && enemies.IsBound(character)) continue;
-                    if (character.type is Character.Type.Enemy or Character.Type.Trap or Character.Type.Npc or Character.Type.Idle or Character.Type.Object) Count(Names, Loadout.GearName(character.name));
+                    if (character.type is Character.Type.TrashMob or Character.Type.Named or Character.Type.Adventurer or Character.Type.Summoned or Character.Type.Trap or Character.Type.Dummy) Count(Names, Loadout.GearName(character.name));
                 }
                 if (Names.Count > 0) { Line.Append(",\"unbound\":"); WriteCounts(Names, 40); }
             }
@@ -484,8 +484,8 @@ namespace DamageInsight.Coop.Testing
                 // bosses share 'o'.
                 if (_file == null || __instance == null || Projectiles.Count >= 2000 || !TeammateProjectiles.Shown(owner)) return;
                 char side = owner == null ? 'o'
-                    : owner.type is Character.Type.Player or Character.Type.PlayerPet ? 'p'
-                    : owner.type is Character.Type.Boss or Character.Type.BossPart ? 'o'
+                    : owner.type is Character.Type.Player or Character.Type.PlayerMinion ? 'p'
+                    : owner.type == Character.Type.Boss ? 'o'
                     : 'e';
                 Count(Projectiles, side + ":" + Loadout.GearName(__instance.name));
             }

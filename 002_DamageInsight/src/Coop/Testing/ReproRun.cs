@@ -40,7 +40,7 @@ namespace DamageInsight.Coop.Testing
 			["issue4"] = new Scenario
 			{
 				Name = "issue #4: DM10 Chimera, Grave Digger 4 + Werewolf 2",
-				Chapter = Chapter.Type.Dark,
+				Chapter = Chapter.Type.HardmodeChapter3,
 				Stage = 2,
 				DmLevel = 10,
 				Seed = -264543652,
@@ -258,7 +258,7 @@ namespace DamageInsight.Coop.Testing
 					Service.Instance.levelManager.currentChapter.type, _room.name.Replace("(Clone)", "")));
 			}
 
-			Characters.CharacterHealth health = player.health;
+			Characters.Health health = player.health;
 			// Healing below 30 % keeps the player alive while watching. With 100 maximum health,
 			// 29 heals and 30 does not.
 			if (health != null && !health.dead && health.currentHealth < health.maximumHealth * 0.3)
