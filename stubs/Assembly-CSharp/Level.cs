@@ -69,13 +69,17 @@ namespace Level
         public (PathNode, PathNode)[] _path;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void GeneratePath()
+        public virtual void GeneratePath()
         {
         }
     }
 
     public partial class HardmodeStageInfo : StageInfo
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void GeneratePath()
+        {
+        }
     }
 
     public partial class CustomStageInfo : IStageInfo

@@ -1,4 +1,6 @@
 // Stand-in for the game's code (Assembly-CSharp), namespace Services: not the real game, only the members this project calls.
+using Characters;
+using System.Runtime.CompilerServices;
 using System.Collections;
 using System.Collections.Generic;
 using Level;
@@ -72,6 +74,12 @@ namespace Services
     public partial class FloatingTextSpawner : MonoBehaviour
     {
         public void SpawnBuff(string text, Vector3 position, string colorValue)
+        {
+        }
+
+        /// <summary>The number of a hit, where it landed.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SpawnDamage(Damage damage)
         {
         }
     }

@@ -46,6 +46,7 @@ namespace Characters
                 dealtDamage = Math.Max(0, currentHealth - 1);
             }
             currentHealth -= dealtDamage;
+            Singletons.Singleton<Services.Service>.Instance?.floatingTextSpawner?.SpawnDamage(damage);
             onTookDamage?.Invoke(in original, in damage, dealtDamage);
             onChanged?.Invoke();
             if (currentHealth <= 0)
