@@ -229,7 +229,8 @@ namespace DamageInsight
             });
 
             ApplyPatches();
-            Log.LogInfo($"{MyPluginInfo.PLUGIN_NAME} {MyPluginInfo.PLUGIN_VERSION} started");
+            Log.LogInfo($"{MyPluginInfo.PLUGIN_NAME} {MyPluginInfo.PLUGIN_VERSION} started: "
+                + string.Join(", ", GetComponents<MonoBehaviour>().Where(c => c != this).Select(c => c.GetType().Name)));
         }
 
         private void Update()
