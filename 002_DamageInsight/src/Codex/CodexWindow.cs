@@ -160,6 +160,10 @@ namespace DamageInsight.Codex
             UiKit.Place(UiKit.Text("Title", _panel, Loc.T("Codex"), 30f, TextAlignmentOptions.Left, Gold).rectTransform, 24f, 14f, 200f, 44f);
             var close = new UiKit.Chip(_panel, "X", Width - 80f, 16f, 56f, Close, new Color32(242, 93, 28, 255));
             close.SetOn(true);
+            // The changelog: the report form is sent from the Codex too.
+            string report = Loc.T("Report a bug or idea");
+            float reportWidth = UiKit.ChipWidth(report) + 40f;
+            new UiKit.Chip(_panel, report, Width - 96f - reportWidth, 16f, reportWidth, ReportWindow.Open, Brown).SetOn(true);
             _search = SearchField(_panel, ListX, 116f, ListWidth, 38f);
             _search.text = _query;
             _search.onValueChanged.AddListener(v =>

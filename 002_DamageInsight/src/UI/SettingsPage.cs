@@ -43,7 +43,7 @@ namespace DamageInsight.UI
         private TextMeshProUGUI _status;
         private SettingItem _waitingKey;
 
-        /// <summary>Adds the mod's button to the game's pause menu, and the co-op window's button beside it.</summary>
+        /// <summary>Adds the mod's button to the game's pause menu, and the mods and co-op windows' buttons beside it.</summary>
         public static void AttachTo(global::UI.Pause.Menu menu)
         {
             const string name = "DamageInsight Settings";
@@ -54,7 +54,12 @@ namespace DamageInsight.UI
             string coopLabel = Loc.T("Co-op");
             var coop = new UiKit.Chip(menu.transform, coopLabel, 0f, 0f, UiKit.ChipWidth(coopLabel) + 40f, CoopWindow.Open);
             coop.SetOn(true);
-            // Both sit just under the menu, side by side.
+            string modsLabel = Loc.T("Mods");
+            float settingsWidth = UiKit.ChipWidth(MyPluginInfo.PLUGIN_NAME) + 40f;
+            var mods = new UiKit.Chip(menu.transform, modsLabel, 0f, 0f, UiKit.ChipWidth(modsLabel) + 40f, ModManagerWindow.Open);
+            mods.SetOn(true);
+            // They sit just under the menu, side by side: Mods, the settings, Co-op.
+            Below(mods.Background.rectTransform, 1f, -18f - settingsWidth);
             Below(settings.Background.rectTransform, 1f, -6f);
             Below(coop.Background.rectTransform, 0f, 6f);
             settings.Background.gameObject.AddComponent<CoopButton>().Button = coop.Background.gameObject;
