@@ -407,7 +407,7 @@ namespace DamageInsight.Coop.Testing
         /// </summary>
         private static float VoteStuckSeconds =>
             (Plugin.CoopRewardWaitSeconds?.Value ?? 60f)
-            + (Plugin.CoopDoorVoteSeconds?.Value ?? CoopAutoRun.BossWaitSeconds)
+            + (Plugin.CoopDoorVoteSeconds?.Value ?? Rules.DoorVoteSettings.DefaultVoteSeconds)
             + SecondRunSeconds;
 
         /// <summary>

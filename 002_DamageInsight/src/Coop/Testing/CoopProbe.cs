@@ -56,7 +56,7 @@ namespace DamageInsight.Coop.Testing
                 if (!_patched)
                 {
                     _patched = true;
-                    var harmony = new Harmony("midetro.skulinsight_qol.coop.probe");
+                    var harmony = new Harmony(MyPluginInfo.PLUGIN_GUID + ".coop.probe");
                     foreach (var type in new[] { typeof(EffectCensus), typeof(ProjectileCensus) })
                     {
                         var applied = PatchRegistry.Apply(harmony, type);

@@ -36,7 +36,7 @@ namespace DamageInsight.Coop.Testing
             if (launch.CameraOnHost && !SharedCamera)
             {
                 SharedCamera = true;
-                var harmony = new Harmony("midetro.skulinsight_qol.coop.shots");
+                var harmony = new Harmony(MyPluginInfo.PLUGIN_GUID + ".coop.shots");
                 var cam = PatchRegistry.Apply(harmony, typeof(CameraOnHost));
                 Plugin.Log.LogInfo(cam.Ok
                     ? "[CoopTest] camera: on the host's player in every copy"

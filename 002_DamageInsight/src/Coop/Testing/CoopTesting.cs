@@ -32,7 +32,7 @@ namespace DamageInsight.Coop.Testing
                 // Several Skuls hooked at once almost corrupt the real save: a
                 // player who starts two by mistake, or two launcher clicks.
                 ModData.Use(1, "duplicate"); // never this copy's test folder
-                SaveIsolation.Block(new Harmony("midetro.skulinsight_qol.cooptest"),
+                SaveIsolation.Block(new Harmony(MyPluginInfo.PLUGIN_GUID + ".cooptest"),
                     "another normal Skul is already running and owns the real save");
                 try
                 {
@@ -52,7 +52,7 @@ namespace DamageInsight.Coop.Testing
             Plugin.Log.LogInfo($"[CoopTest] Start options: {launch}; data folder {ModData.Root}");
             if (launch.IsTestCopy)
             {
-                var harmony = new Harmony("midetro.skulinsight_qol.cooptest");
+                var harmony = new Harmony(MyPluginInfo.PLUGIN_GUID + ".cooptest");
                 SaveIsolation.Install(harmony, launch.Instance, ModData.Root);
                 try
                 {
