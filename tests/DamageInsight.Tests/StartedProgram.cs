@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace DamageInsight.Tests
+{
+    /// <summary>
+    /// The program started once for the tests that need it, through the host's own steps: the game folder, the
+    /// preloader, the game's boot and the plugin loaded by the chainloader. Harmony patches the process's assemblies,
+    /// so every such test shares this one start.
+    /// </summary>
+    public sealed class StartedProgram
+    {
+        public readonly string Game;
+
+        public StartedProgram()
+        {
+            Game = Path.Combine(Path.GetTempPath(), "di-tests-" + Guid.NewGuid().ToString("N"));
+            Host.Program.LayOut(Game);
+            Host.Program.RunPreloader();
+            Host.Program.Boot();
+            Host.Program.LoadPlugins();
+            Frames(3);
+        }
+
+        /// <summary>Runs frames, pressing each key (a key name per line) on the next frame; gives what `screen` prints
+        /// after them.</summary>
+        public string Frames(int frames, params string[] keys)
+        {
+            Host.Program.Run(frames, new StringReader(string.Join("\n", keys)), TextWriter.Null);
+            var screen = new StringWriter();
+            Host.Program.Screen(screen);
+            return screen.ToString();
+        }
+
+        /// <summary>The log written so far.</summary>
+        public string Log
+        {
+            get
+            {
+                using (var file = new FileStream(Path.Combine(Game, "BepInEx", "LogOutput.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var reader = new StreamReader(file))
+                    return reader.ReadToEnd();
+            }
+        }
+    }
+
+    [CollectionDefinition("Program")]
+    public sealed class ProgramCollection : ICollectionFixture<StartedProgram>
+    {
+    }
+}
