@@ -180,9 +180,17 @@ namespace Characters
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    /// <summary>The characters' keys: the stand-in has the bosses the mod names, in the game's ranges (2000s: bosses).</summary>
     public enum Key
     {
         None,
+        Yggdrasil = 2001,
+        Chimera,
+        Pope,
+        LeianaShortHair,
+        FirstHero1,
+        DarkSkul1,
+        Alexander1,
     }
 
     public partial interface ITarget

@@ -1,0 +1,101 @@
+using System.IO;
+using System.Linq;
+using Characters;
+using DamageInsight.Codex;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace DamageInsight.Tests
+{
+    /// <summary>The Codex (K): its window, its pages, search, Back, and the progress kept in the slot's folder.</summary>
+    [Collection("Program")]
+    public class CodexTests
+    {
+        readonly StartedProgram _program;
+
+        public CodexTests(StartedProgram program)
+        {
+            _program = program;
+        }
+
+        /// <summary>Presses the button of a canvas whose label reads the text; false when there is none.</summary>
+        internal static bool Click(string canvas, string label)
+        {
+            var button = Object.FindObjectsOfType<Canvas>().Where(c => c.name == canvas && c.gameObject.activeInHierarchy)
+                .SelectMany(c => c.GetComponentsInChildren<Button>())
+                .FirstOrDefault(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label));
+            button?.onClick.Invoke();
+            return button != null;
+        }
+
+        /// <summary>A character of the stand-in game, hit once by the player.</summary>
+        internal static Character Enemy(Key key, Character.Type type, double health = 1000)
+        {
+            var body = new GameObject(key.ToString());
+            var enemy = body.AddComponent<Character>();
+            enemy.type = type;
+            enemy.key = key;
+            enemy.stat = new Stat();
+            enemy.health = body.AddComponent<Health>();
+            enemy.health.owner = enemy;
+            enemy.health.maximumHealth = health;
+            enemy.health.currentHealth = health;
+            return enemy;
+        }
+
+        internal static void Hit(Character attacker, Character target, double amount)
+        {
+            var damage = new Damage(attacker, amount, Vector2.zero, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic,
+                1, 0f, 0, 1, 1, false, false, 0, 0, 0, null, 1);
+            target.health.TakeDamage(ref damage, out _);
+        }
+
+        static Character Player => Singletons.Singleton<Services.Service>.Instance.levelManager.player;
+
+        [Fact]
+        public void KOpensTheCodexWhereAnEnemyHitIsMetFoundByAMisspeltNameBackReturnsAndTheProgressIsKeptInTheSlotsFolder()
+        {
+            var enemy = Enemy(Key.Yggdrasil, Character.Type.Boss);
+            try
+            {
+                Hit(Player, enemy, 5);
+                var screen = _program.Frames(2, "K");
+                Assert.True(CodexWindow.IsOpen);
+                foreach (var section in new[] { "You", "Bestiary", "Arsenal", "Daily" })
+                    Assert.Contains(section, screen);
+
+                // The Bestiary's bosses: the boss hit is met, its page counts it.
+                Assert.True(Click("Codex", "Bosses"));
+                Assert.True(Click("Codex", "Yggdrasil"));
+                screen = _program.Frames(1);
+                Assert.Contains("Met: 1", screen);
+
+                // Another section, then Back returns to the page.
+                Assert.True(Click("Codex", "Arsenal"));
+                Assert.DoesNotContain("Met: 1", _program.Frames(1));
+                Assert.True(Click("Codex", "Back"));
+                Assert.Contains("Met: 1", _program.Frames(1));
+
+                // A search by a misspelt name finds it among the pages met.
+                var search = Object.FindObjectsOfType<TMP_InputField>().Single(f => f.GetComponentInParent<Canvas>().name == "Codex");
+                search.text = "ygdrasl";
+                Assert.Contains("Yggdrasil  · Bosses", _program.Frames(1));
+                search.text = "";
+
+                // The progress is written in the slot's Codex folder and read again from it, as the next start reads it.
+                CodexTracker.SaveIfNeeded(true);
+                Assert.Contains("\"enemy:Yggdrasil\"", File.ReadAllText(Path.Combine(CodexTracker.Folder, CodexProgress.FileName)));
+                CodexTracker.ForgetSlot();
+                Assert.True(CodexTracker.Page("enemy:Yggdrasil").Seen >= 1);
+            }
+            finally
+            {
+                Object.Destroy(enemy.gameObject);
+                if (CodexWindow.IsOpen) _program.Frames(1, "K");
+            }
+            Assert.False(CodexWindow.IsOpen);
+        }
+    }
+}
