@@ -35,12 +35,23 @@ namespace StandIn
             GameData.Initialize();
             BootPlatform();
             BootResources();
-            Service service = BootServices();
+            BootServices();
+            // Loading the "Main" scene (back to the title) puts the title up; its StartGame comes back here.
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (loaded, mode) =>
+            {
+                if (loaded.name == "Main") new GameObject("Main").AddComponent<Main>();
+            };
+            StartGame();
+        }
+
+        /// <summary>The game's start from the title (Main.StartGame): the play scene and a new player in the castle.</summary>
+        public static void StartGame()
+        {
             GameBase scene = BootScene();
             Map castle = new GameObject("Castle").AddComponent<Map>();
             Character player = BuildPlayer();
 
-            LevelManager levels = service.levelManager;
+            LevelManager levels = Singleton<Service>.Instance.levelManager;
             levels.player = player;
             levels.Load(Chapter.Type.Castle);
             levels.currentChapter.map = castle;

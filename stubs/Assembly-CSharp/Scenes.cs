@@ -38,8 +38,11 @@ namespace Scenes
         {
         }
 
+        /// <summary>Leaves the title for the game: the play scene and a player in the castle.</summary>
         public void StartGame()
         {
+            StandIn.GameBoot.StartGame();
+            Destroy(gameObject);
         }
     }
 }
