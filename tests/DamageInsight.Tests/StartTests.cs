@@ -1,6 +1,12 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using DamageInsight.Coop;
+using DamageInsight.Lang;
+using DamageInsight.Patches;
+using DamageInsight.UI;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -34,13 +40,141 @@ namespace DamageInsight.Tests
             Assert.DoesNotContain("not applied", _program.Log);
             var patched = Harmony.GetAllPatchedMethods().ToList();
             Assert.Contains(AccessTools.Method(typeof(Characters.Health), "TakeDamage", new[] { typeof(Characters.Damage).MakeByRefType(), typeof(double).MakeByRefType() }), patched);
-            Assert.DoesNotContain(patched, m => Harmony.GetPatchInfo(m).Prefixes.Any(p => p.PatchMethod.DeclaringType.Name == "SaveIsolationPatches"));
+            // None of the classes the code applies on demand is among the start's own patches (other Harmony ids apply them).
+            var onDemand = new[] { "NoPuppetMainLoop", "SaveIsolationPatches", "CameraOnHost", "SameBackground", "EffectCensus", "ProjectileCensus" };
+            Assert.DoesNotContain(patched.Select(Harmony.GetPatchInfo)
+                .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers))
+                .Where(p => p.owner == MyPluginInfo.PLUGIN_GUID), p => onDemand.Contains(p.PatchMethod.DeclaringType.Name));
 
             // The parts that nothing else adds are on the plugin's object, and the preloader check answered.
             Assert.NotNull(Plugin.Instance.GetComponent<UI.WhatsNew>());
             Assert.NotNull(Plugin.Instance.GetComponent<Codex.CodexWindow>());
             Assert.NotNull(Plugin.Instance.GetComponent<Crash.PerfMonitor>());
             Assert.Equal("off", PlayerReadsBridge.Status);
+        }
+
+        [HarmonyPatch(typeof(StartTests), "NoSuchMethod")]
+        private static class MissingTarget
+        {
+            private static void Postfix()
+            {
+            }
+        }
+
+        [HarmonyPatch(typeof(StartTests), nameof(Two))]
+        private static class AddsOne
+        {
+            private static void Postfix(ref int __result)
+            {
+                __result++;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int Two()
+        {
+            return 2;
+        }
+
+        [Fact]
+        public void PatchClassWithMissingTargetGivesAnErrorAndTheNextStillApplies()
+        {
+            var harmony = new Harmony("tests.patchregistry." + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var missing = PatchRegistry.Apply(harmony, typeof(MissingTarget));
+                Assert.False(missing.Ok);
+                Assert.NotNull(missing.Error);
+                Assert.Equal(0, missing.PatchedMethods);
+
+                var next = PatchRegistry.Apply(harmony, typeof(AddsOne));
+                Assert.True(next.Ok);
+                Assert.Equal(1, next.PatchedMethods);
+                Assert.Equal(3, Two());
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+            }
+        }
+
+        [Theory]
+        [InlineData("Japanese", "", "ja")]
+        [InlineData("Chinese (Traditional)", "", "zh-Hant")]
+        [InlineData("Japanese", "ko", "ko")]
+        [InlineData("Klingon", "", "en")]
+        public void LanguageFollowsTheGameUnlessTheModSettingIsSet(string game, string own, string code)
+        {
+            var gameBefore = Data.GameData.Settings.language;
+            var ownBefore = Plugin.Language.Value;
+            var changes = 0;
+            Action changed = () => changes++;
+            Loc.Changed += changed;
+            try
+            {
+                Assert.Equal("en", Loc.Current);
+                Data.GameData.Settings.language = game;
+                Plugin.Language.Value = own;
+                _program.Frames(1);
+                Assert.Equal(code, Loc.Current);
+                Assert.Equal(code == "en" ? 0 : 1, changes);
+            }
+            finally
+            {
+                Data.GameData.Settings.language = gameBefore;
+                Plugin.Language.Value = ownBefore;
+                _program.Frames(1);
+                Loc.Changed -= changed;
+            }
+            Assert.Equal("en", Loc.Current);
+        }
+
+        [Theory]
+        [InlineData(1, "1 hit")]
+        [InlineData(0, "0 hits")]
+        [InlineData(2, "2 hits")]
+        public void CountsPickOneOrMany(int n, string text)
+        {
+            Assert.Equal(text, Loc.P("{0} hit", "{0} hits", n));
+        }
+
+        [Fact]
+        public void FormattedNumbersDoNotFollowThePlayersCulture()
+        {
+            var before = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("1.5 s, 1,234", Loc.F("{0} s, {1:N0}", 1.5, 1234));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
+        }
+
+        [Fact]
+        public void ChipRunsItsActionAndAFailingActionIsCaughtAndLogged()
+        {
+            var canvas = UiKit.OverlayCanvas("tests chip " + Guid.NewGuid().ToString("N"), 0);
+            try
+            {
+                var clicks = 0;
+                var chip = new UiKit.Chip(canvas.transform, "Count", 0f, 0f, 100f, () => clicks++) { ClickSound = false };
+                chip.Background.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Assert.Equal(1, clicks);
+
+                var label = "Fails " + Guid.NewGuid().ToString("N");
+                var failing = new UiKit.Chip(canvas.transform, label, 0f, 40f, 100f, () => throw new InvalidOperationException("test"));
+                failing.ClickSound = false;
+                failing.Background.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Assert.Contains("Button " + label + " failed", _program.Log);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(canvas.gameObject);
+                _program.Frames(1);
+            }
         }
     }
 }
