@@ -13,12 +13,14 @@ namespace UI.GearPopup
         public GameObject _detailContainer;
         public TMPro.TMP_Text _interactionDescription;
         public GameObject _interactionGuide;
+        public TMPro.TMP_Text _description;
         public Gear _gear;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Set(Gear gear)
         {
             _gear = gear;
+            if (_description != null) _description.text = gear.description;
             ProcessDetailView();
         }
 
@@ -26,6 +28,7 @@ namespace UI.GearPopup
         public void Set(Item item)
         {
             _gear = item;
+            if (_description != null) _description.text = item.description;
             ProcessDetailView();
         }
 
