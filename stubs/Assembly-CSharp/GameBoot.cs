@@ -1,6 +1,7 @@
 // Stand-in for the game's start (Assembly-CSharp): not the real game. The host calls GameBoot.Boot to bring the
-// stand-in game up plainly, as the game is once its title is passed: the services, the save data, the platform,
-// the play scene with its UI (pause menu, inventory, HUD, gear popups, result screen) and a player in the castle.
+// stand-in game up plainly, as the game is once its title is passed: the services, the save data, the play scene
+// with its UI (pause menu, inventory, HUD, gear popups, result screen) and a player in the castle; then, once the
+// plugins are loaded, BootPlatform: the platform with its save system.
 using System;
 using System.Reflection;
 using Characters;
@@ -33,7 +34,6 @@ namespace StandIn
             Booted = true;
 
             GameData.Initialize();
-            BootPlatform();
             BootResources();
             BootServices();
             // Loading the "Main" scene (back to the title) puts the title up; its StartGame comes back here.
@@ -59,7 +59,9 @@ namespace StandIn
             BuildHud(scene.uiManager, player);
         }
 
-        private static void BootPlatform()
+        /// <summary>The platform and its save, built once the plugins are loaded: BepInEx loads them before the game's
+        /// first scene, where the game builds its save system.</summary>
+        public static void BootPlatform()
         {
             PlatformManager platforms = PersistentSingleton<PlatformManager>.Instance;
             platforms.platform.saveSystem = new SteamSaveSystem();

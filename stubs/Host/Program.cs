@@ -169,11 +169,13 @@ namespace Host
             Steamworks.SteamAPI.Init();
         }
 
-        /// <summary>Step 3b: every assembly in BepInEx/plugins, handed to the chainloader.</summary>
+        /// <summary>Step 3b: every assembly in BepInEx/plugins, handed to the chainloader; then the game builds its save
+        /// system, which in the game comes after BepInEx has loaded the plugins.</summary>
         public static void LoadPlugins()
         {
             var plugins = Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).Select(LoadFile).ToList();
             Chainloader.LoadPlugins(plugins);
+            Game.GetType("StandIn.GameBoot", true).GetMethod("BootPlatform", BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
         }
 
         /// <summary>
