@@ -79,6 +79,12 @@ namespace StandIn
                 common.mediumPotion = PotionPrefab("MediumPotion", 30);
                 common.largePotion = PotionPrefab("LargePotion", 50);
                 common.deathCamRenderTexture = new RenderTexture(320, 180, 0);
+                // The player's prefab: itself active, as prefabs are, under a holder that keeps it out of play.
+                GameObject prefabs = new GameObject("Prefabs");
+                prefabs.SetActive(false);
+                Object.DontDestroyOnLoad(prefabs);
+                common.player = BuildPlayer();
+                common.player.transform.SetParent(prefabs.transform, false);
                 CommonResource.instance = common;
             }
         }
@@ -170,6 +176,7 @@ namespace StandIn
             player.health.maximumHealth = 100;
             player.health.currentHealth = 100;
             player.collider = body.AddComponent<BoxCollider2D>();
+            player.animationController = body.AddComponent<CharacterAnimationController>();
 
             Inventory inventory = Child<Inventory>(body.transform, "Inventory");
             inventory.weapon = inventory.gameObject.AddComponent<WeaponInventory>();
