@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using Characters;
 using DamageInsight.Daily;
+using DamageInsight.History;
 using DamageInsight.Rewards;
 using DamageInsight.SaveSlots;
 using UnityEngine;
@@ -78,7 +79,33 @@ namespace DamageInsight.Tests
             return true;
         }
 
-        static Level.LevelManager Levels => Singletons.Singleton<Services.Service>.Instance.levelManager;
+        /// <summary>Presses the Codex's button that reads the label; false when there is none.</summary>
+        internal static bool Click(string label)
+        {
+            var button = UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.name == "Codex" && c.gameObject.activeInHierarchy)
+                .SelectMany(c => c.GetComponentsInChildren<UnityEngine.UI.Button>())
+                .FirstOrDefault(b => b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label));
+            button?.onClick.Invoke();
+            return button is not null;
+        }
+
+        /// <summary>An enemy of the stand-in game that the player kills with one hit.</summary>
+        internal static void Kill(Key key)
+        {
+            var body = new GameObject(key.ToString());
+            var enemy = body.AddComponent<Character>();
+            enemy.key = key;
+            enemy.health = body.AddComponent<Health>();
+            enemy.health.owner = enemy;
+            enemy.health.maximumHealth = enemy.health.currentHealth = 10;
+            var damage = new Damage(Levels.player, 10, Vector2.zero, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic,
+                1, 0f, 0, 1, 1, false, false, 0, 0, 0, null, 1);
+            enemy.health.TakeDamage(ref damage, out _);
+            Assert.True(enemy.health.dead);
+            UnityEngine.Object.Destroy(body);
+        }
+
+        internal static Level.LevelManager Levels => Singletons.Singleton<Services.Service>.Instance.levelManager;
 
         /// <summary>Back at the title after a slot switch, the player starts the game: the castle again.</summary>
         void StartFromTitle()
@@ -92,7 +119,7 @@ namespace DamageInsight.Tests
         string DailyPage()
         {
             if (!DamageInsight.Codex.CodexWindow.IsOpen) _program.Frames(1, "K");
-            Assert.True(CodexTests.Click("Codex", "Daily"));
+            Assert.True(Click("Daily"));
             return _program.Frames(1);
         }
 
@@ -114,7 +141,7 @@ namespace DamageInsight.Tests
                     Assert.Contains("Not played yet.", screen);
 
                     // Play: the daily slot, and in its castle the day's seed.
-                    Assert.True(CodexTests.Click("Codex", "Play today's run"));
+                    Assert.True(Click("Play today's run"));
                     StartFromTitle();
                     Assert.Equal(9, SlotStore.Active);
                     Assert.True(Until(_program, () => Data.GameData.Save.instance.randomSeed == day.Seed));
@@ -125,11 +152,8 @@ namespace DamageInsight.Tests
                     Levels.Load(Level.Chapter.Type.Chapter1);
                     Assert.True(Until(_program, () => DailyRun.TodaysTry?.State == "started"));
                     int kills = RewardStore.Quest("enemy:10002").Kills;
-                    var enemy = CodexTests.Enemy((Key)10002, Character.Type.TrashMob, 10);
-                    CodexTests.Hit(Levels.player, enemy, 10);
-                    Assert.True(enemy.health.dead);
+                    Kill((Key)10002);
                     Assert.Equal(kills, RewardStore.Quest("enemy:10002").Kills);
-                    UnityEngine.Object.Destroy(enemy.gameObject);
 
                     // The run ends; its result is sent and stands on the server's board and on the page.
                     Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.Show();
@@ -143,11 +167,11 @@ namespace DamageInsight.Tests
                     Assert.Contains(".<pos=8%>Tester<pos=50%>", screen);
 
                     // Back to the own slot, where a second try the same day is refused.
-                    Assert.True(CodexTests.Click("Codex", "Leave the daily slot"));
+                    Assert.True(Click("Leave the daily slot"));
                     StartFromTitle();
                     Assert.Equal(own, SlotStore.Active);
                     DailyPage();
-                    Assert.True(CodexTests.Click("Codex", "Play today's run"));
+                    Assert.True(Click("Play today's run"));
                     Assert.Contains("You played today's run. The next one comes at midnight (UTC).", _program.Frames(1));
                     Assert.Equal(own, SlotStore.Active);
                 }
@@ -190,6 +214,103 @@ namespace DamageInsight.Tests
                 {
                     Servers.Server.DailyClock = clock;
                     UnityEngine.Object.Destroy(pool);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData("normal", "2026-01-02", true)]
+        [InlineData(null, "2026-01-02", false)]
+        [InlineData("dm10", "2026-01-02|dm10", true)]
+        [InlineData("normal+dlc", "2026-01-02|normal+dlc", true)]
+        [InlineData("dm+dlc+dlc", "2026-01-02|dm+dlc+dlc", false)]
+        [InlineData("DM", "2026-01-02|DM", false)]
+        public void TheNormalBoardKeepsTheBareDateAsItsKeyAndOnlyTheSixBoardsAreBoards(string board, string key, bool isBoard)
+        {
+            Assert.Equal(key, DailyBoards.Key("2026-01-02", board));
+            Assert.Equal("2026-01-02", DailyBoards.DateOf(key));
+            Assert.Equal(isBoard, DailyBoards.IsBoard(board));
+        }
+
+        [Fact]
+        public void TheStateKeepsATryPerBoardReadsAFileFromBeforeBoardsAsNormalAndKeepsSixtyDays()
+        {
+            var state = new DailyState { PlayerId = "p-123456789" };
+            state.Ensure("2026-03-01", "dm+dlc").State = "finished";
+            state.Ensure("2026-03-01").Achievements.Add("chapter:2");
+            state.Ensure("2025-12-31", "dm").State = "finished";
+            state.Ensure("2025-12-30", "dm").State = "finished";
+            var read = DailyState.FromJson(state.ToJson());
+            Assert.Equal(new[] { "2025-12-30|dm", "2025-12-31|dm", "2026-03-01", "2026-03-01|dm+dlc" }, read.Tries.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            Assert.Equal("finished", read.TryOf("2026-03-01", "dm+dlc").State);
+            Assert.Equal(new[] { "chapter:2" }, read.TryOf("2026-03-01", "normal").Achievements);
+            read.Trim("2026-03-01");
+            Assert.Equal(new[] { "2025-12-31|dm", "2026-03-01", "2026-03-01|dm+dlc" }, read.Tries.Keys.OrderBy(k => k, StringComparer.Ordinal));
+
+            var old = DailyState.FromJson("{\"player\":\"p-123456789\",\"tries\":[{\"date\":\"2025-10-10\",\"state\":\"finished\"},{\"date\":\"2025-10-11\",\"board\":\"weekly\"}]}");
+            Assert.Equal(new[] { "2025-10-10", "2025-10-11" }, old.Tries.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            Assert.Equal("normal", old.TryOf("2025-10-11").Board);
+        }
+
+        [Theory]
+        [InlineData(RunResult.Death, "\"result\":\"death\"", "\"flawlessChapters\":[1]")]
+        [InlineData(RunResult.Ending, "\"result\":\"win\"", "\"flawlessChapters\":[1,3]")]
+        public void AResultCountsTheFlawlessChaptersTheLastOnlyInAWinAndEachBossWithItsRoom(RunResult result, string word, string chapters)
+        {
+            var t = DailyService.State.Ensure("2000-01-01", "dm");
+            try
+            {
+                t.State = "started";
+                var run = new RunRecord { Id = "r", Daily = t.Key, Result = result };
+                run.Maps.Add(new RunMap { T = 0, Chapter = "Castle", Tracked = true, Lost = 9 });
+                run.Maps.Add(new RunMap { T = 10, Chapter = "Chapter1", Tracked = true, Kills = 3 });
+                run.Maps.Add(new RunMap { T = 100, Chapter = "Chapter2", Tracked = true, Kills = 3 });
+                run.Maps.Add(new RunMap { T = 150, Chapter = "Chapter2", Tracked = true, Lost = 4.5 });
+                run.Maps.Add(new RunMap { T = 200, Chapter = "Chapter3", Tracked = true, Seconds = 42 });
+                run.Events.Add(new RunEvent { T = 120, Kind = "boss", Id = "enemy:2001" });
+                run.Events.Add(new RunEvent { T = 230, Kind = "boss", Id = "enemy:2002" });
+                DailyRun.OnRunEnded(run);
+                Assert.Equal("ended", t.State);
+                Assert.Contains(word, t.Numbers);
+                Assert.Contains(chapters, t.Numbers);
+                Assert.Contains("\"flawlessRooms\":2", t.Numbers);
+                Assert.Contains("\"bossRooms\":[{\"id\":\"enemy:2001\",\"lost\":0,\"seconds\":0,\"tracked\":true},{\"id\":\"enemy:2002\",\"lost\":0,\"seconds\":42,\"tracked\":true}]", t.Numbers);
+            }
+            finally
+            {
+                DailyService.State.Tries.Remove(t.Key);
+                DailyService.SaveState();
+            }
+        }
+
+        [Fact]
+        public void TodaysRunIsRefusedWhenDailyRunsAreOffOnADlcBoardWithoutTheDlcAndOutsideTheCastle()
+        {
+            var board = DailyService.State.Board;
+            using (var online = new Online())
+            {
+                try
+                {
+                    DailyService.RefreshNow();
+                    Assert.True(Until(_program, () => DailyService.Days.Count == 6));
+                    DailyService.SelectBoard("dm");
+                    Assert.Null(DailyRun.CannotPlay());
+
+                    Plugin.DailyEnabled.Value = false;
+                    Assert.Equal("Turn on daily runs first.", DailyRun.CannotPlay());
+                    Plugin.DailyEnabled.Value = true;
+
+                    DailyService.SelectBoard("dm+dlc");
+                    Assert.StartsWith("This board is played with the game's DLC", DailyRun.CannotPlay());
+
+                    DailyService.SelectBoard("dm");
+                    Levels.Load(Level.Chapter.Type.Chapter1);
+                    Assert.Equal("Go to the castle first.", DailyRun.CannotPlay());
+                }
+                finally
+                {
+                    Levels.Load(Level.Chapter.Type.Castle);
+                    DailyService.SelectBoard(board);
                 }
             }
         }

@@ -16,14 +16,7 @@ namespace DamageInsight.Tests
             _program = program;
         }
 
-        static Level.LevelManager Levels => Singletons.Singleton<Services.Service>.Instance.levelManager;
-
-        void Kill(Key key)
-        {
-            var enemy = CodexTests.Enemy(key, Character.Type.TrashMob, 10);
-            CodexTests.Hit(Levels.player, enemy, 10);
-            UnityEngine.Object.Destroy(enemy.gameObject);
-        }
+        static Level.LevelManager Levels => DailyTests.Levels;
 
         /// <summary>A run begins with its own seed, as the game gives each run.</summary>
         void NewRun(int seed)
@@ -50,7 +43,7 @@ namespace DamageInsight.Tests
                 // A run that ends one kill short of the quest's step: nothing is paid, the count is written a little later.
                 NewRun(7001);
                 for (int left = step - RewardStore.Quest(id).Kills; left > 1; left--)
-                    Kill((Key)10077);
+                    DailyTests.Kill((Key)10077);
                 Assert.Equal(before, RewardStore.QuestTotals);
                 RewardStore.Clock = () => clock() + 10;
                 _program.Frames(70);
@@ -60,16 +53,16 @@ namespace DamageInsight.Tests
 
                 // The next run: its first kill of that enemy completes the quest, which pays dark quartz and gold.
                 NewRun(7002);
-                Kill((Key)10077);
+                DailyTests.Kill((Key)10077);
                 Assert.Equal(0, RewardStore.Quest(id).Kills);
                 var paid = (before.ForBest + 1, before.DarkQuartz + Plugin.RewardsQuestDarkQuartz.Value, before.Gold + Plugin.RewardsQuestGold.Value);
                 Assert.Equal(paid, RewardStore.QuestTotals);
 
                 // The Codex's rewards page says so.
                 _program.Frames(1, "K");
-                Assert.True(CodexTests.Click("Codex", "You"));
-                Assert.True(CodexTests.Click("Codex", "Rewards"));
-                Assert.True(CodexTests.Click("Codex", "Kill quests"));
+                Assert.True(DailyTests.Click("You"));
+                Assert.True(DailyTests.Click("Rewards"));
+                Assert.True(DailyTests.Click("Kill quests"));
                 Assert.Contains($"Quests done: {paid.Item1} · paid {paid.Item2:N0} dark quartz and {paid.Item3:N0} gold", _program.Frames(1));
             }
             finally
@@ -80,6 +73,59 @@ namespace DamageInsight.Tests
                 Data.GameData.Save.instance.randomSeed = seed;
                 Levels.Load(Level.Chapter.Type.Castle);
                 _program.Frames(2);
+            }
+        }
+
+        [Theory]
+        [InlineData(4.3, 2, false, 10)]
+        [InlineData(30, 2, false, 60)]
+        [InlineData(100, 2, false, 150)]
+        [InlineData(100, 2, true, 30)]
+        [InlineData(1, 2, true, 2)]
+        public void AQuestStepIsTheKillsOfItsRunsBetweenTenAndAHundredAndFifty(double killsPerRun, double runs, bool developer, int step)
+        {
+            Assert.Equal(step, RewardRules.QuestStep(killsPerRun, runs, developer));
+        }
+
+        [Fact]
+        public void TheSavingsAreReadBackWithTheRunsStateAndABadFileIsSetAsideForEmptySavings()
+        {
+            var folder = RewardStore.Folder;
+            var scratch = Path.Combine(Path.GetTempPath(), "di-rewards-" + System.Guid.NewGuid().ToString("N"));
+            try
+            {
+                RewardStore.Flush();
+                RewardStore.Folder = scratch;
+                RewardStore.ForgetSlot();
+                Assert.Equal(0, RewardStore.CountKill("enemy:10001", 5, 3));
+                Assert.Equal(1, RewardStore.CountKill("enemy:10001", 5, RewardRules.DarkEnemyKills * 2));
+                RewardStore.AddCoin("skull:Dagger");
+                RewardStore.BeginRun("seed:1");
+                RewardStore.AddActivations(2);
+                Assert.True(RewardStore.UseActivation("FairyTale"));
+
+                // Read again, as after a slot switch: the quest's remainder, the coin and this run's activation stand.
+                RewardStore.ForgetSlot();
+                Assert.Equal((2, 1), (RewardStore.Quest("enemy:10001").Kills, RewardStore.Quest("enemy:10001").Done));
+                Assert.Equal(1, RewardStore.Coins("skull:Dagger"));
+                Assert.Equal(new[] { "FairyTale" }, RewardStore.ActivatedThisRun);
+                Assert.Equal(1, RewardStore.Activations);
+                RewardStore.BeginRun("seed:2");
+                Assert.Empty(RewardStore.ActivatedThisRun);
+                Assert.Equal(1, RewardStore.Coins("skull:Dagger"));
+
+                // A file that can't be read is kept as .bak and the savings start empty.
+                var file = Path.Combine(scratch, "rewards.json");
+                File.WriteAllText(file, "{\"coins\": [");
+                RewardStore.ForgetSlot();
+                Assert.Equal(0, RewardStore.Coins("skull:Dagger"));
+                Assert.Equal("{\"coins\": [", File.ReadAllText(file + ".bak"));
+            }
+            finally
+            {
+                RewardStore.Folder = folder;
+                RewardStore.ForgetSlot();
+                if (Directory.Exists(scratch)) Directory.Delete(scratch, true);
             }
         }
     }
