@@ -76,6 +76,10 @@ namespace DamageInsight.Tests
             enemy.health = enemy.gameObject.AddComponent<Health>();
             enemy.health.owner = enemy;
             enemy.health.maximumHealth = enemy.health.currentHealth = 1000;
+            Characters.Player.WeaponInventory hands = Player.playerComponents.inventory.weapon;
+            Weapon held = hands.weapons[hands.currentIndex];
+            Weapon skull = new GameObject(Unique("Skull")).AddComponent<Weapon>();
+            hands.weapons[hands.currentIndex] = skull;
             long numbers = DamageNumberPatch.Started;
             try
             {
@@ -83,14 +87,16 @@ namespace DamageInsight.Tests
                 enemy.health.TakeDamage(ref damage, out double dealt);
 
                 DamageRecord record = DamageLog.Records.Last();
-                Assert.Equal((enemy.name, 37.0, DamageSource.Skill, true), (record.Target, record.Amount, record.Source, record.ByPlayer));
+                Assert.Equal((enemy.name, 37.0, DamageSource.Skill, skull.name), (record.Target, record.Amount, record.Source, record.Trace?.Origin));
                 Assert.Equal(numbers + 1, DamageNumberPatch.Started);
 
                 string screen = _program.Frames(1, "L");
                 Assert.True(CombatLogWindow.IsOpen);
                 string row = screen.Split('\n').Single(l => l.Contains(enemy.name));
                 Assert.Contains(">37</color>", row);
-                Assert.Contains("Skills", row);
+                Assert.Contains("Skills · " + skull.name, row);
+                Assert.Contains("\n   " + skull.name + ": Skills<pos=52%>37<", View("Damage table"));
+                Assert.Matches("<b>Damage dealt by source</b>\n(   .*\n)*   Skills<pos=52%>", View("Shares"));
 
                 screen = _program.Frames(1, "L");
                 Assert.False(CombatLogWindow.IsOpen);
@@ -99,8 +105,18 @@ namespace DamageInsight.Tests
             finally
             {
                 if (CombatLogWindow.IsOpen) _program.Frames(1, "L");
+                hands.weapons[hands.currentIndex] = held;
+                UnityEngine.Object.Destroy(skull.gameObject);
                 UnityEngine.Object.Destroy(enemy.gameObject);
             }
+        }
+
+        /// <summary>Clicks a view's chip in the combat log; gives what the screen then shows.</summary>
+        private string View(string label)
+        {
+            UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.name == "Combat log").GetComponentsInChildren<UnityEngine.UI.Button>()
+                .Single(b => b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label)).onClick.Invoke();
+            return _program.Frames(1);
         }
 
         [Fact]
@@ -143,6 +159,8 @@ namespace DamageInsight.Tests
             Stat.Values carriedStat = carried.GetComponent<TestStatBonus>()._stat;
             items.Add(carried);
             Player.stat.AttachValues(carriedStat);
+            // The stats are read once a frame: the next frame sees the carried item's.
+            _program.Frames(1);
             global::UI.GearPopup.ItemSelect select = ui.itemSelect;
             Characters.Gear.Gear popupLast = ExtraInfo.PopupGear.Last;
             int selectedLast = ExtraInfo.SwapMenuSelection.Last;
@@ -208,6 +226,30 @@ namespace DamageInsight.Tests
         public void MalformedJsonIsRefusedWithAFormatError(string json)
         {
             Assert.Throws<FormatException>(() => GearDoc.ParseNode(json));
+        }
+
+        [Fact]
+        public void QuotedTextReadsBackAsItWas()
+        {
+            const string text = "a \"b\" \\ c\n\t\u0001 é";
+
+            Assert.Equal(text, GearDoc.ParseRaw(LogJson.Quote(text)));
+        }
+
+        [Theory]
+        [InlineData("SwapAttack", "Swap")]
+        [InlineData("JumpAttack", "Jump")]
+        [InlineData("Dash_Skill", "Dash")]
+        [InlineData("Combo 2", "Basic")]
+        [InlineData("Aura", "Passive")]
+        public void WeaponPartsAreSortedIntoSectionsByTheirNames(string part, string kind)
+        {
+            string doc = "{\"category\":\"weapons\",\"name\":\"W\",\"root\":{\"name\":\"W\",\"path\":\"W\",\"components\":[],\"children\":["
+                + "{\"name\":" + LogJson.Quote(part) + ",\"components\":[{\"$type\":\"TestAttack\",\"_hitInfo\":{\"_attribute\":\"Physical\",\"_damageMultiplier\":1}}],\"children\":[]}]}}";
+
+            Breakdown b = GearAnalyzer.Analyze(GearDoc.Parse(doc));
+
+            Assert.Equal(kind, b.Sections.Single(s => s.HasHits).Kind);
         }
 
         [Fact]
