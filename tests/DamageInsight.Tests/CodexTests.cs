@@ -20,14 +20,17 @@ namespace DamageInsight.Tests
             _program = program;
         }
 
-        /// <summary>Presses the button of a canvas whose label reads the text; false when there is none.</summary>
+        /// <summary>Presses the button of a canvas whose label reads the text, then runs a frame (what a redraw let go
+        /// of goes at the frame's end, as in Unity); false when there is none.</summary>
         internal static bool Click(string canvas, string label)
         {
             var button = Object.FindObjectsOfType<Canvas>().Where(c => c.name == canvas && c.gameObject.activeInHierarchy)
                 .SelectMany(c => c.GetComponentsInChildren<Button>())
                 .FirstOrDefault(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label));
-            button?.onClick.Invoke();
-            return button != null;
+            if (button == null) return false;
+            button.onClick.Invoke();
+            Host.Program.Run(1, new StringReader(""), TextWriter.Null);
+            return true;
         }
 
         /// <summary>A character of the stand-in game, hit once by the player.</summary>
@@ -58,6 +61,7 @@ namespace DamageInsight.Tests
         public void KOpensTheCodexWhereAnEnemyHitIsMetFoundByAMisspeltNameBackReturnsAndTheProgressIsKeptInTheSlotsFolder()
         {
             var enemy = Enemy(Key.Yggdrasil, Character.Type.Boss);
+            var met = "Met: " + ((CodexTracker.Page("enemy:Yggdrasil")?.Seen ?? 0) + 1);
             try
             {
                 Hit(Player, enemy, 5);
@@ -67,16 +71,17 @@ namespace DamageInsight.Tests
                     Assert.Contains(section, screen);
 
                 // The Bestiary's bosses: the boss hit is met, its page counts it.
+                Assert.True(Click("Codex", "Bestiary"));
                 Assert.True(Click("Codex", "Bosses"));
                 Assert.True(Click("Codex", "Yggdrasil"));
                 screen = _program.Frames(1);
-                Assert.Contains("Met: 1", screen);
+                Assert.Contains(met, screen);
 
                 // Another section, then Back returns to the page.
                 Assert.True(Click("Codex", "Arsenal"));
-                Assert.DoesNotContain("Met: 1", _program.Frames(1));
+                Assert.DoesNotContain(met, _program.Frames(1));
                 Assert.True(Click("Codex", "Back"));
-                Assert.Contains("Met: 1", _program.Frames(1));
+                Assert.Contains(met, _program.Frames(1));
 
                 // A search by a misspelt name finds it among the pages met.
                 var search = Object.FindObjectsOfType<TMP_InputField>().Single(f => f.GetComponentInParent<Canvas>().name == "Codex");
