@@ -1,13 +1,19 @@
+using System;
 using System.IO;
 using System.Linq;
 using Characters;
 using Characters.Gear.Items;
 using Characters.Gear.Weapons;
 using DamageInsight.Codex;
+using DamageInsight.Achievements;
 using DamageInsight.History;
+using DamageInsight.SaveSlots;
+using DamageInsight.UI;
 using Level;
+using Platforms;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace DamageInsight.Tests
 {
@@ -111,6 +117,101 @@ namespace DamageInsight.Tests
                 _program.Frames(40);
             }
             Assert.Null(RunJournal.Current);
+        }
+
+        static SaveFileModel Model => Singletons.PersistentSingleton<PlatformManager>.Instance.platform.data;
+
+        /// <summary>Back at the title, the player starts the game again (the castle).</summary>
+        void StartFromTitle()
+        {
+            Assert.True(DailyTests.Until(_program, () => Scenes.Scene<Scenes.Main>.instance != null));
+            Scenes.Scene<Scenes.Main>.instance.StartGame();
+            _program.Frames(2);
+        }
+
+        /// <summary>The settings page's slot row: the slot picked, then Play.</summary>
+        string PlaySlot(int slot)
+        {
+            Plugin.SaveSlotSelected.Value = slot;
+            string said = "";
+            SettingsCatalog.Run("slot-play", null, s => said = s);
+            if (said == null) StartFromTitle();
+            return said;
+        }
+
+        [Fact]
+        public void AnAchievementTheGameSetsIsTheActiveSlotsOnlyAndASlotSwitchMovesTheSlotsFiles()
+        {
+            int own = SlotStore.Active, picked = Plugin.SaveSlotSelected.Value;
+            int other = own == 2 ? 3 : 2;
+            const string id = nameof(Achievement.Type.HiddenExistence);
+            try
+            {
+                // The game sets it: this slot has it, in its own folder.
+                Singletons.PersistentSingleton<PlatformManager>.Instance.SetAchievement(Achievement.Type.HiddenExistence);
+                Assert.True(AchievementStore.IsEarned(id));
+                Assert.Contains("\"" + id + "\"", File.ReadAllText(Path.Combine(CodexTracker.Folder, "achievements.json")));
+
+                // Another slot: the own slot's files are parked in its slot folder, and the achievement is not the other's.
+                Assert.Null(PlaySlot(other));
+                Assert.Equal(other, SlotStore.Active);
+                Assert.Contains("\"" + id + "\"", File.ReadAllText(Path.Combine(SlotStore.CodexPath(own), "achievements.json")));
+                Assert.False(AchievementStore.IsEarned(id));
+            }
+            finally
+            {
+                if (SlotStore.Active != own) Assert.Null(PlaySlot(own));
+                Plugin.SaveSlotSelected.Value = picked;
+            }
+            // Back in the own slot, its files are in place again.
+            Assert.True(AchievementStore.IsEarned(id));
+            Assert.False(Directory.Exists(SlotStore.CodexPath(own)));
+        }
+
+        [Fact]
+        public void F5TwiceInARoomGoesBackToTheRoomsSave()
+        {
+            var save = Data.GameData.Save.instance;
+            bool hadSave = save.hasSave;
+            Map room = null;
+            try
+            {
+                // A room entered in a run with a save: the restart's snapshot is taken.
+                save.hasSave = true;
+                Model.SetInt("TestRoomGold", 10);
+                Levels.Load(Chapter.Type.Chapter1);
+                room = new GameObject("TestRestartRoom").AddComponent<Map>();
+                Levels.InvokeOnMapChanged();
+                _program.Frames(40);
+                var run = RunJournal.Current;
+                Assert.NotNull(run);
+
+                // What changes later in the room is undone by F5, F5.
+                Model.SetInt("TestRoomGold", 99);
+                _program.Frames(1, "F5");
+                Assert.False(RoomRestart.Continuing);
+                Assert.Equal(99, Model.GetInt("TestRoomGold", 0));
+                _program.Frames(1, "F5");
+                Assert.True(RoomRestart.Continuing);
+                Assert.True(DailyTests.Until(_program, () => !RoomRestart.Continuing));
+                Assert.Equal(10, Model.GetInt("TestRoomGold", 0));
+                Assert.NotNull(Levels.player);
+
+                // The run counts the restart.
+                _program.Frames(40);
+                Assert.Equal(1, RunJournal.Load(run.Id).Number("roomRestarts"));
+            }
+            finally
+            {
+                // The game fades in once its scene has started.
+                var fade = Singletons.Singleton<Services.Service>.Instance.fadeInOut;
+                fade.StartCoroutine(fade.CFadeIn());
+                if (room != null) Object.Destroy(room.gameObject);
+                if (Levels.currentChapter.type != Chapter.Type.Castle) Levels.Load(Chapter.Type.Castle);
+                Model.IntData.RemoveAll(i => i.Key == "TestRoomGold");
+                save.hasSave = hadSave;
+                _program.Frames(40);
+            }
         }
     }
 }
