@@ -20,6 +20,9 @@ namespace DamageInsight.Tests
             Host.Program.RunPreloader();
             Host.Program.Boot();
             Host.Program.LoadPlugins();
+            // The first start's welcome waits in the castle for the player's choice; here it counts as made, so that it
+            // does not open during one test's frames and take another test's keys (UiTests arranges a first start).
+            DamageInsight.Plugin.LastVersionSeen.Value = MyPluginInfo.PLUGIN_VERSION;
             Frames(3);
         }
 
