@@ -177,6 +177,7 @@ namespace StandIn
             player.health.currentHealth = 100;
             player.collider = body.AddComponent<BoxCollider2D>();
             player.animationController = body.AddComponent<CharacterAnimationController>();
+            body.AddComponent<HandlePlayerDeath>()._player = player;
 
             Inventory inventory = Child<Inventory>(body.transform, "Inventory");
             inventory.weapon = inventory.gameObject.AddComponent<WeaponInventory>();

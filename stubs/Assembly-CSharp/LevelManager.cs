@@ -59,13 +59,75 @@ namespace Level
             Load(Chapter.Type.Castle);
         }
 
+        /// <summary>Loads a chapter: the castle keeps the map the game built; a run's chapter starts in its stage's first
+        /// room.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load(Chapter.Type chapter)
         {
             if (currentChapter == null) currentChapter = ScriptableObject.CreateInstance<Chapter>();
             currentChapter.type = chapter;
             currentChapter.stageIndex = 0;
+            if (chapter != Chapter.Type.Castle && chapter != Chapter.Type.HardmodeCastle)
+            {
+                IStageInfo stage = ScriptableObject.CreateInstance<IStageInfo>();
+                stage.name = chapter + " stage 1";
+                currentChapter.stages = new[] { stage };
+                currentChapter.currentStage = stage;
+                LoadRoom(0, NodeIndex.Node1);
+            }
             InvokeOnMapChanged();
+        }
+
+        /// <summary>
+        /// The stand-in's room at a path index, in place of the map before it: the stage's first room is a fight (one
+        /// enemy in a wave, its door shut while the fight lasts); the others are quiet, with two open doors.
+        /// </summary>
+        private void LoadRoom(int pathIndex, NodeIndex nodeIndex)
+        {
+            currentChapter.Enter(currentChapter.stageIndex, pathIndex, (int)nodeIndex);
+            if (Map.Instance != null) Destroy(Map.Instance.gameObject);
+            Map map = new GameObject("Room " + (pathIndex + 1)).AddComponent<Map>();
+            map.bounds = new Bounds(Vector3.zero, new Vector3(60f, 20f, 1f));
+            currentChapter.map = map;
+            bool fight = pathIndex == 0;
+            map._gate1 = Door(map, NodeIndex.Node1, Gate.Type.ITEMS, 24f, !fight);
+            if (!fight)
+            {
+                map._gate2 = Door(map, NodeIndex.Node2, Gate.Type.COINS, 28f, true);
+                return;
+            }
+            map.waveContainer = new GameObject("EnemyWaveContainer").AddComponent<EnemyWaveContainer>();
+            map.waveContainer.transform.SetParent(map.transform, false);
+            map.waveContainer.state = EnemyWaveContainer.State.Waiting;
+            EnemyWave wave = new GameObject("Wave 1").AddComponent<EnemyWave>();
+            wave.transform.SetParent(map.waveContainer.transform, false);
+            wave.state = Wave.State.Spawned;
+            map.waveContainer.enemyWaves = new[] { wave };
+            GameObject body = new GameObject("Enemy");
+            body.transform.SetParent(wave.transform, false);
+            body.transform.localPosition = new Vector3(8f, 0f, 0f);
+            Character enemy = body.AddComponent<Character>();
+            enemy.type = Character.Type.TrashMob;
+            enemy.stat = new Stat();
+            enemy.health = body.AddComponent<Health>();
+            enemy.health.owner = enemy;
+            enemy.health.maximumHealth = 100;
+            enemy.health.currentHealth = 100;
+            enemy.collider = body.AddComponent<BoxCollider2D>();
+            enemy.hit = new HitReaction();
+            wave.characters.Add(enemy);
+        }
+
+        private static Gate Door(Map map, NodeIndex nodeIndex, Gate.Type type, float x, bool open)
+        {
+            GameObject body = new GameObject("Gate" + ((int)nodeIndex + 1));
+            body.transform.SetParent(map.transform, false);
+            body.transform.localPosition = new Vector3(x, 0f, 0f);
+            Gate gate = body.AddComponent<Gate>();
+            gate._collider = body.AddComponent<BoxCollider2D>();
+            gate.Set(type, nodeIndex);
+            gate.activated = open;
+            return gate;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -77,6 +139,8 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadNextMap(NodeIndex nodeIndex)
         {
+            IStageInfo stage = currentChapter != null ? currentChapter.currentStage : null;
+            if (stage != null) LoadRoom(stage.pathIndex + 1, nodeIndex);
             InvokeOnMapChanged();
         }
 

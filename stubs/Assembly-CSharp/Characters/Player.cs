@@ -211,9 +211,15 @@ namespace Characters.Player
         public List<UpgradeObject> upgrades = new List<UpgradeObject>();
     }
 
+    /// <summary>The player's death: raised by the player's health when it dies.</summary>
     public partial class HandlePlayerDeath : MonoBehaviour
     {
         public Character _player;
+
+        public void Start()
+        {
+            if (_player != null && _player.health != null) _player.health.onDiedTryCatch += OnPlayerDied;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPlayerDied()
