@@ -94,6 +94,44 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void TheWelcomeWaitsForThreeUnbrokenSecondsInTheCastleNotInARunNorPaused()
+        {
+            var seen = Plugin.LastVersionSeen.Value;
+            var shown = (bool)Shown.GetValue(Plugin.Instance.GetComponent<WhatsNew>());
+            var history = Plugin.RunHistory.Value;
+            var levels = Singleton<Service>.Instance.levelManager;
+            var chapter = levels.currentChapter.type;
+            var pause = Scenes.Scene<Scenes.GameBase>.instance.uiManager;
+            try
+            {
+                // The run history would keep this pretend run.
+                Plugin.RunHistory.Value = false;
+                StartWith("");
+                levels.Load(Chapter.Type.Chapter1);
+                _program.Frames(200);
+                Assert.False(WhatsNew.IsOpen);
+                levels.Load(chapter);
+                _program.Frames(120);
+                // The game's pause window opened and closed: the three seconds start again.
+                pause.ShowPausePopup();
+                _program.Frames(1);
+                pause._pause.Return();
+                _program.Frames(170);
+                Assert.False(WhatsNew.IsOpen);
+                _program.Frames(20);
+                Assert.True(WhatsNew.IsOpen);
+            }
+            finally
+            {
+                levels.Load(chapter);
+                if (pause._pause.gameObject.activeSelf)
+                    pause._pause.Return();
+                PutBack(seen, shown);
+                Plugin.RunHistory.Value = history;
+            }
+        }
+
+        [Fact]
         public void AfterAnUpdateWhatsNewShowsTheNewerVersionsAndClosingRecordsTheVersion()
         {
             var seen = Plugin.LastVersionSeen.Value;
