@@ -102,5 +102,58 @@ namespace DamageInsight.Tests
             }
             Assert.False(CodexWindow.IsOpen);
         }
+
+        [Fact]
+        public void SearchRanksWholeWordsFirstThenWithinWordsThenLettersInOrderAndDropsTheRest()
+        {
+            var names = new[] { "Rust Magic", "Trusty Dart", "Rusty Dart", "Zombie" };
+            Assert.Equal(new[] { "Rusty Dart", "Trusty Dart" }, FuzzySearch.Filter(names, "rusty", n => n));
+            Assert.Equal(new[] { "Zombie" }, FuzzySearch.Filter(names, "zomie", n => n));
+            Assert.Equal(names, FuzzySearch.Filter(names, "  ", n => n));
+            // Clustered letters beat scattered ones.
+            Assert.True(FuzzySearch.Score("rsty", "Rusty Dart") > FuzzySearch.Score("rsty", "Rose of Sty"));
+        }
+
+        [Fact]
+        public void BackReturnsToTheLastPagesSkipsOverviewsAndRepeatsAndKeepsTheNewestThirty()
+        {
+            var nav = new CodexNavigation();
+            Assert.False(nav.Back());
+            nav.SwitchCategory(CodexCategory.Bosses);
+            nav.Select("enemy:Pope");
+            nav.Select("enemy:Pope");
+            nav.Open(CodexCategory.Skulls, "skull:A");
+            // Each section lands where it was left.
+            nav.SwitchSection(CodexSection.Bestiary);
+            Assert.Equal("enemy:Pope", nav.SelectedId);
+            Assert.True(nav.Back());
+            Assert.Equal("skull:A", nav.SelectedId);
+            Assert.True(nav.Back());
+            Assert.Equal("enemy:Pope", nav.SelectedId);
+            // The overviews before it were never pushed.
+            Assert.False(nav.Back());
+
+            for (int i = 0; i < CodexNavigation.MaxHistory + 5; i++) nav.Select("enemy:" + i);
+            Assert.Equal(CodexNavigation.MaxHistory, nav.HistoryCount);
+            while (nav.Back()) { }
+            Assert.Equal("enemy:4", nav.SelectedId);
+        }
+
+        [Theory]
+        [InlineData(CodexCategory.Enemies, 0, 1, 0, 1)]
+        [InlineData(CodexCategory.Enemies, 0, 10, 0, 2)]
+        [InlineData(CodexCategory.Enemies, 0, 40, 0, 3)]
+        [InlineData(CodexCategory.Bosses, 0, 1, 0, 0)]
+        [InlineData(CodexCategory.Bosses, 1, 2, 0, 2)]
+        [InlineData(CodexCategory.Bosses, 1, 5, 0, 3)]
+        [InlineData(CodexCategory.Elites, 0, 3, 0, 2)]
+        [InlineData(CodexCategory.Items, 1, 9, 1, 1)]
+        [InlineData(CodexCategory.Items, 1, 0, 5, 3)]
+        public void TiersCountDefeatsInTheBestiaryAndPickUpsInTheArsenal(CodexCategory category, int seen, int kills, int picked, int tier)
+        {
+            var progress = new EntryProgress { Seen = seen, Kills = kills, PickedUp = picked };
+            Assert.Equal(tier, CodexTiers.Tier(category, progress, "enemy:None"));
+            Assert.Equal(0, CodexTiers.Tier(category, null, "enemy:None"));
+        }
     }
 }

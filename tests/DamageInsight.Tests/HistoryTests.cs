@@ -70,7 +70,8 @@ namespace DamageInsight.Tests
                 var killer = CodexTests.Enemy(Key.Pope, Character.Type.Boss);
                 CodexTests.Hit(killer, player, player.health.currentHealth);
                 Object.Destroy(killer.gameObject);
-                Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.Show();
+                var result = Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult;
+                result.Show();
 
                 var run = RunJournal.Runs().First();
                 Assert.Equal(RunResult.Death, run.Result);
@@ -83,6 +84,7 @@ namespace DamageInsight.Tests
                 Assert.Contains(kept.Events, e => e.Id == "item:TestCape" && e.Other == "item:TestRing");
 
                 // Codex, You, Runs: the run, its damage by gear, and the star that keeps it.
+                result.Close();
                 _program.Frames(1, "K");
                 Assert.True(CodexTests.Click("Codex", "You"));
                 Assert.True(CodexTests.Click("Codex", "Runs"));
@@ -99,6 +101,17 @@ namespace DamageInsight.Tests
                 var records = _program.Frames(1);
                 Assert.Contains("Who killed you", records);
                 Assert.Contains("<u>Pope</u>", records);
+
+                // Back on the run's page, its end screen shows again.
+                Assert.True(CodexTests.Click("Codex", "Back"));
+                Assert.True(CodexTests.Click("Codex", "Back"));
+                Assert.True(CodexTests.Click("Codex", "End screen"));
+                Assert.True(EndScreenView.IsOpen);
+                var end = _program.Frames(30);
+                Assert.Contains("--- DamageInsight_EndScreen", end);
+                Assert.Contains("Chapter1 stage 1", end);
+                _program.Frames(1, "Escape");
+                Assert.False(EndScreenView.IsOpen);
             }
             finally
             {
@@ -211,6 +224,72 @@ namespace DamageInsight.Tests
                 Model.IntData.RemoveAll(i => i.Key == "TestRoomGold");
                 save.hasSave = hadSave;
                 _program.Frames(40);
+            }
+        }
+
+        static RunRecord Run(string id, RunResult result, int seconds = 100, bool dark = false)
+        {
+            var started = new DateTime(2026, 1, 1).AddMinutes(int.Parse(id));
+            return new RunRecord { Id = id, Started = started, Result = result, DarkMirror = dark, StartPlay = 0, EndPlay = seconds };
+        }
+
+        [Fact]
+        public void RecordsCountEndedRunsOfTheFilterAndTakeBestsOnlyFromRunsPlayedFromTheirStart()
+        {
+            var fast = Run("1", RunResult.Ending, 600);
+            var late = Run("2", RunResult.Ending, 300);
+            late.Numbers["joinedLate"] = 1;
+            var death = Run("3", RunResult.Death, 50, dark: true);
+            death.Killer = "Dark Skul";
+            death.KillerId = "enemy:DarkSkul1";
+            death.EndChapter = "HardmodeChapter2";
+            death.EndStage = 3;
+            var runs = new[] { fast, late, death, Run("4", RunResult.Abandoned), Run("5", RunResult.InProgress) };
+
+            var all = RunRecords.Of(runs);
+            Assert.Equal((4, 2, 1, 1), (all.Runs, all.Wins, all.Deaths, all.Abandoned));
+            Assert.Equal(2.0 / 3, all.WinRate);
+            Assert.Same(fast, all.FastestWin.Run);
+            Assert.Equal(1, all.Bosses.Single(b => b.Id == "enemy:DarkSkul1").KilledYou);
+            Assert.Equal("Chapter2/3", all.Places.Single().Id);
+
+            Assert.Equal((3, 0), (RunRecords.Of(runs, RecordFilter.Normal).Runs, RunRecords.Of(runs, RecordFilter.Normal).Deaths));
+            Assert.Equal(1, RunRecords.Of(runs, RecordFilter.DarkMirror).Runs);
+        }
+
+        [Fact]
+        public void PruningShrinksOnlyTheOldestRunsPastTheKeptNumberAndNeverAStarredOne()
+        {
+            var runs = Enumerable.Range(10, 25).Select(i => Run(i.ToString(), RunResult.Death)).ToList();
+            runs[0].Favourite = true;
+            runs[1].Shrunk = true;
+            runs.Add(Run("9", RunResult.Unknown));
+            Assert.Equal(new[] { "14", "13", "12" }, RunIndex.ToShrink(runs, 20));
+        }
+
+        [Theory]
+        [InlineData("{\"active\": 3}", 3)]
+        [InlineData("{\"active\": 9}", 9)]
+        [InlineData("{\"active\": 6}", 1)]
+        [InlineData("{\"active\": 0}", 1)]
+        [InlineData("not json", 1)]
+        public void TheSlotsStateKeepsASlotOfTheListOrTheDailySlotElseSlotOne(string state, int active)
+        {
+            string live = SlotStore.Folder;
+            string folder = Path.Combine(_program.Game, "slots-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "slots.json"), state);
+                SlotStore.Folder = folder;
+                SlotStore.Load();
+                Assert.Equal(active, SlotStore.Active);
+                Assert.Equal(Path.Combine(folder, "slot2", "Codex"), SlotStore.CodexPath(2));
+            }
+            finally
+            {
+                SlotStore.Folder = live;
+                SlotStore.Load();
             }
         }
     }
