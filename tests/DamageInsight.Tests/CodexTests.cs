@@ -83,17 +83,21 @@ namespace DamageInsight.Tests
                 Assert.True(Click("Codex", "Back"));
                 Assert.Contains(met, _program.Frames(1));
 
-                // A search by a misspelt name finds it among the pages met.
+                // From another section, a search by a misspelt name finds it among the pages met and opens it.
+                Assert.True(Click("Codex", "Arsenal"));
                 var search = Object.FindObjectsOfType<TMP_InputField>().Single(f => f.GetComponentInParent<Canvas>().name == "Codex");
                 search.text = "ygdrasl";
                 Assert.Contains("Yggdrasil  · Bosses", _program.Frames(1));
+                Assert.True(Click("Codex", "Yggdrasil  · Bosses"));
                 search.text = "";
+                Assert.Contains(met, _program.Frames(1));
 
                 // The progress is written in the slot's Codex folder and read again from it, as the next start reads it.
                 CodexTracker.SaveIfNeeded(true);
                 Assert.Contains("\"enemy:Yggdrasil\"", File.ReadAllText(Path.Combine(CodexTracker.Folder, CodexProgress.FileName)));
+                int seen = CodexTracker.Page("enemy:Yggdrasil").Seen;
                 CodexTracker.ForgetSlot();
-                Assert.True(CodexTracker.Page("enemy:Yggdrasil").Seen >= 1);
+                Assert.Equal(seen, CodexTracker.Page("enemy:Yggdrasil").Seen);
             }
             finally
             {

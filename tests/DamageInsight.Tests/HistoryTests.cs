@@ -43,6 +43,8 @@ namespace DamageInsight.Tests
             var player = Levels.player;
             var inventory = player.playerComponents.inventory;
             var castle = Map.Instance;
+            var heldSkull = inventory.weapon.weapons[0];
+            var heldItems = inventory.item.items.ToList();
             var skull = Gear<Weapon>("TestBoneSkull", Characters.Gear.Gear.Type.Weapon);
             var ring = Gear<Item>("TestRing", Characters.Gear.Gear.Type.Item);
             var cape = Gear<Item>("TestCape", Characters.Gear.Gear.Type.Item);
@@ -123,8 +125,9 @@ namespace DamageInsight.Tests
                     if (c != null) Object.Destroy(c.gameObject);
                 Map.Instance = castle;
                 Levels.Load(Chapter.Type.Castle);
-                inventory.weapon.weapons[0] = null;
+                inventory.weapon.weapons[0] = heldSkull;
                 inventory.item.items.Clear();
+                inventory.item.items.AddRange(heldItems);
                 foreach (var g in new Characters.Gear.Gear[] { skull, ring, cape })
                     Object.Destroy(g.gameObject);
                 _program.Frames(40);
