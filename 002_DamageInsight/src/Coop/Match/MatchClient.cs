@@ -317,7 +317,8 @@ namespace DamageInsight.Coop.Match
                         Changed?.Invoke();
                     break;
                 case "confirmed":
-                    if (s.Match == null) break;
+                    // The accept's answer and the poll both bring the same confirmation: it is acted on once.
+                    if (s.Match == null || State == MatchState.Confirmed) break;
                     Match = s.Match;
                     // This starts the FinishAfterSeconds window that Tick uses to announce the
                     // match done.
