@@ -179,7 +179,14 @@ namespace DamageInsight.Tests
                 {
                     DamageInsight.Codex.CodexWindow.TestClose();
                     (Plugin.RewardsEnabled.Value, Plugin.RewardsQuests.Value) = rewards;
-                    if (Levels.player != null) Levels.Load(Level.Chapter.Type.Castle);
+                    if (Levels.player == null) Scenes.Scene<Scenes.Main>.instance?.StartGame();
+                    Levels.Load(Level.Chapter.Type.Castle);
+                    // Had it stopped halfway, the daily slot is left all the same.
+                    if (DailyRun.InDailySlot)
+                    {
+                        if (DailyRun.Ended != null) DailyRun.Skip(DailyRun.Ended);
+                        if (DailyRun.Leave(null) == null) StartFromTitle();
+                    }
                 }
             }
         }
