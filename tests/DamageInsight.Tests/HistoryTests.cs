@@ -167,15 +167,30 @@ namespace DamageInsight.Tests
                 Singletons.PersistentSingleton<PlatformManager>.Instance.SetAchievement(Achievement.Type.HiddenExistence);
                 Assert.True(AchievementStore.IsEarned(id));
                 Assert.Contains("\"" + id + "\"", File.ReadAllText(Path.Combine(CodexTracker.Folder, "achievements.json")));
+                _program.Frames(1, "K");
+                Assert.True(CodexTests.Click("Codex", "You"));
+                Assert.True(CodexTests.Click("Codex", "Achievements"));
+                Assert.True(CodexTests.Click("Codex", ">"));
+                Assert.Contains("+ Hidden Existence", _program.Frames(1));
+                _program.Frames(1, "K");
 
                 // Another slot: the own slot's files are parked in its slot folder, and the achievement is not the other's.
                 Assert.Null(PlaySlot(other));
                 Assert.Equal(other, SlotStore.Active);
                 Assert.Contains("\"" + id + "\"", File.ReadAllText(Path.Combine(SlotStore.CodexPath(own), "achievements.json")));
                 Assert.False(AchievementStore.IsEarned(id));
+                _program.Frames(1, "K");
+                Assert.True(CodexTests.Click("Codex", "You"));
+                Assert.True(CodexTests.Click("Codex", "Achievements"));
+                Assert.True(CodexTests.Click("Codex", ">"));
+                var screen = _program.Frames(1);
+                Assert.Contains("Hidden Existence", screen);
+                Assert.DoesNotContain("+ Hidden Existence", screen);
+                _program.Frames(1, "K");
             }
             finally
             {
+                if (CodexWindow.IsOpen) _program.Frames(1, "K");
                 if (SlotStore.Active != own) Assert.Null(PlaySlot(own));
                 Plugin.SaveSlotSelected.Value = picked;
             }
