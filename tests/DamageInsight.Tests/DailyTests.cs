@@ -321,5 +321,39 @@ namespace DamageInsight.Tests
                 }
             }
         }
+
+        [Fact]
+        public void AResultWaitsWhileTheServerIsOutOfReachAndIsDroppedWhenTheServerRefusesIt()
+        {
+            var name = Plugin.DailyName.Value;
+            DailyTry t = null;
+            using (var online = new Online())
+            {
+                try
+                {
+                    DailyService.RefreshNow();
+                    Assert.True(Until(_program, () => DailyService.Today != null));
+                    t = DailyService.State.Ensure(DailyService.Today.Date, "dm10+dlc");
+                    t.State = "ended";
+                    t.Seed = DailyService.InfoOf("dm10+dlc").Seed + 1;
+
+                    Plugin.DailyServer.Value = "http://127.0.0.1:9/";
+                    DailyRun.Send(t, "Tester");
+                    Assert.True(Until(_program, () => DailyService.Problem == "offline"));
+                    Assert.Equal("Waiting to be sent (no connection yet).", DailyPages.Status(t, false));
+
+                    Plugin.DailyServer.Value = online.Url;
+                    DailyRun.Send(t, "Tester");
+                    Assert.True(Until(_program, () => t.Rank == -1));
+                    Assert.Equal("The server didn't take this run.", DailyPages.Status(t, false));
+                }
+                finally
+                {
+                    if (t != null) DailyService.State.Tries.Remove(t.Key);
+                    DailyService.SaveState();
+                    Plugin.DailyName.Value = name;
+                }
+            }
+        }
     }
 }
