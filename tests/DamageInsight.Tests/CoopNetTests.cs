@@ -17,8 +17,7 @@ using Xunit;
 
 namespace DamageInsight.Tests
 {
-    /// <summary>Co-op's wire layer (session over UDP), matchmaking with the launcher's start options, and the rules
-    /// they rest on.</summary>
+    /// <summary>Co-op's wire layer (a session over UDP) and the rules it and the runtime rest on.</summary>
     public class CoopNetTests
     {
         static SessionOptions Options(string name, ulong id)
@@ -114,152 +113,6 @@ namespace DamageInsight.Tests
             Assert.False(host.IsReserved(1));
             Assert.Single(host.Roster);
             host.Leave();
-        }
-
-        /// <summary>A copy of the game started with the launcher's co-op start options, its frames fed from the test.</summary>
-        sealed class Copy : IDisposable
-        {
-            readonly Process _process;
-            readonly StringBuilder _out = new StringBuilder();
-
-            public Copy(string root, int instance, string role, int port, string matchServer)
-            {
-                // stubs/Host/bin/<configuration>/<framework>/Host.dll, found from the tests' own bin folder.
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "Host", "bin")))
-                    dir = dir.Parent;
-                Assert.NotNull(dir);
-                var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
-                var host = Directory.GetFiles(Path.Combine(dir.FullName, "stubs", "Host", "bin"), "Host.dll", SearchOption.AllDirectories)
-                    .OrderByDescending(f => f.Contains(Path.DirectorySeparatorChar + configuration + Path.DirectorySeparatorChar)).First();
-
-                var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-                {
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    UseShellExecute = false,
-                    WorkingDirectory = root,
-                };
-                start.ArgumentList.Add(host);
-                start.ArgumentList.Add("--game");
-                start.ArgumentList.Add(Path.Combine(root, "game" + instance));
-                foreach (var (option, value) in new[] { ("instance", instance.ToString()), ("coop", role), ("port", port.ToString()), ("matchmaking", matchServer) })
-                {
-                    start.ArgumentList.Add(CoopLaunch.Prefix + option);
-                    start.ArgumentList.Add(value);
-                }
-                // Its Steam user stays in the test's folder; the fixed addresses of the code lead nowhere.
-                start.Environment["STEAM_STANDIN_DIR"] = Path.Combine(root, "steam");
-                start.Environment["UNITY_STANDIN_URLS"] = "https://=http://127.0.0.1:9/";
-                _process = Process.Start(start);
-                _process.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-                _process.ErrorDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
-                _process.BeginOutputReadLine();
-                _process.BeginErrorReadLine();
-            }
-
-            public string Out
-            {
-                get { lock (_out) return _out.ToString(); }
-            }
-
-            public bool Has(string text) => Out.Contains(text);
-
-            /// <summary>Feeds frames (one empty input line each).</summary>
-            public void Frames(int count)
-            {
-                try
-                {
-                    if (!_process.HasExited)
-                    {
-                        _process.StandardInput.Write(new string('\n', count));
-                        _process.StandardInput.Flush();
-                    }
-                }
-                catch (IOException)
-                {
-                    // it has just quit
-                }
-            }
-
-            /// <summary>The end of its input: the game quits, as the player closing it.</summary>
-            public bool Quit()
-            {
-                _process.StandardInput.Close();
-                return _process.WaitForExit(15000);
-            }
-
-            public void Dispose()
-            {
-                if (!_process.HasExited)
-                    _process.Kill();
-                _process.Dispose();
-            }
-        }
-
-        static bool Until(Func<bool> done, params Copy[] copies)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(25);
-            while (DateTime.UtcNow < deadline)
-            {
-                foreach (var copy in copies)
-                    copy.Frames(20);
-                if (done())
-                    return true;
-                Thread.Sleep(10);
-            }
-            return false;
-        }
-
-        [Fact]
-        public void TwoCopiesStartedForCoopAreMatchedConnectOverUdpAndSeeTheOtherLeave()
-        {
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start();
-            var server = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port;
-            tcp.Stop();
-            int port;
-            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            var listener = Servers.Server.Start(server + "/");
-            var root = Path.Combine(Path.GetTempPath(), "di-coopnet-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
-            Copy first = null, second = null;
-            try
-            {
-                first = new Copy(root, 1, "host", port, server);
-                second = new Copy(root, 2, "join", port, server);
-
-                // Both queue, both see the proposal, both accept; the server picks one host; they meet over UDP.
-                Assert.True(Until(() => second.Has("session started: slot 1 of 2 (client)") && first.Has("joined in slot 1"), first, second),
-                    first.Out + "\n=====\n" + second.Out);
-                Assert.Contains("match-proposed: Copy2", first.Out);
-                Assert.Contains("match-proposed: Copy1", second.Out);
-                // Each copy is confirmed once: a second confirmation would open its session again.
-                Assert.Single(Regex.Matches(first.Out, "match-confirmed: host"));
-                Assert.Single(Regex.Matches(second.Out, "match-confirmed: client"));
-
-                // The joined copy quits: the host sees it leave, with its reason.
-                Assert.True(second.Quit());
-                Assert.True(Until(() => first.Has("Copy 2 (slot 1) left: Goodbye"), first), first.Out);
-                Assert.True(first.Quit());
-            }
-            finally
-            {
-                first?.Dispose();
-                second?.Dispose();
-                listener.Stop();
-                listener.Close();
-                try
-                {
-                    Directory.Delete(root, true);
-                }
-                catch (IOException)
-                {
-                    // a file still held: the temp folder keeps it
-                }
-            }
         }
 
         // ---- What these rest on ----
@@ -485,6 +338,159 @@ namespace DamageInsight.Tests
             Assert.True(open.Result.TimedOut);
             Assert.False(open.Result.CoinFlip);
             Assert.Equal(2, open.Result.Door);
+        }
+    }
+
+    /// <summary>Two copies of the game in their own processes, started with the launcher's co-op start options and the
+    /// local servers. In the program's collection, so that their load does not run beside its timed frames.</summary>
+    [Collection("Program")]
+    public class CoopLaunchTests
+    {
+        /// <summary>A copy of the game started with the launcher's co-op start options, its frames fed from the test.</summary>
+        sealed class Copy : IDisposable
+        {
+            readonly Process _process;
+            readonly StringBuilder _out = new StringBuilder();
+
+            public Copy(string root, int instance, string role, int port, string matchServer)
+            {
+                // stubs/Host/bin/<configuration>/<framework>/Host.dll, found from the tests' own bin folder.
+                var dir = new DirectoryInfo(AppContext.BaseDirectory);
+                while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "Host", "bin")))
+                    dir = dir.Parent;
+                Assert.NotNull(dir);
+                var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+                var host = Directory.GetFiles(Path.Combine(dir.FullName, "stubs", "Host", "bin"), "Host.dll", SearchOption.AllDirectories)
+                    .OrderByDescending(f => f.Contains(Path.DirectorySeparatorChar + configuration + Path.DirectorySeparatorChar)).First();
+
+                var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                {
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                    WorkingDirectory = root,
+                };
+                start.ArgumentList.Add(host);
+                start.ArgumentList.Add("--game");
+                start.ArgumentList.Add(Path.Combine(root, "game" + instance));
+                foreach (var (option, value) in new[] { ("instance", instance.ToString()), ("coop", role), ("port", port.ToString()), ("matchmaking", matchServer) })
+                {
+                    start.ArgumentList.Add(CoopLaunch.Prefix + option);
+                    start.ArgumentList.Add(value);
+                }
+                // Its Steam user stays in the test's folder; the fixed addresses of the code lead nowhere.
+                start.Environment["STEAM_STANDIN_DIR"] = Path.Combine(root, "steam");
+                start.Environment["UNITY_STANDIN_URLS"] = "https://=http://127.0.0.1:9/";
+                _process = Process.Start(start);
+                _process.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
+                _process.ErrorDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
+                _process.BeginOutputReadLine();
+                _process.BeginErrorReadLine();
+            }
+
+            public string Out
+            {
+                get { lock (_out) return _out.ToString(); }
+            }
+
+            public bool Has(string text) => Out.Contains(text);
+
+            /// <summary>Feeds frames (one empty input line each).</summary>
+            public void Frames(int count)
+            {
+                try
+                {
+                    if (!_process.HasExited)
+                    {
+                        _process.StandardInput.Write(new string('\n', count));
+                        _process.StandardInput.Flush();
+                    }
+                }
+                catch (IOException)
+                {
+                    // it has just quit
+                }
+            }
+
+            /// <summary>The end of its input: the game quits, as the player closing it.</summary>
+            public bool Quit()
+            {
+                _process.StandardInput.Close();
+                return _process.WaitForExit(15000);
+            }
+
+            public void Dispose()
+            {
+                if (!_process.HasExited)
+                    _process.Kill();
+                _process.Dispose();
+            }
+        }
+
+        static bool Until(Func<bool> done, params Copy[] copies)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(25);
+            while (DateTime.UtcNow < deadline)
+            {
+                foreach (var copy in copies)
+                    copy.Frames(10);
+                if (done())
+                    return true;
+                Thread.Sleep(10);
+            }
+            return false;
+        }
+
+        [Fact]
+        public void TwoCopiesStartedForCoopAreMatchedConnectOverUdpAndSeeTheOtherLeave()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            var server = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            int port;
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            var listener = Servers.Server.Start(server + "/");
+            var root = Path.Combine(Path.GetTempPath(), "di-coopnet-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            Copy first = null, second = null;
+            try
+            {
+                // Copies 2 and 3: a normal copy (1) would find the real save's lock taken by the tests' own program.
+                first = new Copy(root, 2, "host", port, server);
+                second = new Copy(root, 3, "join", port, server);
+
+                // Both queue, both see the proposal, both accept; the server picks one host; they meet over UDP.
+                Assert.True(Until(() => second.Has("session started: slot 1 of 2 (client)") && first.Has("joined in slot 1"), first, second),
+                    first.Out + "\n=====\n" + second.Out);
+                Assert.Contains("match-proposed: Copy3", first.Out);
+                Assert.Contains("match-proposed: Copy2", second.Out);
+                // Each copy is confirmed once: a second confirmation would open its session again.
+                Assert.Single(Regex.Matches(first.Out, "match-confirmed: host"));
+                Assert.Single(Regex.Matches(second.Out, "match-confirmed: client"));
+
+                // The joined copy quits: the host sees it leave, with its reason.
+                Assert.True(second.Quit());
+                Assert.True(Until(() => first.Has("Copy 3 (slot 1) left: Goodbye"), first), first.Out);
+                Assert.True(first.Quit());
+            }
+            finally
+            {
+                first?.Dispose();
+                second?.Dispose();
+                listener.Stop();
+                listener.Close();
+                try
+                {
+                    Directory.Delete(root, true);
+                }
+                catch (IOException)
+                {
+                    // a file still held: the temp folder keeps it
+                }
+            }
         }
     }
 }
