@@ -178,6 +178,9 @@ namespace StandIn
             player.collider = body.AddComponent<BoxCollider2D>();
             player.animationController = body.AddComponent<CharacterAnimationController>();
             body.AddComponent<HandlePlayerDeath>()._player = player;
+            player.movement = body.AddComponent<Characters.Movements.Movement>();
+            player.movement.owner = player;
+            player.movement.controller = body.AddComponent<Characters.Movements.CharacterController2D>();
 
             Inventory inventory = Child<Inventory>(body.transform, "Inventory");
             inventory.weapon = inventory.gameObject.AddComponent<WeaponInventory>();

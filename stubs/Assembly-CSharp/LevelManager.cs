@@ -105,7 +105,7 @@ namespace Level
             map.waveContainer.enemyWaves = new[] { wave };
             GameObject body = new GameObject("Enemy");
             body.transform.SetParent(wave.transform, false);
-            body.transform.localPosition = new Vector3(8f, 0f, 0f);
+            body.transform.localPosition = new Vector3(40f, 0f, 0f);
             Character enemy = body.AddComponent<Character>();
             enemy.type = Character.Type.TrashMob;
             enemy.stat = new Stat();

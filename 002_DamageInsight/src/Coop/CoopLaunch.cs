@@ -143,6 +143,9 @@ namespace DamageInsight.Coop.Testing
                 }
                 if (name == "bot-items")
                 {
+                    // space separated value, as for bot-skulls
+                    if (value == null && i + 1 < args.Count && args[i + 1] != null && !args[i + 1].StartsWith("-"))
+                        value = args[++i];
                     result.BotItems = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
                     continue;
                 }

@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading;
+using DamageInsight.Coop;
+using DamageInsight.Coop.Net;
+using DamageInsight.Coop.Testing;
+using Xunit;
+
+namespace DamageInsight.Tests
+{
+    /// <summary>
+    /// The co-op runtime as two players meet: two hosts started with the launcher's co-op start options on 127.0.0.1.
+    /// </summary>
+    [Collection("CoopPairs")]
+    public class CoopRuntimeTests
+    {
+        private readonly CoopPairs _pairs;
+
+        public CoopRuntimeTests(CoopPairs pairs)
+        {
+            _pairs = pairs;
+        }
+
+        [Fact]
+        public void BothGamesEnterTheSameRooms()
+        {
+            var pair = _pairs.Autorun;
+            Assert.Contains("[Coop] hosting as Copy 2", pair.HostLog);
+            Assert.Contains("[Coop] joined the host", pair.GuestLog);
+            var hostRooms = pair.HostTrace.Where(l => l.Kind == "barrier-released").Select(l => l.Room).ToList();
+            var guestRooms = pair.GuestTrace.Where(l => l.Kind == "barrier-released").Select(l => l.Room).ToList();
+            // The run's first room and the one behind its door, the same on both.
+            Assert.True(hostRooms.Count >= 2 && guestRooms.Count >= 2, pair.HostLog + pair.GuestLog);
+            Assert.Equal(hostRooms.Take(2), guestRooms.Take(2));
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "door-followed" && l.Room == hostRooms[0]);
+        }
+
+        [Fact]
+        public void EachGameDrawsTheOtherWhereTheOtherStands()
+        {
+            var pair = _pairs.Autorun;
+            Assert.Contains("[Coop] teammate Copy 3 (slot 1) drawn as", pair.HostLog);
+            Assert.Contains("[Coop] teammate Copy 2 (slot 0) drawn as", pair.GuestLog);
+            // In the first room the bots fly to the enemy: the last spot each wrote of itself is where the other
+            // draws its copy.
+            var room = pair.HostTrace.First(l => l.Kind == "barrier-released").Room;
+            foreach (var (own, other) in new[] { (pair.GuestTrace, pair.HostTrace), (pair.HostTrace, pair.GuestTrace) })
+            {
+                var stands = Spot(own.Last(l => l.Kind == "pos" && l.Room == room && l.Name == "this player"));
+                var drawn = Spot(other.Last(l => l.Kind == "pos" && l.Room == room && l.Name == "copy"));
+                Assert.NotEqual("x 0 y 0", stands);
+                Assert.Equal(stands, drawn);
+            }
+        }
+
+        [Fact]
+        public void TheDoorVotePassesWhenBothVote()
+        {
+            var pair = _pairs.Autorun;
+            var result = pair.HostTrace.First(l => l.Kind == "vote-result");
+            Assert.Equal("agreed", result.What);
+            var votes = pair.HostTrace.Where(l => l.Kind == "vote" && l.Room == result.Room && l.What == "Accepted").Select(l => l.Slot);
+            Assert.Equal(new[] { 0, 1 }, votes.OrderBy(s => s));
+            Assert.Contains("[Coop] door vote: the party takes door " + (result.Id + 1), pair.HostLog);
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "vote-press" && l.Room == result.Room && l.Slot == 1);
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "vote-result-got" && l.Room == result.Room && l.What == "agreed");
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "door-followed" && l.Room == result.Room && l.Id == result.Id);
+        }
+
+        [Fact]
+        public void APlayerAtZeroHealthIsDownAndTheOtherRevivesThemHoldingTheKey()
+        {
+            var pair = _pairs.Autorun;
+            // The guest's player is killed by the test's down option; the host's bot holds the revive key.
+            Assert.Contains("[CoopTest] revive: this copy's player is killed", pair.GuestLog);
+            var down = pair.GuestTrace.FindIndex(l => l.Kind == "down" && l.Slot == 1);
+            var up = pair.GuestTrace.FindIndex(l => l.Kind == "back-up" && l.Slot == 1);
+            Assert.True(down >= 0 && up > down, pair.GuestLog);
+            Assert.Equal("revived by Copy 2", pair.GuestTrace[up].Detail);
+            Assert.Contains(pair.HostTrace, l => l.Kind == "downed" && l.Slot == 1 && l.Detail == "can be revived");
+            Assert.Contains(pair.HostTrace, l => l.Kind == "revive-hold" && l.Slot == 0 && l.Detail == "for slot 1");
+            Assert.Contains(pair.HostTrace, l => l.Kind == "revived" && l.Slot == 1 && l.Detail == "by slot 0");
+        }
+
+        [Fact]
+        public void TheRoomsEnemyIsTheHostsOnTheGuestAndItsHealthFollowsTheParty()
+        {
+            var pair = _pairs.Window;
+            Assert.Contains("1 enemies + 0 traps/dummies (client: puppets of the host's)", pair.GuestLog);
+            // The window test steps the balance up on the host: the room's enemy takes the party's new multiplier.
+            Assert.Matches(@"\[Coop\] enemy health now x[0-9.]+ \(party of 2\): 1 enemies changed", pair.HostLog);
+        }
+
+        private static string Spot(TraceLine line) => Regex.Match(line.What, @"^x \S+ y \S+").Value;
+    }
+
+    /// <summary>The rules the co-op runtime rests on, in this process.</summary>
+    public class CoopRuntimeRuleTests
+    {
+        [Fact]
+        public void TheDoorVoteWireKeepsTheResultAndRefusesWhatNoRoomHas()
+        {
+            var decided = new DoorVoteMessage
+            {
+                Kind = DoorVoteMessageKind.State, Room = 0x2e277707u, Door = 1, Votes = new[] { 0, 1, -1, -1 },
+                Resolved = true, CoinFlip = true, Chance = 0.456f, SecondsLeft = -1, GateSeconds = -1, ReadyMask = 0b11,
+            };
+            Assert.True(DoorVoteMessages.TryRead(new NetReader(Bytes(decided)), out var read));
+            Assert.Equal((decided.Room, 1, 0, 1, true, true, 0.46f), (read.Room, read.Door, read.VoteOf(0), read.VoteOf(1), read.Resolved, read.CoinFlip, read.Chance));
+            // A door past the eighth, and a decided vote without a door, are refused.
+            Assert.False(DoorVoteMessages.TryRead(new NetReader(Bytes(DoorVoteMessage.Press(1, 8))), out _));
+            decided.Door = -1;
+            Assert.False(DoorVoteMessages.TryRead(new NetReader(Bytes(decided)), out _));
+        }
+
+        private static byte[] Bytes(DoorVoteMessage m)
+        {
+            var writer = new NetWriter();
+            DoorVoteMessages.Write(writer, in m);
+            return writer.ToArray();
+        }
+    }
+
+    /// <summary>One line of a co-op trace (CoopTrace/*.jsonl).</summary>
+    public sealed class TraceLine
+    {
+        public string Kind, Room, Name, What, Detail;
+        public int Slot = -1, Id = -1;
+
+        public static TraceLine Parse(string json)
+        {
+            using (var doc = JsonDocument.Parse(json))
+            {
+                var e = doc.RootElement;
+                string Text(string name) => e.TryGetProperty(name, out var v) ? v.ToString() : null;
+                int Number(string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : -1;
+                return new TraceLine { Kind = Text("kind"), Room = Text("room"), Name = Text("name"), What = Text("what"), Detail = Text("detail"), Slot = Number("slot"), Id = Number("id") };
+            }
+        }
+    }
+
+    /// <summary>
+    /// Two hosts started as the launcher starts a co-op test pair: test copy 2 hosts and test copy 3 joins over UDP on
+    /// 127.0.0.1, each in its own game folder with its own Steam user folder (copy 1 would be the player's own, which
+    /// only one process may be at a time, and this test process is one). Their frames are fed on standard input at a
+    /// steady pace, so that the game's seconds and the network's seconds keep step.
+    /// </summary>
+    public sealed class CoopPair
+    {
+        public string Dir, Host, Guest, HostLog, GuestLog;
+        public List<TraceLine> HostTrace, GuestTrace;
+        public readonly List<int> Processes = new List<int>();
+
+        public const int FramesPerSecond = 1000;
+
+        public static CoopPair Run(string tag, int frames, string hostOptions, string guestOptions, Action<CoopPair> before = null)
+        {
+            var pair = new CoopPair { Dir = Path.Combine(Path.GetTempPath(), "di-coop-" + tag + "-" + Guid.NewGuid().ToString("N")) };
+            pair.Host = Path.Combine(pair.Dir, "host");
+            pair.Guest = Path.Combine(pair.Dir, "guest");
+            before?.Invoke(pair);
+            var port = FreePort();
+            var output = new StringBuilder();
+            var host = Start(pair, pair.Host, frames, output, Options("{P}instance 2 {P}coop host {P}transport udp {P}port " + port + " " + hostOptions));
+            var guest = Start(pair, pair.Guest, frames, output, Options("{P}instance 3 {P}coop join {P}transport udp {P}port " + port + " " + guestOptions));
+            pair.Processes.AddRange(new[] { host.Id, guest.Id });
+            try
+            {
+                var clock = Stopwatch.StartNew();
+                for (var sent = 0; sent < frames; Thread.Sleep(10))
+                {
+                    var due = Math.Min(frames, (int)(clock.Elapsed.TotalSeconds * FramesPerSecond)) - sent;
+                    foreach (var process in new[] { host, guest })
+                        Feed(process, new string('\n', due));
+                    sent += due;
+                }
+                foreach (var process in new[] { host, guest })
+                {
+                    process.StandardInput.Close();
+                    Assert.True(process.WaitForExit(30000), "a host did not end: " + output);
+                    Assert.True(process.ExitCode == 0, output.ToString());
+                }
+            }
+            finally
+            {
+                foreach (var process in new[] { host, guest })
+                    if (!process.HasExited)
+                        process.Kill();
+            }
+            pair.HostLog = File.ReadAllText(Path.Combine(pair.Host, "BepInEx", "LogOutput.log"));
+            pair.GuestLog = File.ReadAllText(Path.Combine(pair.Guest, "BepInEx", "LogOutput.log"));
+            pair.HostTrace = Trace(pair.Host, "*_host.jsonl");
+            pair.GuestTrace = Trace(pair.Guest, "*_client.jsonl");
+            return pair;
+        }
+
+        /// <summary>The launcher's start options, {P} standing for the mod's prefix: a value is the next argument.</summary>
+        private static IEnumerable<string> Options(string line)
+        {
+            return line.Replace("{P}", CoopLaunch.Prefix).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        private static Process Start(CoopPair pair, string game, int frames, StringBuilder output, IEnumerable<string> options)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { HostDll(), "--game", game, "--frames", frames.ToString() }.Concat(options))
+                start.ArgumentList.Add(arg);
+            start.Environment["STEAM_STANDIN_DIR"] = Path.Combine(pair.Dir, "steam");
+            start.Environment["UNITY_STANDIN_URLS"] = "https://=http://127.0.0.1:9/";
+            var process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        private static void Feed(Process process, string lines)
+        {
+            try
+            {
+                process.StandardInput.Write(lines);
+                process.StandardInput.Flush();
+            }
+            catch (IOException)
+            {
+                // It has ended; its exit code says why.
+            }
+        }
+
+        private static List<TraceLine> Trace(string game, string pattern)
+        {
+            var file = Directory.GetFiles(game, pattern, SearchOption.AllDirectories).Single(f => !f.EndsWith(".probe.jsonl"));
+            return File.ReadAllLines(file).Where(l => l.Length > 0).Select(TraceLine.Parse).ToList();
+        }
+
+        private static string FreePort()
+        {
+            using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                return ((IPEndPoint)udp.Client.LocalEndPoint).Port.ToString();
+        }
+
+        /// <summary>The host as built beside this test (same configuration and framework): stubs/Host/bin/&lt;config&gt;/&lt;tfm&gt;/Host.dll.</summary>
+        private static string HostDll()
+        {
+            var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            for (var dir = here; dir != null; dir = dir.Parent)
+            {
+                var dll = Path.Combine(dir.FullName, "stubs", "Host", "bin", here.Parent.Name, here.Name, "Host.dll");
+                if (File.Exists(dll))
+                    return dll;
+            }
+            throw new FileNotFoundException("Host.dll is not built beside " + AppContext.BaseDirectory);
+        }
+    }
+
+    /// <summary>
+    /// The two pairs the co-op tests read, run once: an autorun with the bots (the guest is downed in
+    /// the first room) and the window test.
+    /// </summary>
+    public sealed class CoopPairs : IDisposable
+    {
+        public readonly CoopPair Autorun, Window;
+
+        /// <summary>The player's own save, laid in each game folder before the start.</summary>
+        public static readonly string PlayerSave = new Platforms.SaveFileModel().ToJson();
+
+        public CoopPairs()
+        {
+            // One pair after the other: four games starting at once would crowd the other tests' processes.
+            Autorun = CoopPair.Run("autorun", 14000, "{P}autorun {P}bot", "{P}autorun {P}bot {P}autorun-down 1", pair =>
+            {
+                foreach (var game in new[] { pair.Host, pair.Guest })
+                {
+                    Directory.CreateDirectory(Path.Combine(game, "PersistentData"));
+                    File.WriteAllText(Path.Combine(game, "PersistentData", "save.json"), PlayerSave);
+                }
+            });
+            Window = CoopPair.Run("window", 10000, "{P}autorun {P}window-test", "{P}autorun {P}window-test");
+        }
+
+        public void Dispose()
+        {
+            foreach (var pair in new[] { Autorun, Window })
+            {
+                try
+                {
+                    Directory.Delete(pair.Dir, true);
+                    // A test copy leaves a marker named after its process in the temp folder.
+                    foreach (var id in pair.Processes)
+                        foreach (var marker in Directory.GetFiles(Path.GetTempPath(), "*-released-" + id))
+                            File.Delete(marker);
+                }
+                catch (IOException) { }
+            }
+        }
+    }
+
+    [CollectionDefinition("CoopPairs")]
+    public sealed class CoopPairsCollection : ICollectionFixture<CoopPairs>
+    {
+    }
+}
