@@ -775,6 +775,14 @@ namespace DamageInsight.Codex
                 actions.Add((Loc.T("Refresh"), () => DailyService.RefreshNow(), true));
                 if (DailyRun.InDailySlot) actions.Add((Loc.T("Leave the daily slot"), () => _message = DailyRun.Leave(() => TestClose()) ?? "", true));
                 else actions.Add((Loc.T("Play today's run"), () => _message = DailyRun.Play(() => TestClose()) ?? "", DailyRun.CannotPlay() == null));
+                // An ended try waits to be sent under the board name (the Daily name setting), or skipped.
+                DailyTry ended = DailyRun.Ended;
+                if (ended != null)
+                {
+                    string name = DailyRun.StartingName(Plugin.DailyName?.Value, DailyService.State.Name, DailyRun.PlatformName());
+                    actions.Add((Loc.F("Send as {0}", name), () => DailyRun.Send(ended, name), name.Length > 0));
+                    actions.Add((Loc.T("Skip"), () => DailyRun.Skip(ended), true));
+                }
             }
             if (!month)
             {
