@@ -57,12 +57,15 @@ namespace Servers
         /// <summary>Starts listening on the prefix (e.g. http://127.0.0.1:5077/) and answers in the background.</summary>
         public static HttpListener Start(string prefix)
         {
-            if (Routes.Count == 0)
+            lock (Gate)
             {
-                MapDaily();
-                MapReports();
-                MapMatch();
-                MapCatalogue();
+                if (Routes.Count == 0)
+                {
+                    MapDaily();
+                    MapReports();
+                    MapMatch();
+                    MapCatalogue();
+                }
             }
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);

@@ -6,7 +6,11 @@ using Xunit;
 
 namespace DamageInsight.Tests
 {
-    /// <summary>The program started as the player starts it, in its own process, with co-op switched in the config file.</summary>
+    /// <summary>
+    /// The program started as the player starts it, in its own process, with co-op switched in the config file. In the
+    /// started program's collection, so that its copy never races the in-process program for the real save's lock.
+    /// </summary>
+    [Collection("Program")]
     public class CoopStartTests
     {
         [Theory]
