@@ -59,8 +59,8 @@ namespace Level
             Load(Chapter.Type.Castle);
         }
 
-        /// <summary>Loads a chapter: the castle keeps the map the game built; a run's chapter starts in its stage's first
-        /// room.</summary>
+        /// <summary>Loads a chapter: a run's chapter starts in its stage's first room; the castle's map is the one the
+        /// game's start builds (GameBoot).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load(Chapter.Type chapter)
         {
