@@ -127,6 +127,7 @@ namespace DamageInsight.Tests
         public void TheDailyRunIsPlayedInItsSlotWithTheDaysSeedSentToTheBoardOnceAndLeftForTheOwnSlot()
         {
             var rewards = (Plugin.RewardsEnabled.Value, Plugin.RewardsQuests.Value);
+            var name = Plugin.DailyName.Value;
             int own = SlotStore.Active;
             using (var online = new Online())
             {
@@ -158,7 +159,9 @@ namespace DamageInsight.Tests
                     // The run ends; its result is sent and stands on the server's board and on the page.
                     Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.Show();
                     Assert.True(Until(_program, () => DailyRun.Ended != null));
-                    DailyRun.Send(DailyRun.Ended, "Tester");
+                    Plugin.DailyName.Value = "Tester";
+                    DailyPage();
+                    Assert.True(Click("Send as Tester"));
                     Assert.True(Until(_program, () => DailyService.DayBoard?.You != null));
                     Assert.Contains("\"name\":\"Tester\",\"result\":\"death\"", online.Get("api/board?player=" + DailyService.State.PlayerId));
                     Levels.Load(Level.Chapter.Type.Castle);
@@ -179,6 +182,7 @@ namespace DamageInsight.Tests
                 {
                     DamageInsight.Codex.CodexWindow.TestClose();
                     (Plugin.RewardsEnabled.Value, Plugin.RewardsQuests.Value) = rewards;
+                    Plugin.DailyName.Value = name;
                     if (Levels.player == null) Scenes.Scene<Scenes.Main>.instance?.StartGame();
                     Levels.Load(Level.Chapter.Type.Castle);
                     // Had it stopped halfway, the daily slot is left all the same.
