@@ -125,7 +125,8 @@ namespace DamageInsight.Tests
 
         static string WaitFor(Func<string> frames, Func<string, bool> done)
         {
-            for (var i = 0; i < 100; i++)
+            // Up to ten seconds: the local server answers on other threads, slower while other tests run.
+            for (var i = 0; i < 1000; i++)
             {
                 var screen = frames();
                 if (done(screen))
