@@ -59,7 +59,7 @@ namespace DamageInsight.Coop
             if (Time.unscaledTime < _nextAsk) return;
             _ask = UnityWebRequest.Get(TestBuild.DateUrl);
             _ask.timeout = 20;
-            _ask.SetRequestHeader("User-Agent", "SkulInsight/0.18.1");
+            _ask.SetRequestHeader("User-Agent", "SkulInsight/" + MyPluginInfo.PLUGIN_VERSION);
             _ask.SendWebRequest();
         }
     }

@@ -359,7 +359,7 @@ namespace DamageInsight.Coop.Match
                 Player = player,
                 SteamId = steamId,
                 Name = name ?? "",
-                Mod = "0.18.1",
+                Mod = MyPluginInfo.PLUGIN_VERSION,
                 ProtocolVersion = Protocol.WireVersion,
                 ModListHash = Protocol.HashModList(CoopRuntime.ModList()),
                 Mode = Test ? "normal" : mode,

@@ -39,7 +39,7 @@ namespace DamageInsight.Coop.Match
                     request.SetRequestHeader("Content-Type", "application/json");
                 }
                 request.timeout = timeout;
-                request.SetRequestHeader("User-Agent", "SkulInsight/0.18.1");
+                request.SetRequestHeader("User-Agent", "SkulInsight/" + MyPluginInfo.PLUGIN_VERSION);
                 yield return request.SendWebRequest();
                 // Only a completed exchange carries a status code. Connection and data-processing
                 // errors report 0, which MatchClient reads as offline at join and as a retry while
