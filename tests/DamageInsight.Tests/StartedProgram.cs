@@ -16,6 +16,10 @@ namespace DamageInsight.Tests
         public StartedProgram()
         {
             Game = Path.Combine(Path.GetTempPath(), "di-tests-" + Guid.NewGuid().ToString("N"));
+            // The fixed addresses the code names (the mod catalogue) are sent to this machine; a test that serves them
+            // maps them to its own server.
+            if (Environment.GetEnvironmentVariable("UNITY_STANDIN_URLS") == null)
+                Environment.SetEnvironmentVariable("UNITY_STANDIN_URLS", "https://=http://127.0.0.1:9/");
             Host.Program.LayOut(Game);
             Host.Program.RunPreloader();
             Host.Program.Boot();

@@ -62,7 +62,7 @@ namespace DamageInsight.Codex
         private RectTransform _panel;
         private RectTransform _content;
         private TMP_InputField _search;
-        private int _drawnProgress = -1;
+        private (int, int) _drawnProgress = (-1, -1);
         private float _nextCheck;
 
         private void Awake() => _instance = this;
@@ -90,11 +90,11 @@ namespace DamageInsight.Codex
                 CodexPages.RunStats = shift;
                 Guard.Run("Codex (draw)", Redraw);
             }
-            // What the player meets while the Codex is open shows at most once a second.
+            // What the player meets, and the daily server's answers, show at most once a second while the Codex is open.
             if (Time.unscaledTime >= _nextCheck)
             {
                 _nextCheck = Time.unscaledTime + 1f;
-                if (_drawnProgress != CodexTracker.Version) Guard.Run("Codex (draw)", Redraw);
+                if (_drawnProgress != (CodexTracker.Version, DailyService.Version)) Guard.Run("Codex (draw)", Redraw);
             }
         }
 
@@ -201,7 +201,7 @@ namespace DamageInsight.Codex
         private void Redraw()
         {
             if (_canvas == null) return;
-            _drawnProgress = CodexTracker.Version;
+            _drawnProgress = (CodexTracker.Version, DailyService.Version);
             if (_content != null) Destroy(_content.gameObject);
             _content = UiKit.Fill(UiKit.Rect("Content", _panel));
 
