@@ -13,6 +13,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static DamageInsight.Tests.StartedProgram;
 
 namespace DamageInsight.Tests
 {
@@ -106,43 +107,6 @@ namespace DamageInsight.Tests
             }
             Assert.False(UI.ReportWindow.IsOpen);
             Assert.False(Codex.CodexWindow.IsOpen);
-        }
-
-        static string Read(string path)
-        {
-            using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = new StreamReader(file))
-                return reader.ReadToEnd();
-        }
-
-        static string WaitFor(Func<string> frames, Func<string, bool> done)
-        {
-            for (var i = 0; i < 200; i++)
-            {
-                var screen = frames();
-                if (done(screen))
-                    return screen;
-                System.Threading.Thread.Sleep(10);
-            }
-            throw new TimeoutException("not reached");
-        }
-
-        static Canvas Canvas(string name) =>
-            UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.gameObject.activeInHierarchy && c.name.EndsWith(name, StringComparison.Ordinal));
-
-        static void Click(string canvas, string label)
-        {
-            Canvas(canvas).GetComponentsInChildren<Button>()
-                .Single(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label)).onClick.Invoke();
-        }
-
-        static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
     }
 

@@ -9,6 +9,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static DamageInsight.Tests.StartedProgram;
 
 namespace DamageInsight.Tests
 {
@@ -123,29 +124,7 @@ namespace DamageInsight.Tests
             return store.Split('\n').Where(l => l.Contains("  <size=70%>")).Select(l => l.Substring(0, l.IndexOf("  <size=70%>", StringComparison.Ordinal))).ToArray();
         }
 
-        static string WaitFor(Func<string> frames, Func<string, bool> done)
-        {
-            // Up to ten seconds: the local server answers on other threads, slower while other tests run.
-            for (var i = 0; i < 1000; i++)
-            {
-                var screen = frames();
-                if (done(screen))
-                    return screen;
-                System.Threading.Thread.Sleep(10);
-            }
-            throw new TimeoutException("not reached");
-        }
-
-        static Canvas Canvas(string name) =>
-            UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.gameObject.activeInHierarchy && c.name.EndsWith(name, StringComparison.Ordinal));
-
         static TMP_InputField Field(string canvas) => Canvas(canvas).GetComponentsInChildren<TMP_InputField>().First();
-
-        static void Click(string canvas, string label)
-        {
-            Canvas(canvas).GetComponentsInChildren<Button>()
-                .Single(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label)).onClick.Invoke();
-        }
 
         /// <summary>stubs/Servers on a free 127.0.0.1 port with a folder of packages, the catalogue's fixed address
         /// mapped to it for as long as it lives.</summary>
@@ -177,15 +156,6 @@ namespace DamageInsight.Tests
                 _server.Stop();
                 Servers.Server.PackagesFolder = null;
                 Directory.Delete(_folder, true);
-            }
-
-            static int FreePort()
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                return port;
             }
         }
     }

@@ -1,5 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace DamageInsight.Tests
@@ -41,14 +47,49 @@ namespace DamageInsight.Tests
         }
 
         /// <summary>The log written so far.</summary>
-        public string Log
+        public string Log => Read(Path.Combine(Game, "BepInEx", "LogOutput.log"));
+
+        /// <summary>A file that the program may still be writing.</summary>
+        public static string Read(string path)
         {
-            get
+            using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(file))
+                return reader.ReadToEnd();
+        }
+
+        /// <summary>Runs frames until the screen is done, up to ten seconds: the local server answers on other threads,
+        /// slower while other tests run.</summary>
+        public static string WaitFor(Func<string> frames, Func<string, bool> done)
+        {
+            for (var i = 0; i < 1000; i++)
             {
-                using (var file = new FileStream(Path.Combine(Game, "BepInEx", "LogOutput.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var reader = new StreamReader(file))
-                    return reader.ReadToEnd();
+                var screen = frames();
+                if (done(screen))
+                    return screen;
+                System.Threading.Thread.Sleep(10);
             }
+            throw new TimeoutException("not reached");
+        }
+
+        /// <summary>The active canvas whose name ends so.</summary>
+        public static Canvas Canvas(string name) =>
+            UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.gameObject.activeInHierarchy && c.name.EndsWith(name, StringComparison.Ordinal));
+
+        /// <summary>Presses the canvas's button that reads the label.</summary>
+        public static void Click(string canvas, string label)
+        {
+            Canvas(canvas).GetComponentsInChildren<Button>()
+                .Single(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label)).onClick.Invoke();
+        }
+
+        /// <summary>A free port on 127.0.0.1.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
     }
 
