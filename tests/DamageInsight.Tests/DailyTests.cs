@@ -80,14 +80,7 @@ namespace DamageInsight.Tests
         }
 
         /// <summary>Presses the Codex's button that reads the label; false when there is none.</summary>
-        internal static bool Click(string label)
-        {
-            var button = UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.name == "Codex" && c.gameObject.activeInHierarchy)
-                .SelectMany(c => c.GetComponentsInChildren<UnityEngine.UI.Button>())
-                .FirstOrDefault(b => b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label));
-            button?.onClick.Invoke();
-            return button is not null;
-        }
+        internal static bool Click(string label) => CodexTests.Click("Codex", label);
 
         /// <summary>An enemy of the stand-in game that the player kills with one hit.</summary>
         internal static void Kill(Key key)
