@@ -207,6 +207,8 @@ namespace DamageInsight
             // Before PerfMonitor, whose Awake reads the report.
             CrashReporter.Begin(gameObject, Config);
             Guard.Run("Start: run history", RunJournal.Attach);
+            // Reward counts still waiting for their write are saved when the game quits.
+            Application.quitting += () => Guard.Run("Rewards: save at quit", RewardStore.Flush);
             Guard.Run("Start: codex origins", CodexOrigins.Attach);
             Loc.Changed += AnyLanguage.Reset;
             Guard.Run("Start: save slots", SlotSwitcher.ConnectSettingsPage);
@@ -310,7 +312,7 @@ namespace DamageInsight
             RunHistory = Config.Bind("Run history", "RunHistory", true,
                 "Keeps a record of each run (Codex, You, Runs).");
             RunHistoryKeep = Config.Bind("Run history", "RunHistoryKeep", 100,
-                "How many runs are kept (at least 20).");
+                "How many runs are kept whole (at least 20); older ones are shrunk to their summary.");
 
             AchievementNotice = Config.Bind("Achievements", "AchievementNotice", true,
                 "A small notice slides down from the top of the screen when your slot earns an achievement.");
@@ -321,9 +323,9 @@ namespace DamageInsight
 
             RewardsEnabled = Config.Bind("Rewards", "RewardsEnabled", false,
                 "Rewards for your achievements (changes the game; never in the daily slot).");
-            RewardsAchievements = Config.Bind("Rewards", "RewardsAchievements", false,
+            RewardsAchievements = Config.Bind("Rewards", "RewardsAchievements", true,
                 "Every achievement of your save slot gives a small lasting bonus that fits it.");
-            RewardsCoins = Config.Bind("Rewards", "RewardsCoins", false,
+            RewardsCoins = Config.Bind("Rewards", "RewardsCoins", true,
                 "Coins: break a legendary item or skull, or beat an adventurer a few times, and its coin summons that gear in a later run.");
             RewardsCoinsPerSummon = Config.Bind("Rewards", "RewardsCoinsPerSummon", 3,
                 "Coins a summon costs.");
@@ -331,7 +333,7 @@ namespace DamageInsight
                 "Summons per run.");
             RewardsAdventurerKills = Config.Bind("Rewards", "RewardsAdventurerKills", 3,
                 "Every this many wins over an adventurer: a coin for their legendary.");
-            RewardsQuests = Config.Bind("Rewards", "RewardsQuests", false,
+            RewardsQuests = Config.Bind("Rewards", "RewardsQuests", true,
                 "Kill quests: every normal enemy has an endless quest that pays dark quartz and gold.");
             RewardsQuestRuns = Config.Bind("Rewards", "RewardsQuestRuns", 2f,
                 "About how many runs one kill quest takes.");
@@ -340,7 +342,7 @@ namespace DamageInsight
             RewardsQuestGold = Config.Bind("Rewards", "RewardsQuestGold", 50,
                 "Gold a kill quest pays.");
             RewardsActivations = Config.Bind("Rewards", "RewardsActivations", false,
-                "Activations: put this run's raises on again.");
+                "Inscription activations: complete an inscription in a run, and in a later run one you have counts one more.");
             RewardsActivationsPerRun = Config.Bind("Rewards", "RewardsActivationsPerRun", 2,
                 "Activations per run.");
 
@@ -352,7 +354,7 @@ namespace DamageInsight
             SaveSlotCount = Config.Bind("Save slots", "SaveSlotCount", 3,
                 new ConfigDescription("Save slots to keep games side by side.", new AcceptableValueRange<int>(3, SlotStore.MaxSlots)));
             SaveSlotSelected = Config.Bind("Save slots", "SaveSlotSelected", 1,
-                new ConfigDescription("The save slot being played.", new AcceptableValueRange<int>(1, SlotStore.MaxSlots)));
+                new ConfigDescription("The save slot picked on the page's Slot row.", new AcceptableValueRange<int>(1, SlotStore.MaxSlots)));
 
             DailyEnabled = Config.Bind("Daily run", "DailyEnabled", false,
                 "Daily run (online): the same run for everyone each day, one try, in its own save slot.");
@@ -366,7 +368,7 @@ namespace DamageInsight
             CrashReports = Config.Bind("Reports", "CrashReports", false,
                 "Keeps a report of each game session, so a crash or a black screen can be looked into.");
             PerformanceLog = Config.Bind("Reports", "PerformanceLog", true,
-                "Notes slow frames and freezes in the report.");
+                "Notes frame statistics and stutters in the report (freezes are filed anyway).");
             FreezeStack = Config.Bind("Reports", "FreezeStack", true,
                 "Writes where the game was stuck during a freeze.");
             PerformanceOverlay = Config.Bind("Reports", "PerformanceOverlay", false,
@@ -393,8 +395,8 @@ namespace DamageInsight
                 "Co-op: play with friends through Steam. Read when the game starts (needs a restart).");
             CoopMenuButton = Config.Bind("Coop", "CoopMenuButton", true,
                 "The co-op button in the pause menu.");
-            CoopWindowKey = Config.Bind("Coop", "CoopWindowKey", KeyboardShortcut.Empty,
-                "A key that opens the co-op window (none by default).");
+            CoopWindowKey = Config.Bind("Coop", "CoopWindowKey", new KeyboardShortcut(KeyCode.F3),
+                "A key that opens the co-op window.");
             CoopMaxPlayers = Config.Bind("Coop", "CoopMaxPlayers", 4,
                 new ConfigDescription("Players in a hosted game.", new AcceptableValueRange<int>(2, 4)));
             CoopFriendsCanJoin = Config.Bind("Coop", "CoopFriendsCanJoin", true,
@@ -414,7 +416,7 @@ namespace DamageInsight
             CoopQueueStrip = Config.Bind("Coop", "CoopQueueStrip", true,
                 "A strip on screen while matchmaking searches.");
             CoopEnemyHealth = Config.Bind("Coop", "CoopEnemyHealth", BalanceSettings.DefaultTwoPlayers,
-                new ConfigDescription("Enemy health with two players (the host sets it).",
+                new ConfigDescription("Enemy health for every party size while it does not follow the party (the host sets it).",
                     new AcceptableValueRange<float>(BalanceSettings.MinTwoPlayers, BalanceSettings.MaxTwoPlayers)));
             CoopEnemyHealthAuto = Config.Bind("Coop", "CoopEnemyHealthAuto", true,
                 "Enemy health follows the party size.");
@@ -439,7 +441,7 @@ namespace DamageInsight
             CoopDoorVoteTakeBack = Config.Bind("Coop", "CoopDoorVoteTakeBack", true,
                 "A door vote can be taken back.");
             CoopExitVote = Config.Bind("Coop", "CoopExitVote", true,
-                "Leaving a room is voted on like a door.");
+                "Leaving a room whose one way on is the exit is voted on like a door.");
             CoopRewardWaitSeconds = Config.Bind("Coop", "CoopRewardWaitSeconds", RewardGateSettings.DefaultMaxWaitSeconds,
                 new ConfigDescription("Seconds the others wait while someone takes a room reward.", new AcceptableValueRange<float>(0f, 600f)));
             CoopSceneWaitsForRewards = Config.Bind("Coop", "CoopSceneWaitsForRewards", true,

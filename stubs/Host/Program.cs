@@ -86,7 +86,8 @@ namespace Host
             BepInEx.Logging.Logger.Listeners.Add(_disk = new DiskLogListener(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")));
 
             CopyBuilt("Managed", "Assembly-CSharp.dll", Paths.ManagedPath);
-            CopyBuilt("patchers", "DamageInsightPreloader.dll", Paths.PatcherPluginPath);
+            // The mod keeps its preloader in a patchers folder of its own (ModFolders.OwnPreloaderDll).
+            CopyBuilt("patchers", "DamageInsight.Preloader.dll", Path.Combine(Paths.PatcherPluginPath, "SkulInsight"));
             CopyBuilt("plugins", "DamageInsight.dll", Paths.PluginPath);
 
             Engine.GameFolder = Paths.GameRootPath;
@@ -114,7 +115,7 @@ namespace Host
             var resolver = new DefaultAssemblyResolver();
             resolver.AddSearchDirectory(Paths.ManagedPath);
             resolver.AddSearchDirectory(AppContext.BaseDirectory);
-            foreach (var file in Directory.GetFiles(Paths.PatcherPluginPath, "*.dll"))
+            foreach (var file in Directory.GetFiles(Paths.PatcherPluginPath, "*.dll", SearchOption.AllDirectories))
             {
                 foreach (var type in LoadFile(file).GetTypes())
                 {
@@ -235,7 +236,10 @@ namespace Host
             if (!File.Exists(from))
                 from = Path.Combine(AppContext.BaseDirectory, file);
             if (File.Exists(from))
+            {
+                Directory.CreateDirectory(toDir);
                 File.Copy(from, Path.Combine(toDir, file), true);
+            }
             else
                 Log.LogWarning(file + " is not built: it is not copied into " + toDir);
         }

@@ -160,10 +160,11 @@ namespace DamageInsight.Tests
                     Levels.Load(Level.Chapter.Type.Castle);
                     screen = DailyPage();
                     Assert.Contains("On the board: 0 points, place 1 of ", screen);
-                    Assert.Contains(".<pos=8%>Tester<pos=50%>", screen);
+                    Assert.Contains(".<pos=8%><link=\"drun:", screen);
+                    Assert.Contains("<u>Tester</u></color></link><pos=50%>", screen);
 
                     // Back to the own slot, where a second try the same day is refused.
-                    Assert.True(Click("Leave the daily slot"));
+                    Assert.True(Click("Back to my game"));
                     StartFromTitle();
                     Assert.Equal(own, SlotStore.Active);
                     DailyPage();

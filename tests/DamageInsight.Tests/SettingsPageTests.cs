@@ -124,7 +124,7 @@ namespace DamageInsight.Tests
         [InlineData("Rewards", "Coins a summon costs", "RewardsCoinsPerSummon", "0", 3, "1")]
         [InlineData("Clear view", "Faintest", "ClearViewLowest", "1", 3, "1")]
         [InlineData("Heal orbs", "Look", "HealOrbLookSetting", "Plus", 3, "Game")]
-        [InlineData("Co-op", "Send run logs", "CoopSendRunLogs", "Ask", 1, "No")]
+        [InlineData("Online co-op (open beta)", "Send run logs", "CoopSendRunLogs", "Ask", 1, "No")]
         [InlineData("Rewards", "Kill quests", "RewardsQuests", "true", 1, "false")]
         public void AValueStepsThroughItsRowsValues(string feature, string label, string setting, string from, int control, string to)
         {

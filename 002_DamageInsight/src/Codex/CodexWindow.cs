@@ -70,7 +70,7 @@ namespace DamageInsight.Codex
         private void Update()
         {
             Guard.Run("Codex (progress)", CodexTracker.Tick);
-            if (Input.GetKeyDown(KeyCode.K) && !TextInput.IsTyping())
+            if (Input.GetKeyDown(KeyCode.K) && !TextInput.IsTyping() && !SettingsPage.IsOpen)
             {
                 if (_canvas == null) Guard.Run("Codex (open)", Show);
                 else Close();
@@ -174,6 +174,8 @@ namespace DamageInsight.Codex
             });
             UiKit.Place(UiKit.Text("Hint", _panel, Loc.T("K or Esc closes the Codex · Esc steps back · hold Shift for your run's stats."), 14f,
                 TextAlignmentOptions.Right, new Color32(160, 140, 120, 255)).rectTransform, Width - 724f, Height - 28f, 700f, 20f);
+            // Opened on a page already shown: the page counts as opened again.
+            _shownId = null;
             Redraw();
         }
 
@@ -212,6 +214,8 @@ namespace DamageInsight.Codex
                 _shownId = place.Id;
                 _message = "";
                 _runTab = RunPages.Tab.Overview;
+                // A daily page asks for the boards again when it opens.
+                if (place.Section == CodexSection.Daily) DailyService.RequestBoards(true);
                 if (_partySlot != -1 && !(place.Id ?? "").StartsWith(RecordPages.RunLink, StringComparison.Ordinal)) _partySlot = -1;
             }
 
@@ -365,6 +369,8 @@ namespace DamageInsight.Codex
                         rows.Add((RecordPages.IdOf(p), RecordPages.Title(p), false));
                     break;
                 case CodexCategory.Achievements:
+                    // Slot 1 takes over the Steam account's achievements once, when its list is first shown.
+                    AchievementTracker.TakeOverSteam();
                     foreach (AchievementInfo info in AchievementCatalog.All)
                     {
                         var v = new AchievementView { Info = info, Earned = AchievementTracker.EarnedOf(info), Unveiled = AchievementTracker.Unveiled(info) };
@@ -425,7 +431,7 @@ namespace DamageInsight.Codex
                     case CodexCategory.Records: return RecordsPage(place.Id);
                     case CodexCategory.Achievements: return AchievementPage(place.Id);
                     case CodexCategory.Rewards: return RewardsPage(place.Id);
-                    case CodexCategory.DailyToday: return DailyPage(false);
+                    case CodexCategory.DailyToday: return (place.Id ?? "").StartsWith(DailyRunLink, StringComparison.Ordinal) ? DailyRunPage(place.Id) : DailyPage(false);
                     case CodexCategory.DailyMonth: return DailyPage(true);
                     default: return EntryPage(place);
                 }
@@ -646,7 +652,7 @@ namespace DamageInsight.Codex
             string body;
             var part = run.Coop != null && _partySlot >= 0 && _partySlot != run.Coop.Self ? run.Coop.Part(_partySlot) : null;
             if (part?.Run != null && _runTab != RunPages.Tab.Party)
-                body = CoopRunPages.PartNote(run, _partySlot) + RunPages.Page(part.Run, _runTab, Lookup);
+                body = CoopRunPages.PartNote(run, _partySlot) + RunPages.Page(InYourLanguage(part.Run), _runTab, Lookup);
             else body = RunPages.Page(run, _runTab, Lookup);
             return (RunPages.Date(run.Started), subtitle, body, actions);
         }
@@ -773,7 +779,7 @@ namespace DamageInsight.Codex
             if (DailyService.Enabled)
             {
                 actions.Add((Loc.T("Refresh"), () => DailyService.RefreshNow(), true));
-                if (DailyRun.InDailySlot) actions.Add((Loc.T("Leave the daily slot"), () => _message = DailyRun.Leave(() => TestClose()) ?? "", true));
+                if (DailyRun.InDailySlot) actions.Add((Loc.T("Back to my game"), () => _message = DailyRun.Leave(() => TestClose()) ?? "", true));
                 else actions.Add((Loc.T("Play today's run"), () => _message = DailyRun.Play(() => TestClose()) ?? "", DailyRun.CannotPlay() == null));
                 // An ended try waits to be sent under the board name (the Daily name setting), or skipped.
                 DailyTry ended = DailyRun.Ended;
@@ -786,23 +792,69 @@ namespace DamageInsight.Codex
             }
             if (!month)
             {
+                // The boards of the day: the one picked is played and shown.
+                foreach (DailyInfo day in DailyService.Days)
+                {
+                    string board = day.Board;
+                    actions.Add((DailyPages.BoardName(day), () => DailyService.SelectBoard(board), board == DailyService.State.Board));
+                }
                 string mods = string.Join(", ", DailyMods.Others().Select(m => m.Name));
                 string body = DailyPages.TodayPage(DailyService.Today, DailyRun.TodaysTry, DailyService.Enabled, DailyService.Problem ?? "", DailyRun.InDailySlot, mods, DailyService.DayBoard)
-                    + BoardText(DailyService.DayBoard);
+                    + BoardText(DailyService.DayBoard, true);
                 return (Loc.T("Today"), DailyService.Today != null ? DailyPages.BoardName(DailyService.Today) : "", body, actions);
             }
             return (Loc.T("This month"), DailyService.MonthBoard?.Month ?? "",
-                DailyService.Enabled ? BoardText(DailyService.MonthBoard) : CodexPages.Dim(Loc.T("Turn on Daily runs (online) on the settings page.")), actions);
+                DailyService.Enabled ? BoardText(DailyService.MonthBoard, false) : CodexPages.Dim(Loc.T("Turn on Daily runs (online) on the settings page.")), actions);
         }
 
-        private static string BoardText(Board board)
+        /// <summary>The day board's runs are links to their details.</summary>
+        private static string BoardText(Board board, bool links)
         {
             if (board == null || board.Entries.Count == 0) return "";
             var sb = new StringBuilder(PageBlocks.Section(Loc.T("Board"), "pix:crown"));
             foreach (BoardEntry e in board.Entries.Take(20))
-                sb.Append(e.You ? "<b>" : "").Append(e.Rank).Append(".<pos=8%>").Append(e.Name).Append("<pos=50%>").Append(DailyPages.N(e.Points))
+                sb.Append(e.You ? "<b>" : "").Append(e.Rank).Append(".<pos=8%>").Append(links && e.HasRun ? CodexPages.LinkTo(DailyRunLink + e.Id, e.Name) : e.Name).Append("<pos=50%>").Append(DailyPages.N(e.Points))
                   .Append(e.You ? "</b>" : "").Append('\n');
             return sb.ToString();
+        }
+
+        private const string DailyRunLink = "drun:";
+
+        /// <summary>A run of the day board: its record as the run history shows one, its points part by part, and its thumb.</summary>
+        private static (string, string, string, List<(string, Action, bool)>) DailyRunPage(string link)
+        {
+            Board board = DailyService.DayBoard;
+            BoardEntry entry = board?.Entries.FirstOrDefault(e => DailyRunLink + e.Id == link);
+            if (entry == null) return (Loc.T("Today"), "", CodexPages.Dim(Loc.T("This run is no longer on the board.")), null);
+            string boardName = DailyService.State.Board;
+            RunDetail detail = DailyService.Detail(board.Date, entry.Id, boardName);
+            var actions = new List<(string, Action, bool)>();
+            foreach (RunPages.Tab tab in new[] { RunPages.Tab.Overview, RunPages.Tab.Damage, RunPages.Tab.Timeline, RunPages.Tab.Points })
+            {
+                RunPages.Tab t = tab;
+                actions.Add((TabName(tab), () => _runTab = t, _runTab == tab));
+            }
+            actions.Add((Loc.F("Thumbs up ({0})", entry.Likes), () => DailyService.Like(board.Date, entry, boardName), !entry.You && !entry.Liked));
+            string body = detail == null ? CodexPages.Dim(Loc.T("Loading the run..."))
+                : _runTab == RunPages.Tab.Points ? DailyPages.PointsPage(detail, entry)
+                : detail.Run != null ? RunPages.Page(InYourLanguage(detail.Run), _runTab, Lookup)
+                : CodexPages.Dim(Loc.T("This run came from an older version: its record wasn't sent."));
+            return (entry.Name, Loc.F("place {0}", entry.Rank) + "  ·  " + DailyPages.N(entry.Points), body, actions);
+        }
+
+        /// <summary>Another player's run in the chosen language: the names it was sent with, whatever language they were in.</summary>
+        private static RunRecord InYourLanguage(RunRecord r)
+        {
+            foreach (RunGear g in r.Build) g.Name = AnyLanguage.Here(g.Name);
+            foreach (RunDamage d in r.Damage) d.Name = AnyLanguage.Here(d.Name);
+            foreach (RunMap m in r.Maps) m.StageName = AnyLanguage.Here(m.StageName);
+            foreach (RunEvent e in r.Events) { e.Name = AnyLanguage.Here(e.Name); e.OtherName = AnyLanguage.Here(e.OtherName); }
+            foreach (string skull in r.SkullNames.Keys.ToList()) r.SkullNames[skull] = AnyLanguage.Here(r.SkullNames[skull]);
+            foreach (var hits in r.DamageTaken.ToList()) { r.DamageTaken.Remove(hits.Key); r.DamageTaken[AnyLanguage.Here(hits.Key)] = hits.Value; }
+            r.Killer = AnyLanguage.Here(r.Killer);
+            r.EndStageName = AnyLanguage.Here(r.EndStageName);
+            r.LastBoss = AnyLanguage.Here(r.LastBoss);
+            return r;
         }
 
         // ---- links ---------------------------------------------------------------------------
@@ -872,7 +924,7 @@ namespace DamageInsight.Codex
             if (link.StartsWith(RewardPages.IdPrefix, StringComparison.Ordinal)) return CodexCategory.Rewards;
             if (link.StartsWith(AchievementPages.Prefix, StringComparison.Ordinal)) return CodexCategory.Achievements;
             if (link.StartsWith("you:", StringComparison.Ordinal)) return CodexCategory.YouBuild;
-            if (link == CodexNavigation.DailyPage) return CodexCategory.DailyToday;
+            if (link == CodexNavigation.DailyPage || link.StartsWith(DailyRunLink, StringComparison.Ordinal)) return CodexCategory.DailyToday;
             return CodexPages.Entry(link)?.Category;
         }
 

@@ -42,7 +42,7 @@ namespace DamageInsight.UI
 
         private void Update()
         {
-            if (Input.GetKeyDown(KeyCode.L) && !TextInput.IsTyping())
+            if (Input.GetKeyDown(KeyCode.L) && !TextInput.IsTyping() && !SettingsPage.IsOpen)
             {
                 if (_canvas == null) Guard.Run("Combat log (open)", Show);
                 else Close();
@@ -64,11 +64,23 @@ namespace DamageInsight.UI
 
             Image panel = UiKit.Image("Panel", _canvas.transform, Back);
             RectTransform rt = panel.rectTransform;
-            rt.pivot = rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
-            rt.sizeDelta = new Vector2(Width, Height);
+            // Where WindowRect says, else centred; the title moves the window and the corner sizes it.
+            var frame = panel.gameObject.AddComponent<WindowFrame>();
+            frame.Panel = rt;
+            frame.Saved = Plugin.WindowRect;
+            float scale = UiKit.CanvasScale > 0f ? UiKit.CanvasScale : 1f;
+            frame.Restore(new Edges((Screen.width - Width * scale) / 2f, (Screen.height - Height * scale) / 2f, Width * scale, Height * scale));
 
-            UiKit.Place(UiKit.Text("Title", rt, Loc.T("Combat log"), 28f, TextAlignmentOptions.Left, new Color32(242, 215, 139, 255)).rectTransform, 28f, 18f, 400f, 40f);
+            TextMeshProUGUI title = UiKit.Text("Title", rt, Loc.T("Combat log"), 28f, TextAlignmentOptions.Left, new Color32(242, 215, 139, 255));
+            UiKit.Place(title.rectTransform, 28f, 18f, 400f, 40f);
+            title.raycastTarget = true;
+            title.gameObject.AddComponent<DragHandle>().Frame = frame;
+            TextMeshProUGUI corner = UiKit.Text("Resize", rt, "◢", 20f, TextAlignmentOptions.Center, new Color32(138, 128, 118, 255));
+            Pin(UiKit.Place(corner.rectTransform, 0f, 0f, 24f, 24f), Vector2.right, Vector2.zero);
+            corner.raycastTarget = true;
+            corner.gameObject.AddComponent<ResizeHandle>().Frame = frame;
             var close = new UiKit.Chip(rt, "X", Width - 80f, 20f, 56f, Close, new Color32(242, 93, 28, 255));
+            Pin(close.Background.rectTransform, Vector2.one, new Vector2(-24f, -20f));
             close.SetOn(true);
 
             float x = 28f;
@@ -81,11 +93,18 @@ namespace DamageInsight.UI
             }
 
             _body = UiKit.Text("Body", rt, "", 17f, TextAlignmentOptions.TopLeft, null);
-            UiKit.Place(_body.rectTransform, 28f, 116f, Width - 56f, Height - 150f);
+            UiKit.Stretch(_body.rectTransform, 28f, 116f, 28f, 34f);
             _body.enableAutoSizing = true; _body.fontSizeMin = 11; _body.fontSizeMax = 17;
-            UiKit.Place(UiKit.Text("Hint", rt, Loc.T("L or Esc closes the combat log."), 14f, TextAlignmentOptions.Right, new Color32(138, 128, 118, 255)).rectTransform,
-                Width - 428f, Height - 30f, 400f, 20f);
+            Pin(UiKit.Place(UiKit.Text("Hint", rt, Loc.T("L or Esc closes the combat log."), 14f, TextAlignmentOptions.Right, new Color32(138, 128, 118, 255)).rectTransform,
+                0f, 0f, 400f, 20f), Vector2.right, new Vector2(-28f, 10f));
             Redraw();
+        }
+
+        /// <summary>Keeps a rect at a corner of the panel (0 or 1 each way) as the window is sized.</summary>
+        private static void Pin(RectTransform rect, Vector2 corner, Vector2 offset)
+        {
+            rect.anchorMin = rect.anchorMax = rect.pivot = corner;
+            rect.anchoredPosition = offset;
         }
 
         private void Redraw()

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using BepInEx.Configuration;
+using DamageInsight.Coop.Rules;
 using DamageInsight.Core;
 using DamageInsight.Crash;
 using DamageInsight.Lang;
@@ -70,7 +71,7 @@ namespace DamageInsight.UI
             Add(Choice(Plugin.RewardsQuestRuns, "Runs a quest takes", 0.5f, 1f, 2f, 3f, 5f));
             Add(Choice(Plugin.RewardsQuestDarkQuartz, "Dark quartz a quest pays", 0, 5, 10, 20));
             Add(Choice(Plugin.RewardsQuestGold, "Gold a quest pays", 0, 50, 100, 200));
-            Add(Switch(Plugin.RewardsActivations, "Activations"));
+            Add(Switch(Plugin.RewardsActivations, "Inscription activations"));
             Add(Choice(Plugin.RewardsActivationsPerRun, "Activations per run", 0, 1, 2, 3));
             F("Restart room", Plugin.RoomRestartEnabled);
             Add(Key(Plugin.RoomRestartKey, "Key"));
@@ -79,7 +80,7 @@ namespace DamageInsight.UI
             F("Damage numbers", Plugin.DescriptionNumbers);
             Add(Switch(Plugin.DescriptionsHoldToShow, "Hold a key to show them"));
             Add(Key(Plugin.DescriptionsHoldKey, "Key"));
-            Add(Switch(Plugin.PickupPreview, "Preview before picking up"));
+            Add(Switch(Plugin.PickupPreview, "Preview in the swap menu"));
             F("Cooldowns", Plugin.CooldownTicker);
             Add(Switch(Plugin.CooldownTickerUnit, "Unit"));
             Add(Percent(Choice(Plugin.CooldownTickerOpacity, "Opacity", 0.2f, 0.4f, 0.6f, 0.8f, 1f)));
@@ -88,7 +89,7 @@ namespace DamageInsight.UI
             Add(Switch(Plugin.AchievementVeil, "Veil secret achievements"));
             Add(Percent(Choice(Plugin.AchievementSound, "Achievement chime", 0f, 0.25f, 0.5f, 0.75f, 1f)));
             Add(Switch(Plugin.RunHistory, "Run history"));
-            Add(Choice(Plugin.RunHistoryKeep, "Runs kept", 20, 50, 100, 200, 500));
+            Add(Choice(Plugin.RunHistoryKeep, "Runs kept whole", 20, 50, 100, 200, 500));
             F("Heal orbs", Plugin.HealOrbReminder);
             Add(Named(Plugin.HealOrbLookSetting, "Look"));
 
@@ -112,7 +113,7 @@ namespace DamageInsight.UI
                 Add(Button("Clear this slot", "Clear", "slot-clear"));
             }
             F("Crash reports", Plugin.CrashReports);
-            Add(Switch(Plugin.PerformanceLog, "Slow frames"));
+            Add(Switch(Plugin.PerformanceLog, "Frame statistics and stutters"));
             Add(Switch(Plugin.FreezeStack, "Where a freeze was stuck"));
             Add(Switch(Plugin.PerformanceOverlay, "Show FPS"));
             Add(Button("Crash reports folder", "Open", "crash-folder"));
@@ -127,7 +128,7 @@ namespace DamageInsight.UI
             Add(Text(Plugin.DailyName, "Name"));
             Add(Switch(Plugin.DailyWinnerNames, "Winners' names on adventurers"));
             Add(Text(Plugin.DailyServer, "Server"));
-            F("Co-op", Plugin.CoopEnabled);
+            F("Online co-op (open beta)", Plugin.CoopEnabled);
             Add(Switch(Plugin.CoopMenuButton, "Button in the pause menu"));
             Add(Key(Plugin.CoopWindowKey, "Co-op window key"));
             Add(Choice(Plugin.CoopMaxPlayers, "Players", 2, 3, 4));
@@ -139,7 +140,9 @@ namespace DamageInsight.UI
             Add(Choice(Plugin.CoopBalanceSurvey, "Balance survey", RunLogsChoice.Ask, RunLogsChoice.Yes, RunLogsChoice.No));
             Add(Switch(Plugin.CoopDetailedLog, "Detailed log"));
             F("Matchmaking", Plugin.CoopMatchmaking);
-            Add(Named(Plugin.CoopMatchMode, "Runs"));
+            var runs = Named(Plugin.CoopMatchMode, "Runs");
+            runs.Formatter = v => MatchFoundBox.ModeText((string)v, -1);
+            Add(runs);
             Add(Choice(Plugin.CoopMaxPing, "Highest ping", 100, 150, 200, 300, 500));
             Add(Switch(Plugin.CoopCanHost, "May host"));
             Add(Switch(Plugin.CoopMatchSameLanguage, "Same language"));
@@ -148,9 +151,10 @@ namespace DamageInsight.UI
             F("Co-op rules", null, "The host's rules for the party.");
             Add(Heading("Enemy health"));
             Add(Switch(Plugin.CoopEnemyHealthAuto, "Enemy health follows the party"));
-            Add(Choice(Plugin.CoopEnemyHealth, "Enemy health (two players)", 1.5f, 2f, 2.5f, 3f, 3.5f, 4f, 4.5f));
-            Add(Named(Plugin.CoopBalanceMode, "Balance mode"));
-            Add(Text(Plugin.CoopBalanceText, "Enemy health by players"));
+            Add(Choice(Plugin.CoopEnemyHealth, "Enemy health (not following)", 1.5f, 2f, 2.5f, 3f, 3.5f, 4f, 4.5f));
+            var balance = Named(Plugin.CoopBalanceMode, "Balance mode");
+            balance.Formatter = v => (string)v == BalanceModes.Random ? Loc.T("Random") : Loc.T(BalanceModes.Find((string)v).Name);
+            Add(balance);
             Add(Heading("Revives"));
             Add(Choice(Plugin.CoopReviveHoldSeconds, "Revive hold (s)", 0.5f, 1f, 1.5f, 2f, 3f, 5f));
             Add(Choice(Plugin.CoopRevivesPerRoom, "Revives per room", 0, 1, 2, 3, 5));
@@ -160,7 +164,7 @@ namespace DamageInsight.UI
             Add(Heading("Doors and rewards"));
             Add(Choice(Plugin.CoopDoorVoteSeconds, "Door vote (s)", 5f, 10f, 15f, 20f, 30f, 60f));
             Add(Switch(Plugin.CoopDoorVoteTakeBack, "Take a vote back"));
-            Add(Switch(Plugin.CoopExitVote, "Vote on leaving a room"));
+            Add(Switch(Plugin.CoopExitVote, "Vote on leaving by the exit"));
             Add(Choice(Plugin.CoopRewardWaitSeconds, "Wait for rewards (s)", 0f, 15f, 30f, 60f, 120f, 300f));
             Add(Switch(Plugin.CoopSceneWaitsForRewards, "Scenes wait for rewards"));
             F("Co-op look", null, "How you and your teammates are drawn.");
@@ -173,7 +177,8 @@ namespace DamageInsight.UI
             Add(Switch(Plugin.CoopOwnShotOutline, "Your shots' outline"));
             Add(Switch(Plugin.CoopEnemyShotOutline, "Enemy shots' outline"));
             Add(Switch(Plugin.DamageNumbersTeammates, "Teammates' damage numbers"));
-            F("Chat and stickers", Plugin.CoopChat);
+            F("Chat and stickers", null, "Talking with the party and its stickers.");
+            Add(Switch(Plugin.CoopChat, "Chat"));
             Add(Key(Plugin.CoopChatKey, "Chat key"));
             Add(Switch(Plugin.CoopStickers, "Sticker wheel"));
             Add(Key(Plugin.CoopStickerKey, "Sticker key"));
