@@ -190,6 +190,49 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void ARunOnTheBoardOpensItsDetailsAndPointsTakesAThumbAndTheDaysOtherBoardsCanBeChosen()
+        {
+            using (var online = new Online())
+            {
+                try
+                {
+                    // Someone else's run of today stands on the normal board, with its record.
+                    var today = DailyInfo.ListFromJson(online.Get("api/dailies")).First(d => d.Board == "normal");
+                    var player = "other-" + Guid.NewGuid().ToString("N");
+                    var run = new RunRecord { Id = "other-run", Killer = "Guard Captain", Result = RunResult.Death };
+                    online.Post("api/runs/start", "{\"date\":\"" + today.Date + "\",\"board\":\"normal\",\"player\":\"" + player + "\"}");
+                    online.Post("api/runs/finish", "{\"date\":\"" + today.Date + "\",\"board\":\"normal\",\"player\":\"" + player
+                        + "\",\"name\":\"Ottilie\",\"seed\":" + today.Seed + ",\"numbers\":{\"result\":\"death\"},\"run\":" + run.ToJson() + "}");
+
+                    // Opening the page asks for the board; the run's name opens its details.
+                    Assert.Contains("Ottilie", StartedProgram.WaitFor(() => DailyPage(), s => s.Contains("<u>Ottilie</u>")));
+                    Assert.True(Click("Ottilie"));
+                    var screen = StartedProgram.WaitFor(() => _program.Frames(1), s => s.Contains("How it went"));
+                    Assert.Contains("Killed by Guard Captain", screen);
+                    Assert.True(Click("Points"));
+                    Assert.Contains("How points are counted", _program.Frames(1));
+
+                    // The thumb reaches the server.
+                    Assert.True(Click("Thumbs up (0)"));
+                    StartedProgram.WaitFor(() => online.Get("api/board?player=" + DailyService.State.PlayerId), s => s.Contains("\"likes\":1"));
+                    Assert.Contains("Thumbs up (1)", _program.Frames(1));
+
+                    // Back on the day's page, another board of the day is chosen and asked for.
+                    var other = DailyService.Days.First(d => d.Board != "normal");
+                    _program.Frames(1, "Escape");
+                    Assert.True(Click(DailyPages.BoardName(other)));
+                    Assert.Equal(other.Board, DailyService.State.Board);
+                    Assert.True(Until(_program, () => DailyService.DayBoard?.Name == other.Board));
+                }
+                finally
+                {
+                    DailyService.SelectBoard("normal");
+                    DamageInsight.Codex.CodexWindow.TestClose();
+                }
+            }
+        }
+
+        [Fact]
         public void AdventurersCarryTheNameOfYesterdaysWinner()
         {
             var clock = Servers.Server.DailyClock;

@@ -200,6 +200,40 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void SlotOneTakesOverTheSteamAccountsAchievementsOnceWhenItsListIsShown()
+        {
+            Assert.Equal(1, SlotStore.Active);
+            // Slot 1's record is put aside, so that its take-over is still to come.
+            string file = Path.Combine(AchievementStore.Folder, "achievements.json"), aside = file + ".aside";
+            if (File.Exists(file)) File.Move(file, aside, true);
+            AchievementStore.ForgetSlot();
+            try
+            {
+                Steamworks.SteamUserStats.SetAchievement("RookieWelcome");
+                _program.Frames(1, "K");
+                Assert.True(CodexTests.Click("Codex", "You"));
+                Assert.True(CodexTests.Click("Codex", "Achievements"));
+                Assert.True(CodexTests.Click("Codex", "+ Rookie Welcome"));
+                Assert.Contains("Taken over from your Steam account", _program.Frames(1));
+
+                // Once: what the Steam account earns later is slot 1's only when slot 1 earns it.
+                Steamworks.SteamUserStats.SetAchievement("NewBeginning");
+                _program.Frames(1, "K");
+                _program.Frames(1, "K");
+                Assert.True(CodexTests.Click("Codex", "Achievements"));
+                Assert.True(AchievementStore.IsEarned("RookieWelcome"));
+                Assert.False(AchievementStore.IsEarned("NewBeginning"));
+            }
+            finally
+            {
+                if (CodexWindow.IsOpen) _program.Frames(1, "K");
+                File.Delete(file);
+                if (File.Exists(aside)) File.Move(aside, file);
+                AchievementStore.ForgetSlot();
+            }
+        }
+
+        [Fact]
         public void F5TwiceInARoomGoesBackToTheRoomsSave()
         {
             var save = Data.GameData.Save.instance;

@@ -69,6 +69,27 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void TheModsOwnPreloaderInItsPatchersFolderIsListedAsPartOfTheMod()
+        {
+            try
+            {
+                _program.Frames(2, "Escape");
+                Click("UI", "Mods");
+                var screen = WaitFor(() => _program.Frames(10), s => s.Contains("Your mods"));
+                var mine = screen.Substring(screen.IndexOf("Your mods", StringComparison.Ordinal)).Split('\n');
+                Assert.Contains(MyPluginInfo.PLUGIN_NAME, mine);
+                Assert.DoesNotContain("SkulInsight", mine);
+                var own = ModService.Installed.Single(ModService.IsThisMod);
+                Assert.Contains(Path.Combine(_program.Game, "BepInEx", "patchers", "SkulInsight", "DamageInsight.Preloader.dll"), own.Dlls);
+            }
+            finally
+            {
+                Click("ModManager", "Close");
+                _program.Frames(2, "Escape");
+            }
+        }
+
+        [Fact]
         public void NewerReleaseOfTheModOnTheServerShowsTheUpdateNoticeInTown()
         {
             var own = new Version(MyPluginInfo.PLUGIN_VERSION);

@@ -177,6 +177,30 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void KOnAWaitingKeyRowSetsTheKeyAndOpensNothing()
+        {
+            var before = Plugin.RoomRestartKey.Value;
+            try
+            {
+                OpenPage();
+                Press(Feature("Restart room"));
+                _program.Frames(1);
+                Press(Control("Key"));
+                _program.Frames(1);
+                var screen = _program.Frames(1, "K");
+                Assert.Equal(KeyCode.K, Plugin.RoomRestartKey.Value.MainKey);
+                Assert.False(DamageInsight.Codex.CodexWindow.IsOpen);
+                Assert.DoesNotContain("--- Codex", screen);
+            }
+            finally
+            {
+                CloseAll();
+                Plugin.RoomRestartKey.Value = before;
+                if (DamageInsight.Codex.CodexWindow.IsOpen) _program.Frames(1, "K");
+            }
+        }
+
+        [Fact]
         public void TheChangelogOpensFromGeneralAndBackClosesItBeforeThePage()
         {
             var seen = Plugin.LastVersionSeen.Value;

@@ -255,6 +255,8 @@ namespace DamageInsight.Daily
             // when the screen opens.
             yield return LoadMe();
             _busyBoards = false;
+            // Another board was chosen meanwhile: its boards are asked for now.
+            if (wanted != State.Board) RequestBoards(true);
         }
 
         // When the run begins, once. Nothing of it is needed for the run to go on.
