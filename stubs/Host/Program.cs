@@ -2,6 +2,7 @@
 // dotnet run --project stubs/Host -- [--game DIR] [--frames N] [game start options]
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -10,7 +11,10 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using Mono.Cecil;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace Host
 {
@@ -179,9 +183,10 @@ namespace Host
         }
 
         /// <summary>
-        /// Step 4: runs frames. Each input line is a key name pressed on the next frame, or "screen", which prints the
-        /// texts of the active canvases. Ends after N frames (a negative N: no limit) or, without N, at the end of the
-        /// input; with N, the frames left after the end of the input run without keys. Gives the frames run.
+        /// Step 4: runs frames. Each input line is key names pressed together on the next frame, "screen", which prints
+        /// the texts of the active canvases, or a mouse or text line (click, type, drag: see Act). Ends after N frames
+        /// (a negative N: no limit) or, without N, at the end of the input; with N, the frames left after the end of the
+        /// input run without keys. Gives the frames run.
         /// </summary>
         public static int Run(int frames, TextReader input, TextWriter output)
         {
@@ -200,18 +205,130 @@ namespace Host
                     Screen(output);
                     continue;
                 }
-                else if (line.Length > 0)
+                else if (line.Length > 0 && !Act(line))
                 {
-                    if (Enum.TryParse<KeyCode>(line, true, out var key))
-                        UnityEngine.Input.Press(key);
-                    else
-                        Log.LogWarning("Not a key: " + line);
+                    continue;
                 }
                 Steamworks.SteamAPI.RunCallbacks();
                 Engine.RunFrame();
                 ran++;
             }
             return ran;
+        }
+
+        /// <summary>
+        /// One input line before its frame: "click LABEL [#N]" presses the N-th shown button that reads LABEL or shows
+        /// the sprite LABEL, or focuses the N-th shown input field whose text or placeholder reads LABEL; "type TEXT"
+        /// types into the focused input field ("type" alone empties it); "drag LABEL [#N] DX DY" drags the shown element
+        /// by DX, DY screen pixels (begin, drag, end); else key names, pressed together. False, with a warning, when
+        /// nothing is there to take the line: no frame is run for it.
+        /// </summary>
+        static bool Act(string line)
+        {
+            var word = line.Split(' ')[0].ToLowerInvariant();
+            var rest = line.Substring(word.Length).Trim();
+            if (word == "click")
+            {
+                var element = Shown<Selectable>(line, rest, g => g.GetComponentInParent<Selectable>());
+                if (element == null)
+                    return false;
+                if (!element.interactable)
+                {
+                    Log.LogWarning("Not interactable: " + line);
+                    return false;
+                }
+                // The mouse goes down on it: the event system selects it (an input field so takes the focus) and a
+                // button's click follows.
+                if (element.navigation.mode != Navigation.Mode.None && EventSystem.current != null)
+                    EventSystem.current.SetSelectedGameObject(element.gameObject);
+                if (element is TMP_InputField field)
+                    field.ActivateInputField();
+                else if (element is Button button)
+                    button.onClick.Invoke();
+                UnityEngine.Input.Press(KeyCode.Mouse0);
+            }
+            else if (word == "type")
+            {
+                var field = UnityEngine.Object.FindObjectsOfType<TMP_InputField>().FirstOrDefault(f => f.isFocused);
+                if (field == null)
+                {
+                    Log.LogWarning("No input field has the focus: " + line);
+                    return false;
+                }
+                // As the field does: each key typed changes the text once; emptying it is one change.
+                if (rest.Length == 0)
+                    field.text = "";
+                foreach (var c in rest)
+                {
+                    field.text += c;
+                    if (Enum.IsDefined(typeof(KeyCode), (int)char.ToLowerInvariant(c)))
+                        UnityEngine.Input.Press((KeyCode)char.ToLowerInvariant(c));
+                }
+            }
+            else if (word == "drag")
+            {
+                var parts = rest.Split(' ');
+                if (parts.Length < 3 || !float.TryParse(parts[parts.Length - 2], NumberStyles.Float, CultureInfo.InvariantCulture, out var dx)
+                    || !float.TryParse(parts[parts.Length - 1], NumberStyles.Float, CultureInfo.InvariantCulture, out var dy))
+                {
+                    Log.LogWarning("Not drag LABEL DX DY: " + line);
+                    return false;
+                }
+                var label = rest.Substring(0, rest.Length - parts[parts.Length - 1].Length - parts[parts.Length - 2].Length - 2).TrimEnd();
+                // The events go to the nearest object up from the element that takes drags, as Unity's event system sends them.
+                var handle = Shown<Transform>(line, label, g => Up(g.transform).FirstOrDefault(t => t.GetComponent<IDragHandler>() != null));
+                if (handle == null)
+                    return false;
+                var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+                foreach (var begin in handle.GetComponents<IBeginDragHandler>())
+                    begin.OnBeginDrag(data);
+                data.delta = new Vector2(dx, dy);
+                foreach (var drag in handle.GetComponents<IDragHandler>())
+                    drag.OnDrag(data);
+                foreach (var end in handle.GetComponents<IEndDragHandler>())
+                    end.OnEndDrag(data);
+            }
+            else
+            {
+                foreach (var name in line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    if (Enum.TryParse<KeyCode>(name, true, out var key))
+                        UnityEngine.Input.Press(key);
+                    else
+                        Log.LogWarning("Not a key: " + name);
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The N-th (from "LABEL #N"; the first without it) of the elements that the shown texts reading LABEL and the
+        /// shown images of the sprite LABEL belong to, in the order `screen` prints them; null, with a warning, when there
+        /// is none.
+        /// </summary>
+        static T Shown<T>(string line, string label, Func<Graphic, T> element) where T : Component
+        {
+            var n = 1;
+            var hash = label.LastIndexOf(" #", StringComparison.Ordinal);
+            if (hash > 0 && int.TryParse(label.Substring(hash + 2), out n))
+                label = label.Substring(0, hash).TrimEnd();
+            else
+                n = 1;
+            var found = label.Length == 0 ? new List<T>() : UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.gameObject.activeInHierarchy)
+                .SelectMany(c => c.GetComponentsInChildren<Graphic>())
+                .Where(g => g is TMP_Text text ? text.text == label
+                    : g is Image image && image.sprite != null && (image.sprite.name == label || image.sprite.name.EndsWith(":" + label, StringComparison.Ordinal)))
+                .Select(element).Where(e => e != null).Distinct().ToList();
+            if (n >= 1 && n <= found.Count)
+                return found[n - 1];
+            Log.LogWarning((found.Count == 0 ? "Nothing shown" : "Only " + found.Count + " shown") + " for: " + line);
+            return null;
+        }
+
+        static IEnumerable<Transform> Up(Transform from)
+        {
+            for (var t = from; t != null; t = t.parent)
+                yield return t;
         }
 
         /// <summary>Prints the text of each active TMP_Text under each active canvas (the mod writes no UI.Text).</summary>
