@@ -206,21 +206,18 @@ namespace DamageInsight.Tests
 
                     // Opening the page asks for the board; the run's name opens its details.
                     Assert.Contains("Ottilie", StartedProgram.WaitFor(() => DailyPage(), s => s.Contains("<u>Ottilie</u>")));
-                    Assert.True(Click("Ottilie"));
-                    var screen = StartedProgram.WaitFor(() => _program.Frames(1), s => s.Contains("How it went"));
+                    var screen = StartedProgram.WaitFor(() => _program.Frames(1, "click Ottilie"), s => s.Contains("How it went"));
                     Assert.Contains("Killed by Guard Captain", screen);
-                    Assert.True(Click("Points"));
-                    Assert.Contains("How points are counted", _program.Frames(1));
+                    Assert.Contains("How points are counted", _program.Frames(1, "click Points"));
 
                     // The thumb reaches the server.
-                    Assert.True(Click("Thumbs up (0)"));
+                    _program.Frames(1, "click Thumbs up (0)");
                     StartedProgram.WaitFor(() => online.Get("api/board?player=" + DailyService.State.PlayerId), s => s.Contains("\"likes\":1"));
                     Assert.Contains("Thumbs up (1)", _program.Frames(1));
 
                     // Back on the day's page, another board of the day is chosen and asked for.
                     var other = DailyService.Days.First(d => d.Board != "normal");
-                    _program.Frames(1, "Escape");
-                    Assert.True(Click(DailyPages.BoardName(other)));
+                    _program.Frames(2, "Escape", "click " + DailyPages.BoardName(other));
                     Assert.Equal(other.Board, DailyService.State.Board);
                     Assert.True(Until(_program, () => DailyService.DayBoard?.Name == other.Board));
                 }

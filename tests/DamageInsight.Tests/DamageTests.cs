@@ -122,9 +122,9 @@ namespace DamageInsight.Tests
                 var panel = (RectTransform)UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.name == "Combat log").transform.Find("Panel");
                 Assert.Equal((new Vector2(100, -50), new Vector2(700, 400)), (panel.anchoredPosition, panel.sizeDelta));
 
-                Drag("Combat log", 30, -20);
+                _program.Frames(1, "drag Combat log 30 -20");
                 Assert.Equal("130, 70, 700, 400", Plugin.WindowRect.Value);
-                Drag("◢", 50, -40);
+                _program.Frames(1, "drag ◢ 50 -40");
                 Assert.Equal("130, 70, 750, 440", Plugin.WindowRect.Value);
                 Assert.Equal((new Vector2(130, -70), new Vector2(750, 440)), (panel.anchoredPosition, panel.sizeDelta));
             }
@@ -133,18 +133,6 @@ namespace DamageInsight.Tests
                 if (CombatLogWindow.IsOpen) _program.Frames(1, "L");
                 Plugin.WindowRect.Value = saved;
             }
-        }
-
-        /// <summary>The mouse drags the combat log's text that reads the label.</summary>
-        private void Drag(string label, float dx, float dy)
-        {
-            GameObject handle = UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.name == "Combat log")
-                .GetComponentsInChildren<TMPro.TMP_Text>().Single(t => t.text == label).gameObject;
-            var data = new UnityEngine.EventSystems.PointerEventData(null) { delta = new Vector2(dx, dy) };
-            handle.GetComponent<UnityEngine.EventSystems.IBeginDragHandler>().OnBeginDrag(data);
-            handle.GetComponent<UnityEngine.EventSystems.IDragHandler>().OnDrag(data);
-            handle.GetComponent<UnityEngine.EventSystems.IEndDragHandler>().OnEndDrag(data);
-            _program.Frames(1);
         }
 
         /// <summary>Clicks a view's chip in the combat log; gives what the screen then shows.</summary>

@@ -210,24 +210,18 @@ namespace DamageInsight.Tests
             try
             {
                 Steamworks.SteamUserStats.SetAchievement("RookieWelcome");
-                _program.Frames(1, "K");
-                Assert.True(CodexTests.Click("Codex", "You"));
-                Assert.True(CodexTests.Click("Codex", "Achievements"));
-                Assert.True(CodexTests.Click("Codex", "+ Rookie Welcome"));
-                Assert.Contains("Taken over from your Steam account", _program.Frames(1));
+                Assert.Contains("Taken over from your Steam account", _program.Frames(4, "K", "click You", "click Achievements", "click + Rookie Welcome"));
 
                 // Once: what the Steam account earns later is slot 1's only when slot 1 earns it.
                 Steamworks.SteamUserStats.SetAchievement("NewBeginning");
-                _program.Frames(1, "K");
-                _program.Frames(1, "K");
-                Assert.True(CodexTests.Click("Codex", "Achievements"));
+                Assert.Contains("--- Codex", _program.Frames(3, "K", "K", "click Achievements"));
                 Assert.True(AchievementStore.IsEarned("RookieWelcome"));
                 Assert.False(AchievementStore.IsEarned("NewBeginning"));
             }
             finally
             {
                 if (CodexWindow.IsOpen) _program.Frames(1, "K");
-                File.Delete(file);
+                if (File.Exists(file)) File.Delete(file);
                 if (File.Exists(aside)) File.Move(aside, file);
                 AchievementStore.ForgetSlot();
             }

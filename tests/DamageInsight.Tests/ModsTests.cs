@@ -73,9 +73,9 @@ namespace DamageInsight.Tests
         {
             try
             {
-                _program.Frames(2, "Escape");
-                Click("UI", "Mods");
-                var screen = WaitFor(() => _program.Frames(10), s => s.Contains("Your mods"));
+                _program.Frames(2, "Escape", "click Mods");
+                // The catalogue, not served here, has answered before the window closes.
+                var screen = WaitFor(() => _program.Frames(1), s => !ModService.ListLoading);
                 var mine = screen.Substring(screen.IndexOf("Your mods", StringComparison.Ordinal)).Split('\n');
                 Assert.Contains(MyPluginInfo.PLUGIN_NAME, mine);
                 Assert.DoesNotContain("SkulInsight", mine);

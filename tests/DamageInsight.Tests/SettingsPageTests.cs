@@ -182,12 +182,8 @@ namespace DamageInsight.Tests
             var before = Plugin.RoomRestartKey.Value;
             try
             {
-                OpenPage();
-                Press(Feature("Restart room"));
-                _program.Frames(1);
-                Press(Control("Key"));
-                _program.Frames(1);
-                var screen = _program.Frames(1, "K");
+                Plugin.RoomRestartKey.Value = new KeyboardShortcut(KeyCode.F5);
+                var screen = _program.Frames(5, "Escape", "click SkulInsight QoL", "click Restart room", "click F5", "K");
                 Assert.Equal(KeyCode.K, Plugin.RoomRestartKey.Value.MainKey);
                 Assert.False(DamageInsight.Codex.CodexWindow.IsOpen);
                 Assert.DoesNotContain("--- Codex", screen);

@@ -72,7 +72,7 @@ namespace DamageInsight.Daily
         }
 
         float _nextInfo, _nextBoards, _nextPending;
-        bool _busyInfo, _busyBoards, _busyPending;
+        bool _busyInfo, _busyBoards, _busyPending, _boardsAgain;
 
         // The board of a given name among the days already known.
         public static DailyInfo InfoOf(string board)
@@ -113,7 +113,9 @@ namespace DamageInsight.Daily
         // Once a minute at most; with force, right away, for opening the screen.
         public static void RequestBoards(bool force = false)
         {
-            if (!Enabled || Instance == null || Instance._busyBoards) return;
+            if (!Enabled || Instance == null) return;
+            // Asked with force while a load runs: the boards are asked again when it ends.
+            if (Instance._busyBoards) { Instance._boardsAgain |= force; return; }
             if (!force && Time.unscaledTime < Instance._nextBoards) return;
             Instance._nextBoards = Time.unscaledTime + 60f;
             Instance.StartCoroutine(Instance.LoadBoards());
@@ -255,8 +257,8 @@ namespace DamageInsight.Daily
             // when the screen opens.
             yield return LoadMe();
             _busyBoards = false;
-            // Another board was chosen meanwhile: its boards are asked for now.
-            if (wanted != State.Board) RequestBoards(true);
+            // Another board was chosen meanwhile, or the boards were asked for again.
+            if (_boardsAgain || wanted != State.Board) { _boardsAgain = false; RequestBoards(true); }
         }
 
         // When the run begins, once. Nothing of it is needed for the run to go on.
