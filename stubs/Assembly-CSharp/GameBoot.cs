@@ -48,13 +48,11 @@ namespace StandIn
         public static void StartGame()
         {
             GameBase scene = BootScene();
-            Map castle = new GameObject("Castle").AddComponent<Map>();
             Character player = BuildPlayer();
 
             LevelManager levels = Singleton<Service>.Instance.levelManager;
             levels.player = player;
             levels.Load(Chapter.Type.Castle);
-            levels.currentChapter.map = castle;
             scene.cameraController.StartTrack(player.transform);
             BuildHud(scene.uiManager, player);
         }
@@ -85,6 +83,10 @@ namespace StandIn
                 Object.DontDestroyOnLoad(prefabs);
                 common.player = BuildPlayer();
                 common.player.transform.SetParent(prefabs.transform, false);
+                common.playerDieHeadParts = new GameObject("PlayerDieHeadParts").AddComponent<PlayerDieHeadParts>();
+                common.playerDieHeadParts.transform.SetParent(prefabs.transform, false);
+                common.playerDieHeadParts.parts = common.playerDieHeadParts.gameObject.AddComponent<DroppedParts>();
+                common.playerDieHeadParts.parts.poolObject = common.playerDieHeadParts.gameObject.AddComponent<PoolObject>();
                 CommonResource.instance = common;
             }
         }
@@ -165,17 +167,65 @@ namespace StandIn
             return scene;
         }
 
+        /// <summary>A character of the plain play: its health, stats, hit target, statuses and damage value.</summary>
+        public static Character Body(string name, Character.Type type, double health, float damage, Transform parent)
+        {
+            GameObject body = new GameObject(name);
+            if (parent != null) body.transform.SetParent(parent, false);
+            Character character = body.AddComponent<Character>();
+            character.type = type;
+            character.stat = new Stat { _character = character, _baseHealth = health };
+            character.health = body.AddComponent<Health>();
+            character.health.owner = character;
+            character.health.maximumHealth = health;
+            character.health.currentHealth = health;
+            character.collider = body.AddComponent<BoxCollider2D>();
+            character.hit = new HitReaction();
+            body.AddComponent<Target>()._character = character;
+            character.status = body.AddComponent<CharacterStatus>();
+            character.status._character = character;
+            if (damage > 0) body.AddComponent<AttackDamage>().minAttackDamage = body.GetComponent<AttackDamage>().maxAttackDamage = damage;
+            return character;
+        }
+
+        /// <summary>An action of the character under the parent, on its button: one motion, whose operations hit with
+        /// the damage of the nearest parent that has one (the skull's, or the character's own).</summary>
+        public static Characters.Actions.Motion Act(Character owner, Transform parent, Characters.Actions.Action.Type type, params Type[] operations)
+        {
+            GameObject holder = new GameObject(type.ToString());
+            holder.transform.SetParent(parent, false);
+            Characters.Actions.Action action = holder.AddComponent<Characters.Actions.Action>();
+            action.type = type;
+            action.owner = owner;
+            action._input = type == Characters.Actions.Action.Type.Skill ? UserInput.KeyMapper.Map.Skill : UserInput.KeyMapper.Map.Attack;
+            Characters.Actions.Motion motion = holder.AddComponent<Characters.Actions.Motion>();
+            motion.action = action;
+            motion.length = 0.2f;
+            foreach (Type operation in operations)
+                motion._operationInfos.Add(new Characters.Actions.Motion.OperationInfo { operation = (Characters.Operations.CharacterOperation)holder.AddComponent(operation) });
+            action.motions = new[] { motion };
+            owner.actions.Add(action);
+            return motion;
+        }
+
+        /// <summary>An enemy of a room: it hits the other side in its reach every two seconds; its body goes at its
+        /// death.</summary>
+        public static Character Enemy(Key key, Character.Type type, double health, Transform parent, float x)
+        {
+            Character enemy = Body(key.ToString(), type, health, 10, parent);
+            enemy.key = key;
+            enemy.transform.localPosition = new Vector3(x, 0f, 0f);
+            Act(enemy, enemy.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));
+            enemy.gameObject.AddComponent<Characters.AI.AIController>().character = enemy;
+            enemy.gameObject.AddComponent<CharacterDieEffect>()._character = enemy;
+            return enemy;
+        }
+
         private static Character BuildPlayer()
         {
-            GameObject body = new GameObject("Player");
-            Character player = body.AddComponent<Character>();
-            player.type = Character.Type.Player;
-            player.stat = new Stat();
-            player.health = body.AddComponent<Health>();
-            player.health.owner = player;
-            player.health.maximumHealth = 100;
-            player.health.currentHealth = 100;
-            player.collider = body.AddComponent<BoxCollider2D>();
+            Character player = Body("Player", Character.Type.Player, 100, 0, null);
+            GameObject body = player.gameObject;
+            body.AddComponent<Characters.Controllers.PlayerInput>()._character = player;
             player.animationController = body.AddComponent<CharacterAnimationController>();
             body.AddComponent<HandlePlayerDeath>()._player = player;
             player.movement = body.AddComponent<Characters.Movements.Movement>();
@@ -190,6 +240,23 @@ namespace StandIn
             inventory.upgrade = inventory.gameObject.AddComponent<UpgradeInventory>();
             inventory.synergy = inventory.gameObject.AddComponent<Characters.Gear.Synergy.Synergy>();
             player.playerComponents = new PlayerComponents { inventory = inventory, visibility = new Visibility() };
+
+            // The skull the player starts with: a basic attack, and a skill that fires a poisoning shot and calls a summon.
+            Characters.Gear.Weapons.Weapon skull = new GameObject("Skull").AddComponent<Characters.Gear.Weapons.Weapon>();
+            skull.transform.SetParent(inventory.transform, false);
+            skull.type = Characters.Gear.Gear.Type.Weapon;
+            skull.gameObject.AddComponent<AttackDamage>().minAttackDamage = skull.GetComponent<AttackDamage>().maxAttackDamage = 10;
+            Act(player, skull.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));
+            Characters.Actions.Motion skill = Act(player, skull.transform, Characters.Actions.Action.Type.Skill,
+                typeof(Characters.Operations.FireProjectile), typeof(Characters.Operations.Summon.SummonCharacter));
+            skill.action.cooldown = new Characters.Cooldowns.CooldownSerializer { type = Characters.Cooldowns.CooldownSerializer.Type.Skill };
+            skill.action.cooldown.time.cooldownTime = 5f;
+            Characters.Gear.Weapons.SkillInfo info = skill.gameObject.AddComponent<Characters.Gear.Weapons.SkillInfo>();
+            info.key = "PoisonShot";
+            info.action = skill.action;
+            skull.skills.Add(info);
+            skull.currentSkills.Add(info);
+            inventory.weapon.ForceEquipAt(skull, 0);
             return player;
         }
 
@@ -200,6 +267,7 @@ namespace StandIn
             hud._weaponInventory = player.playerComponents.inventory.weapon;
             hud._changeWeaponCooldown = Child<UnityEngine.UI.Image>(hud.transform, "ChangeWeaponCooldown");
             hud._skills = new[] { SkillIcon(hud.transform, "Skill1"), SkillIcon(hud.transform, "Skill2") };
+            hud._skills[0].cooldown = player.playerComponents.inventory.weapon.current.currentSkills[0].action.cooldown;
             hud.bossHealthBar = Child<BossHealthbarController>(hud.transform, "BossHealthBar");
             hud.darkEnemyHealthBar = Child<global::UI.Hud.DarkEnemyHealthbarController>(hud.transform, "DarkEnemyHealthBar");
             manager.itemSelect._itemInventory = player.playerComponents.inventory.item;

@@ -1,5 +1,6 @@
 // Stand-in for InControl (the input library the game ships): not the real library, only the members this project calls.
 using System.Collections.Generic;
+using UnityEngine;
 
 namespace InControl
 {
@@ -19,15 +20,28 @@ namespace InControl
         public BindingSourceType BindingSourceType { get; set; }
     }
 
-    /// <summary>A named input action and its state this frame.</summary>
+    /// <summary>A named input action bound to a key; its state this frame is the key's in Unity's Input.</summary>
     public partial class PlayerAction
     {
         public readonly List<BindingSource> _bindings = new List<BindingSource>();
+        private KeyCode _key;
 
         public string Name { get; set; }
-        public bool IsPressed { get; set; }
-        public bool WasPressed { get; set; }
-        public float Value { get; set; }
+
+        /// <summary>The default key binding.</summary>
+        public KeyCode Key
+        {
+            get => _key;
+            set
+            {
+                _key = value;
+                _bindings.Add(new BindingSource { BindingSourceType = BindingSourceType.KeyBindingSource });
+            }
+        }
+
+        public bool IsPressed => Input.GetKey(_key);
+        public bool WasPressed => Input.GetKeyDown(_key);
+        public float Value => IsPressed ? 1f : 0f;
         public IReadOnlyList<BindingSource> Bindings => _bindings;
     }
 

@@ -68,9 +68,16 @@ namespace Level
     {
         public (PathNode, PathNode)[] _path;
 
+        /// <summary>The stage's rooms: a fight, a choice of two quiet rooms, the boss.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void GeneratePath()
         {
+            _path = new[]
+            {
+                (new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT), new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT)),
+                (new PathNode(null, MapReward.Type.Item, Gate.Type.ITEMS), new PathNode(null, MapReward.Type.Gold, Gate.Type.COINS)),
+                (new PathNode(null, MapReward.Type.None, Gate.Type.Boss), new PathNode(null, MapReward.Type.None, Gate.Type.Boss)),
+            };
         }
     }
 
@@ -79,6 +86,7 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void GeneratePath()
         {
+            base.GeneratePath();
         }
     }
 
@@ -263,7 +271,7 @@ namespace Level
         }
     }
 
-    /// <summary>The waves of enemies of a map.</summary>
+    /// <summary>The waves of enemies of a map: once every wave is cleared, so is the map, and its doors open.</summary>
     public partial class EnemyWaveContainer : MonoBehaviour
     {
         public enum State
@@ -276,6 +284,18 @@ namespace Level
         public State state;
         public EnemyWave[] enemyWaves = new EnemyWave[0];
         public Traps.SummonWave summonWave;
+
+        public event Action onClear;
+
+        public void Update()
+        {
+            if (state != State.Waiting || !Array.TrueForAll(enemyWaves, wave => wave.state == Wave.State.Cleared)) return;
+            state = State.Cleared;
+            Map map = GetComponentInParent<Map>();
+            foreach (Gate gate in new[] { map._gate1, map._gate2 })
+                if (gate != null) gate.activated = true;
+            onClear?.Invoke();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Attach(Character character)
@@ -301,14 +321,30 @@ namespace Level
         public State state;
     }
 
+    /// <summary>A wave of enemies: cleared once they are all dead.</summary>
     public partial class EnemyWave : Wave
     {
         public List<Character> characters = new List<Character>();
+
+        public void Update()
+        {
+            if (state == State.Spawned && characters.TrueForAll(character => character == null || character.health.dead)) state = State.Cleared;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Spawn(bool effect)
         {
             state = State.Spawned;
+        }
+    }
+
+    /// <summary>The way out of the castle: it takes the player into the first chapter of a run.</summary>
+    public partial class Exit : InteractiveObject
+    {
+        public override void InteractWith(Character character)
+        {
+            LevelManager levels = Singletons.Singleton<Services.Service>.Instance.levelManager;
+            levels.Load(levels.currentChapter.type == Chapter.Type.HardmodeCastle ? Chapter.Type.HardmodeChapter1 : Chapter.Type.Chapter1);
         }
     }
 

@@ -59,74 +59,96 @@ namespace Level
             Load(Chapter.Type.Castle);
         }
 
-        /// <summary>Loads a chapter: a run's chapter starts in its stage's first room; the castle's map is the one the
-        /// game's start builds (GameBoot).</summary>
+        /// <summary>Loads a chapter: the castle (where the player stands up again), or a run's chapter, whose stage makes
+        /// its path and starts in its first room. A Dark Mirror chapter sets the hardmode flag.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load(Chapter.Type chapter)
         {
             if (currentChapter == null) currentChapter = ScriptableObject.CreateInstance<Chapter>();
             currentChapter.type = chapter;
             currentChapter.stageIndex = 0;
-            if (chapter != Chapter.Type.Castle && chapter != Chapter.Type.HardmodeCastle)
+            Hardmode.HardmodeManager.Instance.hardmode = chapter >= Chapter.Type.HardmodeCastle;
+            if (chapter == Chapter.Type.Castle || chapter == Chapter.Type.HardmodeCastle)
             {
-                IStageInfo stage = ScriptableObject.CreateInstance<IStageInfo>();
+                currentChapter.currentStage = null;
+                Map castle = NewMap("Castle");
+                Exit exit = new GameObject("Exit").AddComponent<Exit>();
+                exit.transform.SetParent(castle.transform, false);
+                exit.transform.localPosition = new Vector3(2f, 0f, 0f);
+                if (player != null && player.health.dead) player.health.Revive();
+            }
+            else
+            {
+                StageInfo stage = ScriptableObject.CreateInstance(Hardmode.HardmodeManager.Instance.hardmode ? typeof(HardmodeStageInfo) : typeof(StageInfo)) as StageInfo;
                 stage.name = chapter + " stage 1";
-                currentChapter.stages = new[] { stage };
+                stage.GeneratePath();
+                currentChapter.stages = new IStageInfo[] { stage };
                 currentChapter.currentStage = stage;
                 LoadRoom(0, NodeIndex.Node1);
             }
             InvokeOnMapChanged();
         }
 
+        /// <summary>A new map in place of the one before it, with the player at its start.</summary>
+        private Map NewMap(string name)
+        {
+            if (Map.Instance != null) Destroy(Map.Instance.gameObject);
+            Map map = new GameObject(name).AddComponent<Map>();
+            map.bounds = new Bounds(Vector3.zero, new Vector3(60f, 20f, 1f));
+            currentChapter.map = map;
+            if (player != null) player.transform.position = Vector3.zero;
+            return map;
+        }
+
         /// <summary>
-        /// The stand-in's room at a path index, in place of the map before it: the stage's first room is a fight (one
-        /// enemy in a wave, its door shut while the fight lasts); the others are quiet, with two open doors.
+        /// The room of the node taken at a path index: a fight (one enemy in a wave) or the boss room holds its enemy and
+        /// keeps its doors shut until the wave is cleared; the others are quiet. The doors lead to the next path index;
+        /// the stage's last room has none.
         /// </summary>
         private void LoadRoom(int pathIndex, NodeIndex nodeIndex)
         {
             currentChapter.Enter(currentChapter.stageIndex, pathIndex, (int)nodeIndex);
-            if (Map.Instance != null) Destroy(Map.Instance.gameObject);
-            Map map = new GameObject("Room " + (pathIndex + 1)).AddComponent<Map>();
-            map.bounds = new Bounds(Vector3.zero, new Vector3(60f, 20f, 1f));
-            currentChapter.map = map;
-            bool fight = pathIndex == 0;
-            map._gate1 = Door(map, NodeIndex.Node1, Gate.Type.ITEMS, 24f, !fight);
-            if (!fight)
+            Map map = NewMap("Room " + (pathIndex + 1));
+            (PathNode, PathNode)[] path = ((StageInfo)currentChapter.currentStage)._path;
+            PathNode node = nodeIndex == NodeIndex.Node1 ? path[pathIndex].Item1 : path[pathIndex].Item2;
+            bool boss = node.gate == Gate.Type.Boss;
+            bool fight = boss || node.gate == Gate.Type.FIGHT;
+            if (pathIndex + 1 < path.Length)
             {
-                map._gate2 = Door(map, NodeIndex.Node2, Gate.Type.COINS, 28f, true);
-                return;
+                map._gate1 = Door(map, NodeIndex.Node1, 24f);
+                map._gate2 = Door(map, NodeIndex.Node2, 28f);
+                map.SetExits(path[pathIndex + 1].Item1, path[pathIndex + 1].Item2);
+                map._gate1.activated = map._gate2.activated = !fight;
             }
+            if (!fight) return;
             map.waveContainer = new GameObject("EnemyWaveContainer").AddComponent<EnemyWaveContainer>();
             map.waveContainer.transform.SetParent(map.transform, false);
             map.waveContainer.state = EnemyWaveContainer.State.Waiting;
             EnemyWave wave = new GameObject("Wave 1").AddComponent<EnemyWave>();
             wave.transform.SetParent(map.waveContainer.transform, false);
-            wave.state = Wave.State.Spawned;
             map.waveContainer.enemyWaves = new[] { wave };
-            GameObject body = new GameObject("Enemy");
-            body.transform.SetParent(wave.transform, false);
-            body.transform.localPosition = new Vector3(40f, 0f, 0f);
-            Character enemy = body.AddComponent<Character>();
-            enemy.type = Character.Type.TrashMob;
-            enemy.stat = new Stat();
-            enemy.health = body.AddComponent<Health>();
-            enemy.health.owner = enemy;
-            enemy.health.maximumHealth = 100;
-            enemy.health.currentHealth = 100;
-            enemy.collider = body.AddComponent<BoxCollider2D>();
-            enemy.hit = new HitReaction();
+            Character enemy = boss
+                ? StandIn.GameBoot.Enemy(Key.Yggdrasil, Character.Type.Boss, 60, wave.transform, 12f)
+                : StandIn.GameBoot.Enemy(Key.Soldier, Character.Type.TrashMob, 30, wave.transform, 40f);
             wave.characters.Add(enemy);
+            wave.state = Wave.State.Spawned;
+            if (boss) enemy.health.onDiedTryCatch += EndRun;
         }
 
-        private static Gate Door(Map map, NodeIndex nodeIndex, Gate.Type type, float x, bool open)
+        /// <summary>The boss's death ends the run: the ending's result screen and the chapter's achievement.</summary>
+        private void EndRun()
+        {
+            Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SetAchievement(Platforms.Achievement.Type.SavedElderEnt);
+            Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.ShowEndingResult();
+        }
+
+        private static Gate Door(Map map, NodeIndex nodeIndex, float x)
         {
             GameObject body = new GameObject("Gate" + ((int)nodeIndex + 1));
             body.transform.SetParent(map.transform, false);
             body.transform.localPosition = new Vector3(x, 0f, 0f);
             Gate gate = body.AddComponent<Gate>();
             gate._collider = body.AddComponent<BoxCollider2D>();
-            gate.Set(type, nodeIndex);
-            gate.activated = open;
             return gate;
         }
 

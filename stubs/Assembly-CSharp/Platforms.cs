@@ -114,6 +114,7 @@ namespace Platforms
         public void SetAchievement(Achievement.Type achievementType)
         {
             if (!_achievements.Contains(achievementType)) _achievements.Add(achievementType);
+            Steamworks.SteamUserStats.SetAchievement(achievementType.ToString());
         }
 
         public void SaveDataToFile()

@@ -144,16 +144,33 @@ namespace UI
         public GearImageContainer _gearContainerPrefab;
         public GearImageContainer _upgradeContainerPrefab;
 
+        /// <summary>The result of a run that ended in death.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Show()
         {
-            Open();
+            Open("Game over");
         }
 
+        /// <summary>The result of a run that reached its ending.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShowEndingResult()
         {
+            Open("Ending");
+        }
+
+        private void Open(string title)
+        {
+            _title.text = title;
+            _stageName.text = Singletons.Singleton<Services.Service>.Instance.levelManager.currentChapter.stageName;
             Open();
+        }
+
+        /// <summary>The interaction key closes the result: the player is back in the castle.</summary>
+        public void Update()
+        {
+            if (!UserInput.KeyMapper.Map.Interaction.WasPressed) return;
+            Close();
+            Singletons.Singleton<Services.Service>.Instance.levelManager.ResetGame(Level.Chapter.Type.Castle);
         }
     }
 

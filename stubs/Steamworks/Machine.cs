@@ -1,7 +1,7 @@
 // Part of the stand-in for Steamworks.NET, not the real Steam: the signed-in user, and how the Steam users of several
 // processes on this machine meet. Each process is one user (id and name from STEAM_STANDIN_ID / STEAM_STANDIN_NAME).
 // They share a folder (STEAM_STANDIN_DIR, default <temp>/steam-standin): users/<id>.txt holds a user's name, UDP port
-// and rich presence, lobbies/<id>.txt a lobby's owner, members and data. Packets (P2P data, invites) go over
+// and rich presence, lobbies/<id>.txt a lobby's owner, members and data, achievements/<id>.txt a user's achievements. Packets (P2P data, invites) go over
 // loopback UDP; a reader thread queues them and SteamAPI.RunCallbacks takes them in on the main thread.
 using System;
 using System.Collections.Concurrent;
@@ -38,6 +38,17 @@ namespace Steamworks
             : Path.Combine(Path.GetTempPath(), "steam-standin");
 
         private static string UserFile(ulong user) => Path.Combine(Root, "users", user.ToString(CultureInfo.InvariantCulture) + ".txt");
+
+        private static string AchievementFile => Path.Combine(Root, "achievements", OwnId.ToString(CultureInfo.InvariantCulture) + ".txt");
+
+        /// <summary>The own user's achievements: name and unlock time.</summary>
+        public static Dictionary<string, string> ReadAchievements() => ReadFields(AchievementFile) ?? new Dictionary<string, string>();
+
+        public static void WriteAchievements(Dictionary<string, string> achievements)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(AchievementFile));
+            WriteFields(AchievementFile, achievements);
+        }
 
         private static string LobbyFile(ulong lobby) => Path.Combine(Root, "lobbies", lobby.ToString(CultureInfo.InvariantCulture) + ".txt");
 

@@ -96,23 +96,24 @@ namespace Steamworks
         public static bool GetImageRGBA(int iImage, byte[] pubDest, int nDestBufferSize) => false;
     }
 
-    /// <summary>The user's achievements, unlocked in this process; there are no icons and no global percentages here.</summary>
+    /// <summary>The user's achievements, kept on this machine (Machine); there are no icons and no global percentages here.</summary>
     public static class SteamUserStats
     {
-        private static readonly Dictionary<string, uint> Unlocked = new Dictionary<string, uint>();
-
         public static bool SetAchievement(string pchName)
         {
-            if (!Unlocked.ContainsKey(pchName))
+            var unlocked = Machine.ReadAchievements();
+            if (!unlocked.ContainsKey(pchName))
             {
-                Unlocked[pchName] = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                unlocked[pchName] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(System.Globalization.CultureInfo.InvariantCulture);
+                Machine.WriteAchievements(unlocked);
             }
             return true;
         }
 
         public static bool GetAchievementAndUnlockTime(string pchName, out bool pbAchieved, out uint punUnlockTime)
         {
-            pbAchieved = Unlocked.TryGetValue(pchName, out punUnlockTime);
+            punUnlockTime = 0;
+            pbAchieved = Machine.ReadAchievements().TryGetValue(pchName, out var time) && uint.TryParse(time, out punUnlockTime);
             return true;
         }
 

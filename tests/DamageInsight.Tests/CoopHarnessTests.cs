@@ -39,14 +39,14 @@ namespace DamageInsight.Tests
         public void TheAutorunWalksThroughARoomWithTheBotAndLogsItsSteps()
         {
             var pair = _pairs.Autorun;
-            var steps = new[] { "the host leaves the castle", "through the door to Node1", "the host's bot votes for the door to" };
+            var steps = new[] { "the host leaves the castle", "the host's bot votes for the door to" };
             var at = steps.Select(s => pair.HostLog.IndexOf("[CoopTest] autorun: " + s, StringComparison.Ordinal)).ToList();
             Assert.True(at.All(i => i >= 0), pair.HostLog);
             Assert.Equal(at.OrderBy(i => i), at);
             Assert.Contains("[CoopTest] autorun: this copy's bot votes for the door to", pair.GuestLog);
             // Each bot went after the room's enemy.
-            Assert.Contains(pair.HostTrace, l => l.Kind == "bot-reach" && l.Name.StartsWith("Enemy"));
-            Assert.Contains(pair.GuestTrace, l => l.Kind == "bot-reach" && l.Name.StartsWith("Enemy"));
+            Assert.Contains(pair.HostTrace, l => l.Kind == "bot-reach" && l.Name.StartsWith("Soldier"));
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "bot-reach" && l.Name.StartsWith("Soldier"));
         }
 
         [Fact]

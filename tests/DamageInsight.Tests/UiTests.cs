@@ -221,7 +221,8 @@ namespace DamageInsight.Tests
                 Plugin.ClearViewLowest.Value = 0.4f;
                 // The run history would keep this pretend run.
                 Plugin.RunHistory.Value = false;
-                shot.Fire(levels.player, 10f, 0f, false, false, 1f, null, 0f);
+                // A shot fired without speed stays where it is.
+                shot.Fire(levels.player, 10f, 0f, false, false, 0f, null, 0f);
                 _program.Frames(60);
                 var castle = sprite.color.a;
                 levels.Load(Chapter.Type.Chapter1);

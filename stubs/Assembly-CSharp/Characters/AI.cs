@@ -14,16 +14,30 @@ namespace Characters.AI
         public static PhysicsUtils.NonAllocOverlapper _playerOverlapper = new PhysicsUtils.NonAllocOverlapper(15);
 
         public Character character;
+        public float _attackInterval = 2f;
         public Character target { get; set; }
+
+        public void Start()
+        {
+            RunProcess();
+        }
 
         public void RunProcess()
         {
             StartCoroutine(CProcess());
         }
 
+        /// <summary>The stand-in's plain fight: while the character lives, its attack starts now and then.</summary>
         public virtual IEnumerator CProcess()
         {
-            yield break;
+            while (character != null && !character.health.dead)
+            {
+                yield return new WaitForSeconds(_attackInterval);
+                foreach (var action in character.actions)
+                {
+                    action.TryStart();
+                }
+            }
         }
 
         public IEnumerator CCheckStun()

@@ -47,6 +47,7 @@ namespace Characters.Abilities.Statuses
     public partial class CharacterStatusAbility
     {
         public Character attacker;
+        public Character owner;
     }
 }
 
@@ -69,9 +70,16 @@ namespace Characters.Abilities.Statuses
 {
     public partial class Poison : CharacterStatusAbility
     {
+        public const double TickDamage = 2;
+
+        public float remainTime = 3f;
+        public float _sinceTick;
+
+        /// <summary>One tick of the poison on its owner, dealt as the attacker's hit.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void GiveDamage()
         {
+            Characters.Operations.Attack.InstantAttack.Hit(attacker, owner, TickDamage, Damage.MotionType.Status, Damage.AttackType.Additional);
         }
     }
 

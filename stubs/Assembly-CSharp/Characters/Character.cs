@@ -64,10 +64,39 @@ namespace Characters
         public OnKilledDelegate onKilled;
         public PriorityList<GiveDamageDelegate> onGiveDamage = new PriorityList<GiveDamageDelegate>();
 
+        /// <summary>Runs the motion: its operations run at its start, and it ends after its length.</summary>
         public void DoAction(Motion motion, float speedMultiplier)
         {
             runningMotion = motion;
+            motion.time = 0f;
             onStartMotion?.Invoke(motion, speedMultiplier);
+            foreach (var info in motion._operationInfos)
+            {
+                info.operation.Run(this);
+            }
+        }
+
+        public void Update()
+        {
+            if (runningMotion == null || (runningMotion.time += Time.deltaTime) < runningMotion.length)
+            {
+                return;
+            }
+            if (runningMotion.action != null)
+            {
+                runningMotion.action.running = false;
+            }
+            runningMotion = null;
+        }
+
+        /// <summary>The stand-in's reach: the live characters of the other side (the player and its summons against
+        /// the others) within the distance of the point.</summary>
+        public List<Character> OpponentsNear(Vector3 at, float reach)
+        {
+            var playerSide = type == Type.Player || type == Type.PlayerMinion;
+            return new List<Character>(FindObjectsOfType<Character>()).FindAll(other => other.liveAndActive
+                && (other.type == Type.Player || other.type == Type.PlayerMinion) != playerSide
+                && Mathf.Abs(other.transform.position.x - at.x) <= reach);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -180,10 +209,12 @@ namespace Characters
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>The characters' keys: the stand-in has the bosses the mod names, in the game's ranges (2000s: bosses).</summary>
+    /// <summary>The characters' keys: the stand-in has the bosses the mod names and a chapter 1 enemy, in the game's ranges
+    /// (2000s: bosses, 10000s: chapter 1).</summary>
     public enum Key
     {
         None,
+        Soldier = 10001,
         Yggdrasil = 2001,
         Chimera,
         Pope,
@@ -308,7 +339,25 @@ namespace Characters
                 case Kind.Freeze: freezed = on; break;
                 case Kind.Burn: burning = on; break;
                 case Kind.Wound: wounded = on; break;
-                case Kind.Poison: poisoned = on; break;
+                case Kind.Poison:
+                    poisoned = on;
+                    if (on) poison = new Characters.Abilities.Statuses.Poison { attacker = attacker, owner = _character };
+                    break;
+            }
+        }
+
+        /// <summary>A poison hurts once a second while it lasts, then wears off.</summary>
+        public void Update()
+        {
+            if (!poisoned || !(poison is Characters.Abilities.Statuses.Poison ticking) || (ticking._sinceTick += Time.deltaTime) < 1f)
+            {
+                return;
+            }
+            ticking._sinceTick -= 1f;
+            ticking.GiveDamage();
+            if ((ticking.remainTime -= 1f) <= 0f)
+            {
+                Remove(Kind.Poison);
             }
         }
     }

@@ -33,13 +33,20 @@ namespace Characters
         }
     }
 
+    /// <summary>A character's death: the body goes.</summary>
     public partial class CharacterDieEffect : MonoBehaviour
     {
         public Character _character;
 
+        public void Start()
+        {
+            _character.health.onDiedTryCatch += Spawn;
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Spawn()
         {
+            _character.gameObject.SetActive(false);
         }
     }
 

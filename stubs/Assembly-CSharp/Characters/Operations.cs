@@ -85,6 +85,25 @@ namespace Characters.Operations
     }
 }
 
+namespace Characters.Operations
+{
+    /// <summary>Fires a shot from where the owner stands, the way it looks, with the damage of its skull; the shot puts
+    /// the status on what it hits.</summary>
+    public partial class FireProjectile : CharacterOperation
+    {
+        public CharacterStatus.ApplyInfo _status = new CharacterStatus.ApplyInfo(CharacterStatus.Kind.Poison);
+
+        public override void Run(Character owner)
+        {
+            Characters.Projectiles.Projectile shot = new GameObject("PoisonShot").AddComponent<Characters.Projectiles.Projectile>();
+            shot.transform.position = owner.transform.position;
+            shot._status = _status;
+            shot.Fire(owner, Attack.InstantAttack.DamageOf(this), owner.lookingDirection == Character.LookingDirection.Left ? 180f : 0f,
+                false, false, 1f, null, 0f);
+        }
+    }
+}
+
 namespace Characters.Operations.Fx
 {
     public partial class CameraShake : CharacterOperation
@@ -270,11 +289,34 @@ namespace Characters.Operations.Attack
         }
     }
 
+    /// <summary>Hits each live character of the other side in reach, with the damage of its skull or character.</summary>
     public partial class InstantAttack : CharacterOperation
     {
+        public float _range = 4f;
+        public Damage.MotionType _motionType;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Run(Character owner)
         {
+            foreach (Character target in owner.OpponentsNear(owner.transform.position, _range))
+            {
+                Hit(owner, target, DamageOf(this), _motionType, Damage.AttackType.Melee);
+            }
+        }
+
+        /// <summary>The damage of the skull or character the operation belongs to; none for a copy without one.</summary>
+        public static float DamageOf(CharacterOperation operation)
+        {
+            AttackDamage attack = operation.GetComponentInParent<AttackDamage>();
+            return attack != null ? attack.minAttackDamage : 0f;
+        }
+
+        /// <summary>The stand-in's hit: the owner's attack on the target through the game's hit path.</summary>
+        public static bool Hit(Character owner, Character target, double amount, Damage.MotionType motionType, Damage.AttackType attackType)
+        {
+            var damage = new Damage(owner, amount, target.transform.position, Damage.Attribute.Physical, attackType, motionType,
+                1.0, 0f, 0.0, 1.0, 1.0, false, false, 0.0, 0.0, 0, null, 1.0);
+            return owner.TryAttackCharacter(target.GetComponent<Target>(), ref damage);
         }
     }
 
@@ -363,11 +405,22 @@ namespace Characters.Operations.Summon
         }
     }
 
+    /// <summary>Calls the player's summon beside the owner: it hits the other side in its reach every second, and
+    /// goes after eight seconds.</summary>
     public partial class SummonCharacter : CharacterOperation
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Run(Character owner)
         {
+            Character summon = StandIn.GameBoot.Body("Recruit Archer", Character.Type.PlayerMinion, 20, 5, null);
+            summon.transform.position = owner.transform.position + new Vector3(1f, 0f, 0f);
+            summon.gameObject.AddComponent<Minion>().character = summon;
+            summon.GetComponent<Minion>().leader = new MinionLeader { player = owner };
+            StandIn.GameBoot.Act(summon, summon.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));
+            Characters.AI.AIController ai = summon.gameObject.AddComponent<Characters.AI.AIController>();
+            ai.character = summon;
+            ai._attackInterval = 1f;
+            Destroy(summon.gameObject, 8f);
         }
     }
 

@@ -221,9 +221,19 @@ namespace Characters.Player
             if (_player != null && _player.health != null) _player.health.onDiedTryCatch += OnPlayerDied;
         }
 
+        /// <summary>The death camera and, once the body has fallen, the result screen.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPlayerDied()
         {
+            StartCoroutine(CShowResult());
+        }
+
+        public IEnumerator CShowResult()
+        {
+            yield return new WaitForSeconds(1f);
+            Scenes.GameBase scene = Scenes.Scene<Scenes.GameBase>.instance;
+            scene.camera.GetComponent<PlayerCameraController>().RenderDeathCamera();
+            scene.uiManager.gameResult.Show();
         }
     }
 

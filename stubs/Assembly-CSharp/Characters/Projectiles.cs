@@ -9,17 +9,54 @@ namespace Characters.Projectiles
         Character owner { get; }
     }
 
+    /// <summary>A shot: it flies straight at its speed, hits the first character of the other side it meets (putting its status on
+    /// it) and despawns then, or at the end of its range.</summary>
     public partial class Projectile : MonoBehaviour, IProjectile
     {
+        public const float Speed = 30f;
+        public const float Range = 15f;
+
         public PoolObject reusable;
+        public float _damage;
+        public float _direction;
+        public float _speed;
+        public float _travelled;
+        public CharacterStatus.ApplyInfo _status;
 
         public Character owner { get; set; }
 
-        /// <summary>Shoots from where it stands; the flight itself is not rebuilt.</summary>
+        /// <summary>Shoots from where it stands.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Fire(Character owner, float attackDamage, float direction, bool flipX, bool flipY, float speedMultiplier, object hitHistory, float delay)
         {
             this.owner = owner;
+            _damage = attackDamage;
+            _direction = direction;
+            _speed = Speed * speedMultiplier;
+        }
+
+        public void Update()
+        {
+            if (owner == null)
+            {
+                return;
+            }
+            var hit = owner.OpponentsNear(transform.position, 1f).Find(target => true);
+            if (hit != null)
+            {
+                Characters.Operations.Attack.InstantAttack.Hit(owner, hit, _damage, Damage.MotionType.Skill, Damage.AttackType.Projectile);
+                if (_status != null)
+                {
+                    owner.GiveStatus(hit, _status);
+                }
+            }
+            var step = _speed * Time.deltaTime;
+            transform.position += new Vector3(_direction == 180f ? -step : step, 0f, 0f);
+            if (hit != null || (_travelled += step) >= Range)
+            {
+                owner = null;
+                Despawn();
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

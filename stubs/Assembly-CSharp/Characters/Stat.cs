@@ -85,6 +85,10 @@ namespace Characters
 
         private readonly List<Values> _values = new List<Values>();
 
+        /// <summary>The character whose health the Health values change, and its health without them.</summary>
+        public Character _character;
+        public double _baseHealth;
+
         public void AttachValues(Values values)
         {
             _values.Add(values);
@@ -100,14 +104,27 @@ namespace Characters
             return _values.Contains(values);
         }
 
+        /// <summary>Applies the attached values: the character's maximum health, keeping its share of health.</summary>
         public void SetNeedUpdate()
         {
+            if (_character == null || _character.health == null)
+            {
+                return;
+            }
+            var health = _character.health;
+            var percent = health.percent;
+            health.maximumHealth = Final(Kind.Health, _baseHealth);
+            health.currentHealth = health.maximumHealth * percent;
         }
 
         /// <summary>The base value, plus the attached points, times the attached percents.</summary>
         public double GetFinal(Kind kind)
         {
-            var points = kind.@base;
+            return Final(kind, kind.@base);
+        }
+
+        private double Final(Kind kind, double points)
+        {
             var percent = 1.0;
             foreach (var values in _values)
             {
