@@ -65,7 +65,7 @@ namespace DamageInsight.Tests
         }
 
         /// <summary>The host as built beside this test (same configuration and framework): stubs/Host/bin/&lt;config&gt;/&lt;tfm&gt;/Host.dll.</summary>
-        private static string HostDll()
+        internal static string HostDll()
         {
             var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             var tfm = here.Name;

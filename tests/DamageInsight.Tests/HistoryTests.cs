@@ -207,6 +207,9 @@ namespace DamageInsight.Tests
             string file = Path.Combine(AchievementStore.Folder, "achievements.json"), aside = file + ".aside";
             if (File.Exists(file)) File.Move(file, aside, true);
             AchievementStore.ForgetSlot();
+            // A Steam account of its own, which holds one achievement.
+            string steam = Environment.GetEnvironmentVariable("STEAM_STANDIN_DIR");
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", Path.Combine(_program.Game, "steam-takeover"));
             try
             {
                 Steamworks.SteamUserStats.SetAchievement("RookieWelcome");
@@ -221,6 +224,7 @@ namespace DamageInsight.Tests
             finally
             {
                 if (CodexWindow.IsOpen) _program.Frames(1, "K");
+                Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", steam);
                 if (File.Exists(file)) File.Delete(file);
                 if (File.Exists(aside)) File.Move(aside, file);
                 AchievementStore.ForgetSlot();
@@ -235,6 +239,8 @@ namespace DamageInsight.Tests
             Map room = null;
             try
             {
+                // A run's id is the second it starts in: another test's run may have started in this one.
+                System.Threading.Thread.Sleep(1000);
                 // A room entered in a run with a save: the restart's snapshot is taken.
                 save.hasSave = true;
                 Model.SetInt("TestRoomGold", 10);
