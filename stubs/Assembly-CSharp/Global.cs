@@ -17,7 +17,11 @@ public enum Rarity
 /// <summary>True while at least one key is attached.</summary>
 public partial class TrueOnlyLogicalSumList
 {
+#if GAME_BUILD
+    private readonly List<object> _list = new List<object>();
+#else
     public readonly List<object> _list = new List<object>();
+#endif
 
     public bool value => _list.Count > 0;
 

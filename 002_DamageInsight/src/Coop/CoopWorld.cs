@@ -135,12 +135,12 @@ namespace DamageInsight.Coop
         private static FieldInfo _blockList;
 
         /// <summary>TrueOnlyLogicalSumList has no API to list its keys: the list is read through its private
-        /// field (found public or not) and each key is detached, but our own barrier key.</summary>
+        /// field and each key is detached, but our own barrier key.</summary>
         private static int ReleaseInputBlocks()
         {
             TrueOnlyLogicalSumList blocked = Characters.Controllers.PlayerInput.blocked;
             if (_blockList == null)
-                _blockList = blocked.GetType().GetField("_list", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                _blockList = blocked.GetType().GetField("_list", BindingFlags.NonPublic | BindingFlags.Instance);
             // If the private field is not found, or is not an IList, nothing is released and 0 is
             // reported.
             if (!(_blockList?.GetValue(blocked) is System.Collections.IList list)) return 0;

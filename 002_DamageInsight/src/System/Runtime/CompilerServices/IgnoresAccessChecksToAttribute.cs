@@ -1,6 +1,9 @@
 using System;
 using System.Runtime.CompilerServices;
 
+// The game's non-public members that the mod reads directly (it is built against the game publicized).
+[assembly: IgnoresAccessChecksTo("Assembly-CSharp")]
+
 namespace System.Runtime.CompilerServices
 {
     /// <summary>
