@@ -2,9 +2,7 @@ using System.IO;
 using System.Linq;
 using Characters;
 using DamageInsight.Codex;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace DamageInsight.Tests
@@ -18,19 +16,6 @@ namespace DamageInsight.Tests
         public CodexTests(StartedProgram program)
         {
             _program = program;
-        }
-
-        /// <summary>Presses the button of a canvas whose label reads the text, then runs a frame (what a redraw let go
-        /// of goes at the frame's end, as in Unity); false when there is none.</summary>
-        internal static bool Click(string canvas, string label)
-        {
-            var button = Object.FindObjectsOfType<Canvas>().Where(c => c.name == canvas && c.gameObject.activeInHierarchy)
-                .SelectMany(c => c.GetComponentsInChildren<Button>())
-                .FirstOrDefault(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label));
-            if (button == null) return false;
-            button.onClick.Invoke();
-            Host.Program.Run(1, new StringReader(""), TextWriter.Null);
-            return true;
         }
 
         /// <summary>A character of the stand-in game, hit once by the player.</summary>
@@ -71,26 +56,18 @@ namespace DamageInsight.Tests
                     Assert.Contains(section, screen);
 
                 // The Bestiary's bosses: the boss hit is met, its page counts it.
-                Assert.True(Click("Codex", "Bestiary"));
-                Assert.True(Click("Codex", "Bosses"));
-                Assert.True(Click("Codex", "Yggdrasil"));
-                screen = _program.Frames(1);
+                screen = _program.Frames(4, "click Bestiary", "click Bosses", "click Yggdrasil");
                 Assert.Contains(met, screen);
 
                 // Another section, then Back returns to the page.
-                Assert.True(Click("Codex", "Arsenal"));
-                Assert.DoesNotContain(met, _program.Frames(1));
-                Assert.True(Click("Codex", "Back"));
-                Assert.Contains(met, _program.Frames(1));
+                Assert.DoesNotContain(met, _program.Frames(2, "click Arsenal"));
+                Assert.Contains(met, _program.Frames(2, "click Back"));
 
                 // From another section, a search by a misspelt name finds it among the pages met and opens it.
-                Assert.True(Click("Codex", "Arsenal"));
-                var search = Object.FindObjectsOfType<TMP_InputField>().Single(f => f.GetComponentInParent<Canvas>().name == "Codex");
-                search.text = "ygdrasl";
-                Assert.Contains("Yggdrasil  · Bosses", _program.Frames(1));
-                Assert.True(Click("Codex", "Yggdrasil  · Bosses"));
-                search.text = "";
-                Assert.Contains(met, _program.Frames(1));
+                Assert.Contains("Yggdrasil  · Bosses", _program.Frames(4, "click Arsenal", "click Search by name…", "type ygdrasl"));
+                Assert.Contains(met, _program.Frames(4, "click Yggdrasil  · Bosses", "click ygdrasl", "type"));
+                // Escape leaves the search field, so that K closes the Codex again.
+                _program.Frames(1, "Escape");
 
                 // The progress is written in the slot's Codex folder and read again from it, as the next start reads it.
                 CodexTracker.SaveIfNeeded(true);

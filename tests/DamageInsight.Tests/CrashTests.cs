@@ -73,12 +73,12 @@ namespace DamageInsight.Tests
             var title = "Crash test report " + Guid.NewGuid().ToString("N");
             try
             {
-                _program.Frames(1, "K");
-                Click("Codex", "Report a bug or idea");
+                _program.Frames(2, "K", "click Report a bug or idea");
+                // The form's fields show no text and no placeholder, so no input line reaches them: they are filled here.
                 var fields = Canvas("Report window").GetComponentsInChildren<TMP_InputField>();
                 fields[0].text = title;
                 fields[1].text = "It broke.\nTwice.";
-                Click("Report window", "Send");
+                _program.Frames(1, "click Send");
                 var screen = WaitFor(() => _program.Frames(5), s => s.Contains("ticket"));
                 var ticket = Regex.Match(screen, @"ticket (\d+)").Groups[1].Value;
 
@@ -94,8 +94,7 @@ namespace DamageInsight.Tests
                 Assert.Contains("report.txt", files);
                 Assert.Contains("BepInEx/LogOutput.log", files);
 
-                Click("Report window", "Close");
-                _program.Frames(2);
+                _program.Frames(2, "click Close");
             }
             finally
             {

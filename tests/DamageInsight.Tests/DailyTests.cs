@@ -79,9 +79,6 @@ namespace DamageInsight.Tests
             return true;
         }
 
-        /// <summary>Presses the Codex's button that reads the label; false when there is none.</summary>
-        internal static bool Click(string label) => CodexTests.Click("Codex", label);
-
         /// <summary>An enemy of the stand-in game that the player kills with one hit.</summary>
         internal static void Kill(Key key)
         {
@@ -112,8 +109,7 @@ namespace DamageInsight.Tests
         string DailyPage()
         {
             if (!DamageInsight.Codex.CodexWindow.IsOpen) _program.Frames(1, "K");
-            Assert.True(Click("Daily"));
-            return _program.Frames(1);
+            return _program.Frames(2, "click Daily");
         }
 
         [Fact]
@@ -135,7 +131,7 @@ namespace DamageInsight.Tests
                     Assert.Contains("Not played yet.", screen);
 
                     // Play: the daily slot, and in its castle the day's seed.
-                    Assert.True(Click("Play today's run"));
+                    _program.Frames(1, "click Play today's run");
                     StartFromTitle();
                     Assert.Equal(9, SlotStore.Active);
                     Assert.True(Until(_program, () => Data.GameData.Save.instance.randomSeed == day.Seed));
@@ -154,7 +150,7 @@ namespace DamageInsight.Tests
                     Assert.True(Until(_program, () => DailyRun.Ended != null));
                     Plugin.DailyName.Value = "Tester";
                     DailyPage();
-                    Assert.True(Click("Send as Tester"));
+                    _program.Frames(1, "click Send as Tester");
                     Assert.True(Until(_program, () => DailyService.DayBoard?.You != null));
                     Assert.Contains("\"name\":\"Tester\",\"result\":\"death\"", online.Get("api/board?player=" + DailyService.State.PlayerId));
                     Levels.Load(Level.Chapter.Type.Castle);
@@ -163,12 +159,11 @@ namespace DamageInsight.Tests
                     Assert.Contains(".<pos=8%>Tester<pos=50%>", screen);
 
                     // Back to the own slot, where a second try the same day is refused.
-                    Assert.True(Click("Leave the daily slot"));
+                    _program.Frames(1, "click Leave the daily slot");
                     StartFromTitle();
                     Assert.Equal(own, SlotStore.Active);
                     DailyPage();
-                    Assert.True(Click("Play today's run"));
-                    Assert.Contains("You played today's run. The next one comes at midnight (UTC).", _program.Frames(1));
+                    Assert.Contains("You played today's run. The next one comes at midnight (UTC).", _program.Frames(2, "click Play today's run"));
                     Assert.Equal(own, SlotStore.Active);
                 }
                 finally

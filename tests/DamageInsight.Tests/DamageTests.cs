@@ -95,8 +95,8 @@ namespace DamageInsight.Tests
                 string row = screen.Split('\n').Single(l => l.Contains(enemy.name));
                 Assert.Contains(">37</color>", row);
                 Assert.Contains("Skills · " + skull.name, row);
-                Assert.Contains("\n   " + skull.name + ": Skills<pos=52%>37<", View("Damage table"));
-                Assert.Matches("<b>Damage dealt by source</b>\n(   .*\n)*   Skills<pos=52%>", View("Shares"));
+                Assert.Contains("\n   " + skull.name + ": Skills<pos=52%>37<", _program.Frames(1, "click Damage table"));
+                Assert.Matches("<b>Damage dealt by source</b>\n(   .*\n)*   Skills<pos=52%>", _program.Frames(1, "click Shares"));
 
                 screen = _program.Frames(1, "L");
                 Assert.False(CombatLogWindow.IsOpen);
@@ -109,14 +109,6 @@ namespace DamageInsight.Tests
                 UnityEngine.Object.Destroy(skull.gameObject);
                 UnityEngine.Object.Destroy(enemy.gameObject);
             }
-        }
-
-        /// <summary>Clicks a view's chip in the combat log; gives what the screen then shows.</summary>
-        private string View(string label)
-        {
-            UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.name == "Combat log").GetComponentsInChildren<UnityEngine.UI.Button>()
-                .Single(b => b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label)).onClick.Invoke();
-            return _program.Frames(1);
         }
 
         [Fact]

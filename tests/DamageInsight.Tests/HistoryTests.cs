@@ -87,27 +87,18 @@ namespace DamageInsight.Tests
 
                 // Codex, You, Runs: the run, its damage by gear, and the star that keeps it.
                 result.Close();
-                _program.Frames(1, "K");
-                Assert.True(CodexTests.Click("Codex", "You"));
-                Assert.True(CodexTests.Click("Codex", "Runs"));
-                Assert.True(CodexTests.Click("Codex", RunPages.Date(run.Started) + "  " + RunPages.ResultWord(run)));
-                Assert.Contains("Killed by", _program.Frames(1));
-                Assert.True(CodexTests.Click("Codex", "Damage"));
-                Assert.Contains("TestBoneSkull: Basic attack", _program.Frames(1));
-                Assert.True(CodexTests.Click("Codex", "Keep (star)"));
+                Assert.Contains("Killed by", _program.Frames(5, "K", "click You", "click Runs", "click " + RunPages.Date(run.Started) + "  " + RunPages.ResultWord(run)));
+                Assert.Contains("TestBoneSkull: Basic attack", _program.Frames(2, "click Damage"));
+                _program.Frames(1, "click Keep (star)");
                 Assert.True(RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(run.Id))).Favourite);
 
                 // Records: the run counts, and its killer is among the deaths.
-                Assert.True(CodexTests.Click("Codex", "Records"));
-                Assert.True(CodexTests.Click("Codex", "Deaths"));
-                var records = _program.Frames(1);
+                var records = _program.Frames(3, "click Records", "click Deaths");
                 Assert.Contains("Who killed you", records);
                 Assert.Contains("<u>Pope</u>", records);
 
                 // Back on the run's page, its end screen shows again.
-                Assert.True(CodexTests.Click("Codex", "Back"));
-                Assert.True(CodexTests.Click("Codex", "Back"));
-                Assert.True(CodexTests.Click("Codex", "End screen"));
+                _program.Frames(3, "click Back", "click Back", "click End screen");
                 Assert.True(EndScreenView.IsOpen);
                 var end = _program.Frames(30);
                 Assert.Contains("--- DamageInsight_EndScreen", end);
@@ -167,11 +158,7 @@ namespace DamageInsight.Tests
                 Singletons.PersistentSingleton<PlatformManager>.Instance.SetAchievement(Achievement.Type.HiddenExistence);
                 Assert.True(AchievementStore.IsEarned(id));
                 Assert.Contains("\"" + id + "\"", File.ReadAllText(Path.Combine(CodexTracker.Folder, "achievements.json")));
-                _program.Frames(1, "K");
-                Assert.True(CodexTests.Click("Codex", "You"));
-                Assert.True(CodexTests.Click("Codex", "Achievements"));
-                Assert.True(CodexTests.Click("Codex", ">"));
-                Assert.Contains("+ Hidden Existence", _program.Frames(1));
+                Assert.Contains("+ Hidden Existence", _program.Frames(5, "K", "click You", "click Achievements", "click >"));
                 _program.Frames(1, "K");
 
                 // Another slot: the own slot's files are parked in its slot folder, and the achievement is not the other's.
@@ -179,11 +166,7 @@ namespace DamageInsight.Tests
                 Assert.Equal(other, SlotStore.Active);
                 Assert.Contains("\"" + id + "\"", File.ReadAllText(Path.Combine(SlotStore.CodexPath(own), "achievements.json")));
                 Assert.False(AchievementStore.IsEarned(id));
-                _program.Frames(1, "K");
-                Assert.True(CodexTests.Click("Codex", "You"));
-                Assert.True(CodexTests.Click("Codex", "Achievements"));
-                Assert.True(CodexTests.Click("Codex", ">"));
-                var screen = _program.Frames(1);
+                var screen = _program.Frames(5, "K", "click You", "click Achievements", "click >");
                 Assert.Contains("Hidden Existence", screen);
                 Assert.DoesNotContain("+ Hidden Existence", screen);
                 _program.Frames(1, "K");

@@ -5,9 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using DamageInsight.Mods;
 using DamageInsight.UI;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 using static DamageInsight.Tests.StartedProgram;
 
@@ -38,8 +36,7 @@ namespace DamageInsight.Tests
                 catalogue.Package("Other-Gamma_Tool", "0.3.0", "2025-01-01T00:00:00Z", 50, "the third");
                 try
                 {
-                    _program.Frames(2, "Escape");
-                    Click("UI", "Mods");
+                    _program.Frames(2, "Escape", "click Mods");
                     var screen = WaitFor(() => _program.Frames(10), s => s.Contains("Gamma Tool"));
 
                     // The catalogue's packages by last update, the installed mod beside them with its version.
@@ -49,18 +46,16 @@ namespace DamageInsight.Tests
                     Assert.Contains(MyPluginInfo.PLUGIN_NAME, mine);
                     Assert.Contains("3 mods", screen);
 
-                    Click("ModManager", "Sort: last updated");
-                    Assert.Equal(new[] { "Beta Mod", "Gamma Tool", "Alpha Mod" }, Listed(_program.Frames(10)));
+                    Assert.Equal(new[] { "Beta Mod", "Gamma Tool", "Alpha Mod" }, Listed(_program.Frames(10, "click Sort: last updated")));
 
-                    Field("ModManager").text = "TESTER";
-                    screen = _program.Frames(10);
+                    screen = _program.Frames(10, "click Search mods…", "type TESTER");
                     Assert.Equal(new[] { "Beta Mod", "Alpha Mod" }, Listed(screen));
                     Assert.Contains("2 mods", screen);
-                    Field("ModManager").text = "";
+                    _program.Frames(1, "type");
                 }
                 finally
                 {
-                    Click("ModManager", "Close");
+                    if (ModManagerWindow.IsOpen) _program.Frames(1, "click Close");
                     _program.Frames(2, "Escape");
                     Directory.Delete(plugin, true);
                 }
@@ -93,8 +88,7 @@ namespace DamageInsight.Tests
                     var screen = _program.Frames(260);
                     Assert.Contains("Update available", screen);
                     Assert.Contains(newer + " is out. Your version is outdated: " + MyPluginInfo.PLUGIN_VERSION, screen);
-                    Click("Update notice", "Got it");
-                    _program.Frames(1);
+                    _program.Frames(1, "click Got it");
                     Assert.False(UpdateNotice.IsOpen);
                 }
                 finally
@@ -123,8 +117,6 @@ namespace DamageInsight.Tests
             var store = screen.Substring(0, screen.IndexOf("Your mods", StringComparison.Ordinal));
             return store.Split('\n').Where(l => l.Contains("  <size=70%>")).Select(l => l.Substring(0, l.IndexOf("  <size=70%>", StringComparison.Ordinal))).ToArray();
         }
-
-        static TMP_InputField Field(string canvas) => Canvas(canvas).GetComponentsInChildren<TMP_InputField>().First();
 
         /// <summary>stubs/Servers on a free 127.0.0.1 port with a folder of packages, the catalogue's fixed address
         /// mapped to it for as long as it lives.</summary>

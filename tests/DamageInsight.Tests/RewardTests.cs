@@ -59,11 +59,7 @@ namespace DamageInsight.Tests
                 Assert.Equal(paid, RewardStore.QuestTotals);
 
                 // The Codex's rewards page says so.
-                _program.Frames(1, "K");
-                Assert.True(DailyTests.Click("You"));
-                Assert.True(DailyTests.Click("Rewards"));
-                Assert.True(DailyTests.Click("Kill quests"));
-                Assert.Contains($"Quests done: {paid.Item1} · paid {paid.Item2:N0} dark quartz and {paid.Item3:N0} gold", _program.Frames(1));
+                Assert.Contains($"Quests done: {paid.Item1} · paid {paid.Item2:N0} dark quartz and {paid.Item3:N0} gold", _program.Frames(5, "K", "click You", "click Rewards", "click Kill quests"));
             }
             finally
             {

@@ -30,9 +30,7 @@ namespace DamageInsight.Tests
         void OpenPage()
         {
             Ui.ShowPausePopup();
-            _program.Frames(1);
-            Ui._pause.transform.Find("Menu/DamageInsight Settings").GetComponent<Button>().onClick.Invoke();
-            _program.Frames(1);
+            _program.Frames(2, "", "click " + MyPluginInfo.PLUGIN_NAME);
             Assert.True(SettingsPage.IsOpen);
         }
 
@@ -85,8 +83,7 @@ namespace DamageInsight.Tests
                 var screen = _program.Frames(1, "Escape");
                 Assert.True(PauseOpen);
                 Assert.Contains(MyPluginInfo.PLUGIN_NAME, screen);
-                Ui._pause.transform.Find("Menu/DamageInsight Settings").GetComponent<Button>().onClick.Invoke();
-                screen = _program.Frames(1);
+                screen = _program.Frames(1, "click " + MyPluginInfo.PLUGIN_NAME);
                 Assert.True(SettingsPage.IsOpen);
                 // The groups and their features on the left, the first feature's settings on the right.
                 foreach (var group in new[] { "Gameplay", "Information", "Helpers", "Online", "General" })
@@ -154,17 +151,12 @@ namespace DamageInsight.Tests
             try
             {
                 OpenPage();
-                Press(Feature("Restart room"));
-                _program.Frames(1);
-                Press(Control("Key"));
-                Assert.Contains("Press a key", _program.Frames(1));
+                Assert.Contains("Press a key", _program.Frames(2, "click Restart room", "click " + Plugin.RoomRestartKey.Value));
                 _program.Frames(1, "F7");
                 Assert.Equal(KeyCode.F7, Plugin.RoomRestartKey.Value.MainKey);
 
                 // Back while a key is awaited ends the wait; the key and the page stay.
-                Press(Control("Key"));
-                _program.Frames(1);
-                _program.Frames(1, "Escape");
+                _program.Frames(2, "click F7", "Escape");
                 Assert.True(SettingsPage.IsOpen);
                 Assert.Equal(KeyCode.F7, Plugin.RoomRestartKey.Value.MainKey);
                 Assert.DoesNotContain("Press a key", _program.Frames(1));
@@ -183,10 +175,7 @@ namespace DamageInsight.Tests
             try
             {
                 OpenPage();
-                Press(Feature("General"));
-                _program.Frames(1);
-                Press(Control("Changelog"));
-                var screen = _program.Frames(1);
+                var screen = _program.Frames(2, "click General", "click Open");
                 Assert.True(WhatsNew.IsOpen);
                 Assert.Contains(MyPluginInfo.PLUGIN_VERSION + "  ·  Changelog", screen);
                 Assert.Contains("0.9.0", screen);

@@ -3,9 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace DamageInsight.Tests
@@ -36,11 +34,18 @@ namespace DamageInsight.Tests
             Frames(3);
         }
 
-        /// <summary>Runs frames, pressing each key (a key name per line) on the next frame; gives what `screen` prints
-        /// after them.</summary>
-        public string Frames(int frames, params string[] keys)
+        /// <summary>Runs frames: each of the start's input lines (keys, click, type, drag) on the next frame, then the
+        /// frames left without keys; gives what `screen` prints after them. A line that nothing shown takes (it runs no
+        /// frame) fails the test.</summary>
+        public string Frames(int frames, params string[] lines)
         {
-            Host.Program.Run(frames, new StringReader(string.Join("\n", keys)), TextWriter.Null);
+            foreach (var line in lines)
+            {
+                var ran = Host.Program.Run(-1, new StringReader(line + "\n"), TextWriter.Null);
+                Assert.True(ran == 1 || line == "screen", "Nothing shown takes the line: " + line);
+                frames -= ran;
+            }
+            Host.Program.Run(frames, null, TextWriter.Null);
             var screen = new StringWriter();
             Host.Program.Screen(screen);
             return screen.ToString();
@@ -74,13 +79,6 @@ namespace DamageInsight.Tests
         /// <summary>The active canvas whose name ends so.</summary>
         public static Canvas Canvas(string name) =>
             UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.gameObject.activeInHierarchy && c.name.EndsWith(name, StringComparison.Ordinal));
-
-        /// <summary>Presses the canvas's button that reads the label.</summary>
-        public static void Click(string canvas, string label)
-        {
-            Canvas(canvas).GetComponentsInChildren<Button>()
-                .Single(b => b.GetComponentsInChildren<TMP_Text>().Any(t => t.text == label)).onClick.Invoke();
-        }
 
         /// <summary>A free port on 127.0.0.1.</summary>
         public static int FreePort()

@@ -10,7 +10,6 @@ using Services;
 using Singletons;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace DamageInsight.Tests
@@ -29,8 +28,6 @@ namespace DamageInsight.Tests
         string ConfigFile => File.ReadAllText(Path.Combine(_program.Game, "BepInEx", "config", MyPluginInfo.PLUGIN_GUID + ".cfg"));
 
         static TextMeshProUGUI Text(string name) => Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.name == name);
-
-        static Button Chip(string label) => Object.FindObjectsOfType<TextMeshProUGUI>().First(t => t.text == label).transform.parent.GetComponent<Button>();
 
         static readonly FieldInfo Shown = typeof(WhatsNew).GetField("_shown", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly FieldInfo CastleSince = typeof(WhatsNew).GetField("_castleSince", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -75,8 +72,7 @@ namespace DamageInsight.Tests
                 Assert.Contains("Welcome", screen);
                 Assert.Contains("Do you want those too?", screen);
 
-                Chip("Information and gameplay").onClick.Invoke();
-                _program.Frames(1);
+                _program.Frames(1, "click Information and gameplay");
                 Assert.False(WhatsNew.IsOpen);
                 Assert.True(Plugin.RewardsEnabled.Value);
                 Assert.True(Plugin.RoomRestartEnabled.Value);
