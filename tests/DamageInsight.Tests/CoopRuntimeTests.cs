@@ -99,6 +99,14 @@ namespace DamageInsight.Tests
             Assert.Matches(@"\[Coop\] enemy health now x[0-9.]+ \(party of 2\): 1 enemies changed", pair.HostLog);
         }
 
+        [Fact]
+        public void AStickerPickedWithItsKeyHeldReachesTheOther()
+        {
+            var pair = _pairs.Autorun;
+            Assert.Contains("[Coop] stickers: sent go", pair.HostLog);
+            Assert.Contains("[Coop] stickers: got go from slot 0", pair.GuestLog);
+        }
+
         private static string Spot(TraceLine line) => Regex.Match(line.What, @"^x \S+ y \S+").Value;
     }
 
@@ -161,7 +169,9 @@ namespace DamageInsight.Tests
 
         public const int FramesPerSecond = 1000;
 
-        public static CoopPair Run(string tag, int frames, string hostOptions, string guestOptions, Action<CoopPair> before = null)
+        /// <summary>Runs the pair; <paramref name="hostLines"/>, the host player's own input lines, come halfway, each
+        /// one of its frames.</summary>
+        public static CoopPair Run(string tag, int frames, string hostOptions, string guestOptions, Action<CoopPair> before = null, params string[] hostLines)
         {
             var pair = new CoopPair { Dir = Path.Combine(Path.GetTempPath(), "di-coop-" + tag + "-" + Guid.NewGuid().ToString("N")) };
             pair.Host = Path.Combine(pair.Dir, "host");
@@ -178,6 +188,8 @@ namespace DamageInsight.Tests
                 for (var sent = 0; sent < frames; Thread.Sleep(10))
                 {
                     var due = Math.Min(frames, (int)(clock.Elapsed.TotalSeconds * FramesPerSecond)) - sent;
+                    if (sent < frames / 2 && sent + due >= frames / 2)
+                        Feed(host, string.Concat(hostLines.Select(l => l + "\n")));
                     foreach (var process in new[] { host, guest })
                         Feed(process, new string('\n', due));
                     sent += due;
@@ -276,6 +288,7 @@ namespace DamageInsight.Tests
         public CoopPairs()
         {
             // One pair after the other: four games starting at once would crowd the other tests' processes.
+            // Halfway, the host's player holds the sticker key (T) and picks the third sticker with it held.
             Autorun = CoopPair.Run("autorun", 14000, "{P}autorun {P}bot", "{P}autorun {P}bot {P}autorun-down 1", pair =>
             {
                 foreach (var game in new[] { pair.Host, pair.Guest })
@@ -283,7 +296,7 @@ namespace DamageInsight.Tests
                     Directory.CreateDirectory(Path.Combine(game, "PersistentData"));
                     File.WriteAllText(Path.Combine(game, "PersistentData", "save.json"), PlayerSave);
                 }
-            });
+            }, "T", "T Alpha3", "");
             Window = CoopPair.Run("window", 10000, "{P}autorun {P}window-test", "{P}autorun {P}window-test");
         }
 

@@ -161,13 +161,13 @@ namespace DamageInsight.Tests
             {
                 var clicks = 0;
                 var chip = new UiKit.Chip(canvas.transform, "Count", 0f, 0f, 100f, () => clicks++) { ClickSound = false };
-                chip.Background.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                _program.Frames(1, "click Count");
                 Assert.Equal(1, clicks);
 
                 var label = "Fails " + Guid.NewGuid().ToString("N");
                 var failing = new UiKit.Chip(canvas.transform, label, 0f, 40f, 100f, () => throw new InvalidOperationException("test"));
                 failing.ClickSound = false;
-                failing.Background.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                _program.Frames(1, "click " + label);
                 Assert.Contains("Button " + label + " failed", _program.Log);
             }
             finally
