@@ -237,10 +237,10 @@ namespace Host
                     Log.LogWarning("Not interactable: " + line);
                     return false;
                 }
-                // The mouse goes down on it: the event system selects it (an input field so takes the focus) and a
-                // button's click follows.
-                if (element.navigation.mode != Navigation.Mode.None && EventSystem.current != null)
-                    EventSystem.current.SetSelectedGameObject(element.gameObject);
+                // The mouse goes down on it: the event system selects an input field, or a button that takes
+                // navigation, and lets go of what it held (an input field so takes or loses the focus); a button's
+                // click follows.
+                EventSystem.current?.SetSelectedGameObject(element is TMP_InputField || element.navigation.mode != Navigation.Mode.None ? element.gameObject : null);
                 if (element is TMP_InputField field)
                     field.ActivateInputField();
                 else if (element is Button button)
