@@ -1,5 +1,6 @@
 // Stand-in for the game's code (Assembly-CSharp), namespace Data: not the real game, only the members this project calls.
-// The save data lives in memory; nothing is written to disk.
+// The save data is read from and written to the platform's save file model (PlatformManager.platform.data), under
+// keys such as "Save/hasSave"; the platform's save system writes the model to disk.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,6 +12,9 @@ namespace Data
     public abstract partial class Data<T>
     {
         public T value;
+
+        /// <summary>The key of the save file model it is written under.</summary>
+        public string key;
 
         public virtual void Save()
         {
@@ -28,6 +32,10 @@ namespace Data
 
     public partial class IntData : Data<int>
     {
+        public override void Save()
+        {
+            if (key != null) GameData.model.SetInt(key, value);
+        }
     }
 
     /// <summary>A flag per member of an enum.</summary>
@@ -72,20 +80,33 @@ namespace Data
     /// <summary>The game's save data.</summary>
     public static partial class GameData
     {
+        /// <summary>The save file model the data is read from and written to.</summary>
+        public static Platforms.SaveFileModel model => Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.platform.data;
+
+        /// <summary>Reads the data from the save file model.</summary>
         public static void Initialize()
         {
             Save.instance = new Save();
+            Save.instance.Load();
             Progress.instance = new Progress();
             HardmodeProgress.instance = new HardmodeProgress();
             Currency.Initialize();
+            foreach (Currency currency in Currency.currencies.Values) currency.balance = model.GetInt(currency.key, 0);
         }
 
+        /// <summary>The run in progress: where it is and the gear held (by name).</summary>
         public partial class Save
         {
             public static Save instance = new Save();
 
-            public IntData _randomSeed = new IntData();
+            public IntData _randomSeed = new IntData { key = "Save/randomSeed" };
             public bool hasSave;
+            public int chapterIndex;
+            public int stageIndex;
+            public int pathIndex;
+            public string[] weapons = new string[2];
+            public string[] items = new string[9];
+            public string[] essences = new string[1];
 
             public int randomSeed
             {
@@ -93,16 +114,39 @@ namespace Data
                 set => _randomSeed.value = value;
             }
 
+            public void Load()
+            {
+                Platforms.SaveFileModel data = model;
+                hasSave = data.GetBool("Save/hasSave");
+                _randomSeed.value = data.GetInt(_randomSeed.key, 0);
+                chapterIndex = data.GetInt("Save/chapterIndex", 0);
+                stageIndex = data.GetInt("Save/stageIndex", 0);
+                pathIndex = data.GetInt("Save/pathIndex", 0);
+                foreach (var (key, names) in Gear())
+                    for (int i = 0; i < names.Length; i++) names[i] = data.GetString(key + i);
+            }
+
             public void SaveAll()
             {
+                Platforms.SaveFileModel data = model;
+                data.SetBool("Save/hasSave", hasSave);
                 _randomSeed.Save();
+                data.SetInt("Save/chapterIndex", chapterIndex);
+                data.SetInt("Save/stageIndex", stageIndex);
+                data.SetInt("Save/pathIndex", pathIndex);
+                foreach (var (key, names) in Gear())
+                    for (int i = 0; i < names.Length; i++) data.SetString(key + i, names[i] ?? "");
+                foreach (Currency currency in Currency.currencies.Values) data.SetInt(currency.key, currency.balance);
             }
+
+            private (string, string[])[] Gear() => new[] { ("Save/weapon", weapons), ("Save/item", items), ("Save/essence", essences) };
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void ResetAll()
             {
                 hasSave = false;
                 _randomSeed.Reset();
+                SaveAll();
             }
         }
 
@@ -193,6 +237,7 @@ namespace Data
             public static Dictionary<Type, Currency> currencies;
 
             public readonly Type type;
+            public string key => "Currency/" + char.ToLowerInvariant(type.ToString()[0]) + type.ToString().Substring(1) + "/balance";
             public int balance;
             public int income;
             public int totalIncome;

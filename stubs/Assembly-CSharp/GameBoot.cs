@@ -44,7 +44,8 @@ namespace StandIn
             StartGame();
         }
 
-        /// <summary>The game's start from the title (Main.StartGame): the play scene and a new player in the castle.</summary>
+        /// <summary>The game's start from the title (Main.StartGame): the play scene and a new player, in the castle or
+        /// in the saved run's room.</summary>
         public static void StartGame()
         {
             GameBase scene = BootScene();
@@ -53,24 +54,29 @@ namespace StandIn
 
             LevelManager levels = Singleton<Service>.Instance.levelManager;
             levels.player = player;
-            levels.Load(Chapter.Type.Castle);
-            levels.currentChapter.map = castle;
+            levels.LoadGame();
+            if (levels.currentChapter.type == Chapter.Type.Castle) levels.currentChapter.map = castle;
             scene.cameraController.StartTrack(player.transform);
             BuildHud(scene.uiManager, player);
         }
 
         /// <summary>The platform and its save, built once the plugins are loaded: BepInEx loads them before the game's
-        /// first scene, where the game builds its save system.</summary>
+        /// first scene, where the game builds its save system and reads its data from the save.</summary>
         public static void BootPlatform()
         {
             PlatformManager platforms = PersistentSingleton<PlatformManager>.Instance;
             platforms.platform.saveSystem = new SteamSaveSystem();
             platforms.platform.data = platforms.platform.saveSystem.Load();
+            GameData.Initialize();
         }
 
         private static void BootResources()
         {
-            if (GearResource.instance == null) GearResource.instance = ScriptableObject.CreateInstance<GearResource>();
+            if (GearResource.instance == null)
+            {
+                GearResource.instance = ScriptableObject.CreateInstance<GearResource>();
+                Catalogue.Fill(GearResource.instance);
+            }
             if (LocalizationStringResource.instance == null) LocalizationStringResource.instance = ScriptableObject.CreateInstance<LocalizationStringResource>();
             if (CommonResource.instance == null)
             {

@@ -38,10 +38,11 @@ namespace GameResources
         /// <summary>The loaded gear (the stand-in's references hold it directly).</summary>
         public Characters.Gear.Gear asset;
 
+        /// <summary>Gear of no DLC, or of a DLC the user owns (the stand-in's user owns none).</summary>
         public bool dlcPurchased
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => true;
+            get => dlcTitle == Title.None || Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.platform.dlcManager.mythologyPack.owned;
         }
 
         public GearRequest LoadAsync() => new GearRequest(asset);

@@ -328,8 +328,10 @@ public partial class PlayerCameraController : MonoBehaviour
 /// <summary>Plays the game's sounds and music.</summary>
 public partial class SoundManager : Singletons.PersistentSingleton<SoundManager>
 {
+    /// <summary>Nothing is heard here: each sound played is written to the game's log.</summary>
     public void PlaySound(FX.SoundInfo soundInfo, Vector3 position)
     {
+        if (soundInfo?.audioClip != null) Debug.Log("Sound: " + soundInfo.audioClip.name);
     }
 
     public void PlayBackgroundMusic(FX.MusicInfo musicInfo)

@@ -38,6 +38,7 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnDie()
         {
+            Singletons.Singleton<Services.Service>.Instance.levelManager.DropLoot(transform.position);
         }
     }
 

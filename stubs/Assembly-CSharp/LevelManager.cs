@@ -46,23 +46,36 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void InvokeOnMapChanged()
         {
+            SaveRun();
             Map current = Map.Instance;
             onMapChanged?.Invoke(_previousMap, current);
             onMapChangedAndFadedIn?.Invoke(_previousMap, current);
             _previousMap = current;
         }
 
-        /// <summary>Continues the saved game; the stand-in has no saved run to read, so the player is in the castle.</summary>
+        /// <summary>Continues the saved run in its room with its gear; without one the player is in the castle.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadGame()
         {
-            Load(Chapter.Type.Castle);
+            GameData.Save save = GameData.Save.instance;
+            if (!save.hasSave)
+            {
+                Load(Chapter.Type.Castle);
+                return;
+            }
+            RestoreGear(save);
+            Load((Chapter.Type)save.chapterIndex, save.pathIndex);
         }
 
         /// <summary>Loads a chapter: a run's chapter starts in its stage's first room; the castle's map is the one the
         /// game's start builds (GameBoot).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load(Chapter.Type chapter)
+        {
+            Load(chapter, 0);
+        }
+
+        private void Load(Chapter.Type chapter, int pathIndex)
         {
             if (currentChapter == null) currentChapter = ScriptableObject.CreateInstance<Chapter>();
             currentChapter.type = chapter;
@@ -73,7 +86,7 @@ namespace Level
                 stage.name = chapter + " stage 1";
                 currentChapter.stages = new[] { stage };
                 currentChapter.currentStage = stage;
-                LoadRoom(0, NodeIndex.Node1);
+                LoadRoom(pathIndex, NodeIndex.Node1);
             }
             InvokeOnMapChanged();
         }
@@ -175,6 +188,8 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DropCurrency(GameData.Currency.Type type, int amount, int count, Vector3 position, Vector2 force)
         {
+            // The coins fly to the player at once.
+            GameData.Currency.currencies[type].Earn(amount * count);
         }
 
         public void DropGold(int amount, int count, Vector3 position)

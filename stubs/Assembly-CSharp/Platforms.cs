@@ -1,5 +1,6 @@
 // Stand-in for the game's code (Assembly-CSharp), namespace Platforms: not the real game, only the members this project calls.
-// The save file model lives in memory; SaveDataToFile writes it through the platform's save system.
+// The save file model lives in memory; SaveDataToFile writes it through the platform's save system, to the game's
+// .dat file in its persistent data folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -70,11 +71,17 @@ namespace Platforms
 
         public void SetInt(string key, int value) => Set(IntData, key, value);
 
+        public void SetString(string key, string value) => Set(StringData, key, value);
+
         public int GetInt(string key, int defaultValue)
         {
             SaveItem<int> item = IntData.FirstOrDefault(i => i.Key == key);
             return item != null ? item.Value : defaultValue;
         }
+
+        public bool GetBool(string key) => BoolData.FirstOrDefault(i => i.Key == key)?.Value ?? false;
+
+        public string GetString(string key) => StringData.FirstOrDefault(i => i.Key == key)?.Value;
 
         private static void Set<T>(List<SaveItem<T>> list, string key, T value)
         {
@@ -130,7 +137,7 @@ namespace Platforms
 
 namespace Platforms.Steam
 {
-    /// <summary>Reads and writes the save file in the game folder.</summary>
+    /// <summary>Reads and writes the save file in the game's persistent data folder.</summary>
     public partial class SteamSaveSystem
     {
         public string _saveFilePath;
@@ -139,7 +146,7 @@ namespace Platforms.Steam
 
         public SteamSaveSystem()
         {
-            _saveFilePath = Path.Combine(Application.persistentDataPath, "save.json");
+            _saveFilePath = Path.Combine(Application.persistentDataPath, "SaveData.dat");
             _tempFilePath = _saveFilePath + ".tmp";
             _backupFilePath = _saveFilePath + ".bak";
         }

@@ -30,12 +30,32 @@ namespace Scenes
         public Camera camera;
     }
 
-    /// <summary>The title scene.</summary>
+    /// <summary>The title scene: once its logos have played, a key starts the game.</summary>
     public partial class Main : Scene<Main>
     {
+        public int _titleFrame = -1;
+
+        public void Start()
+        {
+            LogoAnimationsCompleted();
+        }
+
+        /// <summary>The title is up and takes a key.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LogoAnimationsCompleted()
         {
+            _titleFrame = Time.frameCount;
+            GameObject title = new GameObject("Title");
+            title.transform.SetParent(transform, false);
+            title.AddComponent<Canvas>();
+            TMPro.TextMeshProUGUI press = new GameObject("Press").AddComponent<TMPro.TextMeshProUGUI>();
+            press.transform.SetParent(title.transform, false);
+            press.text = "Press any key";
+        }
+
+        public void Update()
+        {
+            if (_titleFrame >= 0 && Time.frameCount > _titleFrame && Input.anyKeyDown) StartGame();
         }
 
         /// <summary>Leaves the title for the game: the play scene and a player in the castle.</summary>

@@ -1,15 +1,37 @@
 // Stand-in for the game's code (Assembly-CSharp), namespace UI.Inventory: not the real game, only the members this project calls.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace UI.Inventory
 {
-    /// <summary>The inventory window.</summary>
+    /// <summary>The inventory window: the held gear, each with its description. The inventory key opens and closes it.</summary>
     public partial class Panel : Dialogue
     {
-        /// <summary>Redraws the description of the selected gear.</summary>
+        public override void OnEnable()
+        {
+            base.OnEnable();
+            UpdateGearInfo();
+        }
+
+        /// <summary>Redraws the descriptions of the held gear.</summary>
         public void UpdateGearInfo()
         {
+            Characters.Player.Inventory inventory = Services.Service.Instance.levelManager.player?.playerComponents.inventory;
+            var gear = new List<Characters.Gear.Gear>();
+            if (inventory != null)
+            {
+                gear.AddRange(inventory.weapon.weapons);
+                gear.AddRange(inventory.item.items);
+                gear.AddRange(inventory.quintessence.items);
+            }
+            gear.RemoveAll(g => g == null);
+            for (int i = 0; i < Math.Max(gear.Count, transform.childCount); i++)
+            {
+                if (i == transform.childCount) new GameObject("Gear" + (i + 1)).AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(transform, false);
+                TMPro.TMP_Text text = transform.GetChild(i).GetComponent<TMPro.TMP_Text>();
+                text.text = i < gear.Count ? gear[i].displayName + "\n" + gear[i].description : "";
+            }
         }
     }
 
@@ -17,5 +39,18 @@ namespace UI.Inventory
     public partial class GearElement : MonoBehaviour
     {
         public Action onSelected;
+    }
+}
+
+namespace UI
+{
+    public partial class UIManager
+    {
+        public void Update()
+        {
+            if (!Input.GetKeyDown(KeyCode.Tab)) return;
+            if (inventory.gameObject.activeSelf) inventory.Close();
+            else inventory.Open();
+        }
     }
 }

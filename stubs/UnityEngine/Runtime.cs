@@ -1,7 +1,8 @@
 // Stand-in for Unity's Time, Application, Debug, Screen, Cursor and SystemInfo: not the real engine.
 // Time moves by a fixed step a frame (Engine.RunFrame), except realtimeSinceStartup, which is the wall clock as in
 // Unity (network and server timeouts rest on it); Application's paths are in the game folder; Debug raises
-// Application.logMessageReceived and appends to the player log (Application.consoleLogPath).
+// Application.logMessageReceived and appends to the player log (Application.consoleLogPath), the last session's
+// being kept as Player-prev.log.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -116,6 +117,20 @@ namespace UnityEngine
         }
 
         internal static void RaiseQuitting() => quitting?.Invoke();
+
+        internal static void StartPlayerLog()
+        {
+            lock (logLock)
+            {
+                try
+                {
+                    if (File.Exists(consoleLogPath)) File.Move(consoleLogPath, Path.Combine(persistentDataPath, "Player-prev.log"), true);
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
 
         private static readonly object logLock = new object();
         private static readonly Queue<(string, string, LogType)> queuedLogs = new Queue<(string, string, LogType)>();

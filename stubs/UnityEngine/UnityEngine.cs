@@ -23,7 +23,19 @@ namespace UnityEngine
 
         // The game folder: Application.dataPath is <GameFolder>/<DataFolderName>; the host sets it before it boots
         // (until then game/ under the current directory, as BepInEx's Paths).
-        public static string GameFolder { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "game");
+        // Setting it starts the session's player log there, as Unity does at its start: the last session's log is
+        // kept as Player-prev.log.
+        public static string GameFolder
+        {
+            get => gameFolder;
+            set
+            {
+                gameFolder = value;
+                Application.StartPlayerLog();
+            }
+        }
+
+        private static string gameFolder = Path.Combine(Directory.GetCurrentDirectory(), "game");
 
         public static string DataFolderName { get; set; } = "Game_Data";
 

@@ -55,13 +55,13 @@ namespace DamageInsight.Tests
             var pair = _pairs.Autorun;
             foreach (var (game, log, instance) in new[] { (pair.Host, pair.HostLog, 2), (pair.Guest, pair.GuestLog, 3) })
             {
-                var playerSave = Path.Combine(game, "PersistentData", "save.json");
+                var playerSave = Path.Combine(game, "PersistentData", "SaveData.dat");
                 var ownSave = Path.Combine(game, "BepInEx", "DamageInsight", "CoopTest", "instance" + instance, "save", "instance" + instance + ".dat");
                 Assert.Contains("[CoopTest] Save redirected: " + playerSave + " -> " + ownSave, log);
-                // Its first save is made from the player's; the player's stays as it was, alone in its folder.
-                Assert.Equal(CoopPairs.PlayerSave, File.ReadAllText(ownSave));
+                // The game saves its run into its own save; the player's stays as it was, with no copy beside it.
+                Assert.Contains("\"Save/hasSave\"", File.ReadAllText(ownSave));
                 Assert.Equal(CoopPairs.PlayerSave, File.ReadAllText(playerSave));
-                Assert.Equal(new[] { playerSave }, Directory.GetFiles(Path.GetDirectoryName(playerSave)));
+                Assert.Equal(new[] { playerSave }, Directory.GetFiles(Path.GetDirectoryName(playerSave), "SaveData.dat*"));
             }
         }
     }

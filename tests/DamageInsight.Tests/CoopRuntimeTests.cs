@@ -281,7 +281,7 @@ namespace DamageInsight.Tests
                 foreach (var game in new[] { pair.Host, pair.Guest })
                 {
                     Directory.CreateDirectory(Path.Combine(game, "PersistentData"));
-                    File.WriteAllText(Path.Combine(game, "PersistentData", "save.json"), PlayerSave);
+                    File.WriteAllText(Path.Combine(game, "PersistentData", "SaveData.dat"), PlayerSave);
                 }
             });
             Window = CoopPair.Run("window", 10000, "{P}autorun {P}window-test", "{P}autorun {P}window-test");

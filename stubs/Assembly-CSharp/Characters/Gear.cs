@@ -59,12 +59,14 @@ namespace Characters.Gear
         {
         }
 
-        /// <summary>Throws the gear away: raises onDiscard, as the game does.</summary>
+        /// <summary>Throws the gear away: raises onDiscard while it is still equipped, as the game does, then
+        /// destroys it.</summary>
         public void Discard()
         {
+            onDiscard?.Invoke(this);
             state = State.Dropped;
             owner = null;
-            onDiscard?.Invoke(this);
+            Destroy(gameObject);
         }
     }
 }

@@ -1,0 +1,144 @@
+// Stand-in for the game's gear catalogue (what GearResource lists, with the texts of its keys): not the real game.
+// A few skulls, items and quintessences, each a prefab kept out of play with the parts the descriptions read: a
+// skull's attack damage and blow, an item's stat bonus and hit, a quintessence's hit.
+using Characters;
+using Characters.Gear.Items;
+using Characters.Gear.Quintessences;
+using Characters.Gear.Synergy.Inscriptions;
+using Characters.Gear.Weapons;
+using Characters.Operations;
+using GameResources;
+using UnityEngine;
+
+namespace StandIn
+{
+    public static class Catalogue
+    {
+        public static void Fill(GearResource resource)
+        {
+            GameObject prefabs = new GameObject("Gear prefabs");
+            prefabs.SetActive(false);
+            Object.DontDestroyOnLoad(prefabs);
+            resource.weapons.Add(Skull(prefabs, "Skull", Rarity.Common, 10, 12, 1f, "A plain skull."));
+            resource.weapons.Add(Skull(prefabs, "Swordsman", Rarity.Rare, 14, 16, 1.5f, "Cuts twice as it swings."));
+            resource.weapons.Add(Skull(prefabs, "Mage", Rarity.Legendary, 20, 24, 2f, "Burns what it strikes."));
+            resource.items.Add(Item(prefabs, "Whetstone", Rarity.Common, 0.2, 30, Inscription.Key.ThreeBrave, Inscription.Key.Landfall, Title.None));
+            resource.items.Add(Item(prefabs, "BoneRing", Rarity.Rare, 0.3, 40, Inscription.Key.FairyTale, Inscription.Key.ThreeBrave, Title.None));
+            resource.items.Add(Item(prefabs, "OldCrown", Rarity.Legendary, 0.5, 60, Inscription.Key.WarlockLv3, Inscription.Key.RagnarokCounter, Title.None));
+            resource.items.Add(Item(prefabs, "GodsHorn", Rarity.Unique, 0.4, 50, Inscription.Key.FairyTale, Inscription.Key.Landfall, Title.MythologyPack));
+            resource.essences.Add(Essence(prefabs, "Wisp", Rarity.Common, 25));
+            resource.essences.Add(Essence(prefabs, "Golem", Rarity.Rare, 45));
+        }
+
+        private static WeaponReference Skull(GameObject prefabs, string name, Rarity rarity, float min, float max, float multiplier, string text)
+        {
+            Weapon skull = Prefab<Weapon>(prefabs, name, "skull", rarity, text);
+            skull.type = Characters.Gear.Gear.Type.Weapon;
+            AttackDamage damage = skull.gameObject.AddComponent<AttackDamage>();
+            damage.minAttackDamage = min;
+            damage.maxAttackDamage = max;
+            Part<Strike>(skull, "Attack")._damageMultiplier = multiplier;
+            return Reference(new WeaponReference(), skull, "skull");
+        }
+
+        private static ItemReference Item(GameObject prefabs, string name, Rarity rarity, double physical, float hit, Inscription.Key keyword1, Inscription.Key keyword2, Title dlc)
+        {
+            Item item = Prefab<Item>(prefabs, name, "item", rarity, "Physical attack +" + physical * 100 + "%; strikes for " + hit + " physical damage.");
+            item.type = Characters.Gear.Gear.Type.Item;
+            item.keyword1 = keyword1;
+            item.keyword2 = keyword2;
+            item.gameObject.AddComponent<StatBonus>()._stat = new Stat.Values(new Stat.Value(Stat.Category.Constant, Stat.Kind.PhysicalAttackDamage, physical));
+            Part<FixedHit>(item, "Effect")._fixedDamage = hit;
+            ItemReference reference = Reference(new ItemReference(), item, "item");
+            reference.prefabKeyword1 = keyword1;
+            reference.prefabKeyword2 = keyword2;
+            reference.dlcTitle = dlc;
+            return reference;
+        }
+
+        private static EssenceReference Essence(GameObject prefabs, string name, Rarity rarity, float hit)
+        {
+            Quintessence essence = Prefab<Quintessence>(prefabs, name, "quintessence", rarity, "Calls a spirit that strikes for " + hit + " magic damage.");
+            essence.type = Characters.Gear.Gear.Type.Quintessence;
+            FixedHit active = Part<FixedHit>(essence, "Active");
+            active._attribute = Damage.Attribute.Magic;
+            active._fixedDamage = hit;
+            return Reference(new EssenceReference(), essence, "quintessence");
+        }
+
+        private static T Prefab<T>(GameObject prefabs, string name, string kind, Rarity rarity, string text) where T : Characters.Gear.Gear
+        {
+            GameObject body = new GameObject(name);
+            body.transform.SetParent(prefabs.transform, false);
+            T gear = body.AddComponent<T>();
+            gear.rarity = rarity;
+            gear.displayName = Humanize(name);
+            gear._description = text;
+            Localization._strings[kind + "/" + name + "/name"] = gear.displayName;
+            Localization._strings[kind + "/" + name + "/desc"] = text;
+            return gear;
+        }
+
+        private static T Part<T>(Characters.Gear.Gear gear, string name) where T : Component
+        {
+            GameObject part = new GameObject(name);
+            part.transform.SetParent(gear.transform, false);
+            return part.AddComponent<T>();
+        }
+
+        private static T Reference<T>(T reference, Characters.Gear.Gear gear, string kind) where T : GearReference
+        {
+            reference.name = gear.name;
+            reference.type = gear.type;
+            reference.rarity = gear.rarity;
+            reference.displayNameKey = kind + "/" + gear.name + "/name";
+            reference.asset = gear;
+            return reference;
+        }
+
+        private static string Humanize(string name) => System.Text.RegularExpressions.Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ");
+    }
+}
+
+namespace Characters.Operations
+{
+    /// <summary>A blow of a skull: a share of the skull's attack damage.</summary>
+    public partial class Strike : CharacterOperation
+    {
+        public Damage.Attribute _attribute;
+        public float _damageMultiplier = 1f;
+    }
+
+    /// <summary>A hit of fixed damage (an item's effect, a quintessence's active).</summary>
+    public partial class FixedHit : CharacterOperation
+    {
+        public Damage.Attribute _attribute;
+        public float _fixedDamage;
+    }
+}
+
+namespace Characters.Gear.Items
+{
+    /// <summary>An item's stat bonus: on its owner's stats while the item is equipped.</summary>
+    public partial class StatBonus : MonoBehaviour
+    {
+        public Stat.Values _stat;
+        public Stat _attached;
+
+        public void Update()
+        {
+            Characters.Gear.Gear gear = GetComponent<Characters.Gear.Gear>();
+            Stat owner = gear != null && gear.state == Characters.Gear.Gear.State.Equipped && gear.owner != null ? gear.owner.stat : null;
+            if (owner == _attached) return;
+            OnDestroy();
+            if (owner != null) owner.AttachValues(_stat);
+            _attached = owner;
+        }
+
+        public void OnDestroy()
+        {
+            _attached?.DetachValues(_stat);
+            _attached = null;
+        }
+    }
+}
