@@ -1,6 +1,7 @@
 // Stand-in for the game's gear catalogue (what GearResource lists, with the texts of its keys): not the real game.
 // A few skulls, items and quintessences, each a prefab kept out of play with the parts the descriptions read: a
-// skull's attack damage and blow, an item's stat bonus and hit, a quintessence's hit.
+// skull's attack damage and blow, an item's stat bonus and hit, a quintessence's hit. Each prefab is listed in the
+// addressable assets under its name, where a reference's load finds it.
 using Characters;
 using Characters.Gear.Items;
 using Characters.Gear.Quintessences;
@@ -71,11 +72,15 @@ namespace StandIn
             GameObject body = new GameObject(name);
             body.transform.SetParent(prefabs.transform, false);
             T gear = body.AddComponent<T>();
+            // On the ground the gear is taken through its dropped part.
+            gear.dropped = gear is Weapon ? body.AddComponent<Level.DroppedWeapon>() : gear is Item ? body.AddComponent<Level.DroppedItem>() : body.AddComponent<Level.DroppedGear>();
+            gear.dropped._collider = body.AddComponent<BoxCollider2D>();
             gear.rarity = rarity;
             gear.displayName = Humanize(name);
             gear._description = text;
             Localization._strings[kind + "/" + name + "/name"] = gear.displayName;
             Localization._strings[kind + "/" + name + "/desc"] = text;
+            UnityEngine.AddressableAssets.Addressables.Catalogue[name] = body;
             return gear;
         }
 
@@ -123,8 +128,10 @@ namespace Characters.Gear.Items
     public partial class StatBonus : MonoBehaviour
     {
         public Stat.Values _stat;
+        [System.NonSerialized]
         public Stat _attached;
 
+        /// <summary>Follows the item: on the owner's stats from the frame it is equipped, off once it is not.</summary>
         public void Update()
         {
             Characters.Gear.Gear gear = GetComponent<Characters.Gear.Gear>();

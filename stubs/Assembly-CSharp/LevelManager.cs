@@ -233,6 +233,7 @@ namespace Level
             T dropped = UnityEngine.Object.Instantiate(original);
             dropped.transform.position = position;
             dropped.gameObject.SetActive(true);
+            Singletons.Singleton<Services.Service>.Instance.gearManager.Register(dropped as Characters.Gear.Gear);
             return dropped;
         }
     }

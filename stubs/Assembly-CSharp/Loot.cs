@@ -18,6 +18,20 @@ using Services;
 using Singletons;
 using UnityEngine;
 
+namespace Services
+{
+    public partial class GearManager
+    {
+        /// <summary>Keeps a gear instance made in the run.</summary>
+        public void Register(Characters.Gear.Gear gear)
+        {
+            if (gear is Weapon weapon) _weapons.Add(weapon);
+            else if (gear is Item item) _items.Add(item);
+            else if (gear is Quintessence essence) _essences.Add(essence);
+        }
+    }
+}
+
 namespace Level
 {
     public partial class LevelManager
@@ -87,6 +101,7 @@ namespace Level
                     inventory.item.owner = player;
                     inventory.item.ChangeAt(index, item);
                     inventory.UpdateSynergy();
+                    item.GetComponent<StatBonus>()?.Update();
                     break;
                 case Quintessence essence:
                     while (inventory.quintessence.items.Count <= index) inventory.quintessence.items.Add(null);

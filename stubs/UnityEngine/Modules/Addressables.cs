@@ -1,7 +1,9 @@
 // Stand-in for Unity's Addressables (UnityEngine.AddressableAssets, UnityEngine.ResourceManagement): not the real
-// package. There is no asset catalogue here: every load finishes at once with the Failed status and no result, which
-// is what callers see when an asset cannot be found.
+// package. The catalogue holds the assets the game stand-in lists under their keys: a load finishes at once, with the
+// asset, or with the Failed status and no result when the key is not listed, which is what callers see when an asset
+// cannot be found.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
@@ -18,6 +20,8 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal AsyncOperationStatus status;
 
         internal int references = 1;
+
+        internal object result;
     }
 
     public struct AsyncOperationHandle
@@ -49,8 +53,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public AsyncOperationStatus Status => operation?.status ?? AsyncOperationStatus.None;
 
-        // No load succeeds here, so there is never a result.
-        public TObject Result => default;
+        public TObject Result => operation?.result is TObject result ? result : default;
 
         public TObject WaitForCompletion() => Result;
 
@@ -84,9 +87,13 @@ namespace UnityEngine.AddressableAssets
     {
         public static ResourceManager ResourceManager { get; } = new ResourceManager();
 
+        // The assets by key, as the game's catalogue lists them.
+        public static readonly Dictionary<object, Object> Catalogue = new Dictionary<object, Object>();
+
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
-            return new AsyncOperationHandle<TObject>(new LoadOperation { status = AsyncOperationStatus.Failed });
+            var found = key != null && Catalogue.TryGetValue(key, out var asset) && asset is TObject ? asset : null;
+            return new AsyncOperationHandle<TObject>(new LoadOperation { status = found != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed, result = found });
         }
 
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle)
