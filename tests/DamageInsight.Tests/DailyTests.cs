@@ -100,13 +100,7 @@ namespace DamageInsight.Tests
 
         internal static Level.LevelManager Levels => Singletons.Singleton<Services.Service>.Instance.levelManager;
 
-        /// <summary>Back at the title after a slot switch, the player starts the game: the castle again.</summary>
-        void StartFromTitle()
-        {
-            Assert.True(Until(_program, () => Scenes.Scene<Scenes.Main>.instance != null));
-            Scenes.Scene<Scenes.Main>.instance.StartGame();
-            _program.Frames(2);
-        }
+        void StartFromTitle() => PlayTests.StartFromTitle(_program);
 
         /// <summary>The Codex's Daily tab, drawn again for what has come in since.</summary>
         string DailyPage()

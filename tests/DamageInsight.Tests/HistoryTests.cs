@@ -137,13 +137,7 @@ namespace DamageInsight.Tests
 
         static SaveFileModel Model => Singletons.PersistentSingleton<PlatformManager>.Instance.platform.data;
 
-        /// <summary>Back at the title, the player starts the game again (the castle).</summary>
-        void StartFromTitle()
-        {
-            Assert.True(DailyTests.Until(_program, () => Scenes.Scene<Scenes.Main>.instance != null));
-            Scenes.Scene<Scenes.Main>.instance.StartGame();
-            _program.Frames(2);
-        }
+        void StartFromTitle() => PlayTests.StartFromTitle(_program);
 
         /// <summary>The settings page's slot row: the slot picked, then Play.</summary>
         string PlaySlot(int slot)
