@@ -173,10 +173,18 @@ namespace Level
         {
         }
 
+        /// <summary>Once the waves are cleared and the player is in the reward's range, the reward is given.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public IEnumerator CCheckRewardActivating()
         {
-            yield break;
+            while (mapReward != null && !mapReward.activated)
+            {
+                Character player = Singletons.Singleton<Services.Service>.Instance.levelManager.player;
+                if ((waveContainer == null || waveContainer.state == EnemyWaveContainer.State.Cleared) && player != null
+                    && (_mapRewardActivatingRange == null || _mapRewardActivatingRange.OverlapPoint(player.transform.position)))
+                    mapReward.Activate();
+                yield return null;
+            }
         }
     }
 

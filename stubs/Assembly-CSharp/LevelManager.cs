@@ -174,7 +174,7 @@ namespace Level
         {
             if (potion == null) return null;
             Potion dropped = UnityEngine.Object.Instantiate(potion);
-            dropped.transform.position = position;
+            OnMap(dropped, position);
             dropped.gameObject.SetActive(true);
             return dropped;
         }
@@ -231,7 +231,7 @@ namespace Level
         {
             if (original == null) return null;
             T dropped = UnityEngine.Object.Instantiate(original);
-            dropped.transform.position = position;
+            OnMap(dropped, position);
             dropped.gameObject.SetActive(true);
             Singletons.Singleton<Services.Service>.Instance.gearManager.Register(dropped as Characters.Gear.Gear);
             return dropped;

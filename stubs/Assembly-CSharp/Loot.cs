@@ -120,6 +120,13 @@ namespace Level
 
         public static int _lootDrops;
 
+        /// <summary>What is dropped lies on the map, where it is, and goes with it.</summary>
+        private static void OnMap(Component dropped, Vector3 position)
+        {
+            if (Map.Instance != null) dropped.transform.SetParent(Map.Instance.transform, false);
+            dropped.transform.position = position;
+        }
+
         /// <summary>A cleared room's reward: one item of the catalogue (of a DLC only when owned), beside the player.</summary>
         public Item DropRoomItem()
         {
@@ -127,6 +134,25 @@ namespace Level
             if (items.Count == 0 || player == null) return null;
             ItemReference reference = items[Random.Range(0, items.Count)];
             return DropItem(reference.LoadAsync(), player.transform.position + new Vector3(1f, 0f, 0f));
+        }
+    }
+
+    public partial class Map
+    {
+        /// <summary>A map with a reward watches for it from its start.</summary>
+        public void Start()
+        {
+            if (mapReward != null) StartCoroutine(CCheckRewardActivating());
+        }
+    }
+
+    public partial class MapReward
+    {
+        /// <summary>Gives the reward: a room's item beside the player.</summary>
+        public void Activate()
+        {
+            activated = true;
+            if (type == Type.Item) Singleton<Service>.Instance.levelManager.DropRoomItem();
         }
     }
 
