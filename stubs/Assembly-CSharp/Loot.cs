@@ -70,8 +70,9 @@ namespace Level
         {
             Inventory inventory = player.playerComponents.inventory;
             GearResource catalogue = GearResource.instance;
+            // A skull already in hand (the one the player starts with) stays.
             for (int i = 0; i < save.weapons.Length; i++)
-                if (Spawn(catalogue.weapons, save.weapons[i]) is Weapon weapon) Equip(weapon, i);
+                if (inventory.weapon.weapons[i]?.name != save.weapons[i] && Spawn(catalogue.weapons, save.weapons[i]) is Weapon weapon) Equip(weapon, i);
             foreach (string name in save.items)
                 if (Spawn(catalogue.items, name) is Item item) Equip(item, inventory.item.items.Count);
             for (int i = 0; i < save.essences.Length; i++)
@@ -89,6 +90,7 @@ namespace Level
         {
             Inventory inventory = player.playerComponents.inventory;
             gear.transform.SetParent(inventory.transform, false);
+            if (gear.dropped != null) gear.dropped.activated = false;
             switch (gear)
             {
                 case Weapon weapon:
@@ -148,19 +150,18 @@ namespace Level
 
     public partial class MapReward
     {
-        /// <summary>Gives the reward: a room's item beside the player.</summary>
+        /// <summary>Gives the reward beside the player: a room's item, or gold.</summary>
         public void Activate()
         {
             activated = true;
-            if (type == Type.Item) Singleton<Service>.Instance.levelManager.DropRoomItem();
+            LevelManager levels = Singleton<Service>.Instance.levelManager;
+            if (type == Type.Item) levels.DropRoomItem();
+            else if (type == Type.Gold) levels.DropGold(50, 1, levels.player.transform.position);
         }
     }
 
     public partial class DroppedGear
     {
-        /// <summary>How near the player stands to be by the gear.</summary>
-        public const float Reach = 2f;
-
         public Characters.Gear.Gear gear => GetComponent<Characters.Gear.Gear>();
 
         /// <summary>The gear popup shows while the player stands by the gear on the ground.</summary>
@@ -187,7 +188,7 @@ namespace Level
         public static bool InReach(Transform target)
         {
             Character player = Singleton<Service>.Instance.levelManager.player;
-            return player != null && Mathf.Abs(player.transform.position.x - target.position.x) <= Reach;
+            return player != null && Mathf.Abs(player.transform.position.x - target.position.x) <= Characters.Controllers.PlayerInput.InteractionReach;
         }
 
         /// <summary>Takes the gear: into a free place, or through the swap menu when the items are full.</summary>

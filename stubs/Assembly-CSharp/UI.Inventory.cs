@@ -30,7 +30,7 @@ namespace UI.Inventory
             {
                 if (i == transform.childCount) new GameObject("Gear" + (i + 1)).AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(transform, false);
                 TMPro.TMP_Text text = transform.GetChild(i).GetComponent<TMPro.TMP_Text>();
-                text.text = i < gear.Count ? gear[i].displayName + "\n" + gear[i].description : "";
+                text.text = i < gear.Count ? (gear[i].displayName ?? gear[i].name) + "\n" + gear[i].description : "";
             }
         }
     }
