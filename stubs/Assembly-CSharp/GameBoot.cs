@@ -105,6 +105,10 @@ namespace StandIn
             Object.DontDestroyOnLoad(prefab);
             Potion potion = prefab.AddComponent<Potion>();
             potion._healAmount = healAmount;
+            // Its picture: a blank placeholder of the game's art.
+            Sprite picture = Sprite.Create(new Texture2D(16, 16), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 16f);
+            picture.name = name;
+            prefab.AddComponent<SpriteRenderer>().sprite = picture;
             return potion;
         }
 

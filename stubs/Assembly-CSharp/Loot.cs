@@ -170,7 +170,7 @@ namespace Level
             UI.UIManager ui = Scene<GameBase>.instance != null ? Scene<GameBase>.instance.uiManager : null;
             if (ui == null) return;
             UI.GearPopup.GearPopup popup = ui.gearPopupCanvas.gearPopup;
-            bool by = gear.state == Characters.Gear.Gear.State.Dropped && InReach(transform);
+            bool by = activated && gear.state == Characters.Gear.Gear.State.Dropped && InReach(transform);
             if (by && (!popup.gameObject.activeSelf || popup._gear != gear))
             {
                 popup.gameObject.SetActive(true);

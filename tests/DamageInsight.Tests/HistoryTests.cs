@@ -194,33 +194,31 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
-        public void F5TwiceInARoomGoesBackToTheRoomsSave()
+        public void F5TwiceInARoomGoesBackToTheRoomWithItsGear()
         {
-            var save = Data.GameData.Save.instance;
-            bool hadSave = save.hasSave;
-            Map room = null;
             try
             {
-                // A room entered in a run with a save: the restart's snapshot is taken.
-                save.hasSave = true;
-                Model.SetInt("TestRoomGold", 10);
-                Levels.Load(Chapter.Type.Chapter1);
-                room = new GameObject("TestRestartRoom").AddComponent<Map>();
-                Levels.InvokeOnMapChanged();
-                _program.Frames(40);
+                // Into a run: the first room cleared, the item room's item taken, on through its door.
+                PlayTests.ClearFirstRoom(_program);
+                PlayTests.ToItemRoom(_program);
+                string item = Map.Instance.GetComponentsInChildren<Item>().Single().name;
+                _program.Frames(7, "F", "RightArrow", "RightArrow", "RightArrow", "RightArrow", "RightArrow", "RightArrow");
+                _program.Frames(40, "F");
+                Assert.Equal(2, Levels.currentChapter.currentStage.pathIndex);
                 var run = RunJournal.Current;
                 Assert.NotNull(run);
 
                 // What changes later in the room is undone by F5, F5.
-                Model.SetInt("TestRoomGold", 99);
+                _program.Frames(5, Enumerable.Repeat("RightArrow", 5).ToArray());
                 _program.Frames(1, "F5");
                 Assert.False(RoomRestart.Continuing);
-                Assert.Equal(99, Model.GetInt("TestRoomGold", 0));
                 _program.Frames(1, "F5");
                 Assert.True(RoomRestart.Continuing);
                 Assert.True(DailyTests.Until(_program, () => !RoomRestart.Continuing));
-                Assert.Equal(10, Model.GetInt("TestRoomGold", 0));
-                Assert.NotNull(Levels.player);
+                Assert.Equal(Chapter.Type.Chapter1, Levels.currentChapter.type);
+                Assert.Equal(2, Levels.currentChapter.currentStage.pathIndex);
+                Assert.Equal(0f, Levels.player.transform.position.x);
+                Assert.Equal(item, Levels.player.playerComponents.inventory.item.items.Single().name);
 
                 // The run counts the restart.
                 _program.Frames(40);
@@ -231,10 +229,7 @@ namespace DamageInsight.Tests
                 // The game fades in once its scene has started.
                 var fade = Singletons.Singleton<Services.Service>.Instance.fadeInOut;
                 fade.StartCoroutine(fade.CFadeIn());
-                if (room != null) Object.Destroy(room.gameObject);
-                if (Levels.currentChapter.type != Chapter.Type.Castle) Levels.Load(Chapter.Type.Castle);
-                Model.IntData.RemoveAll(i => i.Key == "TestRoomGold");
-                save.hasSave = hadSave;
+                PlayTests.BackToCastle(_program);
                 _program.Frames(40);
             }
         }

@@ -1,12 +1,19 @@
+using System;
+using System.Linq;
+using Characters.Gear.Items;
+using Characters.Operations;
 using DamageInsight.SaveSlots;
+using GameResources;
 using Level;
 using Scenes;
+using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace DamageInsight.Tests
 {
     /// <summary>The game's plain play that the mod's jobs rest on, from the start's input: loot, the gear popup, taking
-    /// and swapping, the Codex's Arsenal, the save and the title, the sounds.</summary>
+    /// and swapping, the Codex's Arsenal, the title, the sounds.</summary>
     [Collection("Program")]
     public class PlayTests
     {
@@ -18,6 +25,128 @@ namespace DamageInsight.Tests
         }
 
         static LevelManager Levels => Singletons.Singleton<Services.Service>.Instance.levelManager;
+
+        static Characters.Player.Inventory Inventory => Levels.player.playerComponents.inventory;
+
+        /// <summary>From the castle: out through its exit into chapter 1's first room, on to its enemy, attacked until
+        /// the wave is cleared.</summary>
+        internal static void ClearFirstRoom(StartedProgram program)
+        {
+            // A window another test left open would hold the keys.
+            foreach (global::UI.Dialogue window in global::UI.Dialogue.opened.ToList()) window.Close();
+            program.Frames(2, "F", "");
+            Assert.Equal(Chapter.Type.Chapter1, Levels.currentChapter.type);
+            program.Frames(9, Enumerable.Repeat("RightArrow", 9).ToArray());
+            for (int i = 0; i < 20 && Map.Instance.waveContainer.state != EnemyWaveContainer.State.Cleared; i++)
+                program.Frames(3, "X");
+            Assert.Equal(EnemyWaveContainer.State.Cleared, Map.Instance.waveContainer.state);
+        }
+
+        /// <summary>Through the cleared first room's items door into the room whose reward is an item.</summary>
+        internal static string ToItemRoom(StartedProgram program) => program.Frames(6, "LeftArrow", "LeftArrow", "LeftArrow", "F");
+
+        /// <summary>Back in the castle with no items, as the program started.</summary>
+        internal static void BackToCastle(StartedProgram program)
+        {
+            if (Scene<GameBase>.instance.uiManager.itemSelect.gameObject.activeSelf) program.Frames(1, "Escape");
+            foreach (Item item in Inventory.item.items.Where(i => i != null)) Object.Destroy(item.gameObject);
+            Inventory.item.items.Clear();
+            Levels.Load(Chapter.Type.Castle);
+            program.Frames(2);
+        }
+
+        [Fact]
+        public void ARoomsItemShowsItsPopupWithNumbersWhileShiftIsHeldAsIfTakenAndInTheSwapMenuAsIfItReplacedTheSelectedOne()
+        {
+            bool hold = Plugin.DescriptionsHoldToShow.Value;
+            Plugin.DescriptionsHoldToShow.Value = true;
+            try
+            {
+                // The items are full: nine whetstones, physical attack +20% each.
+                Item whetstone = (Item)GearResource.instance.items.Single(r => r.name == "Whetstone").asset;
+                for (int i = 0; i < LevelManager.ItemSlots; i++) Levels.Equip(Object.Instantiate(whetstone), i);
+                ClearFirstRoom(_program);
+
+                string screen = ToItemRoom(_program);
+                Item ground = Map.Instance.GetComponentsInChildren<Item>().Single();
+                double hit = ground.GetComponentInChildren<FixedHit>()._fixedDamage;
+                double bonus = ground.GetComponent<StatBonus>()._stat.values[0].value;
+                Assert.Contains(ground.displayName, screen);
+                Assert.Contains("F: Take", screen);
+                Assert.Contains("Hold Shift for damage numbers", screen);
+                Assert.DoesNotContain(" physical</color>", screen);
+                // Held Shift: as if taken, beside the nine.
+                Assert.Contains(Physical(hit * (1 + 9 * 0.2 + bonus)), _program.Frames(1, "LeftShift"));
+
+                // F: the swap menu; the second item selected, the ground item's numbers as if it replaced it.
+                _program.Frames(1, "F");
+                screen = _program.Frames(1, "LeftShift RightArrow");
+                Assert.Contains("Swap for Whetstone", screen);
+                Assert.Contains(Physical(hit * (1 + 8 * 0.2 + bonus)), screen);
+
+                // F swaps them.
+                Item replaced = Inventory.item.items[1];
+                _program.Frames(2, "F");
+                Assert.Same(ground, Inventory.item.items[1]);
+                Assert.True(replaced == null);
+                Assert.Equal(Characters.Gear.Gear.State.Equipped, ground.state);
+                Assert.DoesNotContain("F: Take", _program.Frames(1));
+            }
+            finally
+            {
+                Plugin.DescriptionsHoldToShow.Value = hold;
+                BackToCastle(_program);
+            }
+        }
+
+        static string Physical(double amount) => ">" + Math.Round(amount) + " physical<";
+
+        [Fact]
+        public void AnEnemysGoldIsTakenAndItsPotionShowsWithTheChosenLookAndIsTakenWithF()
+        {
+            string look = Plugin.HealOrbLookSetting.Value;
+            Plugin.HealOrbLookSetting.Value = "Plus";
+            LevelManager._lootDrops = 0;
+            int gold = Data.GameData.Currency.gold.balance;
+            try
+            {
+                ClearFirstRoom(_program);
+                Assert.Equal(gold + 30, Data.GameData.Currency.gold.balance);
+                Potion potion = Map.Instance.GetComponentsInChildren<Potion>().Single();
+                Assert.Equal("pix:heal", potion.transform.Find("SkulInsight heal look/Picture").GetComponent<SpriteRenderer>().sprite.name);
+                Assert.False(potion.GetComponent<SpriteRenderer>().enabled);
+
+                Levels.player.health.currentHealth = 50;
+                _program.Frames(2, "F");
+                Assert.True(potion == null);
+                Assert.Equal(65, Levels.player.health.currentHealth);
+            }
+            finally
+            {
+                Plugin.HealOrbLookSetting.Value = look;
+                BackToCastle(_program);
+            }
+        }
+
+        [Fact]
+        public void TheArsenalListsTheCataloguesGearAndShiftShowsAPagesRunStats()
+        {
+            try
+            {
+                string screen = _program.Frames(3, "K", "click Arsenal");
+                Assert.Contains("Skulls", screen);
+                Assert.Matches(@"\d of 3 met", screen);
+                screen = _program.Frames(2, "click Skull");
+                Assert.Contains("A plain skull.", screen);
+                Assert.Contains("10–12 physical", screen);
+                Assert.Contains("At neutral stats", screen);
+                Assert.Contains("With your run's stats (Shift held)", _program.Frames(1, "LeftShift"));
+            }
+            finally
+            {
+                if (Codex.CodexWindow.IsOpen) _program.Frames(1, "K");
+            }
+        }
 
         [Fact]
         public void AMenuClickLogsItsSound()

@@ -59,6 +59,7 @@ namespace Characters
             PercentPoint,
         }
 
+        [System.Serializable]
         public partial class Value
         {
             public Category category;
@@ -73,6 +74,7 @@ namespace Characters
             }
         }
 
+        [System.Serializable]
         public partial class Values
         {
             public Value[] values;
