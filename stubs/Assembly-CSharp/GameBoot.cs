@@ -194,8 +194,6 @@ namespace StandIn
             body.AddComponent<Target>()._character = character;
             character.status = body.AddComponent<CharacterStatus>();
             character.status._character = character;
-            character.ability = body.AddComponent<CharacterAbilityManager>();
-            character.ability._character = character;
             if (damage > 0) body.AddComponent<AttackDamage>().minAttackDamage = body.GetComponent<AttackDamage>().maxAttackDamage = damage;
             return character;
         }
@@ -241,6 +239,8 @@ namespace StandIn
             body.AddComponent<Characters.Controllers.PlayerInput>()._character = player;
             player.animationController = body.AddComponent<CharacterAnimationController>();
             body.AddComponent<HandlePlayerDeath>()._player = player;
+            player.ability = body.AddComponent<CharacterAbilityManager>();
+            player.ability._character = player;
             player.movement = body.AddComponent<Characters.Movements.Movement>();
             player.movement.owner = player;
             player.movement.controller = body.AddComponent<Characters.Movements.CharacterController2D>();

@@ -209,13 +209,14 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DropCurrency(GameData.Currency.Type type, int amount, int count, Vector3 position)
         {
-            DropCurrency(type, amount, count, position, Vector2.zero);
+            // The coins fly to the player at once.
+            GameData.Currency.currencies[type].Earn(amount * count);
         }
 
+        /// <summary>As the overload without force: each is a drop of its own, which the game's callers pick.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DropCurrency(GameData.Currency.Type type, int amount, int count, Vector3 position, Vector2 force)
         {
-            // The coins fly to the player at once.
             GameData.Currency.currencies[type].Earn(amount * count);
         }
 
