@@ -99,6 +99,20 @@ namespace DamageInsight.Tests
             Assert.Matches(@"\[Coop\] enemy health now x[0-9.]+ \(party of 2\): 1 enemies changed", pair.HostLog);
         }
 
+        [Fact]
+        public void AnEnemysGoldAndPotionDroppedOnTheHostAreTheGuestsAsTheSharedLootSays()
+        {
+            var pair = _pairs.Autorun;
+            // The host sends the first room's enemy's gold and healing orb; the guest swallows its own copy's gold,
+            // takes the host's into its wallet and has the orb laid in its room.
+            Assert.Contains(pair.HostTrace, l => l.Kind == "loot-sent" && l.What == "Gold of Soldier (Soldier)");
+            Assert.Contains(pair.HostTrace, l => l.Kind == "loot-sent" && l.What == "healing orb 0 of Soldier (Soldier)");
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-got" && l.What == "Gold");
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-got" && l.What == "healing orb 0");
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-skipped" && l.What == "Gold of Soldier (Soldier)");
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "wallet" && !l.What.StartsWith("gold 0,", StringComparison.Ordinal));
+        }
+
         private static string Spot(TraceLine line) => Regex.Match(line.What, @"^x \S+ y \S+").Value;
     }
 
