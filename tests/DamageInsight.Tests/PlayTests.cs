@@ -59,12 +59,15 @@ namespace DamageInsight.Tests
         public void ARoomsItemShowsItsPopupWithNumbersWhileShiftIsHeldAsIfTakenAndInTheSwapMenuAsIfItReplacedTheSelectedOne()
         {
             bool hold = Plugin.DescriptionsHoldToShow.Value;
+            var rewards = (Plugin.RewardsEnabled.Value, Plugin.RewardsCoins.Value);
             Plugin.DescriptionsHoldToShow.Value = true;
+            (Plugin.RewardsEnabled.Value, Plugin.RewardsCoins.Value) = (true, true);
+            int coins = Rewards.RewardStore.Coins("item:OldCrown");
             try
             {
-                // The items are full: nine whetstones, physical attack +20% each.
-                Item whetstone = (Item)GearResource.instance.items.Single(r => r.name == "Whetstone").asset;
-                for (int i = 0; i < LevelManager.ItemSlots; i++) Levels.Equip(Object.Instantiate(whetstone), i);
+                // The items are full: nine crowns (legendary), physical attack +50% each.
+                Item crown = (Item)GearResource.instance.items.Single(r => r.name == "OldCrown").asset;
+                for (int i = 0; i < LevelManager.ItemSlots; i++) Levels.Equip(Object.Instantiate(crown), i);
                 ClearFirstRoom(_program);
 
                 string screen = ToItemRoom(_program);
@@ -76,25 +79,34 @@ namespace DamageInsight.Tests
                 Assert.Contains("Hold Shift for damage numbers", screen);
                 Assert.DoesNotContain(" physical</color>", screen);
                 // Held Shift: as if taken, beside the nine.
-                Assert.Contains(Physical(hit * (1 + 9 * 0.2 + bonus)), _program.Frames(1, "LeftShift"));
+                Assert.Contains(Physical(hit * (1 + 9 * 0.5 + bonus)), _program.Frames(1, "LeftShift"));
 
                 // F: the swap menu; the second item selected, the ground item's numbers as if it replaced it.
                 _program.Frames(1, "F");
                 screen = _program.Frames(1, "LeftShift RightArrow");
-                Assert.Contains("Swap for Whetstone", screen);
-                Assert.Contains(Physical(hit * (1 + 8 * 0.2 + bonus)), screen);
+                Assert.Contains("Swap for Old Crown", screen);
+                Assert.Contains(Physical(hit * (1 + 8 * 0.5 + bonus)), screen);
 
-                // F swaps them.
+                // F swaps them: the crown thrown away is paid a coin, as a discarded legendary is.
                 Item replaced = Inventory.item.items[1];
                 _program.Frames(2, "F");
                 Assert.Same(ground, Inventory.item.items[1]);
                 Assert.True(replaced == null);
                 Assert.Equal(Characters.Gear.Gear.State.Equipped, ground.state);
                 Assert.DoesNotContain("F: Take", _program.Frames(1));
+                Assert.Equal(coins + 1, Rewards.RewardStore.Coins("item:OldCrown"));
+
+                // Tab: the inventory with the held gear's descriptions, their numbers while Shift is held.
+                screen = _program.Frames(1, "Tab");
+                Assert.Contains(ground.description.Split('\n')[0], screen);
+                Assert.DoesNotContain(Physical(hit * (1 + 8 * 0.5 + bonus)), screen);
+                Assert.Contains(Physical(hit * (1 + 8 * 0.5 + bonus)), _program.Frames(1, "LeftShift"));
+                _program.Frames(1, "Tab");
             }
             finally
             {
                 Plugin.DescriptionsHoldToShow.Value = hold;
+                (Plugin.RewardsEnabled.Value, Plugin.RewardsCoins.Value) = rewards;
                 BackToCastle(_program);
             }
         }
