@@ -59,7 +59,7 @@ namespace Level
             Load(Chapter.Type.Castle);
         }
 
-        /// <summary>Loads a chapter: the castle (where the player stands up again), or a run's chapter, whose stage makes
+        /// <summary>Loads a chapter: the castle (where the player stands up again at full health), or a run's chapter, whose stage makes
         /// its path and starts in its first room. A Dark Mirror chapter sets the hardmode flag.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load(Chapter.Type chapter)
@@ -75,7 +75,7 @@ namespace Level
                 Exit exit = new GameObject("Exit").AddComponent<Exit>();
                 exit.transform.SetParent(castle.transform, false);
                 exit.transform.localPosition = new Vector3(2f, 0f, 0f);
-                if (player != null && player.health.dead) player.health.Revive();
+                if (player != null) player.health.Revive();
             }
             else
             {
@@ -89,10 +89,10 @@ namespace Level
             InvokeOnMapChanged();
         }
 
-        /// <summary>A new map in place of the one before it, with the player at its start.</summary>
+        /// <summary>A new map in place of those before it, with the player at its start.</summary>
         private Map NewMap(string name)
         {
-            if (Map.Instance != null) Destroy(Map.Instance.gameObject);
+            foreach (Map old in FindObjectsOfType<Map>()) Destroy(old.gameObject);
             Map map = new GameObject(name).AddComponent<Map>();
             map.bounds = new Bounds(Vector3.zero, new Vector3(60f, 20f, 1f));
             currentChapter.map = map;

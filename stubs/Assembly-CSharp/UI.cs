@@ -165,8 +165,9 @@ namespace UI
             Open();
         }
 
-        /// <summary>The interaction key closes the result: the player is back in the castle.</summary>
-        public void Update()
+        /// <summary>The interaction key closes the result: the player is back in the castle (after the frame's input, which
+        /// the open result held).</summary>
+        public void LateUpdate()
         {
             if (!UserInput.KeyMapper.Map.Interaction.WasPressed) return;
             Close();

@@ -69,45 +69,41 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
-        public void HitOnAnEnemyIsRecordedWithItsSourceAndShownInTheCombatLog()
+        public void TheRoomsEnemyHitByTheSkullItsSkillThePoisonAndTheSummonShowsEachSourceInTheCombatLogAndItsDeathOpensTheDoor()
         {
-            var enemy = new GameObject(Unique("Goblin")).AddComponent<Character>();
-            enemy.type = Character.Type.TrashMob;
-            enemy.health = enemy.gameObject.AddComponent<Health>();
-            enemy.health.owner = enemy;
-            enemy.health.maximumHealth = enemy.health.currentHealth = 1000;
-            Characters.Player.WeaponInventory hands = Player.playerComponents.inventory.weapon;
-            Weapon held = hands.weapons[hands.currentIndex];
-            Weapon skull = new GameObject(Unique("Skull")).AddComponent<Weapon>();
-            hands.weapons[hands.currentIndex] = skull;
             long numbers = DamageNumberPatch.Started;
             try
             {
-                var damage = new Damage { attacker = Player, @base = 37, multiplier = 1, percentMultiplier = 1, motionType = Damage.MotionType.Skill };
-                enemy.health.TakeDamage(ref damage, out double dealt);
+                // Out of the castle to the room's enemy: the skill (a poisoning shot and a summon), the poison's and the
+                // summon's first hits a second later, then the skull's attack; the poison and the summon finish it.
+                _program.Play(StartedProgram.ToTheFirstEnemy);
+                Level.Map room = Level.Map.Instance;
+                Assert.Equal("Room 1", room.name);
+                Assert.False(room._gate1.activated);
+                _program.Play(new[] { "A" }.Concat(StartedProgram.Repeat(70)).Concat(new[] { "X" }).Concat(StartedProgram.Repeat(90)).ToArray());
+                Assert.Equal(Level.EnemyWaveContainer.State.Cleared, room.waveContainer.state);
+                Assert.True(room._gate1.activated);
+                Assert.True(DamageNumberPatch.Started >= numbers + 4);
 
-                DamageRecord record = DamageLog.Records.Last();
-                Assert.Equal((enemy.name, 37.0, DamageSource.Skill, skull.name), (record.Target, record.Amount, record.Source, record.Trace?.Origin));
-                Assert.Equal(numbers + 1, DamageNumberPatch.Started);
-
-                string screen = _program.Frames(1, "L");
+                string[] rows = _program.Frames(1, "L").Split('\n').Where(l => l.Contains("<pos=40%>Soldier<")).ToArray();
                 Assert.True(CombatLogWindow.IsOpen);
-                string row = screen.Split('\n').Single(l => l.Contains(enemy.name));
-                Assert.Contains(">37</color>", row);
-                Assert.Contains("Skills · " + skull.name, row);
-                Assert.Contains("\n   " + skull.name + ": Skills<pos=52%>37<", View("Damage table"));
+                Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && r.Contains(">10</color><pos=72%>Basic attack · Skull"));
+                Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && r.Contains(">10</color><pos=72%>Skills · Skull"));
+                Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && r.Contains(">2</color><pos=72%>Poison"));
+                Assert.Contains(rows, r => r.Contains("<pos=16%>Archer<") && r.Contains(">5</color>"));
+                Assert.Contains("\n   Skull: Skills<pos=52%>10<", View("Damage table"));
                 Assert.Matches("<b>Damage dealt by source</b>\n(   .*\n)*   Skills<pos=52%>", View("Shares"));
-
-                screen = _program.Frames(1, "L");
+                _program.Frames(1, "L");
                 Assert.False(CombatLogWindow.IsOpen);
-                Assert.DoesNotContain(enemy.name, screen);
+
+                // The cleared room's door, three steps back, leads on.
+                _program.Play(StartedProgram.Repeat(3, "LeftArrow").Concat(new[] { "F", "" }).ToArray());
+                Assert.Equal("Room 2", Level.Map.Instance.name);
             }
             finally
             {
                 if (CombatLogWindow.IsOpen) _program.Frames(1, "L");
-                hands.weapons[hands.currentIndex] = held;
-                UnityEngine.Object.Destroy(skull.gameObject);
-                UnityEngine.Object.Destroy(enemy.gameObject);
+                _program.BackToTheCastle();
             }
         }
 
@@ -194,26 +190,16 @@ namespace DamageInsight.Tests
         [Fact]
         public void SkillIconShowsTheRealSecondsLeftWhileItCoolsDown()
         {
+            // The skill used once it is ready (another test may have used it), a second later four of its five seconds
+            // are left; then none.
+            string screen = _program.Play(StartedProgram.Repeat(300).Concat(new[] { "A" }).Concat(StartedProgram.Repeat(60)).ToArray());
             global::UI.IconWithCooldown icon = Scenes.Scene<Scenes.GameBase>.instance.uiManager.headupDisplay._skills[0];
-            icon.cooldown = new Characters.Cooldowns.CooldownSerializer { type = Characters.Cooldowns.CooldownSerializer.Type.Skill };
-            icon.cooldown.time.cooldownTime = 10;
-            icon.cooldown.time.remainTime = 7.2f;
-            icon.cooldown.time.cooldownSpeed = 2;
-            try
-            {
-                _program.Frames(1);
-                TMPro.TMP_Text label = icon._cooldownMask.transform.Find("DamageInsight Cooldown").GetComponent<TMPro.TMP_Text>();
-                Assert.Equal("4", label.text);
+            TMPro.TMP_Text label = icon._cooldownMask.transform.Find("DamageInsight Cooldown").GetComponent<TMPro.TMP_Text>();
+            Assert.Equal("4", label.text);
+            Assert.Contains("\n4\n", screen);
 
-                icon.cooldown.time.remainTime = 0;
-                _program.Frames(1);
-                Assert.Equal("", label.text);
-            }
-            finally
-            {
-                icon.cooldown = null;
-                _program.Frames(1);
-            }
+            _program.Play(StartedProgram.Repeat(300));
+            Assert.Equal("", label.text);
         }
 
         [Theory]

@@ -40,60 +40,39 @@ namespace DamageInsight.Tests
         [Fact]
         public void ARunPlayedToDeathIsKeptAndShowsOnRunsWithItsGearDamageStarringKeepsIt()
         {
-            var player = Levels.player;
-            var inventory = player.playerComponents.inventory;
-            var castle = Map.Instance;
-            var heldSkull = inventory.weapon.weapons[0];
+            var inventory = Levels.player.playerComponents.inventory;
             var heldItems = inventory.item.items.ToList();
-            var skull = Gear<Weapon>("TestBoneSkull", Characters.Gear.Gear.Type.Weapon);
             var ring = Gear<Item>("TestRing", Characters.Gear.Gear.Type.Item);
             var cape = Gear<Item>("TestCape", Characters.Gear.Gear.Type.Item);
-            Map room = null;
-            Character trash = null, boss = null;
             try
             {
-                // The run starts with the gear the game hands out, in the first room of chapter 1.
-                inventory.weapon.ForceEquipAt(skull, 0);
+                // Into chapter 1 with an item; the first room's enemy killed with the skull, an item picked up in place of
+                // the other; then the player stands before the boss until it kills them: the result screen.
                 inventory.item.items.Add(ring);
-                Levels.Load(Chapter.Type.Chapter1);
-                room = new GameObject("TestRoom").AddComponent<Map>();
-                Levels.InvokeOnMapChanged();
-                _program.Frames(150);
+                _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.Repeat(180)).Concat(new[] { "X", "X", "X" }).Concat(StartedProgram.Repeat(30)).ToArray());
                 Assert.NotNull(RunJournal.Current);
-
-                // Enemies hit and killed; an item picked up in place of another; the player killed.
-                trash = CodexTests.Enemy(Key.None, Character.Type.TrashMob, 30);
-                boss = CodexTests.Enemy(Key.Yggdrasil, Character.Type.Boss, 200);
-                CodexTests.Hit(player, trash, 50);
-                CodexTests.Hit(player, boss, 120);
-                CodexTests.Hit(player, boss, 120);
                 inventory.item.Change(ring, cape);
-                _program.Frames(40);
-                var killer = CodexTests.Enemy(Key.Pope, Character.Type.Boss);
-                CodexTests.Hit(killer, player, player.health.currentHealth);
-                Object.Destroy(killer.gameObject);
-                var result = Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult;
-                result.Show();
+                var screen = _program.Play(StartedProgram.ToTheBoss.Concat(StartedProgram.Repeat(1500)).ToArray());
+                Assert.True(Levels.player.health.dead);
+                Assert.Contains("Game over", screen);
 
                 var run = RunJournal.Runs().First();
                 Assert.Equal(RunResult.Death, run.Result);
-                // Written to the run history: the room with its kills, the boss, the killer, the item picked up.
+                // Written to the run history: the rooms with their kills, the killer, the item picked up.
                 var kept = RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(run.Id)));
-                Assert.Equal("TestRoom", kept.Maps.Single().Map);
-                Assert.Equal(2, kept.Maps.Single().Kills);
-                Assert.Equal("enemy:Yggdrasil", kept.LastBossId);
-                Assert.Equal("enemy:Pope", kept.KillerId);
+                Assert.Equal(new[] { ("Room 1", 1), ("Room 2", 0), ("Room 3", 0) }, kept.Maps.Select(m => (m.Map, m.Kills)));
+                Assert.Equal("enemy:Yggdrasil", kept.KillerId);
                 Assert.Contains(kept.Events, e => e.Id == "item:TestCape" && e.Other == "item:TestRing");
 
-                // Codex, You, Runs: the run, its damage by gear, and the star that keeps it.
-                result.Close();
-                _program.Frames(1, "K");
+                // The result closes on F: the castle. Codex, You, Runs: the run, its damage by gear, and the star that keeps it.
+                _program.Play("F", "", "K");
+                Assert.Equal(Chapter.Type.Castle, Levels.currentChapter.type);
                 Assert.True(CodexTests.Click("Codex", "You"));
                 Assert.True(CodexTests.Click("Codex", "Runs"));
                 Assert.True(CodexTests.Click("Codex", RunPages.Date(run.Started) + "  " + RunPages.ResultWord(run)));
                 Assert.Contains("Killed by", _program.Frames(1));
                 Assert.True(CodexTests.Click("Codex", "Damage"));
-                Assert.Contains("TestBoneSkull: Basic attack", _program.Frames(1));
+                Assert.Contains("Skull: Basic attack", _program.Frames(1));
                 Assert.True(CodexTests.Click("Codex", "Keep (star)"));
                 Assert.True(RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(run.Id))).Favourite);
 
@@ -102,7 +81,7 @@ namespace DamageInsight.Tests
                 Assert.True(CodexTests.Click("Codex", "Deaths"));
                 var records = _program.Frames(1);
                 Assert.Contains("Who killed you", records);
-                Assert.Contains("<u>Pope</u>", records);
+                Assert.Contains("<u>Yggdrasil</u>", records);
 
                 // Back on the run's page, its end screen shows again.
                 Assert.True(CodexTests.Click("Codex", "Back"));
@@ -119,16 +98,10 @@ namespace DamageInsight.Tests
             {
                 if (CodexWindow.IsOpen) _program.Frames(1, "K");
                 Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.Close();
-                player.health.Revive();
-                if (room != null) Object.Destroy(room.gameObject);
-                foreach (var c in new[] { trash, boss })
-                    if (c != null) Object.Destroy(c.gameObject);
-                Map.Instance = castle;
-                Levels.Load(Chapter.Type.Castle);
-                inventory.weapon.weapons[0] = heldSkull;
+                _program.BackToTheCastle();
                 inventory.item.items.Clear();
                 inventory.item.items.AddRange(heldItems);
-                foreach (var g in new Characters.Gear.Gear[] { skull, ring, cape })
+                foreach (var g in new Characters.Gear.Gear[] { ring, cape })
                     Object.Destroy(g.gameObject);
                 _program.Frames(40);
             }

@@ -46,6 +46,28 @@ namespace DamageInsight.Tests
             return screen.ToString();
         }
 
+        /// <summary>Plays the input lines, a frame each; gives what `screen` prints after them.</summary>
+        public string Play(params string[] lines) => Frames(lines.Length, lines);
+
+        /// <summary>The line pressed on so many frames in a row (an empty line: frames without keys).</summary>
+        public static string[] Repeat(int frames, string line = "") => Enumerable.Repeat(line, frames).ToArray();
+
+        /// <summary>The lines that take the player from the castle to the first room's enemy, ten steps away.</summary>
+        public static readonly string[] ToTheFirstEnemy = new[] { "F", "" }.Concat(Repeat(9, "RightArrow")).ToArray();
+
+        /// <summary>From the first room's enemy, once it is dead: back to its door, through the quiet room's (half a second
+        /// in each room), and two steps to the boss.</summary>
+        public static readonly string[] ToTheBoss = Repeat(3, "LeftArrow").Concat(new[] { "F" }).Concat(Repeat(30)).Concat(Repeat(6, "RightArrow"))
+            .Concat(new[] { "F" }).Concat(Repeat(30)).Concat(Repeat(2, "RightArrow")).ToArray();
+
+        /// <summary>Back in the castle, as a run's end leaves the player.</summary>
+        public void BackToTheCastle()
+        {
+            var levels = Singletons.Singleton<Services.Service>.Instance.levelManager;
+            if (levels.currentChapter.type != Level.Chapter.Type.Castle) levels.Load(Level.Chapter.Type.Castle);
+            Frames(2);
+        }
+
         /// <summary>The log written so far.</summary>
         public string Log => Read(Path.Combine(Game, "BepInEx", "LogOutput.log"));
 

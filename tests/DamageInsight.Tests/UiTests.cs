@@ -176,23 +176,42 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
-        public void AnAchievementSetByTheGameShowsItsNotice()
+        public void ARunEndsAtTheBossWithTheEndingTheGamesAchievementAndItsNoticeInTheActiveSlotAndTheKillsQuestCount()
         {
             var file = Path.Combine(AchievementStore.Folder, "achievements.json");
             var saved = File.Exists(file) ? File.ReadAllText(file) : null;
-            var platforms = PersistentSingleton<PlatformManager>.Instance;
+            var settings = (Plugin.RewardsEnabled.Value, Plugin.RewardsQuests.Value);
+            var clock = DamageInsight.Rewards.RewardStore.Clock;
+            const string quest = "enemy:Soldier";
             try
             {
-                platforms.SetAchievement(Achievement.Type.SavedElderEnt);
-                var screen = _program.Frames(30);
+                Plugin.RewardsEnabled.Value = true;
+                Plugin.RewardsQuests.Value = true;
+                int kills = DamageInsight.Rewards.RewardStore.Quest(quest).Kills;
+
+                // The first room's enemy and then the boss killed with the skull: the run's ending, and the game's
+                // achievement with the mod's notice.
+                var screen = _program.Play(StartedProgram.ToTheFirstEnemy.Concat(new[] { "X", "X", "X", "" }).Concat(StartedProgram.ToTheBoss)
+                    .Concat(StartedProgram.Repeat(6, "X")).Concat(StartedProgram.Repeat(30)).ToArray());
+                Assert.Contains("Ending", screen);
                 Assert.Contains("Achievement unlocked", screen);
                 Assert.Contains(AchievementCatalog.Get("SavedElderEnt").Name, screen);
+                Assert.True(AchievementStore.IsEarned("SavedElderEnt"));
+
+                // The enemy's kill quest counts it, written a little later.
+                Assert.Equal(kills + 1, DamageInsight.Rewards.RewardStore.Quest(quest).Kills);
+                DamageInsight.Rewards.RewardStore.Clock = () => clock() + 10;
+                _program.Frames(70);
+                Assert.Contains("\"" + quest + "\": [" + (kills + 1) + ", ", File.ReadAllText(Path.Combine(DamageInsight.Rewards.RewardStore.Folder, "rewards.json")));
             }
             finally
             {
                 // The notice slides out by itself; the achievement is taken back off the save.
-                _program.Frames(330);
-                platforms._achievements.Remove(Achievement.Type.SavedElderEnt);
+                _program.Frames(330, "F");
+                _program.BackToTheCastle();
+                DamageInsight.Rewards.RewardStore.Clock = clock;
+                (Plugin.RewardsEnabled.Value, Plugin.RewardsQuests.Value) = settings;
+                PersistentSingleton<PlatformManager>.Instance._achievements.Remove(Achievement.Type.SavedElderEnt);
                 if (saved == null)
                     File.Delete(file);
                 else
