@@ -113,6 +113,14 @@ namespace DamageInsight.Tests
             Assert.Contains(pair.GuestTrace, l => l.Kind == "wallet" && !l.What.StartsWith("gold 0,", StringComparison.Ordinal));
         }
 
+        [Fact]
+        public void AStickerPickedWithItsKeyHeldReachesTheOther()
+        {
+            var pair = _pairs.Autorun;
+            Assert.Contains("[Coop] stickers: sent go", pair.HostLog);
+            Assert.Contains("[Coop] stickers: got go from slot 0", pair.GuestLog);
+        }
+
         private static string Spot(TraceLine line) => Regex.Match(line.What, @"^x \S+ y \S+").Value;
     }
 
@@ -175,7 +183,9 @@ namespace DamageInsight.Tests
 
         public const int FramesPerSecond = 1000;
 
-        public static CoopPair Run(string tag, int frames, string hostOptions, string guestOptions, Action<CoopPair> before = null)
+        /// <summary>Runs the pair; <paramref name="hostLines"/>, the host player's own input lines, come halfway, each
+        /// one of its frames.</summary>
+        public static CoopPair Run(string tag, int frames, string hostOptions, string guestOptions, Action<CoopPair> before = null, params string[] hostLines)
         {
             var pair = new CoopPair { Dir = Path.Combine(Path.GetTempPath(), "di-coop-" + tag + "-" + Guid.NewGuid().ToString("N")) };
             pair.Host = Path.Combine(pair.Dir, "host");
@@ -192,6 +202,8 @@ namespace DamageInsight.Tests
                 for (var sent = 0; sent < frames; Thread.Sleep(10))
                 {
                     var due = Math.Min(frames, (int)(clock.Elapsed.TotalSeconds * FramesPerSecond)) - sent;
+                    if (sent < frames / 2 && sent + due >= frames / 2)
+                        Feed(host, string.Concat(hostLines.Select(l => l + "\n")));
                     foreach (var process in new[] { host, guest })
                         Feed(process, new string('\n', due));
                     sent += due;
@@ -290,6 +302,7 @@ namespace DamageInsight.Tests
         public CoopPairs()
         {
             // One pair after the other: four games starting at once would crowd the other tests' processes.
+            // Halfway, the host's player holds the sticker key (T) and picks the third sticker with it held.
             Autorun = CoopPair.Run("autorun", 14000, "{P}autorun {P}bot", "{P}autorun {P}bot {P}autorun-down 1", pair =>
             {
                 foreach (var game in new[] { pair.Host, pair.Guest })
@@ -297,7 +310,7 @@ namespace DamageInsight.Tests
                     Directory.CreateDirectory(Path.Combine(game, "PersistentData"));
                     File.WriteAllText(Path.Combine(game, "PersistentData", "SaveData.dat"), PlayerSave);
                 }
-            });
+            }, "T", "T Alpha3", "");
             Window = CoopPair.Run("window", 10000, "{P}autorun {P}window-test", "{P}autorun {P}window-test");
         }
 

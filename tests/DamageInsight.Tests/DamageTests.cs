@@ -91,8 +91,8 @@ namespace DamageInsight.Tests
                 Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && r.Contains(">10</color><pos=72%>Skills · Skull"));
                 Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && r.Contains(">2</color><pos=72%>Poison"));
                 Assert.Contains(rows, r => r.Contains("<pos=16%>Archer<") && r.Contains(">5</color>"));
-                Assert.Contains("\n   Skull: Skills<pos=52%>10<", View("Damage table"));
-                Assert.Matches("<b>Damage dealt by source</b>\n(   .*\n)*   Skills<pos=52%>", View("Shares"));
+                Assert.Contains("\n   Skull: Skills<pos=52%>10<", _program.Frames(1, "click Damage table"));
+                Assert.Matches("<b>Damage dealt by source</b>\n(   .*\n)*   Skills<pos=52%>", _program.Frames(1, "click Shares"));
                 _program.Frames(1, "L");
                 Assert.False(CombatLogWindow.IsOpen);
 
@@ -105,14 +105,6 @@ namespace DamageInsight.Tests
                 if (CombatLogWindow.IsOpen) _program.Frames(1, "L");
                 _program.BackToTheCastle();
             }
-        }
-
-        /// <summary>Clicks a view's chip in the combat log; gives what the screen then shows.</summary>
-        private string View(string label)
-        {
-            UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.name == "Combat log").GetComponentsInChildren<UnityEngine.UI.Button>()
-                .Single(b => b.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label)).onClick.Invoke();
-            return _program.Frames(1);
         }
 
         [Fact]

@@ -34,16 +34,15 @@ namespace DamageInsight.Tests
         {
             // A window another test left open would hold the keys.
             foreach (global::UI.Dialogue window in global::UI.Dialogue.opened.ToList()) window.Close();
-            program.Frames(2, "F", "");
+            program.Play(StartedProgram.ToTheFirstEnemy);
             Assert.Equal(Chapter.Type.Chapter1, Levels.currentChapter.type);
-            program.Frames(9, Enumerable.Repeat("RightArrow", 9).ToArray());
             for (int i = 0; i < 20 && Map.Instance.waveContainer.state != EnemyWaveContainer.State.Cleared; i++)
                 program.Frames(3, "X");
             Assert.Equal(EnemyWaveContainer.State.Cleared, Map.Instance.waveContainer.state);
         }
 
         /// <summary>Through the cleared first room's items door into the room whose reward is an item.</summary>
-        internal static string ToItemRoom(StartedProgram program) => program.Frames(6, "LeftArrow", "LeftArrow", "LeftArrow", "F");
+        internal static string ToItemRoom(StartedProgram program) => program.Frames(6, StartedProgram.Repeat(3, "LeftArrow").Append("F").ToArray());
 
         /// <summary>Back in the castle with no items, as the program started.</summary>
         internal static void BackToCastle(StartedProgram program)
@@ -51,8 +50,7 @@ namespace DamageInsight.Tests
             if (Scene<GameBase>.instance.uiManager.itemSelect.gameObject.activeSelf) program.Frames(1, "Escape");
             foreach (Item item in Inventory.item.items.Where(i => i != null)) Object.Destroy(item.gameObject);
             Inventory.item.items.Clear();
-            Levels.Load(Chapter.Type.Castle);
-            program.Frames(2);
+            program.BackToTheCastle();
         }
 
         [Fact]
