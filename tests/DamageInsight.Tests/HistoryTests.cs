@@ -100,8 +100,6 @@ namespace DamageInsight.Tests
             Assert.Null(RunJournal.Current);
         }
 
-        static SaveFileModel Model => Singletons.PersistentSingleton<PlatformManager>.Instance.platform.data;
-
         void StartFromTitle() => PlayTests.StartFromTitle(_program);
 
         /// <summary>The settings page's slot row: the slot picked, then Play.</summary>
