@@ -212,7 +212,7 @@ namespace StandIn
         /// death.</summary>
         public static Character Enemy(Key key, Character.Type type, double health, Transform parent, float x)
         {
-            Character enemy = Body(key.ToString(), type, health, 10, parent);
+            Character enemy = Body(key.ToString(), type, health, 5, parent);
             enemy.key = key;
             enemy.transform.localPosition = new Vector3(x, 0f, 0f);
             Act(enemy, enemy.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));

@@ -49,10 +49,10 @@ namespace DamageInsight.Tests
                 // Into chapter 1 with an item; the first room's enemy killed with the skull, an item picked up in place of
                 // the other; then the player stands before the boss until it kills them: the result screen.
                 inventory.item.items.Add(ring);
-                _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.Repeat(180)).Concat(new[] { "X", "X", "X" }).Concat(StartedProgram.Repeat(30)).ToArray());
+                _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.Repeat(180)).Concat(StartedProgram.KillTheFirstEnemy).Concat(StartedProgram.Repeat(30)).ToArray());
                 Assert.NotNull(RunJournal.Current);
                 inventory.item.Change(ring, cape);
-                var screen = _program.Play(StartedProgram.ToTheBoss.Concat(StartedProgram.Repeat(1500)).ToArray());
+                var screen = _program.Play(StartedProgram.ToTheBoss.Concat(StartedProgram.Repeat(2500)).ToArray());
                 Assert.True(Levels.player.health.dead);
                 Assert.Contains("Game over", screen);
 
@@ -180,7 +180,8 @@ namespace DamageInsight.Tests
             Map room = null;
             try
             {
-                // A room entered in a run with a save: the restart's snapshot is taken.
+                // A room entered in a new run with a save: the restart's snapshot is taken.
+                _program.BackToTheCastle();
                 save.hasSave = true;
                 Model.SetInt("TestRoomGold", 10);
                 Levels.Load(Chapter.Type.Chapter1);

@@ -55,6 +55,9 @@ namespace DamageInsight.Tests
         /// <summary>The lines that take the player from the castle to the first room's enemy, ten steps away.</summary>
         public static readonly string[] ToTheFirstEnemy = new[] { "F", "" }.Concat(Repeat(9, "RightArrow")).ToArray();
 
+        /// <summary>The skull's attack, ten times: the first room's enemy dies of it.</summary>
+        public static readonly string[] KillTheFirstEnemy = Repeat(10, "X");
+
         /// <summary>From the first room's enemy, once it is dead: back to its door, through the quiet room's (half a second
         /// in each room), and two steps to the boss.</summary>
         public static readonly string[] ToTheBoss = Repeat(3, "LeftArrow").Concat(new[] { "F" }).Concat(Repeat(30)).Concat(Repeat(6, "RightArrow"))
@@ -65,7 +68,8 @@ namespace DamageInsight.Tests
         {
             var levels = Singletons.Singleton<Services.Service>.Instance.levelManager;
             if (levels.currentChapter.type != Level.Chapter.Type.Castle) levels.Load(Level.Chapter.Type.Castle);
-            Frames(2);
+            // The run history sees the castle at its next look, and ends the run.
+            Frames(40);
         }
 
         /// <summary>The log written so far.</summary>

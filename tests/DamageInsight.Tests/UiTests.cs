@@ -183,6 +183,14 @@ namespace DamageInsight.Tests
             var settings = (Plugin.RewardsEnabled.Value, Plugin.RewardsQuests.Value);
             var clock = DamageInsight.Rewards.RewardStore.Clock;
             const string quest = "enemy:Soldier";
+            // The Steam account keeps the achievement on this machine: a new one for the test, taken back after it.
+            var steam = Path.Combine(System.Environment.GetEnvironmentVariable("STEAM_STANDIN_DIR") is string dir && dir.Length > 0 ? dir : Path.Combine(Path.GetTempPath(), "steam-standin"),
+                "achievements", Steamworks.SteamUser.GetSteamID().m_SteamID + ".txt");
+            void ForgetOnSteam()
+            {
+                if (File.Exists(steam)) File.WriteAllLines(steam, File.ReadAllLines(steam).Where(l => !l.StartsWith("SavedElderEnt=")));
+            }
+            ForgetOnSteam();
             try
             {
                 Plugin.RewardsEnabled.Value = true;
@@ -191,12 +199,13 @@ namespace DamageInsight.Tests
 
                 // The first room's enemy and then the boss killed with the skull: the run's ending, and the game's
                 // achievement with the mod's notice.
-                var screen = _program.Play(StartedProgram.ToTheFirstEnemy.Concat(new[] { "X", "X", "X", "" }).Concat(StartedProgram.ToTheBoss)
-                    .Concat(StartedProgram.Repeat(6, "X")).Concat(StartedProgram.Repeat(30)).ToArray());
+                var screen = _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.KillTheFirstEnemy).Concat(new[] { "" }).Concat(StartedProgram.ToTheBoss)
+                    .Concat(StartedProgram.Repeat(20, "X")).Concat(StartedProgram.Repeat(30)).ToArray());
                 Assert.Contains("Ending", screen);
                 Assert.Contains("Achievement unlocked", screen);
                 Assert.Contains(AchievementCatalog.Get("SavedElderEnt").Name, screen);
                 Assert.True(AchievementStore.IsEarned("SavedElderEnt"));
+                Assert.Contains("SavedElderEnt=", File.ReadAllText(steam));
 
                 // The enemy's kill quest counts it, written a little later.
                 Assert.Equal(kills + 1, DamageInsight.Rewards.RewardStore.Quest(quest).Kills);
@@ -217,6 +226,7 @@ namespace DamageInsight.Tests
                 else
                     File.WriteAllText(file, saved);
                 AchievementStore.ForgetSlot();
+                ForgetOnSteam();
             }
         }
 
