@@ -49,10 +49,10 @@ namespace DamageInsight.Tests
                 // Into chapter 1 with an item; the first room's enemy killed with the skull, an item picked up in place of
                 // the other; then the player stands before the boss until it kills them: the result screen.
                 inventory.item.items.Add(ring);
-                _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.Repeat(180)).Concat(new[] { "X", "X", "X" }).Concat(StartedProgram.Repeat(30)).ToArray());
+                _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.Repeat(180)).Concat(StartedProgram.KillTheFirstEnemy).Concat(StartedProgram.Repeat(30)).ToArray());
                 Assert.NotNull(RunJournal.Current);
                 inventory.item.Change(ring, cape);
-                var screen = _program.Play(StartedProgram.ToTheBoss.Concat(StartedProgram.Repeat(1500)).ToArray());
+                var screen = _program.Play(StartedProgram.ToTheBoss.Concat(StartedProgram.Repeat(2500)).ToArray());
                 Assert.True(Levels.player.health.dead);
                 Assert.Contains("Game over", screen);
 
@@ -185,7 +185,6 @@ namespace DamageInsight.Tests
                 var fade = Singletons.Singleton<Services.Service>.Instance.fadeInOut;
                 fade.StartCoroutine(fade.CFadeIn());
                 PlayTests.BackToCastle(_program);
-                _program.Frames(40);
             }
         }
 

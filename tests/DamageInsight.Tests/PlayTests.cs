@@ -34,6 +34,7 @@ namespace DamageInsight.Tests
         {
             // A window another test left open would hold the keys.
             foreach (global::UI.Dialogue window in global::UI.Dialogue.opened.ToList()) window.Close();
+            program.BackToTheCastle();
             program.Play(StartedProgram.ToTheFirstEnemy);
             Assert.Equal(Chapter.Type.Chapter1, Levels.currentChapter.type);
             for (int i = 0; i < 20 && Map.Instance.waveContainer.state != EnemyWaveContainer.State.Cleared; i++)
