@@ -44,7 +44,8 @@ namespace StandIn
             StartGame();
         }
 
-        /// <summary>The game's start from the title (Main.StartGame): the play scene and a new player in the castle.</summary>
+        /// <summary>The game's start from the title (Main.StartGame): the play scene and a new player, in the castle or
+        /// in the saved run's room.</summary>
         public static void StartGame()
         {
             GameBase scene = BootScene();
@@ -52,23 +53,28 @@ namespace StandIn
 
             LevelManager levels = Singleton<Service>.Instance.levelManager;
             levels.player = player;
-            levels.Load(Chapter.Type.Castle);
+            levels.LoadGame();
             scene.cameraController.StartTrack(player.transform);
             BuildHud(scene.uiManager, player);
         }
 
         /// <summary>The platform and its save, built once the plugins are loaded: BepInEx loads them before the game's
-        /// first scene, where the game builds its save system.</summary>
+        /// first scene, where the game builds its save system and reads its data from the save.</summary>
         public static void BootPlatform()
         {
             PlatformManager platforms = PersistentSingleton<PlatformManager>.Instance;
             platforms.platform.saveSystem = new SteamSaveSystem();
             platforms.platform.data = platforms.platform.saveSystem.Load();
+            GameData.Initialize();
         }
 
         private static void BootResources()
         {
-            if (GearResource.instance == null) GearResource.instance = ScriptableObject.CreateInstance<GearResource>();
+            if (GearResource.instance == null)
+            {
+                GearResource.instance = ScriptableObject.CreateInstance<GearResource>();
+                Catalogue.Fill(GearResource.instance);
+            }
             if (LocalizationStringResource.instance == null) LocalizationStringResource.instance = ScriptableObject.CreateInstance<LocalizationStringResource>();
             if (CommonResource.instance == null)
             {
@@ -99,6 +105,10 @@ namespace StandIn
             Object.DontDestroyOnLoad(prefab);
             Potion potion = prefab.AddComponent<Potion>();
             potion._healAmount = healAmount;
+            // Its picture: a blank placeholder of the game's art.
+            Sprite picture = Sprite.Create(new Texture2D(16, 16), new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f), 16f);
+            picture.name = name;
+            prefab.AddComponent<SpriteRenderer>().sprite = picture;
             return potion;
         }
 
@@ -212,12 +222,13 @@ namespace StandIn
         /// death.</summary>
         public static Character Enemy(Key key, Character.Type type, double health, Transform parent, float x)
         {
-            Character enemy = Body(key.ToString(), type, health, 10, parent);
+            Character enemy = Body(key.ToString(), type, health, 5, parent);
             enemy.key = key;
             enemy.transform.localPosition = new Vector3(x, 0f, 0f);
             Act(enemy, enemy.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));
             enemy.gameObject.AddComponent<Characters.AI.AIController>().character = enemy;
             enemy.gameObject.AddComponent<CharacterDieEffect>()._character = enemy;
+            enemy.gameObject.AddComponent<DropLootOnDie>()._character = enemy;
             return enemy;
         }
 
@@ -228,6 +239,8 @@ namespace StandIn
             body.AddComponent<Characters.Controllers.PlayerInput>()._character = player;
             player.animationController = body.AddComponent<CharacterAnimationController>();
             body.AddComponent<HandlePlayerDeath>()._player = player;
+            player.ability = body.AddComponent<CharacterAbilityManager>();
+            player.ability._character = player;
             player.movement = body.AddComponent<Characters.Movements.Movement>();
             player.movement.owner = player;
             player.movement.controller = body.AddComponent<Characters.Movements.CharacterController2D>();

@@ -46,23 +46,36 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void InvokeOnMapChanged()
         {
+            SaveRun();
             Map current = Map.Instance;
             onMapChanged?.Invoke(_previousMap, current);
             onMapChangedAndFadedIn?.Invoke(_previousMap, current);
             _previousMap = current;
         }
 
-        /// <summary>Continues the saved game; the stand-in has no saved run to read, so the player is in the castle.</summary>
+        /// <summary>Continues the saved run in its room with its gear; without one the player is in the castle.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadGame()
         {
-            Load(Chapter.Type.Castle);
+            GameData.Save save = GameData.Save.instance;
+            if (!save.hasSave)
+            {
+                Load(Chapter.Type.Castle);
+                return;
+            }
+            RestoreGear(save);
+            Load((Chapter.Type)save.chapterIndex, save.pathIndex);
         }
 
-        /// <summary>Loads a chapter: the castle (where the player stands up again), or a run's chapter, whose stage makes
+        /// <summary>Loads a chapter: the castle (where the player stands up again at full health), or a run's chapter, whose stage makes
         /// its path and starts in its first room. A Dark Mirror chapter sets the hardmode flag.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load(Chapter.Type chapter)
+        {
+            Load(chapter, 0);
+        }
+
+        private void Load(Chapter.Type chapter, int pathIndex)
         {
             if (currentChapter == null) currentChapter = ScriptableObject.CreateInstance<Chapter>();
             currentChapter.type = chapter;
@@ -75,7 +88,7 @@ namespace Level
                 Exit exit = new GameObject("Exit").AddComponent<Exit>();
                 exit.transform.SetParent(castle.transform, false);
                 exit.transform.localPosition = new Vector3(2f, 0f, 0f);
-                if (player != null && player.health.dead) player.health.Revive();
+                if (player != null) player.health.Revive();
             }
             else
             {
@@ -84,15 +97,15 @@ namespace Level
                 stage.GeneratePath();
                 currentChapter.stages = new IStageInfo[] { stage };
                 currentChapter.currentStage = stage;
-                LoadRoom(0, NodeIndex.Node1);
+                LoadRoom(pathIndex, NodeIndex.Node1);
             }
             InvokeOnMapChanged();
         }
 
-        /// <summary>A new map in place of the one before it, with the player at its start.</summary>
+        /// <summary>A new map in place of those before it, with the player at its start.</summary>
         private Map NewMap(string name)
         {
-            if (Map.Instance != null) Destroy(Map.Instance.gameObject);
+            foreach (Map old in FindObjectsOfType<Map>()) Destroy(old.gameObject);
             Map map = new GameObject(name).AddComponent<Map>();
             map.bounds = new Bounds(Vector3.zero, new Vector3(60f, 20f, 1f));
             currentChapter.map = map;
@@ -120,6 +133,11 @@ namespace Level
                 map.SetExits(path[pathIndex + 1].Item1, path[pathIndex + 1].Item2);
                 map._gate1.activated = map._gate2.activated = !fight;
             }
+            if (node.reward != MapReward.Type.None)
+            {
+                map.mapReward = map.gameObject.AddComponent<MapReward>();
+                map.mapReward.type = node.reward;
+            }
             if (!fight) return;
             map.waveContainer = new GameObject("EnemyWaveContainer").AddComponent<EnemyWaveContainer>();
             map.waveContainer.transform.SetParent(map.transform, false);
@@ -128,8 +146,8 @@ namespace Level
             wave.transform.SetParent(map.waveContainer.transform, false);
             map.waveContainer.enemyWaves = new[] { wave };
             Character enemy = boss
-                ? StandIn.GameBoot.Enemy(Key.Yggdrasil, Character.Type.Boss, 60, wave.transform, 12f)
-                : StandIn.GameBoot.Enemy(Key.Soldier, Character.Type.TrashMob, 30, wave.transform, 40f);
+                ? StandIn.GameBoot.Enemy(Key.Yggdrasil, Character.Type.Boss, 200, wave.transform, 12f)
+                : StandIn.GameBoot.Enemy(Key.Soldier, Character.Type.TrashMob, 100, wave.transform, 40f);
             wave.characters.Add(enemy);
             wave.state = Wave.State.Spawned;
             if (boss) enemy.health.onDiedTryCatch += EndRun;
@@ -183,7 +201,7 @@ namespace Level
         {
             if (potion == null) return null;
             Potion dropped = UnityEngine.Object.Instantiate(potion);
-            dropped.transform.position = position;
+            OnMap(dropped, position);
             dropped.gameObject.SetActive(true);
             return dropped;
         }
@@ -191,12 +209,15 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DropCurrency(GameData.Currency.Type type, int amount, int count, Vector3 position)
         {
-            DropCurrency(type, amount, count, position, Vector2.zero);
+            // The coins fly to the player at once.
+            GameData.Currency.currencies[type].Earn(amount * count);
         }
 
+        /// <summary>As the overload without force: each is a drop of its own, which the game's callers pick.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DropCurrency(GameData.Currency.Type type, int amount, int count, Vector3 position, Vector2 force)
         {
+            GameData.Currency.currencies[type].Earn(amount * count);
         }
 
         public void DropGold(int amount, int count, Vector3 position)
@@ -238,8 +259,9 @@ namespace Level
         {
             if (original == null) return null;
             T dropped = UnityEngine.Object.Instantiate(original);
-            dropped.transform.position = position;
+            OnMap(dropped, position);
             dropped.gameObject.SetActive(true);
+            Singletons.Singleton<Services.Service>.Instance.gearManager.Register(dropped as Characters.Gear.Gear);
             return dropped;
         }
     }

@@ -40,62 +40,42 @@ namespace DamageInsight.Tests
         [Fact]
         public void ARunPlayedToDeathIsKeptAndShowsOnRunsWithItsGearDamageStarringKeepsIt()
         {
-            var player = Levels.player;
-            var inventory = player.playerComponents.inventory;
-            var castle = Map.Instance;
-            var heldSkull = inventory.weapon.weapons[0];
+            var inventory = Levels.player.playerComponents.inventory;
             var heldItems = inventory.item.items.ToList();
-            var skull = Gear<Weapon>("TestBoneSkull", Characters.Gear.Gear.Type.Weapon);
             var ring = Gear<Item>("TestRing", Characters.Gear.Gear.Type.Item);
             var cape = Gear<Item>("TestCape", Characters.Gear.Gear.Type.Item);
-            Map room = null;
-            Character trash = null, boss = null;
             try
             {
-                // The run starts with the gear the game hands out, in the first room of chapter 1.
-                inventory.weapon.ForceEquipAt(skull, 0);
+                // Into chapter 1 with an item; the first room's enemy killed with the skull, an item picked up in place of
+                // the other; then the player stands before the boss until it kills them: the result screen.
                 inventory.item.items.Add(ring);
-                Levels.Load(Chapter.Type.Chapter1);
-                room = new GameObject("TestRoom").AddComponent<Map>();
-                Levels.InvokeOnMapChanged();
-                _program.Frames(150);
+                _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.Repeat(180)).Concat(StartedProgram.KillTheFirstEnemy).Concat(StartedProgram.Repeat(30)).ToArray());
                 Assert.NotNull(RunJournal.Current);
-
-                // Enemies hit and killed; an item picked up in place of another; the player killed.
-                trash = CodexTests.Enemy(Key.None, Character.Type.TrashMob, 30);
-                boss = CodexTests.Enemy(Key.Yggdrasil, Character.Type.Boss, 200);
-                CodexTests.Hit(player, trash, 50);
-                CodexTests.Hit(player, boss, 120);
-                CodexTests.Hit(player, boss, 120);
                 inventory.item.Change(ring, cape);
-                _program.Frames(40);
-                var killer = CodexTests.Enemy(Key.Pope, Character.Type.Boss);
-                CodexTests.Hit(killer, player, player.health.currentHealth);
-                Object.Destroy(killer.gameObject);
-                var result = Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult;
-                result.Show();
+                var screen = _program.Play(StartedProgram.ToTheBoss.Concat(StartedProgram.Repeat(2500)).ToArray());
+                Assert.True(Levels.player.health.dead);
+                Assert.Contains("Game over", screen);
 
                 var run = RunJournal.Runs().First();
                 Assert.Equal(RunResult.Death, run.Result);
-                // Written to the run history: the room with its kills, the boss, the killer, the item picked up.
+                // Written to the run history: the rooms with their kills, the killer, the item picked up.
                 var kept = RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(run.Id)));
-                Assert.Equal("TestRoom", kept.Maps.Single().Map);
-                Assert.Equal(2, kept.Maps.Single().Kills);
-                Assert.Equal("enemy:Yggdrasil", kept.LastBossId);
-                Assert.Equal("enemy:Pope", kept.KillerId);
+                Assert.Equal(new[] { ("Room 1", 1), ("Room 2", 0), ("Room 3", 0) }, kept.Maps.Select(m => (m.Map, m.Kills)));
+                Assert.Equal("enemy:Yggdrasil", kept.KillerId);
                 Assert.Contains(kept.Events, e => e.Id == "item:TestCape" && e.Other == "item:TestRing");
 
-                // Codex, You, Runs: the run, its damage by gear, and the star that keeps it.
-                result.Close();
+                // The result closes on F: the castle. Codex, You, Runs: the run, its damage by gear, and the star that keeps it.
+                _program.Play("F", "");
+                Assert.Equal(Chapter.Type.Castle, Levels.currentChapter.type);
                 Assert.Contains("Killed by", _program.Frames(5, "K", "click You", "click Runs", "click " + RunPages.Date(run.Started) + "  " + RunPages.ResultWord(run)));
-                Assert.Contains("TestBoneSkull: Basic attack", _program.Frames(2, "click Damage"));
+                Assert.Contains("Skull: Basic attack", _program.Frames(2, "click Damage"));
                 _program.Frames(1, "click Keep (star)");
                 Assert.True(RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(run.Id))).Favourite);
 
                 // Records: the run counts, and its killer is among the deaths.
                 var records = _program.Frames(3, "click Records", "click Deaths");
                 Assert.Contains("Who killed you", records);
-                Assert.Contains("<u>Pope</u>", records);
+                Assert.Contains("<u>Yggdrasil</u>", records);
 
                 // Back on the run's page, its end screen shows again.
                 _program.Frames(3, "click Back", "click Back", "click End screen");
@@ -110,31 +90,17 @@ namespace DamageInsight.Tests
             {
                 if (CodexWindow.IsOpen) _program.Frames(1, "K");
                 Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.Close();
-                player.health.Revive();
-                if (room != null) Object.Destroy(room.gameObject);
-                foreach (var c in new[] { trash, boss })
-                    if (c != null) Object.Destroy(c.gameObject);
-                Map.Instance = castle;
-                Levels.Load(Chapter.Type.Castle);
-                inventory.weapon.weapons[0] = heldSkull;
+                _program.BackToTheCastle();
                 inventory.item.items.Clear();
                 inventory.item.items.AddRange(heldItems);
-                foreach (var g in new Characters.Gear.Gear[] { skull, ring, cape })
+                foreach (var g in new Characters.Gear.Gear[] { ring, cape })
                     Object.Destroy(g.gameObject);
                 _program.Frames(40);
             }
             Assert.Null(RunJournal.Current);
         }
 
-        static SaveFileModel Model => Singletons.PersistentSingleton<PlatformManager>.Instance.platform.data;
-
-        /// <summary>Back at the title, the player starts the game again (the castle).</summary>
-        void StartFromTitle()
-        {
-            Assert.True(DailyTests.Until(_program, () => Scenes.Scene<Scenes.Main>.instance != null));
-            Scenes.Scene<Scenes.Main>.instance.StartGame();
-            _program.Frames(2);
-        }
+        void StartFromTitle() => PlayTests.StartFromTitle(_program);
 
         /// <summary>The settings page's slot row: the slot picked, then Play.</summary>
         string PlaySlot(int slot)
@@ -215,35 +181,33 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
-        public void F5TwiceInARoomGoesBackToTheRoomsSave()
+        public void F5TwiceInARoomGoesBackToTheRoomWithItsGear()
         {
-            var save = Data.GameData.Save.instance;
-            bool hadSave = save.hasSave;
-            Map room = null;
             try
             {
                 // A run's id is the second it starts in: another test's run may have started in this one.
                 System.Threading.Thread.Sleep(1000);
-                // A room entered in a run with a save: the restart's snapshot is taken.
-                save.hasSave = true;
-                Model.SetInt("TestRoomGold", 10);
-                Levels.Load(Chapter.Type.Chapter1);
-                room = new GameObject("TestRestartRoom").AddComponent<Map>();
-                Levels.InvokeOnMapChanged();
-                _program.Frames(40);
+                // Into a run: the first room cleared, the item room's item taken, on through its door.
+                PlayTests.ClearFirstRoom(_program);
+                PlayTests.ToItemRoom(_program);
+                string item = Map.Instance.GetComponentsInChildren<Item>().Single().name;
+                _program.Frames(7, "F", "RightArrow", "RightArrow", "RightArrow", "RightArrow", "RightArrow", "RightArrow");
+                _program.Frames(40, "F");
+                Assert.Equal(2, Levels.currentChapter.currentStage.pathIndex);
                 var run = RunJournal.Current;
                 Assert.NotNull(run);
 
                 // What changes later in the room is undone by F5, F5.
-                Model.SetInt("TestRoomGold", 99);
+                _program.Play(StartedProgram.Repeat(5, "RightArrow"));
                 _program.Frames(1, "F5");
                 Assert.False(RoomRestart.Continuing);
-                Assert.Equal(99, Model.GetInt("TestRoomGold", 0));
                 _program.Frames(1, "F5");
                 Assert.True(RoomRestart.Continuing);
                 Assert.True(DailyTests.Until(_program, () => !RoomRestart.Continuing));
-                Assert.Equal(10, Model.GetInt("TestRoomGold", 0));
-                Assert.NotNull(Levels.player);
+                Assert.Equal(Chapter.Type.Chapter1, Levels.currentChapter.type);
+                Assert.Equal(2, Levels.currentChapter.currentStage.pathIndex);
+                Assert.Equal(0f, Levels.player.transform.position.x);
+                Assert.Equal(item, Levels.player.playerComponents.inventory.item.items.Single().name);
 
                 // The run counts the restart.
                 _program.Frames(40);
@@ -254,11 +218,7 @@ namespace DamageInsight.Tests
                 // The game fades in once its scene has started.
                 var fade = Singletons.Singleton<Services.Service>.Instance.fadeInOut;
                 fade.StartCoroutine(fade.CFadeIn());
-                if (room != null) Object.Destroy(room.gameObject);
-                if (Levels.currentChapter.type != Chapter.Type.Castle) Levels.Load(Chapter.Type.Castle);
-                Model.IntData.RemoveAll(i => i.Key == "TestRoomGold");
-                save.hasSave = hadSave;
-                _program.Frames(40);
+                PlayTests.BackToCastle(_program);
             }
         }
 
