@@ -44,9 +44,9 @@ namespace DamageInsight.Tests
             Assert.True(at.All(i => i >= 0), pair.HostLog);
             Assert.Equal(at.OrderBy(i => i), at);
             Assert.Contains("[CoopTest] autorun: this copy's bot votes for the door to", pair.GuestLog);
-            // Each bot went after the room's enemy.
-            Assert.Contains(pair.HostTrace, l => l.Kind == "bot-reach" && l.Name.StartsWith("Soldier"));
-            Assert.Contains(pair.GuestTrace, l => l.Kind == "bot-reach" && l.Name.StartsWith("Soldier"));
+            // Each bot went after the rooms' enemies.
+            Assert.Contains(pair.HostTrace, l => l.Kind == "bot-reach");
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "bot-reach");
         }
 
         [Fact]

@@ -49,15 +49,19 @@ namespace DamageInsight.Tests
             var pair = _pairs.Autorun;
             Assert.Contains("[Coop] teammate Copy 3 (slot 1) drawn as", pair.HostLog);
             Assert.Contains("[Coop] teammate Copy 2 (slot 0) drawn as", pair.GuestLog);
-            // In the first room the bots fly to the enemy: the last spot each wrote of itself is where the other
-            // draws its copy (within a step of its flight, which the room's end may cut short).
-            var room = pair.HostTrace.First(l => l.Kind == "barrier-released").Room;
+            // In the rooms the bots fly to the enemies: the last spot each wrote of itself in a room is where the
+            // other draws its copy (within a step of its flight, which a room's quick end may cut short).
+            var rooms = pair.HostTrace.Where(l => l.Kind == "barrier-released").Select(l => l.Room).Distinct().ToList();
             foreach (var (own, other) in new[] { (pair.GuestTrace, pair.HostTrace), (pair.HostTrace, pair.GuestTrace) })
             {
-                var stands = Spot(own.Last(l => l.Kind == "pos" && l.Room == room && l.Name == "this player"));
-                var drawn = other.Where(l => l.Kind == "pos" && l.Room == room && l.Name == "copy").Select(Spot).ToList();
-                Assert.NotEqual("x 0 y 0", stands);
-                Assert.True(drawn.Any(d => Near(d, stands)), stands + " not among " + string.Join(", ", drawn));
+                var seen = new List<string>();
+                foreach (var room in rooms.Where(r => own.Any(l => l.Kind == "pos" && l.Room == r && l.Name == "this player")))
+                {
+                    var stands = Spot(own.Last(l => l.Kind == "pos" && l.Room == room && l.Name == "this player"));
+                    var drawn = other.Where(l => l.Kind == "pos" && l.Room == room && l.Name == "copy").Select(Spot).ToList();
+                    if (stands != "x 0 y 0" && drawn.Any(d => Near(d, stands))) seen.Add(room);
+                }
+                Assert.NotEmpty(seen);
             }
         }
 

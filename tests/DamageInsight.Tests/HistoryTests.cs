@@ -202,9 +202,8 @@ namespace DamageInsight.Tests
                 Assert.Equal(10, Model.GetInt("TestRoomGold", 0));
                 Assert.NotNull(Levels.player);
 
-                // The run counts the restart.
-                _program.Frames(40);
-                Assert.Equal(1, RunJournal.Load(run.Id).Number("roomRestarts"));
+                // The run counts the restart, in its file once written.
+                Assert.True(DailyTests.Until(_program, () => RunJournal.Load(run.Id)?.Number("roomRestarts") == 1));
             }
             finally
             {
