@@ -95,6 +95,18 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void AnEnemyTheGuestHitsLosesTheHealthOnTheHostAndOnTheGuest()
+        {
+            var pair = _pairs.Autorun;
+            // The guest's bot hits the host's enemy in its game: the hit is sent, the host takes it off the enemy's
+            // health, and the guest's copy of the enemy goes down with it.
+            var sent = pair.GuestTrace.Where(l => l.Kind == "hit-sent").ToList();
+            Assert.NotEmpty(sent);
+            Assert.Contains(pair.HostTrace, l => l.Kind == "hit-applied" && l.Slot == 1 && l.After < l.Before);
+            Assert.Contains(sent.GroupBy(l => (l.Room, l.Id)), hits => hits.Last().After < hits.First().After);
+        }
+
+        [Fact]
         public void TheRoomsEnemyIsTheHostsOnTheGuestAndItsHealthFollowsTheParty()
         {
             var pair = _pairs.Window;
@@ -145,6 +157,7 @@ namespace DamageInsight.Tests
     {
         public string Kind, Room, Name, What, Detail;
         public int Slot = -1, Id = -1;
+        public double Before = double.NaN, After = double.NaN;
 
         public static TraceLine Parse(string json)
         {
@@ -153,7 +166,9 @@ namespace DamageInsight.Tests
                 var e = doc.RootElement;
                 string Text(string name) => e.TryGetProperty(name, out var v) ? v.ToString() : null;
                 int Number(string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : -1;
-                return new TraceLine { Kind = Text("kind"), Room = Text("room"), Name = Text("name"), What = Text("what"), Detail = Text("detail"), Slot = Number("slot"), Id = Number("id") };
+                double Value(string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : double.NaN;
+                return new TraceLine { Kind = Text("kind"), Room = Text("room"), Name = Text("name"), What = Text("what"), Detail = Text("detail"), Slot = Number("slot"), Id = Number("id"),
+                    Before = Value("before"), After = Value("after") };
             }
         }
     }
