@@ -226,6 +226,8 @@ namespace StandIn
             Character player = Body("Player", Character.Type.Player, 100, 0, null);
             GameObject body = player.gameObject;
             body.AddComponent<Characters.Controllers.PlayerInput>()._character = player;
+            body.AddComponent<PlayerKillCounter>()._character = player;
+            body.AddComponent<PlayerGameResultDataTracker>();
             player.animationController = body.AddComponent<CharacterAnimationController>();
             body.AddComponent<HandlePlayerDeath>()._player = player;
             player.movement = body.AddComponent<Characters.Movements.Movement>();

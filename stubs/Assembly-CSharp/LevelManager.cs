@@ -76,6 +76,8 @@ namespace Level
                 exit.transform.SetParent(castle.transform, false);
                 exit.transform.localPosition = new Vector3(2f, 0f, 0f);
                 if (player != null) player.health.Revive();
+                // A new start: the run's result counts begin again.
+                GameData.Progress.playTime = GameData.Progress.kills = GameData.Progress.eliteKills = GameData.Progress.bossKills = 0;
             }
             else
             {

@@ -61,6 +61,7 @@ namespace DamageInsight.Tests
                 // Written to the run history: the rooms with their kills, the killer, the item picked up.
                 var kept = RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(run.Id)));
                 Assert.Equal(new[] { ("Room 1", 1), ("Room 2", 0), ("Room 3", 0) }, kept.Maps.Select(m => (m.Map, m.Kills)));
+                Assert.Equal(1, kept.Number("kills"));
                 Assert.Equal("enemy:Yggdrasil", kept.KillerId);
                 Assert.Contains(kept.Events, e => e.Id == "item:TestCape" && e.Other == "item:TestRing");
 
@@ -70,7 +71,9 @@ namespace DamageInsight.Tests
                 Assert.True(CodexTests.Click("Codex", "You"));
                 Assert.True(CodexTests.Click("Codex", "Runs"));
                 Assert.True(CodexTests.Click("Codex", RunPages.Date(run.Started) + "  " + RunPages.ResultWord(run)));
-                Assert.Contains("Killed by", _program.Frames(1));
+                var page = _program.Frames(1);
+                Assert.Contains("Killed by <link=\"enemy:Yggdrasil\">", page);
+                Assert.Contains("Kills<pos=83%>1", page);
                 Assert.True(CodexTests.Click("Codex", "Damage"));
                 Assert.Contains("Skull: Basic attack", _program.Frames(1));
                 Assert.True(CodexTests.Click("Codex", "Keep (star)"));

@@ -135,7 +135,12 @@ namespace Characters
                     return false;
                 }
             }
-            return !target.character.health.TakeDamage(ref damage, out _);
+            var refused = target.character.health.TakeDamage(ref damage, out _);
+            if (!refused && target.character.health.dead)
+            {
+                onKilled?.Invoke(target, ref damage);
+            }
+            return !refused;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

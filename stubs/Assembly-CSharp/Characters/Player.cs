@@ -230,6 +230,7 @@ namespace Characters.Player
 
         public IEnumerator CShowResult()
         {
+            Data.GameData.Progress.deaths++;
             yield return new WaitForSeconds(1f);
             Scenes.GameBase scene = Scenes.Scene<Scenes.GameBase>.instance;
             scene.camera.GetComponent<PlayerCameraController>().RenderDeathCamera();
@@ -268,12 +269,39 @@ namespace Characters.Player
         }
     }
 
+    /// <summary>Counts the run's play time for its result.</summary>
     public partial class PlayerGameResultDataTracker : MonoBehaviour
     {
+        public float _playTime;
+
+        /// <summary>A run's chapter counts on; outside one (the castle), the count starts again.</summary>
+        public void Update()
+        {
+            if (Singletons.Singleton<Services.Service>.Instance.levelManager.currentChapter.currentStage == null)
+            {
+                _playTime = 0;
+                return;
+            }
+            Data.GameData.Progress.playTime = (int)(_playTime += Time.deltaTime);
+        }
     }
 
+    /// <summary>Counts the run's kills by the player for its result.</summary>
     public partial class PlayerKillCounter : MonoBehaviour
     {
+        public Character _character;
+
+        public void Start()
+        {
+            _character.onKilled += OnKilled;
+        }
+
+        public void OnKilled(ITarget target, ref Damage damage)
+        {
+            Data.GameData.Progress.kills++;
+            if (target.character.type == Character.Type.Boss) Data.GameData.Progress.bossKills++;
+            if (target.character.type == Character.Type.Named || target.character.type == Character.Type.Adventurer) Data.GameData.Progress.eliteKills++;
+        }
     }
 
     public partial class PlayerEasyModeBuff : MonoBehaviour
