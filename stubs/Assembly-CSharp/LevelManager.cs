@@ -131,7 +131,7 @@ namespace Level
             map.waveContainer.enemyWaves = new[] { wave };
             Character enemy = boss
                 ? StandIn.GameBoot.Enemy(Key.Yggdrasil, Character.Type.Boss, 200, wave.transform, 12f)
-                : StandIn.GameBoot.Enemy(Key.Soldier, Character.Type.TrashMob, 200, wave.transform, 40f);
+                : StandIn.GameBoot.Enemy(Key.Soldier, Character.Type.TrashMob, 100, wave.transform, 40f);
             wave.characters.Add(enemy);
             wave.state = Wave.State.Spawned;
             if (boss) enemy.health.onDiedTryCatch += EndRun;

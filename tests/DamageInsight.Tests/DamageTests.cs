@@ -75,12 +75,12 @@ namespace DamageInsight.Tests
             try
             {
                 // Out of the castle to the room's enemy: the skill (a poisoning shot and a summon), the poison's and the
-                // summon's first hits a second later, then the skull's attack eighteen times; the summon finishes it.
+                // summon's first hits a second later, then the skull's attack eight times; the summon finishes it.
                 _program.Play(StartedProgram.ToTheFirstEnemy);
                 Level.Map room = Level.Map.Instance;
                 Assert.Equal("Room 1", room.name);
                 Assert.False(room._gate1.activated);
-                _program.Play(new[] { "A" }.Concat(StartedProgram.Repeat(70)).Concat(StartedProgram.Repeat(18, "X")).Concat(StartedProgram.Repeat(90)).ToArray());
+                _program.Play(new[] { "A" }.Concat(StartedProgram.Repeat(70)).Concat(StartedProgram.Repeat(8, "X")).Concat(StartedProgram.Repeat(90)).ToArray());
                 Assert.Equal(Level.EnemyWaveContainer.State.Cleared, room.waveContainer.state);
                 Assert.True(room._gate1.activated);
                 Assert.True(DamageNumberPatch.Started >= numbers + 4);

@@ -55,8 +55,8 @@ namespace DamageInsight.Tests
         /// <summary>The lines that take the player from the castle to the first room's enemy, ten steps away.</summary>
         public static readonly string[] ToTheFirstEnemy = new[] { "F", "" }.Concat(Repeat(9, "RightArrow")).ToArray();
 
-        /// <summary>The skull's attack, twenty times: the first room's enemy dies of it.</summary>
-        public static readonly string[] KillTheFirstEnemy = Repeat(20, "X");
+        /// <summary>The skull's attack, ten times: the first room's enemy dies of it.</summary>
+        public static readonly string[] KillTheFirstEnemy = Repeat(10, "X");
 
         /// <summary>From the first room's enemy, once it is dead: back to its door, through the quiet room's (half a second
         /// in each room), and two steps to the boss.</summary>
