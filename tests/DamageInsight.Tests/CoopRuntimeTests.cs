@@ -111,8 +111,24 @@ namespace DamageInsight.Tests
         {
             var pair = _pairs.Window;
             Assert.Contains("1 enemies + 0 traps/dummies (client: puppets of the host's)", pair.GuestLog);
-            // The window test steps the balance up on the host: the room's enemy takes the party's new multiplier.
-            Assert.Matches(@"\[Coop\] enemy health now x[0-9.]+ \(party of 2\): 1 enemies changed", pair.HostLog);
+            // The window test steps the balance up on the host: the room's enemy (100 health) takes the party's new
+            // multiplier, on the host and on the guest.
+            var steps = Regex.Matches(pair.HostLog, @"\[Coop\] enemy health now x([0-9.]+) \(party of 2\): 1 enemies changed");
+            Assert.NotEmpty(steps);
+            var health = Math.Round(100 * double.Parse(steps[steps.Count - 1].Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
+            foreach (var game in new[] { pair.Host, pair.Guest })
+                Assert.Contains(health, EnemyHealths(game));
+        }
+
+        /// <summary>The health of each enemy in each of the game's probe lines.</summary>
+        private static IEnumerable<double> EnemyHealths(string game)
+        {
+            var file = Directory.GetFiles(game, "*.probe.jsonl", SearchOption.AllDirectories).Single();
+            foreach (var line in File.ReadAllLines(file).Where(l => l.Length > 0))
+                using (var doc = JsonDocument.Parse(line))
+                    if (doc.RootElement.TryGetProperty("en", out var enemies))
+                        foreach (var enemy in enemies.EnumerateArray())
+                            yield return Math.Round(enemy[4].GetDouble());
         }
 
         private static string Spot(TraceLine line) => Regex.Match(line.What, @"^x \S+ y \S+").Value;
