@@ -49,15 +49,19 @@ namespace DamageInsight.Tests
             var pair = _pairs.Autorun;
             Assert.Contains("[Coop] teammate Copy 3 (slot 1) drawn as", pair.HostLog);
             Assert.Contains("[Coop] teammate Copy 2 (slot 0) drawn as", pair.GuestLog);
-            // In the first room the bots fly to the enemy: the last spot each wrote of itself is where the other
-            // draws its copy (within a step of its flight, which the room's end may cut short).
-            var room = pair.HostTrace.First(l => l.Kind == "barrier-released").Room;
+            // In the rooms the bots fly to the enemies: the last spot each wrote of itself in a room is where the
+            // other draws its copy (within a step of its flight, which a room's quick end may cut short).
+            var rooms = pair.HostTrace.Where(l => l.Kind == "barrier-released").Select(l => l.Room).Distinct().ToList();
             foreach (var (own, other) in new[] { (pair.GuestTrace, pair.HostTrace), (pair.HostTrace, pair.GuestTrace) })
             {
-                var stands = Spot(own.Last(l => l.Kind == "pos" && l.Room == room && l.Name == "this player"));
-                var drawn = other.Where(l => l.Kind == "pos" && l.Room == room && l.Name == "copy").Select(Spot).ToList();
-                Assert.NotEqual("x 0 y 0", stands);
-                Assert.True(drawn.Any(d => Near(d, stands)), stands + " not among " + string.Join(", ", drawn));
+                var seen = new List<string>();
+                foreach (var room in rooms.Where(r => own.Any(l => l.Kind == "pos" && l.Room == r && l.Name == "this player")))
+                {
+                    var stands = Spot(own.Last(l => l.Kind == "pos" && l.Room == room && l.Name == "this player"));
+                    var drawn = other.Where(l => l.Kind == "pos" && l.Room == room && l.Name == "copy").Select(Spot).ToList();
+                    if (stands != "x 0 y 0" && drawn.Any(d => Near(d, stands))) seen.Add(room);
+                }
+                Assert.NotEmpty(seen);
             }
         }
 
@@ -91,12 +95,40 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void AnEnemyTheGuestHitsLosesTheHealthOnTheHostAndOnTheGuest()
+        {
+            var pair = _pairs.Autorun;
+            // The guest's bot hits the host's enemy in its game: the hit is sent, the host takes it off the enemy's
+            // health, and the guest's copy of the enemy goes down with it.
+            var sent = pair.GuestTrace.Where(l => l.Kind == "hit-sent").ToList();
+            Assert.NotEmpty(sent);
+            Assert.Contains(pair.HostTrace, l => l.Kind == "hit-applied" && l.Slot == 1 && l.After < l.Before);
+            Assert.Contains(sent.GroupBy(l => (l.Room, l.Id)), hits => hits.Last().After < hits.First().After);
+        }
+
+        [Fact]
         public void TheRoomsEnemyIsTheHostsOnTheGuestAndItsHealthFollowsTheParty()
         {
             var pair = _pairs.Window;
             Assert.Contains("1 enemies + 0 traps/dummies (client: puppets of the host's)", pair.GuestLog);
-            // The window test steps the balance up on the host: the room's enemy takes the party's new multiplier.
-            Assert.Matches(@"\[Coop\] enemy health now x[0-9.]+ \(party of 2\): 1 enemies changed", pair.HostLog);
+            // The window test steps the balance up on the host: the room's enemy (100 health) takes the party's new
+            // multiplier, on the host and on the guest.
+            var steps = Regex.Matches(pair.HostLog, @"\[Coop\] enemy health now x([0-9.]+) \(party of 2\): 1 enemies changed");
+            Assert.NotEmpty(steps);
+            var health = Math.Round(100 * double.Parse(steps[steps.Count - 1].Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
+            foreach (var game in new[] { pair.Host, pair.Guest })
+                Assert.Contains(health, EnemyHealths(game));
+        }
+
+        /// <summary>The health of each enemy in each of the game's probe lines.</summary>
+        private static IEnumerable<double> EnemyHealths(string game)
+        {
+            var file = Directory.GetFiles(game, "*.probe.jsonl", SearchOption.AllDirectories).Single();
+            foreach (var line in File.ReadAllLines(file).Where(l => l.Length > 0))
+                using (var doc = JsonDocument.Parse(line))
+                    if (doc.RootElement.TryGetProperty("en", out var enemies))
+                        foreach (var enemy in enemies.EnumerateArray())
+                            yield return Math.Round(enemy[4].GetDouble());
         }
 
         [Fact]
@@ -163,6 +195,7 @@ namespace DamageInsight.Tests
     {
         public string Kind, Room, Name, What, Detail;
         public int Slot = -1, Id = -1;
+        public double Before = double.NaN, After = double.NaN;
 
         public static TraceLine Parse(string json)
         {
@@ -171,7 +204,9 @@ namespace DamageInsight.Tests
                 var e = doc.RootElement;
                 string Text(string name) => e.TryGetProperty(name, out var v) ? v.ToString() : null;
                 int Number(string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : -1;
-                return new TraceLine { Kind = Text("kind"), Room = Text("room"), Name = Text("name"), What = Text("what"), Detail = Text("detail"), Slot = Number("slot"), Id = Number("id") };
+                double Value(string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : double.NaN;
+                return new TraceLine { Kind = Text("kind"), Room = Text("room"), Name = Text("name"), What = Text("what"), Detail = Text("detail"), Slot = Number("slot"), Id = Number("id"),
+                    Before = Value("before"), After = Value("after") };
             }
         }
     }

@@ -61,13 +61,16 @@ namespace DamageInsight.Tests
                 // Written to the run history: the rooms with their kills, the killer, the item picked up.
                 var kept = RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(run.Id)));
                 Assert.Equal(new[] { ("Room 1", 1), ("Room 2", 0), ("Room 3", 0) }, kept.Maps.Select(m => (m.Map, m.Kills)));
+                Assert.Equal(1, kept.Number("kills"));
                 Assert.Equal("enemy:Yggdrasil", kept.KillerId);
                 Assert.Contains(kept.Events, e => e.Id == "item:TestCape" && e.Other == "item:TestRing");
 
                 // The result closes on F: the castle. Codex, You, Runs: the run, its damage by gear, and the star that keeps it.
                 _program.Play("F", "");
                 Assert.Equal(Chapter.Type.Castle, Levels.currentChapter.type);
-                Assert.Contains("Killed by", _program.Frames(5, "K", "click You", "click Runs", "click " + RunPages.Date(run.Started) + "  " + RunPages.ResultWord(run)));
+                var page = _program.Frames(5, "K", "click You", "click Runs", "click " + RunPages.Date(run.Started) + "  " + RunPages.ResultWord(run));
+                Assert.Contains("Killed by <link=\"enemy:Yggdrasil\">", page);
+                Assert.Contains("Kills<pos=83%>1", page);
                 Assert.Contains("Skull: Basic attack", _program.Frames(2, "click Damage"));
                 _program.Frames(1, "click Keep (star)");
                 Assert.True(RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(run.Id))).Favourite);
@@ -209,9 +212,8 @@ namespace DamageInsight.Tests
                 Assert.Equal(0f, Levels.player.transform.position.x);
                 Assert.Equal(item, Levels.player.playerComponents.inventory.item.items.Single().name);
 
-                // The run counts the restart.
-                _program.Frames(40);
-                Assert.Equal(1, RunJournal.Load(run.Id).Number("roomRestarts"));
+                // The run counts the restart, in its file once written.
+                Assert.True(DailyTests.Until(_program, () => RunJournal.Load(run.Id)?.Number("roomRestarts") == 1));
             }
             finally
             {
