@@ -179,6 +179,53 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void ADailyRunLeftForTheTitleIsNotContinuedButEndsAsAbandoned()
+        {
+            var clock = Servers.Server.DailyClock;
+            DailyTry t = null;
+            using (var online = new Online())
+            {
+                try
+                {
+                    // Yesterday's run (today's is the other test's): begun from the page, into its first room.
+                    Servers.Server.DailyClock = () => DateTime.UtcNow.AddDays(-1);
+                    DailyService.RefreshNow();
+                    Assert.True(Until(_program, () => DailyService.Today?.Date == clock().AddDays(-1).ToString("yyyy-MM-dd")));
+                    DailyPage();
+                    _program.Frames(1, "click Play today's run");
+                    StartFromTitle();
+                    Assert.Equal(9, SlotStore.Active);
+                    Assert.True(Until(_program, () => Data.GameData.Save.instance.randomSeed == DailyService.Today.Seed));
+                    _program.Frames(2, "F", "");
+                    t = DailyRun.TodaysTry;
+                    Assert.True(Until(_program, () => t.State == "started"));
+                    Assert.True(Data.GameData.Save.instance.hasSave);
+
+                    // F5 twice goes back to the title, whose start would continue the saved run: it is refused.
+                    _program.Frames(1, "F5");
+                    _program.Frames(1, "F5");
+                    Assert.True(Until(_program, () => !RoomRestart.Continuing && Levels.player != null));
+                    Assert.Equal(("ended", "abandoned"), (t.State, t.Result));
+                    Assert.Equal(Level.Chapter.Type.Castle, Levels.currentChapter.type);
+                    Assert.False(Data.GameData.Save.instance.hasSave);
+                    Assert.Contains("Your daily run ended: it was left during the run", _program.Frames(1));
+                }
+                finally
+                {
+                    DamageInsight.Codex.CodexWindow.TestClose();
+                    Servers.Server.DailyClock = clock;
+                    if (t != null) DailyService.State.Tries.Remove(t.Key);
+                    DailyService.SaveState();
+                    if (Levels.player == null) Scenes.Scene<Scenes.Main>.instance?.StartGame();
+                    Levels.Load(Level.Chapter.Type.Castle);
+                    if (DailyRun.InDailySlot && DailyRun.Leave(null) == null) StartFromTitle();
+                    DailyService.RefreshNow();
+                    Until(_program, () => DailyService.Today?.Date == clock().ToString("yyyy-MM-dd"));
+                }
+            }
+        }
+
+        [Fact]
         public void ARunOnTheBoardOpensItsDetailsAndPointsTakesAThumbAndTheDaysOtherBoardsCanBeChosen()
         {
             using (var online = new Online())
