@@ -121,14 +121,17 @@ namespace DamageInsight.Tests
         }
 
         /// <summary>The health of each enemy in each of the game's probe lines.</summary>
-        private static IEnumerable<double> EnemyHealths(string game)
+        private static IEnumerable<double> EnemyHealths(string game) =>
+            Probes(game, "en").Select(p => p.items).SelectMany(e => e.EnumerateArray()).Select(e => Math.Round(e[4].GetDouble()));
+
+        /// <summary>The game's probe lines that have <paramref name="list"/>, with their room.</summary>
+        private static IEnumerable<(string room, JsonElement items)> Probes(string game, string list)
         {
             var file = Directory.GetFiles(game, "*.probe.jsonl", SearchOption.AllDirectories).Single();
             foreach (var line in File.ReadAllLines(file).Where(l => l.Length > 0))
                 using (var doc = JsonDocument.Parse(line))
-                    if (doc.RootElement.TryGetProperty("en", out var enemies))
-                        foreach (var enemy in enemies.EnumerateArray())
-                            yield return Math.Round(enemy[4].GetDouble());
+                    if (doc.RootElement.TryGetProperty(list, out var items))
+                        yield return (doc.RootElement.GetProperty("room").GetString(), items.Clone());
         }
 
         [Fact]
@@ -143,6 +146,12 @@ namespace DamageInsight.Tests
             Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-got" && l.What == "healing orb 0");
             Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-skipped" && l.What == "Gold of Soldier (Soldier)");
             Assert.Contains(pair.GuestTrace, l => l.Kind == "wallet" && !l.What.StartsWith("gold 0,", StringComparison.Ordinal));
+            // The guest's player presses F by the orb: what the enemy took of its health in that room is back as it
+            // enters the next (its own player, slot 1, in its probe lines).
+            var rooms = pair.GuestTrace.Where(l => l.Kind == "barrier-released").Select(l => l.Room).ToList();
+            var hurt = pair.GuestTrace.Where(l => l.Kind == "player-hit" && l.Room == rooms[0]).Min(l => l.After);
+            var players = Probes(pair.Guest, "pl").First(p => p.room == rooms[1]).items.EnumerateArray();
+            Assert.True(players.Single(p => p[0].GetInt32() == 1)[4].GetDouble() > hurt, pair.GuestLog);
         }
 
         [Fact]
@@ -226,8 +235,10 @@ namespace DamageInsight.Tests
         public const int FramesPerSecond = 1000;
 
         /// <summary>Runs the pair; <paramref name="hostLines"/>, the host player's own input lines, come halfway, each
-        /// one of its frames.</summary>
-        public static CoopPair Run(string tag, int frames, string hostOptions, string guestOptions, Action<CoopPair> before = null, params string[] hostLines)
+        /// one of its frames; <paramref name="guestLines"/>, the guest player's, take the place of its next frames once
+        /// its log shows <paramref name="guestCue"/>.</summary>
+        public static CoopPair Run(string tag, int frames, string hostOptions, string guestOptions, Action<CoopPair> before = null,
+            string[] hostLines = null, string guestCue = null, params string[] guestLines)
         {
             var pair = new CoopPair { Dir = Path.Combine(Path.GetTempPath(), "di-coop-" + tag + "-" + Guid.NewGuid().ToString("N")) };
             pair.Host = Path.Combine(pair.Dir, "host");
@@ -238,6 +249,9 @@ namespace DamageInsight.Tests
             var host = Start(pair, pair.Host, frames, output, Options("{P}instance 2 {P}coop host {P}transport udp {P}port " + port + " " + hostOptions));
             var guest = Start(pair, pair.Guest, frames, output, Options("{P}instance 3 {P}coop join {P}transport udp {P}port " + port + " " + guestOptions));
             pair.Processes.AddRange(new[] { host.Id, guest.Id });
+            var cued = false;
+            var guestLeft = new Queue<string>(guestLines);
+            guest.OutputDataReceived += (s, e) => cued |= guestCue != null && e.Data?.Contains(guestCue) == true;
             try
             {
                 var clock = Stopwatch.StartNew();
@@ -245,9 +259,9 @@ namespace DamageInsight.Tests
                 {
                     var due = Math.Min(frames, (int)(clock.Elapsed.TotalSeconds * FramesPerSecond)) - sent;
                     if (sent < frames / 2 && sent + due >= frames / 2)
-                        Feed(host, string.Concat(hostLines.Select(l => l + "\n")));
-                    foreach (var process in new[] { host, guest })
-                        Feed(process, new string('\n', due));
+                        Feed(host, string.Concat((hostLines ?? Array.Empty<string>()).Select(l => l + "\n")));
+                    Feed(host, new string('\n', due));
+                    Feed(guest, string.Concat(Enumerable.Range(0, due).Select(_ => (cued && guestLeft.Count > 0 ? guestLeft.Dequeue() : "") + "\n")));
                     sent += due;
                 }
                 foreach (var process in new[] { host, guest })
@@ -344,7 +358,8 @@ namespace DamageInsight.Tests
         public CoopPairs()
         {
             // One pair after the other: four games starting at once would crowd the other tests' processes.
-            // Halfway, the host's player holds the sticker key (T) and picks the third sticker with it held.
+            // Halfway, the host's player holds the sticker key (T) and picks the third sticker with it held. From its
+            // first room on, the guest's player presses F (KeyMap.Interaction) every other frame for a while.
             Autorun = CoopPair.Run("autorun", 14000, "{P}autorun {P}bot", "{P}autorun {P}bot {P}autorun-down 1", pair =>
             {
                 foreach (var game in new[] { pair.Host, pair.Guest })
@@ -352,7 +367,7 @@ namespace DamageInsight.Tests
                     Directory.CreateDirectory(Path.Combine(game, "PersistentData"));
                     File.WriteAllText(Path.Combine(game, "PersistentData", "SaveData.dat"), PlayerSave);
                 }
-            }, "T", "T Alpha3", "");
+            }, new[] { "T", "T Alpha3", "" }, "[Coop] room ", Enumerable.Repeat(new[] { "F", "" }, 800).SelectMany(l => l).ToArray());
             Window = CoopPair.Run("window", 10000, "{P}autorun {P}window-test", "{P}autorun {P}window-test");
         }
 
