@@ -149,9 +149,10 @@ namespace DamageInsight.Tests
             // The guest's player presses F by the orb: what the enemy took of its health in that room is back as it
             // enters the next (its own player, slot 1, in its probe lines).
             var rooms = pair.GuestTrace.Where(l => l.Kind == "barrier-released").Select(l => l.Room).ToList();
-            var hurt = pair.GuestTrace.Where(l => l.Kind == "player-hit" && l.Room == rooms[0]).Min(l => l.After);
+            var hits = pair.GuestTrace.Where(l => l.Kind == "player-hit" && l.Room == rooms[0]).ToList();
+            Assert.NotEmpty(hits);
             var players = Probes(pair.Guest, "pl").First(p => p.room == rooms[1]).items.EnumerateArray();
-            Assert.True(players.Single(p => p[0].GetInt32() == 1)[4].GetDouble() > hurt, pair.GuestLog);
+            Assert.True(players.Single(p => p[0].GetInt32() == 1)[4].GetDouble() > hits.Min(l => l.After), pair.GuestLog);
         }
 
         [Fact]
@@ -252,8 +253,13 @@ namespace DamageInsight.Tests
             var cued = false;
             var guestLeft = new Queue<string>(guestLines);
             guest.OutputDataReceived += (s, e) => cued |= guestCue != null && e.Data?.Contains(guestCue) == true;
+            // The frames begin once both have loaded the plugin, so that neither starts behind the other's input.
+            var loaded = new CountdownEvent(2);
+            foreach (var process in new[] { host, guest })
+                process.OutputDataReceived += (s, e) => { if (e.Data?.Contains("plugins loaded") == true && !loaded.IsSet) loaded.Signal(); };
             try
             {
+                loaded.Wait(60000);
                 var clock = Stopwatch.StartNew();
                 for (var sent = 0; sent < frames; Thread.Sleep(10))
                 {
@@ -359,7 +365,8 @@ namespace DamageInsight.Tests
         {
             // One pair after the other: four games starting at once would crowd the other tests' processes.
             // Halfway, the host's player holds the sticker key (T) and picks the third sticker with it held. From its
-            // first room on, the guest's player presses F (KeyMap.Interaction) every other frame for a while.
+            // first room on, the guest's player presses F (KeyMap.Interaction) every other frame for a while: its bot
+            // flies it to the enemy (at 40), where the orbs fall, before the room's doors (at 24 and 28) open.
             Autorun = CoopPair.Run("autorun", 14000, "{P}autorun {P}bot", "{P}autorun {P}bot {P}autorun-down 1", pair =>
             {
                 foreach (var game in new[] { pair.Host, pair.Guest })
@@ -367,7 +374,8 @@ namespace DamageInsight.Tests
                     Directory.CreateDirectory(Path.Combine(game, "PersistentData"));
                     File.WriteAllText(Path.Combine(game, "PersistentData", "SaveData.dat"), PlayerSave);
                 }
-            }, new[] { "T", "T Alpha3", "" }, "[Coop] room ", Enumerable.Repeat(new[] { "F", "" }, 800).SelectMany(l => l).ToArray());
+            }, new[] { "T", "T Alpha3", "" }, "[Coop] room ",
+                Enumerable.Repeat(new[] { "F", "" }, 800).SelectMany(l => l).ToArray());
             Window = CoopPair.Run("window", 10000, "{P}autorun {P}window-test", "{P}autorun {P}window-test");
         }
 
