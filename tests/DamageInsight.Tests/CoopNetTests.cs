@@ -354,14 +354,7 @@ namespace DamageInsight.Tests
 
             public Copy(string root, int instance, string role, int port, string matchServer)
             {
-                // stubs/Host/bin/<configuration>/<framework>/Host.dll, found from the tests' own bin folder.
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "Host", "bin")))
-                    dir = dir.Parent;
-                Assert.NotNull(dir);
-                var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
-                var host = Directory.GetFiles(Path.Combine(dir.FullName, "stubs", "Host", "bin"), "Host.dll", SearchOption.AllDirectories)
-                    .OrderByDescending(f => f.Contains(Path.DirectorySeparatorChar + configuration + Path.DirectorySeparatorChar)).First();
+                var host = StartedProgram.HostDll();
 
                 var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
                 {

@@ -299,7 +299,7 @@ namespace DamageInsight.Tests
         private static Process Start(CoopPair pair, string game, int frames, StringBuilder output, IEnumerable<string> options)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { HostDll(), "--game", game, "--frames", frames.ToString() }.Concat(options))
+            foreach (var arg in new[] { StartedProgram.HostDll(), "--game", game, "--frames", frames.ToString() }.Concat(options))
                 start.ArgumentList.Add(arg);
             start.Environment["STEAM_STANDIN_DIR"] = Path.Combine(pair.Dir, "steam");
             start.Environment["UNITY_STANDIN_URLS"] = "https://=http://127.0.0.1:9/";
@@ -334,19 +334,6 @@ namespace DamageInsight.Tests
         {
             using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 return ((IPEndPoint)udp.Client.LocalEndPoint).Port.ToString();
-        }
-
-        /// <summary>The host as built beside this test (same configuration and framework): stubs/Host/bin/&lt;config&gt;/&lt;tfm&gt;/Host.dll.</summary>
-        private static string HostDll()
-        {
-            var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            for (var dir = here; dir != null; dir = dir.Parent)
-            {
-                var dll = Path.Combine(dir.FullName, "stubs", "Host", "bin", here.Parent.Name, here.Name, "Host.dll");
-                if (File.Exists(dll))
-                    return dll;
-            }
-            throw new FileNotFoundException("Host.dll is not built beside " + AppContext.BaseDirectory);
         }
     }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -24,20 +23,7 @@ namespace DamageInsight.Tests
                 "[Coop]\nEnabled = " + (coop ? "true" : "false") + "\n");
             try
             {
-                var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (var arg in new[] { HostDll(), "--game", game, "--frames", "60" })
-                    start.ArgumentList.Add(arg);
-                // This process's Steam user stays in the test's folder; no outside address is called.
-                start.Environment["STEAM_STANDIN_DIR"] = Path.Combine(game, "steam");
-                start.Environment["UNITY_STANDIN_URLS"] = "https://=http://127.0.0.1:9/";
-                using (var host = Process.Start(start))
-                {
-                    host.StandardInput.Close();
-                    var stderr = host.StandardError.ReadToEndAsync();
-                    var stdout = host.StandardOutput.ReadToEnd();
-                    Assert.True(host.WaitForExit(60000), "the host did not end");
-                    Assert.True(host.ExitCode == 0, stdout + stderr.Result);
-                }
+                StartedProgram.RunHost(game, "", "--frames", "60");
 
                 var log = File.ReadAllText(Path.Combine(game, "BepInEx", "LogOutput.log"));
                 var started = log.Split('\n').Single(l => l.Contains(MyPluginInfo.PLUGIN_VERSION + " started: "));
@@ -62,21 +48,6 @@ namespace DamageInsight.Tests
                 try { Directory.Delete(game, true); }
                 catch (IOException) { }
             }
-        }
-
-        /// <summary>The host as built beside this test (same configuration and framework): stubs/Host/bin/&lt;config&gt;/&lt;tfm&gt;/Host.dll.</summary>
-        internal static string HostDll()
-        {
-            var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var tfm = here.Name;
-            var config = here.Parent.Name;
-            for (var dir = here; dir != null; dir = dir.Parent)
-            {
-                var dll = Path.Combine(dir.FullName, "stubs", "Host", "bin", config, tfm, "Host.dll");
-                if (File.Exists(dll))
-                    return dll;
-            }
-            throw new FileNotFoundException("Host.dll is not built beside " + AppContext.BaseDirectory);
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Characters;
@@ -84,20 +83,7 @@ namespace DamageInsight.Tests
             {
                 // The game started as the player starts it: into chapter 1, nine steps to its first enemy, blows until it
                 // falls, and the game quits well within the three seconds its count waits to be written.
-                var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (var arg in new[] { CoopStartTests.HostDll(), "--game", game })
-                    start.ArgumentList.Add(arg);
-                start.Environment["STEAM_STANDIN_DIR"] = Path.Combine(game, "steam");
-                start.Environment["UNITY_STANDIN_URLS"] = "https://=http://127.0.0.1:9/";
-                using (var host = Process.Start(start))
-                {
-                    host.StandardInput.Write("F\n\n" + string.Concat(Enumerable.Repeat("RightArrow\n", 9)) + string.Concat(Enumerable.Repeat("X\n\n\n", 12)));
-                    host.StandardInput.Close();
-                    var stderr = host.StandardError.ReadToEndAsync();
-                    var stdout = host.StandardOutput.ReadToEnd();
-                    Assert.True(host.WaitForExit(60000), "the host did not end");
-                    Assert.True(host.ExitCode == 0, stdout + stderr.Result);
-                }
+                StartedProgram.RunHost(game, "F\n\n" + string.Concat(Enumerable.Repeat("RightArrow\n", 9)) + string.Concat(Enumerable.Repeat("X\n\n\n", 12)));
                 // Beside the tests' own program, the copy keeps its data in a folder of its own under the mod's.
                 var rewards = Directory.GetFiles(Path.Combine(game, "BepInEx", "DamageInsight"), "rewards.json", SearchOption.AllDirectories).Single();
                 Assert.Contains("\"enemy:Soldier\": [1, ", File.ReadAllText(rewards));

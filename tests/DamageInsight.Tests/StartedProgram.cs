@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -105,6 +106,40 @@ namespace DamageInsight.Tests
         /// <summary>The active canvas whose name ends so.</summary>
         public static Canvas Canvas(string name) =>
             UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.gameObject.activeInHierarchy && c.name.EndsWith(name, StringComparison.Ordinal));
+
+        /// <summary>The host as built beside this test (same configuration and framework): stubs/Host/bin/&lt;config&gt;/&lt;tfm&gt;/Host.dll.</summary>
+        public static string HostDll()
+        {
+            var here = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            for (var dir = here; dir != null; dir = dir.Parent)
+            {
+                var dll = Path.Combine(dir.FullName, "stubs", "Host", "bin", here.Parent.Name, here.Name, "Host.dll");
+                if (File.Exists(dll))
+                    return dll;
+            }
+            throw new FileNotFoundException("Host.dll is not built beside " + AppContext.BaseDirectory);
+        }
+
+        /// <summary>Starts the host in a process of its own on the game folder with the options, hands it the input lines
+        /// and waits for it to end well (exit code 0) within a minute. Its Steam user stays in the game folder; no outside
+        /// address is called.</summary>
+        public static void RunHost(string game, string input, params string[] options)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { HostDll(), "--game", game }.Concat(options))
+                start.ArgumentList.Add(arg);
+            start.Environment["STEAM_STANDIN_DIR"] = Path.Combine(game, "steam");
+            start.Environment["UNITY_STANDIN_URLS"] = "https://=http://127.0.0.1:9/";
+            using (var host = Process.Start(start))
+            {
+                host.StandardInput.Write(input);
+                host.StandardInput.Close();
+                var stderr = host.StandardError.ReadToEndAsync();
+                var stdout = host.StandardOutput.ReadToEnd();
+                Assert.True(host.WaitForExit(60000), "the host did not end");
+                Assert.True(host.ExitCode == 0, stdout + stderr.Result);
+            }
+        }
 
         /// <summary>A free port on 127.0.0.1.</summary>
         public static int FreePort()
