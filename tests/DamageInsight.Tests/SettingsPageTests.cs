@@ -189,6 +189,40 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void TheLanguageRowShowsThePageInKoreanAndAKoreanRunTextReadsBackInEnglish()
+        {
+            var before = Plugin.Language.Value;
+            try
+            {
+                Plugin.Language.Value = "";
+                // The game's → English → Korean, on the General group's Language row.
+                _program.Frames(5, "Escape", "click " + MyPluginInfo.PLUGIN_NAME, "click General", "click The game's", "click English");
+                Assert.Equal("ko", Plugin.Language.Value);
+                CloseAll();
+                _program.Frames(1);
+                var general = DamageInsight.Lang.Loc.T("General");
+                var sounds = DamageInsight.Lang.Loc.T("Menu sounds");
+                Assert.NotEqual("Menu sounds", sounds);
+                var screen = _program.Frames(3, "Escape", "click " + MyPluginInfo.PLUGIN_NAME, "click " + general);
+                Assert.Contains(sounds, screen);
+                Assert.DoesNotContain("Menu sounds", screen);
+                // A text with no row stays English.
+                Assert.Equal("Not a text of the mod", DamageInsight.Lang.Loc.T("Not a text of the mod"));
+
+                // Back in English, a run's text written in Korean reads in English.
+                Plugin.Language.Value = "en";
+                _program.Frames(1);
+                Assert.Equal("Menu sounds", DamageInsight.Lang.AnyLanguage.Here(sounds));
+            }
+            finally
+            {
+                CloseAll();
+                Plugin.Language.Value = before;
+                _program.Frames(1);
+            }
+        }
+
+        [Fact]
         public void TheChangelogOpensFromGeneralAndBackClosesItBeforeThePage()
         {
             var seen = Plugin.LastVersionSeen.Value;

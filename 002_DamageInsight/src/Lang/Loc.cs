@@ -26,6 +26,10 @@ namespace DamageInsight.Lang
 
         private static string _current;
 
+        /// <summary>The rows of the language in <see cref="_textsOf"/>, read from its file when first asked.</summary>
+        private static Dictionary<string, string> _texts;
+        private static string _textsOf;
+
         /// <summary>The language code in use, such as "en", "ja" or "zh-Hant".</summary>
         public static string Current => _current ?? (_current = Chosen());
 
@@ -48,7 +52,18 @@ namespace DamageInsight.Lang
         }
 
         /// <summary>A text of the mod, in the current language.</summary>
-        public static string T(string text) => text;
+        public static string T(string text)
+        {
+            var code = Current;
+            if (text == null || code == "en") return text;
+            if (_textsOf != code)
+            {
+                _texts = new Dictionary<string, string>(StringComparer.Ordinal);
+                foreach (var (key, value) in Parse(Embedded(code))) _texts[key] = value;
+                _textsOf = code;
+            }
+            return _texts.TryGetValue(text, out var translated) ? translated : text;
+        }
 
         /// <summary>A text with its {0} … places filled in.</summary>
         public static string F(string format, params object[] args) =>
