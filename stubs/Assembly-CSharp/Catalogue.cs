@@ -1,10 +1,12 @@
 // Stand-in for the game's gear catalogue (what GearResource lists, with the texts of its keys): not the real game.
 // A few skulls, items and quintessences, each a prefab kept out of play with the parts the descriptions read: a
-// skull's attack damage and blow, an item's stat bonus and hit, a quintessence's hit. Each prefab is listed in the
-// addressable assets under its name, where a reference's load finds it.
+// skull's attack damage and blow, an item's stat bonus and hit, a quintessence's hit; and the inscriptions' settings
+// (steps, texts, a prefab whose last step strikes). Each prefab is listed in the
+// addressable assets under its name (an inscription's under a GUID), where a reference's load finds it.
 using Characters;
 using Characters.Gear.Items;
 using Characters.Gear.Quintessences;
+using Characters.Gear.Synergy;
 using Characters.Gear.Synergy.Inscriptions;
 using Characters.Gear.Weapons;
 using Characters.Operations;
@@ -23,12 +25,39 @@ namespace StandIn
             resource.weapons.Add(Skull(prefabs, "Skull", Rarity.Common, 10, 12, 1f, "A plain skull."));
             resource.weapons.Add(Skull(prefabs, "Swordsman", Rarity.Rare, 14, 16, 1.5f, "Cuts twice as it swings."));
             resource.weapons.Add(Skull(prefabs, "Mage", Rarity.Legendary, 20, 24, 2f, "Burns what it strikes."));
-            resource.items.Add(Item(prefabs, "Whetstone", Rarity.Common, 0.2, 30, Inscription.Key.ThreeBrave, Inscription.Key.Landfall, Title.None));
+            resource.items.Add(Item(prefabs, "Whetstone", Rarity.Common, 0.2, 30, Inscription.Key.FairyTale, Inscription.Key.Landfall, Title.None));
             resource.items.Add(Item(prefabs, "BoneRing", Rarity.Rare, 0.3, 40, Inscription.Key.FairyTale, Inscription.Key.ThreeBrave, Title.None));
-            resource.items.Add(Item(prefabs, "OldCrown", Rarity.Legendary, 0.5, 60, Inscription.Key.WarlockLv3, Inscription.Key.RagnarokCounter, Title.None));
+            resource.items.Add(Item(prefabs, "OldCrown", Rarity.Legendary, 0.5, 60, Inscription.Key.FairyTale, Inscription.Key.WarlockLv3, Title.None));
             resource.items.Add(Item(prefabs, "GodsHorn", Rarity.Unique, 0.4, 50, Inscription.Key.FairyTale, Inscription.Key.Landfall, Title.MythologyPack));
             resource.essences.Add(Essence(prefabs, "Wisp", Rarity.Common, 25));
             resource.essences.Add(Essence(prefabs, "Golem", Rarity.Rare, 45));
+            Synergy = ScriptableObject.CreateInstance<SynergySettings>();
+            foreach (Inscription.Key key in Inscription.keys)
+                if (key != Inscription.Key.None) Synergy.settings[key] = Settings(prefabs, key);
+        }
+
+        /// <summary>The inscriptions' settings that the player's synergy is made from.</summary>
+        public static SynergySettings Synergy;
+
+        /// <summary>An inscription's settings: the item counts of its steps (two items reach Fairy Tale's last), a text for
+        /// each step, and its prefab, whose last step strikes.</summary>
+        private static InscriptionSettings Settings(GameObject prefabs, Inscription.Key key)
+        {
+            string[] steps = key == Inscription.Key.FairyTale ? new[] { "0", "1", "2" } : new[] { "0", "2", "4" };
+            GameObject body = new GameObject(key.ToString());
+            body.transform.SetParent(prefabs.transform, false);
+            GameObject last = new GameObject("Step " + (steps.Length - 1));
+            last.transform.SetParent(body.transform, false);
+            FixedHit hit = last.AddComponent<FixedHit>();
+            hit._attribute = Damage.Attribute.Magic;
+            hit._fixedDamage = 35;
+            // Listed under a GUID of its key, as the game's references name their assets.
+            string guid = "00000000-0000-0000-0000-" + ((int)key).ToString("D12");
+            UnityEngine.AddressableAssets.Addressables.Catalogue[guid] = body;
+            for (int i = 1; i < steps.Length; i++)
+                Localization._strings["synergy/key/" + key + "/desc/" + i] = "With " + steps[i] + " items: "
+                    + (i < steps.Length - 1 ? "a blessing." : "a spirit strikes for " + hit._fixedDamage + " magic damage.");
+            return new InscriptionSettings { reference = new UnityEngine.AddressableAssets.AssetReference(guid), steps = steps };
         }
 
         private static WeaponReference Skull(GameObject prefabs, string name, Rarity rarity, float min, float max, float multiplier, string text)

@@ -141,11 +141,12 @@ namespace Data
 
             private (string, string[])[] Gear() => new[] { ("Save/weapon", weapons), ("Save/item", items), ("Save/essence", essences) };
 
+            /// <summary>The game reset for a new run: no saved run, and the run's new seed.</summary>
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void ResetAll()
             {
                 hasSave = false;
-                _randomSeed.Reset();
+                _randomSeed.value = UnityEngine.Random.Range(0, int.MaxValue);
                 SaveAll();
             }
         }

@@ -255,6 +255,8 @@ namespace StandIn
             inventory.quintessence = inventory.gameObject.AddComponent<QuintessenceInventory>();
             inventory.upgrade = inventory.gameObject.AddComponent<UpgradeInventory>();
             inventory.synergy = inventory.gameObject.AddComponent<Characters.Gear.Synergy.Synergy>();
+            inventory.synergy._synergySettings = Catalogue.Synergy;
+            inventory.synergy.Initialize(player);
             player.playerComponents = new PlayerComponents { inventory = inventory, visibility = new Visibility() };
 
             // The skull the player starts with: a basic attack, and a skill that fires a poisoning shot and calls a summon.

@@ -89,7 +89,8 @@ namespace Level
                 exit.transform.SetParent(castle.transform, false);
                 exit.transform.localPosition = new Vector3(2f, 0f, 0f);
                 if (player != null) player.health.Revive();
-                // A new start: the run's result counts begin again.
+                // A new start: the game is reset for the next run (its seed), and the run's result counts begin again.
+                GameData.Save.instance.ResetAll();
                 GameData.Progress.playTime = GameData.Progress.kills = GameData.Progress.eliteKills = GameData.Progress.bossKills = 0;
             }
             else
@@ -211,15 +212,15 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DropCurrency(GameData.Currency.Type type, int amount, int count, Vector3 position)
         {
-            // The coins fly to the player at once.
-            GameData.Currency.currencies[type].Earn(amount * count);
+            // The amount in count pieces; the coins fly to the player at once.
+            GameData.Currency.currencies[type].Earn(amount);
         }
 
         /// <summary>As the overload without force: each is a drop of its own, which the game's callers pick.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DropCurrency(GameData.Currency.Type type, int amount, int count, Vector3 position, Vector2 force)
         {
-            GameData.Currency.currencies[type].Earn(amount * count);
+            GameData.Currency.currencies[type].Earn(amount);
         }
 
         public void DropGold(int amount, int count, Vector3 position)

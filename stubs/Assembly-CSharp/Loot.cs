@@ -116,7 +116,7 @@ namespace Level
         /// <summary>A dead enemy's loot: gold and, every other time, a small potion.</summary>
         public void DropLoot(Vector3 position)
         {
-            DropGold(10, 3, position);
+            DropGold(30, 3, position);
             if (_lootDrops++ % 2 == 0) DropPotion(CommonResource.instance.smallPotion, position);
         }
 

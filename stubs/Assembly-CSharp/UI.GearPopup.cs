@@ -44,7 +44,7 @@ namespace UI.GearPopup
             ProcessDetailView();
         }
 
-        /// <summary>A card for each inscription of an item; none for other gear.</summary>
+        /// <summary>A card for each inscription of an item, with its steps' descriptions; none for other gear.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ProcessDetailView()
         {
@@ -63,7 +63,12 @@ namespace UI.GearPopup
                     new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(card, false);
                 }
                 card.gameObject.SetActive(keys[i] != Inscription.Key.None);
-                card.GetComponentInChildren<TMPro.TMP_Text>(true).text = Inscription.GetName(keys[i]);
+                // The inscription's name and the description of each of its steps, as the player's synergy holds it.
+                Inscription inscription = keys[i] == Inscription.Key.None ? null
+                    : Services.Service.Instance.levelManager.player?.playerComponents?.inventory?.synergy?.inscriptions[keys[i]];
+                string text = Inscription.GetName(keys[i]);
+                for (int step = 1; inscription != null && step < inscription.steps.Count; step++) text += "\n" + inscription.GetDescription(step);
+                card.GetComponentInChildren<TMPro.TMP_Text>(true).text = text;
             }
         }
     }

@@ -315,7 +315,7 @@ namespace Host
                 label = label.Substring(0, hash).TrimEnd();
             else
                 n = 1;
-            var found = label.Length == 0 ? new List<T>() : UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.gameObject.activeInHierarchy)
+            var found = label.Length == 0 ? new List<T>() : UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.isActiveAndEnabled)
                 .SelectMany(c => c.GetComponentsInChildren<Graphic>())
                 .Where(g => g is TMP_Text text ? text.text == label
                     : g is Image image && image.sprite != null && (image.sprite.name == label || image.sprite.name.EndsWith(":" + label, StringComparison.Ordinal)))
@@ -332,12 +332,13 @@ namespace Host
                 yield return t;
         }
 
-        /// <summary>Prints the text of each active TMP_Text under each active canvas (the mod writes no UI.Text).</summary>
+        /// <summary>Prints the text of each active TMP_Text under each active and enabled canvas (one not enabled is not
+        /// drawn; the mod writes no UI.Text).</summary>
         public static void Screen(TextWriter output)
         {
             foreach (var canvas in UnityEngine.Object.FindObjectsOfType<Canvas>())
             {
-                if (!canvas.gameObject.activeInHierarchy)
+                if (!canvas.isActiveAndEnabled)
                     continue;
                 output.WriteLine("--- " + canvas.name);
                 foreach (var text in canvas.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => !string.IsNullOrEmpty(t.text)))

@@ -50,6 +50,22 @@ namespace Characters.Player
                     }
                 }
             }
+            // The step: the last whose item count the count and the bonus reach.
+            foreach (var inscription in synergy.inscriptions)
+            {
+                if (inscription == null)
+                {
+                    continue;
+                }
+                inscription.step = 0;
+                for (var i = 1; i < inscription.steps.Count; i++)
+                {
+                    if (inscription.count + inscription.bonusCount >= int.Parse(inscription.steps[i]))
+                    {
+                        inscription.step = i;
+                    }
+                }
+            }
         }
     }
 

@@ -38,6 +38,8 @@ namespace Characters.Gear.Synergy
     public partial class InscriptionSettings
     {
         public AssetReference reference;
+        /// <summary>The item count each step needs, from step 0 on.</summary>
+        public string[] steps = new string[0];
     }
 
     public partial class InscriptionSettingsByKey : EnumArray<Inscription.Key, InscriptionSettings>
@@ -53,6 +55,20 @@ namespace Characters.Gear.Synergy
     {
         public SynergySettings _synergySettings;
         public EnumArray<Inscription.Key, Inscription> inscriptions = new EnumArray<Inscription.Key, Inscription>();
+
+        /// <summary>An inscription for each key of the settings, with its steps.</summary>
+        public void Initialize(Character character)
+        {
+            foreach (Inscription.Key key in Inscription.keys)
+            {
+                InscriptionSettings settings = key == Inscription.Key.None ? null : _synergySettings?.settings[key];
+                if (settings == null) continue;
+                Inscription inscription = new Inscription();
+                inscription.Initialize(key, settings, character);
+                inscription.steps.AddRange(settings.steps);
+                inscriptions[key] = inscription;
+            }
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnDestroy()
@@ -124,7 +140,7 @@ namespace Characters.Gear.Synergy.Inscriptions
         [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetDescription(int step)
         {
-            return step >= 0 && step < steps.Count ? steps[step] : "";
+            return GameResources.Localization.TryGetLocalizedString("synergy/key/" + key + "/desc/" + step, out string text) ? text : "";
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
