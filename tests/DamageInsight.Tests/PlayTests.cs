@@ -113,6 +113,26 @@ namespace DamageInsight.Tests
         static string Physical(double amount) => ">" + Math.Round(amount) + " physical<";
 
         [Fact]
+        public void ARoomsItemShowsItsInscriptionsStepsWithTheLastStepsNumbersWhileShiftIsHeld()
+        {
+            bool hold = Plugin.DescriptionsHoldToShow.Value;
+            Plugin.DescriptionsHoldToShow.Value = true;
+            try
+            {
+                ClearFirstRoom(_program);
+                string screen = ToItemRoom(_program);
+                Assert.Contains("FairyTale\nWith 1 items: a blessing.\nWith 2 items: a spirit strikes for 35 magic damage.", screen);
+                Assert.DoesNotContain(">35 magic<", screen);
+                Assert.Contains(">35 magic<", _program.Frames(1, "LeftShift"));
+            }
+            finally
+            {
+                Plugin.DescriptionsHoldToShow.Value = hold;
+                BackToCastle(_program);
+            }
+        }
+
+        [Fact]
         public void AnEnemysGoldIsTakenAndItsPotionShowsWithTheChosenLookAndIsTakenWithF()
         {
             string look = Plugin.HealOrbLookSetting.Value;

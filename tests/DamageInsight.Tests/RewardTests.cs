@@ -54,7 +54,9 @@ namespace DamageInsight.Tests
 
                 // The next run: its first kill of that enemy completes the quest, which pays dark quartz and gold.
                 NewRun(7002);
+                int wallet = Data.GameData.Currency.gold.balance;
                 DailyTests.Kill((Key)10077);
+                Assert.Equal(wallet + Plugin.RewardsQuestGold.Value, Data.GameData.Currency.gold.balance);
                 Assert.Equal(0, RewardStore.Quest(id).Kills);
                 var paid = (before.ForBest + 1, before.DarkQuartz + Plugin.RewardsQuestDarkQuartz.Value, before.Gold + Plugin.RewardsQuestGold.Value);
                 Assert.Equal(paid, RewardStore.QuestTotals);
@@ -70,6 +72,66 @@ namespace DamageInsight.Tests
                 Data.GameData.Save.instance.randomSeed = seed;
                 Levels.Load(Level.Chapter.Type.Castle);
                 _program.Frames(2);
+            }
+        }
+
+        [Fact]
+        public void ASummonUsedInARunIsThereAgainInTheNextRunStartedFromTheCastle()
+        {
+            var settings = (Plugin.RewardsEnabled.Value, Plugin.RewardsCoins.Value);
+            try
+            {
+                (Plugin.RewardsEnabled.Value, Plugin.RewardsCoins.Value) = (true, true);
+                // Two summons' coins of a legendary item, earned in runs before.
+                for (int i = 0; i < 2 * RewardService.CoinCost(CoinKind.Item); i++) RewardStore.AddCoin("item:OldCrown");
+                PlayTests.ClearFirstRoom(_program);
+                PlayTests.ToItemRoom(_program);
+                string screen = _program.Frames(6, "K", "click You", "click Rewards", "click Coins", "click Summon");
+                Assert.Contains("Old Crown summoned at your feet.", screen);
+                Assert.Contains("1 summon per run: used.", screen);
+
+                // The run ends in the castle; its exit starts the next run, which has every kind's summons again.
+                _program.Frames(1, "K");
+                _program.BackToTheCastle();
+                _program.Frames(32, "F");
+                Assert.Contains("Summons left in this run: " + RewardRules.CoinKinds.Length * Plugin.RewardsSummonsPerRun.Value,
+                    _program.Frames(5, "K", "click You", "click Rewards", "click Coins"));
+            }
+            finally
+            {
+                DamageInsight.Codex.CodexWindow.TestClose();
+                (Plugin.RewardsEnabled.Value, Plugin.RewardsCoins.Value) = settings;
+                PlayTests.BackToCastle(_program);
+            }
+        }
+
+        [Fact]
+        public void AnInscriptionCompletedInARunPaysAnActivationAtItsEndThatTheRewardsPageUsesInTheNext()
+        {
+            var settings = (Plugin.RewardsEnabled.Value, Plugin.RewardsActivations.Value);
+            int held = RewardStore.Activations;
+            try
+            {
+                (Plugin.RewardsEnabled.Value, Plugin.RewardsActivations.Value) = (true, true);
+                // A Fairy Tale item from an earlier run; the room's item (each carries Fairy Tale) brings it to its last step.
+                var ring = (Characters.Gear.Items.Item)GameResources.GearResource.instance.items.Single(r => r.name == "BoneRing").asset;
+                Levels.Equip(UnityEngine.Object.Instantiate(ring), 0);
+                PlayTests.ClearFirstRoom(_program);
+                PlayTests.ToItemRoom(_program);
+                _program.Play(new[] { "F" }.Concat(StartedProgram.ToTheBoss.Skip(4)).ToArray());
+                for (int i = 0; i < 40 && RewardStore.Activations == held; i++) _program.Frames(3, "X");
+                Assert.Equal(held + 1, RewardStore.Activations);
+
+                // The result closed, the castle's exit: the next run, where the page's link uses it.
+                string screen = _program.Frames(12, "F", "", "F", "", "K", "click You", "click Rewards", "click Inscription activations", "click +1 for this run");
+                Assert.Contains("FairyTale +1 for this run.", screen);
+                Assert.Equal(held, RewardStore.Activations);
+            }
+            finally
+            {
+                DamageInsight.Codex.CodexWindow.TestClose();
+                (Plugin.RewardsEnabled.Value, Plugin.RewardsActivations.Value) = settings;
+                PlayTests.BackToCastle(_program);
             }
         }
 

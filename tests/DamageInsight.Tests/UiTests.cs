@@ -208,6 +208,9 @@ namespace DamageInsight.Tests
                 DamageInsight.Rewards.RewardStore.Clock = () => clock() + 10;
                 _program.Frames(70);
                 Assert.Contains("\"" + quest + "\": [" + (kills + 1) + ", ", File.ReadAllText(Path.Combine(DamageInsight.Rewards.RewardStore.Folder, "rewards.json")));
+
+                // The notice has slid out: no longer on the screen.
+                Assert.DoesNotContain("Achievement unlocked", _program.Frames(330, "F"));
             }
             finally
             {
