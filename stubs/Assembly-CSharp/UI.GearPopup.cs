@@ -65,7 +65,7 @@ namespace UI.GearPopup
                 card.gameObject.SetActive(keys[i] != Inscription.Key.None);
                 // The inscription's name and the description of each of its steps, as the player's synergy holds it.
                 Inscription inscription = keys[i] == Inscription.Key.None ? null
-                    : Services.Service.Instance.levelManager.player?.playerComponents?.inventory?.synergy?.inscriptions[keys[i]];
+                    : Services.Service.Instance?.levelManager?.player?.playerComponents?.inventory?.synergy?.inscriptions[keys[i]];
                 string text = Inscription.GetName(keys[i]);
                 for (int step = 1; inscription != null && step < inscription.steps.Count; step++) text += "\n" + inscription.GetDescription(step);
                 card.GetComponentInChildren<TMPro.TMP_Text>(true).text = text;
