@@ -1,8 +1,8 @@
 // Stand-in for the game's gear catalogue (what GearResource lists, with the texts of its keys): not the real game.
 // A few skulls, items and quintessences, each a prefab kept out of play with the parts the descriptions read: a
 // skull's attack damage and blow, an item's stat bonus and hit, a quintessence's hit; and the inscriptions' settings
-// (steps, texts, a prefab whose last step strikes). Each prefab is listed in the
-// addressable assets under its name (an inscription's under a GUID), where a reference's load finds it.
+// (steps, texts, a prefab whose last step strikes). Each prefab is listed in the addressable assets under its name (an
+// inscription's under a GUID), where a reference's load finds it.
 using Characters;
 using Characters.Gear.Items;
 using Characters.Gear.Quintessences;
@@ -55,7 +55,7 @@ namespace StandIn
             string guid = "00000000-0000-0000-0000-" + ((int)key).ToString("D12");
             UnityEngine.AddressableAssets.Addressables.Catalogue[guid] = body;
             for (int i = 1; i < steps.Length; i++)
-                Localization._strings["synergy/key/" + key + "/desc/" + i] = "With " + steps[i] + " items: "
+                Localization._strings["synergy/key/" + key + "/desc/" + i] = "Count " + steps[i] + ": "
                     + (i < steps.Length - 1 ? "a blessing." : "a spirit strikes for " + hit._fixedDamage + " magic damage.");
             return new InscriptionSettings { reference = new UnityEngine.AddressableAssets.AssetReference(guid), steps = steps };
         }

@@ -121,7 +121,7 @@ namespace DamageInsight.Tests
             {
                 ClearFirstRoom(_program);
                 string screen = ToItemRoom(_program);
-                Assert.Contains("FairyTale\nWith 1 items: a blessing.\nWith 2 items: a spirit strikes for 35 magic damage.", screen);
+                Assert.Contains("FairyTale\nCount 1: a blessing.\nCount 2: a spirit strikes for 35 magic damage.", screen);
                 Assert.DoesNotContain(">35 magic<", screen);
                 Assert.Contains(">35 magic<", _program.Frames(1, "LeftShift"));
             }
