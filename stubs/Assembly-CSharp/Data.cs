@@ -89,6 +89,7 @@ namespace Data
             Save.instance = new Save();
             Save.instance.Load();
             Progress.instance = new Progress();
+            Progress.deaths = model.GetInt("Progress/deaths", 0);
             HardmodeProgress.instance = new HardmodeProgress();
             Currency.Initialize();
             foreach (Currency currency in Currency.currencies.Values) currency.balance = model.GetInt(currency.key, 0);
@@ -183,6 +184,7 @@ namespace Data
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static void SaveAll()
             {
+                model.SetInt("Progress/deaths", deaths);
             }
         }
 

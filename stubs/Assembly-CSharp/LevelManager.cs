@@ -155,9 +155,14 @@ namespace Level
             if (boss) enemy.health.onDiedTryCatch += EndRun;
         }
 
-        /// <summary>The boss's death ends the run: the ending's result screen and the chapter's achievement.</summary>
+        /// <summary>The boss's death ends the run: the stage's best time kept in the save (the run's time, if quicker), the
+        /// ending's result screen and the chapter's achievement.</summary>
         private void EndRun()
         {
+            Platforms.SaveFileModel data = GameData.model;
+            string best = "Record/bestTime/" + currentChapter.type + "/" + currentChapter.stageIndex;
+            if (GameData.Progress.playTime < data.GetInt(best, int.MaxValue)) data.SetInt(best, GameData.Progress.playTime);
+            Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SaveDataToFile();
             Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SetAchievement(Platforms.Achievement.Type.SavedElderEnt);
             Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.ShowEndingResult();
         }

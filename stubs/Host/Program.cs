@@ -31,6 +31,9 @@ namespace Host
         static ConsoleLogListener _console;
         static DiskLogListener _disk;
         static bool _resolving;
+        // The left button held down by a click line repeated on the following lines, and what it is down on.
+        static string _heldLine;
+        static Selectable _heldOn;
 
         /// <summary>The game's Assembly-CSharp, as the preloader left it.</summary>
         public static Assembly Game { get; private set; }
@@ -213,13 +216,17 @@ namespace Host
                 Steamworks.SteamAPI.RunCallbacks();
                 Engine.RunFrame();
                 ran++;
+                // A held button comes up in the frame after the last line that holds it.
+                if (line != _heldLine)
+                    Hold(null, null);
             }
             return ran;
         }
 
         /// <summary>
         /// One input line before its frame: "click LABEL [#N]" presses the N-th shown button that reads LABEL or shows
-        /// the sprite LABEL, or focuses the N-th shown input field whose text or placeholder reads LABEL; "type TEXT"
+        /// the sprite LABEL, or focuses the N-th shown input field whose text or placeholder reads LABEL (the same line
+        /// repeated on the following lines keeps the left button down on it: see Hold); "type TEXT"
         /// types into the focused input field ("type" alone empties it); "drag LABEL [#N] DX DY" drags the shown element
         /// by DX, DY screen pixels (begin, drag, end); else key names, pressed together. False, with a warning, when
         /// nothing is there to take the line: no frame is run for it.
@@ -238,6 +245,13 @@ namespace Host
                     Log.LogWarning("Not interactable: " + line);
                     return false;
                 }
+                // The same line again: the button stays down, on what reads LABEL now; no new click.
+                if (line == _heldLine)
+                {
+                    Hold(line, element);
+                    return true;
+                }
+                Hold(null, null);
                 // The mouse goes down on it: the event system selects an input field, or a button that takes
                 // navigation, and lets go of what it held (an input field so takes or loses the focus); a button's
                 // click follows.
@@ -247,6 +261,8 @@ namespace Host
                 else if (element is Button button)
                     button.onClick.Invoke();
                 UnityEngine.Input.Press(KeyCode.Mouse0);
+                // The button stays down on what reads LABEL once the click is taken (a window may draw it anew).
+                Hold(line, Shown<Selectable>(line, rest, g => g.GetComponentInParent<Selectable>(), false) ?? element);
             }
             else if (word == "type")
             {
@@ -307,7 +323,7 @@ namespace Host
         /// shown images of the sprite LABEL belong to, in the order `screen` prints them; null, with a warning, when there
         /// is none.
         /// </summary>
-        static T Shown<T>(string line, string label, Func<Graphic, T> element) where T : Component
+        static T Shown<T>(string line, string label, Func<Graphic, T> element, bool warn = true) where T : Component
         {
             var n = 1;
             var hash = label.LastIndexOf(" #", StringComparison.Ordinal);
@@ -322,8 +338,26 @@ namespace Host
                 .Select(element).Where(e => e != null).Distinct().ToList();
             if (n >= 1 && n <= found.Count)
                 return found[n - 1];
-            Log.LogWarning((found.Count == 0 ? "Nothing shown" : "Only " + found.Count + " shown") + " for: " + line);
+            if (warn)
+                Log.LogWarning((found.Count == 0 ? "Nothing shown" : "Only " + found.Count + " shown") + " for: " + line);
             return null;
+        }
+
+        /// <summary>The left button down on the element for the line (pointer up on what it was down on before, pointer
+        /// down on the new one); Hold(null, null) lets it go.</summary>
+        static void Hold(string line, Selectable on)
+        {
+            _heldLine = line;
+            if (on == _heldOn)
+                return;
+            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            if (_heldOn != null)
+                foreach (var up in _heldOn.GetComponents<IPointerUpHandler>())
+                    up.OnPointerUp(data);
+            _heldOn = on;
+            if (on != null)
+                foreach (var down in on.GetComponents<IPointerDownHandler>())
+                    down.OnPointerDown(data);
         }
 
         static IEnumerable<Transform> Up(Transform from)

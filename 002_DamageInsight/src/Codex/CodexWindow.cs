@@ -264,6 +264,7 @@ namespace DamageInsight.Codex
                     string id = row.Id;
                     var chip = new UiKit.Chip(_content, Cut(row.Label, 40), ListX, y, ListWidth, () => Select(id), Brown);
                     chip.SetOn(id == place.Id);
+                    if (AchievementPages.InfoOf(id) is AchievementInfo achievement) Veil(chip.Background, achievement);
                 }
                 y += RowHeight;
             }
@@ -291,10 +292,15 @@ namespace DamageInsight.Codex
 
             Sprite portrait = place.Id != null && CodexTiers.Tier(EntryCategory(place.Id), CodexTracker.Page(place.Id), place.Id) > 0
                 ? CodexPortraits.Of(CodexPages.Entry(place.Id)) : null;
+            // An achievement's page shows its trophy.
+            AchievementInfo achievement = AchievementPages.InfoOf(place.Id);
+            if (achievement != null) portrait = PixelIcons.Get("trophy");
             float textX = 20f;
             if (portrait != null)
             {
-                UiKit.Place(UiKit.Image("Portrait", page, Color.white, portrait).rectTransform, 20f, top, 72f, 72f);
+                Image picture = UiKit.Image("Portrait", page, Color.white, portrait);
+                UiKit.Place(picture.rectTransform, 20f, top, 72f, 72f);
+                if (achievement != null) Veil(picture, achievement);
                 textX = 104f;
             }
             UiKit.Place(UiKit.Text("PageTitle", page, title, 28f, TextAlignmentOptions.TopLeft, Ink).rectTransform, textX, top, PageWidth - textX - 20f, 38f);
@@ -340,6 +346,20 @@ namespace DamageInsight.Codex
                 new UiKit.Chip(page, Cut(label, 30), lx, ly, w, () => Follow(target), Red).SetOn(true);
                 lx += w + 8f;
             }
+        }
+
+        /// <summary>A veiled achievement's tile or picture: the mouse button held on it for 4 seconds reveals it.</summary>
+        private void Veil(Image image, AchievementInfo info)
+        {
+            var hold = image.gameObject.AddComponent<HoldToReveal>();
+            hold.Armed = !AchievementTracker.Unveiled(info);
+            Color color = image.color;
+            hold.Progress = p => image.color = Color.Lerp(color, Gold, p);
+            hold.Done = () =>
+            {
+                AchievementStore.Reveal(info.Id);
+                Guard.Run("Codex (draw)", Redraw);
+            };
         }
 
         // ---- the list of a tab ----------------------------------------------------
@@ -685,7 +705,25 @@ namespace DamageInsight.Codex
                 RecordFilter f = filter;
                 actions.Add((RecordPages.FilterName(filter), () => _recordFilter = f, _recordFilter == filter));
             }
-            return (RecordPages.Title(page), Plain(RecordPages.Subtitle(page, records)), RecordPages.Text(page, records, new GameRecords(), Lookup), actions);
+            return (RecordPages.Title(page), Plain(RecordPages.Subtitle(page, records)), RecordPages.Text(page, records, SaveRecords(), Lookup), actions);
+        }
+
+        /// <summary>The game's own records, from its save data as the achievements read it.</summary>
+        private static GameRecords SaveRecords()
+        {
+            var castle = Data.GameData.HardmodeProgress.instance.demonCastleDefense;
+            var game = new GameRecords
+            {
+                Deaths = Data.GameData.Progress.deaths,
+                ClearedLevel = Data.GameData.HardmodeProgress.clearedLevel,
+                EmperorCleared = castle.emperorCleared,
+                HiddenBossLevel = castle.hiddenBossClearedLevel,
+            };
+            foreach (var item in PersistentSingleton<Platforms.PlatformManager>.Instance.platform.data.IntData)
+                game.AddBestTime(item.Key, item.Value);
+            foreach (GameRecords.StageTime time in game.BestTimes)
+                time.Name = GameResources.Localization.TryGetLocalizedString(GameRecords.StageNameKey(time.Chapter, time.Stage), out string name) ? name ?? "" : "";
+            return game;
         }
 
         private static AchievementView ViewOf(AchievementInfo info)

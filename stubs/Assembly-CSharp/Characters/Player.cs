@@ -230,7 +230,10 @@ namespace Characters.Player
 
         public IEnumerator CShowResult()
         {
+            // The death is counted in the save.
             Data.GameData.Progress.deaths++;
+            Data.GameData.Progress.SaveAll();
+            Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SaveDataToFile();
             yield return new WaitForSeconds(1f);
             Scenes.GameBase scene = Scenes.Scene<Scenes.GameBase>.instance;
             scene.camera.GetComponent<PlayerCameraController>().RenderDeathCamera();
