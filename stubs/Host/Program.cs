@@ -255,14 +255,15 @@ namespace Host
                 // The mouse goes down on it: the event system selects an input field, or a button that takes
                 // navigation, and lets go of what it held (an input field so takes or loses the focus); a button's
                 // click follows.
+                var before = new HashSet<Selectable>(UnityEngine.Object.FindObjectsOfType<Selectable>());
                 EventSystem.current?.SetSelectedGameObject(element is TMP_InputField || element.navigation.mode != Navigation.Mode.None ? element.gameObject : null);
                 if (element is TMP_InputField field)
                     field.ActivateInputField();
                 else if (element is Button button)
                     button.onClick.Invoke();
                 UnityEngine.Input.Press(KeyCode.Mouse0);
-                // The button stays down on what reads LABEL once the click is taken (a window may draw it anew).
-                Hold(line, Shown<Selectable>(line, rest, g => g.GetComponentInParent<Selectable>(), false) ?? element);
+                // The button stays down on it, or on what the click drew anew that reads LABEL (a window drawn again).
+                Hold(line, Shown<Selectable>(line, rest, g => g.GetComponentInParent<Selectable>() is Selectable s && !before.Contains(s) ? s : null, false) ?? element);
             }
             else if (word == "type")
             {

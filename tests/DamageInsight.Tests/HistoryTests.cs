@@ -80,8 +80,8 @@ namespace DamageInsight.Tests
                 Assert.Contains("Who killed you", records);
                 Assert.Contains("<u>Yggdrasil</u>", records);
 
-                // Back on the run's page, its end screen shows again.
-                _program.Frames(3, "click Back", "click Back", "click End screen");
+                // Back on the run's page (two clicks on Back, a line between them), its end screen shows again.
+                _program.Frames(4, "click Back", "", "click Back", "click End screen");
                 Assert.True(EndScreenView.IsOpen);
                 var end = _program.Frames(30);
                 Assert.Contains("--- DamageInsight_EndScreen", end);
