@@ -44,6 +44,8 @@ namespace DamageInsight.Tests
             finally
             {
                 if (CodexWindow.IsOpen) _program.Frames(1, "K");
+                // The achievement's notice slides out by itself.
+                _program.Frames(330);
                 _program.BackToTheCastle();
                 // The boss's achievement is taken back off the save, the slot and the Steam account.
                 Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance._achievements.Remove(Platforms.Achievement.Type.SavedElderEnt);
@@ -62,6 +64,9 @@ namespace DamageInsight.Tests
             var file = Path.Combine(AchievementStore.Folder, "achievements.json");
             var saved = File.Exists(file) ? File.ReadAllText(file) : null;
             var info = AchievementCatalog.Get("FirstHeroLastBattle");
+            // A Steam account of its own, so that slot 1's take-over when the list shows takes nothing of the shared one.
+            string steam = System.Environment.GetEnvironmentVariable("STEAM_STANDIN_DIR");
+            System.Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", Path.Combine(_program.Game, "steam-reveal"));
             try
             {
                 // The list's first veiled tile is the first hero's last battle: held for 1 s, then for 4 s.
@@ -76,7 +81,9 @@ namespace DamageInsight.Tests
             }
             finally
             {
-                if (CodexWindow.IsOpen) _program.Frames(1, "K");
+                // The Codex is left on Records, so that its next opening takes nothing over.
+                if (CodexWindow.IsOpen) _program.Frames(2, "click Records", "K");
+                System.Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", steam);
                 if (saved == null)
                     File.Delete(file);
                 else
