@@ -233,6 +233,20 @@ namespace StandIn
             return enemy;
         }
 
+        /// <summary>An adventurer: an enemy of the adventurer type, with its name plate (a canvas over it) named from
+        /// the game's name pool as it wakes.</summary>
+        public static Character Adventurer(Transform parent, float x)
+        {
+            Character adventurer = Enemy(Key.Archmage, Character.Type.Adventurer, 100, parent, x);
+            GameObject plate = new GameObject("NamePlate");
+            plate.SetActive(false);
+            plate.AddComponent<Canvas>();
+            plate.AddComponent<global::UI.Adventurer.AdventurerNamePool>()._text = plate.AddComponent<TextMeshProUGUI>();
+            plate.transform.SetParent(adventurer.transform, false);
+            plate.SetActive(true);
+            return adventurer;
+        }
+
         private static Character BuildPlayer()
         {
             Character player = Body("Player", Character.Type.Player, 100, 0, null);

@@ -140,6 +140,8 @@ namespace Level
                 map.mapReward = map.gameObject.AddComponent<MapReward>();
                 map.mapReward.type = node.reward;
             }
+            // The coins room: an adventurer stands at its far end, apart from the waves.
+            if (node.gate == Gate.Type.COINS) StandIn.GameBoot.Adventurer(map.transform, 40f);
             if (!fight) return;
             map.waveContainer = new GameObject("EnemyWaveContainer").AddComponent<EnemyWaveContainer>();
             map.waveContainer.transform.SetParent(map.transform, false);

@@ -184,6 +184,13 @@ namespace Level
             }
         }
 
+        /// <summary>A gear that goes with its room takes its popup with it.</summary>
+        public void OnDestroy()
+        {
+            UI.UIManager ui = Scene<GameBase>.instance != null ? Scene<GameBase>.instance.uiManager : null;
+            if (ui != null && ui.gearPopupCanvas.gearPopup._gear == gear) ui.gearPopupCanvas.gearPopup.gameObject.SetActive(false);
+        }
+
         /// <summary>Whether the player stands within reach of the object.</summary>
         public static bool InReach(Transform target)
         {

@@ -105,7 +105,7 @@ namespace Platforms
     /// <summary>The platform the game runs on (Steam): the user, the DLCs, the save.</summary>
     public partial class Platform
     {
-        public string userName = "Player";
+        public string userName = Steamworks.SteamFriends.GetPersonaName();
         public DlcManager dlcManager = new DlcManager();
         public SaveFileModel data = new SaveFileModel();
         public Steam.SteamSaveSystem saveSystem;

@@ -70,17 +70,30 @@ namespace Services
     {
     }
 
-    /// <summary>Spawns the floating texts over characters.</summary>
+    /// <summary>Spawns the floating texts over characters: each on the spawner's canvas for a second.</summary>
     public partial class FloatingTextSpawner : MonoBehaviour
     {
+        public Canvas _canvas;
+
         public void SpawnBuff(string text, Vector3 position, string colorValue)
         {
+            if (_canvas == null)
+            {
+                _canvas = new GameObject("FloatingText").AddComponent<Canvas>();
+                _canvas.transform.SetParent(transform, false);
+            }
+            TMPro.TextMeshProUGUI floating = new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>();
+            floating.transform.SetParent(_canvas.transform, false);
+            floating.transform.position = position;
+            floating.text = text;
+            Destroy(floating.gameObject, 1f);
         }
 
         /// <summary>The number of a hit, where it landed.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SpawnDamage(Damage damage)
         {
+            SpawnBuff(System.Math.Ceiling(damage.amount).ToString(System.Globalization.CultureInfo.InvariantCulture), (Vector3)damage.hitPoint, "#FFFFFF");
         }
     }
 }

@@ -84,6 +84,8 @@ namespace UI.GearPopup
         public GearPopup _fieldGearPopup;
         public int _selected;
         public int _openedFrame;
+        /// <summary>The frame Escape left the menu on: that Escape is the menu's, not the pause's.</summary>
+        public int _leftFrame = -1;
 
         public void Open(Item fieldItem)
         {
@@ -109,6 +111,7 @@ namespace UI.GearPopup
             }
             else if (Input.GetKeyDown(KeyCode.Escape))
             {
+                _leftFrame = Time.frameCount;
                 _fieldItem = null;
                 Close();
             }

@@ -52,12 +52,13 @@ namespace UI.Pause
         }
     }
 
-    /// <summary>Opens the pause window when the pause key is pressed.</summary>
+    /// <summary>Opens the pause window when the pause key is pressed, unless the key is the swap menu's.</summary>
     public partial class PauseEventSystem : MonoBehaviour
     {
         public void Update()
         {
-            if (Input.GetKeyDown(KeyCode.Escape)) Run();
+            GearPopup.ItemSelect swap = Scene<GameBase>.instance != null ? Scene<GameBase>.instance.uiManager.itemSelect : null;
+            if (Input.GetKeyDown(KeyCode.Escape) && (swap == null || (!swap.gameObject.activeSelf && swap._leftFrame != Time.frameCount))) Run();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

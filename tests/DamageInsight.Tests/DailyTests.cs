@@ -267,10 +267,9 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
-        public void AdventurersCarryTheNameOfYesterdaysWinner()
+        public void TheCoinsRoomsAdventurerCarriesTheNameOfYesterdaysWinnerAndIsRecordedInTheRunWhenKilled()
         {
             var clock = Servers.Server.DailyClock;
-            var pool = new GameObject("Adventurer name");
             using (var online = new Online())
             {
                 try
@@ -283,19 +282,27 @@ namespace DamageInsight.Tests
                     online.Post("api/runs/finish", "{\"date\":\"" + yesterday.Date + "\",\"board\":\"normal\",\"player\":\"" + player
                         + "\",\"name\":\"Rowena\",\"seed\":" + yesterday.Seed + ",\"numbers\":{\"result\":\"win\"}}");
                     Servers.Server.DailyClock = clock;
-
                     DailyService.RefreshNow();
                     Assert.True(Until(_program, () => DailyService.Champions.Any(c => c.Name == "Rowena")));
-                    pool.SetActive(false);
-                    var names = pool.AddComponent<global::UI.Adventurer.AdventurerNamePool>();
-                    names._text = pool.AddComponent<TMPro.TextMeshProUGUI>();
-                    pool.SetActive(true);
-                    Assert.Equal("Rowena", names._text.text);
+
+                    // Through the first room's coins door (x 28): the adventurer at the far end wears the winner's name.
+                    PlayTests.ClearFirstRoom(_program);
+                    var screen = _program.Frames(3, "LeftArrow", "LeftArrow", "F");
+                    Assert.Contains("--- NamePlate\nRowena", screen.Replace("\r", ""));
+
+                    // Killed, it is recorded in the run.
+                    _program.Play(StartedProgram.Repeat(9, "RightArrow"));
+                    Assert.True(Until(_program, () =>
+                    {
+                        _program.Frames(3, "X");
+                        return RunJournal.Current.Events.Any(e => e.Kind == "adventurer");
+                    }));
+                    Assert.Equal(1, RunJournal.Current.Number("adventurerKills"));
                 }
                 finally
                 {
                     Servers.Server.DailyClock = clock;
-                    UnityEngine.Object.Destroy(pool);
+                    PlayTests.BackToCastle(_program);
                 }
             }
         }

@@ -64,12 +64,21 @@ namespace DamageInsight.Codex
         private TMP_InputField _search;
         private (int, int) _drawnProgress = (-1, -1);
         private float _nextCheck;
+        private bool _blocked;
 
         private void Awake() => _instance = this;
 
         private void Update()
         {
             Guard.Run("Codex (progress)", CodexTracker.Tick);
+            // While the search field has the keyboard, the keys typed are not the player's.
+            bool typing = _search != null && _search.isFocused;
+            if (typing != _blocked)
+            {
+                if (typing) Characters.Controllers.PlayerInput.blocked.Attach(this);
+                else Characters.Controllers.PlayerInput.blocked.Detach(this);
+                _blocked = typing;
+            }
             if (Input.GetKeyDown(KeyCode.K) && !TextInput.IsTyping() && !SettingsPage.IsOpen)
             {
                 if (_canvas == null) Guard.Run("Codex (open)", Show);

@@ -220,6 +220,7 @@ namespace Characters
     {
         None,
         Soldier = 10001,
+        Archmage = 1001,
         Yggdrasil = 2001,
         Chimera,
         Pope,
