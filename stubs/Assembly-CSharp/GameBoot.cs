@@ -76,7 +76,7 @@ namespace StandIn
                 GearResource.instance = ScriptableObject.CreateInstance<GearResource>();
                 Catalogue.Fill(GearResource.instance);
             }
-            if (LocalizationStringResource.instance == null) LocalizationStringResource.instance = ScriptableObject.CreateInstance<LocalizationStringResource>();
+            if (LocalizationStringResource.instance == null) LocalizationStringResource.instance = GameTexts.Table();
             if (CommonResource.instance == null)
             {
                 CommonResource common = ScriptableObject.CreateInstance<CommonResource>();

@@ -232,10 +232,10 @@ namespace DamageInsight.Tests
             {
                 try
                 {
-                    // Someone else's run of today stands on the normal board, with its record.
+                    // Someone else's run of today stands on the normal board, with its record sent from a game in Korean.
                     var today = DailyInfo.ListFromJson(online.Get("api/dailies")).First(d => d.Board == "normal");
                     var player = "other-" + Guid.NewGuid().ToString("N");
-                    var run = new RunRecord { Id = "other-run", Killer = "Guard Captain", Result = RunResult.Death };
+                    var run = new RunRecord { Id = "other-run", Killer = "병사", Result = RunResult.Death };
                     online.Post("api/runs/start", "{\"date\":\"" + today.Date + "\",\"board\":\"normal\",\"player\":\"" + player + "\"}");
                     online.Post("api/runs/finish", "{\"date\":\"" + today.Date + "\",\"board\":\"normal\",\"player\":\"" + player
                         + "\",\"name\":\"Ottilie\",\"seed\":" + today.Seed + ",\"numbers\":{\"result\":\"death\"},\"run\":" + run.ToJson() + "}");
@@ -244,7 +244,8 @@ namespace DamageInsight.Tests
                     Assert.Contains("Ottilie", StartedProgram.WaitFor(() => DailyPage(), s => s.Contains("<u>Ottilie</u>")));
                     _program.Frames(1, "click Ottilie");
                     var screen = StartedProgram.WaitFor(() => _program.Frames(1), s => s.Contains("How it went"));
-                    Assert.Contains("Killed by Guard Captain", screen);
+                    // It reads in the viewer's language, through the game's string table.
+                    Assert.Contains("Killed by Soldier", screen);
                     Assert.Contains("How points are counted", _program.Frames(1, "click Points"));
 
                     // The thumb reaches the server.
