@@ -85,6 +85,26 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void TypingInTheSearchFieldMovesNothing()
+        {
+            _program.BackToTheCastle();
+            var skill = Player.actions.Single(a => a.type == Characters.Actions.Action.Type.Skill);
+            Assert.True(DailyTests.Until(_program, () => skill.cooldown.time.remainTime <= 0));
+            try
+            {
+                // F would take the castle's exit beside the player, A fire the skill.
+                _program.Frames(3, "K", "click Search by name…", "type fa");
+                Assert.Equal(Level.Chapter.Type.Castle, DailyTests.Levels.currentChapter.type);
+                Assert.Equal(0f, skill.cooldown.time.remainTime);
+            }
+            finally
+            {
+                _program.Frames(2, "type", "Escape");
+                if (CodexWindow.IsOpen) _program.Frames(1, "K");
+            }
+        }
+
+        [Fact]
         public void SearchRanksWholeWordsFirstThenWithinWordsThenLettersInOrderAndDropsTheRest()
         {
             var names = new[] { "Rust Magic", "Trusty Dart", "Rusty Dart", "Zombie" };

@@ -85,6 +85,10 @@ namespace DamageInsight.Tests
                 screen = _program.Frames(1, "LeftShift RightArrow");
                 Assert.Contains("Swap for Old Crown", screen);
                 Assert.Contains(Physical(hit * (1 + 8 * 0.5 + bonus)), screen);
+                // Escape only leaves the menu: the next F opens it again, no pause menu takes it.
+                _program.Frames(1, "Escape");
+                Assert.Contains("Swap for Old Crown", _program.Frames(2, "F", "RightArrow"));
+                Assert.False(Scene<GameBase>.instance.uiManager._pause.gameObject.activeSelf);
 
                 // F swaps them: the crown thrown away is paid a coin, as a discarded legendary is.
                 Item replaced = Inventory.item.items[1];
@@ -135,6 +139,28 @@ namespace DamageInsight.Tests
             finally
             {
                 Plugin.HealOrbLookSetting.Value = look;
+                BackToCastle(_program);
+            }
+        }
+
+        [Fact]
+        public void TheHitNumbersShowAndAHurtPlayerIsRemindedOfTheHealingOrbLeftInTheClearedRoom()
+        {
+            LevelManager._lootDrops = 0;
+            try
+            {
+                BackToCastle(_program);
+                _program.Play(StartedProgram.ToTheFirstEnemy);
+                Assert.Contains("--- FloatingText\n10\n", _program.Frames(1, "X").Replace("\r", ""));
+                // The enemy hits back while the player waits, then it dies and leaves its potion.
+                _program.Frames(130);
+                Assert.True(Levels.player.health.currentHealth < Levels.player.health.maximumHealth);
+                for (int i = 0; i < 20 && Map.Instance.waveContainer.state != EnemyWaveContainer.State.Cleared; i++)
+                    _program.Frames(3, "X");
+                Assert.Contains("1 healing orb left!", _program.Frames(100));
+            }
+            finally
+            {
                 BackToCastle(_program);
             }
         }
