@@ -142,16 +142,17 @@ namespace DamageInsight.Tests
                     // The run ends; its result is sent and stands on the server's board and on the page.
                     Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.Show();
                     Assert.True(Until(_program, () => DailyRun.Ended != null));
-                    Plugin.DailyName.Value = "Tester";
+                    // With no name set, the board's name is the player's Steam name (STEAM_STANDIN_NAME).
+                    Plugin.DailyName.Value = DailyService.State.Name = "";
                     DailyPage();
-                    _program.Frames(1, "click Send as Tester");
+                    _program.Frames(1, "click Send as " + StartedProgram.SteamName);
                     Assert.True(Until(_program, () => DailyService.DayBoard?.You != null));
-                    Assert.Contains("\"name\":\"Tester\",\"result\":\"death\"", online.Get("api/board?player=" + DailyService.State.PlayerId));
+                    Assert.Contains("\"name\":\"" + StartedProgram.SteamName + "\",\"result\":\"death\"", online.Get("api/board?player=" + DailyService.State.PlayerId));
                     Levels.Load(Level.Chapter.Type.Castle);
                     screen = DailyPage();
                     Assert.Contains("On the board: 0 points, place 1 of ", screen);
                     Assert.Contains(".<pos=8%><link=\"drun:", screen);
-                    Assert.Contains("<u>Tester</u></color></link><pos=50%>", screen);
+                    Assert.Contains("<u>" + StartedProgram.SteamName + "</u></color></link><pos=50%>", screen);
 
                     // Back to the own slot, where a second try the same day is refused.
                     _program.Frames(1, "click Back to my game");

@@ -25,6 +25,9 @@ namespace DamageInsight.Tests
             // maps them to its own server.
             if (Environment.GetEnvironmentVariable("UNITY_STANDIN_URLS") == null)
                 Environment.SetEnvironmentVariable("UNITY_STANDIN_URLS", "https://=http://127.0.0.1:9/");
+            // The player's Steam user, whose name the game takes from the platform.
+            if (Environment.GetEnvironmentVariable("STEAM_STANDIN_NAME") == null)
+                Environment.SetEnvironmentVariable("STEAM_STANDIN_NAME", SteamName);
             Host.Program.LayOut(Game);
             Host.Program.RunPreloader();
             Host.Program.Boot();
@@ -34,6 +37,9 @@ namespace DamageInsight.Tests
             DamageInsight.Plugin.LastVersionSeen.Value = MyPluginInfo.PLUGIN_VERSION;
             Frames(3);
         }
+
+        /// <summary>The Steam user name of the started program.</summary>
+        public static string SteamName => Environment.GetEnvironmentVariable("STEAM_STANDIN_NAME") ?? "Wren";
 
         /// <summary>Runs frames: each of the start's input lines (keys, click, type, drag) on the next frame, then the
         /// frames left without keys; gives what `screen` prints after them. A line that nothing shown takes (it runs no
