@@ -76,7 +76,7 @@ namespace StandIn
                 GearResource.instance = ScriptableObject.CreateInstance<GearResource>();
                 Catalogue.Fill(GearResource.instance);
             }
-            if (LocalizationStringResource.instance == null) LocalizationStringResource.instance = ScriptableObject.CreateInstance<LocalizationStringResource>();
+            if (LocalizationStringResource.instance == null) LocalizationStringResource.instance = GameTexts.Table();
             if (CommonResource.instance == null)
             {
                 CommonResource common = ScriptableObject.CreateInstance<CommonResource>();
@@ -231,6 +231,20 @@ namespace StandIn
             enemy.gameObject.AddComponent<CharacterDieEffect>()._character = enemy;
             enemy.gameObject.AddComponent<DropLootOnDie>()._character = enemy;
             return enemy;
+        }
+
+        /// <summary>An adventurer: an enemy of the adventurer type, with its name plate (a canvas over it) named from
+        /// the game's name pool as it wakes.</summary>
+        public static Character Adventurer(Transform parent, float x)
+        {
+            Character adventurer = Enemy(Key.Archmage, Character.Type.Adventurer, 100, parent, x);
+            GameObject plate = new GameObject("NamePlate");
+            plate.SetActive(false);
+            plate.AddComponent<Canvas>();
+            plate.AddComponent<global::UI.Adventurer.AdventurerNamePool>()._text = plate.AddComponent<TextMeshProUGUI>();
+            plate.transform.SetParent(adventurer.transform, false);
+            plate.SetActive(true);
+            return adventurer;
         }
 
         private static Character BuildPlayer()

@@ -142,16 +142,17 @@ namespace DamageInsight.Tests
                     // The run ends; its result is sent and stands on the server's board and on the page.
                     Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.Show();
                     Assert.True(Until(_program, () => DailyRun.Ended != null));
-                    Plugin.DailyName.Value = "Tester";
+                    // With no name set, the board's name is the player's Steam name (STEAM_STANDIN_NAME).
+                    Plugin.DailyName.Value = DailyService.State.Name = "";
                     DailyPage();
-                    _program.Frames(1, "click Send as Tester");
+                    _program.Frames(1, "click Send as " + StartedProgram.SteamName);
                     Assert.True(Until(_program, () => DailyService.DayBoard?.You != null));
-                    Assert.Contains("\"name\":\"Tester\",\"result\":\"death\"", online.Get("api/board?player=" + DailyService.State.PlayerId));
+                    Assert.Contains("\"name\":\"" + StartedProgram.SteamName + "\",\"result\":\"death\"", online.Get("api/board?player=" + DailyService.State.PlayerId));
                     Levels.Load(Level.Chapter.Type.Castle);
                     screen = DailyPage();
                     Assert.Contains("On the board: 0 points, place 1 of ", screen);
                     Assert.Contains(".<pos=8%><link=\"drun:", screen);
-                    Assert.Contains("<u>Tester</u></color></link><pos=50%>", screen);
+                    Assert.Contains("<u>" + StartedProgram.SteamName + "</u></color></link><pos=50%>", screen);
 
                     // Back to the own slot, where a second try the same day is refused.
                     _program.Frames(1, "click Back to my game");
@@ -232,10 +233,10 @@ namespace DamageInsight.Tests
             {
                 try
                 {
-                    // Someone else's run of today stands on the normal board, with its record.
+                    // Someone else's run of today stands on the normal board, with its record sent from a game in Korean.
                     var today = DailyInfo.ListFromJson(online.Get("api/dailies")).First(d => d.Board == "normal");
                     var player = "other-" + Guid.NewGuid().ToString("N");
-                    var run = new RunRecord { Id = "other-run", Killer = "Guard Captain", Result = RunResult.Death };
+                    var run = new RunRecord { Id = "other-run", Killer = "병사", Result = RunResult.Death };
                     online.Post("api/runs/start", "{\"date\":\"" + today.Date + "\",\"board\":\"normal\",\"player\":\"" + player + "\"}");
                     online.Post("api/runs/finish", "{\"date\":\"" + today.Date + "\",\"board\":\"normal\",\"player\":\"" + player
                         + "\",\"name\":\"Ottilie\",\"seed\":" + today.Seed + ",\"numbers\":{\"result\":\"death\"},\"run\":" + run.ToJson() + "}");
@@ -244,7 +245,8 @@ namespace DamageInsight.Tests
                     Assert.Contains("Ottilie", StartedProgram.WaitFor(() => DailyPage(), s => s.Contains("<u>Ottilie</u>")));
                     _program.Frames(1, "click Ottilie");
                     var screen = StartedProgram.WaitFor(() => _program.Frames(1), s => s.Contains("How it went"));
-                    Assert.Contains("Killed by Guard Captain", screen);
+                    // It reads in the viewer's language, through the game's string table.
+                    Assert.Contains("Killed by Soldier", screen);
                     Assert.Contains("How points are counted", _program.Frames(1, "click Points"));
 
                     // The thumb reaches the server.
@@ -267,10 +269,9 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
-        public void AdventurersCarryTheNameOfYesterdaysWinner()
+        public void TheCoinsRoomsAdventurerCarriesTheNameOfYesterdaysWinnerAndIsRecordedInTheRunWhenKilled()
         {
             var clock = Servers.Server.DailyClock;
-            var pool = new GameObject("Adventurer name");
             using (var online = new Online())
             {
                 try
@@ -283,19 +284,27 @@ namespace DamageInsight.Tests
                     online.Post("api/runs/finish", "{\"date\":\"" + yesterday.Date + "\",\"board\":\"normal\",\"player\":\"" + player
                         + "\",\"name\":\"Rowena\",\"seed\":" + yesterday.Seed + ",\"numbers\":{\"result\":\"win\"}}");
                     Servers.Server.DailyClock = clock;
-
                     DailyService.RefreshNow();
                     Assert.True(Until(_program, () => DailyService.Champions.Any(c => c.Name == "Rowena")));
-                    pool.SetActive(false);
-                    var names = pool.AddComponent<global::UI.Adventurer.AdventurerNamePool>();
-                    names._text = pool.AddComponent<TMPro.TextMeshProUGUI>();
-                    pool.SetActive(true);
-                    Assert.Equal("Rowena", names._text.text);
+
+                    // Through the first room's coins door (x 28): the adventurer at the far end wears the winner's name.
+                    PlayTests.ClearFirstRoom(_program);
+                    var screen = _program.Frames(3, "LeftArrow", "LeftArrow", "F");
+                    Assert.Contains("--- NamePlate\nRowena", screen.Replace("\r", ""));
+
+                    // Killed, it is recorded in the run.
+                    _program.Play(StartedProgram.Repeat(9, "RightArrow"));
+                    Assert.True(Until(_program, () =>
+                    {
+                        _program.Frames(3, "X");
+                        return RunJournal.Current.Events.Any(e => e.Kind == "adventurer");
+                    }));
+                    Assert.Equal(1, RunJournal.Current.Number("adventurerKills"));
                 }
                 finally
                 {
                     Servers.Server.DailyClock = clock;
-                    UnityEngine.Object.Destroy(pool);
+                    PlayTests.BackToCastle(_program);
                 }
             }
         }
