@@ -67,6 +67,38 @@ namespace StandIn
             platforms.platform.saveSystem = new SteamSaveSystem();
             platforms.platform.data = platforms.platform.saveSystem.Load();
             GameData.Initialize();
+            // As after the title's key: a run left by closing the game is continued.
+            if (GameData.Save.instance.hasSave) Singleton<Service>.Instance.levelManager.LoadGame();
+        }
+
+        private static CutScenes.Shots.Events.Customs.Blessing[] _blessings;
+
+        /// <summary>The castle's holy grail: the interaction key draws one of its blessings for the player (ApplyBlessing),
+        /// once a visit.</summary>
+        public static void Grail(Transform castle, float x)
+        {
+            if (_blessings == null)
+            {
+                GameObject prefabs = new GameObject("Blessings");
+                prefabs.SetActive(false);
+                Object.DontDestroyOnLoad(prefabs);
+                _blessings = Array.ConvertAll(new[] { "Health", "Power", "Speed" }, name =>
+                {
+                    CutScenes.Shots.Events.Customs.Blessing blessing = new GameObject(name + "Blessing").AddComponent<CutScenes.Shots.Events.Customs.Blessing>();
+                    blessing.transform.SetParent(prefabs.transform, false);
+                    blessing.clip = new AnimationClip { name = name };
+                    blessing.activatedNameKey = "blessing/" + name + "/name";
+                    blessing.activatedChatKey = "blessing/" + name + "/chat";
+                    return blessing;
+                });
+            }
+            GameObject body = new GameObject("HolyGrail");
+            body.transform.SetParent(castle, false);
+            body.transform.localPosition = new Vector3(x, 0f, 0f);
+            HolyGrail grail = body.AddComponent<HolyGrail>();
+            grail._blessing = body.AddComponent<CutScenes.Shots.Events.Customs.ApplyBlessing>();
+            grail._blessing._blessings = _blessings;
+            grail._blessing._holyGrailAnimator = body.AddComponent<Animator>();
         }
 
         private static void BootResources()
@@ -257,11 +289,12 @@ namespace StandIn
             inventory.synergy = inventory.gameObject.AddComponent<Characters.Gear.Synergy.Synergy>();
             player.playerComponents = new PlayerComponents { inventory = inventory, visibility = new Visibility() };
 
-            // The skull the player starts with: a basic attack, and a skill that fires a poisoning shot and calls a summon.
-            Characters.Gear.Weapons.Weapon skull = new GameObject("Skull").AddComponent<Characters.Gear.Weapons.Weapon>();
+            // The skull the player starts with, made from the catalogue's: a basic attack, and a skill that fires a
+            // poisoning shot and calls a summon.
+            Characters.Gear.Weapons.Weapon skull = Object.Instantiate(GearResource.instance.weapons.Find(r => r.name == "Skull").asset as Characters.Gear.Weapons.Weapon);
+            skull.name = "Skull";
             skull.transform.SetParent(inventory.transform, false);
-            skull.type = Characters.Gear.Gear.Type.Weapon;
-            skull.gameObject.AddComponent<AttackDamage>().minAttackDamage = skull.GetComponent<AttackDamage>().maxAttackDamage = 10;
+            skull.dropped.activated = false;
             Act(player, skull.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));
             Characters.Actions.Motion skill = Act(player, skull.transform, Characters.Actions.Action.Type.Skill,
                 typeof(Characters.Operations.FireProjectile), typeof(Characters.Operations.Summon.SummonCharacter));

@@ -288,11 +288,16 @@ public partial class CastleCameraController : MonoBehaviour
     public CameraZone _outsideCameraZone;
     public Collider2D _portal;
 
+    /// <summary>Outside: the camera's zone and light, and a player in the portal leaves the castle for the run's first chapter.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator CTransitionToOutside(Vector3 playerPosition)
     {
         _state = State.Outside;
-        yield break;
+        Level.Map.Instance?.ChangeLight(_outsideLightColor, _outsideLightIntensity, _lightColorTransitionTime);
+        _cameraController.zone = _outsideCameraZone;
+        if (!_portal.bounds.Contains(playerPosition)) yield break;
+        Level.LevelManager levels = Singletons.Singleton<Services.Service>.Instance.levelManager;
+        levels.Load(levels.currentChapter.type == Level.Chapter.Type.HardmodeCastle ? Level.Chapter.Type.HardmodeChapter1 : Level.Chapter.Type.Chapter1);
     }
 }
 

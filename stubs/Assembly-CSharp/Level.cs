@@ -68,16 +68,17 @@ namespace Level
     {
         public (PathNode, PathNode)[] _path;
 
-        /// <summary>The stage's rooms: a fight, a choice of two quiet rooms, the boss.</summary>
+        /// <summary>The stage's rooms: in chapter 1 a fight and a choice of two quiet rooms; in chapter 2 its boss.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void GeneratePath()
         {
-            _path = new[]
-            {
-                (new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT), new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT)),
-                (new PathNode(null, MapReward.Type.Item, Gate.Type.ITEMS), new PathNode(null, MapReward.Type.Gold, Gate.Type.COINS)),
-                (new PathNode(null, MapReward.Type.None, Gate.Type.Boss), new PathNode(null, MapReward.Type.None, Gate.Type.Boss)),
-            };
+            _path = LevelManager.LastChapter(Singletons.Singleton<Services.Service>.Instance.levelManager.currentChapter.type)
+                ? new[] { (new PathNode(null, MapReward.Type.None, Gate.Type.Boss), new PathNode(null, MapReward.Type.None, Gate.Type.Boss)) }
+                : new[]
+                {
+                    (new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT), new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT)),
+                    (new PathNode(null, MapReward.Type.Item, Gate.Type.ITEMS), new PathNode(null, MapReward.Type.Gold, Gate.Type.COINS)),
+                };
         }
     }
 
@@ -295,14 +296,10 @@ namespace Level
 
         public event Action onClear;
 
+        /// <summary>Once its waves are cleared (at once without any), the container stops.</summary>
         public void Update()
         {
-            if (state != State.Waiting || !Array.TrueForAll(enemyWaves, wave => wave.state == Wave.State.Cleared)) return;
-            state = State.Cleared;
-            Map map = GetComponentInParent<Map>();
-            foreach (Gate gate in new[] { map._gate1, map._gate2 })
-                if (gate != null) gate.activated = true;
-            onClear?.Invoke();
+            if (state == State.Waiting && Array.TrueForAll(enemyWaves, wave => wave.state == Wave.State.Cleared)) Stop();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -310,9 +307,15 @@ namespace Level
         {
         }
 
+        /// <summary>The waves are over: the map is cleared, its doors and its exit open.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Stop()
         {
+            state = State.Cleared;
+            Map map = GetComponentInParent<Map>();
+            foreach (InteractiveObject way in new InteractiveObject[] { map._gate1, map._gate2, map.GetComponentInChildren<Exit>() })
+                if (way != null) way.activated = true;
+            onClear?.Invoke();
         }
     }
 
@@ -346,13 +349,34 @@ namespace Level
         }
     }
 
-    /// <summary>The way out of the castle: it takes the player into the first chapter of a run.</summary>
+    /// <summary>A way out: the castle's, where the castle's camera goes outside and the run begins, or a room's, whose
+    /// runnable (the ghost's LoadNextMap) it runs.</summary>
     public partial class Exit : InteractiveObject
     {
+        public Runnables.Runnable _runnable;
+
         public override void InteractWith(Character character)
         {
-            LevelManager levels = Singletons.Singleton<Services.Service>.Instance.levelManager;
-            levels.Load(levels.currentChapter.type == Chapter.Type.HardmodeCastle ? Chapter.Type.HardmodeChapter1 : Chapter.Type.Chapter1);
+            if (_runnable != null)
+            {
+                _runnable.Run();
+                return;
+            }
+            CastleCameraController castle = GetComponentInParent<CastleCameraController>();
+            castle.StartCoroutine(castle.CTransitionToOutside(character.transform.position));
+        }
+    }
+
+    /// <summary>The castle's holy grail: gives a blessing through its shot, once.</summary>
+    public partial class HolyGrail : InteractiveObject
+    {
+        public CutScenes.Shots.Events.Customs.ApplyBlessing _blessing;
+
+        public override void InteractWith(Character character)
+        {
+            _blessing._target = character.GetComponent<Target>();
+            _blessing.Run();
+            activated = false;
         }
     }
 
@@ -365,7 +389,12 @@ namespace Level
         public override void InteractWith(Character character)
         {
             if (character != null && character.health != null)
+            {
+                double before = character.health.currentHealth;
                 character.health.SetCurrentHealth(Math.Min(character.health.maximumHealth, character.health.currentHealth + _healAmount));
+                // The run's healing counts what the player's health took.
+                if (character == Singletons.Singleton<Services.Service>.Instance.levelManager.player) Data.GameData.Progress.totalHeal += (int)Math.Round(character.health.currentHealth - before);
+            }
             Destroy(gameObject);
         }
     }

@@ -88,9 +88,17 @@ namespace Level
                 Exit exit = new GameObject("Exit").AddComponent<Exit>();
                 exit.transform.SetParent(castle.transform, false);
                 exit.transform.localPosition = new Vector3(2f, 0f, 0f);
+                // The castle's camera goes outside as the player takes the exit, whose portal the player stands in.
+                CastleCameraController camera = castle.gameObject.AddComponent<CastleCameraController>();
+                camera._cameraController = Scenes.Scene<Scenes.GameBase>.instance.cameraController;
+                BoxCollider2D portal = exit.gameObject.AddComponent<BoxCollider2D>();
+                portal.size = new Vector2(8f, 4f);
+                camera._portal = portal;
+                StandIn.GameBoot.Grail(castle.transform, -4f);
                 if (player != null) player.health.Revive();
                 // A new start: the run's result counts begin again.
                 GameData.Progress.playTime = GameData.Progress.kills = GameData.Progress.eliteKills = GameData.Progress.bossKills = 0;
+                GameData.Progress.totalDamage = GameData.Progress.totalTakingDamage = GameData.Progress.bestDamage = GameData.Progress.totalHeal = 0;
             }
             else
             {
@@ -128,22 +136,36 @@ namespace Level
             PathNode node = nodeIndex == NodeIndex.Node1 ? path[pathIndex].Item1 : path[pathIndex].Item2;
             bool boss = node.gate == Gate.Type.Boss;
             bool fight = boss || node.gate == Gate.Type.FIGHT;
-            if (pathIndex + 1 < path.Length)
+            // A chapter's last room leads into the next chapter, to its boss; the last chapter's has the exit.
+            if (pathIndex + 1 < path.Length || !LastChapter(currentChapter.type))
             {
                 map._gate1 = Door(map, NodeIndex.Node1, 24f);
                 map._gate2 = Door(map, NodeIndex.Node2, 28f);
-                map.SetExits(path[pathIndex + 1].Item1, path[pathIndex + 1].Item2);
+                if (pathIndex + 1 < path.Length) map.SetExits(path[pathIndex + 1].Item1, path[pathIndex + 1].Item2);
+                else map.SetExits(new PathNode(null, MapReward.Type.None, Gate.Type.Boss), new PathNode(null, MapReward.Type.None, Gate.Type.Boss));
                 map._gate1.activated = map._gate2.activated = !fight;
+            }
+            else
+            {
+                // The way on: the ghost at the exit, whose LoadNextMap the interaction key runs once the room is cleared.
+                GameObject ghost = new GameObject("Exit");
+                ghost.transform.SetParent(map.transform, false);
+                ghost.transform.localPosition = new Vector3(8f, 0f, 0f);
+                ghost.AddComponent<Runnables.Customs.OpenGhostContentSelector>();
+                Exit exit = ghost.AddComponent<Exit>();
+                exit.activated = false;
+                exit._runnable = new GameObject("LoadNextMap").AddComponent<Runnables.Customs.LoadNextMap>();
+                exit._runnable.transform.SetParent(ghost.transform, false);
             }
             if (node.reward != MapReward.Type.None)
             {
                 map.mapReward = map.gameObject.AddComponent<MapReward>();
                 map.mapReward.type = node.reward;
             }
-            if (!fight) return;
             map.waveContainer = new GameObject("EnemyWaveContainer").AddComponent<EnemyWaveContainer>();
             map.waveContainer.transform.SetParent(map.transform, false);
             map.waveContainer.state = EnemyWaveContainer.State.Waiting;
+            if (!fight) return;
             EnemyWave wave = new GameObject("Wave 1").AddComponent<EnemyWave>();
             wave.transform.SetParent(map.waveContainer.transform, false);
             map.waveContainer.enemyWaves = new[] { wave };
@@ -152,13 +174,16 @@ namespace Level
                 : StandIn.GameBoot.Enemy(Key.Soldier, Character.Type.TrashMob, 100, wave.transform, 40f);
             wave.characters.Add(enemy);
             wave.state = Wave.State.Spawned;
-            if (boss) enemy.health.onDiedTryCatch += EndRun;
+            // The boss's death gives its achievement.
+            if (boss) enemy.health.onDiedTryCatch += () => Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SetAchievement(Platforms.Achievement.Type.SavedElderEnt);
         }
 
-        /// <summary>The boss's death ends the run: the ending's result screen and the chapter's achievement.</summary>
+        /// <summary>The run's last chapter, chapter 2, whose boss is Yggdrasil.</summary>
+        public static bool LastChapter(Chapter.Type type) => type == Chapter.Type.Chapter2 || type == Chapter.Type.HardmodeChapter2;
+
+        /// <summary>The way on from the last chapter's boss room ends the run: the ending's result screen.</summary>
         private void EndRun()
         {
-            Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SetAchievement(Platforms.Achievement.Type.SavedElderEnt);
             Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.ShowEndingResult();
         }
 
@@ -182,6 +207,13 @@ namespace Level
         public void LoadNextMap(NodeIndex nodeIndex)
         {
             IStageInfo stage = currentChapter != null ? currentChapter.currentStage : null;
+            // Past the stage's last room: the next chapter, or after the last one the ending.
+            if (stage is StageInfo info && stage.pathIndex + 1 >= info._path.Length)
+            {
+                if (LastChapter(currentChapter.type)) EndRun();
+                else Load(currentChapter.type + 1);
+                return;
+            }
             if (stage != null) LoadRoom(stage.pathIndex + 1, nodeIndex);
             InvokeOnMapChanged();
         }

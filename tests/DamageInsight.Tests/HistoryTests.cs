@@ -60,7 +60,7 @@ namespace DamageInsight.Tests
                 Assert.Equal(RunResult.Death, run.Result);
                 // Written to the run history: the rooms with their kills, the killer, the item picked up.
                 var kept = RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(run.Id)));
-                Assert.Equal(new[] { ("Room 1", 1), ("Room 2", 0), ("Room 3", 0) }, kept.Maps.Select(m => (m.Map, m.Kills)));
+                Assert.Equal(new[] { ("Chapter1", "Room 1", 1), ("Chapter1", "Room 2", 0), ("Chapter2", "Room 1", 0) }, kept.Maps.Select(m => (m.Chapter, m.Map, m.Kills)));
                 Assert.Equal(1, kept.Number("kills"));
                 Assert.Equal("enemy:Yggdrasil", kept.KillerId);
                 Assert.Contains(kept.Events, e => e.Id == "item:TestCape" && e.Other == "item:TestRing");
@@ -85,7 +85,7 @@ namespace DamageInsight.Tests
                 Assert.True(EndScreenView.IsOpen);
                 var end = _program.Frames(30);
                 Assert.Contains("--- DamageInsight_EndScreen", end);
-                Assert.Contains("Chapter1 stage 1", end);
+                Assert.Contains("Chapter2 stage 1", end);
                 _program.Frames(1, "Escape");
                 Assert.False(EndScreenView.IsOpen);
             }
@@ -196,7 +196,7 @@ namespace DamageInsight.Tests
                 string item = Map.Instance.GetComponentsInChildren<Item>().Single().name;
                 _program.Frames(7, "F", "RightArrow", "RightArrow", "RightArrow", "RightArrow", "RightArrow", "RightArrow");
                 _program.Frames(40, "F");
-                Assert.Equal(2, Levels.currentChapter.currentStage.pathIndex);
+                Assert.Equal(Chapter.Type.Chapter2, Levels.currentChapter.type);
                 var run = RunJournal.Current;
                 Assert.NotNull(run);
 
@@ -207,8 +207,8 @@ namespace DamageInsight.Tests
                 _program.Frames(1, "F5");
                 Assert.True(RoomRestart.Continuing);
                 Assert.True(DailyTests.Until(_program, () => !RoomRestart.Continuing));
-                Assert.Equal(Chapter.Type.Chapter1, Levels.currentChapter.type);
-                Assert.Equal(2, Levels.currentChapter.currentStage.pathIndex);
+                Assert.Equal(Chapter.Type.Chapter2, Levels.currentChapter.type);
+                Assert.Equal(0, Levels.currentChapter.currentStage.pathIndex);
                 Assert.Equal(0f, Levels.player.transform.position.x);
                 Assert.Equal(item, Levels.player.playerComponents.inventory.item.items.Single().name);
 

@@ -64,10 +64,13 @@ namespace DamageInsight.Tests
         /// <summary>The skull's attack, ten times: the first room's enemy dies of it.</summary>
         public static readonly string[] KillTheFirstEnemy = Repeat(10, "X");
 
-        /// <summary>From the first room's enemy, once it is dead: back to its door, through the quiet room's (half a second
-        /// in each room), and two steps to the boss.</summary>
+        /// <summary>From the first room's enemy, once it is dead: back to its door, through the quiet room's into chapter 2
+        /// (half a second in each room), and two steps to its boss.</summary>
         public static readonly string[] ToTheBoss = Repeat(3, "LeftArrow").Concat(new[] { "F" }).Concat(Repeat(30)).Concat(Repeat(6, "RightArrow"))
             .Concat(new[] { "F" }).Concat(Repeat(30)).Concat(Repeat(2, "RightArrow")).ToArray();
+
+        /// <summary>Once the boss is dead: the boss room's exit, where the player stands, taken to the ending.</summary>
+        public static readonly string[] TheExit = Repeat(5).Append("F").Concat(Repeat(30)).ToArray();
 
         /// <summary>Back in the castle, as a run's end leaves the player.</summary>
         public void BackToTheCastle()

@@ -193,10 +193,10 @@ namespace DamageInsight.Tests
                 Plugin.RewardsQuests.Value = true;
                 int kills = DamageInsight.Rewards.RewardStore.Quest(quest).Kills;
 
-                // The first room's enemy and then the boss killed with the skull: the run's ending, and the game's
-                // achievement with the mod's notice.
+                // The first room's enemy and then the boss killed with the skull, and the room's exit taken: the run's
+                // ending, and the game's achievement with the mod's notice.
                 var screen = _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.KillTheFirstEnemy).Concat(new[] { "" }).Concat(StartedProgram.ToTheBoss)
-                    .Concat(StartedProgram.Repeat(20, "X")).Concat(StartedProgram.Repeat(30)).ToArray());
+                    .Concat(StartedProgram.Repeat(20, "X")).Concat(StartedProgram.TheExit).ToArray());
                 Assert.Contains("Ending", screen);
                 Assert.Contains("Achievement unlocked", screen);
                 Assert.Contains(AchievementCatalog.Get("SavedElderEnt").Name, screen);

@@ -46,6 +46,14 @@ namespace Characters
                 dealtDamage = Math.Max(0, currentHealth - 1);
             }
             currentHealth -= dealtDamage;
+            // The run's counts: the damage the player deals and takes.
+            Character player = Singletons.Singleton<Services.Service>.Instance?.levelManager?.player;
+            if (player != null && owner == player) Data.GameData.Progress.totalTakingDamage += (int)Math.Round(dealtDamage);
+            else if (player != null && damage.attacker.character == player)
+            {
+                Data.GameData.Progress.totalDamage += (int)Math.Round(dealtDamage);
+                Data.GameData.Progress.bestDamage = Math.Max(Data.GameData.Progress.bestDamage, (int)Math.Round(dealtDamage));
+            }
             Singletons.Singleton<Services.Service>.Instance?.floatingTextSpawner?.SpawnDamage(damage);
             onTookDamage?.Invoke(in original, in damage, dealtDamage);
             onChanged?.Invoke();

@@ -16,8 +16,8 @@ namespace Characters
             public static readonly Kind AttackDamage = new Kind("AttackDamage", 1);
             public static readonly Kind BasicAttackSpeed = new Kind("BasicAttackSpeed", 1);
             public static readonly Kind AttackSpeed = new Kind("AttackSpeed", 1);
-            public static readonly Kind MovementSpeed = new Kind("MovementSpeed", 1);
-            public static readonly Kind CriticalChance = new Kind("CriticalChance", 0);
+            public static readonly Kind MovementSpeed = new Kind("MovementSpeed", 5);
+            public static readonly Kind CriticalChance = new Kind("CriticalChance", 1);
             public static readonly Kind CriticalDamage = new Kind("CriticalDamage", 1);
             public static readonly Kind SkillCooldownSpeed = new Kind("SkillCooldownSpeed", 1);
             public static readonly Kind SwapCooldownSpeed = new Kind("SwapCooldownSpeed", 1);
@@ -122,7 +122,7 @@ namespace Characters
         /// <summary>The base value, plus the attached points, times the attached percents.</summary>
         public double GetFinal(Kind kind)
         {
-            return Final(kind, kind.@base);
+            return Final(kind, kind == Kind.Health ? _baseHealth : kind.@base);
         }
 
         private double Final(Kind kind, double points)
