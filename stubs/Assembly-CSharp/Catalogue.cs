@@ -39,6 +39,8 @@ namespace StandIn
             damage.minAttackDamage = min;
             damage.maxAttackDamage = max;
             Part<Strike>(skull, "Attack")._damageMultiplier = multiplier;
+            // Its basic attack, the equipping player's action.
+            GameBoot.Act(null, skull.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));
             return Reference(new WeaponReference(), skull, "skull");
         }
 
@@ -59,7 +61,8 @@ namespace StandIn
 
         private static EssenceReference Essence(GameObject prefabs, string name, Rarity rarity, float hit)
         {
-            Quintessence essence = Prefab<Quintessence>(prefabs, name, "quintessence", rarity, "Calls a spirit that strikes for " + hit + " magic damage.");
+            Quintessence essence = Prefab<Quintessence>(prefabs, name, "quintessence", rarity, "A spirit bound to its holder.");
+            essence._activeDescription = "Calls a spirit that strikes for " + hit + " magic damage.";
             essence.type = Characters.Gear.Gear.Type.Quintessence;
             FixedHit active = Part<FixedHit>(essence, "Active");
             active._attribute = Damage.Attribute.Magic;

@@ -247,7 +247,7 @@ namespace StandIn
             foreach (Type operation in operations)
                 motion._operationInfos.Add(new Characters.Actions.Motion.OperationInfo { operation = (Characters.Operations.CharacterOperation)holder.AddComponent(operation) });
             action.motions = new[] { motion };
-            owner.actions.Add(action);
+            owner?.actions.Add(action);
             return motion;
         }
 
@@ -294,8 +294,6 @@ namespace StandIn
             Characters.Gear.Weapons.Weapon skull = Object.Instantiate(GearResource.instance.weapons.Find(r => r.name == "Skull").asset as Characters.Gear.Weapons.Weapon);
             skull.name = "Skull";
             skull.transform.SetParent(inventory.transform, false);
-            skull.dropped.activated = false;
-            Act(player, skull.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));
             Characters.Actions.Motion skill = Act(player, skull.transform, Characters.Actions.Action.Type.Skill,
                 typeof(Characters.Operations.FireProjectile), typeof(Characters.Operations.Summon.SummonCharacter));
             skill.action.cooldown = new Characters.Cooldowns.CooldownSerializer { type = Characters.Cooldowns.CooldownSerializer.Type.Skill };

@@ -162,10 +162,23 @@ namespace Level
                 map.mapReward = map.gameObject.AddComponent<MapReward>();
                 map.mapReward.type = node.reward;
             }
+            // The coins room holds a skull (other than the one the player starts with) and a quintessence of the
+            // catalogue, lying two and four steps in.
+            if (node.reward == MapReward.Type.Gold)
+            {
+                var skulls = GearResource.instance.weapons.FindAll(r => r.name != "Skull");
+                Drop(skulls[UnityEngine.Random.Range(0, skulls.Count)].asset as Weapon, new Vector3(8f, 0f, 0f));
+                Drop(GearResource.instance.essences[UnityEngine.Random.Range(0, GearResource.instance.essences.Count)].asset as Quintessence, new Vector3(16f, 0f, 0f));
+            }
             map.waveContainer = new GameObject("EnemyWaveContainer").AddComponent<EnemyWaveContainer>();
             map.waveContainer.transform.SetParent(map.transform, false);
             map.waveContainer.state = EnemyWaveContainer.State.Waiting;
-            if (!fight) return;
+            // A room without enemies ends its waves at once.
+            if (!fight)
+            {
+                map.waveContainer.Stop();
+                return;
+            }
             EnemyWave wave = new GameObject("Wave 1").AddComponent<EnemyWave>();
             wave.transform.SetParent(map.waveContainer.transform, false);
             map.waveContainer.enemyWaves = new[] { wave };

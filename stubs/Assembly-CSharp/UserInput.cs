@@ -14,6 +14,7 @@ namespace UserInput
         public PlayerAction Attack = new PlayerAction { Name = "Attack", Key = KeyCode.X };
         public PlayerAction Skill = new PlayerAction { Name = "Skill", Key = KeyCode.A };
         public PlayerAction Interaction = new PlayerAction { Name = "Interaction", Key = KeyCode.F };
+        public PlayerAction Swap = new PlayerAction { Name = "Swap", Key = KeyCode.Space };
         public PlayerAction UiInteraction3 = new PlayerAction { Name = "UiInteraction3", Key = KeyCode.V };
 
         public BindingSourceType SimplifiedLastInputType { get; private set; } = BindingSourceType.KeyBindingSource;

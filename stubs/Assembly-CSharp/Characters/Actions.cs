@@ -58,6 +58,7 @@ namespace Characters.Actions
 
     public partial class Motion : MonoBehaviour
     {
+        [System.Serializable]
         public partial class OperationInfo
         {
             public Characters.Operations.CharacterOperation operation;
@@ -117,6 +118,10 @@ namespace Characters.Controllers
             if (map.Skill.WasPressed)
             {
                 Try(Characters.Actions.Action.Type.Skill);
+            }
+            if (map.Swap.WasPressed)
+            {
+                _character.playerComponents.inventory.weapon.NextWeapon(false);
             }
             if (map.Interaction.WasPressed)
             {

@@ -65,6 +65,10 @@ namespace Characters.Player
         public Weapon next => weapons[(currentIndex + 1) % weapons.Length];
         public Weapon polymorphOrCurrent => polymorphWeapon != null ? polymorphWeapon : current;
 
+        /// <summary>The swap's cooldown, in seconds at the normal swap cooldown speed.</summary>
+        public const float SwapCooldown = 8f;
+
+        /// <summary>Equips the skull at the index: its actions become the owner's, used while it is the current one.</summary>
         public void ForceEquipAt(Weapon weapon, int index)
         {
             weapons[index] = weapon;
@@ -72,23 +76,42 @@ namespace Characters.Player
             {
                 weapon.owner = owner;
                 weapon.state = Characters.Gear.Gear.State.Equipped;
+                // Held, it is no longer taken from the ground.
+                if (weapon.dropped != null) weapon.dropped.activated = false;
+                foreach (var action in weapon.GetComponentsInChildren<Characters.Actions.Action>(true))
+                {
+                    action.owner = owner;
+                    if (!owner.actions.Contains(action)) owner.actions.Add(action);
+                }
+                weapon.gameObject.SetActive(index == currentIndex);
             }
         }
 
         public void ChangeWeapon(int index)
         {
             currentIndex = index;
+            for (var i = 0; i < weapons.Length; i++)
+            {
+                if (weapons[i] != null) weapons[i].gameObject.SetActive(i == index);
+            }
         }
 
+        /// <summary>Swaps to the other skull, unless the swap is cooling down (and not forced).</summary>
         public bool NextWeapon(bool force)
         {
             var index = (currentIndex + 1) % weapons.Length;
-            if (weapons[index] == null)
+            if (weapons[index] == null || (!force && _remainCooldown > 0))
             {
                 return false;
             }
             ChangeWeapon(index);
+            _remainCooldown = SwapCooldown;
             return true;
+        }
+
+        public void Update()
+        {
+            _remainCooldown = Mathf.Max(0f, _remainCooldown - Time.deltaTime * (float)owner.stat.GetSwapCooldownSpeed());
         }
 
         public void Unpolymorph()
@@ -124,6 +147,7 @@ namespace Characters.Player
             {
                 @new.owner = owner;
                 @new.state = Characters.Gear.Gear.State.Equipped;
+                if (@new.dropped != null) @new.dropped.activated = false;
             }
             old?.Discard();
         }
@@ -185,6 +209,7 @@ namespace Characters.Player
             {
                 quintessence.owner = owner;
                 quintessence.state = Characters.Gear.Gear.State.Equipped;
+                if (quintessence.dropped != null) quintessence.dropped.activated = false;
             }
         }
 
