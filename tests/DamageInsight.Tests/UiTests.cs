@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using Characters.Projectiles;
 using DamageInsight.Achievements;
+using DamageInsight.History;
 using DamageInsight.UI;
 using Level;
 using Platforms;
@@ -172,7 +173,7 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
-        public void ARunEndsAtTheBossWithTheEndingTheGamesAchievementAndItsNoticeInTheActiveSlotAndTheKillsQuestCount()
+        public void ARunEndsAtTheBossRoomsExitWithTheEndingTheGamesAchievementAndItsNoticeTheKillsQuestCountAndTheRunsBossKillAndDamage()
         {
             var file = Path.Combine(AchievementStore.Folder, "achievements.json");
             var saved = File.Exists(file) ? File.ReadAllText(file) : null;
@@ -193,9 +194,9 @@ namespace DamageInsight.Tests
                 Plugin.RewardsQuests.Value = true;
                 int kills = DamageInsight.Rewards.RewardStore.Quest(quest).Kills;
 
-                // The first room's enemy and then the boss killed with the skull, and the room's exit taken: the run's
-                // ending, and the game's achievement with the mod's notice.
-                var screen = _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.KillTheFirstEnemy).Concat(new[] { "" }).Concat(StartedProgram.ToTheBoss)
+                // The first room's enemy, once it has hit the player, and then the boss killed with the skull, and the
+                // room's exit taken: the run's ending, and the game's achievement with the mod's notice.
+                var screen = _program.Play(StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.Repeat(130)).Concat(StartedProgram.KillTheFirstEnemy).Concat(new[] { "" }).Concat(StartedProgram.ToTheBoss)
                     .Concat(StartedProgram.Repeat(20, "X")).Concat(StartedProgram.TheExit).ToArray());
                 Assert.Contains("Ending", screen);
                 Assert.Contains("Achievement unlocked", screen);
@@ -208,6 +209,15 @@ namespace DamageInsight.Tests
                 DamageInsight.Rewards.RewardStore.Clock = () => clock() + 10;
                 _program.Frames(70);
                 Assert.Contains("\"" + quest + "\": [" + (kills + 1) + ", ", File.ReadAllText(Path.Combine(DamageInsight.Rewards.RewardStore.Folder, "rewards.json")));
+                // The run's record has the boss's kill, counted before the ending, and its Overview the damage dealt and taken.
+                var run = RunRecord.FromJson(File.ReadAllText(RunJournal.PathOf(RunJournal.Runs().First().Id)));
+                Assert.Equal((RunResult.Ending, "enemy:Yggdrasil", 1.0), (run.Result, run.LastBossId, run.Number("bossKills")));
+                Assert.Contains(run.Events, e => e.Kind == "boss" && e.Id == "enemy:Yggdrasil");
+                var page = _program.Frames(4, "K", "click You", "click Runs", "click " + RunPages.Date(run.Started) + "  " + RunPages.ResultWord(run));
+                Assert.Contains("Damage dealt<pos=83%>300", page);
+                Assert.True(run.Number("damageTaken") > 0);
+                Assert.Contains("Damage taken<pos=83%>" + run.Number("damageTaken"), page);
+                _program.Frames(1, "K");
             }
             finally
             {
