@@ -160,6 +160,66 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void TabShowsTheStartingSkullWithItsNumbersAndTheCodexsSkullPageKeepsItsAttacksAfterIt()
+        {
+            try
+            {
+                string screen = _program.Frames(1, "Tab");
+                Assert.Contains("A plain skull.", screen);
+                Assert.Contains("10–12 physical", screen);
+                _program.Frames(1, "Tab");
+                screen = _program.Frames(4, "K", "click Arsenal", "click Skull");
+                Assert.Contains("Attacks", screen);
+                Assert.Contains("10–12 physical", screen);
+            }
+            finally
+            {
+                if (Codex.CodexWindow.IsOpen) _program.Frames(1, "K");
+            }
+        }
+
+        [Fact]
+        public void ASecondSkullTakenIsSwappedWithItsCooldownOnTheHudAndTheInventoryDescribesItAndTheQuintessence()
+        {
+            var weapon = Inventory.weapon;
+            try
+            {
+                // Through the coins room's door: a skull of the catalogue two steps in, a quintessence four, each taken with F.
+                ClearFirstRoom(_program);
+                _program.Frames(32, "LeftArrow", "LeftArrow", "F");
+                _program.Frames(4, "RightArrow", "RightArrow", "F", "");
+                _program.Frames(4, "RightArrow", "RightArrow", "F", "");
+                var skull = weapon.weapons[1];
+                var essence = Inventory.quintessence.items.Single();
+                Assert.NotEqual("Skull", skull.name);
+
+                // The swap key: the second skull is held, the swap's cooldown counts down on the HUD's swap icon.
+                string screen = _program.Frames(2, "Space");
+                Assert.Same(skull, weapon.current);
+                Assert.Contains("\n8\n", screen);
+                Assert.Contains("\n7\n", _program.Frames(60));
+
+                // Tab: the inventory describes both skulls and the quintessence's active with their numbers.
+                screen = _program.Frames(1, "Tab");
+                Assert.Contains(skull.description.Split('\n')[0], screen);
+                Assert.Contains(essence.activeDescription.Split('\n')[0], screen);
+                Assert.Contains(" magic</color>", screen);
+                Assert.Equal(3, screen.Split("Basic attack:").Length);
+                _program.Frames(1, "Tab");
+            }
+            finally
+            {
+                weapon.ChangeWeapon(0);
+                if (weapon.weapons[1] != null) Object.Destroy(weapon.weapons[1].gameObject);
+                weapon.weapons[1] = null;
+                weapon._remainCooldown = 0;
+                foreach (var essence in Inventory.quintessence.items.Where(e => e != null)) Object.Destroy(essence.gameObject);
+                Inventory.quintessence.items.Clear();
+                BackToCastle(_program);
+            }
+        }
+
+        [Fact]
         public void AMenuClickLogsItsSound()
         {
             int before = _program.Log.Split("Sound: Close").Length;
