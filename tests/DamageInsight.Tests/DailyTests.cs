@@ -226,6 +226,44 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void TheCastlesGrailGivesTheDailyRunTheDaysBlessing()
+        {
+            var clock = Servers.Server.DailyClock;
+            DailyTry t = null;
+            using (var online = new Online())
+            {
+                try
+                {
+                    // The run of two days ago (today's and yesterday's are the other tests'), armed in the daily slot's castle.
+                    Servers.Server.DailyClock = () => DateTime.UtcNow.AddDays(-2);
+                    DailyService.RefreshNow();
+                    Assert.True(Until(_program, () => DailyService.Today?.Date == clock().AddDays(-2).ToString("yyyy-MM-dd")));
+                    DailyPage();
+                    _program.Frames(1, "click Play today's run");
+                    StartFromTitle();
+                    t = DailyRun.TodaysTry;
+                    Assert.True(Until(_program, () => Data.GameData.Save.instance.randomSeed == DailyService.Today.Seed));
+
+                    // The grail, a step to the left: the day's blessing instead of the random draw.
+                    int before = _program.Log.Split("Daily run: the blessing from the day's seed").Length;
+                    _program.Frames(2, "LeftArrow", "F");
+                    Assert.Equal(before + 1, _program.Log.Split("Daily run: the blessing from the day's seed").Length);
+                }
+                finally
+                {
+                    DamageInsight.Codex.CodexWindow.TestClose();
+                    Servers.Server.DailyClock = clock;
+                    if (t != null) DailyService.State.Tries.Remove(t.Key);
+                    DailyService.SaveState();
+                    Levels.Load(Level.Chapter.Type.Castle);
+                    if (DailyRun.InDailySlot && DailyRun.Leave(null) == null) StartFromTitle();
+                    DailyService.RefreshNow();
+                    Until(_program, () => DailyService.Today?.Date == clock().ToString("yyyy-MM-dd"));
+                }
+            }
+        }
+
+        [Fact]
         public void ARunOnTheBoardOpensItsDetailsAndPointsTakesAThumbAndTheDaysOtherBoardsCanBeChosen()
         {
             using (var online = new Online())
