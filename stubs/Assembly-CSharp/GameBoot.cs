@@ -1,8 +1,8 @@
 // Stand-in for the game's start (Assembly-CSharp): not the real game. The host calls GameBoot.Boot to bring the
 // stand-in game up plainly, as the game is once its title is passed: the services, the save data, the play scene
 // with its UI (pause menu, inventory, HUD, gear popups, result screen) and a player in the castle; then, once the
-// plugins are loaded, BootPlatform: the platform with its save system. It also builds the characters of the plain play
-// (the player with its skull, the rooms' enemies, the summon).
+// plugins are loaded, BootPlatform: the platform with its save system, and the saved run continued. It also builds the
+// characters of the plain play (the player with its skull, the rooms' enemies, the summon) and the castle's grail.
 using System;
 using System.Reflection;
 using Characters;
