@@ -137,6 +137,7 @@ namespace Level
             bool boss = node.gate == Gate.Type.Boss;
             bool fight = boss || node.gate == Gate.Type.FIGHT;
             // A chapter's last room leads into the next chapter, to its boss; the last chapter's has the exit.
+            Exit exit = null;
             if (pathIndex + 1 < path.Length || !LastChapter(currentChapter.type))
             {
                 map._gate1 = Door(map, NodeIndex.Node1, 24f);
@@ -150,9 +151,9 @@ namespace Level
                 // The way on: the ghost at the exit, whose LoadNextMap the interaction key runs once the room is cleared.
                 GameObject ghost = new GameObject("Exit");
                 ghost.transform.SetParent(map.transform, false);
-                ghost.transform.localPosition = new Vector3(8f, 0f, 0f);
+                ghost.transform.localPosition = new Vector3(4f, 0f, 0f);
                 ghost.AddComponent<Runnables.Customs.OpenGhostContentSelector>();
-                Exit exit = ghost.AddComponent<Exit>();
+                exit = ghost.AddComponent<Exit>();
                 exit.activated = false;
                 exit._runnable = new GameObject("LoadNextMap").AddComponent<Runnables.Customs.LoadNextMap>();
                 exit._runnable.transform.SetParent(ghost.transform, false);
@@ -187,8 +188,12 @@ namespace Level
                 : StandIn.GameBoot.Enemy(Key.Soldier, Character.Type.TrashMob, 100, wave.transform, 40f);
             wave.characters.Add(enemy);
             wave.state = Wave.State.Spawned;
-            // The boss's death gives its achievement.
-            if (boss) enemy.health.onDiedTryCatch += () => Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SetAchievement(Platforms.Achievement.Type.SavedElderEnt);
+            // The boss's death gives its achievement and opens the room's exit.
+            if (boss) enemy.health.onDiedTryCatch += () =>
+            {
+                Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SetAchievement(Platforms.Achievement.Type.SavedElderEnt);
+                if (exit != null) exit.activated = true;
+            };
         }
 
         /// <summary>The run's last chapter, chapter 2, whose boss is Yggdrasil.</summary>

@@ -167,6 +167,8 @@ namespace Level
         /// <summary>The gear popup shows while the player stands by the gear on the ground.</summary>
         public void Update()
         {
+            // Held gear is no longer taken from the ground.
+            if (gear.state != Characters.Gear.Gear.State.Dropped) activated = false;
             UI.UIManager ui = Scene<GameBase>.instance != null ? Scene<GameBase>.instance.uiManager : null;
             if (ui == null) return;
             UI.GearPopup.GearPopup popup = ui.gearPopupCanvas.gearPopup;

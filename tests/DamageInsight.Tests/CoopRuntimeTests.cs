@@ -156,6 +156,36 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
+        public void AQuietRoomsWavesEndOnTheHostAndTheGuestGetsItsRewardToo()
+        {
+            var pair = _pairs.Autorun;
+            // The room after the first has no enemies: its waves end at once on the host, which tells the guest; the
+            // guest's reward is then given as the host's is, and their wallets agree.
+            var quiet = pair.GuestTrace.Where(l => l.Kind == "barrier-released").Select(l => l.Room).ToList()[1];
+            Assert.Contains(pair.HostTrace, l => l.Kind == "room-cleared" && l.Room == quiet);
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "room-cleared-received" && l.Room == quiet);
+            Assert.Equal(pair.HostTrace.Last(l => l.Kind == "wallet").What, pair.GuestTrace.Last(l => l.Kind == "wallet").What);
+        }
+
+        [Fact]
+        public void TheBossRoomsExitAsksThePartysVoteAndBothRunsKeepTheBoss()
+        {
+            var pair = _pairs.Autorun;
+            // The guest's F by the boss room's exit, once the boss is dead, is its vote for the way out, which the host takes.
+            var boss = pair.GuestTrace.Last(l => l.Kind == "barrier-released").Room;
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "exit-press" && l.Room == boss && l.Slot == 1);
+            Assert.Contains(pair.HostTrace, l => (l.Kind == "vote-early" || l.Kind == "vote") && l.Room == boss && l.Id == 0 && l.Slot == 1);
+            // Each player's run keeps the boss, killed in that room.
+            foreach (var game in new[] { pair.Host, pair.Guest })
+            {
+                var runs = Directory.GetFiles(game, "2*.json", SearchOption.AllDirectories).Where(f => Path.GetFileName(Path.GetDirectoryName(f)) == "Runs");
+                var run = DamageInsight.History.RunRecord.FromJson(File.ReadAllText(runs.Single()));
+                Assert.Equal("enemy:Yggdrasil", run.LastBossId);
+                Assert.Equal(("Chapter2", 1), (run.Maps.Last().Chapter, run.Maps.Last().Kills));
+            }
+        }
+
+        [Fact]
         public void AStickerPickedWithItsKeyHeldReachesTheOther()
         {
             var pair = _pairs.Autorun;
@@ -352,8 +382,9 @@ namespace DamageInsight.Tests
         {
             // One pair after the other: four games starting at once would crowd the other tests' processes.
             // Halfway, the host's player holds the sticker key (T) and picks the third sticker with it held. From its
-            // first room on, the guest's player presses F (KeyMap.Interaction) every other frame for a while: its bot
-            // flies it to the enemy (at 40), where the orbs fall, before the room's doors (at 24 and 28) open.
+            // first room on, the guest's player presses F (KeyMap.Interaction) every other frame: its bot flies it to the
+            // enemy (at 40), where the orbs fall, before the room's doors (at 24 and 28) open; in the boss room it stands
+            // by the exit (at 4).
             Autorun = CoopPair.Run("autorun", 14000, "{P}autorun {P}bot", "{P}autorun {P}bot {P}autorun-down 1", pair =>
             {
                 foreach (var game in new[] { pair.Host, pair.Guest })
@@ -362,7 +393,7 @@ namespace DamageInsight.Tests
                     File.WriteAllText(Path.Combine(game, "PersistentData", "SaveData.dat"), PlayerSave);
                 }
             }, new[] { "T", "T Alpha3", "" }, "[Coop] room ",
-                Enumerable.Repeat(new[] { "F", "" }, 800).SelectMany(l => l).ToArray());
+                Enumerable.Repeat(new[] { "F", "" }, 7000).SelectMany(l => l).ToArray());
             Window = CoopPair.Run("window", 10000, "{P}autorun {P}window-test", "{P}autorun {P}window-test");
         }
 

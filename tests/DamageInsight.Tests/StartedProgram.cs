@@ -69,8 +69,8 @@ namespace DamageInsight.Tests
         public static readonly string[] ToTheBoss = Repeat(3, "LeftArrow").Concat(new[] { "F" }).Concat(Repeat(30)).Concat(Repeat(6, "RightArrow"))
             .Concat(new[] { "F" }).Concat(Repeat(30)).Concat(Repeat(2, "RightArrow")).ToArray();
 
-        /// <summary>Once the boss is dead: the boss room's exit, where the player stands, taken to the ending.</summary>
-        public static readonly string[] TheExit = Repeat(5).Append("F").Concat(Repeat(30)).ToArray();
+        /// <summary>Once the boss is dead: the boss room's exit, a step back, taken to the ending.</summary>
+        public static readonly string[] TheExit = Repeat(5).Concat(new[] { "LeftArrow", "F" }).Concat(Repeat(30)).ToArray();
 
         /// <summary>Back in the castle, as a run's end leaves the player.</summary>
         public void BackToTheCastle()

@@ -147,7 +147,6 @@ namespace Characters.Player
             {
                 @new.owner = owner;
                 @new.state = Characters.Gear.Gear.State.Equipped;
-                if (@new.dropped != null) @new.dropped.activated = false;
             }
             old?.Discard();
         }
@@ -209,7 +208,6 @@ namespace Characters.Player
             {
                 quintessence.owner = owner;
                 quintessence.state = Characters.Gear.Gear.State.Equipped;
-                if (quintessence.dropped != null) quintessence.dropped.activated = false;
             }
         }
 
