@@ -148,7 +148,7 @@ namespace Level
             }
             else
             {
-                // The way on: the ghost at the exit, whose LoadNextMap the interaction key runs once the room is cleared.
+                // The way on: the ghost at the exit, whose LoadNextMap the interaction key runs once the boss is dead.
                 GameObject ghost = new GameObject("Exit");
                 ghost.transform.SetParent(map.transform, false);
                 ghost.transform.localPosition = new Vector3(4f, 0f, 0f);
