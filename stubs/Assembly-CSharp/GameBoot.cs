@@ -1,8 +1,8 @@
 // Stand-in for the game's start (Assembly-CSharp): not the real game. The host calls GameBoot.Boot to bring the
 // stand-in game up plainly, as the game is once its title is passed: the services, the save data, the play scene
 // with its UI (pause menu, inventory, HUD, gear popups, result screen) and a player in the castle; then, once the
-// plugins are loaded, BootPlatform: the platform with its save system. It also builds the characters of the plain play
-// (the player with its skull, the rooms' enemies, the summon).
+// plugins are loaded, BootPlatform: the platform with its save system, and the saved run continued. It also builds the
+// characters of the plain play (the player with its skull, the rooms' enemies, the summon) and the castle's grail.
 using System;
 using System.Reflection;
 using Characters;
@@ -67,6 +67,38 @@ namespace StandIn
             platforms.platform.saveSystem = new SteamSaveSystem();
             platforms.platform.data = platforms.platform.saveSystem.Load();
             GameData.Initialize();
+            // As after the title's key: a run left by closing the game is continued.
+            if (GameData.Save.instance.hasSave) Singleton<Service>.Instance.levelManager.LoadGame();
+        }
+
+        private static CutScenes.Shots.Events.Customs.Blessing[] _blessings;
+
+        /// <summary>The castle's holy grail: the interaction key draws one of its blessings for the player (ApplyBlessing),
+        /// once a visit.</summary>
+        public static void Grail(Transform castle, float x)
+        {
+            if (_blessings == null)
+            {
+                GameObject prefabs = new GameObject("Blessings");
+                prefabs.SetActive(false);
+                Object.DontDestroyOnLoad(prefabs);
+                _blessings = Array.ConvertAll(new[] { "Health", "Power", "Speed" }, name =>
+                {
+                    CutScenes.Shots.Events.Customs.Blessing blessing = new GameObject(name + "Blessing").AddComponent<CutScenes.Shots.Events.Customs.Blessing>();
+                    blessing.transform.SetParent(prefabs.transform, false);
+                    blessing.clip = new AnimationClip { name = name };
+                    blessing.activatedNameKey = "blessing/" + name + "/name";
+                    blessing.activatedChatKey = "blessing/" + name + "/chat";
+                    return blessing;
+                });
+            }
+            GameObject body = new GameObject("HolyGrail");
+            body.transform.SetParent(castle, false);
+            body.transform.localPosition = new Vector3(x, 0f, 0f);
+            HolyGrail grail = body.AddComponent<HolyGrail>();
+            grail._blessing = body.AddComponent<CutScenes.Shots.Events.Customs.ApplyBlessing>();
+            grail._blessing._blessings = _blessings;
+            grail._blessing._holyGrailAnimator = body.AddComponent<Animator>();
         }
 
         private static void BootResources()
@@ -215,7 +247,7 @@ namespace StandIn
             foreach (Type operation in operations)
                 motion._operationInfos.Add(new Characters.Actions.Motion.OperationInfo { operation = (Characters.Operations.CharacterOperation)holder.AddComponent(operation) });
             action.motions = new[] { motion };
-            owner.actions.Add(action);
+            owner?.actions.Add(action);
             return motion;
         }
 
@@ -273,12 +305,11 @@ namespace StandIn
             inventory.synergy.Initialize(player);
             player.playerComponents = new PlayerComponents { inventory = inventory, visibility = new Visibility() };
 
-            // The skull the player starts with: a basic attack, and a skill that fires a poisoning shot and calls a summon.
-            Characters.Gear.Weapons.Weapon skull = new GameObject("Skull").AddComponent<Characters.Gear.Weapons.Weapon>();
+            // The skull the player starts with, made from the catalogue's: a basic attack, and a skill that fires a
+            // poisoning shot and calls a summon.
+            Characters.Gear.Weapons.Weapon skull = Object.Instantiate(GearResource.instance.weapons.Find(r => r.name == "Skull").asset as Characters.Gear.Weapons.Weapon);
+            skull.name = "Skull";
             skull.transform.SetParent(inventory.transform, false);
-            skull.type = Characters.Gear.Gear.Type.Weapon;
-            skull.gameObject.AddComponent<AttackDamage>().minAttackDamage = skull.GetComponent<AttackDamage>().maxAttackDamage = 10;
-            Act(player, skull.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));
             Characters.Actions.Motion skill = Act(player, skull.transform, Characters.Actions.Action.Type.Skill,
                 typeof(Characters.Operations.FireProjectile), typeof(Characters.Operations.Summon.SummonCharacter));
             skill.action.cooldown = new Characters.Cooldowns.CooldownSerializer { type = Characters.Cooldowns.CooldownSerializer.Type.Skill };

@@ -158,18 +158,21 @@ namespace UI
             Open("Ending");
         }
 
+        private int _openedFrame = -1;
+
         private void Open(string title)
         {
+            _openedFrame = Time.frameCount;
             _title.text = title;
             _stageName.text = Singletons.Singleton<Services.Service>.Instance.levelManager.currentChapter.stageName;
             Open();
         }
 
         /// <summary>The interaction key closes the result: the player is back in the castle (after the frame's input, which
-        /// the open result held).</summary>
+        /// the open result held; not the press that opened it, as at the boss room's exit).</summary>
         public void LateUpdate()
         {
-            if (!UserInput.KeyMapper.Map.Interaction.WasPressed) return;
+            if (!UserInput.KeyMapper.Map.Interaction.WasPressed || Time.frameCount == _openedFrame) return;
             Close();
             Singletons.Singleton<Services.Service>.Instance.levelManager.ResetGame(Level.Chapter.Type.Castle);
         }

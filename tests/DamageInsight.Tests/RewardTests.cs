@@ -119,7 +119,7 @@ namespace DamageInsight.Tests
                 PlayTests.ClearFirstRoom(_program);
                 PlayTests.ToItemRoom(_program);
                 _program.Play(new[] { "F" }.Concat(StartedProgram.ToTheBoss.Skip(4)).ToArray());
-                for (int i = 0; i < 40 && RewardStore.Activations == held; i++) _program.Frames(3, "X");
+                _program.Play(StartedProgram.Repeat(20, "X").Concat(StartedProgram.TheExit).ToArray());
                 Assert.Equal(held + 1, RewardStore.Activations);
 
                 // The result closed, the castle's exit: the next run, where the page's link uses it.

@@ -28,10 +28,10 @@ namespace DamageInsight.Tests
             var toTheBoss = StartedProgram.ToTheFirstEnemy.Concat(StartedProgram.KillTheFirstEnemy).Concat(new[] { "" }).Concat(StartedProgram.ToTheBoss);
             try
             {
-                // A run that stands before the boss until it dies, and one that kills the boss: the ending.
+                // A run that stands before the boss until it dies, and one that kills the boss and takes its room's exit: the ending.
                 Assert.Contains("Game over", _program.Play(toTheBoss.Concat(StartedProgram.Repeat(2500)).ToArray()));
                 _program.Play("F", "");
-                Assert.Contains("Ending", _program.Play(toTheBoss.Concat(StartedProgram.Repeat(20, "X")).Concat(StartedProgram.Repeat(30)).ToArray()));
+                Assert.Contains("Ending", _program.Play(toTheBoss.Concat(StartedProgram.Repeat(20, "X")).Concat(StartedProgram.TheExit).ToArray()));
                 _program.Play("F", "");
 
                 // Codex, You, Records, the game's records: the deaths and the stage's best time that the save keeps.
@@ -39,7 +39,7 @@ namespace DamageInsight.Tests
                 var page = _program.Frames(4, "K", "click You", "click Records", "click The game's records");
                 Assert.Contains("Since the save began", page);
                 Assert.Contains("Deaths<pos=70%><b>" + save.GetInt("Progress/deaths", 0) + "</b>", page);
-                Assert.Contains("stage 1<pos=80%><b>" + RunPages.Time(save.GetInt("Record/bestTime/Chapter1/0", 0)) + "</b>", page);
+                Assert.Contains("stage 1<pos=80%><b>" + RunPages.Time(save.GetInt("Record/bestTime/Chapter2/0", 0)) + "</b>", page);
             }
             finally
             {

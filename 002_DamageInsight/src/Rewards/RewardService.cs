@@ -292,10 +292,9 @@ namespace DamageInsight.Rewards {
             // The limit is counted per coin kind.
             if (RewardStore.SummonsThisRun(kind) >= SummonLimit)
                 return Lang.Loc.P("{0} summon per run: used.", "{0} summons per run: used.", SummonLimit);
-            // EnemyWaveContainer.State.{NotStarted,Play,Clear}: only NotStarted is a map
-            // neither played nor cleared.
+            // A map whose waves are under way is refused; one not started or cleared is not.
             if (Level.Map.Instance?.waveContainer != null
-                && Level.Map.Instance.waveContainer.state != Level.EnemyWaveContainer.State.NotStarted)
+                && Level.Map.Instance.waveContainer.state == Level.EnemyWaveContainer.State.Waiting)
                 return Lang.Loc.T("Clear the map first.");
             return "";
         }
