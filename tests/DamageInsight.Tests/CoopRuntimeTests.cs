@@ -146,13 +146,15 @@ namespace DamageInsight.Tests
             Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-got" && l.What == "healing orb 0");
             Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-skipped" && l.What == "Gold of Soldier (Soldier)");
             Assert.Contains(pair.GuestTrace, l => l.Kind == "wallet" && !l.What.StartsWith("gold 0,", StringComparison.Ordinal));
-            // The guest's player presses F by the orb: what the enemy took of its health in that room is back as it
-            // enters the next (its own player, slot 1, in its probe lines).
+            // The guest's player presses F by the orb: what the enemy took of its health in that room comes back, seen
+            // between two of its hits (the enemy's copy on the guest may strike once more after the orb) or as it enters
+            // the next room (its own player, slot 1, in its probe lines).
             var rooms = pair.GuestTrace.Where(l => l.Kind == "barrier-released").Select(l => l.Room).ToList();
             var hits = pair.GuestTrace.Where(l => l.Kind == "player-hit" && l.Room == rooms[0]).ToList();
             Assert.NotEmpty(hits);
             var players = Probes(pair.Guest, "pl").First(p => p.room == rooms[1]).items.EnumerateArray();
-            Assert.True(players.Single(p => p[0].GetInt32() == 1)[4].GetDouble() > hits.Min(l => l.After), pair.GuestLog);
+            Assert.True(hits.Zip(hits.Skip(1), (a, b) => b.After > a.After).Any(up => up)
+                || players.Single(p => p[0].GetInt32() == 1)[4].GetDouble() > hits.Min(l => l.After), pair.GuestLog);
         }
 
         [Fact]
