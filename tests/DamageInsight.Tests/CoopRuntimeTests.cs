@@ -283,8 +283,8 @@ namespace DamageInsight.Tests
             var guest = Start(pair, pair.Guest, frames, output, Options("{P}instance 3 {P}coop join {P}transport udp {P}port " + port + " " + guestOptions));
             pair.Processes.AddRange(new[] { host.Id, guest.Id });
             var cued = false;
+            var guestLog = Path.Combine(pair.Guest, "BepInEx", "LogOutput.log");
             var guestLeft = new Queue<string>(guestLines);
-            guest.OutputDataReceived += (s, e) => cued |= guestCue != null && e.Data?.Contains(guestCue) == true;
             // The frames begin once both have loaded the plugin, so that neither starts behind the other's input.
             var loaded = new CountdownEvent(2);
             foreach (var process in new[] { host, guest })
@@ -296,6 +296,9 @@ namespace DamageInsight.Tests
                 for (var sent = 0; sent < frames; Thread.Sleep(10))
                 {
                     var due = Math.Min(frames, (int)(clock.Elapsed.TotalSeconds * FramesPerSecond)) - sent;
+                    // The cue is read from the guest's log file here, not from its output's events, which a busy test
+                    // process may hand on late.
+                    cued = cued || guestCue != null && File.Exists(guestLog) && StartedProgram.Read(guestLog).Contains(guestCue);
                     if (sent < frames / 2 && sent + due >= frames / 2)
                         Feed(host, string.Concat((hostLines ?? Array.Empty<string>()).Select(l => l + "\n")));
                     Feed(host, new string('\n', due));
@@ -316,7 +319,7 @@ namespace DamageInsight.Tests
                         process.Kill();
             }
             pair.HostLog = File.ReadAllText(Path.Combine(pair.Host, "BepInEx", "LogOutput.log"));
-            pair.GuestLog = File.ReadAllText(Path.Combine(pair.Guest, "BepInEx", "LogOutput.log"));
+            pair.GuestLog = File.ReadAllText(guestLog);
             pair.HostTrace = Trace(pair.Host, "*_host.jsonl");
             pair.GuestTrace = Trace(pair.Guest, "*_client.jsonl");
             return pair;
