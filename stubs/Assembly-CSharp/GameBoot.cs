@@ -316,6 +316,7 @@ namespace StandIn
             skill.action.cooldown.time.cooldownTime = 5f;
             Characters.Gear.Weapons.SkillInfo info = skill.gameObject.AddComponent<Characters.Gear.Weapons.SkillInfo>();
             info.key = "PoisonShot";
+            info._description = "A shot that poisons what it hits, and a summon that fights for 8 s.";
             info.action = skill.action;
             skull.skills.Add(info);
             skull.currentSkills.Add(info);
