@@ -208,11 +208,12 @@ namespace DamageInsight.Tests
                 Assert.DoesNotContain("Menu sounds", screen);
                 // A text with no row stays English.
                 Assert.Equal("Not a text of the mod", DamageInsight.Lang.Loc.T("Not a text of the mod"));
+                var attack = DamageInsight.Lang.Loc.T("Basic attack");
 
-                // Back in English, a run's text written in Korean reads in English.
+                // Back in English, a run's text written in Korean (a damage source) reads in English.
                 Plugin.Language.Value = "en";
                 _program.Frames(1);
-                Assert.Equal("Menu sounds", DamageInsight.Lang.AnyLanguage.Here(sounds));
+                Assert.Equal("Basic attack", DamageInsight.Lang.AnyLanguage.Here(attack));
             }
             finally
             {
