@@ -99,6 +99,34 @@ namespace DamageInsight.Tests
 
         void StartFromTitle() => PlayTests.StartFromTitle(_program);
 
+        /// <summary>The daily run of so many days ago (today's is the other tests'), begun from the Codex's page: the
+        /// daily slot's castle, with the day's seed.</summary>
+        void PlayTheRunOfDaysAgo(int days, Func<DateTime> clock)
+        {
+            Servers.Server.DailyClock = () => DateTime.UtcNow.AddDays(-days);
+            DailyService.RefreshNow();
+            Assert.True(Until(_program, () => DailyService.Today?.Date == clock().AddDays(-days).ToString("yyyy-MM-dd")));
+            DailyPage();
+            _program.Frames(1, "click Play today's run");
+            StartFromTitle();
+            Assert.True(Until(_program, () => Data.GameData.Save.instance.randomSeed == DailyService.Today.Seed));
+        }
+
+        /// <summary>Today's day again on the server, the try of the other day forgotten, and the player back in its own slot's
+        /// castle.</summary>
+        void BackToToday(Func<DateTime> clock, DailyTry t)
+        {
+            DamageInsight.Codex.CodexWindow.TestClose();
+            Servers.Server.DailyClock = clock;
+            if (t != null) DailyService.State.Tries.Remove(t.Key);
+            DailyService.SaveState();
+            if (Levels.player == null) Scenes.Scene<Scenes.Main>.instance?.StartGame();
+            Levels.Load(Level.Chapter.Type.Castle);
+            if (DailyRun.InDailySlot && DailyRun.Leave(null) == null) StartFromTitle();
+            DailyService.RefreshNow();
+            Until(_program, () => DailyService.Today?.Date == clock().ToString("yyyy-MM-dd"));
+        }
+
         /// <summary>The Codex's Daily tab, drawn again for what has come in since.</summary>
         string DailyPage()
         {
@@ -189,14 +217,8 @@ namespace DamageInsight.Tests
                 try
                 {
                     // Yesterday's run (today's is the other test's): begun from the page, into its first room.
-                    Servers.Server.DailyClock = () => DateTime.UtcNow.AddDays(-1);
-                    DailyService.RefreshNow();
-                    Assert.True(Until(_program, () => DailyService.Today?.Date == clock().AddDays(-1).ToString("yyyy-MM-dd")));
-                    DailyPage();
-                    _program.Frames(1, "click Play today's run");
-                    StartFromTitle();
+                    PlayTheRunOfDaysAgo(1, clock);
                     Assert.Equal(9, SlotStore.Active);
-                    Assert.True(Until(_program, () => Data.GameData.Save.instance.randomSeed == DailyService.Today.Seed));
                     _program.Frames(2, "F", "");
                     t = DailyRun.TodaysTry;
                     Assert.True(Until(_program, () => t.State == "started"));
@@ -213,15 +235,7 @@ namespace DamageInsight.Tests
                 }
                 finally
                 {
-                    DamageInsight.Codex.CodexWindow.TestClose();
-                    Servers.Server.DailyClock = clock;
-                    if (t != null) DailyService.State.Tries.Remove(t.Key);
-                    DailyService.SaveState();
-                    if (Levels.player == null) Scenes.Scene<Scenes.Main>.instance?.StartGame();
-                    Levels.Load(Level.Chapter.Type.Castle);
-                    if (DailyRun.InDailySlot && DailyRun.Leave(null) == null) StartFromTitle();
-                    DailyService.RefreshNow();
-                    Until(_program, () => DailyService.Today?.Date == clock().ToString("yyyy-MM-dd"));
+                    BackToToday(clock, t);
                 }
             }
         }
@@ -236,14 +250,8 @@ namespace DamageInsight.Tests
                 try
                 {
                     // The run of two days ago (today's and yesterday's are the other tests'), armed in the daily slot's castle.
-                    Servers.Server.DailyClock = () => DateTime.UtcNow.AddDays(-2);
-                    DailyService.RefreshNow();
-                    Assert.True(Until(_program, () => DailyService.Today?.Date == clock().AddDays(-2).ToString("yyyy-MM-dd")));
-                    DailyPage();
-                    _program.Frames(1, "click Play today's run");
-                    StartFromTitle();
+                    PlayTheRunOfDaysAgo(2, clock);
                     t = DailyRun.TodaysTry;
-                    Assert.True(Until(_program, () => Data.GameData.Save.instance.randomSeed == DailyService.Today.Seed));
 
                     // The grail, a step to the left: the day's blessing instead of the random draw.
                     int before = _program.Log.Split("Daily run: the blessing from the day's seed").Length;
@@ -252,14 +260,7 @@ namespace DamageInsight.Tests
                 }
                 finally
                 {
-                    DamageInsight.Codex.CodexWindow.TestClose();
-                    Servers.Server.DailyClock = clock;
-                    if (t != null) DailyService.State.Tries.Remove(t.Key);
-                    DailyService.SaveState();
-                    Levels.Load(Level.Chapter.Type.Castle);
-                    if (DailyRun.InDailySlot && DailyRun.Leave(null) == null) StartFromTitle();
-                    DailyService.RefreshNow();
-                    Until(_program, () => DailyService.Today?.Date == clock().ToString("yyyy-MM-dd"));
+                    BackToToday(clock, t);
                 }
             }
         }
