@@ -33,7 +33,7 @@ namespace Host
         static bool _resolving;
         // The left button held down by a click line repeated on the following lines, and what it is down on.
         static string _heldLine;
-        static Selectable _heldOn;
+        static Component _heldOn;
 
         /// <summary>The game's Assembly-CSharp, as the preloader left it.</summary>
         public static Assembly Game { get; private set; }
@@ -225,7 +225,8 @@ namespace Host
 
         /// <summary>
         /// One input line before its frame: "click LABEL [#N]" presses the N-th shown button that reads LABEL or shows
-        /// the sprite LABEL, or focuses the N-th shown input field whose text or placeholder reads LABEL (the same line
+        /// the sprite LABEL, or focuses the N-th shown input field whose text or placeholder reads LABEL, or puts the left
+        /// button down on the N-th shown image of the sprite LABEL that takes pointer presses (the same line
         /// repeated on the following lines keeps the left button down on it: see Hold); "type TEXT"
         /// types into the focused input field ("type" alone empties it); "drag LABEL [#N] DX DY" drags the shown element
         /// by DX, DY screen pixels (begin, drag, end); else key names, pressed together. False, with a warning, when
@@ -237,10 +238,10 @@ namespace Host
             var rest = line.Substring(word.Length).Trim();
             if (word == "click")
             {
-                var element = Shown<Selectable>(line, rest, g => g.GetComponentInParent<Selectable>());
+                var element = Shown(line, rest, Pressed);
                 if (element == null)
                     return false;
-                if (!element.interactable)
+                if (element is Selectable selectable && !selectable.interactable)
                 {
                     Log.LogWarning("Not interactable: " + line);
                     return false;
@@ -255,15 +256,15 @@ namespace Host
                 // The mouse goes down on it: the event system selects an input field, or a button that takes
                 // navigation, and lets go of what it held (an input field so takes or loses the focus); a button's
                 // click follows.
-                var before = new HashSet<Selectable>(UnityEngine.Object.FindObjectsOfType<Selectable>());
-                EventSystem.current?.SetSelectedGameObject(element is TMP_InputField || element.navigation.mode != Navigation.Mode.None ? element.gameObject : null);
+                var before = new HashSet<Component>(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>());
+                EventSystem.current?.SetSelectedGameObject(element is TMP_InputField || element is Selectable { navigation.mode: not Navigation.Mode.None } ? element.gameObject : null);
                 if (element is TMP_InputField field)
                     field.ActivateInputField();
                 else if (element is Button button)
                     button.onClick.Invoke();
                 UnityEngine.Input.Press(KeyCode.Mouse0);
                 // The button stays down on it, or on what the click drew anew that reads LABEL (a window drawn again).
-                Hold(line, Shown<Selectable>(line, rest, g => g.GetComponentInParent<Selectable>() is Selectable s && !before.Contains(s) ? s : null, false) ?? element);
+                Hold(line, Shown(line, rest, g => Pressed(g) is Component c && !before.Contains(c) ? c : null, false) ?? element);
             }
             else if (word == "type")
             {
@@ -324,6 +325,13 @@ namespace Host
         /// shown images of the sprite LABEL belong to, in the order `screen` prints them; null, with a warning, when there
         /// is none.
         /// </summary>
+        /// <summary>What a click on the graphic presses: the button or input field it belongs to, else, for an image, the
+        /// nearest component up from it that takes pointer presses (a veiled achievement's picture).</summary>
+        static Component Pressed(Graphic g)
+        {
+            return g.GetComponentInParent<Selectable>() ?? (g is Image ? g.GetComponentInParent<IPointerDownHandler>() as Component : null);
+        }
+
         static T Shown<T>(string line, string label, Func<Graphic, T> element, bool warn = true) where T : Component
         {
             var n = 1;
@@ -346,7 +354,7 @@ namespace Host
 
         /// <summary>The left button down on the element for the line (pointer up on what it was down on before, pointer
         /// down on the new one); Hold(null, null) lets it go.</summary>
-        static void Hold(string line, Selectable on)
+        static void Hold(string line, Component on)
         {
             _heldLine = line;
             if (on == _heldOn)

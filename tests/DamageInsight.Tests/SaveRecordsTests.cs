@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DamageInsight.Tests
 {
-    /// <summary>The Codex's records of the game's own save, and a veiled achievement revealed by holding the mouse on it.</summary>
+    /// <summary>The Codex's records of the game's own save, and a veiled achievement revealed by holding the mouse on its picture.</summary>
     [Collection("Program")]
     public class SaveRecordsTests
     {
@@ -59,7 +59,7 @@ namespace DamageInsight.Tests
         }
 
         [Fact]
-        public void AVeiledAchievementsTileHeldForFourSecondsRevealsItAndForOneSecondDoesNot()
+        public void AVeiledAchievementHeldForOneSecondOnItsTileStaysVeiledAndForFourOnThePictureAboveIsRevealed()
         {
             var file = Path.Combine(AchievementStore.Folder, "achievements.json");
             var saved = File.Exists(file) ? File.ReadAllText(file) : null;
@@ -69,13 +69,13 @@ namespace DamageInsight.Tests
             System.Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", Path.Combine(_program.Game, "steam-reveal"));
             try
             {
-                // The list's first veiled tile is the first hero's last battle: held for 1 s, then for 4 s.
-                const string tile = "click Hidden achievement";
+                // The list's first veiled tile is the first hero's last battle: held for 1 s, then the trophy above its
+                // page for 4 s.
                 _program.Frames(3, "K", "click You", "click Achievements");
-                var screen = _program.Play(StartedProgram.Repeat(60, tile).Concat(new[] { "" }).ToArray());
+                var screen = _program.Play(StartedProgram.Repeat(60, "click Hidden achievement").Concat(new[] { "" }).ToArray());
                 Assert.DoesNotContain(info.Description, screen);
                 Assert.False(AchievementStore.IsRevealed(info.Id));
-                screen = _program.Play(StartedProgram.Repeat(240, tile).Concat(new[] { "" }).ToArray());
+                screen = _program.Play(StartedProgram.Repeat(240, "click trophy").Concat(new[] { "" }).ToArray());
                 Assert.Contains(info.Description, screen);
                 Assert.True(AchievementStore.IsRevealed(info.Id));
             }
