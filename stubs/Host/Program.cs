@@ -320,11 +320,6 @@ namespace Host
             return true;
         }
 
-        /// <summary>
-        /// The N-th (from "LABEL #N"; the first without it) of the elements that the shown texts reading LABEL and the
-        /// shown images of the sprite LABEL belong to, in the order `screen` prints them; null, with a warning, when there
-        /// is none.
-        /// </summary>
         /// <summary>What a click on the graphic presses: the button or input field it belongs to, else, for an image, the
         /// nearest component up from it that takes pointer presses (a veiled achievement's picture).</summary>
         static Component Pressed(Graphic g)
@@ -332,6 +327,11 @@ namespace Host
             return g.GetComponentInParent<Selectable>() ?? (g is Image ? g.GetComponentInParent<IPointerDownHandler>() as Component : null);
         }
 
+        /// <summary>
+        /// The N-th (from "LABEL #N"; the first without it) of the elements that the shown texts reading LABEL and the
+        /// shown images of the sprite LABEL belong to, in the order `screen` prints them; null, with a warning, when there
+        /// is none.
+        /// </summary>
         static T Shown<T>(string line, string label, Func<Graphic, T> element, bool warn = true) where T : Component
         {
             var n = 1;
