@@ -4,6 +4,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace Data
@@ -92,7 +93,11 @@ namespace Data
             Progress.deaths = model.GetInt("Progress/deaths", 0);
             HardmodeProgress.instance = new HardmodeProgress();
             Currency.Initialize();
-            foreach (Currency currency in Currency.currencies.Values) currency.balance = model.GetInt(currency.key, 0);
+            foreach (Currency currency in Currency.currencies.Values)
+            {
+                currency.balance = model.GetInt(currency.key, 0);
+                currency.income = model.GetInt(currency.incomeKey, 0);
+            }
         }
 
         /// <summary>The run in progress: where it is and the gear held (by name).</summary>
@@ -125,6 +130,7 @@ namespace Data
                 pathIndex = data.GetInt("Save/pathIndex", 0);
                 foreach (var (key, names) in Gear())
                     for (int i = 0; i < names.Length; i++) names[i] = data.GetString(key + i);
+                foreach (FieldInfo count in Progress.runCounts) count.SetValue(null, data.GetInt("Progress/" + count.Name, 0));
             }
 
             public void SaveAll()
@@ -137,7 +143,12 @@ namespace Data
                 data.SetInt("Save/pathIndex", pathIndex);
                 foreach (var (key, names) in Gear())
                     for (int i = 0; i < names.Length; i++) data.SetString(key + i, names[i] ?? "");
-                foreach (Currency currency in Currency.currencies.Values) data.SetInt(currency.key, currency.balance);
+                foreach (FieldInfo count in Progress.runCounts) data.SetInt("Progress/" + count.Name, (int)count.GetValue(null));
+                foreach (Currency currency in Currency.currencies.Values)
+                {
+                    data.SetInt(currency.key, currency.balance);
+                    data.SetInt(currency.incomeKey, currency.income);
+                }
             }
 
             private (string, string[])[] Gear() => new[] { ("Save/weapon", weapons), ("Save/item", items), ("Save/essence", essences) };
@@ -171,6 +182,12 @@ namespace Data
             public static int encounterWeaponCount;
             public static int encounterItemCount;
             public static int encounterEssenceCount;
+
+            /// <summary>The run's counts: begun again with each new run, and kept in the save with the run (under
+            /// "Progress/" and the name), as the run's income is.</summary>
+            public static readonly FieldInfo[] runCounts = Array.ConvertAll(new[] { nameof(playTime), nameof(kills), nameof(eliteKills), nameof(bossKills),
+                nameof(totalDamage), nameof(totalTakingDamage), nameof(bestDamage), nameof(totalHeal), nameof(encounterWeaponCount),
+                nameof(encounterItemCount), nameof(encounterEssenceCount) }, typeof(Progress).GetField);
 
             public static BoolDataEnumArray<CutScenes.Key> cutscene = new BoolDataEnumArray<CutScenes.Key>();
             public static BoolDataEnumArray<Level.SpecialMap.Type> specialMapEncountered = new BoolDataEnumArray<Level.SpecialMap.Type>();
@@ -241,6 +258,7 @@ namespace Data
 
             public readonly Type type;
             public string key => "Currency/" + char.ToLowerInvariant(type.ToString()[0]) + type.ToString().Substring(1) + "/balance";
+            public string incomeKey => key.Replace("/balance", "/income");
             public int balance;
             public int income;
             public int totalIncome;

@@ -1,8 +1,9 @@
 // Stand-in for the game's start (Assembly-CSharp): not the real game. The host calls GameBoot.Boot to bring the
 // stand-in game up plainly, as the game is once its title is passed: the services, the save data, the play scene
 // with its UI (pause menu, inventory, HUD, gear popups, result screen) and a player in the castle; then, once the
-// plugins are loaded, BootPlatform: the platform with its save system, and the saved run continued. It also builds the
-// characters of the plain play (the player with its skull, the rooms' enemies, the summon) and the castle's grail.
+// plugins are loaded, BootPlatform: the platform with its save system, and the saved run continued (or, without one,
+// the game reset in the castle). It also builds the characters of the plain play (the player with its skull, the
+// rooms' enemies, the summon) and the castle's grail.
 using System;
 using System.Reflection;
 using Characters;
@@ -67,8 +68,9 @@ namespace StandIn
             platforms.platform.saveSystem = new SteamSaveSystem();
             platforms.platform.data = platforms.platform.saveSystem.Load();
             GameData.Initialize();
-            // As after the title's key: a run left by closing the game is continued.
-            if (GameData.Save.instance.hasSave) Singleton<Service>.Instance.levelManager.LoadGame();
+            // As after the title's key: a run left by closing the game is continued; without one, the game is reset in
+            // the castle for a new run.
+            Singleton<Service>.Instance.levelManager.LoadGame();
         }
 
         private static CutScenes.Shots.Events.Customs.Blessing[] _blessings;

@@ -95,11 +95,15 @@ namespace Level
                 portal.size = new Vector2(8f, 4f);
                 camera._portal = portal;
                 StandIn.GameBoot.Grail(castle.transform, -4f);
-                if (player != null) player.health.Revive();
-                // A new start: the game is reset for the next run (its seed), and the run's result counts begin again.
+                if (player != null)
+                {
+                    player.health.Revive();
+                    StartingGear();
+                }
+                // A new start: the run's result counts and income begin again, and the game is reset for the next run (its seed).
+                foreach (System.Reflection.FieldInfo count in GameData.Progress.runCounts) count.SetValue(null, 0);
+                foreach (GameData.Currency currency in GameData.Currency.currencies.Values) currency.income = 0;
                 GameData.Save.instance.ResetAll();
-                GameData.Progress.playTime = GameData.Progress.kills = GameData.Progress.eliteKills = GameData.Progress.bossKills = 0;
-                GameData.Progress.totalDamage = GameData.Progress.totalTakingDamage = GameData.Progress.bestDamage = GameData.Progress.totalHeal = 0;
             }
             else
             {
@@ -209,6 +213,9 @@ namespace Level
             Platforms.SaveFileModel data = GameData.model;
             string best = "Record/bestTime/" + currentChapter.type + "/" + currentChapter.stageIndex;
             if (GameData.Progress.playTime < data.GetInt(best, int.MaxValue)) data.SetInt(best, GameData.Progress.playTime);
+            // The run is over: the save holds it no more.
+            GameData.Save.instance.hasSave = false;
+            GameData.Save.instance.SaveAll();
             Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SaveDataToFile();
             Scenes.Scene<Scenes.GameBase>.instance.uiManager.gameResult.ShowEndingResult();
         }
@@ -315,12 +322,20 @@ namespace Level
             return Drop(gearRequest?.asset, position);
         }
 
-        private static T Drop<T>(T original, Vector3 position) where T : Component
+        /// <summary>A gear dropped on the map; the run meets it as it drops (unless met already: a continued run's gear
+        /// given back).</summary>
+        private static T Drop<T>(T original, Vector3 position, bool met = false) where T : Component
         {
             if (original == null) return null;
             T dropped = UnityEngine.Object.Instantiate(original);
             OnMap(dropped, position);
             dropped.gameObject.SetActive(true);
+            if (!met)
+            {
+                if (dropped is Weapon) GameData.Progress.encounterWeaponCount++;
+                else if (dropped is Characters.Gear.Items.Item) GameData.Progress.encounterItemCount++;
+                else if (dropped is Quintessence) GameData.Progress.encounterEssenceCount++;
+            }
             Singletons.Singleton<Services.Service>.Instance.gearManager.Register(dropped as Characters.Gear.Gear);
             return dropped;
         }

@@ -1,7 +1,7 @@
 // Stand-in for the game's code (Assembly-CSharp): the plain play of loot, not the real game. A dead enemy's gold and
 // now and then a potion, a cleared room's item from the catalogue, a gear on the ground shown in the gear popup while
 // the player stands by it and taken with the interaction key (through the swap menu when the items are full), and
-// the run saved as each map is entered and continued with its gear.
+// the run saved as each map is entered and continued with its gear, and a new run's gear.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -82,7 +82,24 @@ namespace Level
         private static Characters.Gear.Gear Spawn<T>(List<T> references, string name) where T : GearReference
         {
             T reference = string.IsNullOrEmpty(name) ? null : references.FirstOrDefault(r => r.name == name);
-            return reference != null ? Drop(reference.asset, Vector3.zero) : null;
+            return reference != null ? Drop(reference.asset, Vector3.zero, true) : null;
+        }
+
+        /// <summary>A new run's gear: the skull the player starts with alone, as on the player the game makes anew; the
+        /// run before's other gear goes.</summary>
+        private void StartingGear()
+        {
+            Inventory inventory = player.playerComponents.inventory;
+            Weapon skull = inventory.weapon.weapons.FirstOrDefault(w => w != null && w.name.Replace("(Clone)", "") == "Skull");
+            foreach (Characters.Gear.Gear gear in inventory.weapon.weapons.Concat<Characters.Gear.Gear>(inventory.item.items).Concat(inventory.quintessence.items))
+                if (gear != null && gear != skull) Destroy(gear.gameObject);
+            inventory.weapon.weapons = new Weapon[2];
+            inventory.item.items.Clear();
+            inventory.quintessence.items.Clear();
+            inventory.UpdateSynergy();
+            inventory.weapon.ChangeWeapon(0);
+            if (skull != null) inventory.weapon.ForceEquipAt(skull, 0);
+            else Equip(Spawn(GearResource.instance.weapons, "Skull"), 0);
         }
 
         /// <summary>Puts the gear in the player's inventory at the index; what was there is discarded.</summary>

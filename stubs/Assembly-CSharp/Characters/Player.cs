@@ -269,9 +269,11 @@ namespace Characters.Player
 
         public IEnumerator CShowResult()
         {
-            // The death is counted in the save.
+            // The death is counted in the save, and the run is over: the save holds it no more.
             Data.GameData.Progress.deaths++;
             Data.GameData.Progress.SaveAll();
+            Data.GameData.Save.instance.hasSave = false;
+            Data.GameData.Save.instance.SaveAll();
             Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.SaveDataToFile();
             yield return new WaitForSeconds(1f);
             Scenes.GameBase scene = Scenes.Scene<Scenes.GameBase>.instance;
@@ -324,7 +326,9 @@ namespace Characters.Player
                 _playTime = 0;
                 return;
             }
-            Data.GameData.Progress.playTime = (int)(_playTime += Time.deltaTime);
+            // A run continued from the save counts on from its saved time.
+            _playTime = Mathf.Max(_playTime, Data.GameData.Progress.playTime) + Time.deltaTime;
+            Data.GameData.Progress.playTime = (int)_playTime;
         }
     }
 
