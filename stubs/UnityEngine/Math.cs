@@ -366,7 +366,9 @@ namespace UnityEngine
             public int s3;
         }
 
-        private static State current = Seeded(Environment.TickCount);
+        // Seeded from the clock, as each start of the game is; UNITY_STANDIN_SEED, when set, seeds it instead, so that a
+        // process draws the same values each time it starts (a test's copies of the game).
+        private static State current = Seeded(int.TryParse(Environment.GetEnvironmentVariable("UNITY_STANDIN_SEED"), out var seed) ? seed : Environment.TickCount);
 
         private static State Seeded(int seed)
         {

@@ -113,17 +113,21 @@ namespace DamageInsight.Tests
             try
             {
                 (Plugin.RewardsEnabled.Value, Plugin.RewardsActivations.Value) = (true, true);
-                // A Fairy Tale item from an earlier run; the room's item (each carries Fairy Tale) brings it to its last step.
+                // A Fairy Tale item held in the run; the room's item (each carries Fairy Tale) brings it to its last step.
                 var ring = (Characters.Gear.Items.Item)GameResources.GearResource.instance.items.Single(r => r.name == "BoneRing").asset;
-                Levels.Equip(UnityEngine.Object.Instantiate(ring), 0);
                 PlayTests.ClearFirstRoom(_program);
+                Levels.Equip(UnityEngine.Object.Instantiate(ring), 0);
                 PlayTests.ToItemRoom(_program);
                 _program.Play(new[] { "F" }.Concat(StartedProgram.ToTheBoss.Skip(4)).ToArray());
                 _program.Play(StartedProgram.Repeat(20, "X").Concat(StartedProgram.TheExit).ToArray());
                 Assert.Equal(held + 1, RewardStore.Activations);
 
-                // The result closed, the castle's exit: the next run, where the page's link uses it.
-                string screen = _program.Frames(12, "F", "", "F", "", "K", "click You", "click Rewards", "click Inscription activations", "click +1 for this run");
+                // The result closed: the next run, which begins with the starting skull alone; the page's link uses it on the
+                // Fairy Tale of the item that run's item room holds.
+                _program.Frames(2, "F", "");
+                PlayTests.ClearFirstRoom(_program);
+                PlayTests.ToItemRoom(_program);
+                string screen = _program.Frames(8, "F", "", "K", "click You", "click Rewards", "click Inscription activations", "click +1 for this run");
                 Assert.Contains("FairyTale +1 for this run.", screen);
                 Assert.Equal(held, RewardStore.Activations);
             }
