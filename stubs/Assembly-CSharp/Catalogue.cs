@@ -1,7 +1,7 @@
 // Stand-in for the game's gear catalogue (what GearResource lists, with the texts of its keys): not the real game.
-// A few skulls, items and quintessences, each a prefab kept out of play with the parts the descriptions read: a
-// skull's attack damage and blow, an item's stat bonus and hit, a quintessence's hit; and the inscriptions' settings
-// (steps, texts, a prefab whose last step strikes). Each prefab is listed in the addressable assets under its name (an
+// A few skulls (the starting one with its skill), items and quintessences, each a prefab kept out of play with the
+// parts the descriptions read: a skull's attack damage and blow, an item's stat bonus and hit, a quintessence's hit;
+// and the inscriptions' settings (steps, texts, a prefab whose last step strikes). Each prefab is listed in the addressable assets under its name (an
 // inscription's under a GUID), where a reference's load finds it.
 using Characters;
 using Characters.Gear.Items;
@@ -67,10 +67,28 @@ namespace StandIn
             AttackDamage damage = skull.gameObject.AddComponent<AttackDamage>();
             damage.minAttackDamage = min;
             damage.maxAttackDamage = max;
-            Part<Strike>(skull, "Attack")._damageMultiplier = multiplier;
-            // Its basic attack, the equipping player's action.
-            GameBoot.Act(null, skull.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack));
+            // Its basic attack, the equipping player's action, whose blow deals a share of the skull's attack damage.
+            GameBoot.Act(null, skull.transform, Characters.Actions.Action.Type.BasicAttack, typeof(Characters.Operations.Attack.InstantAttack))
+                .gameObject.AddComponent<Strike>()._damageMultiplier = multiplier;
+            if (name == "Skull") Skill(skull);
             return Reference(new WeaponReference(), skull, "skull");
+        }
+
+        /// <summary>The starting skull's skill, on the skill key with a 5 s cooldown: a shot that poisons what it hits, its
+        /// blow the skull's attack damage, and a summon.</summary>
+        private static void Skill(Weapon skull)
+        {
+            Characters.Actions.Motion skill = GameBoot.Act(null, skull.transform, Characters.Actions.Action.Type.Skill,
+                typeof(FireProjectile), typeof(Characters.Operations.Summon.SummonCharacter));
+            skill.action.cooldown = new Characters.Cooldowns.CooldownSerializer { type = Characters.Cooldowns.CooldownSerializer.Type.Skill };
+            skill.action.cooldown.time.cooldownTime = 5f;
+            skill.gameObject.AddComponent<Strike>();
+            SkillInfo info = skill.gameObject.AddComponent<SkillInfo>();
+            info.key = "PoisonShot";
+            info._description = "A shot that poisons what it hits, and a summon that fights for 8 s.";
+            info.action = skill.action;
+            skull.skills.Add(info);
+            skull.currentSkills.Add(info);
         }
 
         private static ItemReference Item(GameObject prefabs, string name, Rarity rarity, double physical, float hit, Inscription.Key keyword1, Inscription.Key keyword2, Title dlc)
@@ -108,9 +126,8 @@ namespace StandIn
             gear.dropped = gear is Weapon ? body.AddComponent<Level.DroppedWeapon>() : gear is Item ? body.AddComponent<Level.DroppedItem>() : body.AddComponent<Level.DroppedGear>();
             gear.dropped._collider = body.AddComponent<BoxCollider2D>();
             gear.rarity = rarity;
-            gear.displayName = Humanize(name);
+            gear._keyBase = kind + "/" + name;
             gear._description = text;
-            Localization._strings[kind + "/" + name + "/name"] = gear.displayName;
             Localization._strings[kind + "/" + name + "/desc"] = text;
             UnityEngine.AddressableAssets.Addressables.Catalogue[name] = body;
             return gear;
@@ -132,8 +149,6 @@ namespace StandIn
             reference.asset = gear;
             return reference;
         }
-
-        private static string Humanize(string name) => System.Text.RegularExpressions.Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ");
     }
 }
 

@@ -93,6 +93,7 @@ namespace Data
             HardmodeProgress.instance = new HardmodeProgress();
             Currency.Initialize();
             foreach (Currency currency in Currency.currencies.Values) currency.balance = model.GetInt(currency.key, 0);
+            Settings.language = model.GetString("Settings/language") ?? "English";
         }
 
         /// <summary>The run in progress: where it is and the gear held (by name).</summary>
@@ -138,6 +139,7 @@ namespace Data
                 foreach (var (key, names) in Gear())
                     for (int i = 0; i < names.Length; i++) data.SetString(key + i, names[i] ?? "");
                 foreach (Currency currency in Currency.currencies.Values) data.SetInt(currency.key, currency.balance);
+                data.SetString("Settings/language", Settings.language);
             }
 
             private (string, string[])[] Gear() => new[] { ("Save/weapon", weapons), ("Save/item", items), ("Save/essence", essences) };
@@ -279,6 +281,7 @@ namespace Data
             }
         }
 
+        /// <summary>The game's settings, kept in its save ("Settings/language": the language of its texts, English until set).</summary>
         public static partial class Settings
         {
             public static bool easyMode;

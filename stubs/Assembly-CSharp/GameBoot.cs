@@ -305,21 +305,10 @@ namespace StandIn
             inventory.synergy.Initialize(player);
             player.playerComponents = new PlayerComponents { inventory = inventory, visibility = new Visibility() };
 
-            // The skull the player starts with, made from the catalogue's: a basic attack, and a skill that fires a
-            // poisoning shot and calls a summon.
+            // The skull the player starts with, made from the catalogue's: a basic attack, and its skill.
             Characters.Gear.Weapons.Weapon skull = Object.Instantiate(GearResource.instance.weapons.Find(r => r.name == "Skull").asset as Characters.Gear.Weapons.Weapon);
             skull.name = "Skull";
             skull.transform.SetParent(inventory.transform, false);
-            Characters.Actions.Motion skill = Act(player, skull.transform, Characters.Actions.Action.Type.Skill,
-                typeof(Characters.Operations.FireProjectile), typeof(Characters.Operations.Summon.SummonCharacter));
-            skill.action.cooldown = new Characters.Cooldowns.CooldownSerializer { type = Characters.Cooldowns.CooldownSerializer.Type.Skill };
-            skill.action.cooldown.time.cooldownTime = 5f;
-            Characters.Gear.Weapons.SkillInfo info = skill.gameObject.AddComponent<Characters.Gear.Weapons.SkillInfo>();
-            info.key = "PoisonShot";
-            info._description = "A shot that poisons what it hits, and a summon that fights for 8 s.";
-            info.action = skill.action;
-            skull.skills.Add(info);
-            skull.currentSkills.Add(info);
             inventory.weapon.ForceEquipAt(skull, 0);
             return player;
         }

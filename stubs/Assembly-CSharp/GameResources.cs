@@ -169,7 +169,7 @@ namespace GameResources
 
 namespace GameResources
 {
-    /// <summary>The game's texts by key in the current language.</summary>
+    /// <summary>The game's texts by key in the current language: the string table's names, and the catalogue's texts.</summary>
     public static partial class Localization
     {
         public static readonly Dictionary<string, string> _strings = new Dictionary<string, string>();
@@ -177,7 +177,7 @@ namespace GameResources
         public static bool TryGetLocalizedString(string key, out string text)
         {
             text = null;
-            return key != null && _strings.TryGetValue(key, out text);
+            return key != null && (StandIn.GameTexts.TryGet(key, out text) || _strings.TryGetValue(key, out text));
         }
     }
 }

@@ -38,7 +38,9 @@ namespace Level
         /// <summary>The map being played in this chapter.</summary>
         public Map map;
 
-        public string stageName => currentStage != null ? currentStage.name : string.Empty;
+        /// <summary>The stage's name in the game's language.</summary>
+        public string stageName => currentStage == null ? string.Empty
+            : GameResources.Localization.TryGetLocalizedString("map/" + type + "/" + stageIndex, out string name) ? name : currentStage.name;
 
         public void Enter(int stageIndex, int pathIndex, int nodeIndex)
         {

@@ -41,7 +41,9 @@ namespace Characters.Gear
         public bool lootable = true;
         public Character owner;
         public Level.DroppedGear dropped;
-        public string displayName;
+        /// <summary>Where its texts are keyed ("skull/Mage"); its name is the game's text of "/name" after it.</summary>
+        public string _keyBase;
+        public string displayName => GameResources.Localization.TryGetLocalizedString(_keyBase + "/name", out string text) ? text : name;
         public Sprite icon;
         public Sprite thumbnail;
         public string _description;
@@ -135,7 +137,7 @@ namespace Characters.Gear.Weapons
     public partial class SkillInfo : MonoBehaviour
     {
         public string key;
-        public string displayName;
+        public string displayName => GameResources.Localization.TryGetLocalizedString("skill/" + key + "/name", out string text) ? text : key;
         public bool hasAlways;
         public Characters.Actions.Action action;
         public string _description;
@@ -274,6 +276,7 @@ namespace Characters.Gear.Upgrades
 
 namespace Characters.Cooldowns
 {
+    [System.Serializable]
     public partial class CooldownSerializer
     {
         public enum Type
@@ -283,6 +286,7 @@ namespace Characters.Cooldowns
             Skill,
         }
 
+        [System.Serializable]
         public partial class Time
         {
             public float remainTime;

@@ -304,11 +304,13 @@ namespace Characters.Operations.Attack
             }
         }
 
-        /// <summary>The damage of the skull or character the operation belongs to; none for a copy without one.</summary>
+        /// <summary>A hit of the skull or character the operation belongs to: a value within its attack damage, times the
+        /// share of the strike beside the operation (a skull's blow); none for a copy without one.</summary>
         public static float DamageOf(CharacterOperation operation)
         {
             AttackDamage attack = operation.GetComponentInParent<AttackDamage>();
-            return attack != null ? attack.minAttackDamage : 0f;
+            Strike strike = operation.GetComponent<Strike>();
+            return attack != null ? UnityEngine.Random.Range(attack.minAttackDamage, attack.maxAttackDamage) * (strike != null ? strike._damageMultiplier : 1f) : 0f;
         }
 
         /// <summary>The stand-in's hit: the owner's attack on the target through the game's hit path.</summary>
