@@ -892,7 +892,13 @@ namespace DamageInsight.Codex
         /// <summary>Another player's run in the chosen language: the names it was sent with, whatever language they were in.</summary>
         private static RunRecord InYourLanguage(RunRecord r)
         {
-            foreach (RunGear g in r.Build) g.Name = AnyLanguage.Here(g.Name);
+            foreach (RunGear g in r.Build)
+            {
+                g.Name = AnyLanguage.Here(g.Name);
+                // A skull's skills, after the '|' of its Extra.
+                int cut = g.Extra.IndexOf('|');
+                if (cut >= 0) g.Extra = g.Extra.Substring(0, cut + 1) + AnyLanguage.Here(g.Extra.Substring(cut + 1));
+            }
             foreach (RunDamage d in r.Damage) d.Name = AnyLanguage.Here(d.Name);
             foreach (RunMap m in r.Maps) m.StageName = AnyLanguage.Here(m.StageName);
             foreach (RunEvent e in r.Events) { e.Name = AnyLanguage.Here(e.Name); e.OtherName = AnyLanguage.Here(e.OtherName); }
