@@ -98,35 +98,44 @@ namespace DamageInsight.Tests
             }
         }
 
-        [Theory]
-        [InlineData("Japanese", "", "ja")]
-        [InlineData("Chinese (Traditional)", "", "zh-Hant")]
-        [InlineData("Japanese", "ko", "ko")]
-        [InlineData("Klingon", "", "en")]
-        public void LanguageFollowsTheGameUnlessTheModSettingIsSet(string game, string own, string code)
+        [Fact]
+        public void TheModsEmptyLanguageFollowsTheGamesAndItsOwnSettingComesFirst()
         {
             var gameBefore = Data.GameData.Settings.language;
             var ownBefore = Plugin.Language.Value;
-            var changes = 0;
-            Action changed = () => changes++;
-            Loc.Changed += changed;
             try
             {
-                Assert.Equal("en", Loc.Current);
-                Data.GameData.Settings.language = game;
-                Plugin.Language.Value = own;
-                _program.Frames(1);
-                Assert.Equal(code, Loc.Current);
-                Assert.Equal(code == "en" ? 0 : 1, changes);
+                // The game set to Japanese, the mod's Language empty: the inventory's gear names (the game's) and the
+                // mod's numbers in their descriptions read in Japanese.
+                Data.GameData.Settings.language = "Japanese";
+                Plugin.Language.Value = "";
+                var screen = Inventory();
+                Assert.Contains("スカル", screen);
+                Assert.Contains("通常攻撃", screen);
+                Assert.DoesNotContain("Basic attack", screen);
+
+                // The mod's own setting comes first; a language the mod does not know is English.
+                Plugin.Language.Value = "ko";
+                Assert.Contains("기본 공격", Inventory());
+                Plugin.Language.Value = "";
+                Data.GameData.Settings.language = "Klingon";
+                Assert.Contains("Basic attack", Inventory());
             }
             finally
             {
                 Data.GameData.Settings.language = gameBefore;
                 Plugin.Language.Value = ownBefore;
                 _program.Frames(1);
-                Loc.Changed -= changed;
             }
             Assert.Equal("en", Loc.Current);
+        }
+
+        /// <summary>The inventory's screen, opened with its key and closed again.</summary>
+        string Inventory()
+        {
+            var screen = _program.Frames(2, "", "Tab");
+            _program.Frames(1, "Tab");
+            return screen;
         }
 
         [Theory]
