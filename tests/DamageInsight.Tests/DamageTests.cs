@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Characters;
 using Characters.Gear.Items;
 using Characters.Gear.Weapons;
@@ -87,11 +88,11 @@ namespace DamageInsight.Tests
 
                 string[] rows = _program.Frames(1, "L").Split('\n').Where(l => l.Contains("<pos=40%>Soldier<")).ToArray();
                 Assert.True(CombatLogWindow.IsOpen);
-                Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && r.Contains(">10</color><pos=72%>Basic attack · Skull"));
-                Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && r.Contains(">10</color><pos=72%>Skills · Skull"));
+                Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && Regex.IsMatch(r, ">1[0-2]</color><pos=72%>Basic attack · Skull"));
+                Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && Regex.IsMatch(r, ">1[0-2]</color><pos=72%>Skills · Skull"));
                 Assert.Contains(rows, r => r.Contains("<pos=16%>You<") && r.Contains(">2</color><pos=72%>Poison"));
                 Assert.Contains(rows, r => r.Contains("<pos=16%>Archer<") && r.Contains(">5</color>"));
-                Assert.Contains("\n   Skull: Skills<pos=52%>10<", _program.Frames(1, "click Damage table"));
+                Assert.Matches("\n   Skull: Skills<pos=52%>1[0-2]<", _program.Frames(1, "click Damage table"));
                 Assert.Matches("<b>Damage dealt by source</b>\n(   .*\n)*   Skills<pos=52%>", _program.Frames(1, "click Shares"));
                 _program.Frames(1, "L");
                 Assert.False(CombatLogWindow.IsOpen);

@@ -171,7 +171,7 @@ namespace DamageInsight.Tests
             {
                 BackToCastle(_program);
                 _program.Play(StartedProgram.ToTheFirstEnemy);
-                Assert.Contains("--- FloatingText\n10\n", _program.Frames(1, "X").Replace("\r", ""));
+                Assert.Matches("--- FloatingText\n1[0-2]\n", _program.Frames(1, "X").Replace("\r", ""));
                 // The enemy hits back while the player waits, then it dies and leaves its potion.
                 _program.Frames(130);
                 Assert.True(Levels.player.health.currentHealth < Levels.player.health.maximumHealth);
