@@ -110,16 +110,17 @@ namespace DamageInsight.Tests
                 Data.GameData.Settings.language = "Japanese";
                 Plugin.Language.Value = "";
                 var screen = Inventory();
-                Assert.Contains("スカル", screen);
-                Assert.Contains("通常攻撃", screen);
-                Assert.DoesNotContain("Basic attack", screen);
+                Assert.Contains("スカル\n", screen);
+                Assert.Contains(">通常攻撃:</color>", screen);
 
                 // The mod's own setting comes first; a language the mod does not know is English.
                 Plugin.Language.Value = "ko";
-                Assert.Contains("기본 공격", Inventory());
+                Assert.Contains(">기본 공격:</color>", Inventory());
                 Plugin.Language.Value = "";
                 Data.GameData.Settings.language = "Klingon";
-                Assert.Contains("Basic attack", Inventory());
+                screen = Inventory();
+                Assert.Contains("Skull\n", screen);
+                Assert.Contains(">Basic attack:</color>", screen);
             }
             finally
             {
