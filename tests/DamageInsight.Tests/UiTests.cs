@@ -214,7 +214,8 @@ namespace DamageInsight.Tests
                 Assert.Equal((RunResult.Ending, "enemy:Yggdrasil", 1.0), (run.Result, run.LastBossId, run.Number("bossKills")));
                 Assert.Contains(run.Events, e => e.Kind == "boss" && e.Id == "enemy:Yggdrasil");
                 var page = _program.Frames(4, "K", "click You", "click Runs", "click " + RunPages.Date(run.Started) + "  " + RunPages.ResultWord(run));
-                Assert.True(run.Number("totalDamage") >= 300);
+                // The two kills' health (300), each of the thirty-odd hits counted rounded.
+                Assert.InRange(run.Number("totalDamage"), 285, 315);
                 Assert.Contains("Damage dealt<pos=83%>" + RunPages.N(run.Number("totalDamage")), page);
                 Assert.True(run.Number("damageTaken") > 0);
                 Assert.Contains("Damage taken<pos=83%>" + run.Number("damageTaken"), page);
