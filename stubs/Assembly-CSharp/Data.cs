@@ -98,6 +98,7 @@ namespace Data
                 currency.balance = model.GetInt(currency.key, 0);
                 currency.income = model.GetInt(currency.incomeKey, 0);
             }
+            Settings.language = model.GetString("Settings/language") ?? "English";
         }
 
         /// <summary>The run in progress: where it is and the gear held (by name).</summary>
@@ -149,6 +150,7 @@ namespace Data
                     data.SetInt(currency.key, currency.balance);
                     data.SetInt(currency.incomeKey, currency.income);
                 }
+                data.SetString("Settings/language", Settings.language);
             }
 
             private (string, string[])[] Gear() => new[] { ("Save/weapon", weapons), ("Save/item", items), ("Save/essence", essences) };
@@ -297,6 +299,7 @@ namespace Data
             }
         }
 
+        /// <summary>The game's settings, kept in its save ("Settings/language": the language of its texts, English until set).</summary>
         public static partial class Settings
         {
             public static bool easyMode;
