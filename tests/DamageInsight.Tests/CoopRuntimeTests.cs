@@ -339,8 +339,9 @@ namespace DamageInsight.Tests
             start.Environment["STEAM_STANDIN_DIR"] = Path.Combine(pair.Dir, "steam");
             start.Environment["UNITY_STANDIN_URLS"] = "https://=http://127.0.0.1:9/";
             // The same draws in each pair's games each time, so the run's seed (drawn in the castle), its rooms and the
-            // bots' door picks are too: from this one, both bots pick the same door in the first room.
-            start.Environment["UNITY_STANDIN_SEED"] = "5";
+            // bots' door picks are too: from this one, both bots vote for the same door in the first room, and the boss
+            // dies with seconds to spare.
+            start.Environment["UNITY_STANDIN_SEED"] = "6";
             var process = Process.Start(start);
             process.OutputDataReceived += (s, e) => { };
             process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
