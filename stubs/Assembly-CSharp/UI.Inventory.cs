@@ -30,10 +30,10 @@ namespace UI.Inventory
             {
                 if (i == transform.childCount) new GameObject("Gear" + (i + 1)).AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(transform, false);
                 TMPro.TMP_Text text = transform.GetChild(i).GetComponent<TMPro.TMP_Text>();
-                text.text = i < gear.Count ? (gear[i].displayName ?? gear[i].name) + "\n" + gear[i].description : "";
+                text.text = i < gear.Count ? gear[i].displayName + "\n" + gear[i].description : "";
                 // A skull's skills and a quintessence's active, each with its description.
                 if (i < gear.Count && gear[i] is Characters.Gear.Weapons.Weapon skull)
-                    foreach (Characters.Gear.Weapons.SkillInfo skill in skull.currentSkills) text.text += "\n" + (skill.displayName ?? skill.key) + ": " + skill.description;
+                    foreach (Characters.Gear.Weapons.SkillInfo skill in skull.currentSkills) text.text += "\n" + skill.displayName + ": " + skill.description;
                 if (i < gear.Count && gear[i] is Characters.Gear.Quintessences.Quintessence essence) text.text += "\n" + essence.activeDescription;
             }
         }

@@ -48,11 +48,12 @@ namespace Characters
             currentHealth -= dealtDamage;
             // The run's counts: the damage the player deals and takes.
             Character player = Singletons.Singleton<Services.Service>.Instance?.levelManager?.player;
-            if (player != null && owner == player) Data.GameData.Progress.totalTakingDamage += (int)Math.Round(dealtDamage);
+            int counted = (int)Math.Round(dealtDamage);
+            if (player != null && owner == player) Data.GameData.Progress.totalTakingDamage += counted;
             else if (player != null && damage.attacker.character == player)
             {
-                Data.GameData.Progress.totalDamage += (int)Math.Round(dealtDamage);
-                Data.GameData.Progress.bestDamage = Math.Max(Data.GameData.Progress.bestDamage, (int)Math.Round(dealtDamage));
+                Data.GameData.Progress.totalDamage += counted;
+                Data.GameData.Progress.bestDamage = Math.Max(Data.GameData.Progress.bestDamage, counted);
             }
             Singletons.Singleton<Services.Service>.Instance?.floatingTextSpawner?.SpawnDamage(damage);
             onTookDamage?.Invoke(in original, in damage, dealtDamage);
