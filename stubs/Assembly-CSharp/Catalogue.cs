@@ -80,8 +80,7 @@ namespace StandIn
         {
             Characters.Actions.Motion skill = GameBoot.Act(null, skull.transform, Characters.Actions.Action.Type.Skill,
                 typeof(FireProjectile), typeof(Characters.Operations.Summon.SummonCharacter));
-            skill.action.cooldown = new Characters.Cooldowns.CooldownSerializer { type = Characters.Cooldowns.CooldownSerializer.Type.Skill };
-            skill.action.cooldown.time.cooldownTime = 5f;
+            skill.action.cooldown = new Characters.Cooldowns.CooldownSerializer { type = Characters.Cooldowns.CooldownSerializer.Type.Skill, _cooldownTime = 5f };
             skill.gameObject.AddComponent<Strike>();
             SkillInfo info = skill.gameObject.AddComponent<SkillInfo>();
             info.key = "PoisonShot";

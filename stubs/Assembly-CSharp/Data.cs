@@ -111,6 +111,8 @@ namespace Data
             public int chapterIndex;
             public int stageIndex;
             public int pathIndex;
+            public int nodeIndex;
+            public int weaponIndex;
             public string[] weapons = new string[2];
             public string[] items = new string[9];
             public string[] essences = new string[1];
@@ -129,6 +131,8 @@ namespace Data
                 chapterIndex = data.GetInt("Save/chapterIndex", 0);
                 stageIndex = data.GetInt("Save/stageIndex", 0);
                 pathIndex = data.GetInt("Save/pathIndex", 0);
+                nodeIndex = data.GetInt("Save/nodeIndex", 0);
+                weaponIndex = data.GetInt("Save/weaponIndex", 0);
                 foreach (var (key, names) in Gear())
                     for (int i = 0; i < names.Length; i++) names[i] = data.GetString(key + i);
                 foreach (FieldInfo count in Progress.runCounts) count.SetValue(null, data.GetInt("Progress/" + count.Name, 0));
@@ -142,6 +146,8 @@ namespace Data
                 data.SetInt("Save/chapterIndex", chapterIndex);
                 data.SetInt("Save/stageIndex", stageIndex);
                 data.SetInt("Save/pathIndex", pathIndex);
+                data.SetInt("Save/nodeIndex", nodeIndex);
+                data.SetInt("Save/weaponIndex", weaponIndex);
                 foreach (var (key, names) in Gear())
                     for (int i = 0; i < names.Length; i++) data.SetString(key + i, names[i] ?? "");
                 foreach (FieldInfo count in Progress.runCounts) data.SetInt("Progress/" + count.Name, (int)count.GetValue(null));

@@ -322,7 +322,6 @@ namespace StandIn
             hud._weaponInventory = player.playerComponents.inventory.weapon;
             hud._changeWeaponCooldown = Child<UnityEngine.UI.Image>(hud.transform, "ChangeWeaponCooldown");
             hud._skills = new[] { SkillIcon(hud.transform, "Skill1"), SkillIcon(hud.transform, "Skill2") };
-            hud._skills[0].cooldown = player.playerComponents.inventory.weapon.current.currentSkills[0].action.cooldown;
             hud.bossHealthBar = Child<BossHealthbarController>(hud.transform, "BossHealthBar");
             hud.darkEnemyHealthBar = Child<global::UI.Hud.DarkEnemyHealthbarController>(hud.transform, "DarkEnemyHealthBar");
             manager.itemSelect._itemInventory = player.playerComponents.inventory.item;

@@ -70,12 +70,12 @@ namespace Level
     {
         public (PathNode, PathNode)[] _path;
 
-        /// <summary>The stage's rooms: in chapter 1 a fight and a choice of two quiet rooms; in chapter 2 its boss.</summary>
+        /// <summary>The stage's rooms: in chapter 1 a fight and a choice of two quiet rooms; in chapter 2 its boss, whose reward is an item.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void GeneratePath()
         {
             _path = LevelManager.LastChapter(Singletons.Singleton<Services.Service>.Instance.levelManager.currentChapter.type)
-                ? new[] { (new PathNode(null, MapReward.Type.None, Gate.Type.Boss), new PathNode(null, MapReward.Type.None, Gate.Type.Boss)) }
+                ? new[] { (new PathNode(null, MapReward.Type.Item, Gate.Type.Boss), new PathNode(null, MapReward.Type.Item, Gate.Type.Boss)) }
                 : new[]
                 {
                     (new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT), new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT)),

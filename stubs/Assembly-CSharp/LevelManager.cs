@@ -64,7 +64,7 @@ namespace Level
                 return;
             }
             RestoreGear(save);
-            Load((Chapter.Type)save.chapterIndex, save.pathIndex);
+            Load((Chapter.Type)save.chapterIndex, save.pathIndex, (NodeIndex)save.nodeIndex);
         }
 
         /// <summary>Loads a chapter: the castle (where the player stands up again at full health), or a run's chapter, whose stage makes
@@ -72,10 +72,10 @@ namespace Level
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Load(Chapter.Type chapter)
         {
-            Load(chapter, 0);
+            Load(chapter, 0, NodeIndex.Node1);
         }
 
-        private void Load(Chapter.Type chapter, int pathIndex)
+        private void Load(Chapter.Type chapter, int pathIndex, NodeIndex nodeIndex)
         {
             if (currentChapter == null) currentChapter = ScriptableObject.CreateInstance<Chapter>();
             currentChapter.type = chapter;
@@ -112,7 +112,7 @@ namespace Level
                 stage.GeneratePath();
                 currentChapter.stages = new IStageInfo[] { stage };
                 currentChapter.currentStage = stage;
-                LoadRoom(pathIndex, NodeIndex.Node1);
+                LoadRoom(pathIndex, nodeIndex);
             }
             InvokeOnMapChanged();
         }
@@ -136,6 +136,8 @@ namespace Level
         private void LoadRoom(int pathIndex, NodeIndex nodeIndex)
         {
             currentChapter.Enter(currentChapter.stageIndex, pathIndex, (int)nodeIndex);
+            // The room's draws follow from the run's seed and the room's place, so a continued run's room holds what it held.
+            UnityEngine.Random.InitState(GameData.Save.instance.randomSeed + (int)currentChapter.type * 64 + pathIndex * 2 + (int)nodeIndex);
             Map map = NewMap("Room " + (pathIndex + 1));
             (PathNode, PathNode)[] path = ((StageInfo)currentChapter.currentStage)._path;
             PathNode node = nodeIndex == NodeIndex.Node1 ? path[pathIndex].Item1 : path[pathIndex].Item2;
@@ -148,7 +150,7 @@ namespace Level
                 map._gate1 = Door(map, NodeIndex.Node1, 24f);
                 map._gate2 = Door(map, NodeIndex.Node2, 28f);
                 if (pathIndex + 1 < path.Length) map.SetExits(path[pathIndex + 1].Item1, path[pathIndex + 1].Item2);
-                else map.SetExits(new PathNode(null, MapReward.Type.None, Gate.Type.Boss), new PathNode(null, MapReward.Type.None, Gate.Type.Boss));
+                else map.SetExits(new PathNode(null, MapReward.Type.Item, Gate.Type.Boss), new PathNode(null, MapReward.Type.Item, Gate.Type.Boss));
                 map._gate1.activated = map._gate2.activated = !fight;
             }
             else

@@ -51,7 +51,9 @@ namespace Level
                 save.chapterIndex = (int)type;
                 save.stageIndex = currentChapter.stageIndex;
                 save.pathIndex = currentChapter.currentStage != null ? currentChapter.currentStage.pathIndex : 0;
+                save.nodeIndex = currentChapter.currentStage != null ? (int)currentChapter.currentStage.nodeIndex : 0;
                 Inventory inventory = player.playerComponents.inventory;
+                save.weaponIndex = inventory.weapon.currentIndex;
                 Names(save.weapons, inventory.weapon.weapons);
                 Names(save.items, inventory.item.items);
                 Names(save.essences, inventory.quintessence.items);
@@ -65,7 +67,7 @@ namespace Level
             for (int i = 0; i < names.Length; i++) names[i] = i < gear.Count && gear[i] != null ? gear[i].name.Replace("(Clone)", "").Trim() : "";
         }
 
-        /// <summary>The saved run's gear, from the catalogue, in the player's hands.</summary>
+        /// <summary>The saved run's gear, from the catalogue, in the player's hands, with its skull in hand.</summary>
         public void RestoreGear(GameData.Save save)
         {
             Inventory inventory = player.playerComponents.inventory;
@@ -77,6 +79,7 @@ namespace Level
                 if (Spawn(catalogue.items, name) is Item item) Equip(item, inventory.item.items.Count);
             for (int i = 0; i < save.essences.Length; i++)
                 if (Spawn(catalogue.essences, save.essences[i]) is Quintessence essence) Equip(essence, i);
+            inventory.weapon.ChangeWeapon(inventory.weapon.weapons[save.weaponIndex] != null ? save.weaponIndex : 0);
         }
 
         private static Characters.Gear.Gear Spawn<T>(List<T> references, string name) where T : GearReference

@@ -24,9 +24,12 @@ namespace UI.Hud
         public BossHealthbarController bossHealthBar;
         public DarkEnemyHealthbarController darkEnemyHealthBar;
 
+        /// <summary>The skill icon shows the cooldown of the skill of the skull in hand.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Update()
         {
+            if (_skills.Length > 0 && _weaponInventory != null)
+                _skills[0].cooldown = _weaponInventory.current != null && _weaponInventory.current.currentSkills.Count > 0 ? _weaponInventory.current.currentSkills[0].action.cooldown : null;
         }
     }
 }

@@ -113,13 +113,11 @@ namespace DamageInsight.Tests
             try
             {
                 (Plugin.RewardsEnabled.Value, Plugin.RewardsActivations.Value) = (true, true);
-                // A Fairy Tale item held in the run; the room's item (each carries Fairy Tale) brings it to its last step.
-                var ring = (Characters.Gear.Items.Item)GameResources.GearResource.instance.items.Single(r => r.name == "BoneRing").asset;
+                // The item room's item and the boss's (each carries Fairy Tale) bring it to its last step.
                 PlayTests.ClearFirstRoom(_program);
-                Levels.Equip(UnityEngine.Object.Instantiate(ring), 0);
                 PlayTests.ToItemRoom(_program);
                 _program.Play(new[] { "F" }.Concat(StartedProgram.ToTheBoss.Skip(4)).ToArray());
-                _program.Play(StartedProgram.Repeat(20, "X").Concat(StartedProgram.TheExit).ToArray());
+                _program.Play(StartedProgram.Repeat(20, "X").Concat(new[] { "F", "" }).Concat(StartedProgram.TheExit).ToArray());
                 Assert.Equal(held + 1, RewardStore.Activations);
 
                 // The result closed: the next run, which begins with the starting skull alone; the page's link uses it on the

@@ -300,8 +300,14 @@ namespace Characters.Cooldowns
         }
 
         public Type type;
-        public Time time = new Time();
+        /// <summary>The cooldown's seconds, as the gear's settings hold them.</summary>
+        public float _cooldownTime;
         public int stacks;
+        [System.NonSerialized]
+        private Time _running;
+
+        /// <summary>The cooldown as it runs, made from the settings' seconds when first asked for.</summary>
+        public Time time => _running ?? (_running = new Time { cooldownTime = _cooldownTime });
 
         public double remainPercent => time == null || time.cooldownTime <= 0 ? 0.0 : time.remainTime / time.cooldownTime;
     }

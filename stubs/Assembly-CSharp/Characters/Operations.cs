@@ -313,11 +313,12 @@ namespace Characters.Operations.Attack
             return attack != null ? UnityEngine.Random.Range(attack.minAttackDamage, attack.maxAttackDamage) * (strike != null ? strike._damageMultiplier : 1f) : 0f;
         }
 
-        /// <summary>The stand-in's hit: the owner's attack on the target through the game's hit path.</summary>
+        /// <summary>The stand-in's hit: the owner's attack on the target through the game's hit path, times the owner's
+        /// physical attack stat.</summary>
         public static bool Hit(Character owner, Character target, double amount, Damage.MotionType motionType, Damage.AttackType attackType)
         {
             var damage = new Damage(owner, amount, target.transform.position, Damage.Attribute.Physical, attackType, motionType,
-                1.0, 0f, 0.0, 1.0, 1.0, false, false, 0.0, 0.0, 0, null, 1.0);
+                owner.stat != null ? owner.stat.GetFinal(Stat.Kind.PhysicalAttackDamage) : 1.0, 0f, 0.0, 1.0, 1.0, false, false, 0.0, 0.0, 0, null, 1.0);
             return owner.TryAttackCharacter(target.GetComponent<Target>(), ref damage);
         }
     }
