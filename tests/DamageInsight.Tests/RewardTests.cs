@@ -117,7 +117,7 @@ namespace DamageInsight.Tests
                 PlayTests.ClearFirstRoom(_program);
                 PlayTests.ToItemRoom(_program);
                 _program.Play(new[] { "F" }.Concat(StartedProgram.ToTheBoss.Skip(4)).ToArray());
-                _program.Play(StartedProgram.Repeat(20, "X").Concat(new[] { "F", "" }).Concat(StartedProgram.TheExit).ToArray());
+                _program.Play(StartedProgram.Repeat(20, "X").Append("F").Concat(StartedProgram.Repeat(30)).Concat(StartedProgram.TheExit).ToArray());
                 Assert.Equal(held + 1, RewardStore.Activations);
 
                 // The result closed: the next run, which begins with the starting skull alone; the page's link uses it on the
