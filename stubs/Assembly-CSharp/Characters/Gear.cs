@@ -309,6 +309,6 @@ namespace Characters.Cooldowns
         /// <summary>The cooldown as it runs, made from the settings' seconds when first asked for.</summary>
         public Time time => _running ?? (_running = new Time { cooldownTime = _cooldownTime });
 
-        public double remainPercent => time == null || time.cooldownTime <= 0 ? 0.0 : time.remainTime / time.cooldownTime;
+        public double remainPercent => time.cooldownTime <= 0 ? 0.0 : time.remainTime / time.cooldownTime;
     }
 }
