@@ -62,10 +62,11 @@ namespace DamageInsight.Coop
             // A kept board is taken over at most once; a board from a different run, or from no
             // run at all, is dropped here rather than left for a later game.
             s_kept = null;
-            // A board built where no run is in progress (seed 0) takes nothing over, even when the
-            // kept one has numbers.
-            if (kept != null && _seed != 0 && kept._seed == _seed)
+            // A board built where no run is in progress (seed 0) takes the kept one over, together
+            // with the seed of its run.
+            if (kept != null && (_seed == 0 || kept._seed == _seed))
             {
+                _seed = kept._seed;
                 _run = kept._run;
                 _room = kept._room;
                 _roomIndex = kept._roomIndex;
