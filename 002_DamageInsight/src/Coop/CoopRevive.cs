@@ -127,9 +127,8 @@ namespace DamageInsight.Coop
         public void Dispose()
         {
             // Only cleared if no newer instance has taken its place.
-            if (ReferenceEquals(Current, this)) { Current = null; }
-            // Every character reads as up again once this instance is gone.
-            CoopTargeting.IsDown = _ => false;
+            // Every character reads as up again once this instance is gone, unless a newer one already answers.
+            if (ReferenceEquals(Current, this)) { Current = null; CoopTargeting.IsDown = _ => false; }
             Notice("");
             _ring.Destroy();
             int local = _session.LocalSlot;
@@ -241,16 +240,6 @@ namespace DamageInsight.Coop
 
             Characters.Character me = LocalPlayer;
             int local = _session.LocalSlot;
-            AdoptPendingDown(me, local);
-            if (InCastle())
-            {
-                // in the safe room nobody stays down.
-                for (int slot = 0; slot < 4; slot++) { if (_down[slot]) { SetDown(slot, false, false); } }
-            }
-            // Cleared every tick; LocalHold sets it again only while a target is in reach or being
-            // held.
-            _ring.PromptSlot = -1;
-
             // a new window of the same game: the players are new, so nobody is down, and the run is not over any more.
             if (me != _player)
             {
@@ -260,6 +249,15 @@ namespace DamageInsight.Coop
                 if (IsDown(local)) { SetDown(local, false, false); }
                 _watching = null;
             }
+            AdoptPendingDown(me, local);
+            if (InCastle())
+            {
+                // in the safe room nobody stays down.
+                for (int slot = 0; slot < 4; slot++) { if (_down[slot]) { SetDown(slot, false, false); } }
+            }
+            // Cleared every tick; LocalHold sets it again only while a target is in reach or being
+            // held.
+            _ring.PromptSlot = -1;
             // the hold after being back up: no hit so early may put the player straight down again.
             if (_graceUntil > 0d && now > _graceUntil && me != null) { _graceUntil = 0d; me.invulnerable.Detach(BlockKey); }
 
