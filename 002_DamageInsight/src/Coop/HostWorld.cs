@@ -101,6 +101,9 @@ namespace DamageInsight.Coop
             var key = string.Join("|", names);
             if (key == _sentKey)
                 return;
+            // The key is recorded only when everyone is sent the set, so a join does not
+            // hide a change from the other peers.
+            _sentKey = key;
             // The host's own slot is skipped so it never sends to itself.
             foreach (var player in _session.Roster)
                 if (player.Slot != _session.LocalSlot)
@@ -112,9 +115,6 @@ namespace DamageInsight.Coop
 
         void Send(int slot, List<string> names)
         {
-            // The key is recorded on every send, a join included, so Tick does not send an
-            // unchanged set again.
-            _sentKey = string.Join("|", names);
             _writer.Reset();
             HostWorldMessages.Write(_writer, names);
             _session.Send(slot, MessageType.HostWorld, _writer, Delivery.Reliable);
