@@ -115,6 +115,21 @@ namespace DamageInsight.Tests
             host.Leave();
         }
 
+        [Fact]
+        public void AHostAndAGuestOnAnIPv6AddressMeetOverUdp()
+        {
+            using var host = UdpTransport.Host(new UdpTransportOptions { Address = "::1", Port = 0 });
+            using var guest = UdpTransport.Join(new UdpTransportOptions { Address = "::1", Port = host.BoundPort });
+            var heard = new Heard();
+            for (var i = 0; i < 500 && guest.State != UdpState.Connected; i++)
+            {
+                host.Poll(heard);
+                guest.Poll(heard);
+                Thread.Sleep(2);
+            }
+            Assert.Equal(UdpState.Connected, guest.State);
+        }
+
         // ---- What these rest on ----
 
         sealed class Heard : ITransportListener

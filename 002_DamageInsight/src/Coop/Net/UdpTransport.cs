@@ -262,7 +262,7 @@ namespace DamageInsight.Coop.Net
             // Caps one Poll's reading so a flood cannot keep it here indefinitely.
             for (var i = 0; i < 10000; i++) // a backstop; Available is the real limit
             {
-                EndPoint from = _anyEndPoint;
+                EndPoint from = _socket.AddressFamily == AddressFamily.InterNetworkV6 ? new IPEndPoint(IPAddress.IPv6Any, 0) : _anyEndPoint;
                 int n;
                 try
                 {
