@@ -138,13 +138,14 @@ namespace DamageInsight.Tests
         public void AnEnemysGoldAndPotionDroppedOnTheHostAreTheGuestsAsTheSharedLootSays()
         {
             var pair = _pairs.Autorun;
-            // The host sends the first room's enemy's gold and healing orb; the guest swallows its own copy's gold,
-            // takes the host's into its wallet and has the orb laid in its room.
+            // The host sends the first room's enemy's gold and healing orb; the guest swallows its own copy's gold and
+            // orb, takes the host's gold into its wallet and has the host's orb laid in its room.
             Assert.Contains(pair.HostTrace, l => l.Kind == "loot-sent" && l.What == "Gold of Soldier (Soldier)");
             Assert.Contains(pair.HostTrace, l => l.Kind == "loot-sent" && l.What == "healing orb 0 of Soldier (Soldier)");
             Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-got" && l.What == "Gold");
             Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-got" && l.What == "healing orb 0");
             Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-skipped" && l.What == "Gold of Soldier (Soldier)");
+            Assert.Contains(pair.GuestTrace, l => l.Kind == "loot-skipped" && l.What == "a healing orb of Soldier (Soldier)");
             Assert.Contains(pair.GuestTrace, l => l.Kind == "wallet" && !l.What.StartsWith("gold 0,", StringComparison.Ordinal));
             // The guest's player presses F by the orb: what the enemy took of its health in that room comes back, seen
             // between two of its hits (the enemy's copy on the guest may strike once more after the orb) or as it enters

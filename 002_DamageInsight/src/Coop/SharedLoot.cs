@@ -144,15 +144,15 @@ namespace DamageInsight.Coop
             }
         }
 
-        private void OnPotion(Potion potion, Vector3 position)
+        private bool OnPotion(Potion potion, Vector3 position)
         {
-            if (!Active || _source != Source.Enemy || potion == null) return;
+            if (!Active || _source != Source.Enemy || potion == null) return true;
             uint room = CoopWorld.CurrentRoom();
 
             if (!_session.IsHost)
             {
-                CoopTrace.Write("loot-own", room, -1, null, "a healing orb of " + _from + " (a synced enemy that died here by itself)", double.NaN, double.NaN, double.NaN, -1);
-                return;
+                CoopTrace.Write("loot-skipped", room, -1, null, "a healing orb of " + _from, double.NaN, double.NaN, double.NaN, -1);
+                return false;
             }
 
             var common = GameResources.CommonResource.instance;
@@ -163,6 +163,7 @@ namespace DamageInsight.Coop
             var message = LootMessage.OfPotion(room, position.x - origin.x, position.y - origin.y, size);
             Send(message, -1);
             CoopTrace.Write("loot-sent", room, -1, null, "healing orb " + size + " of " + _from, double.NaN, double.NaN, double.NaN, -1);
+            return true;
         }
 
         private void EnemyBegins(Character enemy)
@@ -474,10 +475,10 @@ namespace DamageInsight.Coop
         [HarmonyLib.HarmonyPatch(typeof(LevelManager), nameof(LevelManager.DropPotion), new Type[] { typeof(Potion), typeof(Vector3) })]
         public static class PotionDropped
         {
-            private static void Prefix(Potion potion, Vector3 position)
+            private static bool Prefix(Potion potion, Vector3 position)
             {
-                try { Current?.OnPotion(potion, position); }
-                catch (Exception e) { Report("a healing orb", e); }
+                try { return Current == null || Current.OnPotion(potion, position); }
+                catch (Exception e) { Report("a healing orb", e); return true; }
             }
         }
 
