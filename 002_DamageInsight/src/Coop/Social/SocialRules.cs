@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace DamageInsight.Coop.Social
 {
@@ -113,7 +114,8 @@ namespace DamageInsight.Coop.Social
         public static string NoTags(string text)
         {
             // A name cannot close the block itself.
-            return "<noparse>" + (text ?? "").Replace("</noparse>", "</ noparse>") + "</noparse>";
+            return "<noparse>" + Regex.Replace(text ?? "", "</noparse>", "</ noparse>",
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant) + "</noparse>";
         }
 
         /// <summary>
