@@ -106,7 +106,7 @@ namespace DamageInsight.Coop
                 if (owner == null) owner = LocalPlayer;
                 // Only this owner's active head counts; heads thrown by other players never affect
                 // the result.
-                __result = NewestOf(owner) != null;
+                __result = NewestOf(owner) == null;
                 return false;
             }
         }
