@@ -89,7 +89,8 @@ namespace DamageInsight.Coop.Testing
 				// All three fields must exist before any patch goes in.
 				if (type == null || Array.Exists(PathFields, f => AccessTools.Field(type, f) == null))
 				{
-					Fail(SaveSystemType + " or its path fields were not found (a game update?)");
+					_installed = false;
+					Block(harmony, SaveSystemType + " or its path fields were not found (a game update?)");
 					return;
 				}
 				PatchRegistry.Result applied = PatchRegistry.Apply(harmony, typeof(SaveIsolationPatches));
@@ -102,7 +103,7 @@ namespace DamageInsight.Coop.Testing
 				// system.
 				Problem = "the game's save system hasn't started yet";
 			}
-			catch (Exception e) { Fail("setting up the save redirect failed: " + e.Message); }
+			catch (Exception e) { _installed = false; Block(harmony, "setting up the save redirect failed: " + e.Message); }
 		}
 
 		/// <summary>A second copy that can't reach its own folder writes NOTHING.</summary>
