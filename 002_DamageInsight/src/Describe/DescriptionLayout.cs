@@ -123,7 +123,7 @@ namespace DamageInsight.Describe
                 // Compact mode leaves out a transformed body's skills.
                 if (!Compact)
                 {
-                    foreach (Section skill in body.Sections.Where(sec => sec.Kind == "Skill" && sec.HasHits))
+                    foreach (Section skill in body.Sections.Where(sec => sec.Kind == "Skill" && sec.HasHits).GroupBy(sec => sec.Key).Select(g => g.First()))
                         lines.Add(Part(body, "Skill", SkillName(skill.Key), skill.Key, stats));
                 }
             }
