@@ -16,7 +16,7 @@ namespace DamageInsight.Describe {
 
         // What is not a name: "Buddy" and "Variant", the "(Parent)" marker, stance words
         // and the number after "Bomb".
-        private static readonly Regex Noise = new Regex(@"\bBuddy|\s+Variant\b|\(Parent\)|\s+(Stand|Kneel|Creeping|Low|High)\b|(?<=Bomb)\d+$");
+        private static readonly Regex Noise = new Regex(@"\bBuddy|\s+Variant\b|\(Parent\)|\s+(Stand|Kneel|Creeping|Low|High)\b|\s+(Prepare\s*For\s*Battle|Ready\s*To\s*Shoot)\b|(?<=Bomb)\d+$");
 
         /// <summary>
         /// Keys must match the cleaned prefab name exactly, spelling and case included, since the

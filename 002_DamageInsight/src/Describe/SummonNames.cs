@@ -31,7 +31,7 @@ public static class SummonNames {
 
     // Номер после «Bomb» срезается только в конце имени.
     static readonly Regex Noise = new Regex(
-        @"\bBuddy|\s+Variant\b|\(Parent\)|\s+(Stand|Kneel|Creeping|Low|High)\b|(?<=Bomb)\d+$");
+        @"\bBuddy|\s+Variant\b|\(Parent\)|\s+(Stand|Kneel|Creeping|Low|High)\b|\s+(Prepare\s*For\s*Battle|Ready\s*To\s*Shoot)\b|(?<=Bomb)\d+$");
 
     /// <summary>
     /// Keys must equal the cleaned name exactly and are case-sensitive.
