@@ -125,6 +125,7 @@ public static class BuildDiff
     // A step is filed the first time it is reached for the run. It has no undo.
     private static void Inscriptions(BuildSnapshot after, int t, Dictionary<string, int>? maxSteps, List<RunEvent> events)
     {
+        maxSteps ??= new Dictionary<string, int>();
         // Keys are ordered ordinally for a stable event order.
         foreach (var kv in after.Inscriptions.OrderBy(p => p.Key, StringComparer.Ordinal))
         {
