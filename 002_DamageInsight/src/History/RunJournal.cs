@@ -795,9 +795,9 @@ namespace DamageInsight.History
             var level = Singletons.Singleton<Services.Service>.Instance?.levelManager;
             var player = level?.player;
 
-            // The final build diff is taken only after the settle time and when the player can
-            // still be read. Otherwise the build kept is the last one seen by Tick.
-            if (player != null && Time.unscaledTime >= _settleUntil)
+            // The final build diff is taken only for a win or a death, after the settle time and
+            // when the player can still be read. Otherwise the build kept is the last one seen by Tick.
+            if (result != RunResult.Abandoned && player != null && Time.unscaledTime >= _settleUntil)
             {
                 var build = Snapshot(player);
                 if (_last != null)
