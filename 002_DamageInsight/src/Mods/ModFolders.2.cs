@@ -241,7 +241,7 @@ namespace DamageInsight.Mods
                 var path = mod.Dlls[i];
                 // Skips DLLs already in the wanted state: an enabled one ends in .dll, a disabled
                 // one in .dll.old.
-                if (path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) != enabled) continue;
+                if (path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) == enabled) continue;
 
                 // Re-enabling strips the ".old" suffix (4 characters): "Mod.dll.old" becomes
                 // "Mod.dll".
