@@ -338,6 +338,14 @@ namespace DamageInsight.Mods
                     mod.Removed = true;
                 }
             }
+            // Loose dlls that Scan joined to the plugin folder are moved singly as well.
+            if (mod.Folder.Length > 0)
+            {
+                string pluginsRoot = Path.GetDirectoryName(mod.Folder);
+                foreach (string dll in mod.Dlls.Where(d => File.Exists(d)
+                    && string.Equals(Path.GetDirectoryName(d), pluginsRoot, StringComparison.OrdinalIgnoreCase)).ToList())
+                    MoveOrMark(dll, Path.Combine(backup, BackupName(mod.Id, "plugins") + "_" + Path.GetFileName(dll)));
+            }
         }
 
         private static void MoveOrMark(string file, string target)
