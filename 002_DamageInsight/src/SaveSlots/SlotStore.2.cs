@@ -86,7 +86,7 @@ namespace DamageInsight.SaveSlots
 
         private static void Save()
         {
-            Directory.CreateDirectory(Folder);
+            if (Folder.Length > 0) Directory.CreateDirectory(Folder);
             var sb = new StringBuilder();
             sb.Append("{\n  \"active\": " + Active + ",\n  \"lastPlayed\": {");
             bool first = true;

@@ -72,7 +72,7 @@ namespace DamageInsight.SaveSlots
         /// <summary>Writes the state file.</summary>
         private static void Save()
         {
-            Directory.CreateDirectory(Folder);
+            if (Folder.Length > 0) Directory.CreateDirectory(Folder);
             var sb = new StringBuilder();
             sb.Append("{\n  \"active\": ").Append(Active).Append(",\n  \"lastPlayed\": {");
             bool first = true;
