@@ -6,7 +6,7 @@ using Runnables;
 namespace DamageInsight.Coop
 {
     /// <summary>
-    /// Ascension (Dark Mirror) as a co-op shared setting (audit step 33). The game keeps one
+    /// Ascension (Dark Mirror) as a co-op shared setting. The game keeps one
     /// hardmode level per save file (<see cref="GameData.HardmodeProgress"/>, persisted by a key
     /// the consumables already ride), so a client whose own save sits at another level would play
     /// the host's run with a castle rule it never picked - and <c>SaveAll</c> runs on its own

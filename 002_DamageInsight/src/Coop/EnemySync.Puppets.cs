@@ -514,8 +514,9 @@ namespace DamageInsight.Coop
                     float speed = Math.Abs(pose.Velocity.X);
                     animator.grounded = grounded;
                     animator.walk = (pose.Flags & EnemyFlags.Walking) != 0;
+                    // Animation speed is a quarter of ground speed, as for a teammate's copy (RemoteAvatar).
                     animator.movementSpeed =
-                        Math.Max(speed, animator.walk ? 1f : 0f) * FinishWindow;
+                        Math.Max(speed, animator.walk ? 1f : 0f) * 0.25f;
                     animator.ySpeed = grounded ? 0f : pose.Velocity.Y;
                 }
 
