@@ -345,7 +345,7 @@ namespace DamageInsight.Coop
             if (CoopTrace.On && _map != null)
             {
                 CoopTrace.Write("kill-counted", _room,
-                    _ids.TryGetValue(enemy, out var id) ? (int)id : -1, CoopTrace.NameOf(enemy));
+                    _ids.TryGetValue(enemy, out var id) ? id : -1, CoopTrace.NameOf(enemy));
             }
         }
 

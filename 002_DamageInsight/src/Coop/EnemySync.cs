@@ -249,7 +249,7 @@ namespace DamageInsight.Coop
                 return;
             }
             // The host's level picks the constructor; a level past the end uses the last one.
-            var constructor = constructors[Math.Min((int)e.Extra, constructors.Length - 1)];
+            var constructor = constructors[Math.Min(e.Extra, constructors.Length - 1)];
             var names = (e.ActionPath ?? "").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
             if (!constructor.Provide(enemy))
             {

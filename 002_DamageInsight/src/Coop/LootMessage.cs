@@ -200,7 +200,7 @@ namespace DamageInsight.Coop
             var currency = r.ReadByte();
             // The clamp comes before the int cast: 4,000,000,000 as uint would turn negative as an
             // int, but it becomes 1,000,000 here.
-            var amount = Math.Min(r.ReadVarUInt32(), (uint)LootDrop.MaxAmount);
+            var amount = Math.Min(r.ReadVarUInt32(), LootDrop.MaxAmount);
             // A count of 0 on the wire becomes 1 in the constructor.
             var count = r.ReadByte();
             return new LootDrop(currency, (int)amount, count);

@@ -550,7 +550,7 @@ namespace DamageInsight.Coop
         internal static byte PackProgress(float progress)
         {
             if (progress < 0f || float.IsNaN(progress))
-                return (byte)HoldEnded;
+                return HoldEnded;
             // Progress travels as one byte: 0.5 packs to 125 and 1.7 clamps to 250; a negative or
             // NaN progress packs to 255, the hold-ended marker.
             return (byte)Math.Min(ProgressSteps,

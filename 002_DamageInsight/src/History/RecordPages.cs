@@ -226,7 +226,7 @@ namespace DamageInsight.History
                 {
                     (Loc.T("Heals missed"), RunPages.N(records.HealsMissed)),
                     (Loc.T("Health missed"), RunPages.N(records.HealthMissed)),
-                    (Loc.T("Per run"), (records.HealsMissed / (double)records.RunsWithHeals).ToString("0.0", CultureInfo.InvariantCulture)),
+                    (Loc.T("Per run"), (records.HealsMissed / records.RunsWithHeals).ToString("0.0", CultureInfo.InvariantCulture)),
                     (Loc.T("Health per run"), RunPages.N(records.HealthMissed / records.RunsWithHeals))
                 });
                 sb.Append("<color=" + Dim + ">" + Loc.F("Small Healing Orbs left on a map while you weren't at full health (counted since 0.14, {0} runs).", records.RunsWithHeals) + "</color>\n");
