@@ -292,10 +292,10 @@ namespace DamageInsight.Coop
         private void SendRunStart(Chapter.Type chapter)
         {
             _writer.Reset();
-            int ayu = GameData.HardmodeProgress.hardmodeLevel;
-            WorldMessages.WriteRunStart(_writer, Seed, (int)chapter, ayu);
+            int darkMirrorLevel = GameData.HardmodeProgress.hardmodeLevel;
+            WorldMessages.WriteRunStart(_writer, Seed, (int)chapter, darkMirrorLevel);
             _session.Broadcast(MessageType.RunStart, _writer, Delivery.Reliable);
-            Plugin.Log.LogInfo($"[Coop] run start sent: {chapter}, seed {Seed}" + (DarkMirrorLevel.IsRunChapter((int)chapter) ? $", Dark Mirror level {ayu}" : ""));
+            Plugin.Log.LogInfo($"[Coop] run start sent: {chapter}, seed {Seed}" + (DarkMirrorLevel.IsRunChapter((int)chapter) ? $", Dark Mirror level {darkMirrorLevel}" : ""));
             CoopTrace.Write("run-start", 0, -1, null, chapter + " seed " + Seed);
         }
 
