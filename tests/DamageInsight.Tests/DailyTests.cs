@@ -227,7 +227,7 @@ namespace DamageInsight.Tests
                     // F5 twice goes back to the title, whose start would continue the saved run: it is refused.
                     _program.Frames(1, "F5");
                     _program.Frames(1, "F5");
-                    Assert.True(Until(_program, () => !RoomRestart.Continuing && Levels.player != null));
+                    Assert.True(Until(_program, () => !RoomRestart.Restarting && Levels.player != null));
                     Assert.Equal(("ended", "abandoned"), (t.State, t.Result));
                     Assert.Equal(Level.Chapter.Type.Castle, Levels.currentChapter.type);
                     Assert.False(Data.GameData.Save.instance.hasSave);

@@ -203,10 +203,10 @@ namespace DamageInsight.Tests
                 // What changes later in the room is undone by F5, F5.
                 _program.Play(StartedProgram.Repeat(5, "RightArrow"));
                 _program.Frames(1, "F5");
-                Assert.False(RoomRestart.Continuing);
+                Assert.False(RoomRestart.Restarting);
                 _program.Frames(1, "F5");
-                Assert.True(RoomRestart.Continuing);
-                Assert.True(DailyTests.Until(_program, () => !RoomRestart.Continuing));
+                Assert.True(RoomRestart.Restarting);
+                Assert.True(DailyTests.Until(_program, () => !RoomRestart.Restarting));
                 Assert.Equal(Chapter.Type.Chapter2, Levels.currentChapter.type);
                 Assert.Equal(0, Levels.currentChapter.currentStage.pathIndex);
                 Assert.Equal(0f, Levels.player.transform.position.x);

@@ -58,7 +58,7 @@ namespace DamageInsight.Tests
                 DailyTests.Kill((Key)10077);
                 Assert.Equal(wallet + Plugin.RewardsQuestGold.Value, Data.GameData.Currency.gold.balance);
                 Assert.Equal(0, RewardStore.Quest(id).Kills);
-                var paid = (before.ForBest + 1, before.DarkQuartz + Plugin.RewardsQuestDarkQuartz.Value, before.Gold + Plugin.RewardsQuestGold.Value);
+                var paid = (before.Done + 1, before.DarkQuartz + Plugin.RewardsQuestDarkQuartz.Value, before.Gold + Plugin.RewardsQuestGold.Value);
                 Assert.Equal(paid, RewardStore.QuestTotals);
 
                 // The Codex's rewards page says so.

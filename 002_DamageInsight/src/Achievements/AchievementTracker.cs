@@ -223,9 +223,8 @@ namespace DamageInsight.Achievements
                 return null;
             if (info.Kind == AchievementKind.Daily)
             {
-                var states = DailyService.State;
                 // Capped at the target, so the bar never shows more than full.
-                return (Math.Min(states.Counter(info.Counts), info.Target), info.Target);
+                return (Math.Min(DailyService.State.Counter(info.Counts), info.Target), info.Target);
             }
             try
             {

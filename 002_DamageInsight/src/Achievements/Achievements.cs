@@ -456,7 +456,7 @@ namespace DamageInsight.Achievements
         }
 
         /// <summary>The count line: this slot's and, when known, the Steam account's.</summary>
-        public static string Count(int slot, int total, int steam, int steamTotal) => steam >= 0 ? Loc.F("{0} / {1} in this slot · Steam {2} / {3}", slot, total, steam, steamTotal) : Loc.F("{0} / {1} in this slot", slot, total);
+        public static string Count(int earned, int total, int steam, int steamTotal) => steam >= 0 ? Loc.F("{0} / {1} in this slot · Steam {2} / {3}", earned, total, steam, steamTotal) : Loc.F("{0} / {1} in this slot", earned, total);
 
         /// <summary>
         /// Times are kept in UTC and shown in local time.

@@ -133,16 +133,16 @@ namespace DamageInsight.Codex
                 // Every character the ability refers to is analyzed as a character of its own
                 foreach (Character summon in writer.ReferencedCharacters.Where(c => c != null).Distinct())
                 {
-                    var back = new ObjectGraphWriter();
-                    back.WriteRoot(summon.gameObject, new Dictionary<string, string> { ["category"] = "characters", ["name"] = summon.gameObject.name });
-                    Breakdown their = GearAnalyzer.Analyze(GearDoc.Parse(back.Result));
+                    var summonWriter = new ObjectGraphWriter();
+                    summonWriter.WriteRoot(summon.gameObject, new Dictionary<string, string> { ["category"] = "characters", ["name"] = summon.gameObject.name });
+                    Breakdown summonBreakdown = GearAnalyzer.Analyze(GearDoc.Parse(summonWriter.Result));
                     // Summons that deal no damage are left off the page.
-                    if (their.Sections.Any(s => s.HasHits))
+                    if (summonBreakdown.Sections.Any(s => s.HasHits))
                     {
                         string foe = CodexCatalog.EnemyName(summon.key);
                         // Uses the game's enemy name when it has one and the key is set. Otherwise
                         // it uses the object's name without Unity's "(Clone)" suffix.
-                        summons.Add((foe is { Length: > 0 } && summon.key != default(Characters.Key) ? foe : OwnerNames.Humanize(summon.gameObject.name.Replace("(Clone)", "")), their));
+                        summons.Add((foe is { Length: > 0 } && summon.key != default(Characters.Key) ? foe : OwnerNames.Humanize(summon.gameObject.name.Replace("(Clone)", "")), summonBreakdown));
                     }
                 }
             }

@@ -39,10 +39,10 @@ namespace DamageInsight.Codex
                 // Ten thousand keys per chapter, lower half first. For example, 23456 is "Chapter
                 // 2" and 25123 is "Chapter 2 · more"; 50000 to 59999 land in Special.
                 int chapter = key / 10000;
-                bool twoPhase = key % 10000 >= 5000;
+                bool upperHalf = key % 10000 >= 5000;
                 return chapter >= 5
                     ? (CodexCategory.Enemies, Lang.Loc.N("Special"))
-                    : (CodexCategory.Enemies, twoPhase ? $"Chapter {chapter} · more" : $"Chapter {chapter}");
+                    : (CodexCategory.Enemies, upperHalf ? $"Chapter {chapter} · more" : $"Chapter {chapter}");
             }
             // Any other key gets no section.
             return null;

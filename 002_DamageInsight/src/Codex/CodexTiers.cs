@@ -32,7 +32,7 @@ namespace DamageInsight.Codex
         {
             // Debug unlock and save slot 9 short-circuit before progress is read, so they show Max
             // even when there is no progress at all.
-            if (UnlockAll || SaveSlots.SlotStore.Active == 9)
+            if (UnlockAll || SaveSlots.SlotStore.Active == SaveSlots.SlotStore.DailySlot)
                 return Max;
             // No progress record means nothing has been seen, killed or picked up: hidden.
             if (p == null)

@@ -116,7 +116,7 @@ namespace DamageInsight.Codex
         public static Action<Character> KillCounted;
 
         /// <summary>Nothing is recorded while a room is being restarted or a save slot switched.</summary>
-        public static bool Paused => RoomRestart.Continuing || SlotSwitcher.Busy;
+        public static bool Paused => RoomRestart.Restarting || SlotSwitcher.Busy;
 
         private static CodexProgress _progress;
         private static bool _dirty;

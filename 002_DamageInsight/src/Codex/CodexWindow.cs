@@ -780,7 +780,7 @@ namespace DamageInsight.Codex
 
         private static RewardContext RewardsContext()
         {
-            var context = new RewardContext
+            return new RewardContext
             {
                 Veiled = info => !AchievementTracker.Unveiled(info),
                 Name = id => CodexPages.Entry(id)?.Name ?? RunPages.Readable(id.Substring(id.IndexOf(':') + 1)),
@@ -804,7 +804,6 @@ namespace DamageInsight.Codex
                 Message = _message,
                 Totals = RewardApplier.Totals,
             };
-            return context;
         }
 
         private static (string, string, string, List<(string, Action, bool)>) RewardsPage(string id)

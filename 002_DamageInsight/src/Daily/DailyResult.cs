@@ -37,7 +37,7 @@ namespace DamageInsight.Daily
         /// Each boss room is written as an object with the keys id, lost, seconds and tracked, not
         /// with these tuple names.
         /// </summary>
-        public readonly List<(string Index, long DamageTaken, int Seconds, bool Tracked)> BossRooms = new List<(string, long, int, bool)>();
+        public readonly List<(string Id, long DamageTaken, int Seconds, bool Tracked)> BossRooms = new List<(string, long, int, bool)>();
 
         /// <summary>
         /// The key names and the literal spellings are what the server reads. Write booleans as
@@ -69,7 +69,7 @@ namespace DamageInsight.Daily
                 .Append(",\"flawlessChapters\":[").Append(string.Join(",", FlawlessChapters)).Append(']')
                 .Append(",\"achievements\":[").Append(string.Join(",", Achievements.Select(LogJson.Quote))).Append(']')
                 .Append(",\"bossRooms\":[").Append(string.Join(",", BossRooms.Select(b =>
-                    "{\"id\":" + LogJson.Quote(b.Index) + ",\"lost\":" + b.DamageTaken
+                    "{\"id\":" + LogJson.Quote(b.Id) + ",\"lost\":" + b.DamageTaken
                     + ",\"seconds\":" + b.Seconds + ",\"tracked\":" + (b.Tracked ? "true" : "false") + "}"))).Append(']');
             return sb.Append('}').ToString();
         }

@@ -33,7 +33,7 @@ namespace DamageInsight.Daily
         /// <summary>
         /// Slot 9 is the daily slot throughout this class.
         /// </summary>
-        public static bool InDailySlot => SlotStore.Active == 9;
+        public static bool InDailySlot => SlotStore.Active == SlotStore.DailySlot;
         public static int Origin => DailyService.State.Origin;
 
         public static DailyTry TodaysTry
@@ -154,7 +154,7 @@ namespace DamageInsight.Daily
                     var json = Singletons.PersistentSingleton<Platforms.PlatformManager>.Instance.platform.data.ToJson();
                     var model = Platforms.SaveFileModel.FromJson(ref json);
                     DailyProfile.Even(model, Facts(day));
-                    SlotStore.WriteSave(9, model.ToJson());
+                    SlotStore.WriteSave(SlotStore.DailySlot, model.ToJson());
                     // This is recorded only after the daily save was written and only when coming
                     // from another slot, so Origin never becomes slot 9 here and stays unchanged
                     // if the write throws.
@@ -181,10 +181,10 @@ namespace DamageInsight.Daily
                 Plugin.Log.LogError($"Daily run: the daily slot could not be made: {e}");
                 return Loc.T("Today's run could not be prepared. See BepInEx/LogOutput.log.");
             }
-            Plugin.Log.LogInfo($"Daily run: {day.Date} {day.Board} ({day.Mode} {day.Level}) armed; slot {9} from slot {Origin}");
+            Plugin.Log.LogInfo($"Daily run: {day.Date} {day.Board} ({day.Mode} {day.Level}) armed; slot {SlotStore.DailySlot} from slot {Origin}");
             // When already in the daily slot there is no switch, and null means success. Tick then
             // sets up the castle.
-            return InDailySlot ? null : SlotSwitcher.Switch(9, closeMenus, true);
+            return InDailySlot ? null : SlotSwitcher.Switch(SlotStore.DailySlot, closeMenus, true);
         }
 
         // Back to the chosen slot.
@@ -249,26 +249,26 @@ namespace DamageInsight.Daily
             var level = Singletons.Singleton<Services.Service>.Instance?.levelManager;
             var chapter = level?.currentChapter;
             if (chapter == null || level.player == null || !IsCastle(chapter.type)) return;
-            var daily = t.Mode == DailyBoards.ModeDarkMirror;
+            var darkMirror = t.Mode == DailyBoards.ModeDarkMirror;
             var isDarkCastle = chapter.type == Level.Chapter.Type.HardmodeCastle;
             // On the wrong castle type, reset to the right one and stop. The rest runs only in the
             // matching castle.
-            if (daily != isDarkCastle)
+            if (darkMirror != isDarkCastle)
             {
                 if (!_castleSwitching)
                 {
                     _castleSwitching = true;
-                    Plugin.Log.LogInfo("Daily run: to the " + (daily ? "Dark Mirror" : "normal") + " castle");
-                    level.ResetGame(daily ? Level.Chapter.Type.HardmodeCastle : Level.Chapter.Type.Castle);
+                    Plugin.Log.LogInfo("Daily run: to the " + (darkMirror ? "Dark Mirror" : "normal") + " castle");
+                    level.ResetGame(darkMirror ? Level.Chapter.Type.HardmodeCastle : Level.Chapter.Type.Castle);
                 }
                 return;
             }
             // The castle type matches, so a later mismatch may reset again.
             _castleSwitching = false;
-            if (daily && GameData.HardmodeProgress.hardmodeLevel != t.Level)
+            if (darkMirror && GameData.HardmodeProgress.hardmodeLevel != t.Level)
                 GameData.HardmodeProgress.hardmodeLevel = t.Level;
             // a changed cleared level takes effect once the castle loads again
-            if (daily && GameData.HardmodeProgress.clearedLevel != t.Level)
+            if (darkMirror && GameData.HardmodeProgress.clearedLevel != t.Level)
             {
                 GameData.HardmodeProgress.clearedLevel = t.Level;
                 if (_castleReloadedFor != t.Key + "#level")
@@ -476,8 +476,8 @@ namespace DamageInsight.Daily
             {
                 // The highest chapter was not finished unless the run was won. For example, with a
                 // death in chapter 3 and maps in chapters 1 to 3, only chapters 1 and 2 can count.
-                var continuous = g.Key < last || run.Result == RunResult.Ending;
-                if (continuous && g.All(m => m.Tracked && m.Lost <= 0)) yield return g.Key;
+                var finished = g.Key < last || run.Result == RunResult.Ending;
+                if (finished && g.All(m => m.Tracked && m.Lost <= 0)) yield return g.Key;
             }
         }
 

@@ -40,7 +40,7 @@ namespace DamageInsight.Mods
         /// Starting one full age in the past lets the first RefreshList go through: with
         /// unscaledTime near 0, 0 - (-1800) = 1800, which is not below ListMaxAge.
         /// </summary>
-        private float _listAskedAt = -1800f;
+        private float _listAskedAt = -ListMaxAge;
         private const float ListMaxAge = 1800f;
 
         public static readonly bool CanChange = false;

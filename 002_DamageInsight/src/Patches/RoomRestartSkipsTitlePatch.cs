@@ -12,7 +12,7 @@ namespace DamageInsight.Patches
         static bool Prefix()
         {
             bool skip = false;
-            Guard.Run("Restart room (title)", () => skip = RoomRestart.Continuing);
+            Guard.Run("Restart room (title)", () => skip = RoomRestart.Restarting);
             // Returning false skips the game's handler. Should the check fail, skip stays false
             // and the title shows.
             return !skip;

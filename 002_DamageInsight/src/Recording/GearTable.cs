@@ -36,10 +36,10 @@ namespace DamageInsight.Recording
             // so the source kind can never hide it.
             string origin = r.Trace?.Origin ?? "";
             // With no trace both strings are empty and the damage source decides the bucket.
-            string ok = r.Trace?.OriginKind ?? "";
+            string originKind = r.Trace?.OriginKind ?? "";
             if (origin.Length > 0)
             {
-                switch (ok)
+                switch (originKind)
                 {
                     // Each skull is split by attack kind, so one skull can give several rows, such
                     // as "origin: Basic attack" and "origin: Dash attack".

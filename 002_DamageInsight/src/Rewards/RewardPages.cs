@@ -198,11 +198,11 @@ namespace DamageInsight.Rewards
             if (omen)
             {
                 StringBuilder omenSb = new StringBuilder(PageBlocks.Section(L.T("Omen coins"), "pix:star"));
-                int omarCost = RewardRules.CoinCost(CoinKind.Omen, Plugin.RewardsCoinsPerSummon?.Value ?? 3);
-                string omarWhy = Why(whyNoSummonOf(CoinKind.Omen), RewardStore.OmenCoins, omarCost);
+                int omenCost = RewardRules.CoinCost(CoinKind.Omen, Plugin.RewardsCoinsPerSummon?.Value ?? 3);
+                string omenWhy = Why(whyNoSummonOf(CoinKind.Omen), RewardStore.OmenCoins, omenCost);
                 // The Summon row appears only while Omen coins are held. The earning hint below it
                 // is always shown.
-                if (RewardStore.OmenCoins > 0) { omenSb.Append(L.T("Omen coins") + "  " + Count(RewardStore.OmenCoins, omarCost) + "<pos=70%>" + Use(OmenLink + gearId, L.T("Summon"), omarWhy) + "\n"); if (omarWhy.Length > 0) omenSb.Append("<color=" + Dim + ">" + omarWhy + "</color>\n"); }
+                if (RewardStore.OmenCoins > 0) { omenSb.Append(L.T("Omen coins") + "  " + Count(RewardStore.OmenCoins, omenCost) + "<pos=70%>" + Use(OmenLink + gearId, L.T("Summon"), omenWhy) + "\n"); if (omenWhy.Length > 0) omenSb.Append("<color=" + Dim + ">" + omenWhy + "</color>\n"); }
                 omenSb.Append("<color=" + Dim + ">" + L.T("End a run holding Omen items: an Omen coin for each, for an Omen item of your choice.") + "</color>\n");
                 return omenSb.ToString();
             }
@@ -255,12 +255,12 @@ namespace DamageInsight.Rewards
             // Then what gives each of them: every achievement, earned or not (hidden while veiled, and shown plainly once earned).
             foreach (string group in RewardCatalog.Groups)
             {
-                List<(AchievementInfo Achievement, AchievementReward Reward)> slots = AchievementCatalog.All
+                List<(AchievementInfo Achievement, AchievementReward Reward)> rows = AchievementCatalog.All
                     .Select(a => (Achievement: a, Reward: RewardCatalog.For(a.Id))).Where(x => x.Reward?.Group == group).ToList();
-                if (slots.Count == 0) continue;
-                int earned = slots.Count(x => context.Earned.Contains(x.Achievement.Id));
-                sb.Append(PageBlocks.Section($"{RewardCatalog.GroupName(group)}  <size=80%><color={Dim}>{earned} / {slots.Count}</color></size>", "pix:trophy"));
-                foreach ((AchievementInfo achievement, AchievementReward reward) in slots)
+                if (rows.Count == 0) continue;
+                int earned = rows.Count(x => context.Earned.Contains(x.Achievement.Id));
+                sb.Append(PageBlocks.Section($"{RewardCatalog.GroupName(group)}  <size=80%><color={Dim}>{earned} / {rows.Count}</color></size>", "pix:trophy"));
+                foreach ((AchievementInfo achievement, AchievementReward reward) in rows)
                 {
                     bool got = context.Earned.Contains(achievement.Id);
                     // A veiled achievement hides its name and reward only until it is earned. Once

@@ -299,19 +299,19 @@ namespace DamageInsight.Rewards
             // Without this clamp, a step of 0 or less would keep the loop below true forever.
             step = Math.Max(1, step);
             q.Kills += kills;
-            int improved = 0;
+            int completions = 0;
             // The remainder below step carries over. With step 5, Kills 3 and 4 new kills: 7 gives
             // one completion, and 2 are left.
             while (q.Kills >= step)
             {
                 q.Kills -= step;
                 q.Done++;
-                improved++;
+                completions++;
             }
             // A completion is written at once; partial progress is written later.
-            if (improved > 0) Changed();
+            if (completions > 0) Changed();
             else ChangedSoon();
-            return improved;
+            return completions;
         }
         /// <summary>Records paid quest rewards — Dark Quartz and Gold.</summary>
         public static void AddPaid(int darkQuartz, int gold)
@@ -323,7 +323,7 @@ namespace DamageInsight.Rewards
             Changed();
         }
         /// <summary>Quest completions and rewards paid over the save's whole life.</summary>
-        public static (int ForBest, long DarkQuartz, long Gold) QuestTotals
+        public static (int Done, long DarkQuartz, long Gold) QuestTotals
         {
             get
             {
@@ -508,8 +508,8 @@ namespace DamageInsight.Rewards
             _maxedPaid = root.Bool("maxedPaid");
             if (root.Raw("maxedThisRun") is List<object> maxed)
                 foreach (var m in maxed.OfType<string>()) Maxed.Add(m);
-            if (root.Raw("summonedThisRun") is List<object> gone)
-                Summoned.AddRange(gone.OfType<string>());
+            if (root.Raw("summonedThisRun") is List<object> summoned)
+                Summoned.AddRange(summoned.OfType<string>());
         }
 
         // A parsed number of any kind as an int; anything else is 0.

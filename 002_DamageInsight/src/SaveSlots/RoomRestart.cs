@@ -32,7 +32,7 @@ namespace DamageInsight.SaveSlots
     public static class RoomRestart
     {
         /// <summary>True while a restart is under way.</summary>
-        public static bool Continuing => _restarting;
+        public static bool Restarting => _restarting;
 
         /// <summary>Forget everything: used when the slot itself is wiped (Reset) or removed.</summary>
         public static void ForgetSlot()

@@ -27,7 +27,7 @@ namespace DamageInsight.SaveSlots
         /// Out-of-range settings are clamped: a count of 8 gives 5, and a selected slot of 0 gives
         /// 1.
         /// </summary>
-        public static int SlotCount => Mathf.Clamp(Plugin.SaveSlotCount.Value, 3, 5);
+        public static int SlotCount => Mathf.Clamp(Plugin.SaveSlotCount.Value, 3, SlotStore.MaxSlots);
         public static int Selected => Mathf.Clamp(Plugin.SaveSlotSelected.Value, 1, SlotCount);
 
         // the game's save data
@@ -119,12 +119,12 @@ namespace DamageInsight.SaveSlots
                 chapterKey = $"map/{chapter}";
                 stageKey = $"map/{chapter}/{stage}";
             }
-            string chapter_ = GameResources.Localization.TryGetLocalizedString(chapterKey, out string c)
+            string chapterName = GameResources.Localization.TryGetLocalizedString(chapterKey, out string c)
                 && !string.IsNullOrWhiteSpace(c) ? c : Lang.Loc.F("Chapter {0}", chapterIndex);
             string room = GameResources.Localization.TryGetLocalizedString(stageKey, out string r) && !string.IsNullOrWhiteSpace(r) ? r : "";
             // path is zero-based: 0 shows as room 1. A missing chapter name falls back to "Chapter
             // n", and a missing room name is left out.
-            return Lang.Loc.F("{0}, room {1}", room.Length > 0 ? chapter_ + " · " + room : chapter_, path + 1);
+            return Lang.Loc.F("{0}, room {1}", room.Length > 0 ? chapterName + " · " + room : chapterName, path + 1);
         }
 
         // can this slot be switched to right now, and if not, why
@@ -133,7 +133,7 @@ namespace DamageInsight.SaveSlots
             if (Busy) return Lang.Loc.T("Please wait: the save slots are busy.");
             if (slot == SlotStore.Active) return Lang.Loc.F("Slot {0} is the game you are playing.", slot);
             // while the daily run's slot is being played, only the slot it was opened from can be switched to
-            if (SlotStore.Active == 9 && slot != Daily.DailyRun.Origin)
+            if (SlotStore.Active == SlotStore.DailySlot && slot != Daily.DailyRun.Origin)
                 return Lang.Loc.T("You are playing today's daily run: leave it first (Codex, Daily).");
             bool inGame = Singletons.Singleton<Services.Service>.Instance?.levelManager != null
                 && Scenes.Scene<Scenes.GameBase>.instance != null;
