@@ -226,11 +226,6 @@ namespace DamageInsight.Patches
                 // A postfix, so the new room starts once the map change has been announced.
                 Guard.Run("Combat log room change", Recording.DamageLog.StartRoom);
             }
-
-            internal static class act
-            {
-                public static Action foh;
-            }
         }
     }
 

@@ -1,4 +1,3 @@
-using EP = System.Linq.Enumerable;
 using DamageInsight.SaveSlots;
 using HarmonyLib;
 
