@@ -46,7 +46,7 @@ namespace DamageInsight.Crash
         /// One row of three chips per chapter shown; a row stays null for chapters the run never
         /// reached.
         /// </summary>
-        private readonly List<UiKit.Chip>[] _chapters = new List<UiKit.Chip>[6];
+        private readonly List<UiKit.Chip>[] _chapters = new List<UiKit.Chip>[BalanceModes.Chapters];
         private readonly List<UiKit.Chip> _favourites = new List<UiKit.Chip>();
 
         private static readonly Color Gold = new Color32(242, 215, 139, 255);
@@ -212,10 +212,10 @@ namespace DamageInsight.Crash
             var feelIds = new[] { (int)BalanceVote.Feel.TooEasy, (int)BalanceVote.Feel.JustRight, (int)BalanceVote.Feel.TooHard };
             var feelTexts = new[] { Loc.T("Too easy"), Loc.T("Just right"), Loc.T("Too hard") };
             var feelColors = new[] { Blue, Green, Red };
-            var chapters = Math.Min(facts.MaxChapter, 6);
+            var chapters = Math.Min(facts.MaxChapter, BalanceModes.Chapters);
             // Rows from an earlier survey are dropped, so PickChapter ignores chapters this run
             // did not reach.
-            for (var n = 0; n < 6; n++) _chapters[n] = null;
+            for (var n = 0; n < BalanceModes.Chapters; n++) _chapters[n] = null;
             for (var n = 0; n < chapters; n++)
             {
                 var chapter = n;

@@ -78,7 +78,7 @@ namespace DamageInsight.Crash
                 .Append(",\"comment\":").Append(LogJson.Quote(Cut(Comment.Trim(), CommentMax)))
                 .Append(",\"darkMirror\":").Append(DarkMirror ? "true" : "false")
                 .Append(",\"level\":").Append(Clamp(Level, 0, 10))
-                .Append(",\"players\":").Append(Clamp(Players, 1, 4))
+                .Append(",\"players\":").Append(Clamp(Players, 1, PartyState.MaxPlayers))
                 .Append(",\"rooms\":").Append(Clamp(Rooms, 0, 1000))
                 .Append(",\"multiplier\":")
                 .Append(Multiplier.ToString("0.##", CultureInfo.InvariantCulture))

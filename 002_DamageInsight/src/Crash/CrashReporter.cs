@@ -214,7 +214,7 @@ namespace DamageInsight.Crash
                 var mapping = new List<(string ns, string name)>();
                 // Namespaces that the game's own assembly uses are left out, so another mod that
                 // puts types in a game namespace is not taken for the game.
-                var base0 = new HashSet<string>(SafeTypes(typeof(Chapter).Assembly).Select(t => t.Namespace ?? ""));
+                var gameNamespaces = new HashSet<string>(SafeTypes(typeof(Chapter).Assembly).Select(t => t.Namespace ?? ""));
                 var loaded = new List<string>();
                 foreach (var p in Chainloader.PluginInfos.Values)
                 {
@@ -224,7 +224,7 @@ namespace DamageInsight.Crash
                     // but give no namespaces to blame.
                     if (p.Metadata?.GUID == "midetro.skulinsight_qol" || p.Instance == null) continue;
                     foreach (var ns in SafeTypes(p.Instance.GetType().Assembly).Select(t => t.Namespace).Where(n => !string.IsNullOrEmpty(n)).Distinct())
-                        if (!base0.Contains(ns)) mapping.Add((ns, name));
+                        if (!gameNamespaces.Contains(ns)) mapping.Add((ns, name));
                 }
                 _classifier.SetOtherMods(mapping);
                 Report.Event("loaded mods: " + string.Join(", ", loaded));
@@ -470,9 +470,9 @@ namespace DamageInsight.Crash
             var text = _previous.EndedUnexpectedly
                 ? Loc.F("Your last game session ended unexpectedly. A report was saved: {0}", ShortPath(_previous.FilePath))
                 : Loc.F("In your last game session the screen stayed black. A report was saved: {0}", ShortPath(_previous.FilePath));
-            string short2 = ShortVerdict(_previous.Verdict);
+            string verdictNote = ShortVerdict(_previous.Verdict);
             // The notice stays up for StuckSeconds, 20 s.
-            Notice.Show(NoticePrevious, text + (short2.Length > 0 ? "\n" + short2 : "") + "\n" + Loc.T("Please add it to your bug report (settings page: Crash reports folder, Open)."), StuckSeconds);
+            Notice.Show(NoticePrevious, text + (verdictNote.Length > 0 ? "\n" + verdictNote : "") + "\n" + Loc.T("Please add it to your bug report (settings page: Crash reports folder, Open)."), StuckSeconds);
         }
 
         public static string ShortVerdict(string verdict)

@@ -51,7 +51,7 @@ namespace DamageInsight.Crash
             var byKey = new Dictionary<string, string[]>();
             // Duplicate keys are merged into one id list, and a null id list counts as empty.
             foreach (var grp in hooks.GroupBy(h => h.Key))
-                byKey[grp.Key] = grp.SelectMany(h => (IEnumerable<string>)h.Value ?? Enumerable.Empty<string>()).Distinct().ToArray();
+                byKey[grp.Key] = grp.SelectMany(h => h.Value ?? Enumerable.Empty<string>()).Distinct().ToArray();
             // A fresh dictionary is built and swapped in whole, so a Classify running at the same
             // time sees either the old inventory or the new one.
             _hooks = byKey;

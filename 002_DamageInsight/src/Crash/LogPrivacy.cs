@@ -70,13 +70,13 @@ namespace DamageInsight.Crash
             {
                 foreach (var home in homes)
                 {
-                    int name = i + home.Length;
+                    int nameStart = i + home.Length;
                     // The bound check keeps both comparisons inside the array, which
                     // SameIgnoringCase relies on.
-                    if (name + needleBytes.Length > data.Length || !SameIgnoringCase(data, i, home)
-                        || !SameIgnoringCase(data, name, needleBytes))
+                    if (nameStart + needleBytes.Length > data.Length || !SameIgnoringCase(data, i, home)
+                        || !SameIgnoringCase(data, nameStart, needleBytes))
                         continue;
-                    int end = name + needleBytes.Length;
+                    int end = nameStart + needleBytes.Length;
                     // Only a whole folder name: a longer name that starts with
                     // this one is another account's folder.
                     bool whole = end >= data.Length;
@@ -91,7 +91,7 @@ namespace DamageInsight.Crash
                         kept = kept ?? new MemoryStream(data.Length);
                         // pending is the first byte not yet copied. The home folder is copied as
                         // is, and only the name is replaced.
-                        kept.Write(data, pending, name - pending);
+                        kept.Write(data, pending, nameStart - pending);
                         kept.Write(repl, 0, repl.Length);
                         pending = end;
                         // The loop's i++ resumes at end. The break stops the same position from

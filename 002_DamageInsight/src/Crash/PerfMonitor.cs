@@ -52,7 +52,7 @@ public sealed class PerfMonitor : MonoBehaviour
     private TMPro.TextMeshProUGUI _overlayText;
     private float _overlayNext;
     private int _overlayFrames;
-    private double _overlayHeldSum;
+    private double _overlayModMsSum;
     private double _overlaySeconds;
 
     /// <summary>The last rows of the local co-op trace, for the freeze note.</summary>
@@ -157,7 +157,7 @@ public sealed class PerfMonitor : MonoBehaviour
             var dark = CrashReporter.ScreenBlack;
             _stats.Frame(ms, modMs, gcRan, dark);
             // Only frames of 100 ms or more count as stutters. The first 30 frames are left out.
-            if (ms >= 100 && !dark && Time.frameCount > 30) Stutter(ms, modMs, gcRan);
+            if (ms >= PerfStats.StutterMs && !dark && Time.frameCount > 30) Stutter(ms, modMs, gcRan);
         }
 
         if (log && Time.unscaledTime >= _minuteEnd)
@@ -281,9 +281,9 @@ public sealed class PerfMonitor : MonoBehaviour
                 {
                     frozen = false;
                     // The time from the last frame before the freeze to the first one after it.
-                    var long_ = (double) (last - frozenFrame) / Stopwatch.Frequency;
+                    var stoodSeconds = (double) (last - frozenFrame) / Stopwatch.Frequency;
                     report.Resolve(FreezeTitle, System.FormattableString.Invariant(
-                        $"the game went on after standing still for {long_:0.0} s"));
+                        $"the game went on after standing still for {stoodSeconds:0.0} s"));
                 }
             }
             catch (ThreadAbortException) { return; }
@@ -317,7 +317,7 @@ public sealed class PerfMonitor : MonoBehaviour
 
         _overlay.gameObject.SetActive(true);
         _overlayFrames++;
-        _overlayHeldSum += modMs;
+        _overlayModMsSum += modMs;
         _overlaySeconds += ms / 1000;
         // The seconds check keeps the division below from dividing by zero.
         if (Time.unscaledTime < _overlayNext || _overlaySeconds <= 0) return;
@@ -325,10 +325,10 @@ public sealed class PerfMonitor : MonoBehaviour
         _overlayNext = Time.unscaledTime + 0.5f;
         var fps = _overlayFrames / _overlaySeconds;
         // Never divides by fewer than one frame.
-        var mod = _overlayHeldSum / Math.Max(1, _overlayFrames);
+        var mod = _overlayModMsSum / Math.Max(1, _overlayFrames);
         _overlayText.text = Lang.Loc.F("{0} fps · SkulInsight {1} ms", fps.ToString("0", CultureInfo.InvariantCulture),
             mod.ToString("0.00", CultureInfo.InvariantCulture));
         _overlayFrames = 0;
-        _overlayHeldSum = _overlaySeconds = 0;
+        _overlayModMsSum = _overlaySeconds = 0;
     }
 }

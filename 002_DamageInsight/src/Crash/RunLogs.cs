@@ -119,7 +119,7 @@ namespace DamageInsight.Crash
             if (u == null || u.FirstRoom == 0) return;
             // Unity keeps the previous sitting's log as Player-prev.log beside the current console
             // log, and that is the log of the run that ended.
-            var prev = Application.consoleLogPath;
+            var currentLog = Application.consoleLogPath;
             var run = new Run
             {
                 Seed = u.Seed, Level = u.Level, Rooms = u.Rooms, Players = u.Players, Slot = u.Slot, Rejoins = u.Rejoins,
@@ -129,7 +129,7 @@ namespace DamageInsight.Crash
                 Host = u.Host, DarkMirror = u.DarkMirror, Blind = u.Blind,
                 TraceFrom = u.TraceFrom, FirstRoom = (uint)u.FirstRoom, LastRoom = (uint)u.LastRoom, Multiplier = u.Multiplier,
                 RunId = ulong.TryParse(u.RunId, NumberStyles.HexNumber, null, out var id) ? id : 0,
-                LogPath = string.IsNullOrEmpty(prev) ? null : Path.Combine(Path.GetDirectoryName(prev) ?? "", "Player-prev.log"),
+                LogPath = string.IsNullOrEmpty(currentLog) ? null : Path.Combine(Path.GetDirectoryName(currentLog) ?? "", "Player-prev.log"),
                 ReportPath = string.IsNullOrEmpty(u.Report) ? null : u.Report
             };
             Plugin.Log.LogInfo(string.Format("[Coop] run logs: the last game ended inside a run ({0} rooms, key {1}): sent as \"crash\"", run.Rooms, KeyOf(run)));

@@ -413,17 +413,17 @@ namespace DamageInsight.Crash
         {
             lock (_lock)
             {
-                var out_ = new StringBuilder();
-                out_.AppendLine("=== Verdict ===");
+                var sb = new StringBuilder();
+                sb.AppendLine("=== Verdict ===");
                 // "No freeze" is only claimed at a normal end. A live snapshot may still gain
                 // incidents.
                 if (_incidents.Count == 0 && ended)
                 {
-                    out_.AppendLine("No freeze was noticed in this session.");
+                    sb.AppendLine("No freeze was noticed in this session.");
                 }
                 foreach (IncidentEntry incident in _incidents)
                 {
-                    out_.AppendLine(incident.Resolved != null
+                    sb.AppendLine(incident.Resolved != null
                         ? "Resolved by itself (" + incident.Title + ", " + Stamp(incident.Time) + "): " + incident.Resolved
                         : "VERDICT (" + incident.Title + ", " + Stamp(incident.Time) + "): "
                             + (incident.Given ?? VerdictFor(incident.From, incident.Time)).Text);
@@ -433,19 +433,19 @@ namespace DamageInsight.Crash
                 IncidentEntry unresolved = _incidents.LastOrDefault(i => i.Resolved == null && i.Given != null);
                 if (!ended && unresolved != null)
                 {
-                    out_.AppendLine("VERDICT (if the game ends here without its normal end: "
+                    sb.AppendLine("VERDICT (if the game ends here without its normal end: "
                         + unresolved.Title + " at " + Stamp(unresolved.Time) + "): "
                         + unresolved.Given.Value.Text);
                 }
                 else if (!ended)
                 {
-                    out_.AppendLine("VERDICT (the last minute, if the game ends here without its normal end): "
+                    sb.AppendLine("VERDICT (the last minute, if the game ends here without its normal end): "
                         + VerdictFor(now - IncidentWindow, now).Text);
                 }
 
                 List<ErrorRecord> errors = _errors.Values.ToList();
-                out_.AppendLine();
-                out_.AppendLine("Errors this session: " + errors.Count + " distinct, "
+                sb.AppendLine();
+                sb.AppendLine("Errors this session: " + errors.Count + " distinct, "
                     + errors.Sum(e => e.Count) + " in all"
                     + (_skipped > 0 ? " (" + _skipped + " more distinct ones not kept)" : "") + ".");
                 foreach (Blame blame in new[] { Blame.Mod, Blame.Hooked, Blame.OtherMod, Blame.Game })
@@ -453,7 +453,7 @@ namespace DamageInsight.Crash
                     List<ErrorRecord> group = errors.Where(e => e.Class.Blame == blame).ToList();
                     if (group.Count > 0)
                     {
-                        out_.AppendLine("  " + Heading(blame) + ": " + group.Count + " distinct, "
+                        sb.AppendLine("  " + Heading(blame) + ": " + group.Count + " distinct, "
                             + group.Sum(e => e.Count) + " in all"
                             + (blame == Blame.Mod && group.Any(e => e.Caught)
                                 ? " (" + group.Count(e => e.Caught)
@@ -463,18 +463,18 @@ namespace DamageInsight.Crash
 
                 if (errors.Count > 0)
                 {
-                    out_.AppendLine();
-                    out_.AppendLine("=== Errors (most important first) ===");
+                    sb.AppendLine();
+                    sb.AppendLine("=== Errors (most important first) ===");
                     foreach (ErrorRecord record in errors
                         .OrderByDescending(e => e.Class.Blame).ThenBy(e => e.Caught).ThenBy(e => e.Number))
                     {
-                        out_.AppendLine("#" + record.Number + " [" + Label(record) + "] x" + record.Count
+                        sb.AppendLine("#" + record.Number + " [" + Label(record) + "] x" + record.Count
                             + "  first " + Stamp(record.First) + "  last " + Stamp(record.Last));
-                        out_.AppendLine("    " + record.Kind + ": " + record.Message);
-                        out_.AppendLine("    where: " + record.Class.Where);
+                        sb.AppendLine("    " + record.Kind + ": " + record.Message);
+                        sb.AppendLine("    where: " + record.Class.Where);
                         if (record.Class.Blame != Blame.None)
                         {
-                            out_.AppendLine("    " + Explain(record));
+                            sb.AppendLine("    " + Explain(record));
                         }
                     }
                 }
@@ -491,14 +491,14 @@ namespace DamageInsight.Crash
                 }
                 if (!string.IsNullOrEmpty(performance))
                 {
-                    out_.AppendLine().Append(performance.TrimEnd()).AppendLine();
+                    sb.AppendLine().Append(performance.TrimEnd()).AppendLine();
                 }
 
                 if (!ended)
                 {
-                    out_.AppendLine().AppendLine("(snapshot " + Stamp(now) + ")");
+                    sb.AppendLine().AppendLine("(snapshot " + Stamp(now) + ")");
                 }
-                return out_.ToString();
+                return sb.ToString();
             }
         }
 
@@ -606,35 +606,35 @@ namespace DamageInsight.Crash
             // StartOf reads only the first 19 characters, so "_2" names still parse. Otherwise the
             // file's creation time is used.
             DateTime start = StartOf(file.Name) ?? file.CreationTime;
-            var out_ = new StringBuilder();
-            out_.AppendLine();
-            out_.AppendLine("=== Session ended unexpectedly (found at the next start, " + now.ToString(
+            var sb = new StringBuilder();
+            sb.AppendLine();
+            sb.AppendLine("=== Session ended unexpectedly (found at the next start, " + now.ToString(
                 "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ") ===");
             // The extras provider gets the start time, so it can look for a crash report from that
             // run.
             Extras extras = extra != null ? extra(start) : null;
             Verdict? crash = extras?.CrashStack != null
                 ? JudgeCrash(classifier ?? new ErrorClassifier(""), extras.CrashStack) : (Verdict?)null;
-            out_.AppendLine(crash != null
+            sb.AppendLine(crash != null
                 ? "The game crashed (Unity wrote a crash report; its stack is below)."
                 : "The game closed without its normal end: a crash without a crash report, a freeze "
                   + "that was force-closed, or the process was killed.");
-            out_.AppendLine("Last file write: " + file.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss",
+            sb.AppendLine("Last file write: " + file.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss",
                 CultureInfo.InvariantCulture) + ".");
             if (crash != null)
             {
-                out_.AppendLine("VERDICT (the crash, from its stack): " + crash.Value.Text);
+                sb.AppendLine("VERDICT (the crash, from its stack): " + crash.Value.Text);
             }
-            out_.AppendLine();
-            out_.Append(snapshot.TrimEnd()).AppendLine();
+            sb.AppendLine();
+            sb.Append(snapshot.TrimEnd()).AppendLine();
             // Whatever else the previous run left behind, such as the game's own log.
-            foreach ((string name, string text2) in extras?.Sections ?? new List<(string, string)>())
+            foreach ((string name, string body) in extras?.Sections ?? new List<(string, string)>())
             {
-                out_.AppendLine();
-                out_.AppendLine("=== " + name + " ===");
-                out_.AppendLine((text2 ?? "").TrimEnd());
+                sb.AppendLine();
+                sb.AppendLine("=== " + name + " ===");
+                sb.AppendLine((body ?? "").TrimEnd());
             }
-            File.AppendAllText(file.FullName, out_.ToString(), new UTF8Encoding(false));
+            File.AppendAllText(file.FullName, sb.ToString(), new UTF8Encoding(false));
             // The snapshot has now been copied into the report, so it is removed.
             TryDelete(snapshotPath);
             // Without a crash stack, the verdict is the last VERDICT line of the saved snapshot,
@@ -756,7 +756,7 @@ namespace DamageInsight.Crash
                     tail++;
                 }
             }
-            var out_ = new StringBuilder();
+            var sb = new StringBuilder();
             int kept = 0;
             // Starting at -2 means the first kept line never counts as following a previous one.
             // "..." then marks every gap in the kept line numbers.
@@ -771,13 +771,13 @@ namespace DamageInsight.Crash
                 }
                 if (i != last + 1 && kept > 0)
                 {
-                    out_.AppendLine("...");
+                    sb.AppendLine("...");
                 }
-                out_.AppendLine(lines[i]);
+                sb.AppendLine(lines[i]);
                 last = i;
                 kept++;
             }
-            return (out_.ToString(), trace);
+            return (sb.ToString(), trace);
         }
 
         public static DateTime? StartOf(string fileName)

@@ -161,11 +161,11 @@ namespace DamageInsight.History
         {
             if (_sizeNames == null)
             {
-                GameResources.CommonResource pg = GameResources.CommonResource.instance;
+                GameResources.CommonResource common = GameResources.CommonResource.instance;
                 // The names are cached on the first call. If the resource is missing then, the
                 // array stays empty and every orb is size 0 from then on.
-                _sizeNames = pg == null ? new string[0]
-                    : new[] { pg.smallPotion?.name ?? "", pg.mediumPotion?.name ?? "", pg.largePotion?.name ?? "" };
+                _sizeNames = common == null ? new string[0]
+                    : new[] { common.smallPotion?.name ?? "", common.mediumPotion?.name ?? "", common.largePotion?.name ?? "" };
             }
             int i = Array.IndexOf(_sizeNames, potion.name);
             return i >= 0 ? i : 0;

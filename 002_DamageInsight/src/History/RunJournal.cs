@@ -728,11 +728,11 @@ namespace DamageInsight.History
             // does not finish the run twice.
             if (!On || _run == null || _run.Result != RunResult.InProgress) return;
 
-            var ending2 = "";
+            var endingKind = "";
             var hm = Singletons.Singleton<Hardmode.HardmodeManager>.Instance;
             var emperor = Safe(() => hm.emperorCleared);
             if (ending)
-                ending2 = !CodexMode.DarkMirrorNow ? "normal" : emperor ? "emperor" : "darkmirror";
+                endingKind = !CodexMode.DarkMirrorNow ? "normal" : emperor ? "emperor" : "darkmirror";
 
             // Which of the game's own screens this was, by its title - kept as words
             // rather than numbers, so a later game that puts something new on the
@@ -765,7 +765,7 @@ namespace DamageInsight.History
                 }
             }
 
-            Finish(ending ? RunResult.Ending : RunResult.Death, ending2);
+            Finish(ending ? RunResult.Ending : RunResult.Death, endingKind);
         }
 
         /// <summary>Adds to a named total, kept until the run is written out</summary>
