@@ -55,8 +55,8 @@ namespace DamageInsight.Coop
             // frame has passed, then is checked again for binding.
             for (int i = _unsyncedLater.Count - 1; i >= 0; i--)
             {
-                var (enemy, frames) = _unsyncedLater[i];
-                if (Time.frameCount <= frames)
+                var (enemy, frame) = _unsyncedLater[i];
+                if (Time.frameCount <= frame)
                     continue;
                 _unsyncedLater.RemoveAt(i);
                 if (enemy && _map != null && !_ids.ContainsKey(enemy) && !_lifeOnly.Contains(enemy))

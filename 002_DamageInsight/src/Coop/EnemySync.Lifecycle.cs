@@ -63,9 +63,9 @@ namespace DamageInsight.Coop
         readonly HashSet<AIController> _puppetAis = new HashSet<AIController>();
         readonly Dictionary<Character, List<AIController>> _aisOf = new Dictionary<Character, List<AIController>>();
         readonly Dictionary<Character, Dictionary<string, Characters.AI.Behaviours.Behaviour>> _behavioursOf = new Dictionary<Character, Dictionary<string, Characters.AI.Behaviours.Behaviour>>();
-        readonly Dictionary<Character, (MonoBehaviour host, Coroutine runner)> _replays = new Dictionary<Character, (MonoBehaviour, Coroutine)>();
+        readonly Dictionary<Character, (MonoBehaviour runner, Coroutine routine)> _replays = new Dictionary<Character, (MonoBehaviour, Coroutine)>();
         /// <summary>What each own behaviour has started moving the boss with, and since when.</summary>
-        readonly Dictionary<Character, (HashSet<Characters.Actions.Action> procs, double since)> _ownMoves = new Dictionary<Character, (HashSet<Characters.Actions.Action>, double)>();
+        readonly Dictionary<Character, (HashSet<Characters.Actions.Action> moves, double until)> _ownMoves = new Dictionary<Character, (HashSet<Characters.Actions.Action>, double)>();
         readonly Dictionary<ushort, byte> _sentTarget = new Dictionary<ushort, byte>();
         readonly HashSet<BehaviorDesigner.Runtime.Behavior> _puppetTrees = new HashSet<BehaviorDesigner.Runtime.Behavior>();
         readonly Dictionary<uint, List<(double at, EnemyEvent ev)>> _early = new Dictionary<uint, List<(double, EnemyEvent)>>();
@@ -85,7 +85,7 @@ namespace DamageInsight.Coop
         readonly Dictionary<(ushort, CharacterStatus.Kind), double> _lockTriedAt = new Dictionary<(ushort, CharacterStatus.Kind), double>();
         readonly Dictionary<(ushort, CharacterStatus.Kind), double> _ownStatusAt = new Dictionary<(ushort, CharacterStatus.Kind), double>();
         readonly Dictionary<(ushort, CharacterStatus.Kind), double> _shownTriedAt = new Dictionary<(ushort, CharacterStatus.Kind), double>();
-        readonly List<(Character enemy, int slot)> _unsyncedLater = new List<(Character, int)>();
+        readonly List<(Character enemy, int frame)> _unsyncedLater = new List<(Character, int)>();
         readonly Dictionary<ushort, (int frame, byte slot)> _blows = new Dictionary<ushort, (int, byte)>();
         readonly Dictionary<Character, IronDoor> _doorOf = new Dictionary<Character, IronDoor>();
         /// <summary>The one door trace per boss, so a boss waiting out a long scene is seen but not repeated.</summary>
