@@ -177,9 +177,9 @@ namespace DamageInsight.Coop
         {
             static bool Prefix(BehaviorDesigner.Runtime.Behavior __instance)
             {
-                var tree = EnemySync.Current; if (tree == null || tree._puppets.Count == 0) return true;
+                var eSync = EnemySync.Current; if (eSync == null || eSync._puppets.Count == 0) return true;
                 // Puppet trees are never enabled, whatever character they belong to.
-                if (tree._puppetTrees.Contains(__instance)) return false;
+                if (eSync._puppetTrees.Contains(__instance)) return false;
                 return !IsRunByHost(__instance.GetComponentInParent<Character>());
             }
         }

@@ -350,7 +350,7 @@ namespace DamageInsight.Coop
                 return;
             }
 
-            var pose = new EnemyHit
+            var hit = new EnemyHit
             {
                 NetId = id,
                 Amount = original.amount,
@@ -362,16 +362,16 @@ namespace DamageInsight.Coop
             };
             // The writer is shared, so it is reset before each message.
             _writer.Reset();
-            EnemyMessages.WriteHit(_writer, _room, in pose);
+            EnemyMessages.WriteHit(_writer, _room, in hit);
             // The message is sent reliably, so a hit is not lost.
             _session.Send(0, MessageType.EnemyHit, _writer, Delivery.Reliable);
             HitsSent++;
             NoteOwnHit(id, attacker, in took);
 
-            var hit = EnemyOf(id);
-            CoopTrace.Write("hit-sent", _room, id, CoopTrace.NameOf(hit),
+            var enemy = EnemyOf(id);
+            CoopTrace.Write("hit-sent", _room, id, CoopTrace.NameOf(enemy),
                 original.critical ? "crit" : null, original.amount,
-                double.NaN, hit != null ? hit.health.currentHealth : double.NaN);
+                double.NaN, enemy != null ? enemy.health.currentHealth : double.NaN);
         }
 
         private void OnSnapshot(GameMessage message, NetReader payload)

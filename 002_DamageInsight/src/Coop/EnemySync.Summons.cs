@@ -47,7 +47,7 @@ namespace DamageInsight.Coop
 
             // The Wave field is reused to carry the summoner's id. It is 0 when there is no
             // summoner or the summoner has no id, and PlaySummon reads it back the same way.
-            int wave = summoner != null && _ids.TryGetValue(summoner, out ushort summonerId) ? summonerId : 0;
+            int summonerNetId = summoner != null && _ids.TryGetValue(summoner, out ushort summonerId) ? summonerId : 0;
             // The position is sent relative to the map so each client can add its own map position
             // back.
             Vector2 position = (Vector2)summoned.transform.position - (Vector2)_map.transform.position;
@@ -55,10 +55,10 @@ namespace DamageInsight.Coop
             // The MonsterHint suffix marks pooled gear. PlaySummon strips it and uses it to ask
             // PrefabNamed for the pooled prefab.
             string path = Loadout.GearName(summoned.name) + (summoned.GetComponent<Monster>() != null ? MonsterHint : "");
-            CoopTrace.Write("summon", _room, id, CoopTrace.NameOf(summoned), $"{path} by #{wave}" + (intoWave ? " (wave)" : ""));
+            CoopTrace.Write("summon", _room, id, CoopTrace.NameOf(summoned), $"{path} by #{summonerNetId}" + (intoWave ? " (wave)" : ""));
             SendEvent(new EnemyEvent
             {
-                Kind = EnemyEventKind.Summon, NetId = id, Wave = wave, ActionPath = path,
+                Kind = EnemyEventKind.Summon, NetId = id, Wave = summonerNetId, ActionPath = path,
                 X = position.x, Y = position.y, Extra = (byte)(intoWave ? 1 : 0),
             });
         }
@@ -228,8 +228,8 @@ namespace DamageInsight.Coop
             if (root == null || string.IsNullOrEmpty(name)) return null;
 
             Dictionary<string, Character> pooledIndex = null;
-            if (pooled && _pooledPrefabsOf.TryGetValue(root, out pooledIndex) && pooledIndex.TryGetValue(name, out Character hired) && hired != null)
-                return hired;
+            if (pooled && _pooledPrefabsOf.TryGetValue(root, out pooledIndex) && pooledIndex.TryGetValue(name, out Character pooledPrefab) && pooledPrefab != null)
+                return pooledPrefab;
             if (_prefabsOf.TryGetValue(root, out var built))
             {
                 // A missing or mismatched entry rebuilds the index, at most every two seconds per name.
@@ -258,7 +258,7 @@ namespace DamageInsight.Coop
                 foreach (MonoBehaviour component in root.GetComponentsInChildren<MonoBehaviour>(true))
                 {
                     if (component is FanaticFactory fanatics && fanatics._fanatics != null)
-                        foreach (Character boy in fanatics._fanatics.Values) AddRepresentative(boy, ref census);
+                        foreach (Character fanatic in fanatics._fanatics.Values) AddRepresentative(fanatic, ref census);
                     if (component == null) continue;
                     foreach (FieldInfo field in PrefabFields(component.GetType()))
                         foreach (Character character in CharactersIn(field.GetValue(component)))
@@ -266,10 +266,10 @@ namespace DamageInsight.Coop
                 }
                 // A pooled hit on a fresh index returns at once. Any other lookup falls through to
                 // the plain index.
-                if (pooled && pooledIndex.TryGetValue(name, out Character skin) && skin != null)
-                    return skin;
+                if (pooled && pooledIndex.TryGetValue(name, out Character freshPooledPrefab) && freshPooledPrefab != null)
+                    return freshPooledPrefab;
             }
-            return prefabs.TryGetValue(name, out Character printed) ? printed : null;
+            return prefabs.TryGetValue(name, out Character prefab) ? prefab : null;
         }
 
         private static FieldInfo[] PrefabFields(Type type)
