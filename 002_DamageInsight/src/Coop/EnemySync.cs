@@ -202,10 +202,10 @@ namespace DamageInsight.Coop
             }
             var names = string.Join("|", (abilities ?? Enumerable.Empty<Characters.Abilities.Darks.DarkAbility>())
                 .Where(a => a != null).Select(a => a.name));
-            var host = Hardmode.HardmodeManager.Instance?.currentLevel ?? 0;
-            CoopTrace.Write("dark-elite", _room, id, CoopTrace.NameOf(enemy), names, host);
+            var hostLevel = Hardmode.HardmodeManager.Instance?.currentLevel ?? 0;
+            CoopTrace.Write("dark-elite", _room, id, CoopTrace.NameOf(enemy), names, hostLevel);
             SendEvent(new EnemyEvent { Kind = EnemyEventKind.DarkElite, NetId = id, ActionPath = names,
-                Extra = (byte)Math.Max(0, Math.Min(255, host)) }, 0);
+                Extra = (byte)Math.Max(0, Math.Min(255, hostLevel)) }, 0);
         }
 
         public const double DarkEliteWait = 3.0;

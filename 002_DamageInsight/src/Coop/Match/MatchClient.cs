@@ -389,8 +389,8 @@ namespace DamageInsight.Coop.Match
 
         void Refused(long code, string text, bool queueing)
         {
-            string command = MatchStatus.DetailOf(text, out int seconds);
-            if (code == 409 && command == "cooldown")
+            string detail = MatchStatus.DetailOf(text, out int seconds);
+            if (code == 409 && detail == "cooldown")
             {
                 // The cooldown is at least one second, so a refusal with no or zero seconds still
                 // passes through Cooldown before Idle.
@@ -400,7 +400,7 @@ namespace DamageInsight.Coop.Match
                 SetState(MatchState.Cooldown);
                 return;
             }
-            if (code == 404 && command == "coop_off") { Off(); return; }
+            if (code == 404 && detail == "coop_off") { Off(); return; }
             // Code 0 is the carrier's mark for no HTTP response at all.
             if (code == 0)
             {
@@ -409,19 +409,19 @@ namespace DamageInsight.Coop.Match
             }
             // These two details mean this client itself is refused, so they are reported apart
             // from field errors.
-            if (code == 400 && (command == "protocolVersion" || command == "modListHash"))
+            if (code == 400 && (detail == "protocolVersion" || detail == "modListHash"))
             {
-                Fail(MatchProblem.VersionRefused, command);
+                Fail(MatchProblem.VersionRefused, detail);
                 return;
             }
             if (code == 400 || code == 422)
             {
-                Fail(MatchProblem.BadField, command.Length > 0 ? command : Short(text));
+                Fail(MatchProblem.BadField, detail.Length > 0 ? detail : Short(text));
                 return;
             }
-            if (code == 503) { Fail(MatchProblem.QueueFull, command); return; }
-            if (code == 429) { Fail(MatchProblem.RateLimited, command); return; }
-            Fail(MatchProblem.ServerError, code + " " + command);
+            if (code == 503) { Fail(MatchProblem.QueueFull, detail); return; }
+            if (code == 429) { Fail(MatchProblem.RateLimited, detail); return; }
+            Fail(MatchProblem.ServerError, code + " " + detail);
         }
 
         void Off()

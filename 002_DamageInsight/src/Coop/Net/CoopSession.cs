@@ -644,8 +644,8 @@ namespace DamageInsight.Coop.Net
                 Reject(p, RejectReason.VersionMismatch, FormattableString.Invariant($"protocol {version}, ours {Protocol.WireVersion}"));
                 return;
             }
-            string hostMod = _reader.ReadString(Protocol.MaxModVersion);
-            string hostList = _reader.ReadString(Protocol.MaxModListHash);
+            string theirMod = _reader.ReadString(Protocol.MaxModVersion);
+            string theirList = _reader.ReadString(Protocol.MaxModListHash);
             string name = _reader.ReadString(Protocol.MaxPlayerName);
             ulong id = _reader.ReadUInt64();
             // A hello without a run in it says nothing about one.
@@ -685,15 +685,15 @@ namespace DamageInsight.Coop.Net
             string why = "";
 
             // The mod lists decide first, whether the player is coming back or arriving.
-            if (Options.RequireSameModVersion && hostMod != (Options.ModVersion ?? ""))
+            if (Options.RequireSameModVersion && theirMod != (Options.ModVersion ?? ""))
             {
                 reason = RejectReason.VersionMismatch;
-                why = $"mod {hostMod}, ours {Options.ModVersion}";
+                why = $"mod {theirMod}, ours {Options.ModVersion}";
             }
-            else if (Options.RequireSameModList && hostList != (Options.ModListHash ?? ""))
+            else if (Options.RequireSameModList && theirList != (Options.ModListHash ?? ""))
             {
                 reason = RejectReason.ModListMismatch;
-                why = $"mod list {hostList}, ours {Options.ModListHash}";
+                why = $"mod list {theirList}, ours {Options.ModListHash}";
             }
             else if (_banned.Contains(id))
                 reason = RejectReason.Kicked;
@@ -729,13 +729,13 @@ namespace DamageInsight.Coop.Net
                         // Order of preference: the kept seat, then the run place if it is still
                         // empty and unreserved, then the lowest free slot. A run place that has
                         // been taken falls back to any free slot.
-                        int let = returning >= 0 ? returning
+                        int seat = returning >= 0 ? returning
                             : reclaim >= 0 && SlotFree(reclaim) ? reclaim
                             : FreeSlot();
-                        if (let < 0)
+                        if (seat < 0)
                             reason = RejectReason.Full;
                         else
-                            slot = let;
+                            slot = seat;
                     }
                 }
             }

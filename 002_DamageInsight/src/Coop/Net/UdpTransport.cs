@@ -70,8 +70,8 @@ namespace DamageInsight.Coop.Net
                 _clock = () => watch.Elapsed.TotalSeconds;
             }
             _isHost = host;
-            var family = Resolve(_options.Address);
-            _socket = new Socket(family.AddressFamily, SocketType.Dgram, ProtocolType.Udp) { Blocking = false };
+            var hostAddress = Resolve(_options.Address);
+            _socket = new Socket(hostAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp) { Blocking = false };
             try
             {
                 // Keep an ICMP port-unreachable from surfacing as ConnectionReset on receive;
@@ -86,7 +86,7 @@ namespace DamageInsight.Coop.Net
 
             if (host)
             {
-                _socket.Bind(new IPEndPoint(family, _options.Port));
+                _socket.Bind(new IPEndPoint(hostAddress, _options.Port));
                 // The host needs no handshake of its own, so it is connected from the start.
                 State = UdpState.Connected;
                 Self = HostPeer;
@@ -95,8 +95,8 @@ namespace DamageInsight.Coop.Net
             {
                 // The client binds an ephemeral port of the same address family as the host
                 // address.
-                _socket.Bind(new IPEndPoint(family.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
-                _hostEndPoint = new IPEndPoint(family, _options.Port);
+                _socket.Bind(new IPEndPoint(hostAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
+                _hostEndPoint = new IPEndPoint(hostAddress, _options.Port);
                 // Zero is never used as a nonce.
                 do { _nonce = NextU32(); } while (_nonce == 0);
                 _connectStarted = _clock();
@@ -233,16 +233,16 @@ namespace DamageInsight.Coop.Net
         // otherwise on the next one.
         void Drop(Peer peer, string reason, bool insidePoll)
         {
-            var half = 0;
-            _control[half++] = Bye;
-            TransportBytes.WriteU32(_control, half, peer.Token); half += 4;
+            var at = 0;
+            _control[at++] = Bye;
+            TransportBytes.WriteU32(_control, at, peer.Token); at += 4;
             var note = Encoding.UTF8.GetBytes(reason ?? "");
             // Capped at 200 bytes so type, token and note (at most 205 bytes) fit the 256-byte
             // control buffer.
             var length = Math.Min(note.Length, 200);
-            Buffer.BlockCopy(note, 0, _control, half, length); half += length;
-            SendRaw(_control, half, peer.EndPoint);
-            SendRaw(_control, half, peer.EndPoint); // once more, in case it is the only one that lands
+            Buffer.BlockCopy(note, 0, _control, at, length); at += length;
+            SendRaw(_control, at, peer.EndPoint);
+            SendRaw(_control, at, peer.EndPoint); // once more, in case it is the only one that lands
             Forget(peer);
             if (!_isHost) State = UdpState.Closed;
             // Outside a Poll there is no listener to call, so the report is deferred.
