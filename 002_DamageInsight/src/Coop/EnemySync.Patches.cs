@@ -139,7 +139,7 @@ namespace DamageInsight.Coop
             {
                 platform._operations.gameObject.SetActive(true);
                 platform._operations.Run(owner);
-                CoopTrace.Write("summon-left", (uint)(int)(Current?._room ?? 0), -1, "Tentacle", "Platform",
+                CoopTrace.Write("summon-left", (Current?._room ?? 0), -1, "Tentacle", "Platform",
                     double.NaN, double.NaN, double.NaN, -1);
                 yield return owner.chronometer.master.WaitForSeconds(platform._duration);
             }

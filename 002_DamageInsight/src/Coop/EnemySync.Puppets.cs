@@ -582,7 +582,7 @@ namespace DamageInsight.Coop
             {
                 // The health is never set below 1, so the puppet only dies through the host's Died
                 // event. Undying, attached in ShareLife, covers the same rule for hits taken here.
-                health.SetCurrentHealth(Math.Max(1f, (float)hostHealth));
+                health.SetCurrentHealth(Math.Max(1f, hostHealth));
                 _higherSince.Remove(id);
             }
             else if (hostHealth > current + 0.5)
@@ -596,7 +596,7 @@ namespace DamageInsight.Coop
                 }
                 else if (now - since > 1.0)
                 {
-                    health.SetCurrentHealth((float)hostHealth);
+                    health.SetCurrentHealth(hostHealth);
                     _higherSince.Remove(id);
                 }
             }

@@ -231,16 +231,16 @@ namespace DamageInsight.Coop
             // With nothing borrowed the save runs untouched and the finalizer skips the swap back.
             if (Borrowed.Count == 0)
                 return false;
-            foreach (var key in Borrowed.Keys.ToList())
-                if (key != null)
+            foreach (var flag in Borrowed.Keys.ToList())
+                if (flag != null)
                 {
-                    var data = Borrowed[key];
-                    var mine = key.value != data.Item2 ? key.value : data.Item1;
+                    var values = Borrowed[flag];
+                    var mine = flag.value != values.Item2 ? flag.value : values.Item1;
                     // The value held now becomes the host's side, so a change the game made during
                     // the session is what comes back after the save.
-                    var hosts = key.value;
-                    Borrowed[key] = ValueTuple.Create(mine, hosts);
-                    key.value = mine;
+                    var hosts = flag.value;
+                    Borrowed[flag] = ValueTuple.Create(mine, hosts);
+                    flag.value = mine;
                 }
             return true;
         }
