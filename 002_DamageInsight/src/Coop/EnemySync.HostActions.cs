@@ -110,7 +110,7 @@ namespace DamageInsight.Coop
 				// this run's own set gets the short 0.5 s tail, so a newer run's deadline is not
 				// cut short.
 				if (_ownMoves.TryGetValue(enemy, out var own) && ReferenceEquals(own.Item1, moves))
-					_ownMoves[enemy] = (moves, Now + 0.5);
+					_ownMoves[enemy] = (moves, Now + OwnMovesGrace);
 			});
 			_replays[enemy] = (runner, runner.StartCoroutine(routine));
 		}
@@ -440,7 +440,7 @@ namespace DamageInsight.Coop
 			foreach (var link in _lifeById)
 				AddState(link.Key, link.Value, origin);
 			for (var i = 0; i < _summons.Count; i++)
-				AddState((ushort)(0x4000 | (i + 1)), _summons[i], origin);
+				AddState((ushort)(SummonFlag | (i + 1)), _summons[i], origin);
 
 			_writer.Reset();
 			EnemyMessages.WriteSnapshot(_writer, _room, now, _states);
@@ -463,7 +463,7 @@ namespace DamageInsight.Coop
 			for (var i = 0; i < _byId.Count; i++)
 				SampleBoss((ushort)(i + 1), _byId[i], origin);
 			for (var i = 0; i < _summons.Count; i++)
-				SampleBoss((ushort)(0x4000 | (i + 1)), _summons[i], origin);
+				SampleBoss((ushort)(SummonFlag | (i + 1)), _summons[i], origin);
 		}
 
 		void SampleBoss(ushort id, Character c, Vector2 origin)

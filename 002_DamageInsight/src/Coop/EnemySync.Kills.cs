@@ -192,7 +192,7 @@ namespace DamageInsight.Coop
             var owner = CoopCopies.PlayerBehind(attacker);
             if (owner == null)
             {
-                return 255;
+                return NobodysKill;
             }
             int slot = _slotOf(owner);
             if (slot < 0)
@@ -211,7 +211,7 @@ namespace DamageInsight.Coop
             // Only a blow from the same frame counts: a blow on frame 100 and a death on frame 101
             // give 255.
             bool fresh = _blows.TryGetValue(id, out var blow) && blow.frame == Time.frameCount;
-            return fresh ? blow.slot : (byte)255;
+            return fresh ? blow.slot : NobodysKill;
         }
 
         void NoteOwnHit(ushort id, Character by, in Damage hit)
@@ -222,7 +222,7 @@ namespace DamageInsight.Coop
         void CreditKill(Character enemy, ushort id, byte slot)
         {
             // The journal counts every kill; the codex counts only those a player was behind.
-            bool team = slot != 255;
+            bool team = slot != NobodysKill;
             try
             {
                 if (team)

@@ -542,11 +542,11 @@ namespace DamageInsight.Coop
             if (!_diedSent.Add(id)) return;
             byte killer = KillerOf(id);
             CoopTrace.Write("died", _room, id, CoopTrace.NameOf(enemy), null,
-                double.NaN, double.NaN, double.NaN, killer != 255 ? killer : -1);
+                double.NaN, double.NaN, double.NaN, killer != NobodysKill ? killer : -1);
             SendEvent(new EnemyEvent { Kind = EnemyEventKind.Died, NetId = id, TargetSlot = killer });
             // Only a kill by another player's slot counts as a team kill; a local kill or no
             // killer does not.
-            if (killer != 255 && killer != _session.LocalSlot) TeamKill(enemy, id);
+            if (killer != NobodysKill && killer != _session.LocalSlot) TeamKill(enemy, id);
         }
     }
 }

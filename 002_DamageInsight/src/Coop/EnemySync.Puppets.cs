@@ -102,7 +102,7 @@ namespace DamageInsight.Coop
             {
                 // A status sent to the host less than a second ago is left as it is, whatever the
                 // snapshot says. After that the entry is dropped and normal syncing resumes.
-                if (now - at < 1.0) return;
+                if (now - at < ShownGrace) return;
                 _ownStatusAt.Remove(key);
             }
 
@@ -164,7 +164,7 @@ namespace DamageInsight.Coop
             {
                 _lockOwnSince.Remove(key);
                 if (source.unstoppable.value || enemy.invulnerable.value
-                    || _lockTriedAt.TryGetValue(key, out double tried) && now - tried < 0.5)
+                    || _lockTriedAt.TryGetValue(key, out double tried) && now - tried < LockRetry)
                 {
                     return;
                 }
@@ -189,7 +189,7 @@ namespace DamageInsight.Coop
                     _lockOwnSince[key] = now;
                     return;
                 }
-                if (now - since < 1.0) return;
+                if (now - since < LockGrace) return;
             }
             _lockOwnSince.Remove(key);
             source.Remove(kind);

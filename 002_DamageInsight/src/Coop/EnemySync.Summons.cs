@@ -40,7 +40,7 @@ namespace DamageInsight.Coop
             _summons.Add(summoned);
             // The id is taken after the Add, so the first summon gets 16385 and the third gets
             // 16387. EnemyOf masks this with 16383 and subtracts 1 to reach the list slot.
-            ushort id = (ushort)(16384 | _summons.Count);
+            ushort id = (ushort)(SummonFlag | _summons.Count);
             _ids[summoned] = id;
             CoopHealthScaling.Current?.Scale(summoned);
             WatchOnHost(summoned, id, true);
@@ -439,7 +439,7 @@ namespace DamageInsight.Coop
         // Why an id does not name a local enemy - in the words the refusal is traced with.
         private string WhyMissing(ushort id)
         {
-            if (LifeIds.IsLifeId(id) || (id & 16384) != 0) return "no such enemy";
+            if (LifeIds.IsLifeId(id) || (id & SummonFlag) != 0) return "no such enemy";
             if (_byId.Count == 0) return "no such enemy (the room is not bound)";
             if (id < 1 || id > _byId.Count) return "no such enemy (id out of range)";
             // `is null` tests the reference itself. An entry stored as null reads as a plain miss,
@@ -452,7 +452,7 @@ namespace DamageInsight.Coop
             // Life ids are tested before the summon bit. Room ids are 1-based, so id 0 never names
             // an enemy.
             if (LifeIds.IsLifeId(id)) return _lifeById.TryGetValue(id, out Character c) ? c : null;
-            if ((id & 16384) != 0)
+            if ((id & SummonFlag) != 0)
             {
                 int index = id & 16383;
                 return index >= 1 && index <= _summons.Count ? _summons[index - 1] : null;
@@ -503,7 +503,7 @@ namespace DamageInsight.Coop
                 // A destroyed enemy is reported as dead just like one whose health says so.
                 if (enemy == null || enemy.health != null && enemy.health.dead)
                 {
-                    SendEventTo(player.Slot, new EnemyEvent { Kind = EnemyEventKind.Died, NetId = (ushort)(i + 1), TargetSlot = 255 });
+                    SendEventTo(player.Slot, new EnemyEvent { Kind = EnemyEventKind.Died, NetId = (ushort)(i + 1), TargetSlot = NobodysKill });
                     dead++;
                 }
             }

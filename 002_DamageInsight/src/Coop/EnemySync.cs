@@ -440,7 +440,7 @@ namespace DamageInsight.Coop
             var keys = curve._curve != null ? curve._curve.keys : Array.Empty<Keyframe>();
             // At most 16 keys per curve are sent, so one part carries at most 64 floats; extra
             // keys are lost.
-            int n = Math.Min(keys.Length, 16);
+            int n = Math.Min(keys.Length, EnemyPush.MaxKeys);
             part.Keys = new float[n * 4];
             for (int i = 0; i < n; i++)
             {
