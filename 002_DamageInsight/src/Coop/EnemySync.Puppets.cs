@@ -81,7 +81,7 @@ namespace DamageInsight.Coop
 
         private Character AnyCopy()
         {
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < Protocol.MaxPlayers; slot++)
             {
                 var copy = _avatarOf(slot);
                 if (copy != null) return copy;

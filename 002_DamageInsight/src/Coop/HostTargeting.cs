@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Characters;
+using DamageInsight.Coop.Net;
 using DamageInsight.Coop.Rules;
 using UnityEngine;
 
@@ -136,7 +137,7 @@ namespace DamageInsight.Coop
             _candidates.Clear();
             // Empty slots are skipped, so a candidate's list position is not its slot, and the
             // slot travels inside the candidate.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Protocol.MaxPlayers; i++)
             {
                 global::Characters.Character player = _playerOf(i);
                 if (player == null)
@@ -203,7 +204,7 @@ namespace DamageInsight.Coop
             // Starting at ReachRange means only players closer than 40 qualify. With none, the
             // boss keeps its downed target.
             float best = ReachRange;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Protocol.MaxPlayers; i++)
             {
                 global::Characters.Character player = _playerOf(i);
                 if (player == null || !CoopTargeting.Up(player))

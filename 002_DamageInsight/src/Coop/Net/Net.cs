@@ -36,7 +36,7 @@ namespace DamageInsight.Coop.Net
       /// <summary>
       /// The largest room, including the host.
       /// </summary>
-      public int MaxPlayers { get; set; } = 4;
+      public int MaxPlayers { get; set; } = Protocol.MaxPlayers;
 
       /// <summary>
       /// How often this client sends a ping for round-trip time.

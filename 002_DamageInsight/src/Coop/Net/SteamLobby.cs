@@ -114,7 +114,7 @@ namespace DamageInsight.Coop.Net
         // players a hosted round is set up for (2 to 4).
         public bool FriendsCanJoin { get; set; } = true;
         public string HostName { get; private set; } = "";
-        public int MaxPlayers { get; set; } = 4;
+        public int MaxPlayers { get; set; } = Protocol.MaxPlayers;
 
         // The status the rich presence shows people who are not in the lobby.
         public string PresenceStatus { get; set; } = "In a co-op run";
@@ -148,7 +148,7 @@ namespace DamageInsight.Coop.Net
             if (!_sessions.InCastle) { Fail(LobbyProblem.NotInCastle); return; }
             // MaxPlayers is clamped to 2..4, so 1 becomes 2 and 9 becomes 4. OnCreated clamps
             // again for StartHost, and the two must agree.
-            int members = Math.Max(2, Math.Min(4, MaxPlayers));
+            int members = Math.Max(2, Math.Min(Protocol.MaxPlayers, MaxPlayers));
             SetState(LobbyState.Creating);
             Note(FormattableString.Invariant($"making a {(FriendsCanJoin ? "friends-only" : "private")} lobby for {members} players"));
             _api.CreateLobby(FriendsCanJoin, members, OnCreated);
@@ -290,7 +290,7 @@ namespace DamageInsight.Coop.Net
 
             // If hosting cannot start, the lobby is left again, so no guest enters a lobby that
             // nobody hosts.
-            string error = _sessions.StartHost(Math.Max(2, Math.Min(4, MaxPlayers)));
+            string error = _sessions.StartHost(Math.Max(2, Math.Min(Protocol.MaxPlayers, MaxPlayers)));
             if (error != null)
             {
                 Lobby = 0;
