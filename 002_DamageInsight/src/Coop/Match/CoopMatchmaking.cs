@@ -368,7 +368,7 @@ namespace DamageInsight.Coop.Match
                 DmUnlocked = unlocked,
                 Dlc = DailyRun.OwnsDlc,
                 DlcRun = "any",
-                Size = 2,
+                Size = Protocol.MatchmadePlayers,
                 Language = (Plugin.CoopMatchSameLanguage?.Value ?? false) ? Loc.Current : "",
                 MaxPing = Test ? 1000 : Plugin.CoopMaxPing?.Value ?? 200,
                 CanHost = Test ? _launch.Role != CoopRole.Join : Plugin.CoopCanHost?.Value != false,
@@ -425,7 +425,7 @@ namespace DamageInsight.Coop.Match
         public int DmUnlocked = -1;
         public bool Dlc;
         public string DlcRun = "any";
-        public int Size = 2;
+        public int Size = Protocol.MatchmadePlayers;
         public string Language;
         public int MaxPing = 200;
         public bool CanHost = true;

@@ -119,7 +119,7 @@ namespace DamageInsight.Coop.Net
 
         /// <summary>Length in bytes, UTF-8, no terminator. Longer than <paramref name="maxBytes"/>
         /// throws, because reading one would fail anyway and we should catch it before sending.</summary>
-        public void WriteString(string value, int maxBytes = 4096)
+        public void WriteString(string value, int maxBytes = NetReader.DefaultMaxStringBytes)
         {
             // Null and empty both write a zero length, so a reader gets back an empty string for
             // either.

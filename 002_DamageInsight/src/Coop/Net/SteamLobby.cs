@@ -319,7 +319,7 @@ namespace DamageInsight.Coop.Net
                 // The answer arrived after this machine decided otherwise (it left, or another
                 // lobby won out): entering anyway would leave this machine in a lobby it does
                 // not know it is in.
-                if (!result.IoFailure && result.Response == 1 &&
+                if (!result.IoFailure && result.Response == LobbyEnterResult.Success &&
                     result.Lobby != 0 && result.Lobby != Lobby)
                     _api?.LeaveLobby(result.Lobby);
                 return;
@@ -332,12 +332,12 @@ namespace DamageInsight.Coop.Net
             if (result.IoFailure) { Fail(LobbyProblem.JoinFailed, "no answer"); return; }
             switch (result.Response)
             {
-                case 1:   // entered
+                case LobbyEnterResult.Success:   // entered
                     break;
-                case 2:   // the lobby does not exist
+                case LobbyEnterResult.DoesntExist:   // the lobby does not exist
                     Fail(LobbyProblem.LobbyGone);
                     return;
-                case 4:   // the lobby is full
+                case LobbyEnterResult.Full:   // the lobby is full
                     Fail(LobbyProblem.LobbyFull);
                     return;
                 default:
@@ -402,10 +402,10 @@ namespace DamageInsight.Coop.Net
         {
             switch (response)
             {
-                case 3: return "not allowed";
-                case 5: return "error";
-                case 6: return "banned";
-                case 7: return "limited account";
+                case LobbyEnterResult.NotAllowed: return "not allowed";
+                case LobbyEnterResult.Error: return "error";
+                case LobbyEnterResult.Banned: return "banned";
+                case LobbyEnterResult.Limited: return "limited account";
                 default: return "code " + response.ToString(CultureInfo.InvariantCulture);
             }
         }

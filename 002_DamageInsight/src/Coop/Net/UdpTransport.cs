@@ -296,7 +296,7 @@ namespace DamageInsight.Coop.Net
                     if (!_isHost) State = UdpState.Closed;
                     // The note starts right after the header; a bye with no note gives an empty
                     // reason.
-                    _listener.OnDisconnected(peer.Id, Encoding.UTF8.GetString(_receive, 5, n - HeaderRoom));
+                    _listener.OnDisconnected(peer.Id, Encoding.UTF8.GetString(_receive, HeaderRoom, n - HeaderRoom));
                 }
                 return;
             }

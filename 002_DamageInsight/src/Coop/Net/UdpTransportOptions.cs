@@ -8,7 +8,7 @@ namespace DamageInsight.Coop.Net
     public sealed class UdpTransportOptions
     {
         public string Address { get; set; } = "127.0.0.1";
-        public int Port { get; set; } = 27960;
+        public int Port { get; set; } = UdpTransport.DefaultPort;
         public int MaxClients { get; set; } = 3;
         /// <summary>
         /// All durations are in seconds.
