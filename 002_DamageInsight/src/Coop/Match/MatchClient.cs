@@ -3,7 +3,7 @@ namespace DamageInsight.Coop.Match
     using System;
     using System.Globalization;
 
-    /// <summary>The client's view of the server's matchmaking, as one small state machine (SPEC-0.18 §matchmaking).
+    /// <summary>The client's view of the server's matchmaking, as one small state machine.
     ///
     /// Everything it needs is injected — the transport, the clock, the ping estimate — so it can be tested without
     /// Unity, Steam or a socket.</summary>
@@ -44,7 +44,7 @@ namespace DamageInsight.Coop.Match
         public string Detail { get; private set; } = "";
         /// <summary>The ticket id, once the server has given one.</summary>
         public string TicketId { get; private set; } = "";
-        /// <summary>What the local Steam client measures to the proposed players, in milliseconds — -1 while nobody has an estimate (48 §ping).</summary>
+        /// <summary>What the local Steam client measures to the proposed players, in milliseconds — -1 while nobody has an estimate.</summary>
         public int CheckedPing { get; private set; } = -1;
 
         public MatchClient(IMatchHttp http, Func<double> now, Func<string, int> estimatePing = null)
@@ -338,7 +338,7 @@ namespace DamageInsight.Coop.Match
 
         void Proposed(MatchStatus s, int generation)
         {
-            // Can we play within the cap? Steam's estimate to each partner's location, measured on this side (48 §ping).
+            // Can we play within the cap? Steam's estimate to each partner's location, measured on this side.
             int mine = -1;
             // The highest known estimate across partners decides. Partners with no location or no
             // estimate are skipped, so mine stays -1 when nothing is known and never exceeds the

@@ -3,7 +3,7 @@ namespace DamageInsight.Coop.Match
     using System;
     using System.Globalization;
 
-    /// <summary>Queue activity (SPEC-0.18 §matchmaking): who is searching right now, and when people actually do.
+    /// <summary>Queue activity: who is searching right now, and when people actually do.
     ///
     /// The hourly distribution arrives in UTC; the UI renders each hour span in local time.</summary>
     public sealed class QueueStats
@@ -20,7 +20,7 @@ namespace DamageInsight.Coop.Match
         public int MatchesLastHour;
         /// <summary>How many days the hourly distribution covers.</summary>
         public int HoursDays;
-        /// <summary>Matches that began in each UTC hour over HoursDays, always 24 entries (SPEC-0.18 §queue activity).</summary>
+        /// <summary>Matches that began in each UTC hour over HoursDays, always 24 entries.</summary>
         public int[] HoursUtc;
 
         /// <summary>Parse the data-only queue subset. <c>null</c> means the server is not this

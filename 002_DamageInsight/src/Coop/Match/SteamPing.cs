@@ -2,7 +2,7 @@ namespace DamageInsight.Coop.Match
 {
     using System;
 
-    /// <summary>Steam's own measurements: where this machine is, and the estimate to a given location (48 §ping).
+    /// <summary>Steam's own measurements: where this machine is, and the estimate to a given location.
     ///
     /// MatchClient takes the estimate as a delegate, so none of this is needed to test anything. A -1 means Steam does not know yet —
     /// the server's 250 ms guess then stands in, as it does for anyone who sends no location at all.</summary>
