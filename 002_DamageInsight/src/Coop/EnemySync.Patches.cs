@@ -139,7 +139,7 @@ namespace DamageInsight.Coop
             {
                 platform._operations.gameObject.SetActive(true);
                 platform._operations.Run(owner);
-                CoopTrace.Write("summon-left", (uint)(int)(Current?._room ?? 0), -1, "Tentacle", "Platform",
+                CoopTrace.Write("summon-left", (Current?._room ?? 0), -1, "Tentacle", "Platform",
                     double.NaN, double.NaN, double.NaN, -1);
                 yield return owner.chronometer.master.WaitForSeconds(platform._duration);
             }
@@ -177,9 +177,9 @@ namespace DamageInsight.Coop
         {
             static bool Prefix(BehaviorDesigner.Runtime.Behavior __instance)
             {
-                var tree = EnemySync.Current; if (tree == null || tree._puppets.Count == 0) return true;
+                var eSync = EnemySync.Current; if (eSync == null || eSync._puppets.Count == 0) return true;
                 // Puppet trees are never enabled, whatever character they belong to.
-                if (tree._puppetTrees.Contains(__instance)) return false;
+                if (eSync._puppetTrees.Contains(__instance)) return false;
                 return !IsRunByHost(__instance.GetComponentInParent<Character>());
             }
         }

@@ -81,7 +81,7 @@ namespace DamageInsight.Coop
 
         private Character AnyCopy()
         {
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < Protocol.MaxPlayers; slot++)
             {
                 var copy = _avatarOf(slot);
                 if (copy != null) return copy;
@@ -102,7 +102,7 @@ namespace DamageInsight.Coop
             {
                 // A status sent to the host less than a second ago is left as it is, whatever the
                 // snapshot says. After that the entry is dropped and normal syncing resumes.
-                if (now - at < 1.0) return;
+                if (now - at < ShownGrace) return;
                 _ownStatusAt.Remove(key);
             }
 
@@ -164,7 +164,7 @@ namespace DamageInsight.Coop
             {
                 _lockOwnSince.Remove(key);
                 if (source.unstoppable.value || enemy.invulnerable.value
-                    || _lockTriedAt.TryGetValue(key, out double tried) && now - tried < 0.5)
+                    || _lockTriedAt.TryGetValue(key, out double tried) && now - tried < LockRetry)
                 {
                     return;
                 }
@@ -189,7 +189,7 @@ namespace DamageInsight.Coop
                     _lockOwnSince[key] = now;
                     return;
                 }
-                if (now - since < 1.0) return;
+                if (now - since < LockGrace) return;
             }
             _lockOwnSince.Remove(key);
             source.Remove(kind);
@@ -350,7 +350,7 @@ namespace DamageInsight.Coop
                 return;
             }
 
-            var pose = new EnemyHit
+            var hit = new EnemyHit
             {
                 NetId = id,
                 Amount = original.amount,
@@ -362,16 +362,16 @@ namespace DamageInsight.Coop
             };
             // The writer is shared, so it is reset before each message.
             _writer.Reset();
-            EnemyMessages.WriteHit(_writer, _room, in pose);
+            EnemyMessages.WriteHit(_writer, _room, in hit);
             // The message is sent reliably, so a hit is not lost.
             _session.Send(0, MessageType.EnemyHit, _writer, Delivery.Reliable);
             HitsSent++;
             NoteOwnHit(id, attacker, in took);
 
-            var hit = EnemyOf(id);
-            CoopTrace.Write("hit-sent", _room, id, CoopTrace.NameOf(hit),
+            var enemy = EnemyOf(id);
+            CoopTrace.Write("hit-sent", _room, id, CoopTrace.NameOf(enemy),
                 original.critical ? "crit" : null, original.amount,
-                double.NaN, hit != null ? hit.health.currentHealth : double.NaN);
+                double.NaN, enemy != null ? enemy.health.currentHealth : double.NaN);
         }
 
         private void OnSnapshot(GameMessage message, NetReader payload)
@@ -582,7 +582,7 @@ namespace DamageInsight.Coop
             {
                 // The health is never set below 1, so the puppet only dies through the host's Died
                 // event. Undying, attached in ShareLife, covers the same rule for hits taken here.
-                health.SetCurrentHealth(Math.Max(1f, (float)hostHealth));
+                health.SetCurrentHealth(Math.Max(1f, hostHealth));
                 _higherSince.Remove(id);
             }
             else if (hostHealth > current + 0.5)
@@ -596,7 +596,7 @@ namespace DamageInsight.Coop
                 }
                 else if (now - since > 1.0)
                 {
-                    health.SetCurrentHealth((float)hostHealth);
+                    health.SetCurrentHealth(hostHealth);
                     _higherSince.Remove(id);
                 }
             }

@@ -3,7 +3,7 @@ namespace DamageInsight.Coop.Match
     using System;
     using System.Globalization;
 
-    /// <summary>The client's view of the server's matchmaking, as one small state machine (SPEC-0.18 §matchmaking).
+    /// <summary>The client's view of the server's matchmaking, as one small state machine.
     ///
     /// Everything it needs is injected — the transport, the clock, the ping estimate — so it can be tested without
     /// Unity, Steam or a socket.</summary>
@@ -44,7 +44,7 @@ namespace DamageInsight.Coop.Match
         public string Detail { get; private set; } = "";
         /// <summary>The ticket id, once the server has given one.</summary>
         public string TicketId { get; private set; } = "";
-        /// <summary>What the local Steam client measures to the proposed players, in milliseconds — -1 while nobody has an estimate (48 §ping).</summary>
+        /// <summary>What the local Steam client measures to the proposed players, in milliseconds — -1 while nobody has an estimate.</summary>
         public int CheckedPing { get; private set; } = -1;
 
         public MatchClient(IMatchHttp http, Func<double> now, Func<string, int> estimatePing = null)
@@ -338,7 +338,7 @@ namespace DamageInsight.Coop.Match
 
         void Proposed(MatchStatus s, int generation)
         {
-            // Can we play within the cap? Steam's estimate to each partner's location, measured on this side (48 §ping).
+            // Can we play within the cap? Steam's estimate to each partner's location, measured on this side.
             int mine = -1;
             // The highest known estimate across partners decides. Partners with no location or no
             // estimate are skipped, so mine stays -1 when nothing is known and never exceeds the
@@ -389,8 +389,8 @@ namespace DamageInsight.Coop.Match
 
         void Refused(long code, string text, bool queueing)
         {
-            string command = MatchStatus.DetailOf(text, out int seconds);
-            if (code == 409 && command == "cooldown")
+            string detail = MatchStatus.DetailOf(text, out int seconds);
+            if (code == 409 && detail == "cooldown")
             {
                 // The cooldown is at least one second, so a refusal with no or zero seconds still
                 // passes through Cooldown before Idle.
@@ -400,7 +400,7 @@ namespace DamageInsight.Coop.Match
                 SetState(MatchState.Cooldown);
                 return;
             }
-            if (code == 404 && command == "coop_off") { Off(); return; }
+            if (code == 404 && detail == "coop_off") { Off(); return; }
             // Code 0 is the carrier's mark for no HTTP response at all.
             if (code == 0)
             {
@@ -409,19 +409,19 @@ namespace DamageInsight.Coop.Match
             }
             // These two details mean this client itself is refused, so they are reported apart
             // from field errors.
-            if (code == 400 && (command == "protocolVersion" || command == "modListHash"))
+            if (code == 400 && (detail == "protocolVersion" || detail == "modListHash"))
             {
-                Fail(MatchProblem.VersionRefused, command);
+                Fail(MatchProblem.VersionRefused, detail);
                 return;
             }
             if (code == 400 || code == 422)
             {
-                Fail(MatchProblem.BadField, command.Length > 0 ? command : Short(text));
+                Fail(MatchProblem.BadField, detail.Length > 0 ? detail : Short(text));
                 return;
             }
-            if (code == 503) { Fail(MatchProblem.QueueFull, command); return; }
-            if (code == 429) { Fail(MatchProblem.RateLimited, command); return; }
-            Fail(MatchProblem.ServerError, code + " " + command);
+            if (code == 503) { Fail(MatchProblem.QueueFull, detail); return; }
+            if (code == 429) { Fail(MatchProblem.RateLimited, detail); return; }
+            Fail(MatchProblem.ServerError, code + " " + detail);
         }
 
         void Off()

@@ -114,7 +114,7 @@ namespace DamageInsight.Coop.Net
         // players a hosted round is set up for (2 to 4).
         public bool FriendsCanJoin { get; set; } = true;
         public string HostName { get; private set; } = "";
-        public int MaxPlayers { get; set; } = 4;
+        public int MaxPlayers { get; set; } = Protocol.MaxPlayers;
 
         // The status the rich presence shows people who are not in the lobby.
         public string PresenceStatus { get; set; } = "In a co-op run";
@@ -148,7 +148,7 @@ namespace DamageInsight.Coop.Net
             if (!_sessions.InCastle) { Fail(LobbyProblem.NotInCastle); return; }
             // MaxPlayers is clamped to 2..4, so 1 becomes 2 and 9 becomes 4. OnCreated clamps
             // again for StartHost, and the two must agree.
-            int members = Math.Max(2, Math.Min(4, MaxPlayers));
+            int members = Math.Max(2, Math.Min(Protocol.MaxPlayers, MaxPlayers));
             SetState(LobbyState.Creating);
             Note(FormattableString.Invariant($"making a {(FriendsCanJoin ? "friends-only" : "private")} lobby for {members} players"));
             _api.CreateLobby(FriendsCanJoin, members, OnCreated);
@@ -290,7 +290,7 @@ namespace DamageInsight.Coop.Net
 
             // If hosting cannot start, the lobby is left again, so no guest enters a lobby that
             // nobody hosts.
-            string error = _sessions.StartHost(Math.Max(2, Math.Min(4, MaxPlayers)));
+            string error = _sessions.StartHost(Math.Max(2, Math.Min(Protocol.MaxPlayers, MaxPlayers)));
             if (error != null)
             {
                 Lobby = 0;
@@ -319,7 +319,7 @@ namespace DamageInsight.Coop.Net
                 // The answer arrived after this machine decided otherwise (it left, or another
                 // lobby won out): entering anyway would leave this machine in a lobby it does
                 // not know it is in.
-                if (!result.IoFailure && result.Response == 1 &&
+                if (!result.IoFailure && result.Response == LobbyEnterResult.Success &&
                     result.Lobby != 0 && result.Lobby != Lobby)
                     _api?.LeaveLobby(result.Lobby);
                 return;
@@ -332,12 +332,12 @@ namespace DamageInsight.Coop.Net
             if (result.IoFailure) { Fail(LobbyProblem.JoinFailed, "no answer"); return; }
             switch (result.Response)
             {
-                case 1:   // entered
+                case LobbyEnterResult.Success:   // entered
                     break;
-                case 2:   // the lobby does not exist
+                case LobbyEnterResult.DoesntExist:   // the lobby does not exist
                     Fail(LobbyProblem.LobbyGone);
                     return;
-                case 4:   // the lobby is full
+                case LobbyEnterResult.Full:   // the lobby is full
                     Fail(LobbyProblem.LobbyFull);
                     return;
                 default:
@@ -402,10 +402,10 @@ namespace DamageInsight.Coop.Net
         {
             switch (response)
             {
-                case 3: return "not allowed";
-                case 5: return "error";
-                case 6: return "banned";
-                case 7: return "limited account";
+                case LobbyEnterResult.NotAllowed: return "not allowed";
+                case LobbyEnterResult.Error: return "error";
+                case LobbyEnterResult.Banned: return "banned";
+                case LobbyEnterResult.Limited: return "limited account";
                 default: return "code " + response.ToString(CultureInfo.InvariantCulture);
             }
         }
