@@ -276,7 +276,7 @@ namespace DamageInsight.Coop.Testing
             bool cleared = (container == null || container.state == EnemyWaveContainer.State.Cleared)
                            && RoomQuiet(now, 4f) && now - _lastLoot > 4f && now - _roomSince > 8f;
             // Wait after the last door, and for the room to clear (two minutes at most).
-            if (now < _doorAfter || (!cleared && now - _roomSince < 120f)) return;
+            if (now < _doorAfter || (!cleared && now - _roomSince < StuckSeconds)) return;
 
             Gate gate = Map.Instance.GetComponentsInChildren<Gate>()
                 .FirstOrDefault(g => g.isActiveAndEnabled && g._collider != null && g._collider.enabled);
@@ -298,7 +298,7 @@ namespace DamageInsight.Coop.Testing
                 if (_maxRooms > 0 && _rooms >= _maxRooms) { Done(_rooms + " rooms"); return; }
                 // While the bot plays, a door that is not activated yet is waited for until the
                 // room is 120 s old.
-                if (world.Active && !gate.activated && now - _roomSince < 120f) return;
+                if (world.Active && !gate.activated && now - _roomSince < StuckSeconds) return;
                 _nextDoor = now + _doorSeconds;
                 // The next door waits at least 6 s after this one.
                 _doorAfter = now + 6f;
@@ -362,9 +362,9 @@ namespace DamageInsight.Coop.Testing
             // Marked done before the room check, so a room that is no battle room never gets the
             // menu later.
             _menuDone = true;
-            uint room0904 = CoopWorld.CurrentRoom();
-            if ((room0904 >> 4 & 0x3u) != 1u) return;       // a battle room only
-            _host.StartCoroutine(CMenu(room0904, CoopWorld.Current?.IsHost ?? false));
+            uint currentRoom = CoopWorld.CurrentRoom();
+            if ((currentRoom >> 4 & 0x3u) != 1u) return;       // a battle room only
+            _host.StartCoroutine(CMenu(currentRoom, CoopWorld.Current?.IsHost ?? false));
         }
 
         private IEnumerator CMenu(uint room, bool host)
