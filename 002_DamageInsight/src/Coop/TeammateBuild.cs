@@ -148,10 +148,10 @@ namespace DamageInsight.Coop
             // is a destroyed Character.
             if (CharacterOf.Count > 256)
             {
-                var resumed = new System.Collections.Generic.List<Character>();
+                var stale = new System.Collections.Generic.List<Character>();
                 foreach (var kv in CharacterOf)
-                    if (kv.Key == null || kv.Value == null) resumed.Add(kv.Key);
-                foreach (var c in resumed) CharacterOf.Remove(c);
+                    if (kv.Key == null || kv.Value == null) stale.Add(kv.Key);
+                foreach (var c in stale) CharacterOf.Remove(c);
             }
             foreach (var behaviour in essence.GetComponentsInChildren<MonoBehaviour>(true))
             {

@@ -63,9 +63,9 @@ namespace DamageInsight.Coop.Rules
         /// <returns>The chosen target's slot, or -1 for nobody.</returns>
         public int Update(double now, IReadOnlyList<TargetCandidate> players)
         {
-            int inTargetRoom = TargetCandidate.Find(players, Target);
+            int targetIndex = TargetCandidate.Find(players, Target);
             if (Target >= 0
-                && (inTargetRoom < 0 || !players[inTargetRoom].CanKeep))
+                && (targetIndex < 0 || !players[targetIndex].CanKeep))
             {
                 // The lock is not cleared, but the choosing path below never reads it, so a new
                 // target can be picked in this same call.
@@ -96,14 +96,14 @@ namespace DamageInsight.Coop.Rules
                 float ratio = _settings.CloserRatio;
                 // Written as a negation so that a NaN ratio also turns the rule off.
                 if (!(ratio > 0f)) return Target;
-                float target = players[inTargetRoom].Distance;
+                float targetDistance = players[targetIndex].Distance;
                 // Example: with the target at 10 and a ratio of 0.5, a rival must be nearer than
                 // 5. The gate then tightens to each rival found, so the nearest one under it wins.
-                float gate = target * ratio;
+                float gate = targetDistance * ratio;
                 int closest = -1;
                 for (int i = 0; i < players.Count; i++)
                 {
-                    if (i == inTargetRoom || !players[i].CanNotice || players[i].Distance >= gate) continue;
+                    if (i == targetIndex || !players[i].CanNotice || players[i].Distance >= gate) continue;
                     gate = players[i].Distance;
                     closest = players[i].Slot;
                 }

@@ -58,10 +58,10 @@ namespace DamageInsight.Coop.Rules
 
             // Another player's report at a lower fill, while ours is still fresh,
             // is ignored.
-            double stopNow = now - _reportAt;
+            double reportAge = now - _reportAt;
             // A rival's report is ignored only while the current report is at most 0.6 s old and
             // the rival's fill is below the estimate. An equal or higher fill takes over.
-            if (Holding && by != By && stopNow <= ReportTimeout && progress < Target(now))
+            if (Holding && by != By && reportAge <= ReportTimeout && progress < Target(now))
                 return;
 
             // An attempt beginning: the next tick beats at once.
