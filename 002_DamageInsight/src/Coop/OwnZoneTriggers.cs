@@ -181,13 +181,13 @@ namespace DamageInsight.Coop
                     InvokerFields[type] = fields;
                 }
 
-                if (fields.Place == null)
+                if (fields.Trigger == null)
                 {
                     continue;
                 }
 
                 // Unity's == treats a destroyed trigger as null, so such a trigger is skipped too.
-                if (!(fields.Place.GetValue(part) is Trigger owner) || owner == null)
+                if (!(fields.Trigger.GetValue(part) is Trigger owner) || owner == null)
                 {
                     continue;
                 }
@@ -198,7 +198,7 @@ namespace DamageInsight.Coop
                 }
 
                 // A null runnable is kept in the list, so IsOwnOnly sees it and answers false.
-                runs.Add(fields.Runs.GetValue(part) as Runnable);
+                runs.Add(fields.Execute.GetValue(part) as Runnable);
             }
 
             return index;
@@ -317,7 +317,7 @@ namespace DamageInsight.Coop
         private static readonly HashSet<EnterZone> Traced = new();
 
         /// <summary>Each invoker type's trigger and runnable fields, or none.</summary>
-        private static readonly Dictionary<Type, (FieldInfo Place, FieldInfo Runs)> InvokerFields = new();
+        private static readonly Dictionary<Type, (FieldInfo Trigger, FieldInfo Execute)> InvokerFields = new();
 
         /// <summary>Words in a type's name that mark it as making enemies.</summary>
         private static readonly string[] EnemyWords = { "Wave", "Summon", "Enemy", "Boss", "Adventurer" };
