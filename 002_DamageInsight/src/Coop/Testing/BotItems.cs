@@ -146,9 +146,9 @@ namespace DamageInsight.Coop.Testing
             if (_current == null || _current.owner != player) return;
             try
             {
-                var serializer = _current.cooldown;
-                if (serializer.time != null) serializer.time.remainTime = 0;
-                if (serializer.stacks < 1) serializer.stacks = 1;
+                var cooldown = _current.cooldown;
+                if (cooldown.time != null) cooldown.time.remainTime = 0;
+                if (cooldown.stacks < 1) cooldown.stacks = 1;
                 int before = Sent;
                 player.playerComponents.inventory.quintessence.UseAt(0);
                 // A press that sends nothing isn't counted, so it is tried again every TrySeconds

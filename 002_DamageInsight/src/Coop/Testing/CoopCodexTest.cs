@@ -65,7 +65,7 @@ namespace DamageInsight.Coop.Testing
                 var session = CoopRuntime.Instance?.Session;
                 // The other character: slot 1 from slot 0 (or without a
                 // session), slot 0 from any other slot.
-                int guest = session == null || session.LocalSlot == 0 ? 1 : 0;
+                int other = session == null || session.LocalSlot == 0 ? 1 : 0;
 
                 // Stays true for shots and close, so the missing-run note can only follow a page
                 // lookup.
@@ -75,11 +75,11 @@ namespace DamageInsight.Coop.Testing
                 else if (step == "party")
                     found = Codex.CodexWindow.TestShowCoopRun(History.RunPages.Tab.Party, -1);
                 else if (step == "teammate")
-                    found = Codex.CodexWindow.TestShowCoopRun(History.RunPages.Tab.Overview, guest);
+                    found = Codex.CodexWindow.TestShowCoopRun(History.RunPages.Tab.Overview, other);
                 else if (step == "build")
-                    found = Codex.CodexWindow.TestShowBuild(guest, "you:skull0");
+                    found = Codex.CodexWindow.TestShowBuild(other, "you:skull0");
                 else if (step == "build-stats")
-                    found = Codex.CodexWindow.TestShowBuild(guest, "you:stats");
+                    found = Codex.CodexWindow.TestShowBuild(other, "you:stats");
                 else if (step == "close")
                 {
                     Codex.CodexWindow.TestClose();

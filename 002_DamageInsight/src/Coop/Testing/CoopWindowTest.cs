@@ -149,10 +149,10 @@ namespace DamageInsight.Coop.Testing
                 {
                     var soc = CoopSocial.Current;
                     // The client's line mixes scripts to check how non-Latin text is shown.
-                    string dismissed = soc == null ? "no social" : soc.SendChat(session.IsHost ? "hello from the host!" : "안녕! 你好 from the client");
+                    string whyNotSent = soc == null ? "no social" : soc.SendChat(session.IsHost ? "hello from the host!" : "안녕! 你好 from the client");
                     // SendChat returns null when the line was sent, and otherwise the reason it
                     // was not.
-                    Plugin.Log.LogInfo("[CoopTest] window test: chat line " + (dismissed == null ? "sent" : "not sent: " + dismissed));
+                    Plugin.Log.LogInfo("[CoopTest] window test: chat line " + (whyNotSent == null ? "sent" : "not sent: " + whyNotSent));
                 }
                 else if (what == "chat-lines")
                 {

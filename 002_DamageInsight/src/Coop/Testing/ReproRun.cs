@@ -284,11 +284,11 @@ namespace DamageInsight.Coop.Testing
 			// counts once it has held the controls for a few seconds.
 			bool blocked = PlayerInput.blocked.value && !Dialogue.anyDialogueOpened;
 			string holders = blocked ? PlayerWatch.HolderNames() : "";
-			bool userChoice = holders.Contains("(UI.LetterBox)") || holders.Contains("(Level.Chapter)");
+			bool expectedHold = holders.Contains("(UI.LetterBox)") || holders.Contains("(Level.Chapter)");
 			// The timer starts on the first blocked frame. It is cleared whenever the hold ends or
 			// belongs to a letterbox or cutscene.
-			if (blocked && !userChoice && _blockedSince < 0f) _blockedSince = now;
-			else if (!blocked || userChoice) _blockedSince = -1f;
+			if (blocked && !expectedHold && _blockedSince < 0f) _blockedSince = now;
+			else if (!blocked || expectedHold) _blockedSince = -1f;
 
 			// An empty state means normal. Only changes are logged, not every frame.
 			string state = (hidden.Length > 0 ? "hidden: " + hidden + "; " : "")
