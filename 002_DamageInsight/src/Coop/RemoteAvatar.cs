@@ -571,7 +571,7 @@ namespace DamageInsight.Coop
                 return 1;
             // Tenths of a second, kept within 1..255: 1.5 s packs to 15, 0 s packs to 1 (read back
             // as 0.1 s), and anything from 25.5 s up packs to 255.
-            return (byte)Math.Min(HoldEnded, Math.Max(1, (int)Math.Round(seconds * 10f)));
+            return (byte)Math.Min(byte.MaxValue, Math.Max(1, (int)Math.Round(seconds * 10f)));
         }
 
         public static ReviveMessage Of(in ReviveEvent e)

@@ -638,7 +638,7 @@ namespace DamageInsight.Coop
             // Fields declared on MonoBehaviour, ScriptableObject, object and the Unity types above
             // them are never read.
             for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                foreach (FieldInfo f in t.GetFields(Fields))
                 {
                     Type ft = f.FieldType;
                     // Types that cannot hold an object reference are dropped here.

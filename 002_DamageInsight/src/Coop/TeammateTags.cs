@@ -102,9 +102,9 @@ namespace DamageInsight.Coop
             var backing = UiKit.Image("Bar", t.Root, new Color(0f, 0f, 0f, 0.65f));
             // The 60-wide bar at x 50 is centred in the 160-wide tag (50 + 30 = 80). Its full
             // width equals TagWidth * 0.375, which Update uses.
-            UiKit.Place(backing.rectTransform, 50f, 26f, 60f, 6f);
+            UiKit.Place(backing.rectTransform, 50f, 26f, 60f, BarHeight);
             t.Bar = UiKit.Image("Fill", backing.transform, color);
-            UiKit.Place(t.Bar.rectTransform, 0f, 0f, 60f, 6f);
+            UiKit.Place(t.Bar.rectTransform, 0f, 0f, 60f, BarHeight);
             t.Row = UiKit.Rect("Row" + slot, _list);
             t.Row.anchorMin = t.Row.anchorMax = Vector2.zero;
             t.Row.pivot = Vector2.zero;
@@ -124,9 +124,9 @@ namespace DamageInsight.Coop
             t.RowNumbers.enableAutoSizing = true;
             t.RowNumbers.fontSizeMin = 11f; t.RowNumbers.fontSizeMax = 15f;
             var rowBacking = UiKit.Image("Bar", t.Row, new Color(0f, 0f, 0f, 0.65f));
-            UiKit.Place(rowBacking.rectTransform, 172f, 8f, 80f, 6f);
+            UiKit.Place(rowBacking.rectTransform, 172f, 8f, 80f, BarHeight);
             t.RowBar = UiKit.Image("Fill", rowBacking.transform, color);
-            UiKit.Place(t.RowBar.rectTransform, 0f, 0f, 80f, 6f);
+            UiKit.Place(t.RowBar.rectTransform, 0f, 0f, 80f, BarHeight);
             // The tag is registered before StackRows so the new row gets a position.
             _tags[slot] = t;
             StackRows();
@@ -166,8 +166,8 @@ namespace DamageInsight.Coop
             // rebuild its mesh.
             if (t.RowText.text != name) t.RowText.text = name;
             if (t.RowNumbers.text != numbers) t.RowNumbers.text = numbers;
-            t.RowBar.rectTransform.sizeDelta = new Vector2(80f * p, 6f);
-            t.Bar.rectTransform.sizeDelta = new Vector2(TagWidth * 0.375f * p, 6f);
+            t.RowBar.rectTransform.sizeDelta = new Vector2(80f * p, BarHeight);
+            t.Bar.rectTransform.sizeDelta = new Vector2(TagWidth * 0.375f * p, BarHeight);
             // The sidebar row has already been updated by now, so it stays current even while the
             // tag is hidden.
             if (!Spot(avatar, out var at, out bool off, out bool left))
@@ -283,7 +283,7 @@ namespace DamageInsight.Coop
             // the bar.
             at = new Vector2(
                 Mathf.Clamp(canvas.x, 126f, UiKit.CanvasSize.x - EdgeMargin - 80f),
-                Mathf.Clamp(canvas.y, EdgeMargin, UiKit.CanvasSize.y - EdgeMargin - TagHeight - 6f));
+                Mathf.Clamp(canvas.y, EdgeMargin, UiKit.CanvasSize.y - EdgeMargin - TagHeight - BarHeight));
             return true;
         }
 

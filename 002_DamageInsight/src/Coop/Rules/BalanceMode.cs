@@ -132,7 +132,7 @@ namespace DamageInsight.Coop.Rules
         {
             // Pass this as Factor's chapters argument so a five-chapter type is normalised over
             // its five factors only.
-            return chapterType < 8 ? 5 : 6;
+            return chapterType < 8 ? 5 : BalanceModes.Chapters;
         }
 
         /// <summary>Which column of a preset's table a chapter type falls under: types 3..7 are chapters 1..5, types 9..14 chapters 1..6, anything else 0.</summary>
@@ -219,9 +219,9 @@ namespace DamageInsight.Coop.Rules
         {
             // Every cell, the three- and four-player rows included, gets one value from the
             // two-player range. NaN gives 2.0.
-            float local = CoopRulesSettings.Range(value, MinTwoPlayers, MaxTwoPlayers, DefaultTwoPlayers);
+            float clamped = CoopRulesSettings.Range(value, MinTwoPlayers, MaxTwoPlayers, DefaultTwoPlayers);
             for (int p = 0; p < 3; p++)
-                for (int c = 0; c < 3; c++) _table[p, c] = local;
+                for (int c = 0; c < 3; c++) _table[p, c] = clamped;
         }
         public static float AutoValue(int players)
         {

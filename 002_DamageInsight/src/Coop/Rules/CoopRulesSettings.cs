@@ -3,7 +3,7 @@ using System;
 namespace DamageInsight.Coop.Rules
 {
     /// <summary>
-    /// Local defaults and deliberately plain ranges.  Later UI/config work can
+    /// Local defaults and deliberately plain ranges.  UI/config work can
     /// persist or edit this object without changing the rules that read it.
     /// </summary>
     public sealed class CoopRulesSettings
@@ -19,7 +19,7 @@ namespace DamageInsight.Coop.Rules
         public BalanceSettings Balance { get; } = new BalanceSettings();
 
         /// <summary>
-        /// Clamp every tunable to the documented value range.  The later config
+        /// Clamp every tunable to the documented value range.  The config
         /// file may contain anything; this method is what keeps the netcode's
         /// shared timing inside a sane envelope.
         /// </summary>
@@ -68,7 +68,7 @@ namespace DamageInsight.Coop.Rules
         {
             // Votes run from 1 to 120 seconds; the flip may be zero seconds.
             VoteSeconds = CoopRulesSettings.Range(VoteSeconds, 1f, 120f, DefaultVoteSeconds);
-            CoinFlipSeconds = CoopRulesSettings.Range(CoinFlipSeconds, 0f, 5f, 1f);
+            CoinFlipSeconds = CoopRulesSettings.Range(CoinFlipSeconds, 0f, 5f, DefaultCoinFlipSeconds);
         }
     }
 
