@@ -265,7 +265,7 @@ namespace DamageInsight.Coop
                 _session.Send(0, MessageType.Loot, _writer, Delivery.Reliable);
                 return;
             }
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < Protocol.MaxPlayers; slot++)
                 if (slot != _session.LocalSlot && slot != except && _session.PlayerAt(slot) != null)
                     _session.Send(slot, MessageType.Loot, _writer, Delivery.Reliable);
         }

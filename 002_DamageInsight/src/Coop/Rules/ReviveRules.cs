@@ -20,7 +20,7 @@ public sealed class ReviveRules
     /// <summary>
     /// Indexed by party slot 0..3. Reset to zero at room start, at room clear and at a new run.
     /// </summary>
-    private readonly int[]               _revivesUsed = new int[4];
+    private readonly int[]               _revivesUsed = new int[PartyState.MaxPlayers];
     private readonly List<ReviveEvent>   _events      = new();
 
     public ReviveRules(PartyState party, ReviveSettings settings)
@@ -75,7 +75,7 @@ public sealed class ReviveRules
     {
         IsRunOver   = false;
         RoomCleared = true;
-        for (int s = 0; s < 4; s++) _party.SetDown(s, false);
+        for (int s = 0; s < PartyState.MaxPlayers; s++) _party.SetDown(s, false);
         Array.Clear(_revivesUsed, 0, _revivesUsed.Length);
     }
 
@@ -188,7 +188,7 @@ public sealed class ReviveRules
     private void ReturnAll(double now)
     {
         // A player who is down but disconnected stays down.
-        for (int s = 0; s < 4; s++)
+        for (int s = 0; s < PartyState.MaxPlayers; s++)
             if (_party.IsDown(s) && _party.IsConnected(s)) Return(s, now);
     }
 

@@ -15,7 +15,7 @@ public sealed class RoomRewardGate
 {
     private readonly PartyState _party;
     private readonly RewardGateSettings _settings;
-    private readonly bool[] _pending = new bool[4];
+    private readonly bool[] _pending = new bool[PartyState.MaxPlayers];
     private double _deadline;
 
     public RoomRewardGate(PartyState party, RewardGateSettings settings)
@@ -43,7 +43,7 @@ public sealed class RoomRewardGate
         _deadline = now + _settings.MaxWaitSeconds;
         // Only players who are active at this moment are waited for. Someone revived later is not
         // added.
-        for (int s = 0; s < 4; s++) _pending[s] = _party.IsActive(s);
+        for (int s = 0; s < PartyState.MaxPlayers; s++) _pending[s] = _party.IsActive(s);
         Update(now); // nobody alive (all downed) releases at once
     }
 
@@ -82,7 +82,7 @@ public sealed class RoomRewardGate
             int n = 0;
             // A pending player who goes down stops holding the gate, but keeps the mark and counts
             // again if they are active again before release.
-            for (int s = 0; s < 4; s++) if (_pending[s] && _party.IsActive(s)) n++;
+            for (int s = 0; s < PartyState.MaxPlayers; s++) if (_pending[s] && _party.IsActive(s)) n++;
             return n;
         }
     }
@@ -95,7 +95,7 @@ public sealed class RoomRewardGate
     {
         into.Clear();
         if (!Started || IsReleased) return;
-        for (int s = 0; s < 4; s++) if (_pending[s] && _party.IsActive(s)) into.Add(s);
+        for (int s = 0; s < PartyState.MaxPlayers; s++) if (_pending[s] && _party.IsActive(s)) into.Add(s);
     }
 
     /// <summary>The number the countdown is drawn from.</summary>
