@@ -46,7 +46,7 @@ namespace DamageInsight.Coop
         private static Sprite _heartGrey;
         private readonly TeammateTags _tags;
         private const float KeyHeight = 42f;
-        private readonly Ring[] _rings = new Ring[4];
+        private readonly Ring[] _rings = new Ring[PartyState.MaxPlayers];
 
         /// <summary>
         /// -1 matches no slot, so no ring shows the key.
@@ -256,7 +256,7 @@ namespace DamageInsight.Coop
             ring.Group.alpha = 1f;
 
             // The body finishes growing and fading at e = 0.6, about 0.39 s. The flash uses the
-            // first half (243), and the rest runs the full 0.65 s.
+            // first half, and the rest runs the full 0.65 s.
             float fill = Mathf.Clamp01(e / 0.6f);
             float bp = 1f + 0.5f * k * EaseOut(fill);
             ring.Body.localScale = new Vector3(bp, bp, 1f);
