@@ -301,7 +301,7 @@ namespace DamageInsight
                 "Fainter as the run goes on.");
             ClearViewWhenBusy = Config.Bind("Clear view", "ClearViewWhenBusy", true,
                 "Fainter when the screen is busy.");
-            ClearViewLowest = Config.Bind("Clear view", "ClearViewLowest", ClearView.KnobConstant,
+            ClearViewLowest = Config.Bind("Clear view", "ClearViewLowest", ClearView.DefaultLowest,
                 new ConfigDescription("The faintest the effects get.", new AcceptableValueRange<float>(0.05f, 1f)));
 
             HealOrbReminder = Config.Bind("Heal orbs", "HealOrbReminder", true,

@@ -262,7 +262,7 @@ namespace DamageInsight.UI
                 intense ? BusyFade(busy) : 0f);
             // The floor is clamped to at least 0.05, so nothing fades out entirely. For example, a
             // floor of 0.4 with fade 0.5 gives Lerp(1, 0.4, 0.5) = 0.7.
-            return Mathf.Lerp(1f, Mathf.Clamp(Plugin.ClearViewLowest?.Value ?? KnobConstant, 0.05f, 1f), fade);
+            return Mathf.Lerp(1f, Mathf.Clamp(Plugin.ClearViewLowest?.Value ?? DefaultLowest, 0.05f, 1f), fade);
         }
 
         internal static float RunProgress(Level.Chapter.Type chapter)
@@ -291,7 +291,7 @@ namespace DamageInsight.UI
         }
 
         /// <summary>The default floor the dim goes down to.</summary>
-        internal const float KnobConstant = 0.4f;
+        internal const float DefaultLowest = 0.4f;
         private const float FadeRate = 1.2f;
 
         internal static float BusyFade(int busy)
