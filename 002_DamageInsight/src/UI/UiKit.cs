@@ -58,11 +58,11 @@ namespace DamageInsight.UI
         }
 
         /// <summary>A child image of one colour, or of a sprite tinted by it.</summary>
-        public static Image Image(string name, Transform parent, Color color, Sprite z = null)
+        public static Image Image(string name, Transform parent, Color color, Sprite sprite = null)
         {
             var image = Rect(name, parent).gameObject.AddComponent<Image>();
             image.color = color;
-            image.sprite = z;
+            image.sprite = sprite;
             return image;
         }
 

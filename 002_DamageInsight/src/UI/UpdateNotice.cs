@@ -126,7 +126,7 @@ public sealed class UpdateNotice : MonoBehaviour
         // The HUD's hide check reads this until Close clears it.
         IsOpen = true;
 
-        var panel = UiKit.Image("Panel", _canvas.transform, new Color32(27, 18, 36, 242), z: null);
+        var panel = UiKit.Image("Panel", _canvas.transform, new Color32(27, 18, 36, 242), sprite: null);
         var rt = panel.rectTransform;
         rt.pivot = rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
         rt.sizeDelta = new Vector2(760f, 300f);
