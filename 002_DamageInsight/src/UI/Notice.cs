@@ -79,9 +79,9 @@ namespace DamageInsight.UI
                 _panel = panel.rectTransform;
                 _panel.pivot = _panel.anchorMin = _panel.anchorMax = new Vector2(0.5f, 1f);
 
-                var notice = panel.gameObject.AddComponent<Outline>();
-                notice.effectColor = UiKit.ChipOn;
-                notice.effectDistance = new Vector2(2f, -2f);
+                var outline = panel.gameObject.AddComponent<Outline>();
+                outline.effectColor = UiKit.ChipOn;
+                outline.effectDistance = new Vector2(2f, -2f);
 
                 _text = UiKit.Text("Text", _panel, "", 19f, TextAlignmentOptions.TopLeft);
                 UiKit.Stretch(_text.rectTransform, 18f, 12f, 18f, 12f);

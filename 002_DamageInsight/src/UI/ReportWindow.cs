@@ -213,7 +213,7 @@ namespace DamageInsight.UI
                     }
                 }
                 // 4000 matches the character limit given to the text field in Build.
-                _count.text = _text.text.Length + " / " + 4000;
+                _count.text = _text.text.Length + " / " + ReportPayload.TextMax;
             });
         }
 
@@ -261,11 +261,11 @@ namespace DamageInsight.UI
                 chip.Background.rectTransform.sizeDelta = new Vector2(chip.Background.rectTransform.sizeDelta.x, 34f);
 
             UiKit.Place(Text(_window, Loc.T("Title"), 16, Dim).rectTransform, 28f, 116f, 400f, 22f);
-            _title = Field(_window, 28f, 140f, 844f, 40f, 120, false);
+            _title = Field(_window, 28f, 140f, 844f, 40f, ReportPayload.TitleMax, false);
 
             _textLabel = Text(_window, "", 16, Dim);
             UiKit.Place(_textLabel.rectTransform, 28f, 192f, 844f, 22f);
-            _text = Field(_window, 28f, 216f, 844f, 236f, 4000, true);
+            _text = Field(_window, 28f, 216f, 844f, 236f, ReportPayload.TextMax, true);
             _count = Text(_window, "", 14, Dim, TextAlignmentOptions.TopRight);
             UiKit.Place(_count.rectTransform, 672f, 456f, 200f, 20f);
 
@@ -279,7 +279,7 @@ namespace DamageInsight.UI
             UiKit.Place(Text(_window, Loc.T("This game's logs and settings; Steam ids and your account name are hidden. Only the developer sees them."), 15, Dim).rectTransform, 28f + logsWidth + 14f, 474f, 844f - logsWidth - 14f, 40f);
 
             UiKit.Place(Text(_window, Loc.T("Contact (optional): e.g. your Discord name, if the developer may ask you something"), 16, Dim).rectTransform, 28f, 526f, 844f, 22f);
-            _contact = Field(_window, 28f, 550f, 460f, 38f, 60, false);
+            _contact = Field(_window, 28f, 550f, 460f, 38f, ReportPayload.ContactMax, false);
 
             UiKit.Place(Text(_window, Loc.T("Your title and text become a public GitHub issue. Your logs (if attached) only go to the developer."), 15, Dim).rectTransform, 28f, 600f, 844f, 40f);
             _status = Text(_window, "", 16, Ink);
@@ -500,9 +500,9 @@ namespace DamageInsight.UI
         /// <summary>The report goes as a POST to /api/reports on the configured server, which stores it for the developer and opens a GitHub issue.</summary>
         private IEnumerator CSend(ReportForm form)
         {
-            string contact = "Thunderstore";
+            string source = "Thunderstore";
             string json = ReportPayload.Json(form, MyPluginInfo.PLUGIN_VERSION,
-                Application.version, contact, Loc.Current, CoopWorld.Current?.Active ?? false);
+                Application.version, source, Loc.Current, CoopWorld.Current?.Active ?? false);
             byte[] body = Encoding.UTF8.GetBytes(json);
             string mime = "application/json";
 
