@@ -98,16 +98,16 @@ namespace DamageInsight.Describe
         {
             // Fixed hits and hits that use enemy stats ignore every multiplier.
             if (hit.Attribute == "Fixed" || hit.UsesEnemyStats) return 1;
-            var basic = hit.AdaptiveForce ? Math.Max(Physical, Magic)
+            var attributeBonus = hit.AdaptiveForce ? Math.Max(Physical, Magic)
                       : hit.Attribute == "Magic" ? Magic : Physical;
             // Bonuses add together rather than multiply. For example, Physical 1.2, Projectile 1.3
             // and Basic 1.1 give 1.6, and with AttackDamage 1.5 the factor is 2.4. Adaptive hits
             // take the larger of Physical and Magic.
-            var attribute = 1 + (basic - 1);
-            if (hit.AttackType == "Projectile") attribute += Projectile - 1;
-            if (hit.MotionType == "Basic") attribute += Basic - 1;
-            else if (hit.MotionType == "Skill") attribute += Skill - 1;
-            return attribute * AttackDamage;
+            var factor = 1 + (attributeBonus - 1);
+            if (hit.AttackType == "Projectile") factor += Projectile - 1;
+            if (hit.MotionType == "Basic") factor += Basic - 1;
+            else if (hit.MotionType == "Skill") factor += Skill - 1;
+            return factor * AttackDamage;
         }
     }
 }
