@@ -212,10 +212,10 @@ namespace DamageInsight.UI {
 
             // The close chip is always shown as on so it keeps its red colour; its click sound is
             // off because Close plays its own sound.
-            var x = new UiKit.Chip(_window, "X", 1620f, 22f, 56f, Close, Red);
-            x.Background.rectTransform.sizeDelta = new Vector2(56f, 36f);
-            x.ClickSound = false;
-            x.SetOn(true);
+            var close = new UiKit.Chip(_window, "X", 1620f, 22f, 56f, Close, Red);
+            close.Background.rectTransform.sizeDelta = new Vector2(56f, 36f);
+            close.ClickSound = false;
+            close.SetOn(true);
 
             // The store panel starts at x 20 and is 1040 wide, ending at 1060; the Installed panel
             // starts 16 further on, at 1076, and its 604 width ends at 1680, leaving 20 to the
