@@ -282,18 +282,18 @@ namespace DamageInsight.UI
             UiKit.Place(healthIcon.rectTransform, 16, 23, 30, 30);
             string okLabel = Loc.T("OK");
             // OK sits on the right. The down and up arrows, 52 wide with 8 between, go left of it,
-            // and sumW is the down arrow's x.
+            // and downX is the down arrow's x.
             float healthRight = surveyW - 16f - UiKit.ChipWidth(okLabel) - 24f;
-            float sumW = healthRight - 8f - BalanceHeight - 8f - BalanceHeight;
-            _healthDown = HealthChip(healthBox, "↓", sumW, 19, BalanceHeight, () => OnHealthArrow(-1), Blue);
-            _healthUp = HealthChip(healthBox, "↑", sumW + 8f + BalanceHeight, 19, BalanceHeight, () => OnHealthArrow(1), Orange);
+            float downX = healthRight - 8f - BalanceHeight - 8f - BalanceHeight;
+            _healthDown = HealthChip(healthBox, "↓", downX, 19, BalanceHeight, () => OnHealthArrow(-1), Blue);
+            _healthUp = HealthChip(healthBox, "↑", downX + 8f + BalanceHeight, 19, BalanceHeight, () => OnHealthArrow(1), Orange);
             _healthOk = HealthChip(healthBox, okLabel, healthRight, 19,
                 UiKit.ChipWidth(okLabel) + 24f, OnHealthOk, Green);
             _healthTitle = Text(healthBox, "", 20f, Ink, TMPro.TextAlignmentOptions.TopLeft);
-            UiKit.Place(_healthTitle.rectTransform, 56, 4, sumW - 12f - 56f, 34);
+            UiKit.Place(_healthTitle.rectTransform, 56, 4, downX - 12f - 56f, 34);
             NoWrap(_healthTitle);
             _healthHint = Text(healthBox, "", 14f, Dim, TMPro.TextAlignmentOptions.TopLeft);
-            UiKit.Place(_healthHint.rectTransform, 56, 38, sumW - 12f - 56f, 36);
+            UiKit.Place(_healthHint.rectTransform, 56, 38, downX - 12f - 56f, 36);
 
             RectTransform balanceBox = PanelAt("Balance", 20, surveyY + HealthHeight + 12f, surveyW, BalanceHeight);
             // 44-wide arrows, 8 apart, flush with the panel's right padding of 16.
@@ -579,8 +579,8 @@ namespace DamageInsight.UI
             if (social != null && social.Session == session && social.MatchSession &&
                 (Plugin.CoopHearts?.Value ?? true))
             {
-                int said = CoopRuntime.Instance?.Matchmaking?.HeartsOf(player.PlayerId) ?? -1;
-                if (said > 0) roleParts.Add("<color=#E5626A>" + Loc.P("{0} heart", "{0} hearts", said) + "</color>");
+                int hearts = CoopRuntime.Instance?.Matchmaking?.HeartsOf(player.PlayerId) ?? -1;
+                if (hearts > 0) roleParts.Add("<color=#E5626A>" + Loc.P("{0} heart", "{0} hearts", hearts) + "</color>");
             }
             // Chips are counted leftwards from here, each 40 wide with 6 between. Example without
             // Kick on a 916 row: right starts at 900, four chips leave it at 716, the ping box
@@ -619,10 +619,10 @@ namespace DamageInsight.UI
             else
             {
                 // A conflict blocks hosting: say why and show the notice.
-                string fight = CoopConflicts.Blocker;
-                if (fight != null)
+                string blocker = CoopConflicts.Blocker;
+                if (blocker != null)
                 {
-                    Say(fight);
+                    Say(blocker);
                     CoopConflictNotice.ShowNow();
                 }
                 else runtime.HostSteam();
@@ -1127,11 +1127,11 @@ namespace DamageInsight.UI
             else
             {
                 // Dim on the chips whose way is at an end (the top and the bottom step).
-                float sum = settings.Value;
+                float health = settings.Value;
                 // Up dims once the value reaches about x4.5, and down once it reaches about x1.5.
                 // The 0.001 slack keeps float rounding at the last step from leaving an arrow lit.
-                Toggle(_healthUp, sum < 4.499f, dimOff: true);
-                Toggle(_healthDown, sum > 1.501f, dimOff: true);
+                Toggle(_healthUp, health < 4.499f, dimOff: true);
+                Toggle(_healthDown, health > 1.501f, dimOff: true);
             }
         }
 
@@ -1187,11 +1187,11 @@ namespace DamageInsight.UI
 
         void DrawBalance(CoopSession session, CoopPlayerNotes notes)
         {
-            bool clients = notes != null;
+            bool inSession = notes != null;
             // The own saved mode. It is used outside a session and for the host's next-run line.
             string fallback = BalanceModes.Choice(Plugin.CoopBalanceMode?.Value);
             // In a session the host's rules count, else the own setting.
-            CoopHostRules rules = clients ? CoopHostRules.Current : null;
+            CoopHostRules rules = inSession ? CoopHostRules.Current : null;
             string name, about;
             // A blind host mode hides both the name and the numbers.
             if (rules != null && rules.Balance.Blind)
@@ -1208,8 +1208,8 @@ namespace DamageInsight.UI
                 about = rules == null && fallback == "random"
                     ? Loc.T("Random: nobody sees the mode until the run's survey.") : Loc.T(mode.About);
             }
-            bool canChange = !clients || session.IsHost;
-            if (clients && session.IsHost && rules != null)
+            bool canChange = !inSession || session.IsHost;
+            if (inSession && session.IsHost && rules != null)
             {
                 // The host's own setting differs from the running one: it applies next run.
                 string next = rules.Balance.Blind ? "random" : rules.Balance.Mode;
@@ -1219,7 +1219,7 @@ namespace DamageInsight.UI
                     about = Loc.F("Next run: {0}", fallback == "random"
                         ? Loc.T("Random") : Loc.T(BalanceModes.Find(fallback).Name)) + "  " + about;
             }
-            else if (clients && !session.IsHost)
+            else if (inSession && !session.IsHost)
                 about = Loc.T("Set by the host.") + "  " + about;
             // The numbers, unless the mode is hidden.
             bool numbers = rules != null ? !rules.Balance.Blind : fallback != "random";
@@ -1229,7 +1229,7 @@ namespace DamageInsight.UI
                 // A saved value that is not a known mode gives the own numbers the "flat" mode.
                 // Random never gets here, because it hides the numbers.
                 if (rules == null) _ownBalance.Mode = BalanceModes.IsMode(fallback) ? fallback : "flat";
-                int party = clients ? Mathf.Clamp(session.Roster.Count, 2, 4) : 2;
+                int party = inSession ? Mathf.Clamp(session.Roster.Count, 2, 4) : 2;
                 Level.Chapter chapter = Singletons.Singleton<Services.Service>.Instance?.levelManager?.currentChapter;
                 // Without a current chapter, the curve is read over 6 chapters.
                 int chapters = chapter == null ? 6 : BalanceModes.ChaptersOf((int)chapter.type);
