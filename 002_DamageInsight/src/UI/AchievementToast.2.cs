@@ -106,7 +106,7 @@ namespace DamageInsight.UI
             _reward.text = reward;
             // With a reward the box is 92 + 22 = 114 high, room for the reward row placed at 82
             // from the top.
-            _height = reward.Length > 0 ? 114f : AchievementToast.Height;
+            _height = reward.Length > 0 ? Height + RewardLine : AchievementToast.Height;
             // The card follows the longest of the three lines.
             float width = Mathf.Max(
                 Mathf.Max(_name.GetPreferredValues(_name.text).x, _description.GetPreferredValues(_description.text).x),

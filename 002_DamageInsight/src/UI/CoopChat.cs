@@ -229,7 +229,7 @@ public sealed class CoopChat : MonoBehaviour
         _input.pointSize = 19f;
         _input.richText = false;
         // Draw prints the counter against the same 60.
-        _input.characterLimit = 60;
+        _input.characterLimit = SocialRules.MaxChatChars;
         _input.lineType = TMP_InputField.LineType.SingleLine;
         // Esc is handled by Close, which hides the box anyway.
         _input.restoreOriginalTextOnEscape = false;
@@ -438,6 +438,6 @@ public sealed class CoopChat : MonoBehaviour
         }
 
         if (_open)
-            _counter.text = (_input.text?.Length ?? 0).ToString(CultureInfo.InvariantCulture) + " / " + 60;
+            _counter.text = (_input.text?.Length ?? 0).ToString(CultureInfo.InvariantCulture) + " / " + SocialRules.MaxChatChars;
     }
 }
