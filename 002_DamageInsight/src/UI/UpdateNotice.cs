@@ -14,7 +14,7 @@ using UnityEngine.UI;
 namespace DamageInsight.UI;
 
 /// <summary>
-/// M16 — one quiet ask, once: when Thunderstore has a newer SkulInsight release, a little panel
+/// One quiet ask, once: when Thunderstore has a newer SkulInsight release, a little panel
 /// asks the player to update — because matchmaking only brings together players on the same
 /// version.
 /// </summary>
@@ -38,7 +38,7 @@ public sealed class UpdateNotice : MonoBehaviour
 
     private void Awake() => _instance = this;
 
-    /// <summary>DEBUG (S5): show the notice on demand with a canned release in the [ ] menu.</summary>
+    /// <summary>Show the notice on demand with a canned release in the [ ] menu.</summary>
     internal static void TestShow(string latest)
     {
         // No instance yet, or a panel already up, means nothing to do; this keeps a second test
@@ -49,7 +49,7 @@ public sealed class UpdateNotice : MonoBehaviour
         Guard.Run("Update notice (test)", _instance.Show);
     }
 
-    /// <summary>DEBUG (S6): close the notice without clicking.</summary>
+    /// <summary>Close the notice without clicking.</summary>
     internal static void TestClose()
     {
         if (_instance != null && _instance._canvas != null) _instance.Close();
