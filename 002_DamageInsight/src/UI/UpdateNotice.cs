@@ -38,7 +38,7 @@ public sealed class UpdateNotice : MonoBehaviour
 
     private void Awake() => _instance = this;
 
-    /// <summary>Show the notice on demand with a canned release in the [ ] menu.</summary>
+    /// <summary>DEBUG: show the notice on demand with a canned release in the [ ] menu.</summary>
     internal static void TestShow(string latest)
     {
         // No instance yet, or a panel already up, means nothing to do; this keeps a second test
@@ -49,7 +49,7 @@ public sealed class UpdateNotice : MonoBehaviour
         Guard.Run("Update notice (test)", _instance.Show);
     }
 
-    /// <summary>Close the notice without clicking.</summary>
+    /// <summary>DEBUG: close the notice without clicking.</summary>
     internal static void TestClose()
     {
         if (_instance != null && _instance._canvas != null) _instance.Close();
