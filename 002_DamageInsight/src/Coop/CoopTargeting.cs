@@ -320,24 +320,24 @@ namespace DamageInsight.Coop
             {
                 // Outside co-op the game's own search runs unchanged.
                 if (!Active) return true;
-                var mask = AIController._playerOverlapper;
+                var overlapper = AIController._playerOverlapper;
                 collider.enabled = true;
-                var targets = mask.OverlapCollider(collider).GetComponents<Target>(true);
+                var targets = overlapper.OverlapCollider(collider).GetComponents<Target>(true);
                 collider.enabled = false;
                 Character chosen = null;
                 // Starting at MaxValue lets the first body that is up win; a later body replaces
                 // it only when strictly closer.
-                float fartherst = float.MaxValue;
+                float closest = float.MaxValue;
                 foreach (var target in targets)
                 {
                     var character = target?.character;
                     // A dead or downed body is no target.
                     if (character == null || character.health == null || character.health.dead || CoopTargeting.IsDown(character)) continue;
                     var distance = Physics2D.Distance(character.collider, __instance.character.collider).distance;
-                    if (distance < fartherst)
+                    if (distance < closest)
                     {
                         chosen = character;
-                        fartherst = distance;
+                        closest = distance;
                     }
                 }
                 __result = chosen;

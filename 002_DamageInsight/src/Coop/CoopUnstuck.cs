@@ -87,23 +87,23 @@ namespace DamageInsight.Coop
                 // ForTest never arms or frees live holders.
                 if (!key) return null;
 
-                float cheapAt = Time.unscaledTime;
-                string cheap = PlayerWatch.HolderNames();
+                float pressedAt = Time.unscaledTime;
+                string holders = PlayerWatch.HolderNames();
                 // Two presses are needed. The first arms for 3 s, and a second press in that
                 // window frees every holder.
-                if (cheapAt < _freeArmedUntil)
+                if (pressedAt < _freeArmedUntil)
                 {
                     // Disarm so that a third press starts a new confirmation instead of freeing
                     // again.
                     _freeArmedUntil = 0f;
                     PlayerWatch.FreeAllHolders();
-                    CoopTrace.Write("unstuck-free", room, -1, null, cheap);
-                    Plugin.Log.LogWarning("[Coop] unstuck: the controls were held by " + cheap
+                    CoopTrace.Write("unstuck-free", room, -1, null, holders);
+                    Plugin.Log.LogWarning("[Coop] unstuck: the controls were held by " + holders
                         + " (for " + PlayerWatchLogic.Span(PlayerWatch.BlockedFor) + "); let go");
                     return Loc.T("The controls are free again.");
                 }
-                _freeArmedUntil = cheapAt + FreeConfirmSeconds;
-                CoopTrace.Write("unstuck-blocked", room, -1, null, cheap);
+                _freeArmedUntil = pressedAt + FreeConfirmSeconds;
+                CoopTrace.Write("unstuck-blocked", room, -1, null, holders);
                 return Loc.T("Something holds the controls (a scene?). Press the key again within 3 s to free them.");
             }
 
@@ -156,16 +156,16 @@ namespace DamageInsight.Coop
 
             CoopWorld world = CoopWorld.Current;
             Character me = Service.Instance?.levelManager?.player;
-            CharacterController2D ground = me != null && me.movement != null ? me.movement.controller : null;
+            CharacterController2D controller = me != null && me.movement != null ? me.movement.controller : null;
             CoopRevive revive = CoopRevive.Current;
 
-            bool busy = world?.Active != true || ground == null || world.Busy || !world.RoomLoaded
+            bool busy = world?.Active != true || controller == null || world.Busy || !world.RoomLoaded
                 || me.health == null || me.health.dead
                 || (revive != null && revive.IsDown(me))
                 || PlayerInput.blocked.value || global::UI.Dialogue.anyDialogueOpened
                 || me.collider == null || !me.collider.enabled
                 || ResolverStopped(me)
-                || !ground.IsInTerrain();
+                || !controller.IsInTerrain();
             if (busy)
             {
                 // Leaving the wall or any blocking state restarts the timer, but _times is kept,
@@ -200,12 +200,12 @@ namespace DamageInsight.Coop
             _times = 0;
             _insideSince = -1f;
 
-            string name = CoopTrace.WallNear(me);
+            string wall = CoopTrace.WallNear(me);
             Character friend = ToTeammate(me);
             if (friend == null) return;
             _next = now + CooldownSeconds;
             CoopTrace.Write("unstuck-auto", CoopWorld.CurrentRoom(), -1, null,
-                CoopTrace.NameOf(friend) + ", wall: " + name, insideFor);
+                CoopTrace.NameOf(friend) + ", wall: " + wall, insideFor);
             Plugin.Log.LogWarning("[Coop] unstuck: stuck inside the terrain (" + insideFor.ToString("0.0")
                 + " s, the game's fix didn't help): moved to the teammate");
             UI.Notice.Show("unstuck", Loc.T("You were stuck inside a wall: you are with your teammate now."), 4f);

@@ -221,9 +221,9 @@ namespace DamageInsight.Coop
             double now = Time.realtimeSinceStartupAsDouble;
             if (now < _nextNotice) return;
             _nextNotice = now + 3;
-            Characters.Character pluto = Levels?.player;
-            if (pluto != null)
-                Singleton<Service>.Instance.floatingTextSpawner.SpawnBuff(text, pluto.transform.position + Vector3.up * 2.2f, "#F2F2F2");
+            Characters.Character player = Levels?.player;
+            if (player != null)
+                Singleton<Service>.Instance.floatingTextSpawner.SpawnBuff(text, player.transform.position + Vector3.up * 2.2f, "#F2F2F2");
         }
 
         public void Tick(double now)
