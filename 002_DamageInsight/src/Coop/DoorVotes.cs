@@ -95,7 +95,7 @@ namespace DamageInsight.Coop
         /// <summary>
         /// Whether a player has their door-selection bit set (players 0–3 only).
         /// </summary>
-        public bool IsReady(int slot) => slot >= 0 && slot < 4 && (ReadyMask >> slot & 1) != 0;
+        public bool IsReady(int slot) => slot >= 0 && slot < PartyState.MaxPlayers && (ReadyMask >> slot & 1) != 0;
 
         /// <summary>
         /// Only Kind and Room go on the wire for Ready. The -1 fields match what TryRead fills in
@@ -109,8 +109,8 @@ namespace DamageInsight.Coop
         /// how far behind the host knows its players are (the gate holds on a paused round);
         /// GateSeconds is how long the confirmation may wait
         /// </summary>
-        public static DoorVoteMessage Held(uint room, float secondsLeft, int busyMask) =>
-            new DoorVoteMessage { Kind = DoorVoteMessageKind.Hold, Room = room, Door = -1, SecondsLeft = -1, GateSeconds = secondsLeft, ReadyMask = busyMask & AllReady };
+        public static DoorVoteMessage Held(uint room, float gateSeconds, int busyMask) =>
+            new DoorVoteMessage { Kind = DoorVoteMessageKind.Hold, Room = room, Door = -1, SecondsLeft = -1, GateSeconds = gateSeconds, ReadyMask = busyMask & AllReady };
 
         /// <summary>
         /// Like Ready, this is header-only on the wire.
@@ -139,7 +139,7 @@ namespace DamageInsight.Coop
             var m = new DoorVoteMessage
             {
                 Kind = DoorVoteMessageKind.State, Room = room, Door = -1,
-                Votes = new int[4], SecondsLeft = (float)vote.SecondsLeft(now),
+                Votes = new int[PartyState.MaxPlayers], SecondsLeft = (float)vote.SecondsLeft(now),
                 // a round the host holds has no clock either: the frozen seconds are the held
                 // length, counting across frames while the timer cap shows, so say so here too
                 // (the HUD's countdown otherwise freezes where it last ticked)
@@ -216,7 +216,7 @@ namespace DamageInsight.Coop
             // Votes go as signed bytes clamped to -1..7. The State payload totals 12 bytes (4
             // votes, 2 seconds, flags, door, chance, mask, 2 gate), which is what TryRead
             // requires.
-            for (int i = 0; i < 4; i++) w.WriteSByte((sbyte)Math.Max(-1, Math.Min(7, m.VoteOf(i))));
+            for (int i = 0; i < PartyState.MaxPlayers; i++) w.WriteSByte((sbyte)Math.Max(-1, Math.Min(7, m.VoteOf(i))));
             w.WriteUInt16(Tenths(m.SecondsLeft));
             byte flags = (byte)((m.Resolved ? ResolvedFlag : 0) | (m.CoinFlip ? CoinFlipFlag : 0) | (m.TimedOut ? TimedOutFlag : 0));
             w.WriteByte(flags);
@@ -262,18 +262,18 @@ namespace DamageInsight.Coop
                 if (r.Remaining < 1) return false;
                 // The byte is unsigned, so a door index can only fail by being 8 or more.
                 m.Door = r.ReadByte();
-                return m.Door < 8;
+                return m.Door < DoorVote.MaxDoors;
             }
             // An unknown kind byte is refused here, along with a State shorter than its 12-byte
             // payload.
             if (m.Kind != DoorVoteMessageKind.State || r.Remaining < 12) return false;
 
-            m.Votes = new int[4];
+            m.Votes = new int[PartyState.MaxPlayers];
             for (int i = 0; i < m.Votes.Length; i++)
             {
                 m.Votes[i] = r.ReadSByte();
                 // One vote outside -1..7 rejects the whole message.
-                if (m.Votes[i] < -1 || m.Votes[i] >= 8) return false;
+                if (m.Votes[i] < -1 || m.Votes[i] >= DoorVote.MaxDoors) return false;
             }
             ushort sec = r.ReadUInt16();
             m.SecondsLeft = sec == NoCountdown ? -1 : sec / 10f;
@@ -284,9 +284,9 @@ namespace DamageInsight.Coop
             m.Door = r.ReadSByte();
             m.Chance = r.ReadByte() / 100f;
             m.ReadyMask = r.ReadByte() & DoorVoteMessage.AllReady;
-            ushort g3 = r.ReadUInt16();
-            m.GateSeconds = g3 == NoCountdown ? -1f : g3 / 10f;
-            if (m.Door < -1 || m.Door >= 8) return false;
+            ushort gateTenths = r.ReadUInt16();
+            m.GateSeconds = gateTenths == NoCountdown ? -1f : gateTenths / 10f;
+            if (m.Door < -1 || m.Door >= DoorVote.MaxDoors) return false;
             // A State is only accepted when Resolved and a door agree. A resolved state without a
             // door, or an unresolved one with a door, is refused.
             return m.Resolved == (m.Door >= 0);
