@@ -151,8 +151,8 @@ namespace DamageInsight.Coop
 
             _run += record.Amount;
             _room += record.Amount;
-            _bySource.TryGetValue(record.Source, out double spread);
-            _bySource[record.Source] = spread + record.Amount;
+            _bySource.TryGetValue(record.Source, out double sourceTotal);
+            _bySource[record.Source] = sourceTotal + record.Amount;
             _hits.Add((Time.unscaledTime, record.Amount));
             // Once the list passes 4000 hits the oldest 2000 go, so it never holds more than 4000
             // however long the run.
@@ -188,7 +188,7 @@ namespace DamageInsight.Coop
             RoomTotal = _room,
             Room = Math.Max(0, _roomIndex),
             Dps = DamageShare.DpsOf(_hits, Time.unscaledTime, 8f),
-            Sources = _bySource.OrderByDescending(p => p.Value).Take(8).Select(p => ((byte)p.Key, p.Value)).ToList()
+            Sources = _bySource.OrderByDescending(p => p.Value).Take(DamageShare.MaxSources).Select(p => ((byte)p.Key, p.Value)).ToList()
         };
 
         /// <summary>Called every frame; sends the own numbers when due and changed.</summary>

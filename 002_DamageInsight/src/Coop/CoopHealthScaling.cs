@@ -140,7 +140,7 @@ namespace DamageInsight.Coop
             // Both empty means no enemy has been seen on this map.
             if (_attached.Count == 0 && _scaled.Count == 0) return;
             int count = 0;
-            float now = 1f;
+            float last = 1f;
             // Walks a copy so the set may change during the loop.
             foreach (var enemy in new List<Character>(_scaled))
             {
@@ -159,10 +159,10 @@ namespace DamageInsight.Coop
                 else enemy.stat.SetNeedUpdate();
                 count++;
                 // The trace and log report the last enemy's value, or 1 when no enemy was changed.
-                now = value;
+                last = value;
             }
-            CoopTrace.Write("balance-live", 0, -1, null, $"{count} enemies", now);
-            Plugin.Log.LogInfo($"[Coop] enemy health now x{now:0.###} (party of {_session.Roster.Count}): {count} " +
+            CoopTrace.Write("balance-live", 0, -1, null, $"{count} enemies", last);
+            Plugin.Log.LogInfo($"[Coop] enemy health now x{last:0.###} (party of {_session.Roster.Count}): {count} " +
                                "enemies changed");
         }
     }

@@ -5,8 +5,8 @@ using DamageInsight.Coop.Net;
 namespace DamageInsight.Coop
 {
     /// <summary>
-    /// What a client needs to show the Hitting part of its overlay (session-plan
-    /// Stage 4b.5): its own hits ride <see cref="HitMessage.Dps"/> (recent-window rate), and the
+    /// What a client needs to show the Hitting part of its overlay:
+    /// its own hits ride <see cref="HitMessage.Dps"/> (recent-window rate), and the
     /// party's share of the room's damage comes in one of these, pushed a few times a second - per
     /// attacker (peer slot for players, the host's rule-id space for monsters), their summed
     /// damage. Owner-authoritative like everything else: the host sums hits it applied plus those
