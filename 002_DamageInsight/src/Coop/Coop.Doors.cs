@@ -97,17 +97,17 @@ namespace DamageInsight.Coop
         /// vote can be taken back. Whatever the host has taken in already stops the queue from resending.</summary>
         private int MyPick(uint room)
         {
-            int sender = _session.LocalSlot;
+            int mine = _session.LocalSlot;
             if (_session.IsHost && _vote != null && _voteRoom == room)
             {
                 // A decided vote has no pick to take back, so a press after the result is a new
                 // press.
                 if (_vote.IsResolved) return -1;
                 // While the reward gate is closed the pick sits in _early, not yet in the vote.
-                return _vote.VoteOf(sender) >= 0 ? _vote.VoteOf(sender) : _early[sender];
+                return _vote.VoteOf(mine) >= 0 ? _vote.VoteOf(mine) : _early[mine];
             }
-            if (_stateAt >= 0 && _state.Room == room && !_state.Resolved && _state.VoteOf(sender) >= 0)
-                return _state.VoteOf(sender);
+            if (_stateAt >= 0 && _state.Room == room && !_state.Resolved && _state.VoteOf(mine) >= 0)
+                return _state.VoteOf(mine);
             return _wishRoom == room ? _wishDoor : -1;
         }
 
@@ -334,7 +334,7 @@ namespace DamageInsight.Coop
             // Ready calls that came before this vote began only set _readyMask; they are replayed
             // here so a player who finished early is not waited for again.
             if (_readyRoom == room)
-                for (int s = 0; s < 4; s++)
+                for (int s = 0; s < PartyState.MaxPlayers; s++)
                     if ((_readyMask & (1 << s)) != 0) _gate.MarkDone(s, now);             // early arrivals count
             CoopTrace.Write("reward-wait", room, _gate.WaitingCount, null, null, double.NaN, double.NaN, double.NaN, -1);
         }
@@ -392,7 +392,7 @@ namespace DamageInsight.Coop
             int done = 0;
             // Bit s is set when slot s is not waited for; with no gate every slot counts as done,
             // mask 15.
-            for (int s = 0; s < 4; s++)
+            for (int s = 0; s < PartyState.MaxPlayers; s++)
                 if (_gate == null || !_gate.IsWaitingFor(s)) done |= 1 << s;
             // Early picks and the gate countdown go out only while the gate is closed; -1 means no
             // countdown.
@@ -485,7 +485,7 @@ namespace DamageInsight.Coop
 
         private bool AnyVote()
         {
-            for (int i = 0; i < 4; i++) if (_state.VoteOf(i) >= 0) return true;
+            for (int i = 0; i < PartyState.MaxPlayers; i++) if (_state.VoteOf(i) >= 0) return true;
             return false;
         }
 
@@ -563,7 +563,7 @@ namespace DamageInsight.Coop
         private int _readyMask;
         private uint _reportedRoom;
         private double _loadAt = -1;
-        private readonly int[] _early = new int[4];
+        private readonly int[] _early = new int[PartyState.MaxPlayers];
         private DoorVoteMessage _state;
         private double _stateAt = -1;
         private int _shots;
@@ -674,7 +674,7 @@ namespace DamageInsight.Coop
             PartyState party = CoopRevive.Current?.Party;
             if (party == null) return 0;
             int busy = 0;
-            for (int s = 0; s < 4; s++)
+            for (int s = 0; s < PartyState.MaxPlayers; s++)
             {
                 if (!party.IsActive(s)) continue;
                 // My own slot goes by the fragment flag; teammates go by the ready mask, which a
@@ -769,7 +769,7 @@ namespace DamageInsight.Coop
             else
             {
                 var names = new List<string>();
-                for (int s = 0; s < 4; s++)
+                for (int s = 0; s < PartyState.MaxPlayers; s++)
                     if ((busy & (1 << s)) != 0) names.Add(_session.PlayerAt(s)?.Name ?? ("P" + (s + 1)));
                 line = Lang.Loc.F("Waiting for {0} to take the reward ({1} s)", string.Join(", ", names), seconds);
             }

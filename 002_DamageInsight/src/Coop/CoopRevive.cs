@@ -37,11 +37,11 @@ namespace DamageInsight.Coop
         /// All per-slot arrays hold four entries, indexed by slot; PartyState.IsSlot guards every
         /// outside index.
         /// </summary>
-        private readonly bool[] _down = new bool[4];
-        private readonly bool[] _canRevive = new bool[4];
-        private readonly List<Renderer>[] _hidden = new List<Renderer>[4];
-        private readonly Characters.Character[] _hiddenBody = new Characters.Character[4];
-        private readonly Characters.Player.PlayerDieHeadParts[] _heads = new Characters.Player.PlayerDieHeadParts[4];
+        private readonly bool[] _down = new bool[PartyState.MaxPlayers];
+        private readonly bool[] _canRevive = new bool[PartyState.MaxPlayers];
+        private readonly List<Renderer>[] _hidden = new List<Renderer>[PartyState.MaxPlayers];
+        private readonly Characters.Character[] _hiddenBody = new Characters.Character[PartyState.MaxPlayers];
+        private readonly Characters.Player.PlayerDieHeadParts[] _heads = new Characters.Player.PlayerDieHeadParts[PartyState.MaxPlayers];
         private readonly ReviveHold _hold;
         private readonly List<ReviveEvent> _events = new List<ReviveEvent>();
         private readonly NetWriter _writer = new NetWriter(64);
@@ -158,7 +158,7 @@ namespace DamageInsight.Coop
                 Plugin.Log.LogInfo("[Coop] revive: down through the broken line (a rejoin keeps it, playing on alone ends it)");
             }
             // the session is ending, so everyone left is revived: no one is left lying down in someone else's windows.
-            for (int slot = 0; slot < 4; slot++) { SetDown(slot, false, false); }
+            for (int slot = 0; slot < PartyState.MaxPlayers; slot++) { SetDown(slot, false, false); }
             // The local body was handed on above, so it stays hidden, input-blocked and
             // invulnerable. It is not revived here; EndPendingDown or the next window's
             // AdoptPendingDown picks it up.
@@ -210,7 +210,7 @@ namespace DamageInsight.Coop
         public void Tick(double now)
         {
             // who is in the party: a player the host announced is in, even while their copy has not reported yet.
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < PartyState.MaxPlayers; slot++)
             {
                 bool here = _session.PlayerAt(slot) != null;
                 if (here && !_party.IsConnected(slot))
@@ -253,7 +253,7 @@ namespace DamageInsight.Coop
             if (InCastle())
             {
                 // in the safe room nobody stays down.
-                for (int slot = 0; slot < 4; slot++) { if (_down[slot]) { SetDown(slot, false, false); } }
+                for (int slot = 0; slot < PartyState.MaxPlayers; slot++) { if (_down[slot]) { SetDown(slot, false, false); } }
             }
             // Cleared every tick; LocalHold sets it again only while a target is in reach or being
             // held.
@@ -269,7 +269,7 @@ namespace DamageInsight.Coop
             if (_runOver)
             {
                 Notice("");
-                for (int slot = 0; slot < 4; slot++) { _ring.Remove(slot); }
+                for (int slot = 0; slot < PartyState.MaxPlayers; slot++) { _ring.Remove(slot); }
                 return;
             }
 
@@ -290,7 +290,7 @@ namespace DamageInsight.Coop
 
         private void DrawRings(double now)
         {
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < PartyState.MaxPlayers; slot++)
             {
                 _ring.Tick(slot, _playerOf(slot), _down[slot], _canRevive[slot], now);
                 if (Testing.CoopProbe.On)
@@ -312,7 +312,7 @@ namespace DamageInsight.Coop
             }
         }
 
-        private readonly bool[] _ringShot = new bool[4];
+        private readonly bool[] _ringShot = new bool[PartyState.MaxPlayers];
         private int _flashShot = FlashShots.Length;
 
         /// <summary>The host's room checks, twice a second: a new room, a fight going on, or the room cleared after it has stayed quiet.</summary>
@@ -392,7 +392,7 @@ namespace DamageInsight.Coop
         {
             Characters.Character target = null;
             // The first teammate still up, in slot order, is followed, not the nearest one.
-            for (int slot = 0; slot < 4 && target == null; slot++)
+            for (int slot = 0; slot < PartyState.MaxPlayers && target == null; slot++)
             {
                 if (slot == local || _down[slot]) { continue; }
                 target = _playerOf(slot);
@@ -416,7 +416,7 @@ namespace DamageInsight.Coop
             bool localDown = IsDown(local);
             int target = -1;
             float distance = float.MaxValue;
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < PartyState.MaxPlayers; slot++)
             {
                 // Only teammates the host announced as revivable are candidates.
                 if (slot == local || !_down[slot] || !_canRevive[slot]) { continue; }
@@ -535,7 +535,7 @@ namespace DamageInsight.Coop
             Delivery delivery = message.HoldEndedEarly ? Delivery.Reliable : Delivery.Unreliable;
             // A copy sends only to slot 0, the host, which relays it.
             if (!_session.IsHost) { _session.Send(0, MessageType.Revive, _writer, delivery); return; }
-            for (int slot = 0; slot < 4; slot++)
+            for (int slot = 0; slot < PartyState.MaxPlayers; slot++)
             {
                 // The host skips itself and the player the hold came from.
                 if (slot != _session.LocalSlot && slot != except && _session.PlayerAt(slot) != null) { _session.Send(slot, MessageType.Revive, _writer, delivery); }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Logging;
 using DamageInsight.Coop.Net;
+using DamageInsight.Coop.Rules;
 using DamageInsight.UI;
 using Level;
 using TMPro;
@@ -54,7 +55,7 @@ namespace DamageInsight.Coop
         readonly TeammateTags _tags;
 
         readonly DoorView[] _doors = { new DoorView(), new DoorView() };
-        readonly Chip[] _chips = new Chip[4];
+        readonly Chip[] _chips = new Chip[PartyState.MaxPlayers];
         readonly int[] _stack = new int[3];
 
         RectTransform _root, _clockRect, _barFill, _coin;
@@ -314,7 +315,7 @@ namespace DamageInsight.Coop
             // A resolved vote fades out over the last 0.3 s of ResultSeconds. That is from 1.0 to
             // 1.3 s after an agreed result, and from 2.2 to 2.5 s after a coin flip.
             if (resolved)
-                fade *= 1f - Mathf.Clamp01((t - (float)(ResultSeconds(in state) - 0.3)) / 0.3f);
+                fade *= 1f - Mathf.Clamp01((t - (float)(ResultSeconds(in state) - FadeSeconds)) / (float)FadeSeconds);
 
             _group.alpha = fade;
             float grow = Mathf.Lerp(0.92f, 1f, EaseOut(appear));
