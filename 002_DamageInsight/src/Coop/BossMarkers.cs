@@ -138,9 +138,9 @@ internal static class BossMarkers
     /// <summary>The tree's path below the character's root plus its behaviour name, a sort key both ends agree on.</summary>
     private static string TreePath(Behavior tree, Character enemy)
     {
-        var character = enemy.transform.root;
+        var root = enemy.transform.root;
         var segments = new List<string>();
-        for (var node = tree.transform; node != null && node != character; node = node.parent) segments.Add(node.name);
+        for (var node = tree.transform; node != null && node != root; node = node.parent) segments.Add(node.name);
         segments.Reverse();
         return string.Join("/", segments) + "#" + tree.BehaviorName;
     }

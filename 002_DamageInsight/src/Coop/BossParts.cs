@@ -232,12 +232,12 @@ internal static class BossParts
     [HarmonyPatch]
     public static class OwnRun
     {
-        private static FieldInfo _list;
+        private static FieldInfo _thisField;
 
         private static MethodBase TargetMethod()
         {
             var moveNext = AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(OperationInfos), "CRun"));
-            _list = AccessTools.Field(moveNext.DeclaringType, "<>4__this");
+            _thisField = AccessTools.Field(moveNext.DeclaringType, "<>4__this");
             return moveNext;
         }
 
@@ -247,7 +247,7 @@ internal static class BossParts
             // leaves the outer list tracked afterwards.
             __state = _inOwnRun;
             // The iterator object of CRun holds its list in <>4__this.
-            _inOwnRun = _list?.GetValue(__instance) as OperationInfos;
+            _inOwnRun = _thisField?.GetValue(__instance) as OperationInfos;
         }
 
         private static void Finalizer(OperationInfos __state)

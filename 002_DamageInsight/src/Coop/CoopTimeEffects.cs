@@ -251,9 +251,9 @@ namespace DamageInsight.Coop
         {
             private static bool Prefix(ChronometerBase __instance, object key, ref float timeScale)
             {
-                var effects = key is Characters.Abilities.Customs.FighterPassive
+                var held = key is Characters.Abilities.Customs.FighterPassive
                     || key is Characters.Abilities.ModifyTimeScale.Instance;
-                if (!effects) return true;
+                if (!held) return true;
                 try
                 {
                     // Global decides both whether the original runs and whether anything is sent.

@@ -102,11 +102,11 @@ namespace DamageInsight.Coop
                 if (reason != null) Text("reason", reason);
                 Number("value", value);
                 Number("hp", hp);
-                Slot("other", other);
-                Slot("standing", standing);
-                Slot("targetSlot", targetSlot);
-                Slot("to", to);
-                Slot("count", count);
+                Whole("other", other);
+                Whole("standing", standing);
+                Whole("targetSlot", targetSlot);
+                Whole("to", to);
+                Whole("count", count);
                 Line.Append('}');
                 string row = Line.ToString();
                 _file.WriteLine(row);
@@ -155,7 +155,7 @@ namespace DamageInsight.Coop
         }
 
         // A whole-number field; negative means absent and it is left out.
-        private static void Slot(string key, int value)
+        private static void Whole(string key, int value)
         {
             if (value >= 0) Line.Append(",\"").Append(key).Append("\":").Append(value);
         }
