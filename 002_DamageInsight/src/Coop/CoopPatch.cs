@@ -473,13 +473,13 @@ namespace DamageInsight.Coop
             // FNV-1a over the area name's UTF-16 chars. Every peer gets the same value from the
             // same name, unlike string.GetHashCode, which is not guaranteed stable across
             // runtimes.
-            uint part = 2166136261u;
-            foreach (char step in area ?? "")
+            uint hash = 2166136261u;
+            foreach (char c in area ?? "")
             {
-                part = (part ^ step) * 16777619u;
+                hash = (hash ^ c) * 16777619u;
             }
             // The uint-to-int cast wraps rather than throws in the default unchecked context.
-            var random = CoopRandom.ForRoom(runSeed, (int)(room ^ part), CoopRandom.Purpose.SanctuaryRoom);
+            var random = CoopRandom.ForRoom(runSeed, (int)(room ^ hash), CoopRandom.Purpose.SanctuaryRoom);
             // Min keeps the index inside the array even if rounding would put the product at
             // `count`.
             return Math.Min(count - 1, (int)(random.NextDouble() * count));

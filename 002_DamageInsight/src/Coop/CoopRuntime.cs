@@ -331,13 +331,13 @@ namespace DamageInsight.Coop
             get
             {
                 // Only an explicit false turns rejoins off. A missing setting counts as on.
-                bool hard = Plugin.CoopRejoinAfterCrash?.Value == false;
+                bool rejoinOff = Plugin.CoopRejoinAfterCrash?.Value == false;
                 // A rejoin is offered only in Steam co-op and not for a launcher test copy. The
                 // lobby must be idle or failed, with no match running and no reconnect under way.
                 bool steam = !_plan.Starts && _lobby != null && _lobby.SteamReady &&
                             (_lobby.State == LobbyState.Idle ||
                              _lobby.State == LobbyState.Failed);
-                if (!steam || hard || _matchSession || _drops.Reconnecting)
+                if (!steam || rejoinOff || _matchSession || _drops.Reconnecting)
                 {
                     return null;
                 }
