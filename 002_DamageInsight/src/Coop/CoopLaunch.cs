@@ -298,7 +298,7 @@ namespace DamageInsight.Coop.Testing
                         AutoRunRooms = rooms;
                     break;
                 case "autorun-players":
-                    if (TryInt(value, 2, 4, out int players))
+                    if (TryInt(value, 2, Protocol.MaxPlayers, out int players))
                         AutoRunPlayers = players;
                     break;
                 case "autorun-from":

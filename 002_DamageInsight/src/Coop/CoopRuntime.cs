@@ -297,7 +297,7 @@ namespace DamageInsight.Coop
                 }
                 // Slot 0 is the host itself, so only slots 1..3 can be waiting for a dropped
                 // player's return.
-                for (int i = 1; i < 4; i++)
+                for (int i = 1; i < Protocol.MaxPlayers; i++)
                 {
                     if (_drops.IsDropped(i))
                     {
@@ -370,7 +370,7 @@ namespace DamageInsight.Coop
             var transport = SteamTransport.Join(place.Host, 0);
             // The rejoin joins with up to 4 players and passes rejoin = true to skip the
             // castle-only rule.
-            string error = StartAtRuntime(transport, transport.HostPeer, 4, true);
+            string error = StartAtRuntime(transport, transport.HostPeer, Protocol.MaxPlayers, true);
             if (error != null)
             {
                 _rejoinSession = false;
@@ -472,13 +472,13 @@ namespace DamageInsight.Coop
             return Data.GameData.Save.instance.randomSeed;
         }
 
-        internal string StartHost(ITransport transport, int maxPlayers = 4)
+        internal string StartHost(ITransport transport, int maxPlayers = Protocol.MaxPlayers)
             => StartAtRuntime(transport, PeerId.None, maxPlayers);
 
         /// <summary>Joins a session through a Steam lobby or an accepted
         /// invite.</summary>
         internal string StartJoin(ITransport transport, PeerId host)
-            => StartAtRuntime(transport, host, 4);
+            => StartAtRuntime(transport, host, Protocol.MaxPlayers);
 
         /// <summary>Ends a runtime-started session.</summary>
         internal void Stop()
@@ -567,7 +567,7 @@ namespace DamageInsight.Coop
                 ModVersion = MyPluginInfo.PLUGIN_VERSION,
                 ModListHash = Protocol.HashModList(ModList()),
                 RunSeed = RunSeedNow,
-                MaxPlayers = Math.Max(2, Math.Min(4, maxPlayers)),
+                MaxPlayers = Math.Max(2, Math.Min(Protocol.MaxPlayers, maxPlayers)),
             };
             try
             {
@@ -1232,7 +1232,7 @@ namespace DamageInsight.Coop
             _lobby.FriendsCanJoin = Plugin.CoopFriendsCanJoin?.Value ?? true;
             // The lobby size is clamped to 2..4.
             _lobby.MaxPlayers =
-                Math.Max(2, Math.Min(4, Plugin.CoopMaxPlayers?.Value ?? 4));
+                Math.Max(2, Math.Min(Protocol.MaxPlayers, Plugin.CoopMaxPlayers?.Value ?? 4));
             _lobby.PresenceStatus = T("In a co-op run");
         }
 
@@ -1463,8 +1463,8 @@ namespace DamageInsight.Coop
             {
                 // Keys 1000 and 1001 carry the current weapon's minimum and maximum attack damage
                 // beside the stat kinds' indices.
-                build.Stats[1000] = (float)damage.minAttackDamage;
-                build.Stats[1001] = (float)damage.maxAttackDamage;
+                build.Stats[TeammateBuild.SkullMin] = (float)damage.minAttackDamage;
+                build.Stats[TeammateBuild.SkullMax] = (float)damage.maxAttackDamage;
             }
             return build;
         }
@@ -1795,7 +1795,7 @@ namespace DamageInsight.Coop
             else if (_lobby != null && _steamHost != 0)
             {
                 var transport = SteamTransport.Join(_steamHost, 0);
-                string error = StartAtRuntime(transport, transport.HostPeer, 4, true);
+                string error = StartAtRuntime(transport, transport.HostPeer, Protocol.MaxPlayers, true);
                 if (error != null)
                 {
                     Plugin.Log.LogWarning(
