@@ -612,10 +612,10 @@ namespace DamageInsight.Coop
                     for (int i = 0; i < indices.Length; i++) { indices[i] = i; }
                     // Several signs within one call share this key and are told apart by the
                     // count, so they must reach SetOrder in the same order on both sides.
-                    var system = new System.Random(Seed(boss, "SequentialActivateObject.SetOrder"));
+                    var random = new System.Random(Seed(boss, "SequentialActivateObject.SetOrder"));
                     for (int i = indices.Length - 1; i > 0; i--)
                     {
-                        int j = system.Next(i + 1);
+                        int j = random.Next(i + 1);
                         (indices[i], indices[j]) = (indices[j], indices[i]);
                     }
                     return false;
@@ -696,16 +696,16 @@ namespace DamageInsight.Coop
             private static IEnumerator ClientFight(AI.TwinSister.Chapter2Script script)
             {
                 AI.TwinSister.DarkAideAI aide = script.darkAide;
-                bool masterPhaseStopped = false;
+                bool musicStopped = false;
                 while (script != null && aide != null && aide.character != null &&
                     !aide.character.gameObject.activeInHierarchy)
                 {
                     // The music is stopped once, the first time a golden aide has died, while the
                     // dark aide is still inactive.
-                    if (!masterPhaseStopped && script.twinSisterMasterAI != null &&
+                    if (!musicStopped && script.twinSisterMasterAI != null &&
                         script.twinSisterMasterAI.goldenAideDiedCount > 0)
                     {
-                        masterPhaseStopped = true;
+                        musicStopped = true;
                         PersistentSingleton<SoundManager>.Instance.StopBackGroundMusic();
                     }
                     yield return null;
@@ -727,13 +727,13 @@ namespace DamageInsight.Coop
                     EnemySync.TraceIdOf(aide.character), CoopTrace.NameOf(aide.character));
                 PersistentSingleton<SoundManager>.Instance.PlayBackgroundMusic(
                     script._awakenMusicInfo);
-                BossHealthbarController hp = Scene.instance?.uiManager?.headupDisplay?.bossHealthBar;
-                hp?.CloseAll();
+                BossHealthbarController healthBar = Scene.instance?.uiManager?.headupDisplay?.bossHealthBar;
+                healthBar?.CloseAll();
                 yield return Chronometer.global.WaitForSeconds(1f);
                 // Checked again after the one-second wait, since the aide may be gone by then.
                 if (aide != null && aide.character != null)
                 {
-                    hp?.Open(BossHealthbarController.Type.SpinEnemy, aide.character);
+                    healthBar?.Open(BossHealthbarController.Type.SpinEnemy, aide.character);
                 }
             }
         }
@@ -893,10 +893,10 @@ namespace DamageInsight.Coop
                     // The fire array is shuffled in place and keeps that order, so each run starts
                     // from the last one's order. Both sides stay in step only if they run the drop
                     // the same number of times.
-                    var system = new System.Random(Seed(boss, "SubjectDrop.FireOrder"));
+                    var random = new System.Random(Seed(boss, "SubjectDrop.FireOrder"));
                     for (int i = fires.Length - 1; i > 0; i--)
                     {
-                        int j = system.Next(i + 1);
+                        int j = random.Next(i + 1);
                         (fires[i], fires[j]) = (fires[j], fires[i]);
                     }
                     for (int i = 0; i < fires.Length; i++)
@@ -921,12 +921,12 @@ namespace DamageInsight.Coop
                     if (boss == null) { return true; }
                     // System.Random leaves UnityEngine.Random untouched, and this key differs from
                     // "VenomFall.SetPoints", so the order and the spots draw independently.
-                    var system = new System.Random(Seed(boss, "VenomFall.ShuffleOrder"));
+                    var random = new System.Random(Seed(boss, "VenomFall.ShuffleOrder"));
                     // Always queues the four indices 0..3, whatever the Behaviour holds.
                     int[] indices = { 0, 1, 2, 3 };
                     for (int i = indices.Length - 1; i > 0; i--)
                     {
-                        int j = system.Next(i + 1);
+                        int j = random.Next(i + 1);
                         (indices[i], indices[j]) = (indices[j], indices[i]);
                     }
                     __instance._order = new Queue<int>(indices);
