@@ -41,8 +41,8 @@ internal sealed class CoopSocial
     /// 240, which leaves room inside the 248.
     /// </summary>
     private readonly NetWriter _writer = new(248);
-    private readonly RateGate _chatGate = new(1.0);
-    private readonly RateGate _stickerGate = new(1.5);
+    private readonly RateGate _chatGate = new(SocialRules.ChatGapSeconds);
+    private readonly RateGate _stickerGate = new(SocialRules.StickerGapSeconds);
     /// <summary>
     /// Keyed by slot, not player id, and held per instance: one heart per seat for the life of this
     /// object.
@@ -206,7 +206,7 @@ internal sealed class CoopSocial
         if (!_chatGate.TryPass(Now)) return Loc.T("Slow down: one line per second.");
         _writer.Reset();
         // The receiver reads with the same 240 cap.
-        _writer.WriteString(line, 240);
+        _writer.WriteString(line, SocialRules.MaxChatBytes);
         var peers = _session.Broadcast(MessageType.ChatLine, _writer, Delivery.Reliable);
         // The sender echoes its own line here because OnMessage drops its relayed reflection.
         ChatHeard?.Invoke(_session.LocalSlot, NameOf(_session.LocalSlot), line);   // listen-echo to self
@@ -269,7 +269,7 @@ internal sealed class CoopSocial
             case MessageType.ChatLine:
             {
                 // Cleaned again on arrival rather than relying on the sender's cleaning.
-                var line = SocialRules.CleanChat(payload.ReadString(240));
+                var line = SocialRules.CleanChat(payload.ReadString(SocialRules.MaxChatBytes));
                 var show = line.Length > 0 && !IsMuted(fromSlot) && (Plugin.CoopChat?.Value ?? true);
                 if (show)
                 {

@@ -29,7 +29,7 @@ public sealed class CoopStartPlan
                 plan.Transport = CoopTransportKind.Udp;
                 goto case CoopTransportKind.Udp;
             case CoopTransportKind.Steam:  // Steam co-op starts from an invite
-                return plan.Off("Steam co-op starts from an invite (phase 1), not from start options");
+                return plan.Off("Steam co-op starts from an invite, not from start options");
             // default is reached only when no case matches, whatever its position in the switch.
             // That covers loopback and any other kind.
             default:   // the loopback transport only works in one process
