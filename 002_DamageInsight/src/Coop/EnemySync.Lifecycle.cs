@@ -64,7 +64,7 @@ namespace DamageInsight.Coop
         readonly Dictionary<Character, List<AIController>> _aisOf = new Dictionary<Character, List<AIController>>();
         readonly Dictionary<Character, Dictionary<string, Characters.AI.Behaviours.Behaviour>> _behavioursOf = new Dictionary<Character, Dictionary<string, Characters.AI.Behaviours.Behaviour>>();
         readonly Dictionary<Character, (MonoBehaviour runner, Coroutine routine)> _replays = new Dictionary<Character, (MonoBehaviour, Coroutine)>();
-        /// <summary>What each own behaviour has started moving the boss with, and since when.</summary>
+        /// <summary>What each own behaviour has started moving the boss with, and until when they count as its own.</summary>
         readonly Dictionary<Character, (HashSet<Characters.Actions.Action> moves, double until)> _ownMoves = new Dictionary<Character, (HashSet<Characters.Actions.Action>, double)>();
         readonly Dictionary<ushort, byte> _sentTarget = new Dictionary<ushort, byte>();
         readonly HashSet<BehaviorDesigner.Runtime.Behavior> _puppetTrees = new HashSet<BehaviorDesigner.Runtime.Behavior>();
