@@ -43,7 +43,8 @@ namespace DamageInsight.Coop.Net
         readonly byte[] _receive = new byte[65536];
         readonly byte[] _control = new byte[256];
         readonly RandomNumberGenerator _random = RandomNumberGenerator.Create();
-        readonly EndPoint _anyEndPoint = new IPEndPoint(IPAddress.Any, 0);
+        // Any address of the socket's family: what a receive starts from, and the client's own bind.
+        readonly EndPoint _anyEndPoint;
 
         // Host: one peer per address, one per id. Client: one peer, the host.
         readonly Dictionary<EndPoint, Peer> _byEndPoint = new Dictionary<EndPoint, Peer>();
@@ -72,6 +73,7 @@ namespace DamageInsight.Coop.Net
             _isHost = host;
             var hostAddress = Resolve(_options.Address);
             _socket = new Socket(hostAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp) { Blocking = false };
+            _anyEndPoint = new IPEndPoint(hostAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
             try
             {
                 // Keep an ICMP port-unreachable from surfacing as ConnectionReset on receive;
@@ -95,7 +97,7 @@ namespace DamageInsight.Coop.Net
             {
                 // The client binds an ephemeral port of the same address family as the host
                 // address.
-                _socket.Bind(new IPEndPoint(hostAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
+                _socket.Bind(_anyEndPoint);
                 _hostEndPoint = new IPEndPoint(hostAddress, _options.Port);
                 // Zero is never used as a nonce.
                 do { _nonce = NextU32(); } while (_nonce == 0);
@@ -262,7 +264,7 @@ namespace DamageInsight.Coop.Net
             // Caps one Poll's reading so a flood cannot keep it here indefinitely.
             for (var i = 0; i < 10000; i++) // a backstop; Available is the real limit
             {
-                EndPoint from = _socket.AddressFamily == AddressFamily.InterNetworkV6 ? new IPEndPoint(IPAddress.IPv6Any, 0) : _anyEndPoint;
+                EndPoint from = _anyEndPoint;
                 int n;
                 try
                 {
