@@ -312,12 +312,13 @@ namespace DamageInsight.Mods
         public static void Remove(InstalledMod mod, string backup)
         {
             Directory.CreateDirectory(backup);
+            void MoveSingly(string dll) => MoveOrMark(dll, Path.Combine(backup, BackupName(mod.Id, "plugins") + "_" + Path.GetFileName(dll)));
             // A loose mod has no folder of its own, so each dll is moved singly, named with the
             // id, time and file name.
             if (mod.Loose)
             {
                 foreach (string dll in mod.Dlls)
-                    MoveOrMark(dll, Path.Combine(backup, BackupName(mod.Id, "plugins") + "_" + Path.GetFileName(dll)));
+                    MoveSingly(dll);
                 return;
             }
 
@@ -338,14 +339,11 @@ namespace DamageInsight.Mods
                     mod.Removed = true;
                 }
             }
-            // Loose dlls that Scan joined to the plugin folder are moved singly as well.
-            if (mod.Folder.Length > 0)
-            {
-                string pluginsRoot = Path.GetDirectoryName(mod.Folder);
-                foreach (string dll in mod.Dlls.Where(d => File.Exists(d)
-                    && string.Equals(Path.GetDirectoryName(d), pluginsRoot, StringComparison.OrdinalIgnoreCase)).ToList())
-                    MoveOrMark(dll, Path.Combine(backup, BackupName(mod.Id, "plugins") + "_" + Path.GetFileName(dll)));
-            }
+            // Loose dlls that Scan joined to the plugin folder (a mod that is not loose has one) are moved singly as well.
+            string pluginsRoot = Path.GetDirectoryName(mod.Folder);
+            foreach (string dll in mod.Dlls.Where(d => File.Exists(d)
+                && string.Equals(Path.GetDirectoryName(d), pluginsRoot, StringComparison.OrdinalIgnoreCase)).ToList())
+                MoveSingly(dll);
         }
 
         private static void MoveOrMark(string file, string target)
