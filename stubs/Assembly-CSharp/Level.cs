@@ -75,13 +75,17 @@ namespace Level
         public virtual void GeneratePath()
         {
             _path = LevelManager.LastChapter(Singletons.Singleton<Services.Service>.Instance.levelManager.currentChapter.type)
-                ? new[] { (new PathNode(null, MapReward.Type.Item, Gate.Type.Boss), new PathNode(null, MapReward.Type.Item, Gate.Type.Boss)) }
+                ? new[] { (BossNode(), BossNode()) }
                 : new[]
                 {
                     (new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT), new PathNode(null, MapReward.Type.None, Gate.Type.FIGHT)),
                     (new PathNode(null, MapReward.Type.Item, Gate.Type.ITEMS), new PathNode(null, MapReward.Type.Gold, Gate.Type.COINS)),
                 };
         }
+
+        /// <summary>A door to the boss room, whose reward is an item (also the last room's exits, set before the next
+        /// chapter makes its path).</summary>
+        internal static PathNode BossNode() => new PathNode(null, MapReward.Type.Item, Gate.Type.Boss);
     }
 
     public partial class HardmodeStageInfo : StageInfo

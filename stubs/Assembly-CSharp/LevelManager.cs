@@ -150,7 +150,7 @@ namespace Level
                 map._gate1 = Door(map, NodeIndex.Node1, 24f);
                 map._gate2 = Door(map, NodeIndex.Node2, 28f);
                 if (pathIndex + 1 < path.Length) map.SetExits(path[pathIndex + 1].Item1, path[pathIndex + 1].Item2);
-                else map.SetExits(new PathNode(null, MapReward.Type.Item, Gate.Type.Boss), new PathNode(null, MapReward.Type.Item, Gate.Type.Boss));
+                else map.SetExits(StageInfo.BossNode(), StageInfo.BossNode());
                 map._gate1.activated = map._gate2.activated = !fight;
             }
             else
